@@ -1,0 +1,63 @@
+using System.Windows;
+
+namespace CalneDex
+{
+    /// <summary>
+    /// App.xaml 的交互逻辑
+    /// </summary>
+    public partial class App : Application
+    {
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+            RuntimeDebugLog.ResetOnStartup();
+
+            // 阻止出现任何莫名其妙的自己走完流程自动退出
+            this.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+
+            // ================= 静默验证区 =================
+            bool isAlreadyValid = false;
+            string savedKey = LicenseUtils.LoadSavedLicenseKey();
+
+            if (!string.IsNullOrWhiteSpace(savedKey))
+            {
+                try
+                {
+                    var (isKeyOk, _) = LicenseUtils.ValidateLicense(savedKey);
+                    if (isKeyOk)
+                    {
+                        isAlreadyValid = true;
+                    }
+                }
+                catch { /* 发生任何异常，直接视为验证失败 */ }
+            }
+            
+            // ================= 验证窗口 =================
+            // 如果静默验证未通过，弹出标准的验证窗口
+            if (!isAlreadyValid)
+            {
+                // Shutdown is explicit at this point, so closing this dialog does not end the app;
+                // only the Shutdown call below does.
+                var lw = new LicenseWindow { IsStartupMode = true };
+                if (lw.ShowDialog() != true)
+                {
+                    // 用户点击“退出系统”或直接关闭，程序干净退出
+                    Application.Current.Shutdown();
+                    return;
+                }
+            }
+
+            // 验证通过后，实例化主界面
+            var mainWindow = new MainWindow();
+
+            this.MainWindow = mainWindow;
+
+            // The shutdown mode switches only after Show, so from then on closing this window ends
+            // the app.
+            mainWindow.Show();
+
+            // 主界面显示后，改为主窗口关闭时退出
+            this.ShutdownMode = ShutdownMode.OnMainWindowClose;
+        }
+    }
+}

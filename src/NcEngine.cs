@@ -1,0 +1,25 @@
+namespace CalneDex
+{
+    public enum CornerStrategy
+    {
+        None,
+        CircularLoop,
+        LinearDwell,
+        TriangularLoop,
+        BisectorOvercut,
+        ReverseArcLoop,
+        TrueDwell,
+        FishTailLoop
+    }
+
+    /// <summary>
+    /// Angles are stored as a start and a sweep, not a start and an end.
+    /// </summary>
+    public struct ArcParams
+    {
+        public CamVector2 Center;
+        public double Radius;
+        public double StartAngle;
+        public double SweepAngle;
+    }
+}

@@ -1,0 +1,1811 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+
+namespace CalneDex
+{
+    public partial class NcGenerator
+    {
+        private static string GenerateIsoGCodeCore(List<CamPart> parts, JobConfig globalConfig, CamVector2? overrideOrigin, RotaryIndexingOutputContext? rotaryContext)
+        {
+            if (parts == null || parts.Count == 0) return "; 错误：无几何图形";
+            // Pinned rotary indexing requires the standard per-part order, because the index step
+            // assumes each part's passes are consecutive.
+            if (rotaryContext?.HasKeepSlantWireProcess == true && globalConfig.NcSortingMode != NcSortingMode.Standard)
+                return "; 错误：定点斜丝分度要求按零件完整排序 NC。";
+            if (rotaryContext?.HasKeepVerticalWireProcess == true && globalConfig.NcSortingMode != NcSortingMode.Standard)
+                return "; 错误：定点垂直丝分度要求按零件完整排序 NC。";
+
+            var sb = new StringBuilder();
+            // This is read before configs are resolved so the vendor mode can be chosen. It is
+            // read again after resolving.
+            JobConfig firstPartConfig = parts.Count > 0 ? parts[0].Config : globalConfig;
+            // All parts must share the vendor mode chosen from the global or first config,
+            // otherwise an error line is returned. Parts that are null, have no config or have no
+            // paths are ignored in this check.
+            bool useBqSplitOutput = IsBqFactory(globalConfig.Factory) || IsBqFactory(firstPartConfig.Factory);
+            foreach (var part in parts)
+            {
+                if (part == null || part.Config == null || part.Paths == null || part.Paths.Count == 0) continue;
+                if (IsBqFactory(part.Config.Factory) != useBqSplitOutput)
+                    return "; 错误：同一份 NC 不支持混合使用 HB/BQ 零件。";
+            }
+            ResolveNcPartConfigs(parts, globalConfig, useBqSplitOutput);
+            firstPartConfig = parts.Count > 0 ? parts[0].Config : globalConfig;
+
+            // Parentheses are replaced because the header is written inside an NC comment, and a
+            // ")" in the material name would close that comment early.
+            string mat = (firstPartConfig.Material ?? "自定义").Replace("(", "[").Replace(")", "]");
+            if (useBqSplitOutput)
+            {
+                sb.AppendLine($"(材料: {mat}   厚度: {firstPartConfig.Height:F2}   工作方式: {firstPartConfig.GuideState}   线径: {firstPartConfig.WireDia:F2} );");
+                sb.AppendLine($"(生成时间: {DateTime.Now:yyyy/M/d H:mm:ss}   零件总数: {parts.Count} );");
+            }
+            else
+            {
+                sb.AppendLine($"(加工材料: {mat}   机头: {firstPartConfig.GuideState}   线径: {firstPartConfig.WireDia:F2} );");
+                sb.AppendLine($"(生成时间: {DateTime.Now:yyyy/M/d H:mm:ss}   零件总数: {parts.Count} );");
+                sb.AppendLine("(模式：ISO G 代码生成器)");
+            }
+            sb.AppendLine($"(厂家: {(useBqSplitOutput ? "BQ" : "HB")} )");
+            sb.AppendLine($"(补偿: {(globalConfig.CompensationMode == PathCompensationMode.ControllerH ? "Controller H / 机床补偿" : "Software Offset / 软件补偿")} )");
+            if (globalConfig.NcSortingMode == NcSortingMode.InterlacedThermal) sb.AppendLine($"(排序: 间隔跳跃 K={globalConfig.InterlaceSkipFactor} )");
+            else if (globalConfig.NcSortingMode == NcSortingMode.PassFirstGrouping) sb.AppendLine("(排序: 粗精分离 - 按刀精修 )");
+            else if (globalConfig.NcSortingMode == NcSortingMode.TwoStageByPart) sb.AppendLine("(排序: 粗精分离 - 专业两阶段 )");
+            if (globalConfig.AllowSerialPunchCut) sb.AppendLine("(少穿丝连割: 连割)");
+
+            bool passFirstSorting = globalConfig.NcSortingMode == NcSortingMode.PassFirstGrouping;
+            bool twoStageSorting = globalConfig.NcSortingMode == NcSortingMode.TwoStageByPart;
+            bool useSingleRoughFinishPause = ShouldUseSingleRoughFinishPause(globalConfig);
+            var traversalPlan = BuildTraversalPlan(parts, globalConfig);
+            MainWindow.RefreshRoughFinishTransitionPauseEvents(parts, globalConfig);
+            MainWindow.RefreshTabHandlingPauseEvents(parts, globalConfig);
+            if (traversalPlan.Count == 0) return "; 错误：没有刀次符合 NC 输出范围。";
+            int roughFinishBoundaryPreviousStep = FindRoughFinishBoundaryPreviousStepIndex(parts, traversalPlan, globalConfig);
+            // Last pass index and last plan step per part. Later passes use these to decide when
+            // compensation must be cancelled and the wire cut.
+            var lastPassIndexByPart = new Dictionary<int, int>();
+            var lastStepIndexByPart = new Dictionary<int, int>();
+            for (int planIndex = 0; planIndex < traversalPlan.Count; planIndex++)
+            {
+                var entry = traversalPlan[planIndex];
+                lastPassIndexByPart[entry.partIndex] = entry.passIndex;
+                lastStepIndexByPart[entry.partIndex] = planIndex;
+            }
+
+            // All emitted coordinates are relative to this origin. Without an override, it is the
+            // first vertex of the first planned pass.
+            globalOrigin = overrideOrigin ?? CamVector2.Zero;
+            if (!overrideOrigin.HasValue)
+            {
+                var firstStep = traversalPlan[0];
+                if (firstStep.partIndex >= 0 && firstStep.partIndex < parts.Count
+                    && parts[firstStep.partIndex].Paths.Count > firstStep.passIndex
+                    && parts[firstStep.partIndex].Paths[firstStep.passIndex].NumberOfVertices > 0)
+                {
+                    globalOrigin = parts[firstStep.partIndex].Paths[firstStep.passIndex].GetPointAt(0);
+                }
+            }
+
+            string? emittedConditionTable = null;
+            string? emittedHCompensationTable = null;
+            string workOffset = string.IsNullOrWhiteSpace(globalConfig.WorkOffset) ? "G54" : globalConfig.WorkOffset.Trim();
+            string startWireCodes = FixedWireStartCodes;
+            string stopWireCodes = FixedWireStopCodes;
+            // The move to the start tool point is written only when no origin override was given,
+            // or the override is effectively zero.
+            if ((!overrideOrigin.HasValue || CamVector2.DistanceSquared(overrideOrigin.Value, CamVector2.Zero) <= 1e-8f)
+                && TryGetFirstThreadPointForPlan(parts, traversalPlan, out CamVector2 firstThreadPoint))
+            {
+                EmitStartToolPointMoveIfNeeded(
+                    sb,
+                    globalConfig,
+                    workOffset,
+                    globalOrigin,
+                    firstThreadPoint,
+                    FormatRotaryAxisWordsForG92(rotaryContext, traversalPlan[0].partIndex));
+            }
+
+            double totalCuttingLen = 0;
+            Guid? lastGroupId = null;
+            int lastEmittedPartIdx = -1;
+            int lastEmittedPassIdx = -1;
+            bool firstClosedCoordinateBlock = true;
+            // Per part: whether the previous pass left compensation active, so the next pass must
+            // cancel it.
+            Dictionary<int, bool> lastPartCanceledCompForClosed = new();
+            // The four-axis and taper retract state is shared across steps. It is reset here so
+            // nothing from an earlier call leaks into this output.
+            hasPendingFourAxisPostCutState = false;
+            pendingFourAxisEndMode = false;
+            pendingFourAxisBottom = CamVector2.Zero;
+            pendingFourAxisTop = CamVector2.Zero;
+            pendingFourAxisStartBottom = CamVector2.Zero;
+            pendingFourAxisStartTop = CamVector2.Zero;
+            pendingFourAxisStopCodes = string.Empty;
+            pendingFourAxisCutCode = DefaultManualPauseCode;
+            pendingFourAxisReturnBeforeCut = false;
+            pendingFourAxisReturnViaBeforeCut = false;
+            pendingFourAxisCompensationCanceledBeforeCut = false;
+            pendingFourAxisSkipPostCutVerticalize = false;
+            pendingFourAxisReturnViaBottom = CamVector2.Zero;
+            pendingFourAxisReturnViaTop = CamVector2.Zero;
+            pendingFourAxisReturnBottom = CamVector2.Zero;
+            pendingFourAxisReturnTop = CamVector2.Zero;
+            hasPendingTaperPostCutState = false;
+            bool passFirstResidualPhaseEmitted = false;
+            var noCorePass0Emitted = new HashSet<int>();
+            var noCoreStage3LeadInEntryByPart = new Dictionary<(int partIndex, int passIndex), string>();
+            var twoStageContinuationPointByPart = new Dictionary<int, CamVector2>();
+            currentFourAxisBottomPosition = null;
+            currentFourAxisTopPosition = null;
+
+            for (int step = 0; step < traversalPlan.Count; step++)
+            {
+                var (pi, passIdx) = traversalPlan[step];
+                CamPart partGroup = parts[pi];
+                var paths = partGroup.Paths;
+                var p_cfg = partGroup.Config;
+
+                // Parts with no paths are skipped. Other steps assume passIdx is valid for the
+                // part's path list.
+                if (paths.Count == 0) continue;
+                var path0 = paths[passIdx];
+                bool isDiePart = p_cfg.Type == PartType.Die;
+                bool isDieRemainingMainPass = IsDiePreCutRemainingMainPass(partGroup, passIdx);
+                // Dies use a condition type offset of 5 and an H code offset of 10, so their
+                // entries do not overlap with those of punches.
+                int pType = isDiePart ? 5 : 0;
+                int passHOffset = isDiePart ? 10 : 0;
+                bool fourAxisNoCoreStage3Part = IsFourAxisNoCoreStage3Part(partGroup);
+
+                bool hasValidaFourAxisTopLayer = partGroup.IsExplicit4Axis || p_cfg.Use4Axis;
+                bool isFourAxisCutForStepState = hasValidaFourAxisTopLayer;
+
+                // Taper zones and taper commands apply only to two-axis cuts. In four-axis mode
+                // the tilt comes from the top path.
+                bool hasTaperZones = partGroup.TaperZones != null && partGroup.TaperZones.Count > 0 && !isFourAxisCutForStepState;
+                bool emitTaperCommands = (Math.Abs(partGroup.TaperAngle) > 0.001 || partGroup.UseTaperComp || hasTaperZones) && !isFourAxisCutForStepState;
+                double[]? cumulativeLength = null;
+                int taperZoneIndex = -1;
+                // The guard counter is the logical pass group under pass-first sorting (always 0
+                // for no-core parts), and passIdx otherwise.
+                int sortedVisitCounterForGuard = passFirstSorting ? (IsNoCorePart(partGroup) ? 0 : GetPassFirstLogicalGroupIndex(partGroup, passIdx)) : passIdx;
+                // The cumulative length is filled in only when taper zones exist. Index 0 is 0 and
+                // each entry adds the arc-aware length of the segment before it.
+                if (hasTaperZones)
+                {
+                    int pointCount = path0.NumberOfVertices;
+                    cumulativeLength = new double[pointCount];
+                    cumulativeLength[0] = 0.0;
+                    for (int i = 1; i < pointCount; i++)
+                    {
+                        double segLength = GeometryHelper.GetSegmentLength(path0.GetPointAt(i - 1), path0.GetPointAt(i), path0.GetBulgeAt(i - 1));
+                        cumulativeLength[i] = cumulativeLength[i - 1] + segLength;
+                    }
+                }
+
+                // True on the first step after the rough/finish boundary. At that point the guide
+                // switch replaces the normal wire cut pause.
+                bool isGroupGuideSwitch = step > 0 && (step - 1) == roughFinishBoundaryPreviousStep;
+                bool isResidualForFourAxisGuard = IsResidualPass(partGroup, passIdx) && !isDieRemainingMainPass;
+                bool isPassFirstResidualGuard = passFirstSorting
+                    && !IsNoCorePart(partGroup)
+                    && isResidualForFourAxisGuard;
+                // Under pass-first sorting, a banner is written each time the logical pass group
+                // changes. Writing a banner also clears the remembered condition and H tables, so
+                // the next part writes them again.
+                if (passFirstSorting && !isPassFirstResidualGuard && sortedVisitCounterForGuard != lastEmittedPassIdx)
+                {
+                    int expectedParts = 0;
+                    for (int mi = 0; mi < parts.Count; mi++)
+                    {
+                        // Counts the parts whose main group count reaches this group and whose
+                        // pass is in the output scope. The count appears only in the banner text.
+                        if (parts[mi].Paths != null && sortedVisitCounterForGuard < GetPassFirstLogicalMainGroupCount(parts[mi])
+                            && ShouldEmitPass(globalConfig, parts[mi], sortedVisitCounterForGuard)) expectedParts++;
+                    }
+                    string phaseName = sortedVisitCounterForGuard == 0 ? "主割" : $"修{sortedVisitCounterForGuard}";
+                    sb.AppendLine();
+                    sb.AppendLine($"( ========= 刀次组 Pass {sortedVisitCounterForGuard} - {phaseName} [{expectedParts} 零件] ========= )");
+                    lastEmittedPassIdx = sortedVisitCounterForGuard;
+                    emittedConditionTable = null;
+                    emittedHCompensationTable = null;
+                }
+                else if (isPassFirstResidualGuard && !passFirstResidualPhaseEmitted)
+                {
+                    int residualParts = 0;
+                    for (int mi = 0; mi < parts.Count; mi++)
+                    {
+                        if (parts[mi].Paths != null && !IsNoCorePart(parts[mi])
+                            && GetMainPassCount(parts[mi]) < parts[mi].Paths.Count) residualParts++;
+                    }
+                    sb.AppendLine();
+                    sb.AppendLine($"( ========= 按刀精修 残料逐件 [{residualParts} 零件] ========= )");
+                    passFirstResidualPhaseEmitted = true;
+                    emittedConditionTable = null;
+                    emittedHCompensationTable = null;
+                }
+                else if (twoStageSorting)
+                {
+                    // In two-stage sorting, the banner changes only when passes move from the
+                    // first stage to the second.
+                    int stageVisitCounter = IsTwoStageFirstStagePass(partGroup, passIdx) ? 0 : 1;
+                    if (stageVisitCounter != lastEmittedPassIdx)
+                    {
+                        string stageName = stageVisitCounter == 0 ? "第一阶段 - 主体" : "第二阶段 - 残料/凹模修割";
+                        sb.AppendLine();
+                        sb.AppendLine($"( ========= 专业两阶段 {stageName} ========= )");
+                        lastEmittedPassIdx = stageVisitCounter;
+                        emittedConditionTable = null;
+                        emittedHCompensationTable = null;
+                    }
+                }
+
+                // Within the same part, an explicit wire cut transition is still treated like a
+                // new-part transition, so cut, move and rethread are emitted.
+                bool needGuideSwitch = twoStageSorting && lastEmittedPartIdx == pi && step > 0 &&
+                    RequiresCutWireTransition(parts, globalConfig, traversalPlan[step - 1], traversalPlan[step]);
+                bool needPassFirstGuardSwitch = passFirstSorting && lastEmittedPartIdx == pi && step > 0 &&
+                    RequiresCutWireTransition(parts, globalConfig, traversalPlan[step - 1], traversalPlan[step]);
+                RotaryIndexingTransitionKind rotaryTransitionKind = RotaryIndexing.ResolveTransition(rotaryContext, pi, lastEmittedPartIdx);
+                bool needRotarySwitch = rotaryTransitionKind != RotaryIndexingTransitionKind.None;
+                bool isNewPartTransition = pi != lastEmittedPartIdx || needGuideSwitch || needPassFirstGuardSwitch || needRotarySwitch;
+                // Four-axis mode may be kept between consecutive slant die cuts only when this is
+                // not the first block and no rotary context is used.
+                bool useFourAxisTransitionMode = isNewPartTransition && !firstClosedCoordinateBlock && rotaryContext == null
+                    && CanKeepFourAxisModeBetweenSlantDieCuts(parts, globalConfig, traversalPlan[step - 1], traversalPlan[step]);
+                CamPart? previousExecutedPart = lastEmittedPartIdx >= 0 && lastEmittedPartIdx < parts.Count ? parts[lastEmittedPartIdx] : null;
+                // Serial cutting is never used when a rotary index keeps the wire slanted or
+                // vertical across teeth.
+                bool useSerialCutTransition = isNewPartTransition && !firstClosedCoordinateBlock
+                    && rotaryTransitionKind != RotaryIndexingTransitionKind.KeepSlantWireIndex
+                    && rotaryTransitionKind != RotaryIndexingTransitionKind.KeepVerticalWireIndex
+                    && CanUseSerialCutTransition(globalConfig, previousExecutedPart, partGroup, passIdx);
+
+                CamVector2 firstPathStartPoint = paths[0].GetPointAt(0);
+                // Parts with a shared thread point are threaded there. Otherwise they are threaded
+                // at the start of the first path.
+                CamVector2 currentPartThreadPoint = TryGetPartThreadPoint(partGroup, out CamVector2 sharedThreadPoint) ? sharedThreadPoint : firstPathStartPoint;
+                double threadStartXInGroup = currentPartThreadPoint.X - globalOrigin.X;
+                double threadStartYInGroup = currentPartThreadPoint.Y - globalOrigin.Y;
+                string groupRotaryWords = FormatRotaryAxisWordsForG92(rotaryContext, pi);
+                bool isFinalPassForTransition = step == traversalPlan.Count - 1;
+                // True only on this part's last planned step, when compensation and the cut are
+                // finalised.
+                bool isFinalPassForCompensationOff = lastStepIndexByPart.TryGetValue(pi, out int lastStepIndexForCompensationOff)
+                    && step == lastStepIndexForCompensationOff;
+
+                if (isNewPartTransition)
+                {
+                    if (partGroup.Group != null)
+                    {
+                        if (partGroup.Group.Id != lastGroupId)
+                        {
+                            sb.AppendLine();
+                            // The group banner shows the first 8 characters of the group id and
+                            // the inner cavity count. It is printed once per consecutive run of
+                            // the same group.
+                            sb.AppendLine($"( === 零件组 {partGroup.Group.Id.ToString().Substring(0, 8)} " +
+                                $"外框+{partGroup.Group.InnerCavities.Count}内孔 === )");
+                            lastGroupId = partGroup.Group.Id;
+                        }
+                    }
+                    else if (lastGroupId != null)
+                    {
+                        lastGroupId = null;
+                    }
+
+                    AppendConditionTableForPartIfChanged(sb, p_cfg, useBqSplitOutput, pi + 1, ref emittedConditionTable);
+                    AppendHTableForPartIfChanged(sb, p_cfg, useBqSplitOutput, pi + 1, ref emittedHCompensationTable);
+
+                    // The very first block has no previous cut to close, so the transition
+                    // handling below starts with the second part.
+                    if (!firstClosedCoordinateBlock)
+                    {
+                        // A serial connector bridges the previous part to this one without a wire
+                        // cut. Pending post-cut state is flushed first, and the four-axis position
+                        // is cleared because the connector leaves it unknown.
+                        if (useSerialCutTransition && partGroup.SerialConnectorFromPrevious != null)
+                        {
+                            EmitDeferredPostCutBeforeTransition(sb, globalConfig);
+                            EmitFourAxisTransitionFeedRestore(sb, globalConfig);
+                            currentFourAxisBottomPosition = null;
+                            currentFourAxisTopPosition = null;
+                            EmitSerialConnector(
+                                sb,
+                                partGroup.SerialConnectorFromPrevious,
+                                globalOrigin,
+                                previousExecutedPart?.SerialCutOrder ?? -1,
+                                partGroup.SerialCutOrder,
+                                ref totalCuttingLen);
+                        }
+                        else if (useFourAxisTransitionMode)
+                        {
+                            // A four-axis transition requires a pending retract state from the
+                            // previous cut. If it is missing, an error line is returned instead of
+                            // unsafe motion.
+                            if (!hasPendingFourAxisPostCutState)
+                                return "; 错误：斜丝穿丝模过渡到达零件边界，但缺少四轴安全退刀。";
+                            EmitFourAxisPostCutVerticalize(sb, globalConfig, !isGroupGuideSwitch, true);
+                        }
+                        else if (rotaryTransitionKind == RotaryIndexingTransitionKind.KeepSlantWireIndex)
+                        {
+                            if (!hasPendingFourAxisPostCutState)
+                                return "; 错误：定点斜丝分度到达齿位边界，但缺少四轴安全退刀。";
+                            EmitPinnedSlantPostCutBeforeTransition(sb, globalConfig);
+                        }
+                        else if (rotaryTransitionKind == RotaryIndexingTransitionKind.KeepVerticalWireIndex)
+                        {
+                            // A vertical-wire index step requires the previous cut to have left a
+                            // plain two-axis state with no pending four-axis or taper retract.
+                            if (hasPendingFourAxisPostCutState || hasPendingTaperPostCutState)
+                                return "; 错误：定点垂直丝分度到达齿位边界时，剪丝后的状态不是两轴状态。";
+                            AppendIndexedXyRapid(sb, rotaryContext, pi, lastEmittedPartIdx, threadStartXInGroup, threadStartYInGroup);
+                        }
+                        else
+                        {
+                            if (hasPendingFourAxisPostCutState)
+                            {
+                                EmitFourAxisPostCutVerticalize(sb, globalConfig, !isGroupGuideSwitch, false);
+                            }
+                            else
+                            {
+                                // At the rough/finish guide switch the cut-wire pause is omitted,
+                                // and only the post-cut state transition is written.
+                                if (!isGroupGuideSwitch)
+                                    AppendCutWireOrManualPause(sb, p_cfg);
+                                EmitTwoAxisPostCutBeforeTransition(sb, globalConfig);
+                            }
+                            AppendIndexedXyRapid(sb, rotaryContext, pi, lastEmittedPartIdx, threadStartXInGroup, threadStartYInGroup);
+                            // After a move into a four-axis part, the wire is known to be vertical
+                            // at the new thread point. That point is recorded so no extra rapid is
+                            // written before threading.
+                            if (!isFourAxisCutForStepState)
+                            {
+                                AppendRethreadOrManualPause(sb, p_cfg);
+                                currentFourAxisBottomPosition = null;
+                                currentFourAxisTopPosition = null;
+                            }
+                            else
+                            {
+                                currentFourAxisBottomPosition = currentPartThreadPoint;
+                                currentFourAxisTopPosition = currentPartThreadPoint;
+                            }
+                        }
+                    }
+
+                    // The first block has no transition, so the rotary index move for the first
+                    // part is written here instead.
+                    if (firstClosedCoordinateBlock && rotaryContext != null)
+                    {
+                        RotaryIndexing.AppendIndexingMoveIfNeeded(sb, rotaryContext, pi, lastEmittedPartIdx);
+                    }
+
+                    string passMark = (passFirstSorting || twoStageSorting) && !IsNoCorePart(partGroup) ? $" Pass{sortedVisitCounterForGuard}" : "";
+                    sb.AppendLine($"\n( P{(pi + 1).ToString("D3")} Type={(isDiePart ? "DIE" : "PUNCH")}{passMark} --------- );");
+                    sb.AppendLine($"N{(pi + 1).ToString("D4")};");
+
+                    bool autoWiringMode = p_cfg.SupportsAutoThreading;
+                    string avoidCollisionMove = string.IsNullOrWhiteSpace(startWireCodes) ? workOffset + "G90" : startWireCodes + " " + workOffset + "G90";
+
+                    if (isFourAxisCutForStepState)
+                    {
+                        CamPolyline? topUpdatePath = partGroup.TopPaths != null && partGroup.TopPaths.Count > 0 ? partGroup.TopPaths[0] : null;
+                        ResolveFourAxisThreadPoints(partGroup, paths[0], topUpdatePath, out CamVector2 bottomThreadPoint, out CamVector2 topThreadPoint);
+                        threadStartXInGroup = bottomThreadPoint.X - globalOrigin.X;
+                        threadStartYInGroup = bottomThreadPoint.Y - globalOrigin.Y;
+                        bool usePinnedSlantFourAxisPolicy = rotaryTransitionKind == RotaryIndexingTransitionKind.KeepSlantWireIndex;
+                        // The G92 reset and G61 are omitted when a slant index or a four-axis
+                        // transition keeps the coordinate system from the previous cut.
+                        if (!usePinnedSlantFourAxisPolicy && !useFourAxisTransitionMode)
+                        {
+                            sb.AppendLine($"{workOffset}G90G92X{threadStartXInGroup.ToString(NcCoordFormat)}Y{threadStartYInGroup.ToString(NcCoordFormat)}U0.V0.{groupRotaryWords};");
+                            sb.AppendLine("G61;");
+                        }
+                        // The four-axis rapid to the thread points is skipped when both wire ends
+                        // are already there within a squared distance of 1e-8.
+                        if (!currentFourAxisBottomPosition.HasValue || !currentFourAxisTopPosition.HasValue ||
+                            CamVector2.DistanceSquared(currentFourAxisBottomPosition.Value, bottomThreadPoint) > 1e-8f ||
+                            CamVector2.DistanceSquared(currentFourAxisTopPosition.Value, topThreadPoint) > 1e-8f)
+                        {
+                            EmitFourAxisRapidPosition(sb, bottomThreadPoint, topThreadPoint, globalOrigin);
+                        }
+                        currentFourAxisBottomPosition = bottomThreadPoint;
+                        currentFourAxisTopPosition = topThreadPoint;
+                        // For a pinned slant index, the rotary move comes after the wire is
+                        // positioned, and no threading or manual pause is written because the wire
+                        // is never cut.
+                        if (usePinnedSlantFourAxisPolicy && rotaryContext != null)
+                        {
+                            RotaryIndexing.AppendIndexingMoveIfNeeded(sb, rotaryContext, pi, lastEmittedPartIdx);
+                        }
+                        if (!usePinnedSlantFourAxisPolicy)
+                        {
+                            if (autoWiringMode) sb.AppendLine("M20;");
+                            else
+                            {
+                                sb.AppendLine(NormalizeNcCode(ResolveManualPauseCode(p_cfg)));
+                                AppendOptionalNcCode(sb, startWireCodes);
+                            }
+                        }
+                    }
+                    else
+                    {
+                        // A vertical-wire index keeps the existing G92 frame. Resetting the frame
+                        // here would shift the indexed coordinates.
+                        if (rotaryTransitionKind != RotaryIndexingTransitionKind.KeepVerticalWireIndex)
+                        {
+                            sb.AppendLine($"{avoidCollisionMove}G92X{threadStartXInGroup.ToString(NcCoordFormat)}Y{threadStartYInGroup.ToString(NcCoordFormat)}{groupRotaryWords};");
+                        }
+                        currentFourAxisBottomPosition = null;
+                        currentFourAxisTopPosition = null;
+                    }
+
+                    // Only the first two-axis part is threaded here. Later parts are threaded
+                    // during their transition above.
+                    if (!isFourAxisCutForStepState && firstClosedCoordinateBlock)
+                    {
+                        AppendRethreadOrManualPause(sb, p_cfg);
+                    }
+
+                    firstClosedCoordinateBlock = false;
+                    lastEmittedPartIdx = pi;
+
+                    // A new part starts with no deferred compensation cancel.
+                    if (!lastPartCanceledCompForClosed.ContainsKey(pi)) lastPartCanceledCompForClosed[pi] = false;
+                }
+
+                // The four-axis no-core stage-3 path runs its own sequence and skips the generic
+                // segment loop entirely, through the continue at the end of this block.
+                if (fourAxisNoCoreStage3Part)
+                {
+                    string stage3DoubleLockComp = string.Empty;
+                    string stage3ExitNominalComp = string.Empty;
+                    // A pending entry is the compensation word left by an earlier pass that
+                    // prepared this pass's lead-in. It is consumed only once.
+                    bool hasPendingStage3Entry = noCoreStage3LeadInEntryByPart.TryGetValue((pi, passIdx), out string? pendingStage3Entry);
+                    if (hasPendingStage3Entry)
+                    {
+                        stage3DoubleLockComp = pendingStage3Entry ?? string.Empty;
+                        noCoreStage3LeadInEntryByPart.Remove((pi, passIdx));
+                    }
+
+                    bool requiresStage3;
+                    int currentStage3LogicalIndex;
+                    requiresStage3 = TryResolveFourAxisNoCoreStage3MainPassLogicalIndex(partGroup, passIdx, p_cfg, out currentStage3LogicalIndex);
+                    bool requiresLeadInAtExit;
+                    int leadInTargetMainPass;
+                    int leadInTargetLogicalIndex;
+                    requiresLeadInAtExit = TryResolveFourAxisNoCoreStage3LeadInTargetMainPass(partGroup, passIdx, p_cfg, out leadInTargetMainPass, out leadInTargetLogicalIndex);
+
+                    bool leadInWasPreparedOnLocalEntry;
+                    int entryLeadInTargetMainPass;
+                    int entryLeadInTargetLogicalIndex;
+                    leadInWasPreparedOnLocalEntry = passIdx > 0
+                        && TryResolveFourAxisNoCoreStage3LeadInTargetMainPass(
+                            partGroup,
+                            passIdx - 1,
+                            p_cfg,
+                            out entryLeadInTargetMainPass,
+                            out entryLeadInTargetLogicalIndex)
+                        && entryLeadInTargetMainPass == passIdx;
+
+                    bool deferThreadToCurrentFourAxisEnd;
+                    int pendingEndThreadHoleIndex;
+                    // Thread handling is deferred to the cut end when a wire cut follows, when
+                    // this is the last plan step, or when this is the part's last pass.
+                    deferThreadToCurrentFourAxisEnd = step == traversalPlan.Count - 1
+                        || RequiresCutWireTransition(parts, globalConfig, traversalPlan[step], traversalPlan[step + 1])
+                        || (lastPassIndexByPart.TryGetValue(pi, out int stage3LastPassIndex)
+                            ? passIdx == stage3LastPassIndex
+                            : passIdx == paths.Count - 1);
+                    bool requestAtEndReturnViaThreadHole;
+                    requestAtEndReturnViaThreadHole = isFinalPassForCompensationOff
+                        && (p_cfg.ReturnToThreadingHoleBeforeCut || globalConfig.ReturnToThreadingHoleBeforeCut)
+                        && path0.ContourEndIndex >= 0
+                        && path0.NumberOfVertices - 1 > path0.ContourEndIndex;
+                    bool returnViaToleranceOverride = p_cfg.ReturnToThreadingHoleBeforeCut || globalConfig.ReturnToThreadingHoleBeforeCut;
+                    pendingEndThreadHoleIndex = requestAtEndReturnViaThreadHole ? path0.ContourEndIndex : -1;
+
+                    // The pass-0 condition and its H000 double-lock compensation are written once
+                    // per part. The compensation side comes from the path whose logical main index
+                    // is 0, if there is one.
+                    if (!noCorePass0Emitted.Contains(pi) && !requiresStage3 && !requiresLeadInAtExit)
+                    {
+                        string pass0Condition = ResolvePassConditionCode(p_cfg, useBqSplitOutput, pType, 0, false, false);
+                        if (!string.IsNullOrWhiteSpace(pass0Condition)) sb.AppendLine($"{pass0Condition};");
+                        noCorePass0Emitted.Add(pi);
+                        CamPolyline compSourcePass0 = path0;
+                        for (int compSourceIdx = 0; compSourceIdx < paths.Count; compSourceIdx++)
+                        {
+                            if (!TryResolveFourAxisNoCoreStage3MainPassLogicalIndex(partGroup, compSourceIdx, p_cfg, out int sourceLogicalIndex)) continue;
+                            if (sourceLogicalIndex == 0)
+                            {
+                                compSourcePass0 = paths[compSourceIdx];
+                                break;
+                            }
+                        }
+                        string pass0CurrentComp = ResolveFourAxisNoCoreStage3CompCommand(p_cfg, compSourcePass0) + "H000";
+                        stage3DoubleLockComp = pass0CurrentComp;
+                    }
+
+                    // A stage-3 main pass sets up its own condition and compensation, unless a
+                    // lead-in at the previous pass's exit already did so.
+                    if (requiresStage3 && !leadInWasPreparedOnLocalEntry && !hasPendingStage3Entry)
+                    {
+                        string stage3Condition = ResolvePassConditionCode(p_cfg, useBqSplitOutput, pType, currentStage3LogicalIndex, false, false);
+                        if (!string.IsNullOrWhiteSpace(stage3Condition)) sb.AppendLine($"{stage3Condition};");
+                        noCorePass0Emitted.Add(pi);
+                        int stage3HToDLogicalIndex = ResolvePassHCode(useBqSplitOutput, passHOffset, currentStage3LogicalIndex);
+                        string currentStage3Comp = ResolveFourAxisNoCoreStage3CompCommand(p_cfg, path0);
+                        stage3DoubleLockComp = $"{currentStage3Comp}H{stage3HToDLogicalIndex:D3}";
+                    }
+                    else if (requiresLeadInAtExit)
+                    {
+                        string entryCondition = ResolvePassConditionCode(p_cfg, useBqSplitOutput, pType, leadInTargetLogicalIndex, false, false);
+                        if (!string.IsNullOrWhiteSpace(entryCondition)) sb.AppendLine($"{entryCondition};");
+                        noCorePass0Emitted.Add(pi);
+                        int leadInHCode = ResolvePassHCode(useBqSplitOutput, passHOffset, leadInTargetLogicalIndex);
+                        string leadInCompCommand = ResolveFourAxisNoCoreStage3CompCommand(p_cfg, paths[leadInTargetMainPass]);
+                        stage3DoubleLockComp = leadInCompCommand + "H000";
+                        stage3ExitNominalComp = $"{leadInCompCommand}H{leadInHCode:D3}";
+                    }
+
+                    if (!TryEmitFourAxisNoCoreStage3Segment(
+                            sb,
+                            partGroup,
+                            p_cfg,
+                            pi,
+                            passIdx,
+                            stage3DoubleLockComp,
+                            pendingEndThreadHoleIndex,
+                            globalOrigin,
+                            ref totalCuttingLen,
+                            out CamVector2 fourAxisNoCoreBottomCutEnd,
+                            out CamVector2 fourAxisNoCoreTopCutEnd,
+                            out string fourAxisNoCoreFailureReason))
+                    {
+                        return fourAxisNoCoreFailureReason;
+                    }
+                    if (requiresLeadInAtExit && !string.IsNullOrEmpty(stage3ExitNominalComp))
+                    {
+                        noCoreStage3LeadInEntryByPart[(pi, leadInTargetMainPass)] = stage3ExitNominalComp;
+                    }
+
+                    if (deferThreadToCurrentFourAxisEnd)
+                    {
+                        hasPendingFourAxisPostCutState = true;
+                        pendingFourAxisEndMode = true;
+                        pendingFourAxisStartBottom = fourAxisNoCoreBottomCutEnd;
+                        pendingFourAxisStartTop = fourAxisNoCoreTopCutEnd;
+                        pendingFourAxisBottom = fourAxisNoCoreBottomCutEnd;
+                        pendingFourAxisTop = fourAxisNoCoreTopCutEnd;
+                        // Without return-to-thread-hole, both wire ends park at the nominal bottom
+                        // thread point, which leaves the wire vertical for the cut.
+                        if (!returnViaToleranceOverride)
+                        {
+                            ResolveFourAxisThreadPoints(partGroup, path0, null, out CamVector2 nominalBottomEnd, out _);
+                            pendingFourAxisBottom = nominalBottomEnd;
+                            pendingFourAxisTop = nominalBottomEnd;
+                        }
+                        pendingFourAxisStopCodes = FixedWireStopCodes;
+                        pendingFourAxisCutCode = p_cfg.SupportsAutoThreading
+                            ? FixedAwtPauseCode
+                            : FormatManualPauseLine(NormalizeNcCode(ResolveManualPauseCode(p_cfg)), GetManualCutWireComment(p_cfg));
+                        pendingFourAxisReturnBeforeCut = false;
+                        pendingFourAxisReturnViaBeforeCut = false;
+                        // Compensation is recorded as cancelled before the cut only when the pass
+                        // ends by returning through the thread hole.
+                        pendingFourAxisCompensationCanceledBeforeCut = requestAtEndReturnViaThreadHole;
+                        pendingFourAxisSkipPostCutVerticalize = false;
+                    }
+                    lastPartCanceledCompForClosed[pi] = false;
+                    continue;
+                }
+
+                bool? ccwOverride = paths[0].ContourDirIsCCW;
+                bool originalCCW = ccwOverride.HasValue ? ccwOverride.Value : (paths[0].Area > 0);
+                int maxSkimLayers = p_cfg.SkimCount + 1;
+                // A true value here means the previous pass of this part ended with compensation
+                // still active. Any explicit cancel or lead-in move later in this pass resets it
+                // to false.
+                bool cancelCompOnLastPassForClosed = lastPartCanceledCompForClosed.ContainsKey(pi) && lastPartCanceledCompForClosed[pi];
+                CamPolyline? topPath = null;
+                if (hasValidaFourAxisTopLayer && partGroup.TopPaths != null && passIdx < partGroup.TopPaths.Count)
+                {
+                    topPath = partGroup.TopPaths[passIdx];
+                }
+                bool isLocalFinalPassForTransition = step == traversalPlan.Count - 1
+                    || RequiresCutWireTransition(parts, globalConfig, traversalPlan[step], traversalPlan[step + 1]);
+
+                bool isTwoStageResidualExecution = twoStageSorting
+                    && globalConfig.NcPassOutputScope == NcPassOutputScope.RoughOnly
+                    && !hasValidaFourAxisTopLayer
+                    && emitTaperCommands
+                    && p_cfg.Type == PartType.Die
+                    && IsTwoStageFirstStagePass(partGroup, passIdx);
+                bool recordResidualContinuation = isTwoStageResidualExecution && sortedVisitCounterForGuard == 0;
+                CamVector2 residualContinuationPoint = CamVector2.Zero;
+                // The continuation point recorded by the rough pass is reused only on a later
+                // final pass without return-to-thread-hole. In that case the wire ends where the
+                // rough pass ended instead of at a fresh cancel point.
+                bool useResidualContinuation = isTwoStageResidualExecution && sortedVisitCounterForGuard > 0
+                    && isLocalFinalPassForTransition
+                    && !p_cfg.ReturnToThreadingHoleBeforeCut && !globalConfig.ReturnToThreadingHoleBeforeCut
+                    && twoStageContinuationPointByPart.TryGetValue(pi, out residualContinuationPoint);
+                // The last two-stage die finish pass may end on the controller's exit point, but
+                // only if the path provides one.
+                bool residualFinalUsesControllerExit = twoStageSorting && p_cfg.Type == PartType.Die
+                    && sortedVisitCounterForGuard == maxSkimLayers - 1
+                    && isLocalFinalPassForTransition
+                    && path0.ControllerExitOuterPoint.HasValue;
+
+                // A pass is final for the part either because a wire cut follows it, or because it
+                // is the last pass of this part in the plan, falling back to the last path when
+                // the part has no entry.
+                bool isPartFinalPass = isLocalFinalPassForTransition
+                    || (lastPassIndexByPart.TryGetValue(pi, out int lastPassIndex) ? passIdx == lastPassIndex : passIdx == paths.Count - 1);
+                bool dieExitNeedsExplicitEnd = isDiePart && isPartFinalPass;
+                bool compensationCanceledAtExit = false;
+                bool exitEndsOnCancelTarget = false;
+                float postCutCancelCompLength = ResolvePostCutCancelCompLength(p_cfg);
+                // Residual passes are numbered after the main skims, so their logical index
+                // restarts at 0. For example, with SkimCount 2 (3 layers), visit counter 4 maps to
+                // index 1.
+                int logicalIndexInMain = sortedVisitCounterForGuard < maxSkimLayers ? sortedVisitCounterForGuard : sortedVisitCounterForGuard - maxSkimLayers;
+                // An open split path carries its own logical index, and that index overrides the
+                // counted one.
+                if (!path0.IsClosed && path0.OpenLogicalIndex >= 0) logicalIndexInMain = path0.OpenLogicalIndex;
+                int passHCode = ResolvePassHCode(useBqSplitOutput, passHOffset, logicalIndexInMain);
+                bool openSplitRemainingUsesLeadCondition = !path0.IsClosed && path0.OpenUseLeadCondition;
+                string passCondLine = ResolvePassConditionCode(
+                    p_cfg,
+                    useBqSplitOutput,
+                    pType,
+                    logicalIndexInMain,
+                    isDieRemainingMainPass,
+                    openSplitRemainingUsesLeadCondition);
+
+                bool isPunchPart = p_cfg.Type == PartType.Punch;
+                bool? openCompIsLeft = path0.IsClosed ? null : path0.OpenCompIsLeft;
+                bool contourIsCCW = false;
+                if (!openCompIsLeft.HasValue)
+                {
+                    if (isDiePart)
+                    {
+                        contourIsCCW = path0.ContourDirIsCCW.GetValueOrDefault(originalCCW);
+                    }
+                    else if (sortedVisitCounterForGuard < maxSkimLayers)
+                    {
+                        // Punch skim passes alternate direction on each pass. Under rough/finish
+                        // sorting, later passes use the path's stored direction when one is set.
+                        bool alternatingCCW = sortedVisitCounterForGuard % 2 == 0 ? originalCCW : !originalCCW;
+                        contourIsCCW = !IsRoughFinishSorting(globalConfig.NcSortingMode) || sortedVisitCounterForGuard <= 0
+                            ? alternatingCCW
+                            : path0.ContourDirIsCCW.GetValueOrDefault(alternatingCCW);
+                    }
+                    else
+                    {
+                        contourIsCCW = path0.ContourDirIsCCW.GetValueOrDefault(originalCCW);
+                    }
+                }
+                // An explicit open-path side wins. Otherwise punches and dies take opposite sides
+                // for the same contour direction: a CCW contour cuts G42 on a punch and G41 on a
+                // die.
+                string compLine = openCompIsLeft.HasValue
+                    ? (openCompIsLeft.Value ? "G41" : "G42")
+                    : isPunchPart
+                        ? (contourIsCCW ? "G42" : "G41")
+                        : (contourIsCCW ? "G41" : "G42");
+
+                // One-way open skimming always cuts from the same end. The wire is cut, moved
+                // rapidly back to the start (with a paired UV move for four-axis), and rethreaded
+                // before each skim pass after the first.
+                if (!path0.IsClosed && p_cfg.OpenSkimMode == OpenSkimMode.OneWay && sortedVisitCounterForGuard > 0)
+                {
+                    CamVector2 oneWayStart = path0.GetPointAt(0);
+                    double oneWayStartX = oneWayStart.X - globalOrigin.X;
+                    double oneWayStartY = oneWayStart.Y - globalOrigin.Y;
+                    AppendCutWireOrManualPause(sb, p_cfg);
+                    if (hasValidaFourAxisTopLayer)
+                    {
+                        CamVector2 oneWayTopStart = oneWayStart;
+                        if (topPath != null && topPath.NumberOfVertices > 0)
+                            oneWayTopStart = topPath.GetPointAt(0);
+                        double oneWayTopX = oneWayTopStart.X - globalOrigin.X;
+                        double oneWayTopY = oneWayTopStart.Y - globalOrigin.Y;
+                        sb.AppendLine($"M05G00X{oneWayStartX.ToString(NcCoordFormat)}Y{oneWayStartY.ToString(NcCoordFormat)}:G00X{oneWayTopX.ToString(NcCoordFormat)}Y{oneWayTopY.ToString(NcCoordFormat)};");
+                    }
+                    else
+                    {
+                        sb.AppendLine($"M05G00X{oneWayStartX.ToString(NcCoordFormat)}Y{oneWayStartY.ToString(NcCoordFormat)};");
+                    }
+                    AppendRethreadOrManualPause(sb, p_cfg);
+                }
+                if (!string.IsNullOrEmpty(passCondLine)) sb.AppendLine($"{passCondLine};");
+
+                // A closed final pass with vertices after ContourEndIndex ends with a move to the
+                // last vertex rather than back to vertex 0, so the loop stops one vertex earlier.
+                bool hasContourStartMove = path0.IsClosed && isPartFinalPass &&
+                    path0.ContourEndIndex >= 0 && path0.NumberOfVertices - 1 > path0.ContourEndIndex;
+                bool canUseContourExitAsStart = TryResolvePostContourCutTailSegment(path0, out int tailExitStartSegmentIndex);
+                // The tail exit path is used only on the part's final pass, and only when the tail
+                // does not already end at the thread point.
+                bool hasTailExitMove = isPartFinalPass && canUseContourExitAsStart && !PostContourTailEndsAtThreadPoint(partGroup, path0, topPath);
+                int tailExitStartPointIndex = hasTailExitMove ? tailExitStartSegmentIndex + 1 : -1;
+                // Segment count priority: the tail exit start, then the contour-start-move form,
+                // then the default NC segment count. The exit segment itself is handled inside the
+                // loop.
+                int segCount = hasTailExitMove
+                    ? tailExitStartPointIndex
+                    : hasContourStartMove
+                        ? path0.NumberOfVertices - 1
+                        : GetNcSegmentCount(path0);
+                bool usesNoCoreBody = IsNoCorePart(partGroup) || path0.HasLocalNoCoreBody;
+                int[]? explicitBotToTopSyncMap = null;
+                int[]? explicitTopToBotSyncMap = null;
+                bool hasExplicitPreviewSyncMap = false;
+                if (hasValidaFourAxisTopLayer)
+                {
+                    if (topPath == null)
+                        return $"; 错误：零件 {pi + 1} 的第 {passIdx + 1} 刀缺少四轴上层轨迹。";
+                    // The top layer must pair segment for segment with the bottom after the same
+                    // tail trimming. The only exception is an explicit sync map, which can realign
+                    // unequal counts.
+                    int pairedTopNcSegmentCount = GetPairedTopNcSegmentCount(path0, topPath);
+                    if (hasTailExitMove)
+                    {
+                        pairedTopNcSegmentCount = Math.Min(pairedTopNcSegmentCount, tailExitStartPointIndex);
+                    }
+                    else if (hasContourStartMove)
+                    {
+                        pairedTopNcSegmentCount = Math.Min(pairedTopNcSegmentCount, topPath.NumberOfVertices - 1);
+                    }
+                    hasExplicitPreviewSyncMap = TryBuildExplicit4AxisRuntimeSyncMaps(
+                        partGroup,
+                        path0,
+                        topPath,
+                        out explicitBotToTopSyncMap,
+                        out explicitTopToBotSyncMap);
+                    if (!hasExplicitPreviewSyncMap
+                        && pairedTopNcSegmentCount != segCount)
+                    {
+                        return $"; 错误：零件 {pi + 1} 的第 {passIdx + 1} 刀存在四轴 XY/UV 段不匹配。";
+                    }
+                }
+
+                int exitBreakIndex = -1;
+                bool hasExitBreak = false;
+                // For an open path, the explicit contour end becomes the exit break, but only if
+                // it falls inside the emitted segment range.
+                if (!path0.IsClosed && segCount > 0)
+                {
+                    int explicitSourceEndBreakPoint = path0.ContourEndIndex;
+                    if (explicitSourceEndBreakPoint >= 0 && explicitSourceEndBreakPoint < segCount)
+                    {
+                        exitBreakIndex = explicitSourceEndBreakPoint;
+                        hasExitBreak = true;
+                    }
+                }
+                // A tail exit overrides any open contour-end break.
+                if (hasTailExitMove && tailExitStartSegmentIndex >= 0 && tailExitStartSegmentIndex < segCount)
+                {
+                    exitBreakIndex = tailExitStartSegmentIndex;
+                    hasExitBreak = true;
+                }
+                CamVector2? bottomExitThreadTarget = null;
+                CamVector2? topExitThreadTarget = null;
+                // An open software-offset two-axis pass without an exit break cancels toward the
+                // part's thread point when one exists.
+                if (p_cfg.CompensationMode != PathCompensationMode.ControllerH && !hasValidaFourAxisTopLayer
+                    && !path0.IsClosed && !hasExitBreak && segCount > 0
+                    && TryGetPartThreadPoint(partGroup, out CamVector2 openExitThreadPoint))
+                {
+                    bottomExitThreadTarget = openExitThreadPoint;
+                    topExitThreadTarget = openExitThreadPoint;
+                }
+                // Single rough/finish pause mode suppresses all per-segment pauses and keeps only
+                // the one pause at the rough/finish boundary.
+                int openPauseBreakPoint = !useSingleRoughFinishPause && !path0.IsClosed ? path0.OpenPauseIndex : -1;
+
+                HashSet<int> customPauseBreakPoints = useSingleRoughFinishPause ? new HashSet<int>() : GetCustomPauseIndices(path0);
+                HashSet<int> antiDropBreakPoints = useSingleRoughFinishPause ? new HashSet<int>() : GetPauseEventIndices(path0, MachineEventReason.AntiDrop);
+                HashSet<int> cleanupBreakPoints = useSingleRoughFinishPause ? new HashSet<int>() : GetPauseEventIndices(path0, MachineEventReason.PassTransition);
+                HashSet<int> tabBreakPoints = useSingleRoughFinishPause ? new HashSet<int>() : GetPauseEventIndices(path0, MachineEventReason.TabHandlingPause);
+                // The main pass of a die whose pass 1 is a pre-cut remainder pauses at its end.
+                // This is not applied at the rough/finish boundary, which has its own pause.
+                bool isDieMainEndPause = passIdx == 0 && IsDiePreCutRemainingMainPass(partGroup, 1) && step != roughFinishBoundaryPreviousStep;
+                bool isDieCutSlugPause = isDiePart && !p_cfg.DieTakeSlugPauseEnabled
+                    && path0.Events.Any(e => e.Reason == MachineEventReason.AntiDrop
+                        && e.Anchor.Domain == PathAnchorDomain.PassEnd
+                        && IsDieMainEndPauseEvent(e));
+                // The legacy anti-drop marker at the pass end is used only when neither of the die
+                // end pauses already covers that point.
+                bool hasLegacyEndMarker = !useSingleRoughFinishPause && !isDieMainEndPause && !isDieCutSlugPause
+                    && HasPauseEventAtPassEnd(path0, MachineEventReason.AntiDrop, segCount);
+                bool isRoughFinishTransitionPause = useSingleRoughFinishPause
+                    ? step == roughFinishBoundaryPreviousStep
+                    : HasPauseEventAtPassEnd(path0, MachineEventReason.PassTransition, segCount);
+                bool isTabMarkerPause = !useSingleRoughFinishPause
+                    && HasPauseEventAtPassEnd(path0, MachineEventReason.TabHandlingPause, segCount);
+                Dictionary<int, string> cornerDwellEvents = GetCornerDwellEvents(path0);
+                string t79Code = "G51";
+                double taperAngleAbsoluteDeg = Math.Abs(partGroup.TaperAngle);
+                if (emitTaperCommands)
+                {
+                    // The taper direction word depends on the sign of the angle and the
+                    // compensation side, and it is inverted for dies. For example, a positive
+                    // angle with G41 gives G52 on a punch and G51 on a die.
+                    t79Code = partGroup.TaperAngle >= 0 ? (compLine == "G41" ? "G52" : "G51") : (compLine == "G41" ? "G51" : "G52");
+                    if (isDiePart) t79Code = t79Code == "G51" ? "G52" : "G51";
+                }
+
+                bool hasLeadInSegment = path0.IsClosed || path0.ContourStartIndex > 0;
+                bool isCrossSkimJump = false;
+                if (!hasLeadInSegment &&
+                    !path0.IsClosed &&
+                    sortedVisitCounterForGuard > 0 &&
+                    p_cfg.OpenSkimMode != OpenSkimMode.OneWay &&
+                    path0.NumberOfVertices > 0)
+                {
+                    // This is reached only when sortedVisitCounterForGuard is above 0. Under
+                    // passFirst sorting that counter is a logical group index rather than passIdx,
+                    // so the lookup of passIdx - 1 relies on this pass not being the part's first
+                    // path.
+                    var prevPath = paths[passIdx - 1];
+                    if (prevPath != null && prevPath.NumberOfVertices > 0)
+                    {
+                        CamVector2 prevEnd = prevPath.GetPointAt(prevPath.NumberOfVertices - 1);
+                        CamVector2 curStart = path0.GetPointAt(0);
+                        isCrossSkimJump = CamVector2.DistanceSquared(prevEnd, curStart) > 1e-8;
+                    }
+                }
+
+                // For a no-core part the two-axis jump between skim passes must lie inside the
+                // already cleared kerf. The bridge limit is the no-core kerf, with a floor of 0.05
+                // mm, plus 1e-6. For example, a kerf of 0.03 gives a limit of 0.05, so a 0.08 mm
+                // jump returns an error line.
+                if (isCrossSkimJump && p_cfg.EnableNoCore && !isFourAxisCutForStepState)
+                {
+                    CamVector2 previousEnd = paths[passIdx - 1].GetPointAt(paths[passIdx - 1].NumberOfVertices - 1);
+                    CamVector2 currentStart = path0.GetPointAt(0);
+                    double transitionLength = CamVector2.Distance(previousEnd, currentStart);
+                    double maxClearedBridge = Math.Max(0.05, p_cfg.NoCoreKerf);
+                    if (transitionLength > maxClearedBridge + 1e-6)
+                    {
+                        return $"; 错误：零件 {pi + 1} 的第 {passIdx + 1} 刀存在不安全的二维无芯刀次过渡：" +
+                            $"过渡长度 {transitionLength:F4} mm 超过已清除桥接范围 {maxClearedBridge:F4} mm。";
+                    }
+                }
+
+                CamVector2? twoStageResidualLeadInTarget = null;
+                bool twoStageResidualLeadInRapid = false;
+                if (!hasLeadInSegment && !isFourAxisCutForStepState
+                    && p_cfg.CompensationMode != PathCompensationMode.ControllerH
+                    && twoStageSorting
+                    && sortedVisitCounterForGuard >= maxSkimLayers && sortedVisitCounterForGuard > 0
+                    && path0.NumberOfVertices >= 2
+                    && TryGetTwoStageResidualLeadInTarget(paths[passIdx - 1], path0, out CamVector2 residualLeadInTarget, out bool residualLeadInRapid))
+                {
+                    twoStageResidualLeadInTarget = residualLeadInTarget;
+                    twoStageResidualLeadInRapid = residualLeadInRapid;
+                    if (Math.Abs(path0.GetBulgeAt(0)) > 1e-6)
+                        twoStageResidualLeadInRapid = false;
+                }
+
+                bool openCutStartsFromRemoteSeam = !useSingleRoughFinishPause && !path0.IsClosed && path0.OpenPauseAtEnd;
+                int logicalContourStart = path0.ContourStartIndex;
+                // A logical start counts only from index 2 upward. Index 0 is the thread point and
+                // index 1 the first lead record.
+                bool hasLogicalContourStart = logicalContourStart >= 2 && logicalContourStart < path0.NumberOfVertices;
+                bool proactiveTwoStageThreadEntry = path0.PreserveThreadGuideLeadInForNc;
+                // Detects a rough/finish pass that starts on the thread point but whose second
+                // record continues from an earlier pass's exit point. In that case the
+                // thread-guide lead-in is kept as cut, and the wire is not walked to the logical
+                // contour start.
+                if (!proactiveTwoStageThreadEntry
+                    && IsRoughFinishSorting(globalConfig.NcSortingMode)
+                    && sortedVisitCounterForGuard > 0
+                    && hasLogicalContourStart
+                    && TryGetPartThreadPoint(partGroup, out CamVector2 logicalThreadPoint)
+                    && CamVector2.DistanceSquared(path0.GetPointAt(0), logicalThreadPoint) <= 1e-8f)
+                {
+                    CamVector2 successorRecord = path0.GetPointAt(1);
+                    CamVector2 displacedLogicalEntry = path0.GetPointAt(logicalContourStart);
+                    if (CamVector2.DistanceSquared(successorRecord, logicalThreadPoint) > 1e-8f
+                        && CamVector2.DistanceSquared(successorRecord, displacedLogicalEntry) > 1e-8f)
+                    {
+                        for (int previousPassIndex = 0; previousPassIndex < passIdx; previousPassIndex++)
+                        {
+                            var previousPath = paths[previousPassIndex];
+                            CamVector2? previousContinuation = previousPath.ControllerExitOuterPoint;
+                            if (!previousContinuation.HasValue && previousPath.ContourEndIndex >= 0
+                                && previousPath.NumberOfVertices - 1 > previousPath.ContourEndIndex)
+                            {
+                                previousContinuation = previousPath.GetPointAt(previousPath.NumberOfVertices - 1);
+                            }
+                            if (previousContinuation.HasValue
+                                && CamVector2.DistanceSquared(successorRecord, previousContinuation.Value) <= 1e-8f)
+                            {
+                                proactiveTwoStageThreadEntry = true;
+                                break;
+                            }
+                        }
+                    }
+                }
+                // The walk to the logical start applies only to closed-compensation two-axis main
+                // passes that have a real lead-in and at least two segments.
+                bool walkToLogicalContourStart = !hasValidaFourAxisTopLayer
+                    && !isResidualForFourAxisGuard
+                    && !proactiveTwoStageThreadEntry
+                    && !openCompIsLeft.HasValue
+                    && hasLeadInSegment
+                    && hasLogicalContourStart
+                    && segCount > 1;
+                // An open ControllerH exit needs either an explicit controller exit point or tail
+                // vertices after ContourEndIndex. Without one of these, the normal open-end cancel
+                // is used.
+                bool hasControllerHOpenExit = p_cfg.CompensationMode == PathCompensationMode.ControllerH && !path0.IsClosed && hasExitBreak
+                    && (path0.ControllerExitOuterPoint.HasValue
+                        || (path0.ContourEndIndex >= 0 && path0.NumberOfVertices - 1 > path0.ContourEndIndex));
+                // Fallback exit position: the end of the post-contour tail segment, or the last
+                // vertex when no tail segment can be resolved.
+                CamVector2 controllerHOpenOutputEnd = !hasControllerHOpenExit
+                    ? CamVector2.Zero
+                    : path0.ControllerExitOuterPoint ?? path0.GetPointAt(TryResolvePostContourCutTailSegment(path0, out int controllerExitTailSegment)
+                        ? controllerExitTailSegment + 1
+                        : path0.NumberOfVertices - 1);
+
+                int[]? segmentTaperZones = null;
+                // Maps each segment to a taper zone. It uses the nearest edge of the closed taper
+                // source to the segment midpoint, clamped to the last zone. For example, with
+                // three zones a match on source edge 5 maps to zone 2. Segments before the contour
+                // start get -1.
+                if (hasTaperZones && cumulativeLength != null && cumulativeLength.Length > 2)
+                {
+                    int taperStartIndex = Math.Max(0, Math.Min(path0.ContourStartIndex, cumulativeLength.Length - 1));
+                    CamPolyline? taperSource = partGroup.TaperSourceEntity ?? partGroup.SourceBottom;
+                    if (taperSource != null && taperSource.IsClosed)
+                    {
+                        int sourceVertexCount = taperSource.NumberOfVertices;
+                        int pathVertexCount = path0.NumberOfVertices;
+                        // A closed path has one more segment than an open path with the same
+                        // vertex count, because the wrap from the last vertex back to vertex 0 is
+                        // a segment too.
+                        int pathSegmentCount = path0.IsClosed ? pathVertexCount : pathVertexCount - 1;
+                        segmentTaperZones = new int[pathSegmentCount];
+                        for (int seg = 0; seg < pathSegmentCount; seg++)
+                        {
+                            if (seg < taperStartIndex)
+                            {
+                                segmentTaperZones[seg] = -1;
+                                continue;
+                            }
+                            CamVector2 segStart = path0.GetPointAt(seg);
+                            CamVector2 segEnd = path0.GetPointAt((seg + 1) % pathVertexCount);
+                            CamVector2 segMid = new CamVector2((segStart.X + segEnd.X) * 0.5, (segStart.Y + segEnd.Y) * 0.5);
+                            double bestDistSq = double.MaxValue;
+                            int bestEdge = 0;
+                            for (int edge = 0; edge < sourceVertexCount; edge++)
+                            {
+                                CamVector2 edgeStart = taperSource.GetPointAt(edge);
+                                CamVector2 edgeDir = taperSource.GetPointAt((edge + 1) % sourceVertexCount) - edgeStart;
+                                double edgeLenSq = edgeDir.X * edgeDir.X + edgeDir.Y * edgeDir.Y;
+                                double edgeT = 0.0;
+                                if (edgeLenSq > 1e-12)
+                                {
+                                    CamVector2 relative = segMid - edgeStart;
+                                    edgeT = (relative.X * edgeDir.X + relative.Y * edgeDir.Y) / edgeLenSq;
+                                    // The projection parameter is clamped to 0..1 so distances are
+                                    // measured to the edge segment, not to its infinite line.
+                                    // Edges shorter than 1e-6 are treated as their start point.
+                                    edgeT = Math.Max(0.0, Math.Min(1.0, edgeT));
+                                }
+                                CamVector2 closest = new CamVector2(edgeStart.X + (float)(edgeT * edgeDir.X), edgeStart.Y + (float)(edgeT * edgeDir.Y));
+                                double distSq = (closest.X - segMid.X) * (closest.X - segMid.X) + (closest.Y - segMid.Y) * (closest.Y - segMid.Y);
+                                if (distSq < bestDistSq)
+                                {
+                                    bestDistSq = distSq;
+                                    bestEdge = edge;
+                                }
+                            }
+                            segmentTaperZones[seg] = Math.Min(bestEdge, partGroup.TaperZones.Count - 1);
+                        }
+                    }
+                }
+
+                for (int i = 0; i < segCount; i++)
+                {
+                    bool segmentOption = false;
+                    string segmentGCode = GetSegmentGCode(path0, i, globalOrigin, segmentOption);
+                    string topSegmentGCode = segmentGCode;
+                    bool topSegmentMatched = !hasValidaFourAxisTopLayer;
+
+                    if (hasValidaFourAxisTopLayer && topPath != null)
+                    {
+                        int segmentPairedTopCount = GetPairedTopNcSegmentCount(path0, topPath);
+                        if (i < segmentPairedTopCount)
+                        {
+                            topSegmentGCode = GetSegmentGCode(topPath, i, globalOrigin, segmentOption);
+                            topSegmentMatched = true;
+                        }
+                        else if (!hasExplicitPreviewSyncMap)
+                        {
+                            return $"; 错误：零件 {pi + 1} 的第 {passIdx + 1} 刀存在四轴 XY/UV 段不匹配。";
+                        }
+                    }
+
+                    // In ControllerH open-exit mode, output stops after the exit break. The
+                    // controller's own exit point replaces the remaining tail segments.
+                    if (hasControllerHOpenExit && i > exitBreakIndex)
+                    {
+                        continue;
+                    }
+
+                    // Segment 0 is the lead-in. All of its variants write the compensation and
+                    // taper setup themselves and then skip the common per-segment path.
+                    if (i == 0)
+                    {
+                        if (twoStageResidualLeadInTarget.HasValue)
+                        {
+                            // An arc as the first residual segment cannot be preceded by a
+                            // straight lead move, so compensation is turned on directly on the arc
+                            // unless a rapid entry was requested.
+                            if (Math.Abs(path0.GetBulgeAt(0)) > 1e-6 && !twoStageResidualLeadInRapid)
+                            {
+                                sb.AppendLine($"{compLine}H{passHCode:D3};");
+                                if (emitTaperCommands)
+                                {
+                                    if (hasTaperZones && segmentTaperZones != null && partGroup.TaperZones != null && partGroup.TaperZones.Count > 0)
+                                    {
+                                        int firstZone = NormalizeTaperZoneIndex(segmentTaperZones[0], partGroup.TaperZones.Count);
+                                        AppendTaperAngleCommands(sb, t79Code, Math.Abs(partGroup.TaperZones[firstZone].TaperAngleDeg), partGroup.UseTaperComp, p_cfg);
+                                        taperZoneIndex = firstZone;
+                                    }
+                                    else
+                                    {
+                                        AppendTaperAngleCommands(sb, t79Code, taperAngleAbsoluteDeg, partGroup.UseTaperComp, p_cfg);
+                                    }
+                                }
+                                sb.AppendLine(segmentGCode + ";");
+                            }
+                            else
+                            {
+                                var lead = twoStageResidualLeadInTarget.Value;
+                                double leadX = lead.X - globalOrigin.X;
+                                double leadY = lead.Y - globalOrigin.Y;
+                                // The lead move cancels any compensation carried over from the
+                                // previous pass, so nothing is left to defer.
+                                cancelCompOnLastPassForClosed = false;
+                                if (emitTaperCommands)
+                                {
+                                    sb.AppendLine($"{compLine}H000;");
+                                    if (hasTaperZones && segmentTaperZones != null && partGroup.TaperZones != null && partGroup.TaperZones.Count > 0)
+                                    {
+                                        int leadZone = NormalizeTaperZoneIndex(segmentTaperZones[0], partGroup.TaperZones.Count);
+                                        AppendTaperAngleCommands(sb, t79Code, Math.Abs(partGroup.TaperZones[leadZone].TaperAngleDeg), partGroup.UseTaperComp, p_cfg);
+                                    }
+                                    else
+                                    {
+                                        AppendTaperAngleCommands(sb, t79Code, taperAngleAbsoluteDeg, partGroup.UseTaperComp, p_cfg);
+                                    }
+                                    sb.AppendLine($"G01X{leadX.ToString(NcCoordFormat)}Y{leadY.ToString(NcCoordFormat)};");
+                                }
+                                else
+                                {
+                                    sb.AppendLine($"{compLine}H000G01X{leadX.ToString(NcCoordFormat)}Y{leadY.ToString(NcCoordFormat)};");
+                                }
+                                // In rapid mode the compensated first segment is not written here.
+                                // Compensation comes on later, at the contour entry segment.
+                                if (!twoStageResidualLeadInRapid)
+                                {
+                                    sb.AppendLine($"{compLine}H{passHCode:D3};");
+                                    if (emitTaperCommands) sb.AppendLine($"{t79Code}A0.0000;");
+                                    sb.AppendLine(segmentGCode + ";");
+                                }
+                            }
+                        }
+                        else if (!hasLeadInSegment)
+                        {
+                            // A cross-skim jump means the previous pass ended away from this
+                            // pass's start. The wire walks there uncompensated (H000) before
+                            // compensation is re-enabled with the pass H code.
+                            if (isCrossSkimJump)
+                            {
+                                CamVector2 skimStart = path0.GetPointAt(0);
+                                double skimStartX = skimStart.X - globalOrigin.X;
+                                double skimStartY = skimStart.Y - globalOrigin.Y;
+                                cancelCompOnLastPassForClosed = false;
+                                if (hasValidaFourAxisTopLayer)
+                                {
+                                    CamVector2 skimTopStart = skimStart;
+                                    if (topPath != null && topPath.NumberOfVertices > 0)
+                                        skimTopStart = topPath.GetPointAt(0);
+                                    double skimTopX = skimTopStart.X - globalOrigin.X;
+                                    double skimTopY = skimTopStart.Y - globalOrigin.Y;
+                                    sb.AppendLine($"{compLine}H000G01X{skimStartX.ToString(NcCoordFormat)}Y{skimStartY.ToString(NcCoordFormat)}:G01X{skimTopX.ToString(NcCoordFormat)}Y{skimTopY.ToString(NcCoordFormat)};");
+                                    sb.AppendLine($"{compLine}H{passHCode:D3};");
+                                    if (!TryEmitFourAxisSegment(sb, path0, topPath, pi, passIdx, segCount, explicitBotToTopSyncMap, explicitTopToBotSyncMap, hasExplicitPreviewSyncMap,
+                                            string.Empty, i, segmentOption, segmentGCode, topSegmentGCode, topSegmentMatched, out string skimFourAxisRejectReason))
+                                        return skimFourAxisRejectReason;
+                                }
+                                else if (emitTaperCommands)
+                                {
+                                    sb.AppendLine($"{compLine}H000;");
+                                    sb.AppendLine($"{t79Code}A0.0000;");
+                                    sb.AppendLine($"G01X{skimStartX.ToString(NcCoordFormat)}Y{skimStartY.ToString(NcCoordFormat)};");
+                                    sb.AppendLine($"{compLine}H{passHCode:D3};");
+                                    if (hasTaperZones && segmentTaperZones != null && partGroup.TaperZones != null && partGroup.TaperZones.Count > 0)
+                                    {
+                                        int skimZone = NormalizeTaperZoneIndex(segmentTaperZones[0], partGroup.TaperZones.Count);
+                                        AppendTaperAngleCommands(sb, t79Code, Math.Abs(partGroup.TaperZones[skimZone].TaperAngleDeg), partGroup.UseTaperComp, p_cfg);
+                                        taperZoneIndex = skimZone;
+                                    }
+                                    else
+                                    {
+                                        AppendTaperAngleCommands(sb, t79Code, taperAngleAbsoluteDeg, partGroup.UseTaperComp, p_cfg);
+                                    }
+                                    sb.AppendLine(segmentGCode + ";");
+                                }
+                                else
+                                {
+                                    sb.AppendLine($"{compLine}H000G01X{skimStartX.ToString(NcCoordFormat)}Y{skimStartY.ToString(NcCoordFormat)};");
+                                    sb.AppendLine($"{compLine}H{passHCode:D3};");
+                                    sb.AppendLine(segmentGCode + ";");
+                                }
+                            }
+                            else
+                            {
+                                string fullRapidInitCode = $"{compLine}H{passHCode:D3}";
+                                if (hasValidaFourAxisTopLayer)
+                                {
+                                    if (!TryEmitFourAxisSegment(sb, path0, topPath, pi, passIdx, segCount, explicitBotToTopSyncMap, explicitTopToBotSyncMap, hasExplicitPreviewSyncMap,
+                                            fullRapidInitCode, i, segmentOption, segmentGCode, topSegmentGCode, topSegmentMatched, out string initFourAxisRejectReason))
+                                        return initFourAxisRejectReason;
+                                }
+                                else if (emitTaperCommands)
+                                {
+                                    sb.AppendLine($"{compLine}H{passHCode:D3};");
+                                    if (hasTaperZones && segmentTaperZones != null && partGroup.TaperZones != null && partGroup.TaperZones.Count > 0)
+                                    {
+                                        int initZone = NormalizeTaperZoneIndex(segmentTaperZones[0], partGroup.TaperZones.Count);
+                                        AppendTaperAngleCommands(sb, t79Code, Math.Abs(partGroup.TaperZones[initZone].TaperAngleDeg), partGroup.UseTaperComp, p_cfg);
+                                        taperZoneIndex = initZone;
+                                    }
+                                    else
+                                    {
+                                        AppendTaperAngleCommands(sb, t79Code, taperAngleAbsoluteDeg, partGroup.UseTaperComp, p_cfg);
+                                    }
+                                    sb.AppendLine(segmentGCode + ";");
+                                }
+                                else
+                                {
+                                    sb.AppendLine(fullRapidInitCode + segmentGCode + ";");
+                                }
+                            }
+                        }
+                        else
+                        {
+                            // Uncompensated walk straight to the logical contour start. Segment 1
+                            // is then skipped below, because this move already covers the path
+                            // leading to that start.
+                            if (walkToLogicalContourStart)
+                            {
+                                cancelCompOnLastPassForClosed = false;
+                                sb.AppendLine($"{compLine}H000;");
+                                if (emitTaperCommands) sb.AppendLine($"{t79Code}A0.0000;");
+                                CamVector2 logicalEntry = path0.GetPointAt(logicalContourStart);
+                                double logicalEntryX = logicalEntry.X - globalOrigin.X;
+                                double logicalEntryY = logicalEntry.Y - globalOrigin.Y;
+                                sb.AppendLine($"G01X{logicalEntryX.ToString(NcCoordFormat)}Y{logicalEntryY.ToString(NcCoordFormat)};");
+                            }
+                            else
+                            {
+                                string leadInCancelCode = compLine + "H000";
+                                cancelCompOnLastPassForClosed = false;
+                                if (hasValidaFourAxisTopLayer)
+                                {
+                                    if (!TryEmitFourAxisSegment(sb, path0, topPath, pi, passIdx, segCount, explicitBotToTopSyncMap, explicitTopToBotSyncMap, hasExplicitPreviewSyncMap,
+                                            leadInCancelCode, i, segmentOption, segmentGCode, topSegmentGCode, topSegmentMatched, out string threadFourAxisRejectReason))
+                                        return threadFourAxisRejectReason;
+                                }
+                                else if (emitTaperCommands)
+                                {
+                                    sb.AppendLine($"{compLine}H000;");
+                                    sb.AppendLine($"{t79Code}A0.0000;");
+                                    sb.AppendLine(segmentGCode + ";");
+                                }
+                                else
+                                {
+                                    sb.AppendLine(leadInCancelCode + segmentGCode + ";");
+                                }
+                            }
+                        }
+                        continue;
+                    }
+
+                    // Index of the segment where compensation is switched on. It is clamped to the
+                    // range 1..segCount-1, so segment 0 always stays the uncompensated lead-in,
+                    // even when ContourStartIndex is 0 or beyond the end.
+                    int contourEntrySegment = hasLeadInSegment ? Math.Max(1, Math.Min(path0.ContourStartIndex, segCount - 1)) : 1;
+                    string fourAxisCompPrefix = string.Empty;
+                    // Compensation is switched on at the contour entry only when there was a
+                    // lead-in, or when a rapid two-stage residual lead-in skipped turning it on at
+                    // segment 0.
+                    if (i == contourEntrySegment && (hasLeadInSegment || twoStageResidualLeadInRapid))
+                    {
+                        // In four-axis output without taper, the compensation word is folded into
+                        // the first contour block as a prefix instead of being written on its own
+                        // line.
+                        if (hasValidaFourAxisTopLayer && !emitTaperCommands)
+                            fourAxisCompPrefix = $"{compLine}H{passHCode:D3}";
+                        else
+                            sb.AppendLine($"{compLine}H{passHCode:D3};");
+                        if (emitTaperCommands)
+                        {
+                            if (hasTaperZones && segmentTaperZones != null && i < segmentTaperZones.Length)
+                            {
+                                int entryZone = segmentTaperZones[i];
+                                // A negative zone marks a segment before the taper start. At the
+                                // contour entry such a segment is forced to zone 0, so a real
+                                // angle is always written.
+                                if (entryZone < 0) entryZone = 0;
+                                double entryZoneAngle = partGroup.TaperZones[entryZone].TaperAngleDeg;
+                                AppendTaperAngleCommands(sb, t79Code, Math.Abs(entryZoneAngle), partGroup.UseTaperComp, p_cfg);
+                                taperZoneIndex = entryZone;
+                            }
+                            else
+                            {
+                                AppendTaperAngleCommands(sb, t79Code, taperAngleAbsoluteDeg, partGroup.UseTaperComp, p_cfg);
+                            }
+                        }
+                    }
+
+                    bool isExitBreakSegment = !path0.IsClosed && exitBreakIndex >= 0 && i == exitBreakIndex;
+                    if (!isExitBreakSegment && hasTailExitMove && i == tailExitStartSegmentIndex)
+                        isExitBreakSegment = true;
+                    bool isOpenEnd = hasExitBreak && i == exitBreakIndex;
+                    EmitSegmentPauseEvents(
+                        sb,
+                        path0,
+                        i,
+                        openPauseBreakPoint,
+                        customPauseBreakPoints,
+                        antiDropBreakPoints,
+                        cleanupBreakPoints,
+                        tabBreakPoints,
+                        cornerDwellEvents,
+                        isOpenEnd,
+                        useSingleRoughFinishPause ? false : isDiePart,
+                        passIdx,
+                        p_cfg);
+
+                    if (isExitBreakSegment)
+                    {
+                        bool dieExitStopsHere = dieExitNeedsExplicitEnd && hasExitBreak;
+                        CamVector2 tailExit = hasControllerHOpenExit ? controllerHOpenOutputEnd : path0.GetPointAt(i + 1);
+                        double tailExitX = tailExit.X - globalOrigin.X;
+                        double tailExitY = tailExit.Y - globalOrigin.Y;
+                        // The wire may carry straight into the residual pass without cancel and
+                        // re-entry, but only when that pass is the next plan step for this same
+                        // part and starts exactly on the tail exit (squared distance at most
+                        // 1e-8).
+                        bool continuesIntoResidual = p_cfg.CompensationMode != PathCompensationMode.ControllerH
+                            && twoStageSorting
+                            && !isResidualForFourAxisGuard
+                            && step + 1 < traversalPlan.Count
+                            && traversalPlan[step + 1].partIndex == pi
+                            && IsResidualPass(partGroup, traversalPlan[step + 1].passIndex)
+                            && paths[traversalPlan[step + 1].passIndex].NumberOfVertices > 0
+                            && CamVector2.DistanceSquared(tailExit, paths[traversalPlan[step + 1].passIndex].GetPointAt(0)) <= 1e-8f;
+                        // Only non-final passes may skip the exit move. On the final pass the tail
+                        // exit is always written, so the part ends with compensation cancelled.
+                        bool tailExitAlreadyReached = p_cfg.CompensationMode != PathCompensationMode.ControllerH
+                            && !isPartFinalPass
+                            && CamVector2.DistanceSquared(path0.GetPointAt(i), tailExit) <= 1e-8f;
+                        // For four-axis output both the XY and the UV side must be degenerate
+                        // before the exit counts as reached. For example, a zero-length bottom
+                        // segment with a 0.2 mm top segment still emits the exit.
+                        if (tailExitAlreadyReached && hasValidaFourAxisTopLayer && topPath != null)
+                        {
+                            int exitPairedTopCount = GetPairedTopNcSegmentCount(path0, topPath);
+                            if (i < exitPairedTopCount)
+                                tailExitAlreadyReached = CamVector2.DistanceSquared(topPath.GetPointAt(i), topPath.GetPointAt(i + 1)) <= 1e-8f;
+                        }
+
+                        if (!tailExitAlreadyReached)
+                        {
+                            cancelCompOnLastPassForClosed = false;
+                            string tailExitMove = $"G01X{tailExitX:F4}Y{tailExitY:F4}";
+                            int cancelSegmentIndex = Math.Max(1, Math.Min(i + 1, segCount));
+                            // Cancel target priority: first a remembered two-stage continuation
+                            // point, then the tail exit itself when the segment moves, and
+                            // otherwise a point derived by BuildPostCutCancelCompTarget using the
+                            // configured post-cut length.
+                            CamVector2 tailCancelTarget = useResidualContinuation
+                                ? residualContinuationPoint
+                                : CamVector2.DistanceSquared(path0.GetPointAt(i), tailExit) > 1e-8f
+                                    ? tailExit
+                                    : BuildPostCutCancelCompTarget(path0, cancelSegmentIndex, tailExit, postCutCancelCompLength, p_cfg, usesNoCoreBody);
+                            if (recordResidualContinuation)
+                                twoStageContinuationPointByPart[pi] = tailCancelTarget;
+                            double tailCancelX = tailCancelTarget.X - globalOrigin.X;
+                            double tailCancelY = tailCancelTarget.Y - globalOrigin.Y;
+                            string tailCancelMove = $"G01X{tailCancelX:F4}Y{tailCancelY:F4}";
+                            if (continuesIntoResidual)
+                            {
+                                if (hasValidaFourAxisTopLayer)
+                                {
+                                    string topExitMove = tailExitMove;
+                                    if (topPath != null)
+                                    {
+                                        int residualPairedTopCount = GetPairedTopNcSegmentCount(path0, topPath);
+                                        if (i < residualPairedTopCount)
+                                        {
+                                            CamVector2 topExit = topPath.GetPointAt(i + 1);
+                                            topExitMove = $"G01X{topExit.X - globalOrigin.X:F4}Y{topExit.Y - globalOrigin.Y:F4}";
+                                        }
+                                    }
+                                    // The four-axis exit writes the bottom and top moves on one
+                                    // line separated by a colon, so both the XY and UV sides
+                                    // cancel compensation on the same block.
+                                    sb.AppendLine($"G40H000{tailExitMove}:{topExitMove};");
+                                    compensationCanceledAtExit = true;
+                                    exitEndsOnCancelTarget = true;
+                                }
+                                else if (emitTaperCommands)
+                                {
+                                    // The taper angle is kept active only when the wire stays on
+                                    // this part. On a local final pass the angle word is left off
+                                    // here.
+                                    string residualCancelWords = isLocalFinalPassForTransition ? compLine + "H000" : compLine + "H000" + t79Code + "A0.0";
+                                    sb.AppendLine(residualCancelWords + tailExitMove + ";");
+                                }
+                                else
+                                {
+                                    sb.AppendLine($"{compLine}H000{tailExitMove};");
+                                }
+                            }
+                            else if (hasValidaFourAxisTopLayer)
+                            {
+                                string topCancelMove = tailCancelMove;
+                                if (topPath != null)
+                                {
+                                    int cancelPairedTopCount = GetPairedTopNcSegmentCount(path0, topPath);
+                                    if (i < cancelPairedTopCount)
+                                    {
+                                        CamVector2 topExit = topPath.GetPointAt(i + 1);
+                                        int topCancelSegmentIndex = Math.Max(1, Math.Min(i + 1, cancelPairedTopCount));
+                                        CamVector2 bottomSegmentStart = path0.GetPointAt(i);
+                                        CamVector2 topSegmentStart = topPath.GetPointAt(i);
+                                        CamVector2 bottomCancelOffset = tailCancelTarget - bottomSegmentStart;
+                                        // With U-key slant threading, the top cancel target keeps
+                                        // the same XY offset from the segment start as the bottom
+                                        // target. This preserves the wire tilt through the cancel
+                                        // move.
+                                        CamVector2 topCancelTarget = partGroup.UKeySlantThreading
+                                            ? topSegmentStart + bottomCancelOffset
+                                            : CamVector2.DistanceSquared(topPath.GetPointAt(i), topExit) > 1e-8f
+                                                ? topExit
+                                                : BuildPostCutCancelCompTarget(topPath, topCancelSegmentIndex, topExit, postCutCancelCompLength, p_cfg, usesNoCoreBody);
+                                        double topCancelX = topCancelTarget.X - globalOrigin.X;
+                                        double topCancelY = topCancelTarget.Y - globalOrigin.Y;
+                                        topCancelMove = $"G01X{topCancelX:F4}Y{topCancelY:F4}";
+                                    }
+                                }
+                                sb.AppendLine($"G40H000{tailCancelMove}:{topCancelMove};");
+                                compensationCanceledAtExit = true;
+                                exitEndsOnCancelTarget = true;
+                            }
+                            else if (emitTaperCommands)
+                            {
+                                string taperCancelWords = "G40H000G50A0.0";
+                                sb.AppendLine(taperCancelWords + tailCancelMove + ";");
+                            }
+                            else
+                            {
+                                sb.AppendLine($"G40H000{tailCancelMove};");
+                            }
+                        }
+                        else
+                        {
+                            // The exit segment has zero length, so no cancel move is written here.
+                            // Compensation is left to be cancelled by a later pass of the same
+                            // part.
+                            cancelCompOnLastPassForClosed = true;
+                        }
+                        if (dieExitStopsHere && isFinalPassForTransition)
+                            break;
+                        continue;
+                    }
+
+                    // This pairs with the walk emitted at segment 0. Segment 1 lies on the stretch
+                    // that walk already covered.
+                    if (walkToLogicalContourStart && i == 1)
+                        continue;
+
+                    bool hasContourTailEnd = hasContourStartMove;
+                    bool hasExitTarget = path0.ControllerExitOuterPoint.HasValue || hasContourTailEnd;
+                    bool continueWithoutReturn = hasValidaFourAxisTopLayer && twoStageSorting && sortedVisitCounterForGuard > 0
+                        && isLocalFinalPassForTransition
+                        && !isFinalPassForTransition
+                        && !p_cfg.ReturnToThreadingHoleBeforeCut && !globalConfig.ReturnToThreadingHoleBeforeCut;
+                    bool useDualExitMove = hasExitTarget || continueWithoutReturn;
+                    // Closing segment of a closed contour. Compensation is cancelled on the move
+                    // back to the close target, or to a point the cancel-target builder derives
+                    // from it. It is deferred to a later pass only when the segment already ends
+                    // on the close target and this is not the part's final pass.
+                    if (path0.IsClosed && i == segCount - 1)
+                    {
+                        CamVector2 closeTarget;
+                        if (p_cfg.CompensationMode == PathCompensationMode.ControllerH && path0.ControllerExitOuterPoint.HasValue)
+                            closeTarget = path0.ControllerExitOuterPoint.Value;
+                        else
+                            closeTarget = hasContourTailEnd ? path0.GetPointAt(path0.NumberOfVertices - 1) : path0.GetPointAt(0);
+                        double closeX = closeTarget.X - globalOrigin.X;
+                        double closeY = closeTarget.Y - globalOrigin.Y;
+                        bool closeAlreadyReached;
+                        if (hasValidaFourAxisTopLayer)
+                        {
+                            // In ControllerH mode the close is never treated as already reached.
+                            // This keeps an explicit cancel move in the output even when the
+                            // geometry ends on the target.
+                            closeAlreadyReached = p_cfg.CompensationMode != PathCompensationMode.ControllerH
+                                && CamVector2.DistanceSquared(path0.GetPointAt(i), closeTarget) <= 1e-8f;
+                            if (closeAlreadyReached && topPath != null)
+                            {
+                                int closePairedTopCount = GetPairedTopNcSegmentCount(path0, topPath);
+                                closeAlreadyReached = i < closePairedTopCount
+                                    && CamVector2.DistanceSquared(topPath.GetPointAt(i), topPath.GetPointAt(0)) <= 1e-8f;
+                            }
+                        }
+                        else
+                        {
+                            string closeToken = $"X{closeX:F4}Y{closeY:F4}";
+                            // In two-axis mode, "already reached" is decided by whether the
+                            // formatted segment text already contains the close coordinates at
+                            // four decimals. This is a textual match, so it depends on the segment
+                            // formatter writing X and Y in that exact F4 form.
+                            closeAlreadyReached = p_cfg.CompensationMode != PathCompensationMode.ControllerH && segmentGCode.Contains(closeToken);
+                        }
+
+                        if (!closeAlreadyReached)
+                        {
+                            cancelCompOnLastPassForClosed = false;
+                            CamVector2 closeCancelTarget = useResidualContinuation
+                                ? residualContinuationPoint
+                                : hasContourTailEnd
+                                    ? closeTarget
+                                    : BuildPostCutCancelCompTarget(path0, segCount, closeTarget, postCutCancelCompLength, p_cfg, usesNoCoreBody);
+                            if (recordResidualContinuation)
+                                twoStageContinuationPointByPart[pi] = closeCancelTarget;
+                            double closeCancelX = closeCancelTarget.X - globalOrigin.X;
+                            double closeCancelY = closeCancelTarget.Y - globalOrigin.Y;
+                            if (hasValidaFourAxisTopLayer)
+                            {
+                                if (useDualExitMove)
+                                {
+                                    CamVector2 topCloseCancelTarget = closeCancelTarget;
+                                    if (topPath != null && topPath.NumberOfVertices >= segCount)
+                                    {
+                                        CamVector2 topCloseTarget = hasContourTailEnd ? topPath.GetPointAt(topPath.NumberOfVertices - 1) : topPath.GetPointAt(0);
+                                        topCloseCancelTarget = hasContourTailEnd
+                                            ? topCloseTarget
+                                            : BuildPostCutCancelCompTarget(topPath, segCount, topCloseTarget, postCutCancelCompLength, p_cfg, usesNoCoreBody);
+                                    }
+                                    double topCloseX = topCloseCancelTarget.X - globalOrigin.X;
+                                    double topCloseY = topCloseCancelTarget.Y - globalOrigin.Y;
+                                    sb.AppendLine($"G40H000G01X{closeCancelX.ToString(NcCoordFormat)}Y{closeCancelY.ToString(NcCoordFormat)}:G01X{topCloseX.ToString(NcCoordFormat)}Y{topCloseY.ToString(NcCoordFormat)};");
+                                    compensationCanceledAtExit = true;
+                                    exitEndsOnCancelTarget = true;
+                                }
+                                else
+                                {
+                                    if (!TryEmitFourAxisSegment(sb, path0, topPath, pi, passIdx, segCount, explicitBotToTopSyncMap, explicitTopToBotSyncMap, hasExplicitPreviewSyncMap,
+                                            "G40H000", i, segmentOption, segmentGCode, topSegmentGCode, topSegmentMatched, out string closeFourAxisRejectReason))
+                                        return closeFourAxisRejectReason;
+                                    compensationCanceledAtExit = true;
+                                }
+                            }
+                            else if (emitTaperCommands)
+                            {
+                                string taperCancelWords = "G40H000G50A0.0";
+                                sb.AppendLine($"{taperCancelWords}G01X{closeCancelX.ToString(NcCoordFormat)}Y{closeCancelY.ToString(NcCoordFormat)};");
+                            }
+                            else
+                            {
+                                sb.AppendLine($"G40H000G01X{closeCancelX.ToString(NcCoordFormat)}Y{closeCancelY.ToString(NcCoordFormat)};");
+                            }
+                        }
+                        else if (isPartFinalPass)
+                        {
+                            cancelCompOnLastPassForClosed = false;
+                            CamVector2 finalCancelTarget = useResidualContinuation
+                                ? residualContinuationPoint
+                                : BuildPostCutCancelCompTarget(path0, segCount, closeTarget, postCutCancelCompLength, p_cfg, usesNoCoreBody);
+                            if (recordResidualContinuation)
+                                twoStageContinuationPointByPart[pi] = finalCancelTarget;
+                            double finalCancelX = finalCancelTarget.X - globalOrigin.X;
+                            double finalCancelY = finalCancelTarget.Y - globalOrigin.Y;
+                            if (hasValidaFourAxisTopLayer)
+                            {
+                                CamVector2 topFinalCancelTarget = finalCancelTarget;
+                                if (topPath != null && topPath.NumberOfVertices >= segCount)
+                                {
+                                    CamVector2 topStartPoint = topPath.GetPointAt(0);
+                                    topFinalCancelTarget = BuildPostCutCancelCompTarget(topPath, segCount, topStartPoint, postCutCancelCompLength, p_cfg, usesNoCoreBody);
+                                }
+                                double topFinalX = topFinalCancelTarget.X - globalOrigin.X;
+                                double topFinalY = topFinalCancelTarget.Y - globalOrigin.Y;
+                                sb.AppendLine($"G40H000G01X{finalCancelX.ToString(NcCoordFormat)}Y{finalCancelY.ToString(NcCoordFormat)}:G01X{topFinalX.ToString(NcCoordFormat)}Y{topFinalY.ToString(NcCoordFormat)};");
+                                compensationCanceledAtExit = true;
+                            }
+                            else if (emitTaperCommands)
+                            {
+                                string taperCancelWords = "G40H000G50A0.0";
+                                sb.AppendLine($"{taperCancelWords}G01X{finalCancelX.ToString(NcCoordFormat)}Y{finalCancelY.ToString(NcCoordFormat)};");
+                            }
+                            else
+                            {
+                                sb.AppendLine($"G40H000G01X{finalCancelX.ToString(NcCoordFormat)}Y{finalCancelY.ToString(NcCoordFormat)};");
+                            }
+                        }
+                        else
+                        {
+                            // Compensation stays active into the next pass of this part. The flag
+                            // is stored per part at the end of the step and read back when the
+                            // part's next pass starts.
+                            cancelCompOnLastPassForClosed = true;
+                        }
+                    }
+                    else if (hasTaperZones && segmentTaperZones != null && !hasValidaFourAxisTopLayer && i < segmentTaperZones.Length)
+                    {
+                        // Negative zones before the taper start are treated as zone 0. A new angle
+                        // command is written only when the zone changes from the last one emitted.
+                        int currentZoneIndex = segmentTaperZones[i];
+                        if (currentZoneIndex < 0) currentZoneIndex = 0;
+                        if (currentZoneIndex != taperZoneIndex)
+                        {
+                            double zoneAngle = partGroup.TaperZones[currentZoneIndex].TaperAngleDeg;
+                            AppendTaperAngleCommands(sb, t79Code, Math.Abs(zoneAngle), partGroup.UseTaperComp, p_cfg);
+                            taperZoneIndex = currentZoneIndex;
+                        }
+                        // Zero-length moves after formatting are dropped, so the controller never
+                        // receives a block that does not move.
+                        if (!IsFormattedNcMoveToSamePoint(segmentGCode, path0.GetPointAt(i), globalOrigin))
+                            sb.AppendLine(segmentGCode + ";");
+                    }
+                    else if (hasValidaFourAxisTopLayer)
+                    {
+                        if (!TryEmitFourAxisSegment(sb, path0, topPath, pi, passIdx, segCount, explicitBotToTopSyncMap, explicitTopToBotSyncMap, hasExplicitPreviewSyncMap,
+                                fourAxisCompPrefix, i, segmentOption, segmentGCode, topSegmentGCode, topSegmentMatched, out string fourAxisContinuationRejectReason))
+                        {
+                            return fourAxisContinuationRejectReason;
+                        }
+                    }
+                    else if (!IsFormattedNcMoveToSamePoint(segmentGCode, path0.GetPointAt(i), globalOrigin))
+                    {
+                        sb.AppendLine(segmentGCode + ";");
+                    }
+                }
+
+                // An open path with no exit break ends with an explicit cancel move, unless the
+                // last segment already lands on the final vertex. That check compares formatted F4
+                // text.
+                if (!path0.IsClosed && !hasExitBreak && segCount > 0)
+                {
+                    CamVector2 lastPoint = path0.GetPointAt(path0.NumberOfVertices - 1);
+                    double lastX = lastPoint.X - globalOrigin.X;
+                    double lastY = lastPoint.Y - globalOrigin.Y;
+                    string lastToken = $"X{lastX:F4}Y{lastY:F4}";
+                    bool lastPointInOutput = GetSegmentGCode(path0, segCount - 1, globalOrigin, false).Contains(lastToken);
+
+                    if (!lastPointInOutput)
+                    {
+                        cancelCompOnLastPassForClosed = false;
+                        CamVector2 openCancelTarget = residualFinalUsesControllerExit
+                            ? path0.ControllerExitOuterPoint!.Value
+                            : useResidualContinuation
+                                ? residualContinuationPoint
+                                : BuildPostCutCancelCompTarget(path0, segCount, lastPoint, postCutCancelCompLength, p_cfg, bottomExitThreadTarget, usesNoCoreBody);
+                        if (recordResidualContinuation)
+                            twoStageContinuationPointByPart[pi] = openCancelTarget;
+                        double openCancelX = openCancelTarget.X - globalOrigin.X;
+                        double openCancelY = openCancelTarget.Y - globalOrigin.Y;
+                        if (hasValidaFourAxisTopLayer)
+                        {
+                            CamVector2 topOpenCancelTarget = openCancelTarget;
+                            if (topPath != null && topPath.NumberOfVertices > 0)
+                            {
+                                CamVector2 topLastPoint = topPath.GetPointAt(topPath.NumberOfVertices - 1);
+                                // With U-key slant threading the top target keeps the bottom's
+                                // offset from the path end. Otherwise the top layer derives its
+                                // own cancel target.
+                                topOpenCancelTarget = partGroup.UKeySlantThreading
+                                    ? topLastPoint + (openCancelTarget - lastPoint)
+                                    : BuildPostCutCancelCompTarget(topPath, topPath.NumberOfVertices - 1, topLastPoint, postCutCancelCompLength, p_cfg, topExitThreadTarget, usesNoCoreBody);
+                            }
+                            double topOpenX = topOpenCancelTarget.X - globalOrigin.X;
+                            double topOpenY = topOpenCancelTarget.Y - globalOrigin.Y;
+                            sb.AppendLine($"G40H000G01X{openCancelX.ToString(NcCoordFormat)}Y{openCancelY.ToString(NcCoordFormat)}:G01X{topOpenX.ToString(NcCoordFormat)}Y{topOpenY.ToString(NcCoordFormat)};");
+                            compensationCanceledAtExit = true;
+                        }
+                        else if (emitTaperCommands)
+                        {
+                            string taperCancelWords = "G40H000G50A0.0";
+                            sb.AppendLine($"{taperCancelWords}G01X{openCancelX.ToString(NcCoordFormat)}Y{openCancelY.ToString(NcCoordFormat)};");
+                        }
+                        else
+                        {
+                            sb.AppendLine($"G40H000G01X{openCancelX.ToString(NcCoordFormat)}Y{openCancelY.ToString(NcCoordFormat)};");
+                        }
+                    }
+                    else if (isPartFinalPass)
+                    {
+                        cancelCompOnLastPassForClosed = false;
+                        CamVector2 openFinalTarget = residualFinalUsesControllerExit
+                            ? path0.ControllerExitOuterPoint!.Value
+                            : useResidualContinuation
+                                ? residualContinuationPoint
+                                : BuildPostCutCancelCompTarget(path0, segCount, lastPoint, postCutCancelCompLength, p_cfg, bottomExitThreadTarget, usesNoCoreBody);
+                        if (recordResidualContinuation)
+                            twoStageContinuationPointByPart[pi] = openFinalTarget;
+                        double openFinalX = openFinalTarget.X - globalOrigin.X;
+                        double openFinalY = openFinalTarget.Y - globalOrigin.Y;
+                        if (hasValidaFourAxisTopLayer)
+                        {
+                            CamVector2 topOpenFinalTarget = openFinalTarget;
+                            if (topPath != null && topPath.NumberOfVertices > 0)
+                            {
+                                CamVector2 topLastPoint = topPath.GetPointAt(topPath.NumberOfVertices - 1);
+                                topOpenFinalTarget = partGroup.UKeySlantThreading
+                                    ? topLastPoint + (openFinalTarget - lastPoint)
+                                    : BuildPostCutCancelCompTarget(topPath, topPath.NumberOfVertices - 1, topLastPoint, postCutCancelCompLength, p_cfg, topExitThreadTarget, usesNoCoreBody);
+                            }
+                            double topOpenFinalX = topOpenFinalTarget.X - globalOrigin.X;
+                            double topOpenFinalY = topOpenFinalTarget.Y - globalOrigin.Y;
+                            sb.AppendLine($"G40H000G01X{openFinalX.ToString(NcCoordFormat)}Y{openFinalY.ToString(NcCoordFormat)}:G01X{topOpenFinalX.ToString(NcCoordFormat)}Y{topOpenFinalY.ToString(NcCoordFormat)};");
+                            compensationCanceledAtExit = true;
+                        }
+                        else if (emitTaperCommands)
+                        {
+                            string taperCancelWords = "G40H000G50A0.0";
+                            sb.AppendLine($"{taperCancelWords}G01X{openFinalX.ToString(NcCoordFormat)}Y{openFinalY.ToString(NcCoordFormat)};");
+                        }
+                        else
+                        {
+                            sb.AppendLine($"G40H000G01X{openFinalX.ToString(NcCoordFormat)}Y{openFinalY.ToString(NcCoordFormat)};");
+                        }
+                    }
+                    else
+                    {
+                        cancelCompOnLastPassForClosed = true;
+                    }
+                }
+
+                // The path length includes lead and tail moves. The total is printed in the
+                // closing comment.
+                totalCuttingLen += path0.Length;
+
+                if (hasValidaFourAxisTopLayer)
+                {
+                    // The four-axis end state is stored for later, not emitted now. The wire is
+                    // verticalised and cut at the next transition or at program end.
+                    bool returnBeforeCut = TryResolveFourAxisReturnBeforeCut(
+                        globalConfig,
+                        partGroup,
+                        path0,
+                        topPath,
+                        p_cfg,
+                        isFinalPassForCompensationOff,
+                        out CamVector2 returnBottom,
+                        out CamVector2 returnTop,
+                        out CamVector2 returnViaBottom,
+                        out CamVector2 returnViaTop,
+                        out bool returnViaBeforeCut);
+                    ResolvePostCutOutputEndPosition(
+                        path0,
+                        topPath,
+                        p_cfg,
+                        segCount,
+                        hasExitBreak,
+                        exitBreakIndex,
+                        hasControllerHOpenExit,
+                        controllerHOpenOutputEnd,
+                        isPartFinalPass,
+                        bottomExitThreadTarget,
+                        topExitThreadTarget,
+                        usesNoCoreBody,
+                        out pendingFourAxisBottom,
+                        out pendingFourAxisTop);
+                    if (partGroup.UKeySlantThreading && topPath != null && topPath.NumberOfVertices > 0)
+                    {
+                        CamVector2 bottomPathEnd = path0.GetPointAt(path0.NumberOfVertices - 1);
+                        CamVector2 topPathEnd = topPath.GetPointAt(topPath.NumberOfVertices - 1);
+                        // U-key slant threading keeps the top end offset by the same amount as the
+                        // bottom end, so the wire angle does not change during the retract.
+                        pendingFourAxisTop = topPathEnd + (pendingFourAxisBottom - bottomPathEnd);
+                    }
+                    hasPendingFourAxisPostCutState = true;
+                    pendingFourAxisEndMode = isPartFinalPass;
+                    // The retract starts from the cancel target only if the exit both cancelled
+                    // compensation and ended on that target. Otherwise it starts from the raw path
+                    // ends.
+                    if (compensationCanceledAtExit && exitEndsOnCancelTarget)
+                    {
+                        pendingFourAxisStartBottom = pendingFourAxisBottom;
+                        pendingFourAxisStartTop = pendingFourAxisTop;
+                    }
+                    else
+                    {
+                        pendingFourAxisStartBottom = path0.GetPointAt(path0.NumberOfVertices - 1);
+                        pendingFourAxisStartTop = topPath != null && topPath.NumberOfVertices > 0
+                            ? topPath.GetPointAt(topPath.NumberOfVertices - 1)
+                            : pendingFourAxisStartBottom;
+                    }
+                    pendingFourAxisStopCodes = FixedWireStopCodes;
+                    pendingFourAxisCutCode = p_cfg.SupportsAutoThreading
+                        ? FixedAwtPauseCode
+                        : FormatManualPauseLine(NormalizeNcCode(ResolveManualPauseCode(p_cfg)), GetManualCutWireComment(p_cfg));
+                    pendingFourAxisReturnBeforeCut = returnBeforeCut;
+                    pendingFourAxisReturnViaBeforeCut = returnViaBeforeCut;
+                    pendingFourAxisCompensationCanceledBeforeCut = compensationCanceledAtExit;
+                    pendingFourAxisSkipPostCutVerticalize = false;
+                    pendingFourAxisReturnViaBottom = returnViaBottom;
+                    pendingFourAxisReturnViaTop = returnViaTop;
+                    pendingFourAxisReturnBottom = returnBottom;
+                    pendingFourAxisReturnTop = returnTop;
+                }
+                else if (emitTaperCommands)
+                {
+                    // The taper retract is needed only when a wire cut follows this pass.
+                    if (isLocalFinalPassForTransition) hasPendingTaperPostCutState = true;
+                }
+
+                EmitPassEndPauseEvents(
+                    sb,
+                    path0,
+                    openCutStartsFromRemoteSeam,
+                    hasLegacyEndMarker,
+                    isTabMarkerPause,
+                    isRoughFinishTransitionPause,
+                    useSingleRoughFinishPause && step == roughFinishBoundaryPreviousStep,
+                    passIdx,
+                    paths.Count,
+                    p_cfg);
+
+                // This is stored so the next pass of the same part knows whether it must cancel
+                // carried-over compensation.
+                lastPartCanceledCompForClosed[pi] = cancelCompOnLastPassForClosed;
+            }
+
+            bool usedDeferredTransitionPair = false;
+            // At program end, a pending four-axis state is closed out with verticalise and feed
+            // restore. Otherwise a plain wire cut and two-axis post-cut are written.
+            if (hasPendingFourAxisPostCutState)
+            {
+                EmitFourAxisPostCutVerticalize(sb, globalConfig, true, false);
+                EmitFourAxisTransitionFeedRestore(sb, globalConfig);
+                usedDeferredTransitionPair = true;
+            }
+            else
+            {
+                AppendCutWireOrManualPause(sb, globalConfig);
+                EmitTwoAxisPostCutBeforeTransition(sb, globalConfig);
+            }
+
+            // After the deferred four-axis pair has run, the wire stop codes are not repeated
+            // before M02.
+            string finalStop = usedDeferredTransitionPair ? string.Empty : stopWireCodes;
+            if (string.IsNullOrWhiteSpace(finalStop))
+                sb.AppendLine("M02;");
+            else
+                sb.AppendLine(finalStop + " M02;");
+
+            sb.AppendLine($"(切削进给总长度 = {totalCuttingLen.ToString(NcCoordFormat)});");
+            return sb.ToString();
+        }
+    }
+}

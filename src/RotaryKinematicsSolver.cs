@@ -1,0 +1,42 @@
+using System.Numerics;
+
+namespace CalneDex;
+
+public enum RotaryIndexingProcessMode
+{
+    StandardCutAndRethread = 0,
+    FixedStationKeepSlantWire = 1,
+    FixedStationKeepVerticalWire = 2
+}
+
+public enum RotaryIndexingApplyMode
+{
+    SinglePose = 0,
+    AngleArray = 1
+}
+
+/// <summary>
+/// Kinds 1–3 share names with process modes 0–2, one value higher.
+/// </summary>
+internal enum RotaryIndexingTransitionKind
+{
+    None = 0,
+    StandardCutAndRethread = 1,
+    KeepSlantWireIndex = 2,
+    KeepVerticalWireIndex = 3
+}
+
+public enum RotaryKinematicTopology
+{
+    SingleAxisTable = 0,
+    TableTable = 1
+}
+
+/// <summary>
+/// Casting to int gives the sign, +1 or -1.
+/// </summary>
+public enum RotaryDirection
+{
+    Positive = 1,
+    Negative = -1
+}
