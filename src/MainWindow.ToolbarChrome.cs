@@ -1,4 +1,3 @@
-using CalneDex.Themes;
 using Microsoft.Win32;
 using System.Windows;
 using System.Windows.Automation.Peers;
