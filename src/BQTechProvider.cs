@@ -57,17 +57,17 @@ namespace CalneDex
                         {
                             ConditionCode = code
                         };
-                        if (parts.Length > 1) param.ON = ParseDouble(parts[1]);
+                        if (parts.Length > 1) param.ON = (int)ParseDouble(parts[1]);
                         if (parts.Length > 2) param.OFF = ParseDouble(parts[2]);
-                        if (parts.Length > 3) param.IP = ParseDouble(parts[3]);
-                        if (parts.Length > 4) param.SV = ParseDouble(parts[4]);
+                        if (parts.Length > 3) param.IP = (int)ParseDouble(parts[3]);
+                        if (parts.Length > 4) param.SV = (int)ParseDouble(parts[4]);
                         if (parts.Length > 5) param.GP = ParseDouble(parts[5]);
                         if (parts.Length > 6) param.V = ParseDouble(parts[6]);
                         if (parts.Length > 7) param.SW = ParseDouble(parts[7]);
                         if (parts.Length > 8) param.FT = ParseDouble(parts[8]);
                         if (parts.Length > 9) param.LFT = ParseDouble(parts[9]);
                         if (parts.Length > 10) param.LOFF = ParseDouble(parts[10]);
-                        if (parts.Length > 11) param.NUM = ParseDouble(parts[11]);
+                        if (parts.Length > 11) param.NUM = (int)ParseDouble(parts[11]);
                         if (parts.Length > 12) param.LNUM = ParseDouble(parts[12]);
                         if (parts.Length > 13) param.HP = ParseDouble(parts[13]);
                         if (parts.Length > 14) param.FP = ParseDouble(parts[14]);

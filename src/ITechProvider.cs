@@ -56,6 +56,17 @@ namespace CalneDex
         public int NUM;
         public double F;
         public int M;
+        // BQ 库的附加列，与 BQTechProvider 文本列顺序一致
+        public double GP;
+        public double V;
+        public double SW;
+        public double FT;
+        public double LFT;
+        public double LOFF;
+        public double LNUM;
+        public double HP;
+        public double FP;
+        public double IP_S;
         //克隆物理参数
         public ConditionParams Clone() 
         { 
@@ -70,7 +81,7 @@ namespace CalneDex
     {
         public bool Success;
         public string Message;
-        public List<PassUiModel> Passes;
+        public List<PassUiModel> Passes = new List<PassUiModel>();
     }
 
     /// <summary>
