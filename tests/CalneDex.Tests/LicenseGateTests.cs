@@ -54,11 +54,13 @@ public class LicenseGateTests
     {
         string otherMachine = LicenseUtils.BuildMachineIdV2ForTests(new[] { "HOST=OTHER" });
         string good = Sign(_machineId, "2030-12-31");
-        char last = good[^1] == 'A' ? 'B' : 'A';
+        // A character well inside the signature: the last one may carry only padding bits.
+        int at = good.Length - 10;
+        string tampered = good[..at] + (good[at] == 'A' ? 'B' : 'A') + good[(at + 1)..];
 
         Assert.False(Validate("").Valid);
         Assert.False(Validate(Sign(otherMachine, "2030-12-31")).Valid);
-        Assert.False(Validate(good[..^1] + last).Valid);
+        Assert.False(Validate(tampered).Valid);
         var expired = Validate(Sign(_machineId, "2030-05-09"));
         Assert.False(expired.Valid);
         Assert.Equal(new DateTime(2030, 5, 9), expired.ExpireDate);
