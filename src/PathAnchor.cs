@@ -1,0 +1,12 @@
+namespace CalneDex
+{
+    /// <summary>
+    /// Where a pause or event sits on a path; None (the default) has no anchor domain.
+    /// </summary>
+    public struct PathAnchor
+    {
+        public PathAnchorDomain Domain { get; set; }
+
+        public static PathAnchor None => default;
+    }
+}
