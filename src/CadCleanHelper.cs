@@ -389,7 +389,7 @@ namespace CalneDex
                 var shortStart = shortArc.GetPointAt(0);
                 // The parameter midpoint is checked as well, so an arc whose ends lie on the
                 // carrier but which bulges away from it is kept.
-                var shortMiddle = shortArc.GetPointAtParameter(0.5);
+                var shortMiddle = GeometryHelper.GetPointAtGlobalParam(shortArc, 0.5);
                 var shortEnd = shortArc.GetPointAt(1);
 
                 foreach (var target in entities)

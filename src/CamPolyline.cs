@@ -47,6 +47,7 @@ namespace CalneDex
         public bool PreserveThreadGuideLeadInForNc { get; set; }
 
         public List<CamVector2>? SyncOriginalVertexPoints { get; set; }
+        public FitBaselineState? FitBaseline { get; set; }
         public List<MachineEvent> Events { get; } = new List<MachineEvent>();
         public HashSet<int> LocalSkimSegmentIndices { get; } = new HashSet<int>();
 

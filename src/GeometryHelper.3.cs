@@ -17,7 +17,7 @@ namespace CalneDex
             return true;
         }
 
-        private static bool ArePolylineVerticesCoincident(CamPolyline a, CamPolyline b, double tolerance)
+        internal static bool ArePolylineVerticesCoincident(CamPolyline a, CamPolyline b, double tolerance)
         {
             if (a.NumberOfVertices != b.NumberOfVertices)
                 return false;
@@ -245,6 +245,16 @@ namespace CalneDex
             var isDegenArc = new bool[n];
             var isInsideDegenArc = new bool[n];
             var degenArcCenters = new CamVector2[n];
+            // The corner helpers work on these same arrays through the shared build state.
+            var state = new OffsetBuildState
+            {
+                absOffset = absOffset, source = source, count = n, offsetDist = offsetDist,
+                joinPairIn = joinPairIn, joinPairOut = joinPairOut, joinPairValid = joinPairValid,
+                allowBridgeJoin = allowBridgeJoin, preferBridgeJoin = preferBridgeJoin,
+                preferRoundJoinCorner = preferRoundJoinCorner, isDegenArc = isDegenArc, useRoundJoin = useRoundJoin,
+                roundLinePt = roundLinePt, roundArcPt = roundArcPt, roundLineIsPrev = roundLineIsPrev,
+                roundBulge = roundBulge, newVertices = newVertices
+            };
 
             // First pass: mark arcs whose offset radius collapses, that is, falls below 5% of the
             // radius or below 0.01. For each one, record the point where its midpoint lands after
@@ -309,7 +319,7 @@ namespace CalneDex
                     int didx = currIsDeg ? currIdx : prevIdx;
                     var c = degenArcCenters[didx];
                     newVertices[i] = c;
-                    SetJoin(i, c, c);
+                    SetJoinPair(i, c, c, ref state);
                     continue;
                 }
 
@@ -376,8 +386,8 @@ namespace CalneDex
                         // The radius is clamped at zero, so an inward offset larger than the
                         // radius produces a point-sized arc and never a negative radius.
                         prevArcRadius = Math.Max(0.0, ap.Radius + side * offsetDist);
-                        prevArcStart = ClosestPointOnCircle(ap.Center, pSrc, prevArcRadius);
-                        prevArcEnd = ClosestPointOnCircle(ap.Center, pSrcNext, prevArcRadius);
+                        prevArcStart = ProjectPointToCircle(ap.Center, pSrc, prevArcRadius);
+                        prevArcEnd = ProjectPointToCircle(ap.Center, pSrcNext, prevArcRadius);
                     }
                 }
 
@@ -425,8 +435,8 @@ namespace CalneDex
                         nextSweepAngle = ap.SweepAngle;
                         double side = nextBulge > 0.0 ? -1.0 : 1.0;
                         nextArcRadius = Math.Max(0.0, ap.Radius + side * offsetDist);
-                        nextArcStart = ClosestPointOnCircle(ap.Center, pSrc, nextArcRadius);
-                        nextArcEnd = ClosestPointOnCircle(ap.Center, pSrcNext, nextArcRadius);
+                        nextArcStart = ProjectPointToCircle(ap.Center, pSrc, nextArcRadius);
+                        nextArcEnd = ProjectPointToCircle(ap.Center, pSrcNext, nextArcRadius);
                     }
                 }
 
@@ -437,7 +447,7 @@ namespace CalneDex
                     var tang = GetTangentAtParam(source, 0.0);
                     var normal = new CamVector2(-tang.Y, tang.X);
                     newVertices[i] = orig + normal * (float)offsetDist;
-                    SetJoin(i, newVertices[i], newVertices[i]);
+                    SetJoinPair(i, newVertices[i], newVertices[i], ref state);
                 }
                 else if (nextIdx == -1)
                 {
@@ -446,12 +456,12 @@ namespace CalneDex
                     var tang = GetTangentAtParam(source, n - 0.001);
                     var normal = new CamVector2(-tang.Y, tang.X);
                     newVertices[i] = orig + normal * (float)offsetDist;
-                    SetJoin(i, newVertices[i], newVertices[i]);
+                    SetJoinPair(i, newVertices[i], newVertices[i], ref state);
                 }
                 else
                 {
-                    var prevBridgeTangent = GetBridgeTangentForVertex(prevUsedPastDeg ? prevArcSegmentIndex : prevIdx, isStarting: true);
-                    var nextBridgeTangent = GetBridgeTangentForVertex(nextUsedPastDeg ? nextArcSegmentIndex : currIdx, isStarting: false);
+                    var prevBridgeTangent = GetSegmentTangentForJoin(prevUsedPastDeg ? prevArcSegmentIndex : prevIdx, true, ref state);
+                    var nextBridgeTangent = GetSegmentTangentForJoin(nextUsedPastDeg ? nextArcSegmentIndex : currIdx, false, ref state);
                     double cross0 = prevBridgeTangent.X * nextBridgeTangent.Y - prevBridgeTangent.Y * nextBridgeTangent.X;
                     bool leftOrientation = offsetDist > 0.0;
                     // A corner counts as convex when the turn direction agrees with the side of
@@ -470,7 +480,7 @@ namespace CalneDex
                         
                         CamVector2 ipCandidate;
                         bool useIPCandidate = true;
-                        if (LineLineIntersect(prevOffsetCenter, prevDir, nextOffsetCenter, nextDir, out ipCandidate))
+                        if (TryIntersectRayRay(prevOffsetCenter, prevDir, nextOffsetCenter, nextDir, out ipCandidate))
                         {
                             // The intersection of two offset lines is accepted only within 20
                             // offsets of the source vertex. A sharp spike beyond that limit is
@@ -497,7 +507,7 @@ namespace CalneDex
                             if (isWithinTrim)
                             {
                                 newVertices[i] = ipCandidate;
-                                SetJoin(i, ipCandidate, ipCandidate);
+                                SetJoinPair(i, ipCandidate, ipCandidate, ref state);
                                 useIPCandidate = false;
                             }
                         }
@@ -507,8 +517,8 @@ namespace CalneDex
                         // when bridges are allowed or preferred.
                         if (useIPCandidate)
                         {
-                            var prevTrimTangent = GetBridgeTangentForVertex(prevIdx, isStarting: true);
-                            var currTrimTangent = GetBridgeTangentForVertex(currIdx, isStarting: false);
+                            var prevTrimTangent = GetSegmentTangentForJoin(prevIdx, true, ref state);
+                            var currTrimTangent = GetSegmentTangentForJoin(currIdx, false, ref state);
 
                             var trimLineCorner = prevLineEnd;
                             var trimArcCorner = nextLineStart;
@@ -527,7 +537,7 @@ namespace CalneDex
                             // Exactly collinear tangents give a cross product of 0, and that
                             // counts as convex.
                             bool trimConvex = trimCross >= 0.0;
-                            double trimBridgeBulge = ComputeBridgeBulge(orig, trimLineCorner, trimArcCorner, trimConvex);
+                            double trimBridgeBulge = BulgeForArc(orig, trimLineCorner, trimArcCorner, trimConvex);
 
                             if (allowBridgeJoin || preferBridgeJoin)
                             {
@@ -536,11 +546,11 @@ namespace CalneDex
                                 roundArcPt[i] = trimArcCorner;
                                 roundLineIsPrev[i] = true;
                                 roundBulge[i] = trimBridgeBulge;
-                                PreferBridgeJoinCorner(i);
+                                MarkPreferRoundJoin(i, ref state);
                             }
 
                             newVertices[i] = trimLineCorner;
-                            SetJoin(i, trimLineCorner, trimArcCorner);
+                            SetJoinPair(i, trimLineCorner, trimArcCorner, ref state);
                         }
                     }
                     else if (prevHasBulge != nextHasBulge)
@@ -570,7 +580,7 @@ namespace CalneDex
                         CamVector2 newPairIn;
                         CamVector2 newPairOut;
                         
-                        if (!ResolveMixedLineArcCorner(branchName, i,
+                        if (!ResolveMixedJoin(branchName, i,
                             orig, lineIsPrev,
                             linePoint, lineDir,
                             lineStart, lineEnd, lineCorner,
@@ -587,15 +597,15 @@ namespace CalneDex
                             newCorner = arcCorner;
                             newPairIn = lineIsPrev ? lineCorner : arcCorner;
                             newPairOut = lineIsPrev ? arcCorner : lineCorner;
-                            Trace($"[OffsetLA-RESOLVE] i={i} branch={branchName} result=fail step=5 fallback={P2S(newCorner)}");
+                            LogTrace($"[OffsetLA-RESOLVE] i={i} branch={branchName} result=fail step=5 fallback={FormatPoint(newCorner)}");
                         }
 
-                        Trace($"[OffsetLA-CORNER] i={i} branch={branchName} lineIsPrev={lineIsPrev} resolved={P2S(newCorner)} " +
-                            $"pairIn={P2S(newPairIn)} pairOut={P2S(newPairOut)} useRoundJoin={newUseRound} " +
-                            $"roundLinePt={P2S(newRoundLinePt)} roundArcPt={P2S(newRoundArcPt)} roundBulge={newRoundBulge:F6} " +
-                            $"lineCorner={P2S(lineCorner)} arcCorner={P2S(arcCorner)} arcR={arcRadius:F6} trimLimit={maxTrimLimit:F6} extLimit={extLimit:F6}");
+                        LogTrace($"[OffsetLA-CORNER] i={i} branch={branchName} lineIsPrev={lineIsPrev} resolved={FormatPoint(newCorner)} " +
+                            $"pairIn={FormatPoint(newPairIn)} pairOut={FormatPoint(newPairOut)} useRoundJoin={newUseRound} " +
+                            $"roundLinePt={FormatPoint(newRoundLinePt)} roundArcPt={FormatPoint(newRoundArcPt)} roundBulge={newRoundBulge:F6} " +
+                            $"lineCorner={FormatPoint(lineCorner)} arcCorner={FormatPoint(arcCorner)} arcR={arcRadius:F6} trimLimit={maxTrimLimit:F6} extLimit={extLimit:F6}");
                         newVertices[i] = newCorner;
-                        SetJoin(i, newPairIn, newPairOut);
+                        SetJoinPair(i, newPairIn, newPairOut, ref state);
                         if (newUseRound)
                         {
                             useRoundJoin[i] = true;
@@ -603,7 +613,7 @@ namespace CalneDex
                             roundArcPt[i] = newRoundArcPt;
                             roundLineIsPrev[i] = newRoundLineIsPrev;
                             roundBulge[i] = newRoundBulge;
-                            PreferBridgeJoinCorner(i);
+                            MarkPreferRoundJoin(i, ref state);
                         }
                     }
                     else
@@ -618,14 +628,14 @@ namespace CalneDex
                         // then simply the projection onto that circle, with no bridge.
                         if (Math.Sign(prevBulge) == Math.Sign(nextBulge) && CamVector2.Distance(prevOffsetCenter, nextOffsetCenter) <= 0.005 && Math.Abs(prevArcRadius - nextArcRadius) <= 0.005 && CamVector2.Distance(prevArcEnd, nextArcStart) <= 0.005)
                         {
-                            newCorner = ClosestPointOnCircle(prevOffsetCenter, orig, prevArcRadius);
+                            newCorner = ProjectPointToCircle(prevOffsetCenter, orig, prevArcRadius);
                             useBridge = false;
                             roundPtSrc1 = newCorner;
                             roundPtSrc2 = newCorner;
                         }
                         else
                         {
-                            ResolveArcArcCorner(i, orig,
+                            ResolveOffsetCorner(i, orig,
                                 prevOffsetCenter, prevArcRadius, prevArcStart, prevSweepAngle, prevArcEnd,
                                 prevBulge > 0.0, nextOffsetCenter, nextArcRadius, nextArcStart, nextSweepAngle, nextArcEnd, nextBulge > 0.0,
                                 prevBridgeTangent, nextBridgeTangent, tangentCosLimit, maxTrimLimit,
@@ -634,11 +644,11 @@ namespace CalneDex
                         }
 
                         newVertices[i] = newCorner;
-                        SetJoin(i, roundPtSrc1, roundPtSrc2);
+                        SetJoinPair(i, roundPtSrc1, roundPtSrc2, ref state);
 
                         if (useBridge)
                         {
-                            Trace($"[OffsetAA] i={i} step=3 tangentBridge best={P2S(newCorner)}");
+                            LogTrace($"[OffsetAA] i={i} step=3 tangentBridge best={FormatPoint(newCorner)}");
                         }
 
                         // A bridge is recorded only when the two join points actually differ, by
@@ -650,8 +660,8 @@ namespace CalneDex
                             roundArcPt[i] = roundPtSrc2;
                             roundLineIsPrev[i] = true;
                             bool bridgeConvex = (prevBridgeTangent.X * nextBridgeTangent.Y - prevBridgeTangent.Y * nextBridgeTangent.X) >= 0.0;
-                            roundBulge[i] = ComputeBridgeBulge(orig, roundPtSrc1, roundPtSrc2, bridgeConvex);
-                            PreferBridgeJoinCorner(i);
+                            roundBulge[i] = BulgeForArc(orig, roundPtSrc1, roundPtSrc2, bridgeConvex);
+                            MarkPreferRoundJoin(i, ref state);
                         }
                     }
                 }
@@ -684,7 +694,7 @@ namespace CalneDex
                     double seamEndErr = Math.Abs(seamEndDist - currentR);
                     if (seamStartErr > 0.005 || seamEndErr > 0.005)
                     {
-                        RepairArcSeamContinuity(i, next, ap.Center, currentR);
+                        TryApplyBridgeJoin(i, next, ap.Center, currentR, ref state);
                     }
                 }
             }
@@ -722,8 +732,8 @@ namespace CalneDex
                     int next = (i + 1) % n;
                     bool isCurvedLocal = Math.Abs(source.GetBulgeAt(i)) > 1e-06;
                     
-                    bool i0IsPast = IsVertexPastDegenArc(i);
-                    bool i1IsPast = IsVertexPastDegenArc(next);
+                    bool i0IsPast = HasRoundJoinGap(i, ref state);
+                    bool i1IsPast = HasRoundJoinGap(next, ref state);
                     
                     // When a vertex carries a bridge, the next segment starts from the outgoing
                     // join point. Otherwise it starts from where the previous segment ended.
@@ -741,7 +751,7 @@ namespace CalneDex
                         
                         // The bulge is refitted to the final endpoints, which may be moved. The
                         // mismatch against the target circle is only logged, not corrected.
-                        builtCurrBulge = FitArcBetweenPoints(i, ref p1, ref p2);
+                        builtCurrBulge = RecomputeOffsetBulge(i, ref p1, ref p2, ref state);
                         builtHasArc[i] = true;
                         builtVerts[i] = p1;
                         builtEnds[i] = p2;
@@ -755,8 +765,8 @@ namespace CalneDex
                         double offFinalEnd = Math.Abs(currentEndDist - targetRadius);
                         if (offFinalStart > 0.005 || offFinalEnd > 0.005)
                         {
-                            TraceArcCheck($"[ArcOffsetCheck] stage=join-local seg={i} center={P2S(ap.Center)} targetR={targetRadius:F6} bulge={builtCurrBulge:F6} " +
-                                $"start={P2S(p1)} end={P2S(p2)} rStart={currentStartDist:F6} rEnd={currentEndDist:F6} " +
+                            LogOffsetDiagnostic($"[ArcOffsetCheck] stage=join-local seg={i} center={FormatPoint(ap.Center)} targetR={targetRadius:F6} bulge={builtCurrBulge:F6} " +
+                                $"start={FormatPoint(p1)} end={FormatPoint(p2)} rStart={currentStartDist:F6} rEnd={currentEndDist:F6} " +
                                 $"rStartErr={offFinalStart:F6} rEndErr={offFinalEnd:F6}");
                         }
                     }
@@ -789,7 +799,7 @@ namespace CalneDex
                         double rEndErr = Math.Abs(rEnd - builtRadii[prevArc]);
                         if (sharedMoved > 0.005 || rStartErr > 0.005 || rEndErr > 0.005 || centerDrift > 0.005)
                         {
-                            TraceArcCheck($"[ArcOffsetCheck] stage=chain prevSeg={prevArc} currSeg={i} prevEndLocal={P2S(prevLocalEnd)} actualShared={P2S(sharedPoint)} " +
+                            LogOffsetDiagnostic($"[ArcOffsetCheck] stage=chain prevSeg={prevArc} currSeg={i} prevEndLocal={FormatPoint(prevLocalEnd)} actualShared={FormatPoint(sharedPoint)} " +
                                 $"sharedMoved={sharedMoved:F6} targetR={builtRadii[prevArc]:F6} rStart={rStart:F6} rEnd={rEnd:F6} " +
                                 $"rStartErr={rStartErr:F6} rEndErr={rEndErr:F6} rebuiltR={rebuiltPrevEndR:F6} centerDrift={centerDrift:F6}");
                         }
@@ -819,7 +829,7 @@ namespace CalneDex
                     built.SetJoinPairAt(i, builtJoinIn[i], builtJoinOut[i]);
                 }
 
-                return SanitizeResult(built);
+                return SanitizeResult(built, ref state);
             }
 
             var raw = new CamPolyline() { IsClosed = source.IsClosed };
@@ -852,7 +862,7 @@ namespace CalneDex
                         // Refitting may move p and pNext. Only the moved start is kept, because
                         // the next vertex is written from newVertices, and the end mismatch is
                         // just logged.
-                        adjusted = FitArcBetweenPoints(i, ref p, ref pNext);
+                        adjusted = RecomputeOffsetBulge(i, ref p, ref pNext, ref state);
                         
                         var finalPNext = newVertices[next];
                         double sharedEnd = CamVector2.Distance(pNext, finalPNext);
@@ -875,9 +885,9 @@ namespace CalneDex
                         
                         if (sharedEnd > 0.005 || r1GeoErr > 0.005 || r2GeoErr > 0.005 || finalCenterMove > 0.005)
                         {
-                            TraceArcCheck($"[ArcOffsetCheck] stage=final seg={i} bulge0={b:F6} bulge1={adjusted:F6} center0={P2S(ap.Center)} " +
-                                $"targetR={actualOffsetDist:F6} startBefore={P2S(oldP1)} endBefore={P2S(oldP2)} " +
-                                $"startAfter={P2S(p)} endAfterLocal={P2S(pNext)} endActual={P2S(finalPNext)} " +
+                            LogOffsetDiagnostic($"[ArcOffsetCheck] stage=final seg={i} bulge0={b:F6} bulge1={adjusted:F6} center0={FormatPoint(ap.Center)} " +
+                                $"targetR={actualOffsetDist:F6} startBefore={FormatPoint(oldP1)} endBefore={FormatPoint(oldP2)} " +
+                                $"startAfter={FormatPoint(p)} endAfterLocal={FormatPoint(pNext)} endActual={FormatPoint(finalPNext)} " +
                                 $"sharedEndMismatch={sharedEnd:F6} rStartToSrc={startToCenter:F6} rEndToSrc={endToCenter:F6} " +
                                 $"rStartErr={r1GeoErr:F6} rEndErr={r2GeoErr:F6} rebuiltR={measuredFinalR:F6} centerDrift={finalCenterMove:F6}");
                         }
@@ -887,7 +897,7 @@ namespace CalneDex
                     // empty polyline with the source's closed flag.
                     if (double.IsNaN(p.X) || double.IsNaN(p.Y) || double.IsInfinity(p.X) || double.IsInfinity(p.Y) || double.IsNaN(adjusted) || double.IsInfinity(adjusted))
                     {
-                        Trace($"[OffsetInvalid] seg={i} p={P2S(p)} bulge={adjusted:F6}");
+                        LogTrace($"[OffsetInvalid] seg={i} p={FormatPoint(p)} bulge={adjusted:F6}");
                         return new CamPolyline() { IsClosed = source.IsClosed };
                     }
 
@@ -910,7 +920,7 @@ namespace CalneDex
                 }
             }
 
-            return SanitizeResult(raw);
+            return SanitizeResult(raw, ref state);
         }
 
         /// <summary>

@@ -9,7 +9,7 @@ namespace CalneDex
         /// with the largest excess goes, so a caller that wants all spikes gone has to call this
         /// again.
         /// </summary>
-        private static CamPolyline RemoveOffsetSpikeVertices(CamPolyline poly, ref OffsetCleanContext ctx)
+        private static CamPolyline RemoveOffsetSpikeVertices(CamPolyline poly, ref OffsetBuildState ctx)
         {
             // With fewer than four vertices, dropping one would leave too little of the contour to
             // be worth cleaning, so the polyline comes back unchanged.
@@ -147,8 +147,25 @@ namespace CalneDex
             result.cleaned.ControllerExitOuterPoint = poly.ControllerExitOuterPoint;
             result.cleaned.HasLocalNoCoreBody = poly.HasLocalNoCoreBody;
 
-            AppendDebugTrace($"[OffsetSpikeClean] removed idx={result.removeIdx} excess={maxExcess:F3} verts={n}->{result.cleaned.NumberOfVertices}");
+            LogTrace($"[OffsetSpikeClean] removed idx={result.removeIdx} excess={maxExcess:F3} verts={n}->{result.cleaned.NumberOfVertices}");
             return result.cleaned;
+        }
+
+        /// <summary>
+        /// Drops spike vertices from an offset result, one per RemoveOffsetSpikeVertices call,
+        /// until none is left.
+        /// </summary>
+        private static CamPolyline SanitizeResult(CamPolyline poly, ref OffsetBuildState state)
+        {
+            while (true)
+            {
+                CamPolyline cleaned = RemoveOffsetSpikeVertices(poly, ref state);
+                if (ReferenceEquals(cleaned, poly))
+                {
+                    return poly;
+                }
+                poly = cleaned;
+            }
         }
 
         private static int RemapRealVertexIndex(int idx, ref OffsetCleanResult result)
@@ -245,7 +262,7 @@ namespace CalneDex
             return center + CamVector2.Normalize(dir) * (float)radius;
         }
 
-        private static CamVector2 GetSegmentTangentForJoin(int segIndex, bool atEnd, ref OffsetCleanContext resolveContext)
+        private static CamVector2 GetSegmentTangentForJoin(int segIndex, bool atEnd, ref OffsetBuildState resolveContext)
         {
             CamVector2 a = resolveContext.source.GetPointAt(segIndex);
             // segIndex + 1 must be a valid vertex index. The closing segment of a closed contour
@@ -520,7 +537,7 @@ namespace CalneDex
         {
             if (lineDir.LengthSquared() < 1e-12)
             {
-                AppendDebugTrace($"[OffsetLA-EXT] i={idx} tag={tag} invalidLineDir linePt={PointForTrace(linePt)} center={PointForTrace(circleCenter)} R={radius:F6}");
+                LogTrace($"[OffsetLA-EXT] i={idx} tag={tag} invalidLineDir linePt={FormatPoint(linePt)} center={FormatPoint(circleCenter)} R={radius:F6}");
                 return;
             }
 
@@ -529,8 +546,8 @@ namespace CalneDex
             double l0 = Math.Abs(CamVector2.Dot(circleCenter - linePt, n));
             double gap = l0 - radius;
             double proj = CamVector2.Dot(circleCenter - linePt, ud);
-            AppendDebugTrace($"[OffsetLA-EXT] i={idx} tag={tag} hasInt={hasInt} linePt={PointForTrace(linePt)} lineDir={PointForTrace(ud)} " +
-                $"center={PointForTrace(circleCenter)} R={radius:F6} dist={l0:F6} gap={gap:F6} proj={proj:F6}");
+            LogTrace($"[OffsetLA-EXT] i={idx} tag={tag} hasInt={hasInt} linePt={FormatPoint(linePt)} lineDir={FormatPoint(ud)} " +
+                $"center={FormatPoint(circleCenter)} R={radius:F6} dist={l0:F6} gap={gap:F6} proj={proj:F6}");
         }
 
         /// <summary>
@@ -566,7 +583,7 @@ namespace CalneDex
 
             // Step 1: exact line-arc intersection in normal trim range.
             bool hasExact = IntersectLineCircle(lineOrigin, lineDir, arcCenter, arcRadius, out CamVector2 exact1, out CamVector2 exact2);
-            AppendDebugTrace($"[OffsetLA] i={idx} branch={branchTag} step=1 hasInt={hasExact} c1={DistancePointForTrace(pCurr, exact1, trimLimitLocal)} c2={DistancePointForTrace(pCurr, exact2, trimLimitLocal)}");
+            LogTrace($"[OffsetLA] i={idx} branch={branchTag} step=1 hasInt={hasExact} c1={FormatCandidate(pCurr, exact1, trimLimitLocal)} c2={FormatCandidate(pCurr, exact2, trimLimitLocal)}");
             if (hasExact)
             {
                 double bestDist = double.PositiveInfinity;
@@ -608,12 +625,12 @@ namespace CalneDex
                 }
                 if (!trimmedOk)
                 {
-                    AppendDebugTrace($"[OffsetLA-RESOLVE] i={idx} branch={branchTag} step=1 reject onArc={onArcCount}/2 onSeg={onSegCount}/2 inLimit={inLimitCount}/2 trimLimit={trimLimitLocal:F4}");
+                    LogTrace($"[OffsetLA-RESOLVE] i={idx} branch={branchTag} step=1 reject onArc={onArcCount}/2 onSeg={onSegCount}/2 inLimit={inLimitCount}/2 trimLimit={trimLimitLocal:F4}");
                 }
             }
             if (trimmedOk)
             {
-                AppendDebugTrace($"[OffsetLA-RESOLVE] i={idx} branch={branchTag} result=hit step=1 nearTangent=False best={PointForTrace(best)}");
+                LogTrace($"[OffsetLA-RESOLVE] i={idx} branch={branchTag} result=hit step=1 nearTangent=False best={FormatPoint(best)}");
                 return true;
             }
 
@@ -641,7 +658,7 @@ namespace CalneDex
             // The soft test compares the join directions only. It lets this stage run, but it is
             // not reported as near-tangent and does not stop stage 3.
             nearTangent = nearTangentByDistance;
-            AppendDebugTrace($"[OffsetLA] i={idx} branch={branchTag} step=2 nearTangent={nearTangentLocal} byDistance={nearTangentByDistance} bySoft={nearTangentBySoft} nearGapTol={nearGapTol:F6} deltaEps={deltaEps:F6} trimLimit={trimLimitLocal:F4} pCurr={PointForTrace(pCurr)} lineOrigin={PointForTrace(lineOrigin)} lineDir={PointForTrace(lineDir)} arcCenter={PointForTrace(arcCenter)} arcR={arcRadius:F4}");
+            LogTrace($"[OffsetLA] i={idx} branch={branchTag} step=2 nearTangent={nearTangentLocal} byDistance={nearTangentByDistance} bySoft={nearTangentBySoft} nearGapTol={nearGapTol:F6} deltaEps={deltaEps:F6} trimLimit={trimLimitLocal:F4} pCurr={FormatPoint(pCurr)} lineOrigin={FormatPoint(lineOrigin)} lineDir={FormatPoint(lineDir)} arcCenter={FormatPoint(arcCenter)} arcR={arcRadius:F4}");
             if (nearTangentLocal)
             {
                 // Near-tangent hits are limited by the tighter of the two trim limits.
@@ -680,7 +697,7 @@ namespace CalneDex
                     }
                     if (!trimmedOk)
                     {
-                        AppendDebugTrace($"[OffsetLA-RESOLVE] i={idx} branch={branchTag} step=2 strictReject onArc={onArcCount}/2 inLimit={inLimitCount}/2");
+                        LogTrace($"[OffsetLA-RESOLVE] i={idx} branch={branchTag} step=2 strictReject onArc={onArcCount}/2 inLimit={inLimitCount}/2");
                         double nearTangentPick = double.NaN;
                         double nearDist = double.PositiveInfinity;
                         bool okA = CandidateDirectionAllowed(pCurr, vInLocal, vOutLocal, allowBackwardLocal, a);
@@ -716,34 +733,34 @@ namespace CalneDex
                         {
                             nearTangentPick = nearDist;
                         }
-                        AppendDebugTrace($"[OffsetLA] i={idx} branch={branchTag} step=2 nearTangentPick ok={trimmedOk} pickDist={nearTangentPick:F4} c1={DistancePointForTrace(pCurr, a, ext2)} c2={DistancePointForTrace(pCurr, b, ext2)}");
+                        LogTrace($"[OffsetLA] i={idx} branch={branchTag} step=2 nearTangentPick ok={trimmedOk} pickDist={nearTangentPick:F4} c1={FormatCandidate(pCurr, a, ext2)} c2={FormatCandidate(pCurr, b, ext2)}");
                     }
                 }
                 else
                 {
-                    AppendDebugTrace($"[OffsetLA-EXT] i={idx} branch={branchTag} step=2 eps miss nearGapTol={nearGapTol:F6} deltaEps={deltaEps:F6}");
+                    LogTrace($"[OffsetLA-EXT] i={idx} branch={branchTag} step=2 eps miss nearGapTol={nearGapTol:F6} deltaEps={deltaEps:F6}");
                     TraceLineArcIntersectMetrics(branchTag + "/step2-eps", idx, lineOrigin, lineDir, arcCenter, arcRadius, false);
                 }
 
                 if (!trimmedOk && nearTangentByDistance)
                 {
-                    AppendDebugTrace($"[OffsetLA-EXT] i={idx} branch={branchTag} step=3 skipped reason=nearTangent");
+                    LogTrace($"[OffsetLA-EXT] i={idx} branch={branchTag} step=3 skipped reason=nearTangent");
                 }
                 // A distance-based near-tangent ends the search here even without a hit, because
                 // stage 3 would only find the same unstable crossing. A soft-only near-tangent
                 // with no hit falls through.
                 if (trimmedOk || nearTangentByDistance)
                 {
-                    AppendDebugTrace($"[OffsetLA-RESOLVE] i={idx} branch={branchTag} result={(trimmedOk ? "hit" : "fail")} step=2 nearTangent={nearTangentByDistance} best={PointForTrace(best)}");
+                    LogTrace($"[OffsetLA-RESOLVE] i={idx} branch={branchTag} result={(trimmedOk ? "hit" : "fail")} step=2 nearTangent={nearTangentByDistance} best={FormatPoint(best)}");
                     return trimmedOk;
                 }
-                AppendDebugTrace($"[OffsetLA-EXT] i={idx} branch={branchTag} step=2 softOnlyNoHit -> continue step=3");
+                LogTrace($"[OffsetLA-EXT] i={idx} branch={branchTag} step=2 softOnlyNoHit -> continue step=3");
             }
 
             // Step 3: extended-trim intersection (fallback or non-tangent).
             double ext = Math.Min(trimLimitLocal, extensionTrimLimitLocal);
             bool hasExt = IntersectLineCircle(lineOrigin, lineDir, arcCenter, arcRadius, out CamVector2 e1, out CamVector2 e2);
-            AppendDebugTrace($"[OffsetLA] i={idx} branch={branchTag} step=3 hasInt={hasExt} extLimit={ext:F4} c1={DistancePointForTrace(pCurr, e1, ext)} c2={DistancePointForTrace(pCurr, e2, ext)}");
+            LogTrace($"[OffsetLA] i={idx} branch={branchTag} step=3 hasInt={hasExt} extLimit={ext:F4} c1={FormatCandidate(pCurr, e1, ext)} c2={FormatCandidate(pCurr, e2, ext)}");
             TraceLineArcIntersectMetrics(branchTag + "/step3-ext", idx, lineOrigin, lineDir, arcCenter, arcRadius, hasExt);
             // Stage 3 checks only direction and distance. Arc-sweep and segment containment are
             // not required.
@@ -770,10 +787,10 @@ namespace CalneDex
                 {
                     extendPick = bestDist;
                 }
-                AppendDebugTrace($"[OffsetLA] i={idx} branch={branchTag} step=3 extendPick ok={trimmedOk} pickDist={extendPick:F4} c1={DistancePointForTrace(pCurr, e1, trimLimitLocal)} c2={DistancePointForTrace(pCurr, e2, trimLimitLocal)}");
+                LogTrace($"[OffsetLA] i={idx} branch={branchTag} step=3 extendPick ok={trimmedOk} pickDist={extendPick:F4} c1={FormatCandidate(pCurr, e1, trimLimitLocal)} c2={FormatCandidate(pCurr, e2, trimLimitLocal)}");
             }
 
-            AppendDebugTrace($"[OffsetLA-RESOLVE] i={idx} branch={branchTag} result={(trimmedOk ? "hit" : "fail")} step=3 nearTangent=False best={PointForTrace(best)}");
+            LogTrace($"[OffsetLA-RESOLVE] i={idx} branch={branchTag} result={(trimmedOk ? "hit" : "fail")} step=3 nearTangent=False best={FormatPoint(best)}");
             return trimmedOk;
         }
 
@@ -860,7 +877,7 @@ namespace CalneDex
                         }
                         if (solved)
                         {
-                            AppendDebugTrace($"[OffsetLA] i={idx} branch={branchTag} step=4 tangentBridge used cand={PointForTrace(cand)} arcCorner={PointForTrace(arcCornerPt)}");
+                            LogTrace($"[OffsetLA] i={idx} branch={branchTag} step=4 tangentBridge used cand={FormatPoint(cand)} arcCorner={FormatPoint(arcCornerPt)}");
                             if (tangentPref)
                             {
                                 CamVector2 bFrom = lineIsPrev ? cand : arcCornerPt;
@@ -887,7 +904,7 @@ namespace CalneDex
                     }
                     else
                     {
-                        AppendDebugTrace($"[OffsetLA-EXT] i={idx} branch={branchTag} step=4 tangentBridge noLineLineIntersection lineCorner={PointForTrace(lineCornerPt)} lineDir={PointForTrace(lineDir)} arcCorner={PointForTrace(arcCornerPt)} arcTan={PointForTrace(tangent)}");
+                        LogTrace($"[OffsetLA-EXT] i={idx} branch={branchTag} step=4 tangentBridge noLineLineIntersection lineCorner={FormatPoint(lineCornerPt)} lineDir={FormatPoint(lineDir)} arcCorner={FormatPoint(arcCornerPt)} arcTan={FormatPoint(tangent)}");
                     }
                 }
             }
@@ -900,7 +917,7 @@ namespace CalneDex
             CamVector2 bFromFinal = lineIsPrev ? lineCornerPt : finalArcPt;
             CamVector2 bToFinal = lineIsPrev ? finalArcPt : lineCornerPt;
             double bFinal = BulgeForArc(pCurr, bFromFinal, bToFinal, bCCWFinal);
-            AppendDebugTrace($"[OffsetLA] i={idx} branch={branchTag} step=5 roundJoin used lineCorner={PointForTrace(lineCornerPt)} arcPt={PointForTrace(finalArcPt)}");
+            LogTrace($"[OffsetLA] i={idx} branch={branchTag} step=5 roundJoin used lineCorner={FormatPoint(lineCornerPt)} arcPt={FormatPoint(finalArcPt)}");
             if (allowTangentFirst)
             {
                 useRoundJoinLocal = true;

@@ -34,12 +34,12 @@ namespace CalneDex
                 bool hit = false;
                 hit |= TryAcceptCandidate(i1, true, false, false, ref best, ref bestDist);
                 hit |= TryAcceptCandidate(i2, true, false, false, ref best, ref bestDist);
-                LogOffsetDebug($"[OffsetAA] i={idx} step=1 hasInt=True c1={FormatCandidate(pCurr, i1, trimLimitLocal)} c2={FormatCandidate(pCurr, i2, trimLimitLocal)} ok={hit}");
+                LogOffsetDiagnostic($"[OffsetAA] i={idx} step=1 hasInt=True c1={FormatCandidate(pCurr, i1, trimLimitLocal)} c2={FormatCandidate(pCurr, i2, trimLimitLocal)} ok={hit}");
                 if (hit)
                 {
                     pairInLocal = best;
                     pairOutLocal = best;
-                    LogOffsetDebug($"[OffsetAA-RESOLVE] i={idx} result=hit step=1 best={FormatPoint(best)}");
+                    LogOffsetDiagnostic($"[OffsetAA-RESOLVE] i={idx} result=hit step=1 best={FormatPoint(best)}");
                     return true;
                 }
 
@@ -49,27 +49,27 @@ namespace CalneDex
                 bool extendedHit = false;
                 extendedHit |= TryAcceptCandidate(i1, false, true, true, ref best, ref bestDist);
                 extendedHit |= TryAcceptCandidate(i2, false, true, true, ref best, ref bestDist);
-                LogOffsetDebug($"[OffsetAA] i={idx} step=1-relaxed hasInt=True c1={FormatCandidate(pCurr, i1, trimLimitLocal)} c2={FormatCandidate(pCurr, i2, trimLimitLocal)} ok={extendedHit}");
+                LogOffsetDiagnostic($"[OffsetAA] i={idx} step=1-relaxed hasInt=True c1={FormatCandidate(pCurr, i1, trimLimitLocal)} c2={FormatCandidate(pCurr, i2, trimLimitLocal)} ok={extendedHit}");
                 if (extendedHit)
                 {
                     pairInLocal = best;
                     pairOutLocal = best;
-                    LogOffsetDebug($"[OffsetAA-RESOLVE] i={idx} result=hit step=1-relaxed best={FormatPoint(best)}");
+                    LogOffsetDiagnostic($"[OffsetAA-RESOLVE] i={idx} result=hit step=1-relaxed best={FormatPoint(best)}");
                     return true;
                 }
             }
             else
             {
-                LogOffsetDebug($"[OffsetAA] i={idx} step=1 hasInt=False");
+                LogOffsetDiagnostic($"[OffsetAA] i={idx} step=1 hasInt=False");
             }
 
             // Circles that are tangent within 1e-6, or directions that are nearly parallel, count
             // as a near-tangent corner, and step 2 retries it with tolerance.
-            bool tangentByDistance = AreCirclesTangent(inCenter, inRadius, outCenter, outRadius, 1e-6);
-            bool tangentBySoft = IsNearTangent(vInLocal, vOutLocal, nearTangentCosLocal);
+            bool tangentByDistance = CirclesShareIntersectionOrTangency(inCenter, inRadius, outCenter, outRadius, 1e-6);
+            bool tangentBySoft = IsNearStraight(vInLocal, vOutLocal, nearTangentCosLocal);
 
             bool nearGate = tangentByDistance || tangentBySoft;
-            LogOffsetDebug($"[OffsetAA] i={idx} step=2 nearGate={nearGate} byDistance={tangentByDistance} bySoft={tangentBySoft}");
+            LogOffsetDiagnostic($"[OffsetAA] i={idx} step=2 nearGate={nearGate} byDistance={tangentByDistance} bySoft={tangentBySoft}");
             if (nearGate)
             {
                 bool s2Hit = false;
@@ -86,7 +86,7 @@ namespace CalneDex
                         s2Hit |= TryAcceptCandidate(p2, false, true, true, ref best, ref bestDist);
                     }
                 }
-                LogOffsetDebug($"[OffsetAA-RESOLVE] i={idx} result={(s2Hit ? "hit" : "fail")} step=2 best={FormatPoint(best)}");
+                LogOffsetDiagnostic($"[OffsetAA-RESOLVE] i={idx} result={(s2Hit ? "hit" : "fail")} step=2 best={FormatPoint(best)}");
                 if (s2Hit)
                 {
                     pairInLocal = best;
@@ -117,7 +117,7 @@ namespace CalneDex
                 }
 
                 if (vTangentUse.LengthSquared() > 1e-12 && wTangentUse.LengthSquared() > 1e-12 &&
-                    TryIntersectLines(inEnd, vTangentUse, outStart, wTangentUse, out var cand))
+                    TryIntersectRayRay(inEnd, vTangentUse, outStart, wTangentUse, out var cand))
                 {
                     double cIn = Math.Abs(CamVector2.Distance(cand, inCenter) - inRadius);
                     double cOut = Math.Abs(CamVector2.Distance(cand, outCenter) - outRadius);
@@ -127,18 +127,18 @@ namespace CalneDex
                     {
                         double cand2Dist = double.PositiveInfinity;
                         if (IsDirectionAllowed(cand) &&
-                            TryUpdateBestCandidate(pCurr, cand, trimLimitLocal, ref best, ref cand2Dist))
+                            TryPromoteCandidate(pCurr, cand, trimLimitLocal, ref best, ref cand2Dist))
                         {
                             useTangentBridge = true;
                             pairInLocal = best;
                             pairOutLocal = best;
-                            LogOffsetDebug($"[OffsetAA-RESOLVE] i={idx} result=hit step=3 tangent={FormatPoint(best)}");
+                            LogOffsetDiagnostic($"[OffsetAA-RESOLVE] i={idx} result=hit step=3 tangent={FormatPoint(best)}");
                             return true;
                         }
                     }
                     else
                     {
-                        LogOffsetDebug($"[OffsetAA] i={idx} step=3 tangentReject cand={FormatPoint(cand)} " +
+                        LogOffsetDiagnostic($"[OffsetAA] i={idx} step=3 tangentReject cand={FormatPoint(cand)} " +
                                        $"inErr={cIn:F6} outErr={cOut:F6}");
                     }
                 }
@@ -148,7 +148,7 @@ namespace CalneDex
             best = inEnd;
             pairInLocal = inEnd;
             pairOutLocal = outStart;
-            LogOffsetDebug($"[OffsetAA-RESOLVE] i={idx} result=hit step=4 roundJoin best={FormatPoint(best)}");
+            LogOffsetDiagnostic($"[OffsetAA-RESOLVE] i={idx} result=hit step=4 roundJoin best={FormatPoint(best)}");
             return true;
 
             // A candidate passes if it does not point backward, within 1e-6, along either the
@@ -175,8 +175,8 @@ namespace CalneDex
             {
                 if (requireOnSweep)
                 {
-                    bool onIn = IsPointOnArcSweep(inCenter, inStart, inSweep, candPt);
-                    bool onOut = IsPointOnArcSweep(outCenter, outStart, outSweep, candPt);
+                    bool onIn = IsPointOnArcPath(inCenter, inStart, inSweep, candPt);
+                    bool onOut = IsPointOnArcPath(outCenter, outStart, outSweep, candPt);
                     if (!onIn || !onOut) return false;
                 }
                 else if (allowFiniteExtension)
@@ -189,7 +189,7 @@ namespace CalneDex
                 }
 
                 if (!relaxDirectionGate && !IsDirectionAllowed(candPt)) return false;
-                return TryUpdateBestCandidate(pCurr, candPt, trimLimitLocal, ref bestLocal, ref bestDistLocal);
+                return TryPromoteCandidate(pCurr, candPt, trimLimitLocal, ref bestLocal, ref bestDistLocal);
             }
         }
 
@@ -259,7 +259,7 @@ namespace CalneDex
             double minR = Math.Max(0.01, arc.Radius * 0.05);
             if (targetR < minR)
             {
-                LogArcCheck($"[ArcOffsetCheck] stage=bulge-degenerate seg={segIndex} bulge0={bulge:F6} " +
+                LogOffsetDiagnostic($"[ArcOffsetCheck] stage=bulge-degenerate seg={segIndex} bulge0={bulge:F6} " +
                             $"R0={arc.Radius:F6} targetR={targetR:F6} start={FormatPoint(start)} end={FormatPoint(end)}");
                 return 0.0;
             }
@@ -271,8 +271,8 @@ namespace CalneDex
             // are projected radially from the source points.
             if (!state.source.IsClosed)
             {
-                if (segIndex == 0) start = ProjectToRadius(center, state.source.GetPointAt(segIndex), targetR);
-                if (segIndex == state.count - 2) end = ProjectToRadius(center, state.source.GetPointAt(nextIndex), targetR);
+                if (segIndex == 0) start = ProjectPointToCircle(center, state.source.GetPointAt(segIndex), targetR);
+                if (segIndex == state.count - 2) end = ProjectPointToCircle(center, state.source.GetPointAt(nextIndex), targetR);
             }
 
             var vStart = start - center;
@@ -321,7 +321,7 @@ namespace CalneDex
             // semicircle.
             double newBulge = Math.Tan(sweep / 4.0);
 
-            LogArcCheck($"[ArcOffsetCheck] stage=bulge-recompute seg={segIndex} bulge0={bulge:F6} " +
+            LogOffsetDiagnostic($"[ArcOffsetCheck] stage=bulge-recompute seg={segIndex} bulge0={bulge:F6} " +
                         $"expectedSweep={expectedSweep:F6} actualSweep={sweep:F6} newBulge={newBulge:F6} " +
                         $"center={FormatPoint(center)} start={FormatPoint(start)} end={FormatPoint(end)}");
             return newBulge;
@@ -377,7 +377,7 @@ namespace CalneDex
                 var prevArc = GetArcParams(p1, p0, prevBulge);
                 double sign = prevBulge > 0 ? -1.0 : 1.0;
                 double r = Math.Max(0, prevArc.Radius + sign * state.offsetDist);
-                inPt = ProjectToRadius(prevArc.Center, p0, r);
+                inPt = ProjectPointToCircle(prevArc.Center, p0, r);
             }
             else
             {
@@ -394,7 +394,7 @@ namespace CalneDex
                 var currArc = GetArcParams(p0, p2, currBulge);
                 double sign = currBulge > 0 ? -1.0 : 1.0;
                 double r = Math.Max(0, currArc.Radius + sign * state.offsetDist);
-                outPt = ProjectToRadius(currArc.Center, p0, r);
+                outPt = ProjectPointToCircle(currArc.Center, p0, r);
             }
             else
             {
@@ -412,12 +412,12 @@ namespace CalneDex
             if (cornerIdx < 0 || cornerIdx >= state.count) return 0.0;
             int prevIdx = state.source.IsClosed ? (cornerIdx - 1 + state.count) % state.count : cornerIdx - 1;
             if (prevIdx < 0) return 0.0;
-            CamVector2 inTan = GetSegmentTangent(prevIdx, true, ref state);
-            CamVector2 outTan = GetSegmentTangent(cornerIdx, false, ref state);
+            CamVector2 inTan = GetSegmentTangentForJoin(prevIdx, true, ref state);
+            CamVector2 outTan = GetSegmentTangentForJoin(cornerIdx, false, ref state);
             // The sign of the cross product of the tangents picks the turn direction of the round
             // join arc.
             bool ccw = inTan.X * outTan.Y - inTan.Y * outTan.X >= 0.0;
-            return GetJoinArcBulge(state.source.GetPointAt(cornerIdx), inPt, outPt, ccw);
+            return BulgeForArc(state.source.GetPointAt(cornerIdx), inPt, outPt, ccw);
         }
 
         /// <summary>
