@@ -95,7 +95,7 @@ internal static class DxfPlanarityChecker
         return report;
     }
 
-    private static void RegisterEntity(DxfPlanarityCheckReport report, string entityName, double absZ, bool normalOnXy)
+    internal static void RegisterEntity(DxfPlanarityCheckReport report, string entityName, double absZ, bool normalOnXy)
     {
         report.TotalEntities++;
         // MaxAbsZ is updated before the tolerance test, so it reflects planar entities as well.
@@ -120,7 +120,7 @@ internal static class DxfPlanarityChecker
     /// The normal must be ±Z within the tolerance; an upside-down normal (0,0,-1) still counts as
     /// planar. Any NaN or infinite component counts as not planar.
     /// </summary>
-    private static bool IsNormalOnXy(netDxf.Vector3 normal, double tolerance)
+    internal static bool IsNormalOnXy(netDxf.Vector3 normal, double tolerance)
     {
         if (!double.IsFinite(normal.X) || !double.IsFinite(normal.Y) || !double.IsFinite(normal.Z)) return false;
         return Math.Abs(normal.X) <= tolerance &&
