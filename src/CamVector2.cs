@@ -23,15 +23,15 @@ namespace CalneDex
 
         public static CamVector2 UnitX => new CamVector2(1, 0);
 
-        public float Length() => MathF.Sqrt(X * X + Y * Y);
+        public double Length() => Math.Sqrt(LengthSquared());
 
-        public float LengthSquared() => X * X + Y * Y;
+        public double LengthSquared() => (double)X * X + (double)Y * Y;
 
-        public static float Dot(CamVector2 a, CamVector2 b) => a.X * b.X + a.Y * b.Y;
+        public static double Dot(CamVector2 a, CamVector2 b) => (double)a.X * b.X + (double)a.Y * b.Y;
 
-        public static float Distance(CamVector2 a, CamVector2 b) => (a - b).Length();
+        public static double Distance(CamVector2 a, CamVector2 b) => (a - b).Length();
 
-        public static float DistanceSquared(CamVector2 a, CamVector2 b) => (a - b).LengthSquared();
+        public static double DistanceSquared(CamVector2 a, CamVector2 b) => (a - b).LengthSquared();
 
         public static CamVector2 Normalize(CamVector2 v) => v / v.Length();
 
