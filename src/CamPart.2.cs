@@ -9,13 +9,17 @@ public enum PartType
     /// Punch is 0 and so the default; reordering members renumbers them.
     /// </summary>
     Punch,    // 凸模
-    Die       // 凹模
+    Die,      // 凹模
+    // 局部无芯按起点落在孔内/外轮廓上取类型，与凹模/凸模同值
+    Hole = Die,
+    RectOuter = Punch
 }
 
 public enum RotaryPoseMode
 {
     Disabled = 0,
-    Indexing = 1
+    Indexing = 1,
+    None = Disabled
 }
 
 /// <summary>

@@ -6,7 +6,9 @@ public enum ReliefStrategy
     DogBone = 1,
     CornerCube = 2,
     BisectorRelief = 3,
-    TangentArchRelief = 4
+    TangentArchRelief = 4,
+    // 该刀次不做内角处理
+    Original = None
 }
 
 public struct CornerStrategyMeta

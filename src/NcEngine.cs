@@ -9,7 +9,10 @@ namespace CalneDex
         BisectorOvercut,
         ReverseArcLoop,
         TrueDwell,
-        FishTailLoop
+        FishTailLoop,
+        // 该刀次不做外角处理
+        Original = None,
+        Smooth = None
     }
 
     /// <summary>

@@ -46,7 +46,10 @@ public enum NcSortingMode
     PerPartComplete,
     PassFirstGrouping,
     InterlacedThermal,
-    TwoStageByPart
+    TwoStageByPart,
+    // 按零件完整加工的别名（分度、连割判断处沿用）
+    Standard = PerPartComplete,
+    SinglePart = PerPartComplete
 }
 
 /// <summary>
@@ -59,7 +62,8 @@ public enum NcPassOutputScope
     /// </summary>
     All,        // 全部输出
     RoughOnly,  // 仅粗割
-    FinishOnly  // 仅精割
+    FinishOnly, // 仅精割
+    Both = All  // 粗精都输出
 }
 
 /// <summary>
@@ -70,6 +74,8 @@ public enum RoughFinishNcOutputMode
     /// <summary>单文件方案：粗割与精割输出到同一个 G 代码文件</summary>
     SingleFileWithRoughPause,
     /// <summary>双文件方案：粗割与精割分别输出到两个文件</summary>
-    SplitRoughAndFinishFiles
+    SplitRoughAndFinishFiles,
+    SingleTraversal = SingleFileWithRoughPause,
+    SeparateFiles = SplitRoughAndFinishFiles
 }
 }

@@ -36,7 +36,9 @@ namespace CalneDex
         TangentExtension,  // 沿出口切线延长
         NormalExtension,   // 沿出口法线延长
         ArcEntry,          // 进刀圆弧 (R04)
-        CustomDraw         // 完全自定义绘制
+        CustomDraw,        // 完全自定义绘制
+        Default = NormalExtension,        // 界面默认模式 1
+        AntiCollision = TangentExtension  // 沿切线撤出避让
     }
 
     /// <summary>

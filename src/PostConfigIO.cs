@@ -11,7 +11,9 @@ public static class PostConfigIO
         // A missing file is not an error; callers get default settings instead.
         if (!File.Exists(path)) return new PostConfig();
         var json = File.ReadAllText(path, System.Text.Encoding.UTF8);
-        var cfg = JsonSerializer.Deserialize<PostConfig>(json);
+        // Vector3 keeps X/Y/Z in fields, so fields are read and written, or the rotary axis
+        // points and directions come back as zero.
+        var cfg = JsonSerializer.Deserialize<PostConfig>(json, new JsonSerializerOptions { IncludeFields = true });
         // A JSON literal null deserializes to null, so fall back to defaults rather than returning
         // null.
         return cfg ?? new PostConfig();
@@ -22,6 +24,7 @@ public static class PostConfigIO
         // 使用 UTF-8 编码保存，缩进格式输出
         var opts = new JsonSerializerOptions {
             WriteIndented = true,
+            IncludeFields = true,
         };
         var json = JsonSerializer.Serialize(cfg, opts);
         File.WriteAllText(path, json, System.Text.Encoding.UTF8);
