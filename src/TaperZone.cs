@@ -1,7 +1,7 @@
 namespace CalneDex
 {
     /// <summary>
-    /// 变锥度区段：锥度源图元上按边序号对应的一段锥度角。
+    /// 变锥度区段：按锥度源轮廓的边序号对应，一边一区。
     /// </summary>
     public class TaperZone
     {
