@@ -29,7 +29,8 @@ public enum CylindricalSetupMode
 public enum CylindricalPatternKind
 {
     SingleHelix = 0,
-    CrossHatch = 1
+    CrossHatch = 1,
+    Horizontal = 2
 }
 
 public enum CylindricalPitchMode

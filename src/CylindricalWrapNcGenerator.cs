@@ -46,7 +46,7 @@ public static class CylindricalWrapNcGenerator
 
         // The tilted-fixture mode is only supported with X linear and Y radial. This is checked on
         // both the job and the post, before the general address match.
-        if (job.FixtureSetup.Mode == FixtureAxisMode.TableLinearRotary &&
+        if (job.FixtureSetup.Mode == CylindricalSetupMode.TiltedFixtureLinearRotary &&
             (job.LinearAxis != CylindricalLinearAxis.X ||
              job.RadialAxis != CylindricalLinearAxis.Y ||
              !string.Equals(post.LinearAxisAddress, "X", StringComparison.OrdinalIgnoreCase) ||
@@ -181,7 +181,7 @@ public static class CylindricalWrapNcGenerator
             // In continuous mode the rotary accumulates: the next start adds a normalized step to
             // the previous cut end instead of using the absolute start angle, so values may leave
             // 0–360.
-            var theta = i > 0 && job.AnglePlanMode == RotaryAnglePlanMode.Continuous
+            var theta = i > 0 && job.AnglePlanMode == CylindricalAnglePlanMode.Cumulative
                 ? previousMachineTheta + RotaryIndexing.NormalizeDeltaDeg(outputStartTheta - previousMachineTheta)
                 : outputStartTheta;
             var cutTheta = theta + CylindricalWrapPlanner.ResolveMachineCutThetaDelta(job, groove);
@@ -259,7 +259,7 @@ public static class CylindricalWrapNcGenerator
             var physicalSideTransition = previousCutGroove != null && CylindricalWrapPlanner.RequiresPhysicalSideTransition(job, previousCutGroove, cutGroove);
             var parent = pierceNewParent ? parentAxis + Format(cutGroove.ParentRotaryStartRawDeg) : string.Empty;
             var outputStartTheta = ResolveNcOutputStartTheta(job, plan, cutGroove) + startThetaShift;
-            var theta = i > 0 && job.AnglePlanMode == RotaryAnglePlanMode.Continuous
+            var theta = i > 0 && job.AnglePlanMode == CylindricalAnglePlanMode.Cumulative
                 ? previousMachineTheta + RotaryIndexing.NormalizeDeltaDeg(outputStartTheta - previousMachineTheta)
                 : NormalizeForRapid(job, outputStartTheta);
             var cutTheta = theta + CylindricalWrapPlanner.ResolveMachineCutThetaDelta(job, groove);
@@ -336,7 +336,7 @@ public static class CylindricalWrapNcGenerator
     /// </summary>
     private static double NormalizeForRapid(CylindricalWrapJob job, double angle)
     {
-        if (job.AnglePlanMode != RotaryAnglePlanMode.Continuous) return angle;
+        if (job.AnglePlanMode != CylindricalAnglePlanMode.Cumulative) return angle;
         var normalized = angle % 360.0;
         if (normalized < 0) normalized += 360.0;
         return normalized;

@@ -146,7 +146,7 @@ public static class CylindricalWrapPlanner
             error = "必须配置装夹方式。";
             return false;
         }
-        if (job.FixtureSetup.Mode != CylindricalFixtureMode.CenterNormalTilt)
+        if (job.FixtureSetup.Mode != CylindricalSetupMode.TiltedFixtureLinearRotary)
         {
             error = "不支持当前圆柱装夹方式。";
             return false;
@@ -356,7 +356,7 @@ public static class CylindricalWrapPlanner
         CylindricalWrapJob job,
         CylindricalWrapPattern pattern)
     {
-        return pattern.Kind == CylindricalPatternKind.Groove
+        return pattern.Kind == CylindricalPatternKind.SingleHelix
             ? ResolveAutoSidePhaseDeg(job, pattern.HelixAngleDeg)
             : 0;
     }
@@ -408,7 +408,7 @@ public static class CylindricalWrapPlanner
             return 0;
         }
         var pattern = job.Patterns[groove.PatternIndex];
-        var angle = pattern.Kind == CylindricalPatternKind.Groove
+        var angle = pattern.Kind == CylindricalPatternKind.SingleHelix
             ? pattern.HelixAngleDeg
             : groove.GroupIndex == 0 ? Math.Abs(pattern.HelixAngleDeg) : -Math.Abs(pattern.HelixAngleDeg);
         return ResolveAutoSidePhaseDeg(job, angle);
@@ -430,7 +430,7 @@ public static class CylindricalWrapPlanner
         var effective = ResolveEffectiveMachineTheta(job, groove, rawThetaDeg);
         if (job.KinematicTopology == RotaryKinematicTopology.TableTable &&
             (job.Patterns[groove.PatternIndex].Kind == CylindricalPatternKind.CrossHatch ||
-                job.Patterns[groove.PatternIndex].Kind == CylindricalPatternKind.Groove))
+                job.Patterns[groove.PatternIndex].Kind == CylindricalPatternKind.SingleHelix))
         {
             // On the table-table topology the NC angle is mirrored by the sign of the tilt. A zero
             // tilt yields 0 for every theta.
@@ -539,7 +539,7 @@ public static class CylindricalWrapPlanner
         double axial)
     {
         if (job.KinematicTopology == RotaryKinematicTopology.TableTable &&
-            job.Patterns[groove.PatternIndex].Kind == CylindricalPatternKind.Groove)
+            job.Patterns[groove.PatternIndex].Kind == CylindricalPatternKind.SingleHelix)
         {
             // Groove(凹槽沿螺旋角线方向) 需要对称偏移：正向(S0→S1)和负向(S1→S0)
             // 切割线的投影偏移方向相反。取 |角差| 消除符号差异。
@@ -728,7 +728,7 @@ public static class CylindricalWrapPlanner
         var dualAxis = job.KinematicTopology == RotaryKinematicTopology.TableTable;
         // Shortest-path ordering is skipped for table-table jobs and for fewer than 2 grooves.
         // Those keep build order or plain paired order.
-        if (job.AnglePlanMode != CylindricalAnglePlanMode.Shortest ||
+        if (job.AnglePlanMode != CylindricalAnglePlanMode.Cumulative ||
             grooves.Count < 2 ||
             dualAxis)
         {

@@ -26,10 +26,17 @@ internal enum RotaryIndexingTransitionKind
     KeepVerticalWireIndex = 3
 }
 
+/// <summary>
+/// RotaryLinear, TableOnly and TiltSpin name the single-axis value as the planner, the indexing
+/// and the rotary settings call it.
+/// </summary>
 public enum RotaryKinematicTopology
 {
     SingleAxisTable = 0,
-    TableTable = 1
+    TableTable = 1,
+    RotaryLinear = SingleAxisTable,
+    TableOnly = SingleAxisTable,
+    TiltSpin = SingleAxisTable
 }
 
 /// <summary>

@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using CalneDex.Plugins;
 using System.Windows;
 using System.Windows.Automation.Peers;
 
