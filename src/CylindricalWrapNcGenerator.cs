@@ -355,7 +355,7 @@ public static class CylindricalWrapNcGenerator
     private static bool IsBqFactory(string factory) =>
         (factory ?? string.Empty).IndexOf("BQ", StringComparison.OrdinalIgnoreCase) >= 0;
 
-    private static string NormalizeInlineCodes(string value, string fallback)
+    internal static string NormalizeInlineCodes(string value, string fallback)
     {
         var text = string.IsNullOrWhiteSpace(value) ? fallback : value.Trim();
         // Line breaks become spaces so a multi-line setting fits one block. Trailing semicolons
@@ -374,7 +374,7 @@ public static class CylindricalWrapNcGenerator
         return string.IsNullOrWhiteSpace(text) ? null : text.ToUpperInvariant();
     }
 
-    private static string Format(double value)
+    internal static string Format(double value)
     {
         // Values that would round to zero are forced to zero so negatives never print as -0.0000.
         // Invariant culture keeps the dot separator.
@@ -406,7 +406,7 @@ public static class CylindricalWrapNcGenerator
         sb.AppendLine($"G00{linearAxis}{Format(targetLinear)};");
     }
 
-    private static string EnsureSemicolon(string line)
+    internal static string EnsureSemicolon(string line)
     {
         // Trimming first keeps a trailing space from hiding an existing semicolon, so at most one
         // is added.
