@@ -11,13 +11,12 @@ public sealed class MachiningModuleHost
 {
     private readonly Action<List<string>, bool, string> _replaceCurrentNc;
 
-    public MachiningModuleHost(UserControl parameterPanel, Action<List<string>, bool, string> replaceCurrentNc)
+    public MachiningModuleHost(Action<List<string>, bool, string> replaceCurrentNc)
     {
-        ParameterPanel = parameterPanel;
         _replaceCurrentNc = replaceCurrentNc;
     }
 
-    public UserControl ParameterPanel { get; }
+    public UserControl ParameterPanel { get; init; }
 
     /// <summary>
     /// One NC block per entry, as imported.
