@@ -111,9 +111,5 @@ public sealed class CylinderModel
         return result;
     }
 
-    private static string Format(double value)
-    {
-        if (Math.Abs(value) < 0.00005) value = 0;
-        return value.ToString("0.0000", NcCulture);
-    }
+    private static string Format(double value) => CylindricalWrapNcGenerator.Format(value);
 }

@@ -27,9 +27,7 @@ using Clipper2Lib;
 using System.Collections.Concurrent;
 
 
-using WPFDoubleValidationHelper.DoubleBox;
 
-using SingleUpDown.ValueUpDown;
 
 using WireEdmAlgo;
 
