@@ -24,17 +24,7 @@ public static class CylindricalProfileWrapNcGenerator
 
     private static bool Validate(CylindricalProfileWrapJob job, CylindricalProfileWrapPlan plan, ContinuousRotaryPostConfig post, out string error)
     {
-        error = string.Empty;
-        if (post == null || !post.Enabled)
-        {
-            error = "后处理器未启用连续旋转轴。";
-            return false;
-        }
-        if (!post.AllowSameBlockLinearRotary)
-        {
-            error = "后处理器不允许直线轴与旋转轴在同一程序段插补。";
-            return false;
-        }
+        if (!CylindricalWrapNcGenerator.ValidateSameBlockPost(post, out error)) return false;
         if (!string.Equals(post.RotaryAxisAddress?.Trim(), job.RotaryAxisAddress.Trim(), StringComparison.OrdinalIgnoreCase))
         {
             error = $"后处理器旋转轴 {post.RotaryAxisAddress} 与任务轴 {job.RotaryAxisAddress} 不一致。";

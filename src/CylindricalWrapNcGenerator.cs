@@ -32,17 +32,7 @@ public static class CylindricalWrapNcGenerator
     /// </summary>
     private static bool ValidatePost(CylindricalWrapJob job, ContinuousRotaryPostConfig post, out string error)
     {
-        error = string.Empty;
-        if (post == null || !post.Enabled)
-        {
-            error = "后处理器未启用连续旋转轴。";
-            return false;
-        }
-        if (!post.AllowSameBlockLinearRotary)
-        {
-            error = "后处理器不允许直线轴与旋转轴在同一程序段插补。";
-            return false;
-        }
+        if (!ValidateSameBlockPost(post, out error)) return false;
 
         // The tilted-fixture mode is only supported with X linear and Y radial. This is checked on
         // both the job and the post, before the general address match.
@@ -79,6 +69,22 @@ public static class CylindricalWrapNcGenerator
             !string.Equals(post.ParentRotaryAxisAddress, job.ParentRotaryAxisAddress, StringComparison.OrdinalIgnoreCase))
         {
             error = $"后处理器父旋转轴 {post.ParentRotaryAxisAddress} 与任务轴 {job.ParentRotaryAxisAddress} 不一致。";
+            return false;
+        }
+        return true;
+    }
+
+    internal static bool ValidateSameBlockPost(ContinuousRotaryPostConfig post, out string error)
+    {
+        error = string.Empty;
+        if (post == null || !post.Enabled)
+        {
+            error = "后处理器未启用连续旋转轴。";
+            return false;
+        }
+        if (!post.AllowSameBlockLinearRotary)
+        {
+            error = "后处理器不允许直线轴与旋转轴在同一程序段插补。";
             return false;
         }
         return true;
