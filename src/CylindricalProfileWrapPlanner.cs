@@ -4,8 +4,8 @@ namespace CalneDex;
 /// 轮廓同步旋转计划器：已生成的刀次按母轮廓锁定旋转相位。
 /// A point of a pass turns the rotary axis to RotaryOffset + RotaryScale·s, where s (mm) is the
 /// distance along the mother profile to the point nearest it. Every pass of a part therefore turns
-/// alike at the same place of the profile, and the passes keep their spacing. Plan coordinates are
-/// relative to job.Origin.
+/// alike at the same place of the profile (on a closed profile, up to whole rounds of it), and the
+/// passes keep their spacing. Plan coordinates are relative to job.Origin.
 /// </summary>
 public static class CylindricalProfileWrapPlanner
 {
@@ -88,7 +88,9 @@ public static class CylindricalProfileWrapPlanner
             }
 
             var path = pass.Path;
-            var current = pass.ThreadingPoint;
+            // A pass that keeps the wire from the one before starts on its own path.
+            var current = pass.ThreadWireBefore ? pass.ThreadingPoint : path.GetPointAt(0);
+            var start = current;
             double currentDistance = Distance(current, lastDistanceByPart.TryGetValue(pass.PartIndex, out var last) ? last : null);
             double startRotary = Rotary(currentDistance);
             int segmentCount = path.IsClosed ? path.NumberOfVertices : path.NumberOfVertices - 1;
@@ -112,7 +114,7 @@ public static class CylindricalProfileWrapPlanner
             {
                 ProfileIndex = pass.PartIndex,
                 PassIndex = pass.PassIndex,
-                Start = pass.ThreadingPoint - job.Origin,
+                Start = start - job.Origin,
                 StartRotary = startRotary,
                 Segments = passSegments,
                 ThreadWireBefore = pass.ThreadWireBefore,
