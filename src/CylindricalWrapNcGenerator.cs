@@ -32,21 +32,11 @@ public static class CylindricalWrapNcGenerator
     /// </summary>
     private static bool ValidatePost(CylindricalWrapJob job, ContinuousRotaryPostConfig post, out string error)
     {
-        error = string.Empty;
-        if (post == null || !post.Enabled)
-        {
-            error = "后处理器未启用连续旋转轴。";
-            return false;
-        }
-        if (!post.AllowSameBlockLinearRotary)
-        {
-            error = "后处理器不允许直线轴与旋转轴在同一程序段插补。";
-            return false;
-        }
+        if (!ValidateSameBlockPost(post, out error)) return false;
 
         // The tilted-fixture mode is only supported with X linear and Y radial. This is checked on
         // both the job and the post, before the general address match.
-        if (job.FixtureSetup.Mode == FixtureAxisMode.TableLinearRotary &&
+        if (job.FixtureSetup.Mode == CylindricalSetupMode.TiltedFixtureLinearRotary &&
             (job.LinearAxis != CylindricalLinearAxis.X ||
              job.RadialAxis != CylindricalLinearAxis.Y ||
              !string.Equals(post.LinearAxisAddress, "X", StringComparison.OrdinalIgnoreCase) ||
@@ -79,6 +69,22 @@ public static class CylindricalWrapNcGenerator
             !string.Equals(post.ParentRotaryAxisAddress, job.ParentRotaryAxisAddress, StringComparison.OrdinalIgnoreCase))
         {
             error = $"后处理器父旋转轴 {post.ParentRotaryAxisAddress} 与任务轴 {job.ParentRotaryAxisAddress} 不一致。";
+            return false;
+        }
+        return true;
+    }
+
+    internal static bool ValidateSameBlockPost(ContinuousRotaryPostConfig post, out string error)
+    {
+        error = string.Empty;
+        if (post == null || !post.Enabled)
+        {
+            error = "后处理器未启用连续旋转轴。";
+            return false;
+        }
+        if (!post.AllowSameBlockLinearRotary)
+        {
+            error = "后处理器不允许直线轴与旋转轴在同一程序段插补。";
             return false;
         }
         return true;
@@ -181,7 +187,7 @@ public static class CylindricalWrapNcGenerator
             // In continuous mode the rotary accumulates: the next start adds a normalized step to
             // the previous cut end instead of using the absolute start angle, so values may leave
             // 0–360.
-            var theta = i > 0 && job.AnglePlanMode == RotaryAnglePlanMode.Continuous
+            var theta = i > 0 && job.AnglePlanMode == CylindricalAnglePlanMode.Cumulative
                 ? previousMachineTheta + RotaryIndexing.NormalizeDeltaDeg(outputStartTheta - previousMachineTheta)
                 : outputStartTheta;
             var cutTheta = theta + CylindricalWrapPlanner.ResolveMachineCutThetaDelta(job, groove);
@@ -259,7 +265,7 @@ public static class CylindricalWrapNcGenerator
             var physicalSideTransition = previousCutGroove != null && CylindricalWrapPlanner.RequiresPhysicalSideTransition(job, previousCutGroove, cutGroove);
             var parent = pierceNewParent ? parentAxis + Format(cutGroove.ParentRotaryStartRawDeg) : string.Empty;
             var outputStartTheta = ResolveNcOutputStartTheta(job, plan, cutGroove) + startThetaShift;
-            var theta = i > 0 && job.AnglePlanMode == RotaryAnglePlanMode.Continuous
+            var theta = i > 0 && job.AnglePlanMode == CylindricalAnglePlanMode.Cumulative
                 ? previousMachineTheta + RotaryIndexing.NormalizeDeltaDeg(outputStartTheta - previousMachineTheta)
                 : NormalizeForRapid(job, outputStartTheta);
             var cutTheta = theta + CylindricalWrapPlanner.ResolveMachineCutThetaDelta(job, groove);
@@ -336,7 +342,7 @@ public static class CylindricalWrapNcGenerator
     /// </summary>
     private static double NormalizeForRapid(CylindricalWrapJob job, double angle)
     {
-        if (job.AnglePlanMode != RotaryAnglePlanMode.Continuous) return angle;
+        if (job.AnglePlanMode != CylindricalAnglePlanMode.Cumulative) return angle;
         var normalized = angle % 360.0;
         if (normalized < 0) normalized += 360.0;
         return normalized;
@@ -355,7 +361,7 @@ public static class CylindricalWrapNcGenerator
     private static bool IsBqFactory(string factory) =>
         (factory ?? string.Empty).IndexOf("BQ", StringComparison.OrdinalIgnoreCase) >= 0;
 
-    private static string NormalizeInlineCodes(string value, string fallback)
+    internal static string NormalizeInlineCodes(string value, string fallback)
     {
         var text = string.IsNullOrWhiteSpace(value) ? fallback : value.Trim();
         // Line breaks become spaces so a multi-line setting fits one block. Trailing semicolons
@@ -374,7 +380,7 @@ public static class CylindricalWrapNcGenerator
         return string.IsNullOrWhiteSpace(text) ? null : text.ToUpperInvariant();
     }
 
-    private static string Format(double value)
+    internal static string Format(double value)
     {
         // Values that would round to zero are forced to zero so negatives never print as -0.0000.
         // Invariant culture keeps the dot separator.
@@ -406,7 +412,7 @@ public static class CylindricalWrapNcGenerator
         sb.AppendLine($"G00{linearAxis}{Format(targetLinear)};");
     }
 
-    private static string EnsureSemicolon(string line)
+    internal static string EnsureSemicolon(string line)
     {
         // Trimming first keeps a trailing space from hiding an existing semicolon, so at most one
         // is added.
