@@ -522,8 +522,8 @@ namespace CalneDex
         {
             // Profile wrap only accepts software compensation, both in the job default and in
             // every selected part.
-            if (_defaultJobConfig.CompensationMode != CompensationMode.Software ||
-                _profileParts.Any(part => part.Config.CompensationMode != CompensationMode.Software))
+            if (_defaultJobConfig.CompensationMode != PathCompensationMode.SoftwareOffset ||
+                _profileParts.Any(part => part.Config.CompensationMode != PathCompensationMode.SoftwareOffset))
             {
                 throw new InvalidOperationException("轮廓同步旋转切割当前仅支持软件补偿轨迹，请把补偿方式设为“软件补偿”。");
             }

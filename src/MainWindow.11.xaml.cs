@@ -1,26 +1,3 @@
-using Helix_CAM_Simulator.EdmCore;
-using CalneDex.Core;
-using CalneDex.Helpers;
-using CalneDex.Infrastructure;
-using CalneDex.Infrastructure.BackgroundOps;
-using CalneDex.Infrastructure.Geometry;
-using CalneDex.Interactions;
-using CalneDex.Controls;
-using CalneDex.Logging;
-using CalneDex.Logic;
-using CalneDex.Logic.ControlPath;
-using CalneDex.Logic.Logics_Punch;
-using CalneDex.Logic.Orchestration;
-using CalneDex.Logic.RawSegments;
-using CalneDex.Logic.Strategy;
-using CalneDex.Logic.Technology;
-using CalneDex.Logic.TechParams;
-using CalneDex.Logic.TechParams.PassMergers;
-using CalneDex.Models;
-using CalneDex.Models.Document;
-using CalneDex.Models.Geometry;
-using CalneDex.Models.Operations;
-using CalneDex.Models.Parts;
 using Microsoft.Win32;
 using System;
 using System.Collections.Concurrent;
@@ -33,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
-using static CalneDex.Logic.Orchestration.CamBatchEngine;
 
 namespace CalneDex
 {

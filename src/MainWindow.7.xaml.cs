@@ -18,7 +18,6 @@ using netDxf;
 using System.Collections.Concurrent; 
 using netDxf.Entities;
 using netDxf.Header;
-using WireEDM;
 
 namespace CalneDex
 {

@@ -15,8 +15,6 @@ using System.Windows.Controls;
 using System.Windows.Media.Media3D;
 using System.Windows.Shapes;
 using WireEdmAlgo;
-using WireEdmAlgo.Contracts;
-using WireEdmAlgo.Core;
 using Path = System.IO.Path;
 using Point = System.Windows.Point;
 

@@ -1,0 +1,6 @@
+namespace CalneDex
+{
+    public enum SimulationAdvanceResult
+    {
+    }
+}
