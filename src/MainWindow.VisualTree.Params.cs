@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
+using System.Windows.Input;
 using System.Windows.Media;
 
 namespace CalneDex;
@@ -176,7 +177,7 @@ public partial class MainWindow : Window
             BuildPassHeader(new Grid(), PassHbColumns),
             IcParamsDie);
         return UiStack(PanelPunchTitle, HeaderGridHB, HeaderGridBQ, IcParamsPunch, PanelDieSection,
-            new TextBlock { Text = "修改偏移或代号后按 Enter 或切换焦点生效", Foreground = Brushes.DimGray, Margin = new Thickness(0, 8, 0, 0) });
+            new TextBlock { Text = "修改代号或偏移后按 Enter 生效", Foreground = Brushes.DimGray, Margin = new Thickness(0, 8, 0, 0) });
     }
 
     private static Grid BuildPassHeader(Grid grid, string[] modeColumns)
@@ -223,6 +224,11 @@ public partial class MainWindow : Window
         var box = new FrameworkElementFactory(typeof(TextBox));
         box.SetValue(FrameworkElement.WidthProperty, width);
         box.SetBinding(TextBox.TextProperty, new Binding(path) { Mode = BindingMode.TwoWay });
+        // Enter commits the cell, as the page's guide says; leaving the cell commits as well.
+        box.AddHandler(UIElement.KeyDownEvent, new KeyEventHandler((s, e) =>
+        {
+            if (e.Key == Key.Enter && s is TextBox t) t.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
+        }));
         return box;
     }
 
