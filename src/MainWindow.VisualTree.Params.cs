@@ -411,7 +411,7 @@ public partial class MainWindow : Window
         // ApplyMode: 0 single pose, 1 angle array. ProcessMode: standard, keep slant wire, keep
         // vertical wire.
         UiCombo(CmbRotaryApplyMode, "单姿态", "分度阵列");
-        UiCombo(CmbRotaryProcessMode, "标准（剪丝重穿）", "定位保持斜丝", "定位保持竖丝");
+        UiCombo(CmbRotaryProcessMode, "标准（剪丝重穿）", "固定工位斜丝连续", "固定工位直丝连续");
         UiFill(PanelRotaryArraySettings,
             UiField("起始角(°)", TxtRotaryArrayStart),
             UiField("步距(°)", TxtRotaryArrayStep),
