@@ -35,6 +35,8 @@ public enum PathAnchorDomain
 
 public enum UKeySyncMode
 {
+    // 未选同步方式；与 UserConfig.UKeySyncModeIndex 的缺省 -1 相同
+    None = -1,
     DefaultSync = 0,
     AutoFill = 1,
     SmartSmooth = 2,

@@ -62,6 +62,7 @@ namespace CalneDex
                     ToolbarLayoutIndex = Math.Clamp(CmbToolbarLayout?.SelectedIndex ?? 0, 0, 1),
                     LeftToolbarPinned = _isLeftToolbarPinned,
                     AutoCheckForUpdates = ChkAutoCheckUpdates?.IsChecked != false,
+                    UpdateFeedUrl = _updateFeedUrl,
                     GuideStateIndex = CmbGuideState?.SelectedIndex ?? 0,
                     IsTaperEnabled = ChkTaper?.IsChecked == true,
                     TaperAngle = double.TryParse(TxtTaper?.Text, out double ta) ? ta : 0.0,

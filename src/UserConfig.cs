@@ -72,6 +72,10 @@ namespace CalneDex
         public int ToolbarLayoutIndex { get; set; } = 1; // Horizontal
         public bool LeftToolbarPinned { get; set; } = true;
         public bool AutoCheckForUpdates { get; set; } = true;
+        /// <summary>
+        /// 更新源清单地址（http/https）。为空时不检查更新。
+        /// </summary>
+        public string UpdateFeedUrl { get; set; } = string.Empty;
         public bool OpenReciprocating { get; set; } = true;
         public double DxfZCheckTolerance { get; set; } = 1e-6;
         public string NcViewerPath { get; set; } = string.Empty;
