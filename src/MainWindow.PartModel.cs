@@ -20,5 +20,9 @@ public partial class MainWindow : Window
         public int SourceCe { get; set; }
         public int TargetCs { get; set; }
         public int TargetCe { get; set; }
+        /// <summary>
+        /// 同步点（源参数, 目标参数），按源参数升序、目标参数不减；少于两个时按 Cs..Ce 两段线性对应。
+        /// </summary>
+        public List<(double Source, double Target)> Anchors { get; } = new List<(double Source, double Target)>();
     }
 }

@@ -89,6 +89,42 @@ public partial class MainWindow
     }
 
     /// <summary>
+    /// 按同步映射把源轮廓参数换成目标轮廓参数（两同步点之间线性插值）。超出映射范围时返回 false；
+    /// 落在目标不动的区间（源在走、目标停在一点）时 isStationarySyncInterval 为 true。
+    /// </summary>
+    internal static bool TryMapRuntimeSyncParam(
+        RuntimeSyncMapContext context,
+        double sourceParam,
+        out double targetParam,
+        out bool isStationarySyncInterval)
+    {
+        targetParam = 0.0;
+        isStationarySyncInterval = false;
+        if (context == null || double.IsNaN(sourceParam)) return false;
+
+        IReadOnlyList<(double Source, double Target)> anchors = context.Anchors.Count >= 2
+            ? context.Anchors
+            : new[] { ((double)context.SourceCs, (double)context.TargetCs), ((double)context.SourceCe, (double)context.TargetCe) };
+        var first = anchors[0];
+        var last = anchors[anchors.Count - 1];
+        if (last.Source - first.Source <= ExitLenConstraintTolerance
+            || sourceParam < first.Source - ExitLenConstraintTolerance
+            || sourceParam > last.Source + ExitLenConstraintTolerance)
+            return false;
+
+        // 源参数相同的多个同步点（目标跳变）取最后一个，使落在跳变处的参数映射到跳变之后。
+        int i = 0;
+        while (i < anchors.Count - 2 && anchors[i + 1].Source <= sourceParam) i++;
+        var a = anchors[i];
+        var b = anchors[i + 1];
+        double span = b.Source - a.Source;
+        double t = span > ExitLenConstraintTolerance ? Math.Clamp((sourceParam - a.Source) / span, 0.0, 1.0) : 1.0;
+        targetParam = a.Target + t * (b.Target - a.Target);
+        isStationarySyncInterval = span > ExitLenConstraintTolerance && Math.Abs(b.Target - a.Target) <= ExitLenConstraintTolerance;
+        return true;
+    }
+
+    /// <summary>
     /// 接受 "." 或 "," 作小数点、前后空白；空串、NaN 和无穷大返回 false。
     /// </summary>
     internal static bool TryParseDoubleFlexible(string text, out double value)
