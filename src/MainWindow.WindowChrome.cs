@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
@@ -39,9 +40,12 @@ public partial class MainWindow
         var layout = (WorkspaceToolbarLayout)Math.Clamp(CmbToolbarLayout?.SelectedIndex ?? (int)WorkspaceToolbarLayout.Full, 0, 1);
         bool useLeftToolbar = layout == WorkspaceToolbarLayout.Simple;
 
-        if (AdaptiveToolBarPanel.Parent is Panel currentHost)
+        // 面板可能由布局放在 Panel、Border 或 ContentControl 中，先从原处取下。
+        switch (AdaptiveToolBarPanel.Parent)
         {
-            currentHost.Children.Remove(AdaptiveToolBarPanel);
+            case Panel panel: panel.Children.Remove(AdaptiveToolBarPanel); break;
+            case Decorator decorator: decorator.Child = null; break;
+            case ContentControl content: content.Content = null; break;
         }
 
         if (useLeftToolbar)
@@ -263,7 +267,9 @@ public partial class MainWindow
     /// </summary>
     private void AdjustConfigPopupToWorkArea()
     {
-        if (ConfigPopup == null || !ConfigPopup.IsOpen || ConfigBorder == null) return;
+        // 偏移只在绝对放置（空格键按鼠标位置打开）时是屏幕坐标。
+        if (ConfigPopup == null || !ConfigPopup.IsOpen || ConfigBorder == null
+            || ConfigPopup.Placement != PlacementMode.Absolute) return;
         var dpi = VisualTreeHelper.GetDpi(this);
         var popupPx = new Point(ConfigPopup.HorizontalOffset * dpi.DpiScaleX, ConfigPopup.VerticalOffset * dpi.DpiScaleY);
         Rect workArea = GetCurrentMonitorWorkArea(popupPx, dpi.DpiScaleX, dpi.DpiScaleY);
