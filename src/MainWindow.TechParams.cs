@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
@@ -124,7 +122,7 @@ namespace CalneDex
                         MessageBox.Show("所选文件中没有可用的 HB 工艺。", "导入工艺库");
                         return;
                     }
-                    WriteHbLibraryText(TechRuntimeFiles.HbDatabasePath, entries);
+                    TechDatabaseStore.SaveHbTextLibraryByPath(TechRuntimeFiles.HbDatabasePath, entries);
                     _currentProvider.LoadLibrary(TechRuntimeFiles.HbDatabasePath);
                     LoadTechDatabase();
                     WriteLog($"\n[工艺库] 已导入 HB 工艺 {entries.Count} 条（{dlg.FileNames.Length} 个文件）。");
@@ -140,31 +138,6 @@ namespace CalneDex
             PerformAutoMatch();
             ActiveDocument.MarkAllOperationsDirty();
             RefreshUiAfterSettingChange();
-        }
-
-        /// <summary>
-        /// Writes entries in the HB text layout (code, 13 condition columns, H1-H4) that both
-        /// HBTechProvider and VendorDbLoader read. A pass's offset goes into the H column of its
-        /// pass index, where VendorDbLoader takes it from.
-        /// </summary>
-        private static void WriteHbLibraryText(string path, List<TechEntry> entries)
-        {
-            var inv = CultureInfo.InvariantCulture;
-            var sb = new StringBuilder();
-            sb.AppendLine("放电条件 ON OFF IP SV OV AON AOFF WT WF WA NUM F M H1 H2 H3 H4");
-            foreach (var pass in entries.SelectMany(x => x.Passes))
-            {
-                if (string.IsNullOrWhiteSpace(pass.RawCode) || pass.Details == null) continue;
-                var d = pass.Details;
-                var h = new double[4];
-                if (pass.PassIndex >= 1 && pass.PassIndex <= 4) h[pass.PassIndex - 1] = pass.Offset;
-                sb.AppendLine(string.Join(" ",
-                    pass.RawCode.Trim(), d.ON.ToString(inv), d.OFF.ToString(inv), d.IP.ToString(inv), d.SV.ToString(inv),
-                    d.OV.ToString(inv), d.AON.ToString(inv), d.AOFF.ToString(inv), d.WT.ToString(inv), d.WF.ToString(inv),
-                    d.WA.ToString(inv), d.NUM.ToString(inv), d.F.ToString(inv), d.M.ToString(inv),
-                    h[0].ToString(inv), h[1].ToString(inv), h[2].ToString(inv), h[3].ToString(inv)));
-            }
-            File.WriteAllText(path, sb.ToString(), new UTF8Encoding(false));
         }
 
         private void BtnEditRules_Click(object sender, RoutedEventArgs e)

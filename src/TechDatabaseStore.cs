@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Text;
 using System.Text.Json;
 
 namespace CalneDex
@@ -37,6 +39,27 @@ namespace CalneDex
             using var file = File.Create(path);
             using var gzip = new GZipStream(file, CompressionLevel.Optimal);
             JsonSerializer.Serialize(gzip, entries, JsonOptions);
+        }
+
+        /// <summary>
+        /// HB 文本库：条件码、13 列条件与 H1~H4，HBTechProvider 与 VendorDbLoader 都能读回。
+        /// 每刀的偏移写在其刀序对应的 H 列（VendorDbLoader 从那里取）；数字按不变区域性写出。
+        /// </summary>
+        public static void SaveHbTextLibraryByPath(string path, List<TechEntry> entries)
+        {
+            var inv = CultureInfo.InvariantCulture;
+            var sb = new StringBuilder();
+            sb.AppendLine("放电条件 ON OFF IP SV OV AON AOFF WT WF WA NUM F M H1 H2 H3 H4");
+            foreach (var pass in entries.SelectMany(e => e.Passes))
+            {
+                if (string.IsNullOrWhiteSpace(pass.RawCode) || pass.Details == null) continue;
+                var d = pass.Details;
+                var h = new double[4];
+                if (pass.PassIndex >= 1 && pass.PassIndex <= 4) h[pass.PassIndex - 1] = pass.Offset;
+                var columns = new object[] { d.ON, d.OFF, d.IP, d.SV, d.OV, d.AON, d.AOFF, d.WT, d.WF, d.WA, d.NUM, d.F, d.M, h[0], h[1], h[2], h[3] };
+                sb.AppendLine(pass.RawCode.Trim() + " " + string.Join(" ", columns.Select(c => Convert.ToString(c, inv))));
+            }
+            File.WriteAllText(path, sb.ToString(), new UTF8Encoding(false));
         }
 
         /// <summary>
