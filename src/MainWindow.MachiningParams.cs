@@ -33,9 +33,18 @@ namespace CalneDex
                 RefreshGeneratedReturnToThreadingHoleBeforeCut();
                 DrawResults();
             }
-            else if ((ReferenceEquals(sender, ChkShowGapMarkers) || ReferenceEquals(sender, TxtGapMarkerTol)) && IsLoaded)
+            else if (ReferenceEquals(sender, ChkShowGapMarkers) || ReferenceEquals(sender, TxtGapMarkerTol))
             {
-                RefreshAutoGapMarkers();
+                // Gap markers are display only.
+                if (IsLoaded) RefreshAutoGapMarkers();
+                SaveUserConfig();
+                return;
+            }
+            else if (ReferenceEquals(sender, CmbCustomStopMode) || ReferenceEquals(sender, TxtCustomStopValue))
+            {
+                // These only prepare the next stop that BtnAddCustomStop adds.
+                SaveUserConfig();
+                return;
             }
 
             if (IsLoaded) ActiveDocument.MarkAllOperationsDirty();

@@ -19,7 +19,7 @@ namespace CalneDex
         // 当前所选角策略模板；选 <无角策略> 或读取失败时为 null
         private AngleStrategyConfig? _angleStrategyConfig;
         private bool _isFillingAngleTemplates;
-        // 列表按哪个已存模板名填充；配置载入后名字变了就重新列出
+        // 填充列表时的已存模板名；之后由配置载入改了名字就重新列出并选中它
         private string? _angleTemplateListFor;
 
         private static string AngleTemplateDirectory => Path.Combine(AppContext.BaseDirectory, "Config");
@@ -164,7 +164,7 @@ namespace CalneDex
         private void RefreshAngleTemplateList(string? selectFileName)
         {
             _isFillingAngleTemplates = true;
-            _angleTemplateListFor = selectFileName;
+            _angleTemplateListFor = _requestedAngleTemplateFileName;
             try
             {
                 CmbAngleTemplate.Items.Clear();
