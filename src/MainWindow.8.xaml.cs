@@ -85,7 +85,7 @@ namespace CalneDex
             // message is shown only when no user config was loaded, so the constructor's earlier
             // call stays silent.
             ApplyOpenLeadModeFeatureGate(showLockMessage: !_hasLoadedUserConfig);
-            UpdateTabCutoffUi(updateTip: false);
+            UpdateTabCutoffUi(focusAntiDropDistance: false);
             OnFactoryChanged(null, null);
             RefreshAllConditions();
             PerformAutoMatch();
