@@ -134,9 +134,9 @@ namespace CalneDex
                 return;
             }
 
-            RefreshAllConditions();
-            PerformAutoMatch();
-            ActiveDocument.MarkAllOperationsDirty();
+            // The provider keeps its kind, so this refreshes the search lists, conditions and the
+            // match from the reloaded library without switching.
+            OnFactoryChanged(CmbFactory, null);
             RefreshUiAfterSettingChange();
         }
 
@@ -148,9 +148,9 @@ namespace CalneDex
                 return;
             }
             new BqRuleEditorWindow(bq) { Owner = this }.ShowDialog();
-            // The editor changes the provider's rules in place, so the match is redone with them.
-            PerformAutoMatch();
-            ActiveDocument.MarkAllOperationsDirty();
+            // The editor changes the provider's rules in place (materials and work modes too), so
+            // the search lists and the match are redone from them.
+            OnFactoryChanged(CmbFactory, null);
             RefreshUiAfterSettingChange();
         }
         #endregion
