@@ -1,6 +1,6 @@
 using System.Windows.Controls;
 
-namespace CalneDex;
+namespace CalneDex.Plugins;
 
 /// <summary>
 /// 加工模块插件：宿主显示它的参数面板，执行时调用 Apply。

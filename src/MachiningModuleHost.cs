@@ -1,6 +1,6 @@
 using System.Windows.Controls;
 
-namespace CalneDex;
+namespace CalneDex.Plugins;
 
 /// <summary>
 /// What a machining module plug-in is handed: its parameter panel and values, the last imported

@@ -1,4 +1,5 @@
 using System.Windows.Controls;
+using CalneDex.Plugins;
 using System.Windows;
 using System.Windows.Automation.Peers;
 

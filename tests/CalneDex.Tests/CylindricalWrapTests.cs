@@ -1,3 +1,4 @@
+using CalneDex.Plugins;
 using CalneDex.ScreenshotTools;
 
 namespace CalneDex.Tests;

@@ -1,0 +1,7 @@
+(10 x 5 slot, start at the origin)
+G90G92X0Y0;
+G01X10Y0;
+G02X10Y5I0J2.5;
+G01X0Y5;
+G03X0Y0I0J-2.5;
+M02;
