@@ -472,6 +472,7 @@ public partial class MainWindow
         if (IsSimSweepDisplayEnabled && modelContainer != null && !modelContainer.Children.Contains(_simSweepActiveVisual))
             modelContainer.Children.Add(_simSweepActiveVisual);
         ApplyCylindricalProfileSimulationTransform();
+        UpdateSimulationRotaryAxisVisuals();
     }
 
     /// <summary>
@@ -766,6 +767,9 @@ public partial class MainWindow
     private void UpdateSimulationRotaryAxisVisuals()
     {
         if (modelContainer == null) return;
+        // The cylinder of a wrap simulation is the turning workpiece; a scene redraw drops it.
+        var cylinder = _simCylindricalProfile ?? _simCylindricalWrapPattern;
+        if (cylinder?.Body != null && !modelContainer.Children.Contains(cylinder.Body)) modelContainer.Children.Add(cylinder.Body);
         bool show = IsRotaryIndexingSimulationDisplayActive() && _simRotaryConfig != null;
         if (!show)
         {
