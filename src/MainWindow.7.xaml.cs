@@ -725,7 +725,7 @@ namespace CalneDex
             double displayZ,
             double zOffset)
         {
-            foreach (SimulationStepRange range in BuildSimulationStepRanges(path))
+            foreach (SimulationStepRange range in BuildSimulationStepRanges(path, null))
             {
                 double distance = Math.Abs(
                     GeometryHelper.GetDistAtParam(path, range.BottomEndParam) -
@@ -739,7 +739,7 @@ namespace CalneDex
 
                 // Each step adds a separate start and end point, because the collection is drawn
                 // as independent line segments rather than a strip.
-                int pointCount = ResolveSimulationStepCount(path, range.BottomSegmentIndex, distance);
+                int pointCount = ResolveSimulationStepCount(path, range.BottomSegmentIndex, distance, false);
                 CamVector2 previousPoint = GeometryHelper.GetPointAtGlobalParam(
                     path,
                     range.BottomStartParam);
