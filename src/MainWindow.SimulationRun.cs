@@ -294,9 +294,10 @@ public partial class MainWindow
     // ---------- Stepping ----------
 
     /// <summary>
-    /// Runs the next step range of the current path. With inheritSpeed the steps are animated at
-    /// the speed slider's pace and a path with nothing to run returns NoPath; without it the range
-    /// is drawn at once and empty paths are skipped.
+    /// Runs the next step range (paths with nothing to run are skipped). With inheritSpeed (a
+    /// continuous run) the steps are animated at the speed slider's pace and NoPath tells the run
+    /// to yield and call again; a single step draws the range at once and returns Busy. Finished
+    /// once every path has run.
     /// </summary>
     private async Task<SimulationAdvanceResult> AdvanceSimSegmentAsync(CancellationToken token, bool inheritSpeed)
     {
@@ -307,8 +308,6 @@ public partial class MainWindow
             if (ranges.Count == 0 || _simStepSegIndex >= ranges.Count)
             {
                 CompleteSimulationPath(path);
-                if (_simStepPathIndex >= _lastResults.Count) return SimulationAdvanceResult.Finished;
-                if (inheritSpeed) return SimulationAdvanceResult.NoPath;
                 continue;
             }
 
@@ -321,7 +320,8 @@ public partial class MainWindow
             _simStepSegIndex++;
             _simStepSubIndex = 0;
             if (_simStepSegIndex >= ranges.Count) CompleteSimulationPath(path);
-            return _simStepPathIndex >= _lastResults.Count ? SimulationAdvanceResult.Finished : SimulationAdvanceResult.Busy;
+            if (_simStepPathIndex >= _lastResults.Count) return SimulationAdvanceResult.Finished;
+            return inheritSpeed ? SimulationAdvanceResult.NoPath : SimulationAdvanceResult.Busy;
         }
 
         return SimulationAdvanceResult.Finished;

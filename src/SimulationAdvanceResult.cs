@@ -5,9 +5,9 @@ namespace CalneDex
     /// </summary>
     public enum SimulationAdvanceResult
     {
-        /// <summary>A segment was run and more remain.</summary>
+        /// <summary>A single step ran and more remain: the session stays open for the next step.</summary>
         Busy,
-        /// <summary>The current path had nothing to run; the session moved on to the next path.</summary>
+        /// <summary>A continuous run's call ran a step range and more remain: the run yields to the UI and calls again.</summary>
         NoPath,
         /// <summary>Every path has been run.</summary>
         Finished
