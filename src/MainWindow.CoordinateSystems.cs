@@ -186,8 +186,9 @@ public partial class MainWindow
     private void CmbCoordWorkOffset_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         var active = ActiveDocument?.ActiveCoordinateSystem;
-        if (_isBindingCoordinateUi || active == null || CmbCoordWorkOffset.SelectedItem is not string code) return;
-        active.WorkOffset = code;
+        int index = CmbCoordWorkOffset.SelectedIndex;
+        if (_isBindingCoordinateUi || active == null || index < 0 || index >= CoordWorkOffsetCodes.Length) return;
+        active.WorkOffset = CoordWorkOffsetCodes[index];
         SaveLastSession();
     }
 

@@ -76,7 +76,6 @@ public partial class MainWindow
             if (PanelRotaryArraySettings != null) PanelRotaryArraySettings.Visibility = array ? Visibility.Visible : Visibility.Collapsed;
             // The fixed-station processes exist only for angle arrays.
             if (CmbRotaryProcessMode != null) CmbRotaryProcessMode.IsEnabled = indexing && array;
-            if (TxtRotaryPoseTilt != null) TxtRotaryPoseTilt.IsEnabled = indexing && !array;
             if (BtnRotaryApplyPose != null) BtnRotaryApplyPose.IsEnabled = indexing;
             if (TxtRotarySelectedPose != null) TxtRotarySelectedPose.Text = GetSelectedRotaryPoseSummary();
         }
