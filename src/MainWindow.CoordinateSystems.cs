@@ -197,7 +197,6 @@ public partial class MainWindow
         var active = ActiveDocument.ActiveCoordinateSystem;
         if (active == null) return;
         active.Origin = CamVector2.Zero;
-        active.RotationDeg = 0;
         ActiveDocument.WcsToMcsOffset = active.Origin;
         OnActiveCoordinateSystemChanged();
         WriteLog("\n[坐标系] 原点已归零。");

@@ -46,7 +46,7 @@ public partial class MainWindow
     private readonly LinesVisual3D _simCutLine = new() { Color = Colors.Lime, Thickness = 2 };
     private readonly LinesVisual3D _simCutActiveLine = new() { Color = Colors.OrangeRed, Thickness = 3 };
     private Point3DCollection _simCutPoints = new();
-    private LinesVisual3D? _simJumpLine;
+    private LinesVisual3D? _simJumpLine = new() { Color = Colors.Yellow, Thickness = 2 };
     private Point3DCollection _simJumpPoints = new();
     private readonly HashSet<CamPolyline> _simJumpHighlightedPaths = new();
     // Dash phase carried over from one jump to the next, so the dashes run on evenly.
