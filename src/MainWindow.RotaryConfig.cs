@@ -267,7 +267,7 @@ public partial class MainWindow
 
             // EnsureEntityId may assign an id on first use. ActiveDocument must be non-null
             // whenever any part reaches this line.
-            int sourceIndex = ActiveDocument!.EnsureEntityId(part.SourceBottom);
+            Guid sourceIndex = ActiveDocument!.EnsureEntityId(part.SourceBottom);
             if (ActiveDocument.TryGetOperation(sourceIndex, out var operation) && operation != null)
             {
                 part.RotaryPoseMode = operation.RotaryPoseMode;

@@ -1,0 +1,321 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Media3D;
+using HelixToolkit.Wpf;
+
+namespace CalneDex;
+
+public partial class MainWindow : Window
+{
+    // The drawing lies in the plane z = 0 and is seen from above: an orthographic camera looking
+    // down -Z with +Y up, high enough to see parts of any workpiece height.
+    private const double ViewCameraHeight = 5000.0;
+    private const double DefaultViewWidth = 200.0;
+    private const double WheelZoomFactor = 1.2;
+
+    private static readonly Color EntityColor = Colors.White;
+    private static readonly Color SelectedEntityColor = Colors.OrangeRed;
+    private static readonly Color AuxiliaryEntityColor = Colors.Gray;
+    private static readonly Color GeneratedEntityColor = Colors.LightGreen;
+    private static readonly Color ToolpathColor = Colors.DeepSkyBlue;
+    private static readonly Color TopToolpathColor = Colors.Magenta;
+    private static readonly Color JumpPathColor = Colors.Khaki;
+    private static readonly Color ThreadingHoleMarkerColor = Colors.Red;
+    private static readonly Color NestSheetColor = Colors.SlateGray;
+
+    /// <summary>
+    /// The visuals DrawResults put into modelContainer; the next DrawResults removes exactly
+    /// these, so visuals of the simulation and the measuring tools stay.
+    /// </summary>
+    private readonly List<Visual3D> _sceneVisuals = new List<Visual3D>();
+
+    /// <summary>
+    /// Upper contours and wire lines of the parts (Update3DPreview).
+    /// </summary>
+    private readonly LinesVisual3D _preview3DVisual = new LinesVisual3D { Color = TopToolpathColor, Thickness = 1 };
+
+    private void SetupViewport()
+    {
+        viewPort.Camera = new OrthographicCamera(
+            new Point3D(0, 0, ViewCameraHeight),
+            new Vector3D(0, 0, -ViewCameraHeight),
+            new Vector3D(0, 1, 0),
+            DefaultViewWidth);
+        if (!modelContainer.Children.Contains(_preview3DVisual))
+            modelContainer.Children.Add(_preview3DVisual);
+    }
+
+    /// <summary>
+    /// Redraws the scene of the active document: the drawing (one pickable visual per entity in
+    /// _visualMap), the toolpaths of the generated parts (as the rotary preview or simulation
+    /// shows them), the jump paths, the 4-axis no-core preview, the threading-hole markers and
+    /// the nest sheet; then the screen overlays follow.
+    /// </summary>
+    private void DrawResults()
+    {
+        foreach (var visual in _sceneVisuals)
+            modelContainer.Children.Remove(visual);
+        _sceneVisuals.Clear();
+        _visualMap.Clear();
+        _eventMarkers.Clear();
+
+        foreach (var entity in _loadedEntities)
+            AddEntityVisual(entity, entity);
+
+        IReadOnlyList<CamPart> displayParts = ResolveSimulationRotaryDisplayParts()
+            ?? ResolveRotaryPreviewPartsForDisplay(_generatedParts);
+        var cutPoints = new Point3DCollection();
+        var markerPoints = new Point3DCollection();
+        bool showThreadingHoles = ChkShowThreadingHoleMarkers?.IsChecked == true;
+        double markerArm = GetViewportUnitsPerPixel() > 0 ? GetViewportUnitsPerPixel() * 6.0 : 0.5;
+        foreach (var part in displayParts)
+        {
+            if (part == null) continue;
+            foreach (var path in part.Paths)
+            {
+                AppendDisplayPath(cutPoints, path);
+                foreach (var machineEvent in path.Events)
+                    _eventMarkers.Add(machineEvent);
+            }
+            if (part.SerialConnectorFromPrevious != null)
+                AppendDisplayPath(cutPoints, part.SerialConnectorFromPrevious);
+
+            // A rotary preview shows moved copies of the source contours; each copy is pickable
+            // and stands for its entity (ResolveDisplaySelectionTarget).
+            if (part.SourceBottom != null && !_loadedEntities.Contains(part.SourceBottom))
+                AddEntityVisual(part.SourceBottom, ResolveDisplaySelectionTarget(part.SourceBottom));
+
+            if (showThreadingHoles && part.Paths.Count > 0 && part.Paths[0].NumberOfVertices > 0)
+                AppendCross(markerPoints, part.ThreadingHolePoint ?? part.Paths[0].GetPointAt(0), markerArm);
+        }
+        AddSceneLines(cutPoints, ToolpathColor, 1.2);
+        AddSceneLines(markerPoints, ThreadingHoleMarkerColor, 1.5);
+
+        var jumpPoints = new Point3DCollection();
+        foreach (var jump in ActiveDocument.Runtime.JumpPaths)
+            AppendPolylineSegments(jumpPoints, jump, 0.0);
+        AddSceneLines(jumpPoints, JumpPathColor, 0.8);
+
+        var stage3 = _last4AxisNoCorePeelPreview?.Stage3Preview;
+        if (stage3 != null)
+        {
+            var bottomPoints = new Point3DCollection();
+            var topPoints = new Point3DCollection();
+            foreach (var path in stage3.BottomPaths)
+                AppendPolylineSegments(bottomPoints, path, 0.0);
+            foreach (var path in stage3.TopPaths)
+                AppendPolylineSegments(topPoints, path, 0.0);
+            AddSceneLines(bottomPoints, ToolpathColor, 1.2);
+            AddSceneLines(topPoints, TopToolpathColor, 1.2);
+        }
+
+        if (ActiveDocument.Runtime.NestingPreviewActive && ChkNestShowSheet?.IsChecked == true)
+        {
+            // The sheet spans (0,0) to (width,height), as the nesting result places it.
+            var defaults = new NestingConfig();
+            double width = double.TryParse(TxtNestSheetW?.Text, out double w) && w > 0 ? w : defaults.SheetWidth;
+            double height = double.TryParse(TxtNestSheetH?.Text, out double h) && h > 0 ? h : defaults.SheetHeight;
+            var sheet = new CamPolyline { IsClosed = true };
+            sheet.AddVertex(0, 0);
+            sheet.AddVertex(width, 0);
+            sheet.AddVertex(width, height);
+            sheet.AddVertex(0, height);
+            var sheetPoints = new Point3DCollection();
+            AppendPolylineSegments(sheetPoints, sheet, 0.0);
+            AddSceneLines(sheetPoints, NestSheetColor, 1.0);
+        }
+
+        QueueViewportOverlayRefresh();
+    }
+
+    /// <summary>
+    /// Draws the 3D part: each pass's upper contour at the part height (its top path, or the
+    /// pass itself for a straight wall) and the wire from the bottom to the top vertex where the
+    /// two contours pair vertex by vertex, else at the pass start. Without parts, the active
+    /// document's generated parts are shown.
+    /// </summary>
+    private void Update3DPreview(IReadOnlyList<CamPart>? parts = null)
+    {
+        parts ??= _generatedParts;
+        var points = new Point3DCollection();
+        foreach (var part in parts)
+        {
+            if (part == null || part.Height <= 0) continue;
+            for (int i = 0; i < part.Paths.Count; i++)
+            {
+                var bottom = part.Paths[i];
+                var top = part.TopPaths != null && i < part.TopPaths.Count
+                    ? part.TopPaths[i]
+                    : (Math.Abs(part.TaperAngle) < 1e-9 ? bottom : null);
+                if (top == null || bottom.NumberOfVertices == 0 || top.NumberOfVertices == 0) continue;
+
+                AppendPolylineSegments(points, top, part.Height);
+                int wires = bottom.NumberOfVertices == top.NumberOfVertices ? bottom.NumberOfVertices : 1;
+                for (int v = 0; v < wires; v++)
+                {
+                    var b = bottom.GetPointAt(v);
+                    var t = top.GetPointAt(v);
+                    points.Add(new Point3D(b.X, b.Y, 0.0));
+                    points.Add(new Point3D(t.X, t.Y, part.Height));
+                }
+            }
+        }
+        _preview3DVisual.Points = points;
+        if (!modelContainer.Children.Contains(_preview3DVisual))
+            modelContainer.Children.Add(_preview3DVisual);
+    }
+
+    /// <summary>
+    /// Frames the drawing and the toolpaths of the active document in the view, from above.
+    /// </summary>
+    private void AutoFitView()
+    {
+        var points = new Point3DCollection();
+        foreach (var entity in _loadedEntities)
+            AppendPolylineSegments(points, entity, 0.0);
+        foreach (var part in _generatedParts)
+        {
+            foreach (var path in part?.Paths ?? new List<CamPolyline>())
+                AppendPolylineSegments(points, path, 0.0);
+        }
+        if (points.Count == 0) return;
+
+        double minX = points.Min(p => p.X), maxX = points.Max(p => p.X);
+        double minY = points.Min(p => p.Y), maxY = points.Max(p => p.Y);
+        double aspect = viewPort.ActualWidth > 0 && viewPort.ActualHeight > 0
+            ? viewPort.ActualWidth / viewPort.ActualHeight
+            : 1.0;
+        // 10% margin; the width covers the height too, seen through the view's aspect ratio.
+        double width = Math.Max(Math.Max(maxX - minX, (maxY - minY) * aspect) * 1.1, 1.0);
+        viewPort.Camera = new OrthographicCamera(
+            new Point3D((minX + maxX) / 2, (minY + maxY) / 2, ViewCameraHeight),
+            new Vector3D(0, 0, -ViewCameraHeight),
+            new Vector3D(0, 1, 0),
+            width);
+        QueueViewportOverlayRefresh();
+    }
+
+    /// <summary>
+    /// Wheel zoom about the point under the cursor: up zooms in, down zooms out.
+    /// </summary>
+    private void ViewPort_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
+    {
+        if (viewPort.Camera is not OrthographicCamera camera || e.Delta == 0) return;
+
+        double factor = e.Delta > 0 ? 1.0 / WheelZoomFactor : WheelZoomFactor;
+        double newWidth = Math.Clamp(camera.Width * factor, 1e-3, 1e7);
+        factor = newWidth / camera.Width;
+        Point3D? anchor = GetMouseWorldPosition(e.GetPosition(viewPort));
+        camera.Width = newWidth;
+        if (anchor.HasValue)
+        {
+            // The anchor keeps its screen position: the camera moves toward it by the same ratio.
+            Point3D position = camera.Position;
+            camera.Position = new Point3D(
+                anchor.Value.X + (position.X - anchor.Value.X) * factor,
+                anchor.Value.Y + (position.Y - anchor.Value.Y) * factor,
+                position.Z);
+        }
+        QueueViewportOverlayRefresh();
+        e.Handled = true;
+    }
+
+    private void AddEntityVisual(CamPolyline displayed, CamPolyline entity)
+    {
+        var points = new Point3DCollection();
+        AppendPolylineSegments(points, displayed, 0.0);
+        bool selected = _selectedEntities.Contains(entity);
+        Color color = selected ? SelectedEntityColor
+            : entity.IsAuxiliaryGraphic ? AuxiliaryEntityColor
+            : _entityPartMap.ContainsKey(entity) ? GeneratedEntityColor
+            : entity.CadColor ?? EntityColor;
+        // A lone point is drawn as a short thick dash, as the transform preview redraws it.
+        double thickness = displayed.NumberOfVertices == 1 ? 5.0 : selected ? 2.5 : 1.5;
+        var visual = new LinesVisual3D { Points = points, Color = color, Thickness = thickness };
+        modelContainer.Children.Add(visual);
+        _sceneVisuals.Add(visual);
+        _visualMap[visual] = displayed;
+    }
+
+    private void AddSceneLines(Point3DCollection points, Color color, double thickness)
+    {
+        if (points.Count == 0) return;
+        var visual = new LinesVisual3D { Points = points, Color = color, Thickness = thickness };
+        modelContainer.Children.Add(visual);
+        _sceneVisuals.Add(visual);
+    }
+
+    /// <summary>
+    /// A toolpath as the rotary preview placed it in 3D when it did, else flat.
+    /// </summary>
+    private void AppendDisplayPath(Point3DCollection points, CamPolyline path)
+    {
+        if (_rotaryPreview3DPolylines.TryGetValue(path, out var shape))
+            AppendPointStrip(points, shape);
+        else
+            AppendPolylineSegments(points, path, 0.0);
+    }
+
+    private static void AppendPointStrip(Point3DCollection points, IEnumerable<Point3D> strip)
+    {
+        Point3D? previous = null;
+        foreach (var point in strip)
+        {
+            if (previous.HasValue)
+            {
+                points.Add(previous.Value);
+                points.Add(point);
+            }
+            previous = point;
+        }
+    }
+
+    private static void AppendCross(Point3DCollection points, CamVector2 center, double arm)
+    {
+        points.Add(new Point3D(center.X - arm, center.Y - arm, 0.0));
+        points.Add(new Point3D(center.X + arm, center.Y + arm, 0.0));
+        points.Add(new Point3D(center.X - arm, center.Y + arm, 0.0));
+        points.Add(new Point3D(center.X + arm, center.Y - arm, 0.0));
+    }
+
+    /// <summary>
+    /// Adds the polyline as pairs of segment end points at height z; arcs are split into chords
+    /// (GetDisplayArcStepCount), a lone point becomes a short dash.
+    /// </summary>
+    private static void AppendPolylineSegments(Point3DCollection points, CamPolyline polyline, double z)
+    {
+        int count = polyline.NumberOfVertices;
+        if (count == 0) return;
+        if (count == 1)
+        {
+            var p = polyline.GetPointAt(0);
+            points.Add(new Point3D(p.X - 0.08, p.Y, z));
+            points.Add(new Point3D(p.X + 0.08, p.Y, z));
+            return;
+        }
+
+        int segments = polyline.IsClosed ? count : count - 1;
+        for (int i = 0; i < segments; i++)
+        {
+            var start = polyline.GetPointAt(i);
+            var end = polyline.GetPointAt(i + 1);
+            double bulge = polyline.GetBulgeAt(i);
+            int steps = Math.Abs(bulge) < GeometryHelper.Epsilon
+                ? 1
+                : GetDisplayArcStepCount(GeometryHelper.GetArcParams(start, end, bulge).SweepAngle);
+            var previous = new Point3D(start.X, start.Y, z);
+            for (int step = 1; step <= steps; step++)
+            {
+                var q = step == steps ? end : GeometryHelper.GetPointAtGlobalParam(polyline, i + step / (double)steps);
+                var current = new Point3D(q.X, q.Y, z);
+                points.Add(previous);
+                points.Add(current);
+                previous = current;
+            }
+        }
+    }
+}
