@@ -119,7 +119,7 @@ public partial class MainWindow : Window
                 session.Documents.Add(ToSessionDocument(document));
             File.WriteAllText(GetLastSessionPath(ResolveWritableUserConfigPath()), JsonSerializer.Serialize(session, SessionJsonOptions));
         }
-        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is NotSupportedException)
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is NotSupportedException || ex is JsonException)
         {
             RuntimeDebugLog.WriteLine("[会话] 保存失败: " + ex.Message);
         }
@@ -137,18 +137,19 @@ public partial class MainWindow : Window
         if (path == null) return;
 
         SessionFile? session;
+        List<CamDocument> documents;
         try
         {
             session = JsonSerializer.Deserialize<SessionFile>(File.ReadAllText(path), SessionJsonOptions);
+            if (session == null || session.Documents.Count == 0) return;
+            documents = session.Documents.Select(FromSessionDocument).ToList();
         }
-        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is JsonException)
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is JsonException || ex is NotSupportedException)
         {
             WriteLog("\n[会话] 上次会话文件无法读取，已忽略：" + ex.Message);
             return;
         }
-        if (session == null || session.Documents.Count == 0) return;
 
-        var documents = session.Documents.Select(FromSessionDocument).ToList();
         var placeholder = _workspace.Documents.ToList();
         foreach (var document in documents)
             _workspace.Documents.Add(document);
