@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Windows;
 using System.Windows.Media;
 
@@ -15,8 +16,12 @@ public partial class MainWindow : Window
     // The last session is a JSON file in the folder of AppUserConfig.xml.
     private const string LastSessionFileName = "LastSession.json";
 
-    // CamVector2 and Vector3 keep their values in fields.
-    private static readonly JsonSerializerOptions SessionJsonOptions = new JsonSerializerOptions { IncludeFields = true };
+    // CamVector2 and Vector3 keep their values in fields; an unset value may be NaN.
+    private static readonly JsonSerializerOptions SessionJsonOptions = new JsonSerializerOptions
+    {
+        IncludeFields = true,
+        NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals
+    };
 
     private sealed class SessionFile
     {
@@ -239,7 +244,7 @@ public partial class MainWindow : Window
         foreach (var savedPart in saved.Parts)
         {
             var part = new CamPart(savedPart.Paths.Select(FromSessionPolyline).ToList(), savedPart.Config ?? new JobConfig(),
-                savedPart.TopPaths?.Select(FromSessionPolyline).ToList());
+                savedPart.TopPaths?.Select(FromSessionPolyline).ToList()!);
             foreach (var property in SessionPartValueProperties)
             {
                 if (savedPart.Values.TryGetValue(property.Name, out JsonElement value))
