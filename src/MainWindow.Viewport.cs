@@ -13,19 +13,19 @@ public partial class MainWindow : Window
 {
     // The drawing lies in the plane z = 0 and is seen from above: an orthographic camera looking
     // down -Z with +Y up, high enough to see parts of any workpiece height.
-    private const double ViewCameraHeight = 5000.0;
-    private const double DefaultViewWidth = 200.0;
+    private const double SceneCameraHeight = 5000.0;
+    private const double SceneDefaultViewWidth = 200.0;
     private const double WheelZoomFactor = 1.2;
 
-    private static readonly Color EntityColor = Colors.White;
-    private static readonly Color SelectedEntityColor = Colors.OrangeRed;
-    private static readonly Color AuxiliaryEntityColor = Colors.Gray;
-    private static readonly Color GeneratedEntityColor = Colors.LightGreen;
-    private static readonly Color ToolpathColor = Colors.DeepSkyBlue;
-    private static readonly Color TopToolpathColor = Colors.Magenta;
-    private static readonly Color JumpPathColor = Colors.Khaki;
-    private static readonly Color ThreadingHoleMarkerColor = Colors.Red;
-    private static readonly Color NestSheetColor = Colors.SlateGray;
+    private static readonly Color SceneEntityColor = Colors.White;
+    private static readonly Color SceneSelectedEntityColor = Colors.OrangeRed;
+    private static readonly Color SceneAuxiliaryEntityColor = Colors.Gray;
+    private static readonly Color SceneGeneratedEntityColor = Colors.LightGreen;
+    private static readonly Color SceneToolpathColor = Colors.DeepSkyBlue;
+    private static readonly Color SceneTopToolpathColor = Colors.Magenta;
+    private static readonly Color SceneJumpPathColor = Colors.Khaki;
+    private static readonly Color SceneThreadingHoleMarkerColor = Colors.Red;
+    private static readonly Color SceneNestSheetColor = Colors.SlateGray;
 
     /// <summary>
     /// The visuals DrawResults put into modelContainer; the next DrawResults removes exactly
@@ -36,15 +36,15 @@ public partial class MainWindow : Window
     /// <summary>
     /// Upper contours and wire lines of the parts (Update3DPreview).
     /// </summary>
-    private readonly LinesVisual3D _preview3DVisual = new LinesVisual3D { Color = TopToolpathColor, Thickness = 1 };
+    private readonly LinesVisual3D _preview3DVisual = new LinesVisual3D { Color = SceneTopToolpathColor, Thickness = 1 };
 
     private void SetupViewport()
     {
         viewPort.Camera = new OrthographicCamera(
-            new Point3D(0, 0, ViewCameraHeight),
-            new Vector3D(0, 0, -ViewCameraHeight),
+            new Point3D(0, 0, SceneCameraHeight),
+            new Vector3D(0, 0, -SceneCameraHeight),
             new Vector3D(0, 1, 0),
-            DefaultViewWidth);
+            SceneDefaultViewWidth);
         if (!modelContainer.Children.Contains(_preview3DVisual))
             modelContainer.Children.Add(_preview3DVisual);
     }
@@ -64,7 +64,7 @@ public partial class MainWindow : Window
         _eventMarkers.Clear();
 
         foreach (var entity in _loadedEntities)
-            AddEntityVisual(entity, entity);
+            AddSceneEntityVisual(entity, entity);
 
         IReadOnlyList<CamPart> displayParts = ResolveSimulationRotaryDisplayParts()
             ?? ResolveRotaryPreviewPartsForDisplay(_generatedParts);
@@ -77,28 +77,28 @@ public partial class MainWindow : Window
             if (part == null) continue;
             foreach (var path in part.Paths)
             {
-                AppendDisplayPath(cutPoints, path);
+                AppendSceneToolpath(cutPoints, path);
                 foreach (var machineEvent in path.Events)
                     _eventMarkers.Add(machineEvent);
             }
             if (part.SerialConnectorFromPrevious != null)
-                AppendDisplayPath(cutPoints, part.SerialConnectorFromPrevious);
+                AppendSceneToolpath(cutPoints, part.SerialConnectorFromPrevious);
 
             // A rotary preview shows moved copies of the source contours; each copy is pickable
             // and stands for its entity (ResolveDisplaySelectionTarget).
             if (part.SourceBottom != null && !_loadedEntities.Contains(part.SourceBottom))
-                AddEntityVisual(part.SourceBottom, ResolveDisplaySelectionTarget(part.SourceBottom));
+                AddSceneEntityVisual(part.SourceBottom, ResolveDisplaySelectionTarget(part.SourceBottom));
 
             if (showThreadingHoles && part.Paths.Count > 0 && part.Paths[0].NumberOfVertices > 0)
-                AppendCross(markerPoints, part.ThreadingHolePoint ?? part.Paths[0].GetPointAt(0), markerArm);
+                AppendSceneCross(markerPoints, part.ThreadingHolePoint ?? part.Paths[0].GetPointAt(0), markerArm);
         }
-        AddSceneLines(cutPoints, ToolpathColor, 1.2);
-        AddSceneLines(markerPoints, ThreadingHoleMarkerColor, 1.5);
+        AddSceneLines(cutPoints, SceneToolpathColor, 1.2);
+        AddSceneLines(markerPoints, SceneThreadingHoleMarkerColor, 1.5);
 
         var jumpPoints = new Point3DCollection();
         foreach (var jump in ActiveDocument.Runtime.JumpPaths)
-            AppendPolylineSegments(jumpPoints, jump, 0.0);
-        AddSceneLines(jumpPoints, JumpPathColor, 0.8);
+            AppendSceneSegments(jumpPoints, jump, 0.0);
+        AddSceneLines(jumpPoints, SceneJumpPathColor, 0.8);
 
         var stage3 = _last4AxisNoCorePeelPreview?.Stage3Preview;
         if (stage3 != null)
@@ -106,11 +106,11 @@ public partial class MainWindow : Window
             var bottomPoints = new Point3DCollection();
             var topPoints = new Point3DCollection();
             foreach (var path in stage3.BottomPaths)
-                AppendPolylineSegments(bottomPoints, path, 0.0);
+                AppendSceneSegments(bottomPoints, path, 0.0);
             foreach (var path in stage3.TopPaths)
-                AppendPolylineSegments(topPoints, path, 0.0);
-            AddSceneLines(bottomPoints, ToolpathColor, 1.2);
-            AddSceneLines(topPoints, TopToolpathColor, 1.2);
+                AppendSceneSegments(topPoints, path, 0.0);
+            AddSceneLines(bottomPoints, SceneToolpathColor, 1.2);
+            AddSceneLines(topPoints, SceneTopToolpathColor, 1.2);
         }
 
         if (ActiveDocument.Runtime.NestingPreviewActive && ChkNestShowSheet?.IsChecked == true)
@@ -125,8 +125,8 @@ public partial class MainWindow : Window
             sheet.AddVertex(width, height);
             sheet.AddVertex(0, height);
             var sheetPoints = new Point3DCollection();
-            AppendPolylineSegments(sheetPoints, sheet, 0.0);
-            AddSceneLines(sheetPoints, NestSheetColor, 1.0);
+            AppendSceneSegments(sheetPoints, sheet, 0.0);
+            AddSceneLines(sheetPoints, SceneNestSheetColor, 1.0);
         }
 
         QueueViewportOverlayRefresh();
@@ -153,7 +153,7 @@ public partial class MainWindow : Window
                     : (Math.Abs(part.TaperAngle) < 1e-9 ? bottom : null);
                 if (top == null || bottom.NumberOfVertices == 0 || top.NumberOfVertices == 0) continue;
 
-                AppendPolylineSegments(points, top, part.Height);
+                AppendSceneSegments(points, top, part.Height);
                 int wires = bottom.NumberOfVertices == top.NumberOfVertices ? bottom.NumberOfVertices : 1;
                 for (int v = 0; v < wires; v++)
                 {
@@ -176,11 +176,11 @@ public partial class MainWindow : Window
     {
         var points = new Point3DCollection();
         foreach (var entity in _loadedEntities)
-            AppendPolylineSegments(points, entity, 0.0);
+            AppendSceneSegments(points, entity, 0.0);
         foreach (var part in _generatedParts)
         {
             foreach (var path in part?.Paths ?? new List<CamPolyline>())
-                AppendPolylineSegments(points, path, 0.0);
+                AppendSceneSegments(points, path, 0.0);
         }
         if (points.Count == 0) return;
 
@@ -192,8 +192,8 @@ public partial class MainWindow : Window
         // 10% margin; the width covers the height too, seen through the view's aspect ratio.
         double width = Math.Max(Math.Max(maxX - minX, (maxY - minY) * aspect) * 1.1, 1.0);
         viewPort.Camera = new OrthographicCamera(
-            new Point3D((minX + maxX) / 2, (minY + maxY) / 2, ViewCameraHeight),
-            new Vector3D(0, 0, -ViewCameraHeight),
+            new Point3D((minX + maxX) / 2, (minY + maxY) / 2, SceneCameraHeight),
+            new Vector3D(0, 0, -SceneCameraHeight),
             new Vector3D(0, 1, 0),
             width);
         QueueViewportOverlayRefresh();
@@ -224,15 +224,15 @@ public partial class MainWindow : Window
         e.Handled = true;
     }
 
-    private void AddEntityVisual(CamPolyline displayed, CamPolyline entity)
+    private void AddSceneEntityVisual(CamPolyline displayed, CamPolyline entity)
     {
         var points = new Point3DCollection();
-        AppendPolylineSegments(points, displayed, 0.0);
+        AppendSceneSegments(points, displayed, 0.0);
         bool selected = _selectedEntities.Contains(entity);
-        Color color = selected ? SelectedEntityColor
-            : entity.IsAuxiliaryGraphic ? AuxiliaryEntityColor
-            : _entityPartMap.ContainsKey(entity) ? GeneratedEntityColor
-            : entity.CadColor ?? EntityColor;
+        Color color = selected ? SceneSelectedEntityColor
+            : entity.IsAuxiliaryGraphic ? SceneAuxiliaryEntityColor
+            : _entityPartMap.ContainsKey(entity) ? SceneGeneratedEntityColor
+            : entity.CadColor ?? SceneEntityColor;
         // A lone point is drawn as a short thick dash, as the transform preview redraws it.
         double thickness = displayed.NumberOfVertices == 1 ? 5.0 : selected ? 2.5 : 1.5;
         var visual = new LinesVisual3D { Points = points, Color = color, Thickness = thickness };
@@ -252,15 +252,15 @@ public partial class MainWindow : Window
     /// <summary>
     /// A toolpath as the rotary preview placed it in 3D when it did, else flat.
     /// </summary>
-    private void AppendDisplayPath(Point3DCollection points, CamPolyline path)
+    private void AppendSceneToolpath(Point3DCollection points, CamPolyline path)
     {
         if (_rotaryPreview3DPolylines.TryGetValue(path, out var shape))
-            AppendPointStrip(points, shape);
+            AppendSceneStrip(points, shape);
         else
-            AppendPolylineSegments(points, path, 0.0);
+            AppendSceneSegments(points, path, 0.0);
     }
 
-    private static void AppendPointStrip(Point3DCollection points, IEnumerable<Point3D> strip)
+    private static void AppendSceneStrip(Point3DCollection points, IEnumerable<Point3D> strip)
     {
         Point3D? previous = null;
         foreach (var point in strip)
@@ -274,7 +274,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private static void AppendCross(Point3DCollection points, CamVector2 center, double arm)
+    private static void AppendSceneCross(Point3DCollection points, CamVector2 center, double arm)
     {
         points.Add(new Point3D(center.X - arm, center.Y - arm, 0.0));
         points.Add(new Point3D(center.X + arm, center.Y + arm, 0.0));
@@ -286,7 +286,7 @@ public partial class MainWindow : Window
     /// Adds the polyline as pairs of segment end points at height z; arcs are split into chords
     /// (GetDisplayArcStepCount), a lone point becomes a short dash.
     /// </summary>
-    private static void AppendPolylineSegments(Point3DCollection points, CamPolyline polyline, double z)
+    private static void AppendSceneSegments(Point3DCollection points, CamPolyline polyline, double z)
     {
         int count = polyline.NumberOfVertices;
         if (count == 0) return;
