@@ -143,7 +143,10 @@ public sealed class CamDocument : INotifyPropertyChanged
         {
             indexOf[Entities[i]] = i;
             snapshot.Entities.Add(CloneEntity(Entities[i]));
-            snapshot.EntityIds.Add(_entityIds.TryGetValue(Entities[i], out Guid id) ? id : (Guid?)null);
+            bool hasId = _entityIds.TryGetValue(Entities[i], out Guid id);
+            snapshot.EntityIds.Add(hasId ? id : (Guid?)null);
+            if (hasId && _operations.TryGetValue(id, out CamOperation? operation))
+                snapshot.Operations[id] = operation;
         }
 
         int IndexOf(CamPolyline? entity) => entity != null && indexOf.TryGetValue(entity, out int i) ? i : -1;
@@ -179,9 +182,10 @@ public sealed class CamDocument : INotifyPropertyChanged
             if (snapshot.EntityIds[i] is Guid id)
                 _entityIds[snapshot.Entities[i]] = id;
         }
-        var liveIds = new HashSet<Guid>(_entityIds.Values);
-        foreach (var orphan in _operations.Keys.Where(id => !liveIds.Contains(id)).ToList())
-            _operations.Remove(orphan);
+        // Operations follow the restored ids: ones dropped since come back, others go.
+        _operations.Clear();
+        foreach (var kv in snapshot.Operations)
+            _operations[kv.Key] = kv.Value;
 
         Runtime.GeneratedParts.Clear();
         foreach (var (part, bottom, top) in snapshot.Parts)
@@ -211,14 +215,16 @@ public sealed class CamDocument : INotifyPropertyChanged
 }
 
 /// <summary>
-/// One undo step of a document: cloned entities with their ids, the generated parts with the
-/// indices of their source entities, the entity-part map and the selection.
+/// One undo step of a document: cloned entities with their ids and operations, the generated
+/// parts with the indices of their source entities, the entity-part map and the selection.
 /// </summary>
 public sealed class CamDocumentSnapshot
 {
     public List<CamPolyline> Entities { get; } = new List<CamPolyline>();
 
     public List<Guid?> EntityIds { get; } = new List<Guid?>();
+
+    public Dictionary<Guid, CamOperation> Operations { get; } = new Dictionary<Guid, CamOperation>();
 
     public List<(CamPart Part, int SourceBottomIndex, int SourceTopIndex)> Parts { get; } = new List<(CamPart, int, int)>();
 
