@@ -95,9 +95,24 @@ public partial class MainWindow : Window
         AddSceneLines(cutPoints, SceneToolpathColor, 1.2);
         AddSceneLines(markerPoints, SceneThreadingHoleMarkerColor, 1.5);
 
+        // Jumps: the wire moves from where one part's last pass ends to where the next part's
+        // first pass starts, except where a serial-cut connector joins the two.
         var jumpPoints = new Point3DCollection();
-        foreach (var jump in ActiveDocument.Runtime.JumpPaths)
-            AppendSceneSegments(jumpPoints, jump, 0.0);
+        CamPolyline? previousPath = null;
+        foreach (var part in displayParts)
+        {
+            if (part == null || part.Paths.Count == 0) continue;
+            var first = part.Paths[0];
+            if (previousPath != null && part.SerialConnectorFromPrevious == null && first.NumberOfVertices > 0)
+            {
+                var from = previousPath.IsClosed ? previousPath.GetPointAt(0) : previousPath.GetPointAt(previousPath.NumberOfVertices - 1);
+                var to = first.GetPointAt(0);
+                jumpPoints.Add(new Point3D(from.X, from.Y, 0.0));
+                jumpPoints.Add(new Point3D(to.X, to.Y, 0.0));
+            }
+            var last = part.Paths[^1];
+            previousPath = last.NumberOfVertices > 0 ? last : previousPath;
+        }
         AddSceneLines(jumpPoints, SceneJumpPathColor, 0.8);
 
         var stage3 = _last4AxisNoCorePeelPreview?.Stage3Preview;
