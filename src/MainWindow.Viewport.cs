@@ -61,7 +61,6 @@ public partial class MainWindow : Window
             modelContainer.Children.Remove(visual);
         _sceneVisuals.Clear();
         _visualMap.Clear();
-        _eventMarkers.Clear();
 
         foreach (var entity in _loadedEntities)
             AddSceneEntityVisual(entity, entity);
@@ -76,13 +75,9 @@ public partial class MainWindow : Window
         {
             if (part == null) continue;
             foreach (var path in part.Paths)
-            {
-                AppendSceneToolpath(cutPoints, path);
-                foreach (var machineEvent in path.Events)
-                    _eventMarkers.Add(machineEvent);
-            }
+                AppendSceneShape(cutPoints, path);
             if (part.SerialConnectorFromPrevious != null)
-                AppendSceneToolpath(cutPoints, part.SerialConnectorFromPrevious);
+                AppendSceneShape(cutPoints, part.SerialConnectorFromPrevious);
 
             // A rotary preview shows moved copies of the source contours; each copy is pickable
             // and stands for its entity (ResolveDisplaySelectionTarget).
@@ -242,7 +237,7 @@ public partial class MainWindow : Window
     private void AddSceneEntityVisual(CamPolyline displayed, CamPolyline entity)
     {
         var points = new Point3DCollection();
-        AppendSceneSegments(points, displayed, 0.0);
+        AppendSceneShape(points, displayed);
         bool selected = _selectedEntities.Contains(entity);
         Color color = selected ? SceneSelectedEntityColor
             : entity.IsAuxiliaryGraphic ? SceneAuxiliaryEntityColor
@@ -265,27 +260,18 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// A toolpath as the rotary preview placed it in 3D when it did, else flat.
+    /// A polyline as the rotary preview placed it in 3D (segment pairs) when it did, else flat.
     /// </summary>
-    private void AppendSceneToolpath(Point3DCollection points, CamPolyline path)
+    private void AppendSceneShape(Point3DCollection points, CamPolyline polyline)
     {
-        if (_rotaryPreview3DPolylines.TryGetValue(path, out var shape))
-            AppendSceneStrip(points, shape);
-        else
-            AppendSceneSegments(points, path, 0.0);
-    }
-
-    private static void AppendSceneStrip(Point3DCollection points, IEnumerable<Point3D> strip)
-    {
-        Point3D? previous = null;
-        foreach (var point in strip)
+        if (_rotaryPreview3DPolylines.TryGetValue(polyline, out var shape))
         {
-            if (previous.HasValue)
-            {
-                points.Add(previous.Value);
+            foreach (var point in shape)
                 points.Add(point);
-            }
-            previous = point;
+        }
+        else
+        {
+            AppendSceneSegments(points, polyline, 0.0);
         }
     }
 
