@@ -81,8 +81,12 @@ public partial class MainWindow : Window
 
             // A rotary preview shows moved copies of the source contours; each copy is pickable
             // and stands for its entity (ResolveDisplaySelectionTarget).
-            if (part.SourceBottom != null && !_loadedEntities.Contains(part.SourceBottom))
-                AddSceneEntityVisual(part.SourceBottom, ResolveDisplaySelectionTarget(part.SourceBottom));
+            if (part.SourceBottom != null)
+            {
+                var target = ResolveDisplaySelectionTarget(part.SourceBottom);
+                if (!ReferenceEquals(target, part.SourceBottom))
+                    AddSceneEntityVisual(part.SourceBottom, target);
+            }
 
             if (showThreadingHoles && part.Paths.Count > 0 && part.Paths[0].NumberOfVertices > 0)
                 AppendSceneCross(markerPoints, part.ThreadingHolePoint ?? part.Paths[0].GetPointAt(0), markerArm);
