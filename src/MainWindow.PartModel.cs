@@ -9,6 +9,10 @@ public partial class MainWindow : Window
     /// </summary>
     internal sealed class FourAxisNoCorePeelPreview
     {
+        /// <summary>
+        /// The stage-3 bottom/top paths of the last generated part; the simulation draws them.
+        /// </summary>
+        public FourAxisNoCoreStage3Preview? Stage3Preview { get; set; }
     }
 
     /// <summary>
