@@ -51,8 +51,8 @@ namespace CalneDex
         private NoCoreSplitRestartState? _noCoreSplitRestart;
 
         private const double NoCoreClosestPointCacheQuantum = 1e-4;
-        // Grids finer than this many cells per side are refused; the route falls back to failure.
-        private const int NoCoreGridMaxCellsPerSide = 2000;
+        // A grid is never finer than this many cells per side; larger boundaries get larger cells.
+        private const int NoCoreGridMaxCellsPerSide = 400;
 
         private static long QuantizeNoCoreCacheCoord(double value, double quantum)
         {
@@ -149,7 +149,7 @@ namespace CalneDex
             return closest;
         }
 
-        private NoCoreGridRouteContext? GetOrCreateNoCoreGridRouteContext(CamPolyline boundary, double step)
+        private NoCoreGridRouteContext GetOrCreateNoCoreGridRouteContext(CamPolyline boundary, double step)
         {
             double cell = Math.Max(1e-4, step);
             var key = (boundary, QuantizeNoCoreCacheCoord(cell, 1e-6));
@@ -159,12 +159,9 @@ namespace CalneDex
             }
 
             GetBounds(boundary, out var minX, out var minY, out var maxX, out var maxY);
+            cell = Math.Max(cell, Math.Max(maxX - minX, maxY - minY) / NoCoreGridMaxCellsPerSide);
             int columns = (int)Math.Ceiling((maxX - minX) / cell) + 1;
             int rows = (int)Math.Ceiling((maxY - minY) / cell) + 1;
-            if (columns > NoCoreGridMaxCellsPerSide || rows > NoCoreGridMaxCellsPerSide)
-            {
-                return null;
-            }
 
             var context = new NoCoreGridRouteContext
             {
@@ -180,7 +177,11 @@ namespace CalneDex
             {
                 for (int y = 0; y < rows; y++)
                 {
-                    context.Free[x, y] = GeometryHelper.IsPointInsidePolyline(boundary, context.CellCenter(x, y));
+                    // A free centre keeps half a cell of clearance, so moves between neighbouring
+                    // centres stay inside the boundary.
+                    var center = context.CellCenter(x, y);
+                    context.Free[x, y] = GeometryHelper.IsPointInsidePolyline(boundary, center) &&
+                                         CamVector2.Distance(center, GeometryHelper.GetClosestPointToPolyline(boundary, center, out _)) >= cell * 0.5;
                 }
             }
 
