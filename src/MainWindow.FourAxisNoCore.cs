@@ -81,6 +81,7 @@ namespace CalneDex
             CamVector2? pendingLeadOutBoundaryEnd)
         {
             _last4AxisNoCoreGenerationRouted = true;
+            ClearNoCoreRouteCaches();
             CamPolyline bottom = definitionPart.SourceBottom;
             CamPolyline top = definitionPart.SourceTop;
             if (bottom == null || top == null || !bottom.IsClosed || !top.IsClosed ||

@@ -46,6 +46,8 @@ namespace CalneDex
             public CamVector2 EntryPoint;
         }
 
+        // Keyed by the polyline object; the caches live for one generation run (see
+        // ClearNoCoreRouteCaches), since contours may be edited in place between runs.
         private readonly Dictionary<(CamPolyline Boundary, long StepKey), NoCoreGridRouteContext> _noCoreGridRouteContexts = new();
         private readonly Dictionary<(CamPolyline Contour, long X, long Y), (CamVector2 Point, double Param)> _noCoreClosestPointCache = new();
         private NoCoreSplitRestartState? _noCoreSplitRestart;
@@ -53,6 +55,12 @@ namespace CalneDex
         private const double NoCoreClosestPointCacheQuantum = 1e-4;
         // A grid is never finer than this many cells per side; larger boundaries get larger cells.
         private const int NoCoreGridMaxCellsPerSide = 400;
+
+        private void ClearNoCoreRouteCaches()
+        {
+            _noCoreGridRouteContexts.Clear();
+            _noCoreClosestPointCache.Clear();
+        }
 
         private static long QuantizeNoCoreCacheCoord(double value, double quantum)
         {
@@ -645,6 +653,7 @@ namespace CalneDex
         private void ExecuteNoCoreShortcutGenerationForTargets(List<CamPolyline> targets, List<CamVector2> manualStarts)
         {
             var baseConfig = GetJobConfigFromUI();
+            ClearNoCoreRouteCaches();
             PushUndoState();
             Cursor = Cursors.Wait;
             int okCount = 0;
