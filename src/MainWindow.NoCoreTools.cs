@@ -10,9 +10,9 @@ namespace CalneDex
 {
     public partial class MainWindow
     {
-        // 2D 无芯：最近一次使用的步距与精修余量（界面文本框与 AppUserConfig 显示它们）。
-        private double _lastNoCoreStepOver = 0.2;
-        private double _lastNoCoreFinish;
+        // 2D 无芯：最近一次生成所用的步距与精修余量（0 / -1 表示尚未生成，界面文本框为准）。
+        private double _lastNoCoreStepOver;
+        private double _lastNoCoreFinish = -1.0;
 
         /// <summary>
         /// Grid used to route the wire between interior points: cells whose centres lie inside the
@@ -664,8 +664,6 @@ namespace CalneDex
                     var config = baseConfig.Clone();
                     config.EnableNoCore = true;
                     config.Type = PartType.Die;
-                    if (_lastNoCoreStepOver > ExitLenConstraintTolerance) config.NoCoreStepOver = _lastNoCoreStepOver;
-                    if (_lastNoCoreFinish >= 0) config.NoCoreFinishAllowance = _lastNoCoreFinish;
 
                     CamVector2 start;
                     var manual = manualStarts.Where(p => GeometryHelper.IsPointInsidePolyline(target, p)).ToList();

@@ -123,7 +123,7 @@ namespace CalneDex
         private void UKeyPopupHeader_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             _uKeyPopupDragging = true;
-            _uKeyPopupDragStart = PointToScreen(e.GetPosition(this));
+            _uKeyPopupDragStart = UKeyPopupHeader.PointToScreen(e.GetPosition(UKeyPopupHeader));
             _uKeyPopupDragStartHorizontal = UKeyActionPopup.HorizontalOffset;
             _uKeyPopupDragStartVertical = UKeyActionPopup.VerticalOffset;
             UKeyPopupHeader.MouseMove += UKeyPopupHeader_DragMove;
@@ -139,7 +139,7 @@ namespace CalneDex
                 return;
             }
 
-            Point current = PointToScreen(e.GetPosition(this));
+            Point current = UKeyPopupHeader.PointToScreen(e.GetPosition(UKeyPopupHeader));
             UKeyActionPopup.HorizontalOffset = _uKeyPopupDragStartHorizontal + (current.X - _uKeyPopupDragStart.X);
             UKeyActionPopup.VerticalOffset = _uKeyPopupDragStartVertical + (current.Y - _uKeyPopupDragStart.Y);
         }
