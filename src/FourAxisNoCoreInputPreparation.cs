@@ -7,6 +7,5 @@ namespace CalneDex
     {
         public JobConfig NoCoreConfig { get; set; } = new JobConfig();
         public CamPolyline PeelTopBoundary { get; set; } = new CamPolyline();
-        public CamPolyline PeelBottomBoundary { get; set; } = new CamPolyline();
     }
 }
