@@ -9,10 +9,6 @@ namespace CalneDex
 {
     public partial class MainWindow
     {
-        // 同步线端点拖拽：被拖的同步线及拖的是顶面端点还是底面端点。
-        private SyncLink? _syncLineDragLink;
-        private bool _syncLineDragIsTop;
-
         // 同步线编辑的撤销栈：每步保存编辑前该零件同步线的副本。
         private readonly Stack<(CamPart Part, List<SyncLink> Links)> _syncLineEditUndoStack = new();
 
@@ -98,8 +94,12 @@ namespace CalneDex
                 {
                     PushSyncLineUndoStep(part);
                     SelectSyncLink(part, endpointLink);
+                    // The drag state is the one the mouse move, release and Escape handlers use;
+                    // the start values let a cancelled drag put the end back.
                     _syncLineDragLink = endpointLink;
                     _syncLineDragIsTop = endpointIsTop;
+                    _syncLineDragStartPoint = endpointIsTop ? endpointLink.TopPoint : endpointLink.BottomPoint;
+                    _syncLineDragStartRatio = endpointIsTop ? endpointLink.TopRatio : endpointLink.BottomRatio;
                     DrawResults();
                     return;
                 }
