@@ -88,10 +88,9 @@ namespace CalneDex
             {
                 var c0 = chords[i];
                 var c1 = chords[(i + 1) % chords.Count];
-                var hit = GeometryHelper.GetIntersection(a, b, c0, c1);
-                if (hit.HasValue &&
-                    CamVector2.DistanceSquared(hit.Value, a) > 1e-10 &&
-                    CamVector2.DistanceSquared(hit.Value, b) > 1e-10)
+                if (TrySegmentIntersection(a, b, c0, c1, out var hit, out _, out _) &&
+                    CamVector2.DistanceSquared(hit, a) > 1e-10 &&
+                    CamVector2.DistanceSquared(hit, b) > 1e-10)
                 {
                     return false;
                 }
