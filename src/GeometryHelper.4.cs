@@ -59,7 +59,7 @@ public static partial class GeometryHelper
                     {
                         // A candidate that touches by its end is reversed in place. The next pass
                         // of the do-loop then finds its start at the current end and appends it.
-                        ReversePolyline(candidate);
+                        candidate.Reverse();
                         found = true;
                         break;
                     }

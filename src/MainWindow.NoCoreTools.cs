@@ -798,7 +798,19 @@ namespace CalneDex
 
                 var chain = CadSelectionHelper.GetConnectedOpenPolylines(seed, openContours, DefaultGapMarkerTolerance);
                 remaining.ExceptWith(chain);
+                // MergePolylines only grows a chain at its end, so a piece joining at the start
+                // is merged on a further round.
                 var merged = GeometryHelper.MergePolylines(chain, DefaultGapMarkerTolerance);
+                while (merged.Count > 1)
+                {
+                    var again = GeometryHelper.MergePolylines(merged, DefaultGapMarkerTolerance);
+                    if (again.Count >= merged.Count)
+                    {
+                        break;
+                    }
+                    merged = again;
+                }
+
                 if (merged.Count != 1 || merged[0].NumberOfVertices < 3)
                 {
                     failedCount++;
@@ -808,25 +820,21 @@ namespace CalneDex
                 var contour = merged[0];
                 var first = contour.GetPointAt(0);
                 var last = contour.GetPointAt(contour.NumberOfVertices - 1);
-                if (!contour.IsClosed)
+                if (CamVector2.Distance(first, last) > DefaultGapMarkerTolerance)
                 {
-                    if (CamVector2.Distance(first, last) > DefaultGapMarkerTolerance)
-                    {
-                        failedCount++;
-                        continue;
-                    }
-
-                    // The closing vertex duplicates the first one once the polyline is closed;
-                    // its bulge moves to the closing segment.
-                    contour.SetBulgeAt(contour.NumberOfVertices - 1, 0.0);
-                    var closedContour = new CamPolyline { IsClosed = true };
-                    for (int i = 0; i < contour.NumberOfVertices - 1; i++)
-                    {
-                        var p = contour.GetPointAt(i);
-                        closedContour.AddVertex(p.X, p.Y, contour.GetBulgeAt(i));
-                    }
-                    contour = closedContour;
+                    failedCount++;
+                    continue;
                 }
+
+                // The last vertex repeats the first; the closed contour drops it, and the bulge of
+                // the segment into it becomes the closing segment's bulge.
+                var closedContour = new CamPolyline { IsClosed = true };
+                for (int i = 0; i < contour.NumberOfVertices - 1; i++)
+                {
+                    var p = contour.GetPointAt(i);
+                    closedContour.AddVertex(p.X, p.Y, contour.GetBulgeAt(i));
+                }
+                contour = closedContour;
 
                 result.Add(contour);
                 assembledCount++;
