@@ -50,7 +50,7 @@ public static partial class GeometryHelper
                             double b = candidate.GetBulgeAt(v);
                             current.AddVertex(p.X, p.Y, b);
                         }
-                        current.SetBulgeAt(current.NumberOfVertices - candidate.NumberOfVertices - 1, candidate.GetBulgeAt(0));
+                        current.SetBulgeAt(current.NumberOfVertices - candidate.NumberOfVertices, candidate.GetBulgeAt(0));
                         remaining.RemoveAt(i);
                         found = true;
                         break;
