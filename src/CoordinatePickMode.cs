@@ -2,5 +2,8 @@ namespace CalneDex
 {
     public enum CoordinatePickMode
     {
+        None = 0,
+        Origin,
+        StartToolPoint
     }
 }
