@@ -205,20 +205,24 @@ namespace CalneDex
 
             if (_currentState != CamInteractionState.Normal) return;
 
-            if (wasDragging)
+            if (_isDeletePickMode)
             {
-                PerformBoxSelection(_startSelectPos, mousePos, isCtrl);
+                // Delete mode removes what the click or the box hits instead of selecting it.
+                ClearSelection();
+                if (wasDragging)
+                    PerformBoxSelection(_startSelectPos, mousePos, false);
+                else
+                    PerformClickSelection(mousePos, false, isAlt);
+                if (_selectedEntities.Count > 0)
+                    PerformDeleteEntities();
+                Cursor = GetDeleteModeCursor();
                 e.Handled = true;
                 return;
             }
 
-            if (_isDeletePickMode)
+            if (wasDragging)
             {
-                // Delete mode removes what the click hits instead of selecting it.
-                ClearSelection();
-                if (PerformClickSelection(mousePos, false, isAlt) && _selectedEntities.Count > 0)
-                    PerformDeleteEntities();
-                Cursor = GetDeleteModeCursor();
+                PerformBoxSelection(_startSelectPos, mousePos, isCtrl);
                 e.Handled = true;
                 return;
             }

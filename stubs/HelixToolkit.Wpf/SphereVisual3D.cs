@@ -5,4 +5,7 @@ namespace HelixToolkit.Wpf;
 
 public class SphereVisual3D : ModelVisual3D
 {
+    public Point3D Center { get; set; }
+    public double Radius { get; set; } = 1;
+    public bool Visible { get; set; } = true;
 }
