@@ -50,16 +50,16 @@ public static partial class GeometryHelper
                             double b = candidate.GetBulgeAt(v);
                             current.AddVertex(p.X, p.Y, b);
                         }
-                        current.SetBulgeAt(current.NumberOfVertices - candidate.NumberOfVertices - 1, candidate.GetBulgeAt(0));
+                        current.SetBulgeAt(current.NumberOfVertices - candidate.NumberOfVertices, candidate.GetBulgeAt(0));
                         remaining.RemoveAt(i);
                         found = true;
                         break;
                     }
                     else if (CamVector2.Distance(cEnd, dEnd) < tolerance)
                     {
-                        // A candidate that touches by its end is reversed in place. The next pass
-                        // of the do-loop then finds its start at the current end and appends it.
-                        ReversePolyline(candidate);
+                        // A candidate that touches by its end is replaced by its reverse. The next
+                        // pass of the do-loop then finds its start at the current end and appends it.
+                        remaining[i] = ReversePolyline(candidate);
                         found = true;
                         break;
                     }

@@ -137,6 +137,9 @@ namespace CalneDex
         private static CamPolyline ExtractOpenPiece(CamPolyline source, double startParam, double endParam)
         {
             var piece = new CamPolyline { IsClosed = false };
+            // ExtractPartialPolyline appends from the start point on; the start is added first.
+            var start = GeometryHelper.GetPointAtGlobalParam(source, startParam);
+            piece.AddVertex(start.X, start.Y);
             GeometryHelper.ExtractPartialPolyline(piece, source, startParam, endParam);
             return piece;
         }
