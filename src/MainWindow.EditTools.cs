@@ -500,9 +500,26 @@ namespace CalneDex
 
         /// <summary>
         /// Merges the chain through GeometryHelper.MergePolylines, started from a free end (it
-        /// grows chains at their end only), and puts the result where the first member was.
+        /// grows chains at their end only), and puts the result where the earliest member was.
         /// </summary>
         private List<CamPolyline> MergeIntoChain(List<CamPolyline> chain, double tol)
+        {
+            var merged = GeometryHelper.MergePolylines(OrderChainFromFreeEnd(chain, tol), tol);
+            CamPolyline anchor = chain.OrderBy(pl => { int i = _loadedEntities.IndexOf(pl); return i < 0 ? int.MaxValue : i; }).First();
+            foreach (var pl in chain)
+            {
+                if (ReferenceEquals(pl, anchor)) continue;
+                DropGeneratedPartOf(pl);
+                _loadedEntities.Remove(pl);
+                _selectedEntities.Remove(pl);
+            }
+            ReplaceLoadedEntity(anchor, merged);
+            foreach (var pl in merged) MarkEntityOperationDirty(pl);
+            return merged;
+        }
+
+        /// <summary>Puts a member with a free end first, that end at its start (a closed ring keeps its order).</summary>
+        private static List<CamPolyline> OrderChainFromFreeEnd(List<CamPolyline> chain, double tol)
         {
             bool EndTouchesOther(CamPolyline pl, CamVector2 end) => chain.Any(o => !ReferenceEquals(o, pl)
                 && (CamVector2.Distance(o.GetPointAt(0), end) < tol || CamVector2.Distance(o.GetPointAt(o.NumberOfVertices - 1), end) < tol));
@@ -521,18 +538,7 @@ namespace CalneDex
                 ordered[0] = GeometryHelper.ReversePolyline(ordered[0]);
             }
 
-            var merged = GeometryHelper.MergePolylines(ordered, tol);
-            CamPolyline anchor = chain.OrderBy(pl => { int i = _loadedEntities.IndexOf(pl); return i < 0 ? int.MaxValue : i; }).First();
-            foreach (var pl in chain)
-            {
-                if (ReferenceEquals(pl, anchor)) continue;
-                DropGeneratedPartOf(pl);
-                _loadedEntities.Remove(pl);
-                _selectedEntities.Remove(pl);
-            }
-            ReplaceLoadedEntity(anchor, merged);
-            foreach (var pl in merged) MarkEntityOperationDirty(pl);
-            return merged;
+            return ordered;
         }
 
         // ====================== break / split ======================
@@ -702,6 +708,166 @@ namespace CalneDex
         {
             WriteLog($"\n[互斥] 无法{action}：与{conflict}互斥。{hint}");
             MessageBox.Show($"无法{action}：与{conflict}互斥。\n{hint}", "互斥提示", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+    
+        // ====================== arc fit (BtnTestArcFitTop_Click) ======================
+
+        private int GetEntityIndex(CamPolyline entity) => _loadedEntities.IndexOf(entity);
+
+        private bool Is4AxisUiSelected() => UseTaperCompCheckBox?.IsChecked == true;
+
+        /// <summary>
+        /// Fit targets of the selection: every closed entity alone; selected open curves whose
+        /// ends meet are merged into one target (Grouped) that replaces all its Members.
+        /// </summary>
+        private List<(CamPolyline Grouped, List<CamPolyline> Members)> BuildConnectedFitTargets(List<CamPolyline> selected, double linkTolerance)
+        {
+            var targets = new List<(CamPolyline Grouped, List<CamPolyline> Members)>();
+            var open = selected.Where(pl => !pl.IsClosed && pl.NumberOfVertices >= 2).ToList();
+            var used = new HashSet<CamPolyline>();
+            foreach (var pl in selected)
+            {
+                if (pl.NumberOfVertices < 2 || used.Contains(pl)) continue;
+                if (pl.IsClosed)
+                {
+                    used.Add(pl);
+                    targets.Add((pl, new List<CamPolyline> { pl }));
+                    continue;
+                }
+                var chain = CadSelectionHelper.GetConnectedOpenPolylines(pl, open, linkTolerance);
+                foreach (var member in chain) used.Add(member);
+                var merged = chain.Count > 1
+                    ? GeometryHelper.MergePolylines(OrderChainFromFreeEnd(chain, linkTolerance), linkTolerance)
+                    : new List<CamPolyline>();
+                if (merged.Count == 1)
+                {
+                    targets.Add((merged[0], chain));
+                }
+                else
+                {
+                    foreach (var member in chain)
+                        targets.Add((member, new List<CamPolyline> { member }));
+                }
+            }
+            return targets;
+        }
+
+        /// <summary>
+        /// In 4-axis work a dense contour (many short straight pieces) is fitted at the fixed
+        /// 0.001 mm chord height, since a looser fit moves its top/bottom pairing.
+        /// </summary>
+        private static bool ShouldUseFourAxisSafeFit(CamPolyline source, double tolerance, bool is4Axis)
+        {
+            if (!is4Axis || tolerance <= 0.001 || source == null) return false;
+            int segs = SegmentCount(source);
+            if (segs < 20) return false;
+            return source.Length / segs <= 0.5;
+        }
+
+        /// <summary>Cleans the degenerate geometry out of the contour before fitting; the contour itself when cleaning does not give one piece.</summary>
+        private static CamPolyline PrepareManualFitSource(CamPolyline source, double tolerance, out CadCleanHelper.ImportCleanupStats cleanup)
+        {
+            var cleaned = CadCleanHelper.CleanDegenerateImportGeometryForImport(new[] { source }, out cleanup, tolerance);
+            return cleaned.Count == 1 ? cleaned[0] : source;
+        }
+
+        // Wire radius order of magnitude: the offset used to probe whether a fit harms the main-cut offset.
+        private const double FitOffsetProbe = 0.1;
+
+        /// <summary>
+        /// Arc-fits the contour (GeometryHelper.SimplifyAndFitArcs) and keeps the fit only when it
+        /// offsets as cleanly as the source by the probe distance; repairCount counts the
+        /// fragments shorter than the probe (narrow-neck risks of the offset) the fit removed.
+        /// </summary>
+        private static CamPolyline BuildFitAndOffsetRepairCandidate(
+            CamPolyline source,
+            double tolerance,
+            bool mergedTarget,
+            out bool fitRejected,
+            out int repairCount,
+            out string skipReason)
+        {
+            fitRejected = false;
+            repairCount = 0;
+            skipReason = "";
+            if (source.NumberOfVertices < 3)
+            {
+                skipReason = "TooFewVertices";
+                return source;
+            }
+
+            CamPolyline fitted = GeometryHelper.SimplifyAndFitArcs(source, tolerance);
+            if (fitted == null || fitted.NumberOfVertices < 2)
+            {
+                skipReason = "FitFailed";
+                return source;
+            }
+
+            if (OffsetsCleanly(source) && !OffsetsCleanly(fitted))
+            {
+                fitRejected = true;
+                skipReason = mergedTarget ? "MergedOffsetTopologyRisk" : "OffsetTopologyRisk";
+                return source;
+            }
+
+            repairCount = Math.Max(0, CountShortSegments(source) - CountShortSegments(fitted));
+            return fitted;
+        }
+
+        /// <summary>Both probe offsets exist, stay finite and (for a closed contour) keep its winding.</summary>
+        private static bool OffsetsCleanly(CamPolyline pl)
+        {
+            foreach (double d in new[] { FitOffsetProbe, -FitOffsetProbe })
+            {
+                var offset = GeometryHelper.OffsetPolylineRaw(pl, d);
+                if (offset == null || offset.NumberOfVertices < 2) return false;
+                for (int i = 0; i < offset.NumberOfVertices; i++)
+                {
+                    var p = offset.GetPointAt(i);
+                    if (!float.IsFinite(p.X) || !float.IsFinite(p.Y)) return false;
+                }
+                if (pl.IsClosed && Math.Sign(offset.Area) != Math.Sign(pl.Area)) return false;
+            }
+            return true;
+        }
+
+        private static int CountShortSegments(CamPolyline pl)
+        {
+            int count = 0;
+            for (int i = 0; i < SegmentCount(pl); i++)
+            {
+                if (GeometryHelper.GetSegmentLength(pl.GetPointAt(i), pl.GetPointAt(i + 1), pl.GetBulgeAt(i)) < FitOffsetProbe)
+                    count++;
+            }
+            return count;
+        }
+
+        private static int CountArcSegments(CamPolyline pl)
+        {
+            int count = 0;
+            for (int i = 0; i < SegmentCount(pl); i++)
+            {
+                if (Math.Abs(pl.GetBulgeAt(i)) > 1e-9) count++;
+            }
+            return count;
+        }
+
+        /// <summary>A fit counts when it changed the vertex count or the number of arcs.</summary>
+        private static bool HasEffectiveArcFitChange(CamPolyline before, CamPolyline after)
+        {
+            return before.NumberOfVertices != after.NumberOfVertices || CountArcSegments(before) != CountArcSegments(after);
+        }
+
+        private static void WriteFitTargetDiagnostic(
+            string mode, string documentName, int targetIndex, int targetCount, int rawEntityMin, int memberCount,
+            CamPolyline before, CamPolyline after, double tolerance, double effectiveTolerance, bool safeFit,
+            string result, string reason)
+        {
+            RuntimeDebugLog.WriteLine(
+                $"[Fit:{mode}] doc={documentName} target={targetIndex + 1}/{targetCount} entity={rawEntityMin} members={memberCount} "
+                + $"verts={before.NumberOfVertices}->{after.NumberOfVertices} arcs={CountArcSegments(before)}->{CountArcSegments(after)} "
+                + $"closed={after.IsClosed} tol={tolerance:F4} effTol={effectiveTolerance:F4} safe={safeFit} result={result}"
+                + (string.IsNullOrEmpty(reason) ? "" : $" reason={reason}"));
         }
     }
 }

@@ -14,20 +14,27 @@ namespace CalneDex
         // Threading holes that were selected automatically together with their entity.
         private readonly Dictionary<CamPolyline, CamPolyline> _autoSelectedThreadingHoles = new Dictionary<CamPolyline, CamPolyline>();
 
+        /// <summary>Selection changed: the panels that follow the selection, then the highlight.</summary>
+        private void OnSelectionChanged()
+        {
+            RefreshSelectionDependentUi();
+            DrawResults();
+        }
+
         private void ClearSelection()
         {
             if (_selectedEntities.Count == 0 && _autoSelectedThreadingHoles.Count == 0) return;
             _selectedEntities.Clear();
             _autoSelectedThreadingHoles.Clear();
             _openEndpointIntent.Clear();
-            DrawResults();
+            OnSelectionChanged();
         }
 
         private void SelectPolyline(CamPolyline pl)
         {
             if (pl == null || _selectedEntities.Contains(pl)) return;
             _selectedEntities.Add(pl);
-            DrawResults();
+            OnSelectionChanged();
         }
 
         /// <summary>Adds the entity to the selection, or removes it when it is already there.</summary>
@@ -38,7 +45,7 @@ namespace CalneDex
                 _selectedEntities.Add(pl);
             else
                 _openEndpointIntent.Remove(pl);
-            DrawResults();
+            OnSelectionChanged();
         }
 
         private void PerformSelectAll()
@@ -46,7 +53,7 @@ namespace CalneDex
             _selectedEntities.Clear();
             _selectedEntities.AddRange(_loadedEntities.Where(pl => pl != null && !pl.IsAuxiliaryGraphic));
             WriteLog($"\n[选择] 已全选 {_selectedEntities.Count} 个图元。");
-            DrawResults();
+            OnSelectionChanged();
         }
 
         /// <summary>
@@ -73,7 +80,7 @@ namespace CalneDex
                 added++;
             }
             if (added > 0) WriteLog($"\n[选择] 框选 {added} 个图元。");
-            DrawResults();
+            OnSelectionChanged();
         }
 
         /// <summary>Selects the open chain the seed belongs to (ends within the gap-marker tolerance).</summary>
@@ -86,7 +93,7 @@ namespace CalneDex
                 if (!_selectedEntities.Contains(pl)) _selectedEntities.Add(pl);
             }
             RememberOpenEndpointIntent(chain, clickWorldPoint);
-            DrawResults();
+            OnSelectionChanged();
         }
 
         /// <summary>Ctrl+click on an open curve: the whole chain leaves the selection if the curve was in it, else joins it.</summary>
@@ -100,7 +107,7 @@ namespace CalneDex
                     _selectedEntities.Remove(pl);
                     _openEndpointIntent.Remove(pl);
                 }
-                DrawResults();
+                OnSelectionChanged();
                 return;
             }
             SelectConnectedOpenPolylines(seed, keepExisting: true, clickWorldPoint: clickWorldPoint);
@@ -238,7 +245,7 @@ namespace CalneDex
             if (hole == null || _selectedEntities.Contains(hole)) return;
             _selectedEntities.Add(hole);
             _autoSelectedThreadingHoles[entity] = hole;
-            DrawResults();
+            OnSelectionChanged();
         }
 
         private void DeselectAutoThreadingHoleForEntity(CamPolyline entity)
@@ -246,7 +253,7 @@ namespace CalneDex
             if (!_autoSelectedThreadingHoles.TryGetValue(entity, out var hole)) return;
             _autoSelectedThreadingHoles.Remove(entity);
             _selectedEntities.Remove(hole);
-            DrawResults();
+            OnSelectionChanged();
         }
 
         /// <summary>Centre of the selection's bounding box: the pivot of rotate, scale and mirror.</summary>
