@@ -80,7 +80,7 @@ namespace CalneDex
             return list;
         }
 
-        private static bool IsEffectivelyClosed(CamPolyline pl)
+        internal static bool IsEffectivelyClosed(CamPolyline pl)
         {
             if (!pl.IsClosed)
                 return false;

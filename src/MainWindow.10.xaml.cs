@@ -886,7 +886,7 @@ namespace CalneDex
                     double d = CamVector2.Distance(worldPt, closest);
                     // With Alt held, open curves get a bonus of up to 0.5 units in score. The
                     // capture test still uses the true distance d.
-                    double score = d - (isAlt && !IsEffectivelyClosed(pl) ? screenTopTiePx : 0.0);
+                    double score = d - (isAlt && !CadSelectionHelper.IsEffectivelyClosed(pl) ? screenTopTiePx : 0.0);
                     if (d < captureRadius && score < bestScore)
                     {
                         bestScore = score;

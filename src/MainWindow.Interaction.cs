@@ -160,6 +160,9 @@ namespace CalneDex
             if (e.ChangedButton != MouseButton.Left) return;
             Point mousePos = e.GetPosition(viewPort);
             bool wasDragging = _isDraggingSelection;
+            // False when the press went to a pick that ends on the press itself (coordinate pick,
+            // closing the U-key popup): its release selects nothing.
+            bool wasLeftDown = _isLeftMouseDownOnViewport;
             _isLeftMouseDownOnViewport = false;
             _isDraggingSelection = false;
             selectionBox.Visibility = Visibility.Collapsed;
@@ -174,9 +177,17 @@ namespace CalneDex
                 return;
             }
 
-            if (_suppressMouseUp)
+            if (_suppressMouseUp || !wasLeftDown)
             {
                 _suppressMouseUp = false;
+                return;
+            }
+
+            // The press answered the direction arrows; once the pick is over the arrows go.
+            if (_arrowCWGeomValid || _arrowCCWGeomValid)
+            {
+                if (!_isSelectingDirection && _currentState != CamInteractionState.WaitingForDirection)
+                    HideDirectionSelector();
                 return;
             }
 
@@ -186,7 +197,11 @@ namespace CalneDex
             if (_isJoinEndpointPickMode)
             {
                 if (wasDragging)
-                    PerformBoxSelection(_startSelectPos, mousePos, isCtrl);
+                {
+                    // Boxing curves in this mode joins them.
+                    PerformBoxSelection(_startSelectPos, mousePos, false);
+                    JoinSelectedOpenPolylines();
+                }
                 else
                     HandleJoinEndpointClick(mousePos);
                 e.Handled = true;
