@@ -440,6 +440,11 @@ namespace CalneDex
             _joinFirstEndpoint = null;
             if (ReferenceEquals(first.Entity, hit.Entity) && CamVector2.DistanceSquared(first.Point, hit.Point) < 1e-12)
                 return;
+            if (!_loadedEntities.Contains(first.Entity) || !_loadedEntities.Contains(hit.Entity))
+            {
+                WriteLog("\n[链接] 只能对齐图纸中的开口图元端点。");
+                return;
+            }
 
             PushUndoState();
             CamPolyline moved = first.Entity;

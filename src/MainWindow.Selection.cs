@@ -23,6 +23,8 @@ namespace CalneDex
 
         private void ClearSelection()
         {
+            // Move/rotate/scale/mirror act on the selection; with nothing selected they end.
+            if (_currentEditAction != EditAction.None && _currentEditAction != EditAction.AddGear) CloseEditMode();
             if (_selectedEntities.Count == 0 && _autoSelectedThreadingHoles.Count == 0) return;
             _selectedEntities.Clear();
             _autoSelectedThreadingHoles.Clear();
