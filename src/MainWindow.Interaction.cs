@@ -177,6 +177,19 @@ namespace CalneDex
                 return;
             }
 
+            if (_syncLineDragLink != null)
+            {
+                // Release ends a sync-line end drag where the link now lies.
+                _syncLineDragLink = null;
+                if (_syncLineEditPart != null) MarkPartOperationDirty(_syncLineEditPart);
+                WriteLog("\n[同步线] 端点已移动。", false);
+                DrawResults();
+                SaveLastSession();
+                _suppressMouseUp = false;
+                e.Handled = true;
+                return;
+            }
+
             if (_suppressMouseUp || !wasLeftDown)
             {
                 _suppressMouseUp = false;

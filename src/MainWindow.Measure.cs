@@ -67,7 +67,7 @@ namespace CalneDex
 
             if (_currentState != CamInteractionState.Normal)
                 ExitGenerationInteractionState(false);
-            if (_currentEditAction != EditAction.None) CloseEditMode();
+            LeaveDrawModes();
             EnsureMeasurementVisualsAttached();
             ResetMeasureState();
             _currentState = CamInteractionState.Measuring;
