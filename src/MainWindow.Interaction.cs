@@ -129,26 +129,12 @@ namespace CalneDex
             TxtCoord.Text = $"X: {world.X:F3}  Y: {world.Y:F3}";
         }
 
-        /// <summary>Places the WCS triad over the active system's origin.</summary>
+        /// <summary>Turns the corner triad to the active coordinate system's rotation.</summary>
         private void UpdateCoordinateTriad()
         {
             CamCoordinateSystem? cs = ActiveDocument.ActiveCoordinateSystem;
-            if (cs == null)
-            {
-                CoordTriad.Visibility = Visibility.Collapsed;
-                return;
-            }
-
-            Point p = WorldToScreen(cs.Origin);
-            if (double.IsNaN(p.X) || double.IsNaN(p.Y))
-            {
-                CoordTriad.Visibility = Visibility.Collapsed;
-                return;
-            }
-
-            System.Windows.Controls.Canvas.SetLeft(CoordTriad, p.X);
-            System.Windows.Controls.Canvas.SetTop(CoordTriad, p.Y);
-            CoordTriad.Visibility = Visibility.Visible;
+            // Screen Y runs down, so a counter-clockwise rotation is a negative screen angle.
+            CoordTriadRotate.Angle = -(cs?.RotationDeg ?? 0.0);
         }
 
         /// <summary>

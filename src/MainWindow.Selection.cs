@@ -365,30 +365,54 @@ namespace CalneDex
             return generated > 0;
         }
 
+        // Insert mode: the ordered part the next picked parts go after.
+        private CamPart? _fixedOrderInsertAfter;
+
         /// <summary>
-        /// Fixed cutting-order pick: each click appends the clicked part to the fixed order (moving
-        /// it to the end when it was already there).
+        /// A click in fixed cutting-order pick mode: appends the clicked part to the order, or in
+        /// insert mode first takes an ordered part as the place and then inserts each further
+        /// part after the previous one. The order is applied when the mode ends.
         /// </summary>
         private bool HandleFixedLayoutOrderPick(CamPolyline entity)
         {
             if (!_isFixedLayoutOrderPickMode) return false;
             if (!_entityPartMap.TryGetValue(entity, out CamPart part) || part == null)
             {
-                WriteLog("\n[顺序] 该图元还没有轨迹，请先生成。");
+                WriteLog("\n[排序] 该图元还没有轨迹，请先生成。");
                 return true;
             }
 
-            PushUndoState();
-            var order = ActiveDocument.Runtime.FixedLayoutOrder;
-            order.Remove(part);
-            order.Add(part);
-            TxtFixedOrderStatus.Text = $"已排 {order.Count}/{_generatedParts.Count}";
-            WriteLog($"\n[顺序] 第 {order.Count} 个：已加入固定切割顺序。");
+            var order = DocumentFixedLayoutOrder;
+            if (_isFixedLayoutOrderInsertMode && order.Contains(part))
+            {
+                _fixedOrderInsertAfter = part;
+                WriteLog($"\n[排序] 插入位置：第 {order.IndexOf(part) + 1} 个之后。");
+                return true;
+            }
+            if (_isFixedLayoutOrderInsertMode)
+            {
+                if (_fixedOrderInsertAfter == null || !order.Contains(_fixedOrderInsertAfter))
+                {
+                    WriteLog("\n[排序] 请先点一个已排序的零件作为插入位置。");
+                    return true;
+                }
+                order.Insert(order.IndexOf(_fixedOrderInsertAfter) + 1, part);
+                _fixedOrderInsertAfter = part;
+            }
+            else if (order.Contains(part))
+            {
+                WriteLog($"\n[排序] 该零件已是第 {order.IndexOf(part) + 1} 个。");
+                return true;
+            }
+            else
+            {
+                order.Add(part);
+            }
+
+            WriteLog($"\n[排序] 第 {order.IndexOf(part) + 1} 个：已加入固定切割顺序。");
+            UpdateFixedOrderStatus();
             DrawResults();
-            SaveLastSession();
             return true;
         }
-
-        private bool _isFixedLayoutOrderPickMode;
     }
 }
