@@ -289,27 +289,25 @@ namespace CalneDex
                     if (!joined) gapPoints.Add(end.Point);
                 }
             }
-            _gapMarkerVisual.Points = BuildCrossMarkers(gapPoints, size);
-            _microMarkerVisual.Points = ChkAlertMicro.IsChecked == true
-                ? BuildCrossMarkers(_microSegmentMarkerPoints, size)
-                : new Point3DCollection();
-        }
-
-        private static Point3DCollection BuildCrossMarkers(IEnumerable<CamVector2> points, double size)
-        {
-            var pts = new Point3DCollection();
-            foreach (var p in points)
+            var gapCrosses = new Point3DCollection();
+            foreach (var p in gapPoints) AppendSceneCross(gapCrosses, p, size);
+            _gapMarkerVisual.Points = gapCrosses;
+            var microCrosses = new Point3DCollection();
+            if (ChkAlertMicro.IsChecked == true)
             {
-                pts.Add(new Point3D(p.X - size, p.Y - size, 0)); pts.Add(new Point3D(p.X + size, p.Y + size, 0));
-                pts.Add(new Point3D(p.X - size, p.Y + size, 0)); pts.Add(new Point3D(p.X + size, p.Y - size, 0));
+                foreach (var p in _microSegmentMarkerPoints) AppendSceneCross(microCrosses, p, size);
             }
-            return pts;
+            _microMarkerVisual.Points = microCrosses;
         }
 
-        /// <summary>Puts a labelled dot on EventCanvas for every machine event (M00 pauses …) of the generated paths.</summary>
+        /// <summary>
+        /// Lists every machine event (M00 pauses …) of the generated paths in the event overlay
+        /// and puts a labelled dot for each on EventCanvas.
+        /// </summary>
         private void RefreshMachineEventMarkers()
         {
             EventCanvas.Children.Clear();
+            _eventMarkers.Clear();
             foreach (var part in _generatedParts)
             {
                 if (part?.Paths == null) continue;
@@ -317,6 +315,7 @@ namespace CalneDex
                 {
                     foreach (var ev in path.Events)
                     {
+                        _eventMarkers.Add(ev);
                         Point s = WorldToScreen(ev.Position);
                         if (double.IsNaN(s.X) || double.IsNaN(s.Y)) continue;
                         var dot = new System.Windows.Shapes.Ellipse { Width = 8, Height = 8, Fill = Brushes.Orange, ToolTip = string.IsNullOrEmpty(ev.Description) ? ev.Code : ev.Description };

@@ -262,40 +262,12 @@ namespace CalneDex
                 if (!_visualMap.TryGetValue(viz, out var entity) || entity == null) continue;
                 viz.Transform = Transform3D.Identity;
                 if (GeometryHelper.TryScalePolylineByOffset(entity, offset, out var result, out _))
-                    viz.Points = BuildLinePairs(result);
-            }
-        }
-
-        /// <summary>The polyline as line-segment point pairs, arcs tessellated, for a LinesVisual3D.</summary>
-        private static Point3DCollection BuildLinePairs(CamPolyline pl)
-        {
-            var pts = new Point3DCollection();
-            int n = pl.NumberOfVertices;
-            int segCount = pl.IsClosed ? n : n - 1;
-            for (int i = 0; i < segCount; i++)
-            {
-                var p1 = pl.GetPointAt(i);
-                var p2 = pl.GetPointAt(i + 1);
-                double bulge = pl.GetBulgeAt(i);
-                if (Math.Abs(bulge) < 1e-9)
                 {
-                    pts.Add(new Point3D(p1.X, p1.Y, 0));
-                    pts.Add(new Point3D(p2.X, p2.Y, 0));
-                    continue;
-                }
-                var arc = GeometryHelper.GetArcParams(p1, p2, bulge);
-                int steps = GetDisplayArcStepCount(arc.SweepAngle);
-                var prev = new Point3D(p1.X, p1.Y, 0);
-                for (int k = 1; k <= steps; k++)
-                {
-                    double a = arc.StartAngle + arc.SweepAngle * k / steps;
-                    var next = new Point3D(arc.Center.X + arc.Radius * Math.Cos(a), arc.Center.Y + arc.Radius * Math.Sin(a), 0);
-                    pts.Add(prev);
-                    pts.Add(next);
-                    prev = next;
+                    var pts = new Point3DCollection();
+                    AppendSceneSegments(pts, result, 0.0);
+                    viz.Points = pts;
                 }
             }
-            return pts;
         }
 
         private void BtnApplyEdit_Click(object sender, RoutedEventArgs e)

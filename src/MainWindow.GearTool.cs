@@ -60,7 +60,9 @@ namespace CalneDex
             _gearPreviewVisual ??= new LinesVisual3D { Color = Colors.Orange, Thickness = 1.5 };
             if (!modelContainer.Children.Contains(_gearPreviewVisual))
                 modelContainer.Children.Add(_gearPreviewVisual);
-            _gearPreviewVisual.Points = _gearPreviewProfile != null ? BuildLinePairs(_gearPreviewProfile) : new Point3DCollection();
+            var pts = new Point3DCollection();
+            if (_gearPreviewProfile != null) AppendSceneSegments(pts, _gearPreviewProfile, 0.0);
+            _gearPreviewVisual.Points = pts;
             UpdateGearPreviewTransform(_lastMouseWorld);
         }
 
