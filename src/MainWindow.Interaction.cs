@@ -540,7 +540,7 @@ namespace CalneDex
         /// <summary>Keeps an explicit 4-axis top profile running the same way as its bottom after the bottom was reversed.</summary>
         private void ReverseExplicit4AxisTopForBottomDirectionChange(CamPolyline bottom)
         {
-            if (!_entityPartMap.TryGetValue(bottom, out CamPart part) || part == null || !part.IsExplicit4Axis) return;
+            if (!_entityPartMap.TryGetValue(bottom, out CamPart? part) || part == null || !part.IsExplicit4Axis) return;
             if (part.SourceTop == null || ReferenceEquals(part.SourceTop, bottom)) return;
             part.SourceTop.Reverse();
         }
@@ -605,7 +605,7 @@ namespace CalneDex
         private bool TryApplyManualSerialIncrementalConnector(CamPolyline entity, CamVector2 startPoint)
         {
             if (!IsSerialPunchWorkModeEnabled()) return false;
-            if (!_entityPartMap.TryGetValue(entity, out CamPart part) || part == null) return false;
+            if (!_entityPartMap.TryGetValue(entity, out CamPart? part) || part == null) return false;
             CamPart? previous = _generatedParts
                 .Where(p => p != null && !ReferenceEquals(p, part) && p.SerialCutOrder >= 0 && p.Paths != null && p.Paths.Count > 0)
                 .OrderByDescending(p => p.SerialCutOrder)

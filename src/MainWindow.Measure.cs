@@ -43,7 +43,7 @@ namespace CalneDex
         // A redraw may rebuild the scene; the tool visuals are put back before use.
         private void EnsureMeasurementVisualsAttached()
         {
-            foreach (Visual3D v in new Visual3D?[] { _measureDynamicLine, _measureHoverSegment, _measureSelectedSegment, _arcCenterMarker })
+            foreach (Visual3D? v in new Visual3D?[] { _measureDynamicLine, _measureHoverSegment, _measureSelectedSegment, _arcCenterMarker })
             {
                 if (v != null && !modelContainer.Children.Contains(v))
                     modelContainer.Children.Add(v);

@@ -169,7 +169,7 @@ namespace CalneDex
 
         private void DropGeneratedPartOf(CamPolyline entity)
         {
-            if (!_entityPartMap.TryGetValue(entity, out CamPart part)) return;
+            if (!_entityPartMap.TryGetValue(entity, out CamPart? part)) return;
             _generatedParts.Remove(part);
             foreach (var mapped in _entityPartMap.Where(kv => ReferenceEquals(kv.Value, part)).Select(kv => kv.Key).ToList())
                 _entityPartMap.Remove(mapped);
@@ -272,7 +272,7 @@ namespace CalneDex
 
         private bool IsAlreadyGeneratedEntity(CamPolyline entity)
         {
-            return _entityPartMap.TryGetValue(entity, out CamPart part) && part?.Paths != null && part.Paths.Count > 0;
+            return _entityPartMap.TryGetValue(entity, out CamPart? part) && part?.Paths != null && part.Paths.Count > 0;
         }
 
         private bool HasSelectedOpenGenerationTarget()
@@ -376,7 +376,7 @@ namespace CalneDex
         private bool HandleFixedLayoutOrderPick(CamPolyline entity)
         {
             if (!_isFixedLayoutOrderPickMode) return false;
-            if (!_entityPartMap.TryGetValue(entity, out CamPart part) || part == null)
+            if (!_entityPartMap.TryGetValue(entity, out CamPart? part) || part == null)
             {
                 WriteLog("\n[排序] 该图元还没有轨迹，请先生成。");
                 return true;
