@@ -446,17 +446,29 @@ namespace CalneDex
                 return;
             }
 
-            PushUndoState();
             CamPolyline moved = first.Entity;
+            bool sameCurve = ReferenceEquals(moved, hit.Entity);
+            if (sameCurve && moved.NumberOfVertices < 3)
+            {
+                WriteLog("\n[链接] 单段直线的两端不能对齐闭合。");
+                return;
+            }
+
+            PushUndoState();
             int index = CamVector2.DistanceSquared(moved.GetPointAt(0), first.Point) <= CamVector2.DistanceSquared(moved.GetPointAt(moved.NumberOfVertices - 1), first.Point)
                 ? 0 : moved.NumberOfVertices - 1;
             moved.SetPointAt(index, hit.Point);
-            if (ReferenceEquals(moved, hit.Entity))
+            if (sameCurve)
             {
-                // Both ends of one curve: it becomes closed.
-                moved.SetPointAt(moved.NumberOfVertices - 1 - index, hit.Point);
-                var closed = GeometryHelper.MergePolylines(new List<CamPolyline> { moved }, 1e-6);
-                ReplaceLoadedEntity(moved, closed);
+                // Both ends of one curve now meet: the doubled end vertex goes and the curve closes.
+                var kept = new List<(CamVector2 P, double B)>();
+                for (int k = 0; k < moved.NumberOfVertices - 1; k++)
+                    kept.Add((moved.GetPointAt(k), moved.GetBulgeAt(k)));
+                moved.Clear();
+                foreach (var (p, b) in kept) moved.AddVertex(p.X, p.Y, b);
+                moved.IsClosed = true;
+                DropGeneratedPartOf(moved);
+                MarkEntityOperationDirty(moved);
             }
             else
             {

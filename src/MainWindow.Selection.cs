@@ -155,16 +155,21 @@ namespace CalneDex
 
         /// <summary>
         /// Replaces one loaded entity by the given ones at its place in the drawing order, and
-        /// drops whatever was generated from it.
+        /// drops whatever was generated from it. The first replacement takes over its id, so it
+        /// keeps the contour's operation settings.
         /// </summary>
         private void ReplaceLoadedEntity(CamPolyline oldEntity, IList<CamPolyline> replacements)
         {
-            int index = _loadedEntities.IndexOf(oldEntity);
-            if (index < 0) index = _loadedEntities.Count;
-            else _loadedEntities.RemoveAt(index);
-            _loadedEntities.InsertRange(index, replacements);
             DropGeneratedPartOf(oldEntity);
             _selectedEntities.Remove(oldEntity);
+            if (replacements.Count == 0)
+            {
+                _loadedEntities.Remove(oldEntity);
+                return;
+            }
+            ActiveDocument.ReplaceEntity(oldEntity, replacements[0]);
+            int index = _loadedEntities.IndexOf(replacements[0]);
+            _loadedEntities.InsertRange(index + 1, replacements.Skip(1));
         }
 
         private void DropGeneratedPartOf(CamPolyline entity)
