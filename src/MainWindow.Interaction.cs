@@ -167,7 +167,7 @@ namespace CalneDex
             {
                 // Release ends a sync-line end drag where the link now lies.
                 _syncLineDragLink = null;
-                if (_syncLineEditPart != null) MarkPartOperationDirty(_syncLineEditPart);
+                if (_syncLineEditPart != null) MarkSyncLinePartDirty(_syncLineEditPart);
                 WriteLog("\n[同步线] 端点已移动。", false);
                 DrawResults();
                 SaveLastSession();
@@ -592,60 +592,54 @@ namespace CalneDex
             DrawResults();
         }
 
-        private bool IsSerialPunchWorkModeEnabled()
-        {
-            return _isManualSerialPunchMode || BtnSerialPunchTop.IsChecked == true;
-        }
+        private bool IsSerialPunchWorkModeEnabled() => _isManualSerialPunchMode;
 
         /// <summary>
-        /// In serial punch work mode, the part just generated is chained to the previous part of
-        /// the same cluster by a straight connector ending at its start point, and gets the next
-        /// serial order. False outside that mode or when there is no earlier part to connect from.
+        /// In serial punch work mode, a part generated from a picked start point joins the current
+        /// cluster: a straight connector from the end of the last chained part's last pass to
+        /// its start, and the next serial order. False outside the mode.
         /// </summary>
         private bool TryApplyManualSerialIncrementalConnector(CamPolyline entity, CamVector2 startPoint)
         {
-            if (!IsSerialPunchWorkModeEnabled()) return false;
-            if (!_entityPartMap.TryGetValue(entity, out CamPart? part) || part == null) return false;
-            CamPart? previous = _generatedParts
-                .Where(p => p != null && !ReferenceEquals(p, part) && p.SerialCutOrder >= 0 && p.Paths != null && p.Paths.Count > 0)
-                .OrderByDescending(p => p.SerialCutOrder)
-                .FirstOrDefault();
-            if (previous == null)
-            {
-                part.SerialCutClusterId ??= Guid.NewGuid();
-                part.SerialCutOrder = 0;
-                return false;
-            }
+            if (!IsSerialPunchWorkModeEnabled() || !_serialPunchClusterId.HasValue) return false;
+            if (!_entityPartMap.TryGetValue(entity, out CamPart? part) || part == null || part.Paths.Count == 0) return false;
 
-            CamPolyline lastPath = previous.Paths[previous.Paths.Count - 1];
-            CamVector2 from = lastPath.GetPointAt(lastPath.NumberOfVertices - 1);
-            var connector = new CamPolyline { IsClosed = false };
-            connector.AddVertex(from.X, from.Y);
-            connector.AddVertex(startPoint.X, startPoint.Y);
-            part.SerialConnectorFromPrevious = connector;
-            part.SerialCutClusterId = previous.SerialCutClusterId ??= Guid.NewGuid();
-            part.SerialCutOrder = previous.SerialCutOrder + 1;
-            WriteLog($"\n[连续冲孔] 已连接到上一件（第 {part.SerialCutOrder + 1} 件）。");
+            part.SerialCutClusterId = _serialPunchClusterId;
+            CamPart? previous = _serialPunchLastPart;
+            if (previous == null || ReferenceEquals(previous, part) || previous.Paths.Count == 0)
+            {
+                part.SerialCutOrder = 0;
+                part.SerialConnectorFromPrevious = null;
+            }
+            else
+            {
+                CamPolyline lastPass = previous.Paths[previous.Paths.Count - 1];
+                CamVector2 from = lastPass.GetPointAt(lastPass.NumberOfVertices - 1);
+                var connector = new CamPolyline { IsClosed = false };
+                connector.AddVertex(from.X, from.Y);
+                connector.AddVertex(startPoint.X, startPoint.Y);
+                part.SerialConnectorFromPrevious = connector;
+                part.SerialCutOrder = previous.SerialCutOrder + 1;
+            }
+            _serialPunchLastPart = part;
+            WriteLog($"\n[少穿丝连割] 已串接第 {part.SerialCutOrder + 1} 件。");
+            DrawResults();
             return true;
         }
 
-        /// <summary>Rubber line from the end of the last serial part to the hover point.</summary>
+        /// <summary>Rubber line from the end of the last chained part to the hover point.</summary>
         private void UpdateManualSerialPunchPreview(CamVector2 hoverPoint)
         {
             UpdateSnapHoverOnly(hoverPoint, allowVertex: true);
             CamVector2 target = _lastSnapResult.IsValid ? _lastSnapResult.Position : hoverPoint;
-            CamPart? last = _generatedParts
-                .Where(p => p != null && p.SerialCutOrder >= 0 && p.Paths != null && p.Paths.Count > 0)
-                .OrderByDescending(p => p.SerialCutOrder)
-                .FirstOrDefault();
-            if (last == null)
+            CamPart? last = _serialPunchLastPart;
+            if (last == null || last.Paths.Count == 0)
             {
                 SetPreviewLine(null);
                 return;
             }
-            CamPolyline lastPath = last.Paths[last.Paths.Count - 1];
-            CamVector2 from = lastPath.GetPointAt(lastPath.NumberOfVertices - 1);
-            SetPreviewLine(new[] { from, target });
+            CamPolyline lastPass = last.Paths[last.Paths.Count - 1];
+            SetPreviewLine(new[] { lastPass.GetPointAt(lastPass.NumberOfVertices - 1), target });
         }
 
         private LinesVisual3D? _toolPreviewLine;
@@ -673,8 +667,8 @@ namespace CalneDex
 
         // ====================== custom lead ======================
 
-        // Cut-in point picked on the contour; the threading point click (HandleCustomLeadThreadClick) ends the lead there.
-        private CamVector2? _customLeadCutInPoint;
+        // The entity's cut-in point before this pick, put back when the lead is cancelled half-way.
+        private CamVector2? _customLeadPreviousCutIn;
 
         private bool IsCustomLeadModePinned() => _isCustomLeadModeLatched;
 
@@ -682,7 +676,6 @@ namespace CalneDex
         {
             if (entity == null) return;
             _activeSingleEntity = entity;
-            _customLeadCutInPoint = null;
             _currentState = CamInteractionState.WaitingForCustomLeadCutIn;
             Cursor = Cursors.Cross;
             WriteLog("\n[自定义引线] 请在轮廓上点击进刀点。");
@@ -694,10 +687,13 @@ namespace CalneDex
             if (!wp.HasValue || _activeSingleEntity == null) return;
             CamVector2 raw = new CamVector2((float)wp.Value.X, (float)wp.Value.Y);
             CamVector2 picked = _lastSnapResult.IsValid ? _lastSnapResult.Position : raw;
-            // The cut-in point always lies on the contour.
-            _customLeadCutInPoint = GeometryHelper.GetClosestPointToPolyline(_activeSingleEntity, picked, out _);
+            // The cut-in point always lies on the contour; the threading-point click
+            // (HandleCustomLeadThreadClick) reads it from the entity.
+            CamVector2 cutIn = GeometryHelper.GetClosestPointToPolyline(_activeSingleEntity, picked, out _);
+            _customLeadPreviousCutIn = _activeSingleEntity.ExplicitCutInPoint;
+            _activeSingleEntity.ExplicitCutInPoint = cutIn;
             _currentState = CamInteractionState.WaitingForCustomLeadThread;
-            WriteLog($"\n[自定义引线] 进刀点 ({_customLeadCutInPoint.Value.X:F3}, {_customLeadCutInPoint.Value.Y:F3})，请点击穿丝点。");
+            WriteLog($"\n[自定义引线] 进刀点 ({cutIn.X:F3}, {cutIn.Y:F3})，请点击穿丝点。");
         }
 
         private void UpdateCustomLeadPreview(CamVector2 point)
@@ -707,9 +703,9 @@ namespace CalneDex
                 SetPreviewLine(null);
                 return;
             }
-            if (_currentState == CamInteractionState.WaitingForCustomLeadThread && _customLeadCutInPoint.HasValue)
+            if (_currentState == CamInteractionState.WaitingForCustomLeadThread && _activeSingleEntity.ExplicitCutInPoint.HasValue)
             {
-                SetPreviewLine(new[] { point, _customLeadCutInPoint.Value });
+                SetPreviewLine(new[] { point, _activeSingleEntity.ExplicitCutInPoint.Value });
                 return;
             }
             // Before the cut-in: a short tick from the cursor to where the cut-in would land.
@@ -721,7 +717,6 @@ namespace CalneDex
         private void ContinueCustomLeadModeForNextEntity()
         {
             _activeSingleEntity = null;
-            _customLeadCutInPoint = null;
             _currentState = CamInteractionState.Idle;
             SetPreviewLine(null);
             ClearSelection();
@@ -733,12 +728,16 @@ namespace CalneDex
         {
             _isCustomLeadModeLatched = false;
             BtnDrawCustomLeadTop.IsChecked = false;
+            if (_currentState == CamInteractionState.WaitingForCustomLeadThread && _activeSingleEntity != null)
+            {
+                // Cancelled between the two clicks: the half-drawn lead leaves no cut-in behind.
+                _activeSingleEntity.ExplicitCutInPoint = _customLeadPreviousCutIn;
+            }
             if (_currentState == CamInteractionState.WaitingForCustomLeadCutIn || _currentState == CamInteractionState.WaitingForCustomLeadThread)
             {
                 _currentState = CamInteractionState.Idle;
                 _activeSingleEntity = null;
             }
-            _customLeadCutInPoint = null;
             SetPreviewLine(null);
             Cursor = Cursors.Arrow;
             if (writeLog) WriteLog("\n[自定义引线] 已退出自定义引线模式。");
@@ -824,8 +823,7 @@ namespace CalneDex
                 CamPolyline? contour = _syncLineDragIsTop ? part.SourceTop : part.SourceBottom;
                 if (contour == null || contour.NumberOfVertices < 2) return;
                 CamVector2 onContour = GeometryHelper.GetClosestPointToPolyline(contour, point, out double param);
-                double total = contour.GetDistAtParam(contour.IsClosed ? contour.NumberOfVertices : contour.NumberOfVertices - 1);
-                double ratio = total > 1e-12 ? contour.GetDistAtParam(param) / total : 0.0;
+                double ratio = NormalizeSyncRatio(GetRatioAtParam(contour, param), contour.IsClosed);
                 if (_syncLineDragIsTop)
                 {
                     _syncLineDragLink.TopPoint = onContour;
@@ -854,19 +852,13 @@ namespace CalneDex
                 return;
             }
             PushUndoState();
+            // Ctrl+Z inside the mode undoes through the sync-line step stack.
+            PushSyncLineUndoStep(part);
             int removed = part.UserSyncLines.RemoveAll(l => l.IsSelected);
-            MarkPartOperationDirty(part);
+            MarkSyncLinePartDirty(part);
             WriteLog($"\n[同步线] 已删除 {removed} 条同步线。", false);
             DrawResults();
             SaveLastSession();
-        }
-
-        /// <summary>Marks the operation of a part's bottom source dirty so its path is regenerated.</summary>
-        private void MarkPartOperationDirty(CamPart part)
-        {
-            CamPolyline? source = part.SourceBottom ?? part.Paths.FirstOrDefault();
-            if (source == null) return;
-            MarkEntityOperationDirty(source);
         }
 
         private void MarkEntityOperationDirty(CamPolyline entity)
