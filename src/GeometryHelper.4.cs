@@ -57,9 +57,9 @@ public static partial class GeometryHelper
                     }
                     else if (CamVector2.Distance(cEnd, dEnd) < tolerance)
                     {
-                        // A candidate that touches by its end is replaced by its reverse. The next
-                        // pass of the do-loop then finds its start at the current end and appends it.
-                        remaining[i] = ReversePolyline(candidate);
+                        // A candidate that touches by its end is reversed in place. The next pass
+                        // of the do-loop then finds its start at the current end and appends it.
+                        candidate.Reverse();
                         found = true;
                         break;
                     }
