@@ -529,12 +529,15 @@ namespace CalneDex
             return true;
         }
 
-        /// <summary>A failed 4-axis no-core attempt ends its pick; the 4-axis mode stays on for another try.</summary>
+        /// <summary>
+        /// A routed 4-axis no-core attempt that failed: its generator already said why, so the
+        /// start point is not asked again; the mode ends and can be entered anew.
+        /// </summary>
         private void FinishRouted4AxisNoCoreAttempt()
         {
             _last4AxisNoCoreGenerationRouted = false;
-            ExitGenerationInteractionState(false);
-            WriteLog("\n[4轴无芯] 本次生成未成功，请检查中心点与同步线后重试。");
+            Exit4AxisNoCoreMode(false);
+            WriteLog("\n[4轴无芯] 本次生成未成功，已退出 4轴无芯模式。");
         }
 
         /// <summary>Keeps an explicit 4-axis top profile running the same way as its bottom after the bottom was reversed.</summary>
@@ -545,18 +548,24 @@ namespace CalneDex
             part.SourceTop.Reverse();
         }
 
+        /// <summary>
+        /// Esc leaves 4-axis no-core mode only when no dialog-like step of it is open: the U-key
+        /// popup, a slant point pick or the direction arrows go first.
+        /// </summary>
         private bool HasBlockingModalInteractionFor4AxisNoCore()
         {
             return UKeyActionPopup.IsOpen
                 || _currentState == CamInteractionState.WaitingForUKeySlantB
                 || _currentState == CamInteractionState.WaitingForUKeySlantT
-                || _currentState == CamInteractionState.WaitingForStartPoint
                 || _currentState == CamInteractionState.WaitingForDirection
                 || _isSelectingDirection;
         }
 
         private void Exit4AxisNoCoreMode(bool writeLog)
         {
+            // The mode's own threading-point pick ends with it.
+            if (_isWaitingForStartPoint || _currentState == CamInteractionState.WaitingForStartPoint)
+                ExitGenerationInteractionState(false);
             _is4AxisNoCoreMode = false;
             _pending4AxisNoCoreDefinitionPart = null;
             _last4AxisNoCoreGenerationRouted = false;
@@ -578,6 +587,8 @@ namespace CalneDex
         private void ExitLocalSkimMode(bool writeLog)
         {
             _isLocalSkimMode = false;
+            // The mode's five-row pass table gives way to the operator's table again.
+            RestoreLocalSkimPassTable();
             BtnLocalSkimTop.IsChecked = false;
             Cursor = Cursors.Arrow;
             if (writeLog) WriteLog("\n[局部精修] 已退出局部精修模式。");
