@@ -620,7 +620,7 @@ namespace CalneDex
             if (previous == null || ReferenceEquals(previous, part) || previous.Paths.Count == 0)
             {
                 part.SerialCutOrder = 0;
-                part.SerialConnectorFromPrevious = null;
+                part.SerialConnectorFromPrevious = null!;
             }
             else
             {
