@@ -756,8 +756,16 @@ namespace CalneDex
 
         // ====================== U-Key wizard ======================
 
+        /// <summary>Esc during the slant B/T pick: the half-picked points are dropped and the wizard opens again.</summary>
         private void CancelUKeySlantPointPick(bool writeLog)
         {
+            CamPart? part = _pendingUKeyDefinitionPart;
+            if (part != null)
+            {
+                part.UKeyBottomThreadPointB = null;
+                part.UKeyTopThreadPointT = null;
+                UKeyActionPopup.IsOpen = true;
+            }
             _currentState = CamInteractionState.Idle;
             _lastSnapResult = SnapResult.None;
             ShowSnapMarker(null);
