@@ -776,9 +776,9 @@ namespace CalneDex
 
         private void BtnUKeyCancel_Click(object sender, RoutedEventArgs e)
         {
-            UKeyActionPopup.IsOpen = false;
             if (_currentState == CamInteractionState.WaitingForUKeySlantB || _currentState == CamInteractionState.WaitingForUKeySlantT)
                 CancelUKeySlantPointPick(false);
+            UKeyActionPopup.IsOpen = false;
             if (_isSyncLineEditMode && ReferenceEquals(_syncLineEditPart, _pendingUKeyDefinitionPart))
                 ExitSyncLineEditMode(false);
             _pendingUKeyDefinitionPart = null;
