@@ -70,8 +70,8 @@ namespace CalneDex
             for (int planIndex = 0; planIndex < traversalPlan.Count; planIndex++)
             {
                 var entry = traversalPlan[planIndex];
-                lastPassIndexByPart[entry.partIndex] = entry.passIndex;
-                lastStepIndexByPart[entry.partIndex] = planIndex;
+                lastPassIndexByPart[entry.PartIndex] = entry.PassIndex;
+                lastStepIndexByPart[entry.PartIndex] = planIndex;
             }
 
             // All emitted coordinates are relative to this origin. Without an override, it is the
@@ -80,11 +80,11 @@ namespace CalneDex
             if (!overrideOrigin.HasValue)
             {
                 var firstStep = traversalPlan[0];
-                if (firstStep.partIndex >= 0 && firstStep.partIndex < parts.Count
-                    && parts[firstStep.partIndex].Paths.Count > firstStep.passIndex
-                    && parts[firstStep.partIndex].Paths[firstStep.passIndex].NumberOfVertices > 0)
+                if (firstStep.PartIndex >= 0 && firstStep.PartIndex < parts.Count
+                    && parts[firstStep.PartIndex].Paths.Count > firstStep.PassIndex
+                    && parts[firstStep.PartIndex].Paths[firstStep.PassIndex].NumberOfVertices > 0)
                 {
-                    globalOrigin = parts[firstStep.partIndex].Paths[firstStep.passIndex].GetPointAt(0);
+                    globalOrigin = parts[firstStep.PartIndex].Paths[firstStep.PassIndex].GetPointAt(0);
                 }
             }
 
@@ -104,7 +104,7 @@ namespace CalneDex
                     workOffset,
                     globalOrigin,
                     firstThreadPoint,
-                    FormatRotaryAxisWordsForG92(rotaryContext, traversalPlan[0].partIndex));
+                    FormatRotaryAxisWordsForG92(rotaryContext, traversalPlan[0].PartIndex));
             }
 
             double totalCuttingLen = 0;
@@ -744,8 +744,8 @@ namespace CalneDex
                         ? path0.NumberOfVertices - 1
                         : GetNcSegmentCount(path0);
                 bool usesNoCoreBody = IsNoCorePart(partGroup) || path0.HasLocalNoCoreBody;
-                int[]? explicitBotToTopSyncMap = null;
-                int[]? explicitTopToBotSyncMap = null;
+                MainWindow.RuntimeSyncMapContext? explicitBotToTopSyncMap = null;
+                MainWindow.RuntimeSyncMapContext? explicitTopToBotSyncMap = null;
                 bool hasExplicitPreviewSyncMap = false;
                 if (hasValidaFourAxisTopLayer)
                 {
@@ -1296,10 +1296,10 @@ namespace CalneDex
                             && twoStageSorting
                             && !isResidualForFourAxisGuard
                             && step + 1 < traversalPlan.Count
-                            && traversalPlan[step + 1].partIndex == pi
-                            && IsResidualPass(partGroup, traversalPlan[step + 1].passIndex)
-                            && paths[traversalPlan[step + 1].passIndex].NumberOfVertices > 0
-                            && CamVector2.DistanceSquared(tailExit, paths[traversalPlan[step + 1].passIndex].GetPointAt(0)) <= 1e-8f;
+                            && traversalPlan[step + 1].PartIndex == pi
+                            && IsResidualPass(partGroup, traversalPlan[step + 1].PassIndex)
+                            && paths[traversalPlan[step + 1].PassIndex].NumberOfVertices > 0
+                            && CamVector2.DistanceSquared(tailExit, paths[traversalPlan[step + 1].PassIndex].GetPointAt(0)) <= 1e-8f;
                         // Only non-final passes may skip the exit move. On the final pass the tail
                         // exit is always written, so the part ends with compensation cancelled.
                         bool tailExitAlreadyReached = p_cfg.CompensationMode != PathCompensationMode.ControllerH
