@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Windows;
 
 namespace CalneDex;
@@ -20,5 +21,11 @@ public partial class MainWindow : Window
         public int SourceCe { get; set; }
         public int TargetCs { get; set; }
         public int TargetCe { get; set; }
+        /// <summary>
+        /// Sync anchors as parameter pairs, ascending in source parameter; the target parameters
+        /// are unwrapped so they ascend too (on a closed target they may pass its vertex count).
+        /// </summary>
+        public List<(double Source, double Target)> Anchors { get; } = new List<(double Source, double Target)>();
+        public bool IsClosed { get; set; }
     }
 }

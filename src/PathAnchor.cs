@@ -6,6 +6,8 @@ namespace CalneDex
     public struct PathAnchor
     {
         public PathAnchorDomain Domain { get; set; }
+        /// <summary>The path vertex the anchor sits on, when known.</summary>
+        public int? VertexHint { get; set; }
 
         public static PathAnchor None => default;
     }
