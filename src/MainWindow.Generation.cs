@@ -96,8 +96,8 @@ namespace CalneDex
         }
 
         /// <summary>
-        /// The interior point farthest from the contour (kerf-aware start for coreless cutting),
-        /// found on a grid and refined around the best cell; cached per contour and kerf.
+        /// The interior start point of a coreless contour, cached per contour and kerf until the
+        /// next generation resets the caches.
         /// </summary>
         private CamVector2 GetCachedNoCoreAutoStartPoint(CamPolyline contour, double kerf = 0.0)
         {
@@ -107,55 +107,14 @@ namespace CalneDex
             }
 
             var key = (contour, kerf);
-            if (_noCoreAutoStartCache.TryGetValue(key, out CamVector2 cached))
+            if (!_noCoreAutoStartCache.TryGetValue(key, out CamVector2 point))
             {
-                return cached;
+                // The pole of inaccessibility is the interior point with the widest clearance,
+                // searched to a tenth of the kerf (at least 1 µm).
+                point = ComputePoleOfInaccessibility(contour, Math.Max(1e-3, Math.Abs(kerf) * 0.1));
+                _noCoreAutoStartCache[key] = point;
             }
-
-            float minX = float.MaxValue, minY = float.MaxValue, maxX = float.MinValue, maxY = float.MinValue;
-            for (int i = 0; i < contour.NumberOfVertices; i++)
-            {
-                CamVector2 p = contour.GetPointAt(i);
-                minX = Math.Min(minX, p.X); minY = Math.Min(minY, p.Y);
-                maxX = Math.Max(maxX, p.X); maxY = Math.Max(maxY, p.Y);
-            }
-
-            CamVector2 best = GeometryHelper.GetCentroid(contour);
-            double bestClearance = GeometryHelper.IsPointInsidePolyline(contour, best) ? DistanceToContour(contour, best) : -1.0;
-            double cell = Math.Max(maxX - minX, maxY - minY) / 24.0;
-            CamVector2 center = new CamVector2((minX + maxX) * 0.5f, (minY + maxY) * 0.5f);
-            double half = Math.Max(maxX - minX, maxY - minY) * 0.5;
-            // Three refinement rounds around the best grid point.
-            for (int round = 0; round < 3 && cell > 1e-6; round++)
-            {
-                for (double x = center.X - half; x <= center.X + half + 1e-9; x += cell)
-                {
-                    for (double y = center.Y - half; y <= center.Y + half + 1e-9; y += cell)
-                    {
-                        var p = new CamVector2((float)x, (float)y);
-                        if (!GeometryHelper.IsPointInsidePolyline(contour, p)) continue;
-                        double clearance = DistanceToContour(contour, p);
-                        if (clearance > bestClearance)
-                        {
-                            bestClearance = clearance;
-                            best = p;
-                        }
-                    }
-                }
-                center = best;
-                half = cell * 2.0;
-                cell /= 6.0;
-            }
-
-            // A kerf wider than the clearance cannot be threaded there; the point still stands as
-            // the best interior point.
-            _noCoreAutoStartCache[key] = best;
-            return best;
-        }
-
-        private static double DistanceToContour(CamPolyline contour, CamVector2 point)
-        {
-            return CamVector2.Distance(GeometryHelper.GetClosestPointToPolyline(contour, point, out _), point);
+            return point;
         }
 
         private void MarkGenerationProblemEntity(CamPolyline ent)
@@ -366,6 +325,715 @@ namespace CalneDex
                 return true;
             }
             return false;
+        }
+    }
+}
+
+namespace CalneDex
+{
+    public partial class MainWindow
+    {
+        // The offset contour each generated pass was cut from; the die pre-cut remainder is taken
+        // from it.
+        private readonly System.Runtime.CompilerServices.ConditionalWeakTable<CamPolyline, CamPolyline> _passOffsetContours =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<CamPolyline, CamPolyline>();
+        // Copies of a source bottom (alias entity id) resolve to the source bottom's sync record.
+        private readonly Dictionary<Guid, Guid> _syncConstraintBottomAliases = new Dictionary<Guid, Guid>();
+
+        private CamPolyline FindLoadedEntityById(Guid id)
+        {
+            return _loadedEntities?.FirstOrDefault(e => e != null && ActiveDocument.EnsureEntityId(e) == id);
+        }
+
+        private bool TryGetSyncConstraintRecordByBottomEntity(CamPolyline bottom, out SyncConstraintPairRecord record)
+        {
+            record = null;
+            if (bottom == null)
+            {
+                return false;
+            }
+
+            Guid id = ActiveDocument.EnsureEntityId(bottom);
+            if (_syncConstraintPairs.TryGetValue(id, out record) && record != null)
+            {
+                return true;
+            }
+            return _syncConstraintBottomAliases.TryGetValue(id, out Guid sourceId) &&
+                   _syncConstraintPairs.TryGetValue(sourceId, out record) && record != null;
+        }
+
+        private void SetSyncConstraintForSourcePair(CamPolyline bottom, CamPolyline top, List<SyncLink> links)
+        {
+            if (bottom == null || top == null)
+            {
+                return;
+            }
+
+            Guid bottomId = ActiveDocument.EnsureEntityId(bottom);
+            _syncConstraintPairs[bottomId] = new SyncConstraintPairRecord
+            {
+                BottomEntityId = bottomId,
+                TopEntityId = ActiveDocument.EnsureEntityId(top),
+                Links = CloneSyncLinks(links)
+            };
+        }
+
+        private void RegisterSyncConstraintForBottomAlias(CamPolyline alias, CamPolyline sourceBottom)
+        {
+            if (alias == null || sourceBottom == null || ReferenceEquals(alias, sourceBottom))
+            {
+                return;
+            }
+
+            _syncConstraintBottomAliases[ActiveDocument.EnsureEntityId(alias)] = ActiveDocument.EnsureEntityId(sourceBottom);
+        }
+
+        private List<SyncLink> GetSyncConstraintLinksForPart(CamPart part)
+        {
+            if (part?.SourceBottom != null && TryGetSyncConstraintRecordByBottomEntity(part.SourceBottom, out var record))
+            {
+                return CloneSyncLinks(record.Links);
+            }
+            return part?.UserSyncLines != null ? CloneSyncLinks(part.UserSyncLines) : null;
+        }
+
+        /// <summary>
+        /// Stores the part's own sync links as its pair constraint when none is stored yet (or
+        /// always, with overwrite).
+        /// </summary>
+        private void EnsureSyncConstraintSeedForPart(CamPart part, bool overwrite)
+        {
+            if (part?.SourceBottom == null || part.SourceTop == null || part.UserSyncLines == null || part.UserSyncLines.Count == 0)
+            {
+                return;
+            }
+
+            if (overwrite || !TryGetSyncConstraintRecordByBottomEntity(part.SourceBottom, out _))
+            {
+                SetSyncConstraintForSourcePair(part.SourceBottom, part.SourceTop, part.UserSyncLines);
+            }
+        }
+
+        private bool TryResolveExplicitSourcePairByBottomEntity(CamPolyline bottomEntity, out CamPolyline bottom, out CamPolyline top, out List<SyncLink> links)
+        {
+            bottom = null;
+            top = null;
+            links = null;
+            if (!TryGetSyncConstraintRecordByBottomEntity(bottomEntity, out var record))
+            {
+                return false;
+            }
+
+            bottom = FindLoadedEntityById(record.BottomEntityId) ?? bottomEntity;
+            top = FindLoadedEntityById(record.TopEntityId);
+            links = CloneSyncLinks(record.Links);
+            return top != null;
+        }
+
+        /// <summary>
+        /// The sync links for generating a source pair. A stored constraint naming another top
+        /// conflicts. For a copy of the source bottom only the length ratios of the links hold.
+        /// </summary>
+        private bool TryPrepareSyncLinksForGeneration(CamPolyline sourceBottom, CamPolyline sourceTop, CamPolyline bottom, CamPolyline top, out List<SyncLink> links)
+        {
+            links = new List<SyncLink>();
+            if (TryGetSyncConstraintRecordByBottomEntity(sourceBottom, out var record))
+            {
+                if (record.TopEntityId != ActiveDocument.EnsureEntityId(sourceTop) && FindLoadedEntityById(record.TopEntityId) != null)
+                {
+                    return false;
+                }
+                links = CloneSyncLinks(record.Links);
+            }
+
+            bool copied = !ReferenceEquals(bottom, sourceBottom) || !ReferenceEquals(top, sourceTop);
+            if (copied)
+            {
+                var nan = new CamVector2(float.NaN, float.NaN);
+                foreach (var link in links)
+                {
+                    link.BottomPoint = nan;
+                    link.TopPoint = nan;
+                }
+            }
+            return true;
+        }
+
+        private CamPart ResolveUKeyGenerationPart(CamPolyline ent)
+        {
+            if (ent == null)
+            {
+                return null;
+            }
+
+            return _generatedParts?.FirstOrDefault(p => p != null && p.IsExplicit4Axis && (ReferenceEquals(p.SourceBottom, ent) || ReferenceEquals(p.SourceTop, ent)))
+                   ?? ActiveDocument.Runtime.AllParts.FirstOrDefault(p => p != null && ReferenceEquals(p.SourceBottom, ent) && p.SourceTop != null);
+        }
+
+        /// <summary>
+        /// A pre-drawn lead counts only with both its cut-in point and its threading hole.
+        /// </summary>
+        private static void EnsureUKeyPreDrawnLeadStateForGeneration(CamPart part)
+        {
+            foreach (var source in new[] { part?.SourceBottom, part?.SourceTop })
+            {
+                if (source != null)
+                {
+                    source.HasPreDrawnLead = source.ExplicitCutInPoint.HasValue && source.ExplicitThreadingHole.HasValue;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Rotates the closed top's vertex order so vertex i lies nearest bottom vertex i (least
+        /// summed distance over all rotations).
+        /// </summary>
+        private static void AlignClosedTopPathPhase(CamPolyline bottom, CamPolyline top)
+        {
+            int n = top.NumberOfVertices;
+            if (bottom == null || n != bottom.NumberOfVertices || n < 2)
+            {
+                return;
+            }
+
+            int bestShift = 0;
+            double bestScore = double.MaxValue;
+            for (int shift = 0; shift < n; shift++)
+            {
+                double score = 0;
+                for (int i = 0; i < n && score < bestScore; i++)
+                {
+                    score += CamVector2.DistanceSquared(bottom.GetPointAt(i), top.GetPointAt((i + shift) % n));
+                }
+                if (score < bestScore)
+                {
+                    bestScore = score;
+                    bestShift = shift;
+                }
+            }
+
+            if (bestShift == 0)
+            {
+                return;
+            }
+
+            var points = Enumerable.Range(0, n).Select(i => (top.GetPointAt((i + bestShift) % n), top.GetBulgeAt((i + bestShift) % n))).ToList();
+            top.Clear();
+            foreach (var (p, b) in points)
+            {
+                top.AddVertex(p.X, p.Y, b);
+            }
+        }
+
+        /// <summary>
+        /// Cuts the loops a closed offset forms where it crosses itself (straight segments),
+        /// keeping the larger part each time. Null when the polyline does not cross itself.
+        /// </summary>
+        private CamPolyline TrimSelfIntersections(CamPolyline poly, int passIndex, string scope)
+        {
+            if (poly == null || !poly.IsClosed || poly.NumberOfVertices < 4)
+            {
+                return null;
+            }
+
+            var pts = Enumerable.Range(0, poly.NumberOfVertices).Select(i => (Point: poly.GetPointAt(i), Bulge: poly.GetBulgeAt(i))).ToList();
+            bool changed = false;
+            for (int guard = 0; guard < 64; guard++)
+            {
+                int n = pts.Count;
+                bool found = false;
+                for (int i = 0; i < n && !found; i++)
+                {
+                    if (Math.Abs(pts[i].Bulge) > 1e-9) continue;
+                    for (int j = i + 2; j < n && !found; j++)
+                    {
+                        if ((j + 1) % n == i || Math.Abs(pts[j].Bulge) > 1e-9) continue;
+                        CamVector2? hit = GeometryHelper.GetIntersection(pts[i].Point, pts[(i + 1) % n].Point, pts[j].Point, pts[(j + 1) % n].Point);
+                        if (!hit.HasValue) continue;
+                        // The loop i+1..j is cut out; when it is the bigger part the rest is.
+                        var inner = pts.Skip(i + 1).Take(j - i).Select(v => v.Point).ToList();
+                        var outer = pts.Take(i + 1).Select(v => v.Point).Concat(pts.Skip(j + 1).Select(v => v.Point)).ToList();
+                        var keep = new List<(CamVector2 Point, double Bulge)>();
+                        if (Math.Abs(PolygonArea(inner, hit.Value)) > Math.Abs(PolygonArea(outer, hit.Value)))
+                        {
+                            keep.Add((hit.Value, 0.0));
+                            keep.AddRange(pts.Skip(i + 1).Take(j - i));
+                            keep[keep.Count - 1] = (keep[keep.Count - 1].Point, 0.0);
+                        }
+                        else
+                        {
+                            keep.AddRange(pts.Take(i + 1));
+                            keep[keep.Count - 1] = (keep[keep.Count - 1].Point, 0.0);
+                            keep.Add((hit.Value, 0.0));
+                            keep.AddRange(pts.Skip(j + 1));
+                        }
+                        pts = keep;
+                        found = true;
+                        changed = true;
+                    }
+                }
+                if (!found) break;
+            }
+
+            if (!changed || pts.Count < 3)
+            {
+                return null;
+            }
+
+            var result = new CamPolyline { IsClosed = true };
+            foreach (var (p, b) in pts) result.AddVertex(p.X, p.Y, b);
+            Debug4AxisExit($"[SelfTrim] scope={scope} k={passIndex} verts {poly.NumberOfVertices}->{result.NumberOfVertices}");
+            return result;
+        }
+
+        private static double PolygonArea(List<CamVector2> points, CamVector2 closing)
+        {
+            var ring = new List<CamVector2>(points) { closing };
+            double area = 0;
+            for (int i = 0; i < ring.Count; i++)
+            {
+                CamVector2 a = ring[i];
+                CamVector2 b = ring[(i + 1) % ring.Count];
+                area += a.X * (double)b.Y - b.X * (double)a.Y;
+            }
+            return area * 0.5;
+        }
+
+        /// <summary>
+        /// The bottom entry nearest the bottom centre reference, mapped to the top through the
+        /// sync links; the top parameter fixes the top entry, and the length is that of the top
+        /// lead from the top centre.
+        /// </summary>
+        private bool TryResolveUKeyDieCenterReferenceEntryParam(
+            CamPolyline bottom,
+            CamPolyline top,
+            CamVector2 bottomCenter,
+            CamVector2 topCenter,
+            List<SyncLink> links,
+            out double topEntryParam,
+            out double topEntryLength,
+            out CamVector2 bottomEntryPoint,
+            out CamVector2 topEntryPoint)
+        {
+            topEntryParam = 0;
+            topEntryLength = 0;
+            bottomEntryPoint = GeometryHelper.GetClosestPointToPolyline(bottom, bottomCenter, out double bottomParam);
+            topEntryPoint = CamVector2.Zero;
+            if (!TryGetContourRangeOrWhole(bottom, out int bs, out int be) || !TryGetContourRangeOrWhole(top, out int ts, out int te) ||
+                !TryBuildRuntimeSyncMapContext(bottom, top, links, bottom.IsClosed && top.IsClosed, bs, be, ts, te, out RuntimeSyncMapContext map) ||
+                !TryMapRuntimeSyncParam(map, bottomParam, out double mapped, out _))
+            {
+                return false;
+            }
+
+            if (top.IsClosed)
+            {
+                mapped %= top.NumberOfVertices;
+                if (mapped < 0) mapped += top.NumberOfVertices;
+            }
+            topEntryParam = mapped;
+            topEntryPoint = GeometryHelper.GetPointAtGlobalParam(top, mapped);
+            topEntryLength = CamVector2.Distance(topCenter, topEntryPoint);
+            return true;
+        }
+
+        private PartialNoCorePhase1Context CreatePartialNoCorePhase1Context(CamPolyline ent, bool fullNoCore, PartialNoCoreConfig config, CamVector2 startPt)
+        {
+            if (fullNoCore || ent == null || !ent.IsClosed || !IsEnabledPartialNoCoreConfig(config))
+            {
+                return null;
+            }
+
+            // A start inside exactly one zone threads at that zone's interior start point.
+            CamVector2? threadingPoint = TryGetSingleCenteredPartialNoCoreStartZone(config, startPt, out DestructionZone zone)
+                ? zone.StartHole ?? GetCachedNoCoreAutoStartPoint(zone.Boundary)
+                : (CamVector2?)null;
+            return new PartialNoCorePhase1Context(ent, config, startPt, threadingPoint);
+        }
+
+        /// <summary>
+        /// Clears one pocket from the start point: nested inward rings stitched inside-out (or a
+        /// spiral for a circle), then a closing loop on the boundary. Null when the pocket cannot
+        /// be routed from one hole.
+        /// </summary>
+        private CamPolyline BuildPocketClearingRoute(CamPolyline boundary, CamVector2 start, JobConfig config, out CamVector2 end)
+        {
+            end = start;
+            if (boundary == null || boundary.NumberOfVertices < 3)
+            {
+                return null;
+            }
+
+            bool isCircle = GeometryHelper.TryGetCircleCenterAndRadius(boundary, out CamVector2 center, out _);
+            bool ccw = GeometryHelper.IsCounterClockwise(boundary);
+            NoCorePattern pattern = ResolveNoCorePattern(boundary, config);
+            if (isCircle && pattern == NoCorePattern.Spiral)
+            {
+                return BuildNoCoreSpiralCircle(boundary, start, config.NoCoreFinishAllowance, config.NoCoreStepOver, center, out end);
+            }
+
+            var route = new CamPolyline();
+            route.AddVertex(start.X, start.Y);
+            CamVector2 current = start;
+            CamVector2 centroid = GeometryHelper.GetCentroid(boundary);
+            foreach (OffsetNode root in ComputeNoCoreTree(boundary, config.NoCoreFinishAllowance, config.NoCoreStepOver, isCircle, center, ccw))
+            {
+                if (!StitchOffsetTree_InsideOut(root, ref current, route, config, centroid, isCircle))
+                {
+                    return null;
+                }
+            }
+            end = current;
+            return route;
+        }
+
+        /// <summary>
+        /// The 2-D coreless pass: the pocket inside the die-side offset is cleared from the start
+        /// hole, then the offset contour is cut once around from the nearest point.
+        /// </summary>
+        private CamPolyline BuildNoCorePass(
+            CamPolyline ent,
+            CamVector2 targetStart,
+            JobConfig config,
+            double offset,
+            bool reverse,
+            out CamVector2 contourEnd,
+            out CamVector2 passEnd,
+            out bool contourCcw,
+            out List<CamPolyline> threadingPaths)
+        {
+            contourEnd = CamVector2.Zero;
+            passEnd = CamVector2.Zero;
+            contourCcw = false;
+            threadingPaths = new List<CamPolyline>();
+            bool ccw = GeometryHelper.IsCounterClockwise(ent);
+            double inward = ccw ? Math.Abs(offset) : -Math.Abs(offset);
+            CamPolyline contour = Math.Abs(offset) < 1e-9 ? GeometryHelper.ClonePolyline(ent) : GeometryHelper.OffsetPolylineRaw(ent, inward);
+            if (contour == null || contour.NumberOfVertices < 3)
+            {
+                return null;
+            }
+            contour.IsClosed = true;
+            if (reverse)
+            {
+                contour = GeometryHelper.ReversePolyline(contour);
+            }
+
+            CamVector2 start = ResolveNoCoreStartPoint(contour, targetStart, config, out _, out bool userInvalid);
+            if (userInvalid)
+            {
+                WriteLog("\n[无芯] 所选起点离边界不足一个割缝，已改用自动起点。");
+            }
+
+            CamPolyline route = BuildPocketClearingRoute(contour, start, config, out CamVector2 routeEnd);
+            if (route == null || route.NumberOfVertices == 0)
+            {
+                return null;
+            }
+
+            CamVector2 entry = GeometryHelper.GetClosestPointToPolyline(contour, routeEnd, out double entryParam);
+            if (CamVector2.DistanceSquared(entry, route.GetPointAt(route.NumberOfVertices - 1)) > 1e-10f)
+            {
+                route.AddVertex(entry.X, entry.Y);
+            }
+            int contourStart = route.NumberOfVertices - 1;
+            GeometryHelper.ExtractPartialPolyline(route, contour, entryParam, entryParam + contour.NumberOfVertices);
+            route.ContourStartIndex = contourStart;
+            route.ContourEndIndex = route.NumberOfVertices - 1;
+            route.IsClosed = false;
+            route.HasLocalNoCoreBody = true;
+            contourEnd = route.GetPointAt(route.ContourEndIndex);
+            passEnd = contourEnd;
+            contourCcw = GeometryHelper.IsCounterClockwise(contour);
+            return route;
+        }
+
+        /// <summary>
+        /// Phase 1 of partial coreless cutting as passes of their own: each zone is cleared from
+        /// its start hole before the main passes (a vertical wire on a four-axis part).
+        /// </summary>
+        private bool TryAppendPartialNoCoreLegacyPhase1Paths(
+            CamPolyline ent,
+            PartialNoCorePhase1Context context,
+            JobConfig config,
+            double offset,
+            bool reverse,
+            bool is4Axis,
+            CamPolyline rawTop,
+            List<CamPolyline> partPath,
+            List<CamPolyline> isolatedPath)
+        {
+            foreach (DestructionZone zone in context.Config.Zones.Where(z => z?.Boundary != null && z.Boundary.NumberOfVertices >= 3))
+            {
+                CamVector2 start = zone.StartHole ?? context.ThreadingHolePoint ?? GetCachedNoCoreAutoStartPoint(zone.Boundary, config.NoCoreKerf);
+                CamPolyline route = BuildPocketClearingRoute(zone.Boundary, start, config, out _);
+                if (route == null || route.NumberOfVertices < 2)
+                {
+                    WriteLog($"\n[局部无芯] 危险区 {zone.Index + 1} 无法从单孔清除，已取消生成。", false);
+                    return false;
+                }
+
+                route.IsClosed = false;
+                route.SuppressPause = true;
+                route.OpenLogicalIndex = 0;
+                route.HasLocalNoCoreBody = true;
+                route.ContourStartIndex = 0;
+                route.ContourEndIndex = route.NumberOfVertices - 1;
+                partPath.Add(route);
+                if (is4Axis && rawTop != null)
+                {
+                    isolatedPath.Add(GeometryHelper.ClonePolyline(route));
+                }
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Partial coreless cutting inside the first main pass: the zones are cleared first and
+        /// the wire then runs on to the pass's own lead-in.
+        /// </summary>
+        private bool TryIntegratePartialNoCoreIntoMainPass(PartialNoCorePhase1Context context, JobConfig config, double offset, bool reverse, CamPolyline pass, out CamPolyline integrated)
+        {
+            integrated = pass;
+            var prefix = new CamPolyline();
+            foreach (DestructionZone zone in context.Config.Zones.Where(z => z?.Boundary != null && z.Boundary.NumberOfVertices >= 3))
+            {
+                CamVector2 start = prefix.NumberOfVertices > 0
+                    ? prefix.GetPointAt(prefix.NumberOfVertices - 1)
+                    : zone.StartHole ?? context.ThreadingHolePoint ?? GetCachedNoCoreAutoStartPoint(zone.Boundary, config.NoCoreKerf);
+                CamPolyline route = BuildPocketClearingRoute(zone.Boundary, start, config, out _);
+                if (route == null)
+                {
+                    WriteLog($"\n[局部无芯] 危险区 {zone.Index + 1} 无法并入主割，已取消生成。", false);
+                    return false;
+                }
+
+                for (int i = prefix.NumberOfVertices > 0 ? 1 : 0; i < route.NumberOfVertices; i++)
+                {
+                    CamVector2 p = route.GetPointAt(i);
+                    if (prefix.NumberOfVertices > 0) prefix.SetBulgeAt(prefix.NumberOfVertices - 1, route.GetBulgeAt(i - 1 < 0 ? 0 : i - 1));
+                    prefix.AddVertex(p.X, p.Y);
+                }
+            }
+
+            if (prefix.NumberOfVertices == 0)
+            {
+                return true;
+            }
+
+            var result = new CamPolyline { IsClosed = pass.IsClosed };
+            for (int i = 0; i < prefix.NumberOfVertices; i++)
+            {
+                CamVector2 p = prefix.GetPointAt(i);
+                result.AddVertex(p.X, p.Y, i < prefix.NumberOfVertices - 1 ? prefix.GetBulgeAt(i) : 0.0);
+            }
+            int shift = result.NumberOfVertices;
+            for (int i = 0; i < pass.NumberOfVertices; i++)
+            {
+                CamVector2 p = pass.GetPointAt(i);
+                result.AddVertex(p.X, p.Y, pass.GetBulgeAt(i));
+            }
+            CopyPassMarks(pass, result);
+            result.ContourStartIndex = pass.ContourStartIndex + shift;
+            result.ContourEndIndex = pass.ContourEndIndex + shift;
+            result.HasLocalNoCoreBody = true;
+            if (_passOffsetContours.TryGetValue(pass, out CamPolyline contour))
+            {
+                _passOffsetContours.AddOrUpdate(result, contour);
+            }
+            integrated = result;
+            return true;
+        }
+
+        /// <summary>
+        /// Bottom and top passes must pair segment for segment, or be mapped by at least two sync
+        /// links. With a one-to-one source pair the top takes the bottom's contour indices.
+        /// </summary>
+        private bool CheckAndHandle4AxisSyncCore(CamPolyline bottom, CamPolyline top, string label, bool isImplicitTop, List<SyncLink> links, bool isPairClosed, bool require1to1SyncAlignFix)
+        {
+            if (bottom == null || top == null)
+            {
+                return false;
+            }
+
+            if (bottom.NumberOfVertices == top.NumberOfVertices)
+            {
+                if (require1to1SyncAlignFix)
+                {
+                    top.ContourStartIndex = bottom.ContourStartIndex;
+                    top.ContourEndIndex = bottom.ContourEndIndex;
+                }
+                return true;
+            }
+
+            if (!isImplicitTop && links != null && links.Count >= 2)
+            {
+                Debug4AxisExit($"[4AxisSync] {label} mapped by {links.Count} links (closed={isPairClosed})");
+                return true;
+            }
+
+            WriteLog($"\n[异形同步] {label}：上下轨迹段数不一致 (下 {bottom.NumberOfVertices} / 上 {top.NumberOfVertices})，且无可用同步线。", false);
+            return false;
+        }
+
+        private bool CheckAndHandle4AxisSync(CamPolyline bottom, CamPolyline top, string label, bool isImplicitTop, List<SyncLink> links, bool isPairClosed)
+        {
+            return CheckAndHandle4AxisSyncCore(bottom, top, label, isImplicitTop, links, isPairClosed, false);
+        }
+
+        /// <summary>
+        /// A residual (tab) piece is short, so none of its arcs can sweep over half a turn; one
+        /// that does was taken the long way round and is replaced by its complement arc.
+        /// </summary>
+        private void ApplyResidualArcComplementFix(CamPolyline residual, CamPolyline ent, bool isPlain2D, string scope)
+        {
+            if (residual == null || residual.ContourStartIndex < 0)
+            {
+                return;
+            }
+
+            int last = Math.Min(residual.ContourEndIndex, residual.NumberOfVertices - 1);
+            for (int i = residual.ContourStartIndex; i < last; i++)
+            {
+                double bulge = residual.GetBulgeAt(i);
+                if (Math.Abs(bulge) > 1.0 + 1e-9)
+                {
+                    residual.SetBulgeAt(i, -1.0 / bulge);
+                    DebugResidualExit($"[ResidualArcFix] scope={scope} seg={i} bulge={bulge:F4} plain2D={isPlain2D}");
+                }
+            }
+        }
+
+        /// <summary>
+        /// A die kept on a tab: the first cut stops before the tab, the remainder of the contour
+        /// becomes pass 1 (an open pass carrying the slug pause at its end), and the first cut
+        /// loses its lead-out. The top gets the same split.
+        /// </summary>
+        private bool TryInjectDiePreCutPauseEvents(CamPart part, double stayLen, out string failureReason)
+        {
+            failureReason = string.Empty;
+            if (part?.Paths == null || part.Paths.Count == 0 || stayLen < 0.001)
+            {
+                return true;
+            }
+
+            if (!TryBuildDiePreCutRemainder(part.Paths[0], stayLen, out CamPolyline bottomRemainder))
+            {
+                failureReason = "凹模预切：无法确定留料段，已中止生成。";
+                return false;
+            }
+
+            CamPolyline topRemainder = null;
+            bool hasTop = part.TopPaths != null && part.TopPaths.Count == part.Paths.Count;
+            if (hasTop && !TryBuildDiePreCutRemainder(part.TopPaths[0], stayLen, out topRemainder))
+            {
+                failureReason = "凹模预切：上层留料段无法与下层对应，已中止生成。";
+                return false;
+            }
+
+            int pauseVertex = bottomRemainder.ContourEndIndex;
+            bottomRemainder.Events.Add(new MachineEvent
+            {
+                Position = bottomRemainder.GetPointAt(pauseVertex),
+                Code = "M00",
+                Description = NcGenerator.DieMainEndPauseDescription,
+                VertexIndex = pauseVertex,
+                Reason = MachineEventReason.AntiDrop,
+                Anchor = WithVertexHint(BuildPassEndAnchor(), pauseVertex)
+            });
+            part.Paths[0] = TrimPassLeadOutByContourEnd(part.Paths[0]);
+            part.Paths.Insert(1, bottomRemainder);
+            if (hasTop)
+            {
+                part.TopPaths[0] = TrimPassLeadOutByContourEnd(part.TopPaths[0]);
+                part.TopPaths.Insert(1, topRemainder);
+            }
+            return true;
+        }
+
+        private bool TryBuildDiePreCutRemainder(CamPolyline main, double stayLen, out CamPolyline remainder)
+        {
+            remainder = null;
+            if (main == null || main.ContourStartIndex < 0 || main.ContourEndIndex <= main.ContourStartIndex ||
+                !_passOffsetContours.TryGetValue(main, out CamPolyline contour))
+            {
+                return false;
+            }
+
+            CamVector2 endPoint = main.GetPointAt(main.ContourEndIndex);
+            CamVector2 startPoint = main.GetPointAt(main.ContourStartIndex);
+            GeometryHelper.GetClosestPointToPolyline(contour, endPoint, out double pEnd);
+            GeometryHelper.GetClosestPointToPolyline(contour, startPoint, out double pStart);
+            // The remainder runs on in the cutting direction; of the two arcs between the points
+            // that is the shorter one, the tab.
+            var forward = new CamPolyline();
+            forward.AddVertex(endPoint.X, endPoint.Y);
+            GeometryHelper.ExtractPartialPolyline(forward, contour, pEnd, pStart);
+            var backward = new CamPolyline();
+            backward.AddVertex(startPoint.X, startPoint.Y);
+            GeometryHelper.ExtractPartialPolyline(backward, contour, pStart, pEnd);
+            CamPolyline tab = forward.Length <= backward.Length ? forward : GeometryHelper.ReversePolyline(backward);
+            if (tab.NumberOfVertices < 2 || tab.Length > stayLen * 3.0 + 1e-3)
+            {
+                return false;
+            }
+
+            remainder = new CamPolyline { IsClosed = false };
+            for (int i = 0; i < tab.NumberOfVertices; i++)
+            {
+                CamVector2 p = tab.GetPointAt(i);
+                remainder.AddVertex(p.X, p.Y, i < tab.NumberOfVertices - 1 ? tab.GetBulgeAt(i) : 0.0);
+            }
+            remainder.ContourStartIndex = 0;
+            remainder.ContourEndIndex = remainder.NumberOfVertices - 1;
+            // The first cut's lead-out is carried over to the end of the remainder.
+            if (main.ContourEndIndex < main.NumberOfVertices - 1)
+            {
+                CamVector2 exit = main.GetPointAt(main.NumberOfVertices - 1) - endPoint;
+                CamVector2 end = remainder.GetPointAt(remainder.ContourEndIndex) + exit;
+                remainder.AddVertex(end.X, end.Y);
+            }
+            remainder.OpenLogicalIndex = 0;
+            remainder.OpenCompIsLeft = main.ContourDirIsCCW == true;
+            remainder.ContourDirIsCCW = main.ContourDirIsCCW;
+            return true;
+        }
+
+        /// <summary>
+        /// Gives the implicit top source vertices where the first top pass enters and leaves the
+        /// contour, so the bridge ends line up with the bottom's.
+        /// </summary>
+        private static bool TryPadSourceBottomForBridgeAlignment(CamPart part)
+        {
+            CamPolyline top = part?.SourceTop;
+            CamPolyline topPass = part?.TopPaths != null && part.TopPaths.Count > 0 ? part.TopPaths[0] : null;
+            if (top == null || topPass == null || topPass.ContourStartIndex < 0 || topPass.ContourEndIndex < 0)
+            {
+                return false;
+            }
+
+            bool changed = false;
+            foreach (int index in new[] { topPass.ContourStartIndex, topPass.ContourEndIndex })
+            {
+                CamVector2 foot = GeometryHelper.GetClosestPointToPolyline(top, topPass.GetPointAt(index), out double param);
+                int seg = (int)Math.Floor(param);
+                double frac = param - seg;
+                if (frac < 1e-6 || frac > 1 - 1e-6 || (!top.IsClosed && seg >= top.NumberOfVertices - 1))
+                {
+                    continue;
+                }
+
+                var vertices = Enumerable.Range(0, top.NumberOfVertices).Select(i => (top.GetPointAt(i), top.GetBulgeAt(i))).ToList();
+                double bulge = vertices[seg].Item2;
+                double first = Math.Abs(bulge) > 1e-9 ? Math.Tan(Math.Atan(bulge) * frac) : 0.0;
+                double second = Math.Abs(bulge) > 1e-9 ? Math.Tan(Math.Atan(bulge) * (1 - frac)) : 0.0;
+                vertices[seg] = (vertices[seg].Item1, first);
+                vertices.Insert(seg + 1, (foot, second));
+                top.Clear();
+                foreach (var (p, b) in vertices) top.AddVertex(p.X, p.Y, b);
+                changed = true;
+            }
+            return changed;
         }
     }
 }

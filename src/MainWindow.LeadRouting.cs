@@ -101,12 +101,12 @@ namespace CalneDex
         }
 
         /// <summary>
-        /// The tab (stay) left uncut on a protected closed punch: StayLen, at most half the
+        /// The tab (stay) left uncut on a protected closed contour: StayLen, at most half the
         /// contour from the stay start, and 0 when tab protection does not apply.
         /// </summary>
         private static double GetEffectiveStayLen(CamPolyline ent, JobConfig config, double stayStartParam)
         {
-            if (ent == null || !ent.IsClosed || !config.EnableTabProtection || config.Type != PartType.Punch || config.StayLen <= 1e-9)
+            if (ent == null || !ent.IsClosed || !config.EnableTabProtection || config.StayLen <= 1e-9)
             {
                 return 0.0;
             }
@@ -323,7 +323,12 @@ namespace CalneDex
             {
                 // The tab sits just before the stay start; main passes leave it, residual passes
                 // cut only it.
-                double stay = GetEffectiveStayLen(source, config, sourceStartParam ?? 0.0) * (length / Math.Max(1e-9, source.Length));
+                // A punch keeps its tab through all main passes; a die keeps it only on the first
+                // cut, whose remainder is cut after the slug pause.
+                bool leavesTab = config.Type == PartType.Punch || (passIndex == 0 && !isResidual);
+                double stay = leavesTab
+                    ? GetEffectiveStayLen(source, config, sourceStartParam ?? 0.0) * (length / Math.Max(1e-9, source.Length))
+                    : 0.0;
                 double stayStart = sDist;
                 if (sourceStartParam.HasValue)
                 {
@@ -463,6 +468,7 @@ namespace CalneDex
                 Debug4AxisExit($"[TopPairing] section verts={section.NumberOfVertices} ref={referenceSection.NumberOfVertices}");
             }
 
+            _passOffsetContours.AddOrUpdate(pass, contour);
             startParam = contour.GetParameterAtPoint(cStart);
             endParam = contour.GetParameterAtPoint(cEnd);
             contourStart = cStart;
