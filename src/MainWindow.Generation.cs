@@ -1037,3 +1037,166 @@ namespace CalneDex
         }
     }
 }
+
+namespace CalneDex
+{
+    public partial class MainWindow
+    {
+        /// <summary>
+        /// A die whose pass 1 is the pre-cut remainder: the first skim starts where the remainder
+        /// ended instead of at the threading hole.
+        /// </summary>
+        private static bool ApplyDiePreCutPassFirstEntryPathReuse(CamPart part)
+        {
+            if (part?.Paths == null || part.Paths.Count < 3 || !NcGenerator.IsDiePreCutRemainingMainPass(part, 1))
+            {
+                return false;
+            }
+
+            bool changed = AlignTwoStageFollowPassToPreviousEnd(part.Paths[1], part.Paths[2], null, out bool usedContourEnd);
+            if (part.TopPaths != null && part.TopPaths.Count == part.Paths.Count)
+            {
+                changed |= AlignTwoStageFollowPassToPreviousEnd(part.TopPaths[1], part.TopPaths[2], usedContourEnd, out _);
+            }
+            return changed;
+        }
+
+        /// <summary>
+        /// Rebuilds a pass's lead-out as one straight move along the contour normal at its end,
+        /// on the side the old lead-out left to, as long as the exit length (with keepLonger an
+        /// already longer lead-out stays; for the first finish pass the old length is the cap).
+        /// </summary>
+        private static bool ResetPassExitToMainOffsetNormal(CamPolyline path, JobConfig config, bool keepLonger, bool isFirstFinishPass = false)
+        {
+            if (path == null || config == null || path.ContourEndIndex < 1 || path.ContourEndIndex >= path.NumberOfVertices - 1)
+            {
+                return false;
+            }
+
+            int ce = path.ContourEndIndex;
+            CamVector2 end = path.GetPointAt(ce);
+            CamVector2 oldExit = path.GetPointAt(path.NumberOfVertices - 1);
+            double oldLength = CamVector2.Distance(end, oldExit);
+            double length = ResolveActualExitLengthLimit(config);
+            if (isFirstFinishPass) length = Math.Min(length, oldLength);
+            if ((keepLonger && oldLength >= length) || length <= 1e-6)
+            {
+                return false;
+            }
+
+            CamVector2 before = path.GetPointAt(ce - 1);
+            CamVector2 tangent = end - before;
+            if (Math.Abs(path.GetBulgeAt(ce - 1)) > 1e-9)
+            {
+                ArcParams arc = GeometryHelper.GetArcParams(before, end, path.GetBulgeAt(ce - 1));
+                CamVector2 radial = end - arc.Center;
+                tangent = path.GetBulgeAt(ce - 1) > 0 ? new CamVector2(-radial.Y, radial.X) : new CamVector2(radial.Y, -radial.X);
+            }
+            if (tangent.LengthSquared() < 1e-12f)
+            {
+                return false;
+            }
+
+            CamVector2 normal = CamVector2.Normalize(new CamVector2(-tangent.Y, tangent.X));
+            if (CamVector2.Dot(oldExit - end, normal) < 0) normal = -normal;
+            CamVector2 exit = end + normal * (float)length;
+            if (path.NumberOfVertices - 1 == ce + 1 && CamVector2.DistanceSquared(exit, oldExit) <= 1e-10f)
+            {
+                return false;
+            }
+
+            var vertices = Enumerable.Range(0, ce + 1).Select(i => (path.GetPointAt(i), i < ce ? path.GetBulgeAt(i) : 0.0)).ToList();
+            vertices.Add((exit, 0.0));
+            RebuildPolylineInPlace(path, vertices, path.ContourStartIndex, ce, path.OpenPauseIndex, ce, old => old <= ce ? old : (int?)null);
+            path.ControllerExitOuterPoint = exit;
+            return true;
+        }
+
+        /// <summary>
+        /// An intermediate two-stage pass hands the wire straight to the next pass at its
+        /// contour end, so its lead-out is dropped.
+        /// </summary>
+        private static bool TrimTwoStageIntermediateMainExit(CamPolyline path)
+        {
+            if (path == null || path.ContourEndIndex < 0 || path.ContourEndIndex >= path.NumberOfVertices - 1)
+            {
+                return false;
+            }
+
+            int ce = path.ContourEndIndex;
+            var vertices = Enumerable.Range(0, ce + 1).Select(i => (path.GetPointAt(i), i < ce ? path.GetBulgeAt(i) : 0.0)).ToList();
+            RebuildPolylineInPlace(path, vertices, path.ContourStartIndex, ce, path.OpenPauseIndex, ce, old => old <= ce ? old : (int?)null);
+            path.ControllerExitOuterPoint = path.GetPointAt(ce);
+            return true;
+        }
+
+        /// <summary>
+        /// Two-stage order by part: each pass after the first continues from where the one
+        /// before it ended (the intermediate lead-outs dropped), top passes following the bottom.
+        /// </summary>
+        private static bool ApplyTwoStageEntryPathReuse(CamPart part)
+        {
+            if (part?.Paths == null || part.Paths.Count < 2 || part.UKeySlantThreading)
+            {
+                return false;
+            }
+
+            bool pairedTop = part.TopPaths != null && part.TopPaths.Count == part.Paths.Count;
+            bool changed = false;
+            for (int i = 1; i < part.Paths.Count; i++)
+            {
+                changed |= TrimTwoStageIntermediateMainExit(part.Paths[i - 1]);
+                changed |= AlignTwoStageFollowPassToPreviousEnd(part.Paths[i - 1], part.Paths[i], null, out bool usedContourEnd);
+                if (pairedTop)
+                {
+                    bool resolvable = IsTwoStagePassEndpointResolvable(part.Paths[i - 1], part.Paths[i]);
+                    changed |= TrimTwoStageIntermediateMainExit(part.TopPaths[i - 1]);
+                    changed |= AlignTwoStageFollowPassToPreviousEnd(part.TopPaths[i - 1], part.TopPaths[i], resolvable ? usedContourEnd : (bool?)null, out _);
+                }
+            }
+            return changed;
+        }
+
+        /// <summary>
+        /// Return to the threading hole before the wire cut: the pass gets a last move back to
+        /// the hole, directly or (rough/finish order) back along its entry lead first.
+        /// </summary>
+        private static void ApplyReturnBeforeCutToPass(CamPart part, int passIndex, bool returnDirectly)
+        {
+            if (part?.Paths == null || passIndex < 0 || passIndex >= part.Paths.Count)
+            {
+                return;
+            }
+
+            AppendReturnToHole(part.Paths[passIndex], part.ThreadingHolePoint, returnDirectly);
+            if (part.TopPaths != null && part.TopPaths.Count == part.Paths.Count)
+            {
+                CamVector2? topHole = part.UKeyTopThreadPointT ?? part.ThreadingHolePoint;
+                AppendReturnToHole(part.TopPaths[passIndex], topHole, returnDirectly);
+            }
+        }
+
+        private static void AppendReturnToHole(CamPolyline path, CamVector2? hole, bool returnDirectly)
+        {
+            if (path == null || path.NumberOfVertices == 0)
+            {
+                return;
+            }
+
+            CamVector2 target = hole ?? path.GetPointAt(0);
+            if (CamVector2.DistanceSquared(path.GetPointAt(path.NumberOfVertices - 1), target) <= 1e-10f)
+            {
+                return;
+            }
+
+            if (!returnDirectly && path.ControllerEntryOuterPoint.HasValue &&
+                CamVector2.DistanceSquared(path.ControllerEntryOuterPoint.Value, target) > 1e-10f &&
+                CamVector2.DistanceSquared(path.ControllerEntryOuterPoint.Value, path.GetPointAt(path.NumberOfVertices - 1)) > 1e-10f)
+            {
+                path.AddVertex(path.ControllerEntryOuterPoint.Value.X, path.ControllerEntryOuterPoint.Value.Y);
+            }
+            path.AddVertex(target.X, target.Y);
+            path.ControllerExitOuterPoint = target;
+        }
+    }
+}

@@ -1197,3 +1197,371 @@ namespace CalneDex
         }
     }
 }
+
+namespace CalneDex
+{
+    public partial class MainWindow
+    {
+        /// <summary>
+        /// Open contours go through the open generator, which serves every open lead mode.
+        /// </summary>
+        private CamPart GenerateOpenPart(CamPolyline ent, JobConfig config, bool reverse, bool baseLeft, CamVector2 startPt, bool isHole)
+        {
+            if (ent == null || ent.IsClosed || ent.NumberOfVertices < 2 || config == null)
+            {
+                return null;
+            }
+
+            CamPart part = GenerateOpenPartTangent(ent, config.Clone(), reverse, baseLeft, startPt, isHole);
+            if (part != null && isHole)
+            {
+                part.ThreadingHolePoint = startPt;
+            }
+            return part;
+        }
+
+        /// <summary>
+        /// Without cutoff and finish cut an open contour has no residual pass, so nothing may stay
+        /// uncut: the stay length goes to 0 and the anti-drop pause with it.
+        /// </summary>
+        private static void NormalizeOpenConfigForNoResidual(JobConfig config)
+        {
+            if (!config.CutoffEnabled && !config.UseFinishCut)
+            {
+                config.StayLen = 0.0;
+                config.AntiDropEnabled = false;
+            }
+        }
+
+        private static CamPolyline OffsetOpenContour(CamPolyline baseSegment, double offset, bool baseIsLeft)
+        {
+            double signed = baseIsLeft ? Math.Abs(offset) : -Math.Abs(offset);
+            CamPolyline result = Math.Abs(signed) < 1e-9
+                ? GeometryHelper.ClonePolyline(baseSegment)
+                : NcGenerator.OffsetPolylineSharp(baseSegment, signed, closeGaps: false, clearTaperZone: true);
+            if (result != null)
+            {
+                result.IsClosed = false;
+            }
+            return result ?? new CamPolyline();
+        }
+
+        private double ResolveLeadLength(JobConfig config)
+        {
+            return TxtLeadLen != null && double.TryParse(TxtLeadLen.Text, out double lead) && lead > 1e-6
+                ? lead
+                : Math.Max(ResolveActualExitLengthLimit(config), 1.0);
+        }
+
+        /// <summary>
+        /// One open pass on the offset contour between two distances: a lead-in by the lead mode
+        /// (or from the hole/override), the section with an optional pause vertex, and a
+        /// lead-out by the same mode.
+        /// </summary>
+        private CamPolyline BuildOpenPassSegment(
+            CamPolyline compPoly,
+            JobConfig config,
+            int passIndex,
+            bool compIsLeft,
+            double startDist,
+            double endDist,
+            bool leadIn,
+            bool exit,
+            double? pauseDist,
+            CamVector2? forceStart,
+            CamVector2? forceEnd,
+            CamVector2? prevTangent,
+            CamVector2? leadMatchTangent,
+            OpenLeadMode effMode,
+            OpenLeadMode configMode,
+            CamVector2? leadInOverride,
+            double leadExtraShift,
+            CamVector2? pauseCompPoint,
+            CamVector2? holeEntryAnchor)
+        {
+            if (compPoly == null || compPoly.NumberOfVertices < 2 || endDist - startDist <= 1e-6)
+            {
+                return null;
+            }
+
+            double ps = compPoly.GetParamAtDist(startDist);
+            double pe = compPoly.GetParamAtDist(endDist);
+            double? pp = pauseDist.HasValue && pauseDist.Value > startDist + 1e-6 && pauseDist.Value < endDist - 1e-6
+                ? compPoly.GetParamAtDist(pauseDist.Value)
+                : (double?)null;
+            var section = new CamPolyline();
+            CamVector2 s = forceStart ?? GeometryHelper.GetPointAtGlobalParam(compPoly, ps);
+            section.AddVertex(s.X, s.Y);
+            int pauseIndex = -1;
+            if (pp.HasValue)
+            {
+                GeometryHelper.ExtractPartialPolyline(section, compPoly, ps, pp.Value);
+                pauseIndex = section.NumberOfVertices - 1;
+                if (pauseCompPoint.HasValue) section.SetPointAt(pauseIndex, pauseCompPoint.Value);
+                GeometryHelper.ExtractPartialPolyline(section, compPoly, pp.Value, pe);
+            }
+            else
+            {
+                GeometryHelper.ExtractPartialPolyline(section, compPoly, ps, pe);
+            }
+            if (forceEnd.HasValue)
+            {
+                section.SetPointAt(section.NumberOfVertices - 1, forceEnd.Value);
+            }
+            if (section.NumberOfVertices < 2)
+            {
+                return null;
+            }
+
+            CamVector2 SideNormal(CamVector2 tangent) => compIsLeft ? new CamVector2(-tangent.Y, tangent.X) : new CamVector2(tangent.Y, -tangent.X);
+            CamVector2 Unit(CamVector2 v, CamVector2 fallback) => v.LengthSquared() > 1e-12f ? CamVector2.Normalize(v) : fallback;
+
+            var pass = new CamPolyline { IsClosed = false };
+            CamVector2 start = section.GetPointAt(0);
+            CamVector2 tStart = Unit(leadMatchTangent ?? prevTangent ?? compPoly.GetTangentAtParam(ps), CamVector2.UnitX);
+            CamVector2 nStart = SideNormal(tStart);
+            double leadLen = ResolveLeadLength(config);
+            if (leadIn)
+            {
+                CamVector2? entry = holeEntryAnchor ?? leadInOverride;
+                if (!entry.HasValue && effMode == OpenLeadMode.ArcEntry)
+                {
+                    double r = Math.Max(1e-3, leadLen * 0.5);
+                    CamVector2 center = start + nStart * (float)r;
+                    CamVector2 arcStart = center - tStart * (float)r;
+                    CamVector2 lineStart = arcStart + nStart * (float)(r + leadExtraShift);
+                    pass.AddVertex(lineStart.X, lineStart.Y);
+                    pass.AddVertex(arcStart.X, arcStart.Y, ComputeArcBulge(arcStart, start, center));
+                }
+                else
+                {
+                    if (!entry.HasValue)
+                    {
+                        entry = effMode == OpenLeadMode.TangentExtension
+                            ? start - tStart * (float)leadLen
+                            : start + nStart * (float)leadLen;
+                    }
+                    CamVector2 e = entry.Value + nStart * (float)leadExtraShift;
+                    if (CamVector2.DistanceSquared(e, start) > 1e-10f)
+                    {
+                        pass.AddVertex(e.X, e.Y);
+                    }
+                }
+            }
+
+            int contourStart = pass.NumberOfVertices;
+            for (int i = 0; i < section.NumberOfVertices; i++)
+            {
+                CamVector2 p = section.GetPointAt(i);
+                pass.AddVertex(p.X, p.Y, i < section.NumberOfVertices - 1 ? section.GetBulgeAt(i) : 0.0);
+            }
+            int contourEnd = pass.NumberOfVertices - 1;
+
+            double exitLen = ResolveActualExitLengthLimit(config);
+            if (exit && exitLen > 1e-6)
+            {
+                CamVector2 end = pass.GetPointAt(contourEnd);
+                CamVector2 tEnd = Unit(compPoly.GetTangentAtParam(Math.Max(0.0, pe - 1e-3)), tStart);
+                CamVector2 nEnd = SideNormal(tEnd);
+                if (effMode == OpenLeadMode.ArcEntry)
+                {
+                    double r = exitLen;
+                    CamVector2 center = end + nEnd * (float)r;
+                    CamVector2 arcEnd = center + tEnd * (float)r;
+                    pass.SetBulgeAt(contourEnd, ComputeArcBulge(end, arcEnd, center));
+                    pass.AddVertex(arcEnd.X, arcEnd.Y);
+                }
+                else
+                {
+                    CamVector2 exitPoint = effMode == OpenLeadMode.TangentExtension ? end + tEnd * (float)exitLen : end + nEnd * (float)exitLen;
+                    pass.AddVertex(exitPoint.X, exitPoint.Y);
+                }
+            }
+
+            pass.ContourStartIndex = contourStart;
+            pass.ContourEndIndex = contourEnd;
+            pass.OpenPauseIndex = pauseIndex >= 0 ? pauseIndex + contourStart : -1;
+            pass.OpenCompIsLeft = compIsLeft;
+            pass.OpenLogicalIndex = passIndex;
+            return pass;
+        }
+
+        /// <summary>
+        /// Joins a reciprocating pass to where the previous pass ended: the link leaves along the
+        /// previous end tangent for a short stretch, then runs to this pass's first vertex.
+        /// </summary>
+        private static void PrependOpenLink(CamPolyline pass, CamVector2 previousEnd, CamVector2? previousTangent)
+        {
+            if (pass == null || pass.NumberOfVertices == 0 || CamVector2.DistanceSquared(pass.GetPointAt(0), previousEnd) <= 1e-10f)
+            {
+                return;
+            }
+
+            var vertices = new List<(CamVector2 Point, double Bulge)> { (previousEnd, 0.0) };
+            double gap = CamVector2.Distance(pass.GetPointAt(0), previousEnd);
+            if (previousTangent.HasValue && gap > 1e-3)
+            {
+                CamVector2 run = previousEnd + previousTangent.Value * (float)Math.Min(0.1, gap * 0.5);
+                vertices.Add((run, 0.0));
+            }
+            int shift = vertices.Count;
+            for (int i = 0; i < pass.NumberOfVertices; i++)
+            {
+                vertices.Add((pass.GetPointAt(i), pass.GetBulgeAt(i)));
+            }
+
+            int contourStart = pass.ContourStartIndex + shift;
+            int contourEnd = pass.ContourEndIndex + shift;
+            int pause = pass.OpenPauseIndex >= 0 ? pass.OpenPauseIndex + shift : -1;
+            RebuildPolylineInPlace(pass, vertices, contourStart, contourEnd, pause, -1, old => old + shift);
+        }
+
+        /// <summary>
+        /// The contour span of a pass (no lead-in, no lead-out) as a new polyline in the same
+        /// direction; the caller reverses it to retrace the pass.
+        /// </summary>
+        private static CamPolyline ReverseSegment(CamPolyline pass)
+        {
+            if (pass == null || pass.NumberOfVertices < 2)
+            {
+                return null;
+            }
+
+            int from = Math.Max(0, pass.ContourStartIndex);
+            int to = pass.ContourEndIndex >= from ? pass.ContourEndIndex : pass.NumberOfVertices - 1;
+            var span = new CamPolyline { IsClosed = false };
+            for (int i = from; i <= to; i++)
+            {
+                CamVector2 p = pass.GetPointAt(i);
+                span.AddVertex(p.X, p.Y, i < to ? pass.GetBulgeAt(i) : 0.0);
+            }
+            span.ContourStartIndex = 0;
+            span.ContourEndIndex = span.NumberOfVertices - 1;
+            return span;
+        }
+
+        /// <summary>
+        /// Largest arc radius for a lead at the base parameter: half the clearance to the base
+        /// vertices away from the point (so the arc cannot reach the contour), at most 2 mm.
+        /// </summary>
+        private static double ComputeSmartArcRadius(CamPolyline baseSegment, double param, bool atStart)
+        {
+            if (baseSegment == null || baseSegment.NumberOfVertices < 2)
+            {
+                return 0.0;
+            }
+
+            CamVector2 point = GeometryHelper.GetPointAtGlobalParam(baseSegment, param);
+            int seg = Math.Max(0, Math.Min(baseSegment.NumberOfVertices - 2, (int)Math.Floor(param)));
+            double clearance = double.MaxValue;
+            for (int i = 0; i < baseSegment.NumberOfVertices; i++)
+            {
+                // The vertices of the segment holding the point are its own, not obstacles.
+                if (i == seg || i == seg + 1 || (atStart && i == 0)) continue;
+                clearance = Math.Min(clearance, CamVector2.Distance(point, baseSegment.GetPointAt(i)));
+            }
+            if (clearance == double.MaxValue)
+            {
+                clearance = baseSegment.Length;
+            }
+            return Math.Min(2.0, clearance * 0.5);
+        }
+
+        /// <summary>
+        /// Bulge of the arc from start to end around center, turning the short way.
+        /// </summary>
+        private static double ComputeArcBulge(CamVector2 start, CamVector2 end, CamVector2 center)
+        {
+            double cross = (start.X - center.X) * (double)(end.Y - center.Y) - (start.Y - center.Y) * (double)(end.X - center.X);
+            return GeometryHelper.BulgeForArc(center, start, end, cross > 0);
+        }
+
+        /// <summary>
+        /// The open part from its passes. A tapered open part gets a top: each pass moved sideways
+        /// by Height·tan(Taper) toward the base side, and the base likewise as top source.
+        /// </summary>
+        private CamPart AssembleOpenCamPart(List<CamPolyline> passes, JobConfig config, bool baseIsLeft, int? antiDropPassIndex, CamPolyline baseSegment)
+        {
+            List<CamPolyline> tops = null;
+            CamPolyline sourceTop = null;
+            if (Math.Abs(config.Taper) > 0.0001)
+            {
+                double shift = config.Height * Math.Tan(config.Taper * Math.PI / 180.0) * (baseIsLeft ? 1.0 : -1.0);
+                tops = new List<CamPolyline>();
+                foreach (var pass in passes)
+                {
+                    CamPolyline top = NcGenerator.OffsetPolylineSharp(pass, shift, closeGaps: false, clearTaperZone: true);
+                    if (top == null || top.NumberOfVertices != pass.NumberOfVertices)
+                    {
+                        tops = null;
+                        break;
+                    }
+                    CopyPassMarks(pass, top);
+                    tops.Add(top);
+                }
+                sourceTop = NcGenerator.OffsetPolylineSharp(baseSegment, shift, closeGaps: false, clearTaperZone: true);
+            }
+
+            var part = new CamPart(passes, config, tops)
+            {
+                AntiDropPassIndex = antiDropPassIndex,
+                TaperAngle = config.Taper,
+                UseTaperComp = config.UseTaperComp,
+                TaperCompValue = config.TaperCompValue,
+                Height = config.Height
+            };
+            if (tops != null)
+            {
+                part.SourceTop = sourceTop;
+            }
+            return part;
+        }
+
+        /// <summary>
+        /// Replaces the vertices and pass indices of a path in place; its events move with their
+        /// vertices (map), or to the fallback vertex, or are dropped.
+        /// </summary>
+        private static void RebuildPolylineInPlace(
+            CamPolyline path,
+            List<(CamVector2 Point, double Bulge)> vertices,
+            int contourStart,
+            int contourEnd,
+            int openPauseIndex,
+            int fallbackEventVertex,
+            Func<int, int?> mapOldVertex)
+        {
+            path.Clear();
+            foreach (var (point, bulge) in vertices)
+            {
+                path.AddVertex(point.X, point.Y, bulge);
+            }
+            path.ContourStartIndex = contourStart;
+            path.ContourEndIndex = contourEnd;
+            path.OpenPauseIndex = openPauseIndex;
+
+            for (int i = path.Events.Count - 1; i >= 0; i--)
+            {
+                MachineEvent ev = path.Events[i];
+                if (ev.VertexIndex < 0)
+                {
+                    continue;
+                }
+
+                int? mapped = mapOldVertex?.Invoke(ev.VertexIndex);
+                int target = mapped ?? fallbackEventVertex;
+                if (target < 0 || target >= path.NumberOfVertices)
+                {
+                    path.Events.RemoveAt(i);
+                    continue;
+                }
+
+                ev.VertexIndex = target;
+                ev.Position = path.GetPointAt(target);
+                if (ev.Anchor.VertexHint.HasValue)
+                {
+                    ev.Anchor = WithVertexHint(ev.Anchor, target);
+                }
+            }
+        }
+    }
+}
