@@ -242,14 +242,16 @@ namespace CalneDex
                 return string.IsNullOrWhiteSpace(text) ? fallback : text;
             }
 
-            var type = (CmbMachiningType?.SelectedIndex ?? 0) == 1 ? PartType.Die : PartType.Punch;
+            // Without a start point the part type is the no-hole default; the generation flow
+            // sets it from where the start lies.
+            var type = GetNoHoleDefaultPartType();
             var rows = (type == PartType.Die && _uiPassListDie != null && _uiPassListDie.Count > 0 ? _uiPassListDie : _uiPassListPunch)?
                 .OrderBy(r => r.PassIndex).ToList() ?? new List<PassUiModel>();
             int skimCount = Math.Max(0, CmbSkimCount?.SelectedIndex ?? 0);
             bool taper = ChkTaper?.IsChecked == true;
             var config = new JobConfig
             {
-                Factory = ItemText(CmbFactory, "HB"),
+                Factory = (CmbFactory?.SelectedIndex ?? 0) == 1 ? "BQ" : "HB",
                 Material = ItemText(CmbMaterial, "钢"),
                 GuideState = ItemText(CmbGuideState, string.Empty),
                 Height = Num(TxtHeight, 40.0),
@@ -294,7 +296,8 @@ namespace CalneDex
                     ? RoughFinishNcOutputMode.SplitRoughAndFinishFiles
                     : RoughFinishNcOutputMode.SingleFileWithRoughPause,
                 InterlaceSkipFactor = int.TryParse(TxtInterlaceSkipFactor?.Text, out int isf) && isf >= 2 ? isf : 2,
-                AllowSerialPunchCut = IsSerialPunchWorkModeEnabled(),
+                // Chains made in serial punch mode stay chained after the mode is left.
+                AllowSerialPunchCut = IsSerialPunchWorkModeEnabled() || (_generatedParts?.Any(p => p?.SerialConnectorFromPrevious != null) ?? false),
                 SupportsAutoThreading = ChkSupportsAwt?.IsChecked == true,
                 ManualPauseCode = string.IsNullOrWhiteSpace(TxtManualPauseCode?.Text) ? "M00" : TxtManualPauseCode.Text.Trim(),
                 AwtResumeCode = TxtAwtResumeCode?.Text?.Trim() ?? string.Empty,
@@ -304,6 +307,14 @@ namespace CalneDex
             if (TxtCoordStartToolPoint != null && TryParseStartToolPoint(TxtCoordStartToolPoint.Text, out CamVector2 startTool))
             {
                 config.StartToolPoint = startTool;
+            }
+            // The corner strategies come from the chosen corner template's defaults.
+            AngleStrategyConfig template = ResolveSelectedCornerTemplate();
+            if (template != null)
+            {
+                AngleStrategySelection selection = AngleStrategyEvaluator.SelectDefault(template);
+                config.GlobalExtStrategy = selection.OuterStrategy;
+                config.GlobalIntStrategy = selection.InnerStrategy;
             }
             config.ExtCornerType = config.GlobalExtStrategy;
             config.IntCornerType = config.GlobalIntStrategy;

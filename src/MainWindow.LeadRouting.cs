@@ -287,6 +287,10 @@ namespace CalneDex
                 return contour.GetParamAtDist(d);
             }
 
+            // The source start parameter lies on the bottom contour; it applies to the bottom and
+            // to an implicit top offset from it, not to a user-drawn top.
+            bool sourceParamApplies = sourceStartParam.HasValue && (!isTopPath || offsetBase != null);
+
             // Start on the contour: the forced parameter, else where the lead line meets the
             // contour, else the point nearest the forced start, the source start or the target.
             double sParam;
@@ -304,7 +308,7 @@ namespace CalneDex
                 sParam = leadHit.Param;
                 usedLeadLine = true;
             }
-            else if (sourceStartParam.HasValue && passIndex == 0 && !isResidual)
+            else if (sourceParamApplies && passIndex == 0 && !isResidual)
             {
                 CamVector2 sourceStart = GeometryHelper.GetPointAtGlobalParam(source, sourceStartParam.Value);
                 GeometryHelper.GetClosestPointToPolyline(contour, sourceStart, out sParam);
@@ -330,7 +334,7 @@ namespace CalneDex
                     ? GetEffectiveStayLen(source, config, sourceStartParam ?? 0.0) * (length / Math.Max(1e-9, source.Length))
                     : 0.0;
                 double stayStart = sDist;
-                if (sourceStartParam.HasValue)
+                if (sourceParamApplies)
                 {
                     GeometryHelper.GetClosestPointToPolyline(contour, GeometryHelper.GetPointAtGlobalParam(source, sourceStartParam.Value), out double stayParam);
                     stayStart = contour.GetDistAtParam(stayParam);
