@@ -172,7 +172,9 @@ namespace CalneDex
             config.AntiDropEnabled = false;
             if (config.NoCoreKerf <= 1e-9)
             {
-                config.NoCoreKerf = config.WireDia + 2.0 * (config.Offsets.Count > 0 ? Math.Abs(config.Offsets[0]) - config.WireDia * 0.5 : 0.0);
+                // The main offset already holds the wire radius and spark gap, so the kerf is
+                // twice it; without offsets the wire diameter stands in.
+                config.NoCoreKerf = config.Offsets.Count > 0 ? 2.0 * Math.Abs(config.Offsets[0]) : config.WireDia;
             }
             config.NcSortingMode = NcSortingMode.PerPartComplete;
         }

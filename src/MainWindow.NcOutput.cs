@@ -57,9 +57,41 @@ namespace CalneDex
                     postConfig.RotaryIndexing = BuildRotaryIndexingConfigFromUi();
                     postConfig.SubroutineMode = (CmbSubroutineMode?.SelectedIndex ?? 0) > 0 ? SubroutineMode.GeometryReuse : SubroutineMode.None;
                     AngleStrategyConfig? angleConfig = ResolveSelectedCornerTemplate();
-                    nc = angleConfig != null
-                        ? NcGenerator.GenerateIsoGCode(parts, config, postConfig, angleConfig)
-                        : NcGenerator.GenerateIsoGCode(parts, config, postConfig);
+                    string Generate(JobConfig jobConfig) => angleConfig != null
+                        ? NcGenerator.GenerateIsoGCode(parts, jobConfig, postConfig, angleConfig)
+                        : NcGenerator.GenerateIsoGCode(parts, jobConfig, postConfig);
+
+                    // Rough/finish order with split output writes the rough passes to <name>_A and
+                    // the finish passes to <name>_B.
+                    if (IsRoughFinishSortingMode(config.NcSortingMode) && config.RoughFinishNcOutputMode == RoughFinishNcOutputMode.SplitRoughAndFinishFiles)
+                    {
+                        var roughConfig = config.Clone();
+                        roughConfig.NcPassOutputScope = NcPassOutputScope.RoughOnly;
+                        var finishConfig = config.Clone();
+                        finishConfig.NcPassOutputScope = NcPassOutputScope.FinishOnly;
+                        string rough = Generate(roughConfig);
+                        string finish = Generate(finishConfig);
+                        string dir = Path.GetDirectoryName(dlg.FileName) ?? string.Empty;
+                        string name = Path.GetFileNameWithoutExtension(dlg.FileName);
+                        string ext = Path.GetExtension(dlg.FileName);
+                        foreach (var (suffix, text) in new[] { ("_A", rough), ("_B", finish) })
+                        {
+                            if (text.TrimStart().StartsWith("; 错误", StringComparison.Ordinal))
+                            {
+                                MessageBox.Show(text.Trim(), "保存 NC", MessageBoxButton.OK, MessageBoxImage.Warning);
+                                return;
+                            }
+                            File.WriteAllText(Path.Combine(dir, name + suffix + ext), text, System.Text.Encoding.UTF8);
+                        }
+                        nc = rough;
+                        dlg.FileName = Path.Combine(dir, name + "_A" + ext);
+                        WriteLog($"\n[NC] 粗割/精割已分别保存: {name}_A{ext}, {name}_B{ext}");
+                        _lastSavedNcPath = dlg.FileName;
+                        WriteSideOutputs(dlg.FileName, parts, config);
+                        return;
+                    }
+
+                    nc = Generate(config);
                 }
 
                 // The generator reports refusals as one comment line that starts with "; 错误".
@@ -75,20 +107,30 @@ namespace CalneDex
 
                 if (!wrapMode)
                 {
-                    JobSheetGenerator.GenerateJobSheet(dlg.FileName, _currentDxfPath, parts, config);
-                    if (_exportHoleList)
-                    {
-                        var records = JobSheetGenerator.BuildThreadingHoleRecords(parts, config);
-                        // 0 = CSV, 1 = text, 2 = both.
-                        if (_holeListFormatIndex != 1) ThreadingHoleExporter.ExportCsv(dlg.FileName, records);
-                        if (_holeListFormatIndex != 0) ThreadingHoleExporter.ExportTxt(dlg.FileName, records);
-                    }
+                    WriteSideOutputs(dlg.FileName, parts, config);
                 }
             }
             catch (Exception ex)
             {
                 MessageBox.Show("保存 NC 失败：" + ex.Message, "保存 NC", MessageBoxButton.OK, MessageBoxImage.Error);
             }
+        }
+
+        /// <summary>
+        /// The job sheet beside the NC file, and the threading-hole list when the settings ask
+        /// for it (format 0 = CSV, 1 = text, 2 = both).
+        /// </summary>
+        private void WriteSideOutputs(string ncPath, List<CamPart> parts, JobConfig config)
+        {
+            JobSheetGenerator.GenerateJobSheet(ncPath, _currentDxfPath, parts, config);
+            if (!_exportHoleList)
+            {
+                return;
+            }
+
+            var records = JobSheetGenerator.BuildThreadingHoleRecords(parts, config);
+            if (_holeListFormatIndex != 1) ThreadingHoleExporter.ExportCsv(ncPath, records);
+            if (_holeListFormatIndex != 0) ThreadingHoleExporter.ExportTxt(ncPath, records);
         }
 
         /// <summary>
