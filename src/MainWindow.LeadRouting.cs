@@ -404,7 +404,11 @@ namespace CalneDex
             // Lead-in: from the entry (hole, lead line start or where the wire stands) through an
             // optional hole target to the contour start.
             CamVector2 cStart = section.GetPointAt(0);
-            CamVector2? entry = holeEntryPoint ?? leadSegmentStart ?? (usedLeadLine ? leadLineStart : null);
+            // Only the first pass comes from the threading side; later passes and residuals come
+            // from where the wire stands (a hole entry is given for every pass only when each
+            // pass enters from the hole).
+            bool firstCut = passIndex == 0 && !isResidual;
+            CamVector2? entry = holeEntryPoint ?? (firstCut ? leadSegmentStart ?? (usedLeadLine ? leadLineStart : null) : null);
             if (!entry.HasValue && CamVector2.DistanceSquared(prevPassEnd, cStart) > 1e-8f)
             {
                 entry = prevPassEnd;
@@ -442,8 +446,10 @@ namespace CalneDex
             if (!exitTarget.HasValue && exitLineStart.HasValue && exitLineEnd.HasValue)
             {
                 exitTarget = exitLineArc ?? exitLineEnd;
+                // The end snaps onto the exit line only when it is already there within the hole
+                // margin; a farther hit would cut into the tab.
                 if (clipExitToLine && TryGetIntersectionHitNearLine(contour, exitLineStart.Value, exitLineEnd.Value, contour.GetParameterAtPoint(cEnd), out ContourIntersectionHit exitHit)
-                    && CamVector2.Distance(exitHit.Point, cEnd) <= Math.Max(exitLen, 1e-3))
+                    && CamVector2.Distance(exitHit.Point, cEnd) <= ExitLenHoleSafetyMargin)
                 {
                     cEnd = exitHit.Point;
                     pass.SetPointAt(contourEndIndex, cEnd);
