@@ -883,8 +883,53 @@ namespace CalneDex
                 return true;
             }
 
+            // Same contour, different lead or lead-out vertex counts: the shorter lead (exit) is
+            // padded with a repeat of its first (last) vertex, so the guides move in step.
+            if (bottom.ContourStartIndex >= 0 && top.ContourStartIndex >= 0 &&
+                bottom.ContourEndIndex - bottom.ContourStartIndex == top.ContourEndIndex - top.ContourStartIndex)
+            {
+                PadPassLead(bottom, top.ContourStartIndex - bottom.ContourStartIndex);
+                PadPassLead(top, bottom.ContourStartIndex - top.ContourStartIndex);
+                int bottomTail = bottom.NumberOfVertices - 1 - bottom.ContourEndIndex;
+                int topTail = top.NumberOfVertices - 1 - top.ContourEndIndex;
+                PadPassTail(bottom, topTail - bottomTail);
+                PadPassTail(top, bottomTail - topTail);
+                if (bottom.NumberOfVertices == top.NumberOfVertices)
+                {
+                    return true;
+                }
+            }
+
             WriteLog($"\n[异形同步] {label}：上下轨迹段数不一致 (下 {bottom.NumberOfVertices} / 上 {top.NumberOfVertices})，且无可用同步线。", false);
             return false;
+        }
+
+        private static void PadPassLead(CamPolyline path, int count)
+        {
+            if (count <= 0 || path.NumberOfVertices == 0)
+            {
+                return;
+            }
+
+            var vertices = Enumerable.Range(0, path.NumberOfVertices).Select(i => (path.GetPointAt(i), path.GetBulgeAt(i))).ToList();
+            CamVector2 first = vertices[0].Item1;
+            vertices.InsertRange(0, Enumerable.Repeat((first, 0.0), count));
+            int pause = path.OpenPauseIndex >= 0 ? path.OpenPauseIndex + count : -1;
+            RebuildPolylineInPlace(path, vertices, path.ContourStartIndex + count, path.ContourEndIndex + count, pause, -1, old => old + count);
+        }
+
+        private static void PadPassTail(CamPolyline path, int count)
+        {
+            if (count <= 0 || path.NumberOfVertices == 0)
+            {
+                return;
+            }
+
+            CamVector2 last = path.GetPointAt(path.NumberOfVertices - 1);
+            for (int i = 0; i < count; i++)
+            {
+                path.AddVertex(last.X, last.Y);
+            }
         }
 
         private bool CheckAndHandle4AxisSync(CamPolyline bottom, CamPolyline top, string label, bool isImplicitTop, List<SyncLink> links, bool isPairClosed)
