@@ -22,7 +22,8 @@ namespace CalneDex
         /// <summary>
         /// Every part gets a config (a copy of the global one when it has none), and the
         /// program-wide output settings of the global config are copied onto each part, so pass
-        /// counts, pauses and codes read per part agree with the one program being written.
+        /// counts, pauses and codes read per part agree with the one program being written. The
+        /// factory of a part is never changed (mixed HB/BQ is refused by the caller).
         /// </summary>
         private static void ResolveNcPartConfigs(IReadOnlyList<CamPart> parts, JobConfig globalConfig, bool isBq)
         {
@@ -49,9 +50,11 @@ namespace CalneDex
                     continue;
                 }
 
-                if (isBq)
+                // BQ writes each pass's condition code from PassDetails; a part without its own
+                // table takes the job's, or its passes would get no condition line.
+                if (isBq && (config.PassDetails == null || config.PassDetails.Count == 0) && globalConfig.PassDetails != null)
                 {
-                    config.Factory = "BQ";
+                    config.PassDetails = globalConfig.PassDetails.Select(p => p?.Clone()!).ToList();
                 }
                 config.NcSortingMode = IsNoCorePart(part) ? NcSortingMode.PerPartComplete : globalConfig.NcSortingMode;
                 config.NcPassOutputScope = globalConfig.NcPassOutputScope;
