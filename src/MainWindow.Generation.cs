@@ -346,7 +346,7 @@ namespace CalneDex
     {
         // The offset contour each generated pass was cut from; the die pre-cut remainder is taken
         // from it.
-        private readonly System.Runtime.CompilerServices.ConditionalWeakTable<CamPolyline, CamPolyline> _passOffsetContours =
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<CamPolyline, CamPolyline> _passOffsetContours =
             new System.Runtime.CompilerServices.ConditionalWeakTable<CamPolyline, CamPolyline>();
         // Copies of a source bottom (alias entity id) resolve to the source bottom's sync record.
         private readonly Dictionary<Guid, Guid> _syncConstraintBottomAliases = new Dictionary<Guid, Guid>();
@@ -848,10 +848,6 @@ namespace CalneDex
             result.ContourStartIndex = pass.ContourStartIndex + shift;
             result.ContourEndIndex = pass.ContourEndIndex + shift;
             result.HasLocalNoCoreBody = true;
-            if (_passOffsetContours.TryGetValue(pass, out CamPolyline contour))
-            {
-                _passOffsetContours.AddOrUpdate(result, contour);
-            }
             integrated = result;
             return true;
         }

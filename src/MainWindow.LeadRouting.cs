@@ -572,6 +572,10 @@ namespace CalneDex
             to.ControllerEntryOuterPoint = from.ControllerEntryOuterPoint;
             to.ControllerExitOuterPoint = from.ControllerExitOuterPoint;
             to.Events.AddRange(from.Events.Where(e => e.VertexIndex < to.NumberOfVertices));
+            if (_passOffsetContours.TryGetValue(from, out CamPolyline contour))
+            {
+                _passOffsetContours.AddOrUpdate(to, contour);
+            }
         }
 
         /// <summary>
