@@ -291,7 +291,8 @@ namespace CalneDex
             }
 
             anchors.Sort((a, b) => a.Source.CompareTo(b.Source));
-            double targetPeriod = targetCe - targetCs;
+            // One lap of a closed target is its vertex count in parameters.
+            double targetPeriod = target.IsClosed ? target.NumberOfVertices : targetCe - targetCs;
             // A closed pair may wrap on the target: each target parameter is lifted by whole laps
             // until it follows the previous one.
             for (int i = 1; i < anchors.Count; i++)
