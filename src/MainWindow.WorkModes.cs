@@ -252,6 +252,18 @@ namespace CalneDex
                 return;
             }
 
+            // The virtual edges of a partial coreless contour belong to that contour's cut; they
+            // are not generated as open parts of their own.
+            HashSet<CamPolyline> excludes = null;
+            foreach (CamPolyline owner in targets.Where(t => t.IsClosed))
+            {
+                AddPartialNoCoreVirtualEdgesToExcludes(owner, ref excludes);
+            }
+            if (excludes != null)
+            {
+                targets = targets.Where(t => !excludes.Contains(t)).ToList();
+            }
+
             PushUndoState();
             int defaultDir = CmbDefaultDirection?.SelectedIndex ?? 2;
             double maxHole = GetCurrentMaxHoleDiameter();
