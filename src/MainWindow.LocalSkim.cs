@@ -372,15 +372,13 @@ namespace CalneDex
 
             CamVector2 point = GeometryHelper.GetPointAtGlobalParam(source, probe);
             GeometryHelper.GetClosestPointToPolyline(offsetContour.Contour, point, out double param);
-            if (Math.Abs(probe - local) > 0)
+            // Back from the probe to the exact point, unless the exact point's nearest offset
+            // point lies on the other side of the corner.
+            CamVector2 exact = GeometryHelper.GetPointAtGlobalParam(source, source.IsClosed ? (local % n + n) % n : local);
+            GeometryHelper.GetClosestPointToPolyline(offsetContour.Contour, exact, out double exactParam);
+            if (Math.Abs(exactParam - param) < 0.5)
             {
-                // Back from the probe to the exact point.
-                CamVector2 exact = GeometryHelper.GetPointAtGlobalParam(source, source.IsClosed ? (local % n + n) % n : local);
-                CamVector2 near = GeometryHelper.GetClosestPointToPolyline(offsetContour.Contour, exact, out double exactParam);
-                if (Math.Abs(exactParam - param) < 0.5 || CamVector2.Distance(near, exact) <= Math.Abs(offsetContour.SignedOffset) + 1e-6)
-                {
-                    param = exactParam;
-                }
+                param = exactParam;
             }
             return param + (offsetContour.Contour.IsClosed ? lap * offsetContour.Contour.NumberOfVertices : 0.0);
         }
