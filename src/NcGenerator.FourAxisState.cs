@@ -282,10 +282,20 @@ namespace CalneDex
             {
                 for (int topIndex = 0; topIndex < topPath.NumberOfVertices; topIndex++)
                 {
-                    if (MainWindow.TryMapRuntimeSyncParam(topToBot, topIndex, out double bottomParam, out _)
-                        && bottomParam > bottomStart + 1e-6 && bottomParam < bottomEnd - 1e-6)
+                    if (!MainWindow.TryMapRuntimeSyncParam(topToBot, topIndex, out double bottomParam, out _))
                     {
-                        breaks.Add(bottomParam);
+                        continue;
+                    }
+
+                    // A closed bottom may report the parameter one lap off.
+                    int lap = bottomPath.IsClosed ? bottomPath.NumberOfVertices : 0;
+                    foreach (double candidate in new[] { bottomParam, bottomParam - lap, bottomParam + lap })
+                    {
+                        if (candidate > bottomStart + 1e-6 && candidate < bottomEnd - 1e-6)
+                        {
+                            breaks.Add(candidate);
+                            break;
+                        }
                     }
                 }
             }
