@@ -196,10 +196,19 @@ namespace CalneDex
             return mode == NcSortingMode.PassFirstGrouping || mode == NcSortingMode.TwoStageByPart;
         }
 
-        private NcSortingMode NcSortingModeFromUiIndex(int uiIndex)
+        /// <summary>
+        /// The sorting list shows the modes in enum order: per part, pass-first, interlaced,
+        /// two-stage; anything else is per part.
+        /// </summary>
+        private static NcSortingMode NcSortingModeFromUiIndex(int uiIndex)
         {
-            int stored = StoredNcSortingIndexFromUiIndex(uiIndex);
-            return Enum.IsDefined(typeof(NcSortingMode), stored) ? (NcSortingMode)stored : NcSortingMode.PerPartComplete;
+            return uiIndex switch
+            {
+                1 => NcSortingMode.PassFirstGrouping,
+                2 => NcSortingMode.InterlacedThermal,
+                3 => NcSortingMode.TwoStageByPart,
+                _ => NcSortingMode.PerPartComplete
+            };
         }
 
         private static PathAnchor BuildPassEndAnchor()

@@ -317,8 +317,7 @@ namespace CalneDex
                 SourceCs = sourceCs,
                 SourceCe = sourceCe,
                 TargetCs = targetCs,
-                TargetCe = targetCe,
-                IsClosed = isClosed
+                TargetCe = targetCe
             };
             context.Anchors.AddRange(anchors);
             return true;

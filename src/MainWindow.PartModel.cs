@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Windows;
 
 namespace CalneDex;
@@ -10,6 +9,10 @@ public partial class MainWindow : Window
     /// </summary>
     internal sealed class FourAxisNoCorePeelPreview
     {
+        /// <summary>
+        /// The stage-3 bottom/top paths of the last generated part; the simulation draws them.
+        /// </summary>
+        public FourAxisNoCoreStage3Preview? Stage3Preview { get; set; }
     }
 
     /// <summary>
@@ -22,10 +25,8 @@ public partial class MainWindow : Window
         public int TargetCs { get; set; }
         public int TargetCe { get; set; }
         /// <summary>
-        /// Sync anchors as parameter pairs, ascending in source parameter; the target parameters
-        /// are unwrapped so they ascend too (on a closed target they may pass its vertex count).
+        /// 同步点（源参数, 目标参数），按源参数升序、目标参数不减；少于两个时按 Cs..Ce 两段线性对应。
         /// </summary>
         public List<(double Source, double Target)> Anchors { get; } = new List<(double Source, double Target)>();
-        public bool IsClosed { get; set; }
     }
 }
