@@ -126,6 +126,8 @@ namespace CalneDex
 
         public double GetParameterAtDistance(double distance) => this.GetParamAtDist(distance);
 
+        public double GetDistanceAtParameter(double param) => this.GetDistAtParam(param);
+
         /// <summary>
         /// Reverses the vertex order in place (see GeometryHelper.ReversePolyline).
         /// </summary>
