@@ -313,6 +313,19 @@ namespace CalneDex
                 WorkOffset = ItemText(CmbCoordWorkOffset, string.Empty)
             };
 
+            // Variable taper: one zone per edge of the taper source, the angle of the zone whose
+            // edge range holds it (the fixed taper elsewhere).
+            if (taper && ChkVariableTaper?.IsChecked == true && _pendingTaperZones != null && _pendingTaperZones.Count > 0)
+            {
+                int edges = _pendingTaperSourceEntity?.NumberOfVertices ?? (int)_pendingTaperZones.Max(z => z.ToZ) + 1;
+                config.TaperZones = Enumerable.Range(0, Math.Max(1, edges))
+                    .Select(edge => new TaperZone
+                    {
+                        TaperAngleDeg = _pendingTaperZones.FirstOrDefault(z => edge >= z.FromZ && edge <= z.ToZ)?.Angle ?? config.Taper
+                    })
+                    .ToList();
+            }
+
             if (TxtCoordStartToolPoint != null && TryParseStartToolPoint(TxtCoordStartToolPoint.Text, out CamVector2 startTool))
             {
                 config.StartToolPoint = startTool;

@@ -134,25 +134,12 @@ namespace CalneDex
         }
 
         /// <summary>
-        /// The corner template chosen in the template list, read from the Config folder; null when
+        /// The corner template chosen in the template list (loaded when it was picked); null when
         /// no corner strategy is selected.
         /// </summary>
         private AngleStrategyConfig? ResolveSelectedCornerTemplate()
         {
-            if (!IsAngleStrategyUiSelected())
-            {
-                return null;
-            }
-
-            string? fileName = (CmbAngleTemplate?.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Content?.ToString()
-                               ?? CmbAngleTemplate?.SelectedItem?.ToString();
-            if (string.IsNullOrWhiteSpace(fileName) || !fileName.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
-            {
-                fileName = _requestedAngleTemplateFileName;
-            }
-
-            string path = Path.IsPathRooted(fileName) ? fileName : Path.Combine(AppContext.BaseDirectory, "Config", fileName);
-            return File.Exists(path) ? AngleStrategyIO.LoadJson(path) : null;
+            return IsAngleStrategyUiSelected() ? _angleStrategyConfig : null;
         }
 
         private void BtnOpenNcViewer_Click(object sender, RoutedEventArgs e)
