@@ -310,7 +310,10 @@ namespace CalneDex
                 SupportsAutoThreading = ChkSupportsAwt?.IsChecked == true,
                 ManualPauseCode = string.IsNullOrWhiteSpace(TxtManualPauseCode?.Text) ? "M00" : TxtManualPauseCode.Text.Trim(),
                 AwtResumeCode = TxtAwtResumeCode?.Text?.Trim() ?? string.Empty,
-                WorkOffset = ItemText(CmbCoordWorkOffset, string.Empty)
+                // The work offset and the start tool point belong to the document's active
+                // coordinate system.
+                WorkOffset = ActiveDocument?.ActiveCoordinateSystem?.WorkOffset ?? string.Empty,
+                StartToolPoint = ActiveDocument?.ActiveCoordinateSystem?.StartToolPoint
             };
 
             // Variable taper: one zone per edge of the taper source, the angle of the zone whose
@@ -326,10 +329,6 @@ namespace CalneDex
                     .ToList();
             }
 
-            if (TxtCoordStartToolPoint != null && TryParseStartToolPoint(TxtCoordStartToolPoint.Text, out CamVector2 startTool))
-            {
-                config.StartToolPoint = startTool;
-            }
             // The corner strategies come from the chosen corner template's defaults.
             AngleStrategyConfig template = ResolveSelectedCornerTemplate();
             if (template != null)
@@ -341,23 +340,6 @@ namespace CalneDex
             config.ExtCornerType = config.GlobalExtStrategy;
             config.IntCornerType = config.GlobalIntStrategy;
             return config;
-        }
-
-        private static bool TryParseStartToolPoint(string text, out CamVector2 point)
-        {
-            point = CamVector2.Zero;
-            if (string.IsNullOrWhiteSpace(text))
-            {
-                return false;
-            }
-
-            string[] parts = text.Split(new[] { ',', ' ', ';', '，' }, StringSplitOptions.RemoveEmptyEntries);
-            if (parts.Length == 2 && double.TryParse(parts[0], out double x) && double.TryParse(parts[1], out double y))
-            {
-                point = new CamVector2((float)x, (float)y);
-                return true;
-            }
-            return false;
         }
     }
 }
