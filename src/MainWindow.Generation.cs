@@ -90,8 +90,13 @@ namespace CalneDex
             }
         }
 
+        /// <summary>
+        /// Each generated part starts with empty no-core caches (route grids, closest points and
+        /// auto start points), so nothing cached for an earlier contour or setting is reused.
+        /// </summary>
         private void ResetNoCorePerformanceCaches()
         {
+            ClearNoCoreRouteCaches();
             _noCoreAutoStartCache.Clear();
         }
 
