@@ -552,6 +552,13 @@ namespace CalneDex
             CamPolyline startEntity = sources
                 .OrderBy(s => CamVector2.DistanceSquared(GeometryHelper.GetClosestPointToPolyline(s, start, out _), start))
                 .FirstOrDefault();
+            if (startEntity == null)
+            {
+                WriteLog("\n[断线] 没有选中的开口线段。");
+                ExitLineCutMode(false);
+                return;
+            }
+
             if (!LineCutRoutePlanner.TryBuild(sources, start, startEntity, true, out LineCutRoutePlan plan, out string error))
             {
                 WriteLog("\n[断线] " + error);
