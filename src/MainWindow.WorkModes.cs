@@ -132,7 +132,7 @@ namespace CalneDex
         private void CommitDirectionSelection(bool isCCW, bool clickedAny, bool preferNone, CamVector2? holePointContext)
         {
             CamPolyline ent = _activeSingleEntity;
-            _isSelectingDirection = false;
+            HideDirectionSelector();
             if (ent == null)
             {
                 _currentState = CamInteractionState.Idle;
@@ -144,16 +144,13 @@ namespace CalneDex
                 ent.Reverse();
                 ReverseExplicit4AxisTopForBottomDirectionChange(ent);
             }
-            else if (!ent.IsClosed && clickedAny && holePointContext.HasValue)
+            else if (!ent.IsClosed && clickedAny && !isCCW)
             {
-                // An open contour runs away from the picked end: the arrow picks which end leads.
-                CamVector2 first = ent.GetPointAt(0);
-                CamVector2 last = ent.GetPointAt(ent.NumberOfVertices - 1);
-                bool startsAtFirst = CamVector2.DistanceSquared(holePointContext.Value, first) <= CamVector2.DistanceSquared(holePointContext.Value, last);
-                if (startsAtFirst == preferNone)
-                {
-                    ent.Reverse();
-                }
+                // On an open contour the CCW arrow runs along the entity, the CW arrow (preferNone)
+                // against it.
+                ent.Reverse();
+                ReverseExplicit4AxisTopForBottomDirectionChange(ent);
+                Debug4AxisExit($"[DirPick] open reversed preferNone={preferNone} at={(holePointContext.HasValue ? FormatVec(holePointContext.Value) : "-")}");
             }
 
             CamVector2? pendingStart = _pendingOpenExplicitHolePt ?? _pendingOpenManualStartPt;
