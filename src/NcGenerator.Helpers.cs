@@ -243,15 +243,24 @@ namespace CalneDex
                 return;
             }
 
-            string text = sb.ToString().TrimEnd();
-            int lastBreak = text.LastIndexOf('\n');
-            string lastLine = lastBreak >= 0 ? text.Substring(lastBreak + 1).Trim() : text.Trim();
-            if (string.Equals(lastLine, line, StringComparison.Ordinal))
+            if (string.Equals(GetLastLine(sb), line, StringComparison.Ordinal))
             {
                 return;
             }
 
             sb.AppendLine(line);
+        }
+
+        /// <summary>
+        /// The last non-blank line written so far, read from the end of the builder.
+        /// </summary>
+        private static string GetLastLine(StringBuilder sb)
+        {
+            int end = sb.Length - 1;
+            while (end >= 0 && char.IsWhiteSpace(sb[end])) end--;
+            int start = end;
+            while (start >= 0 && sb[start] != '\n') start--;
+            return end < 0 ? string.Empty : sb.ToString(start + 1, end - start).Trim();
         }
 
         /// <summary>
