@@ -77,6 +77,7 @@ namespace CalneDex
             _topologyRiskPreviewBottom = new List<CamPolyline>();
             _topologyRiskPreviewTop = new List<CamPolyline>();
             _topologyRiskMessage = string.Empty;
+            RefreshTopologyRiskVisual();
         }
 
         private void SetTopologyRiskPreview(IEnumerable<CamPolyline> bottom, IEnumerable<CamPolyline> top, string message)
@@ -84,9 +85,43 @@ namespace CalneDex
             _topologyRiskPreviewBottom = bottom?.Where(p => p != null).ToList() ?? new List<CamPolyline>();
             _topologyRiskPreviewTop = top?.Where(p => p != null).ToList() ?? new List<CamPolyline>();
             _topologyRiskMessage = message ?? string.Empty;
+            RefreshTopologyRiskVisual();
             if (!string.IsNullOrEmpty(_topologyRiskMessage))
             {
                 WriteLog("\n[拓扑风险] " + _topologyRiskMessage);
+            }
+        }
+
+        // Red outline of the risky geometry; it stays in the scene (the redraw keeps visuals it
+        // did not add) until the next generation resets it.
+        private HelixToolkit.Wpf.LinesVisual3D _topologyRiskVisual;
+
+        private void RefreshTopologyRiskVisual()
+        {
+            var points = new System.Windows.Media.Media3D.Point3DCollection();
+            foreach (CamPolyline path in _topologyRiskPreviewBottom.Concat(_topologyRiskPreviewTop))
+            {
+                int segments = path.IsClosed ? path.NumberOfVertices : path.NumberOfVertices - 1;
+                for (int i = 0; i < segments; i++)
+                {
+                    CamVector2 a = path.GetPointAt(i);
+                    CamVector2 b = path.GetPointAt((i + 1) % path.NumberOfVertices);
+                    points.Add(new System.Windows.Media.Media3D.Point3D(a.X, a.Y, 0));
+                    points.Add(new System.Windows.Media.Media3D.Point3D(b.X, b.Y, 0));
+                }
+            }
+
+            if (points.Count == 0)
+            {
+                if (_topologyRiskVisual != null) modelContainer?.Children.Remove(_topologyRiskVisual);
+                return;
+            }
+
+            _topologyRiskVisual ??= new HelixToolkit.Wpf.LinesVisual3D { Color = System.Windows.Media.Colors.Red, Thickness = 2.0 };
+            _topologyRiskVisual.Points = points;
+            if (modelContainer != null && !modelContainer.Children.Contains(_topologyRiskVisual))
+            {
+                modelContainer.Children.Add(_topologyRiskVisual);
             }
         }
 
@@ -129,9 +164,9 @@ namespace CalneDex
                 return;
             }
 
-            var marker = GeometryHelper.ClonePolyline(ent);
-            _topologyRiskPreviewBottom.Add(marker);
-            _topologyRiskMessage = "生成问题图元已标出。";
+            _topologyRiskPreviewBottom.Add(GeometryHelper.ClonePolyline(ent));
+            _topologyRiskMessage = "生成问题图元已用红色标出。";
+            RefreshTopologyRiskVisual();
         }
 
         private void NotifySafetyAbort(string reason)
