@@ -519,11 +519,11 @@ public partial class MainWindow
 
     private static bool IsRotaryTiltedArcOutputError(string? error)
     {
-        // The tilted-arc fallback is detected only by this case-insensitive substring of the error
-        // text. If the message wording changes in RotaryIndexing, the display-only retry silently
-        // stops happening.
+        // The tilted-arc fallback is detected only by this substring of the error text that
+        // RotaryIndexing reports. If the message wording changes there, the display-only retry
+        // silently stops happening.
         return !string.IsNullOrWhiteSpace(error)
-            && error.IndexOf("tilted arc paths", StringComparison.OrdinalIgnoreCase) >= 0;
+            && error.IndexOf("倾斜圆弧轨迹", StringComparison.OrdinalIgnoreCase) >= 0;
     }
 
     private void RegisterRotaryPreview3DPolylines(
