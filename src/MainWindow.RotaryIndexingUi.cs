@@ -404,7 +404,13 @@ public partial class MainWindow
                 return false;
             }
 
-            session = new SimCylinderSession { OuterDiameter = job!.OuterDiameter, WireHeight = job.OuterDiameter * 1.6, SafeRadial = job.SafeRadialPosition };
+            session = new SimCylinderSession
+            {
+                OuterDiameter = job!.OuterDiameter,
+                WireHeight = job.OuterDiameter * 1.6,
+                SafeRadial = CylindricalWrapPlanner.ResolvePhysicalSideDisplayY(job, plan!.Grooves[0]),
+                PatternJob = job
+            };
             double ArcLength(double deg) => deg * Math.PI / 180.0 * session.Radius;
             for (int i = 0; i < plan!.Grooves.Count; i++)
             {

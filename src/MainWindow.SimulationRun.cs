@@ -95,13 +95,16 @@ public partial class MainWindow
 
     /// <summary>
     /// A cylindrical-wrap simulation: the paths are unrolled (X axial, Y arc length on the outer
-    /// diameter); the cylinder turns about the X axis by CurrentRotationDeg while the wire stays put.
+    /// diameter); the cylinder (axis X) turns by CurrentRotationDeg while the vertical wire stays
+    /// beside it at z = 0, so the wire spans the whole stock as UpdateWireVisual draws it.
     /// </summary>
     private sealed class SimCylinderSession
     {
         public double OuterDiameter;
         public double WireHeight;
+        // Lateral Y of the wire between grooves, outside the stock (the planner's side display Y).
         public double SafeRadial;
+        public CylindricalWrapJob? PatternJob;
         public double CurrentRotationDeg;
         public double StartRotationDeg;
         public readonly HashSet<CamPolyline> Paths = new();
@@ -829,13 +832,13 @@ public partial class MainWindow
         => cylinder.Radius <= 1e-9 ? 0.0 : arcLength / cylinder.Radius * 180.0 / Math.PI;
 
     /// <summary>
-    /// An unrolled point (X axial, Y arc length) on the outer surface, in the cylinder's own frame
-    /// with angle 0 on top (+Z).
+    /// An unrolled point (X axial, Y arc length) on the outer surface, in the cylinder's own frame:
+    /// turned back by its angle it lies at +Y, z = 0, where the wire passes the stock.
     /// </summary>
     private static Point3D MapCylindricalProfilePoint(SimCylinderSession cylinder, CamVector2 point)
     {
         double theta = ArcLengthToCylinderDeg(cylinder, point.Y) * Math.PI / 180.0;
-        return new Point3D(point.X, cylinder.Radius * Math.Sin(theta), cylinder.Radius * Math.Cos(theta));
+        return new Point3D(point.X, cylinder.Radius * Math.Cos(theta), -cylinder.Radius * Math.Sin(theta));
     }
 
     /// <summary>
@@ -864,12 +867,14 @@ public partial class MainWindow
 
     /// <summary>
     /// Where the wire touches a groove at the given progress, in the machine frame: its axial
-    /// position between S0 and S1 at the groove's cut radial offset.
+    /// position between S0 and S1, at the cut radial coordinate the NC program uses (from the axis).
     /// </summary>
     private static Point3D MapCylindricalWrapPatternContact(SimCylinderSession cylinder, CylindricalWrapGroove groove, CamPolyline path, CamVector2 point, double progress)
     {
         double axial = groove.S0 + ((groove.S1 - groove.S0) * progress);
-        return new Point3D(axial, groove.CutRadial, 0.0);
+        var job = cylinder.PatternJob!;
+        double lateral = CylindricalWrapPlanner.ResolveMachineRadialCoordinate(job, groove, groove.CutRadial) - job.RadialAxisCenterG54;
+        return new Point3D(axial, lateral, 0.0);
     }
 
     /// <summary>
@@ -881,9 +886,7 @@ public partial class MainWindow
         {
             double progress = ResolveCylindricalWrapPatternProgress(cylinder, path, point);
             Point3D contact = MapCylindricalWrapPatternContact(cylinder, groove, path, point, progress);
-            double radius = cylinder.Radius;
-            double surfaceZ = Math.Sqrt(Math.Max(0.0, (radius * radius) - (contact.Y * contact.Y)));
-            return RotateCylindricalProfilePoint(new Point3D(contact.X, contact.Y, surfaceZ), cylinder.CurrentRotationDeg);
+            return RotateCylindricalProfilePoint(contact, cylinder.CurrentRotationDeg);
         }
 
         if (cylinder.PhysicalSideTransitions.Contains(path))
