@@ -39,7 +39,8 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// The sort choices, one button each above the fixed-order buttons; keys 1..n choose them too.
+    /// The sort choices, one button each between the popup's title and the fixed-order buttons;
+    /// keys 1..n choose them too.
     /// </summary>
     private void EnsureSortOptionButtons()
     {
@@ -55,7 +56,7 @@ public partial class MainWindow
             var option = _sortOptions[i].Option;
             var button = new Button { Content = _sortOptions[i].Label, HorizontalContentAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 0, 0, 4) };
             button.Click += (_, _) => option.Action();
-            SortPopupPanel.Children.Insert(i, button);
+            SortPopupPanel.Children.Insert(i + 1, button);
         }
     }
 
@@ -145,6 +146,8 @@ public partial class MainWindow
     {
         if (_generatedParts.Count == 0) return;
         if (!insert) DocumentFixedLayoutOrder.Clear();
+        // An insert place picked in an earlier session is not carried over.
+        _fixedOrderInsertAfter = null;
         _isFixedLayoutOrderPickMode = true;
         _isFixedLayoutOrderInsertMode = insert;
         SortPopup.IsOpen = false;
