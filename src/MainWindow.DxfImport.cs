@@ -14,10 +14,7 @@ namespace CalneDex
 {
     public partial class MainWindow
     {
-        // Midpoints of the segments shorter than the micro-segment threshold, found at import.
-        private readonly List<CamVector2> _microSegmentMarkerPoints = new List<CamVector2>();
         private LinesVisual3D? _gapMarkerVisual;
-        private LinesVisual3D? _microMarkerVisual;
 
         /// <summary>The import options of the settings page, read on the UI thread before the import runs.</summary>
         private sealed class DxfImportOptions
@@ -27,9 +24,6 @@ namespace CalneDex
             public double AutoFitTolerance;
             public bool AutoConnect;
             public double AutoConnectTolerance;
-            public bool AlertMicro;
-            public double MicroTolerance;
-            public int MicroCountLimit;
             public double ZCheckTolerance;
             public double MaxHoleDiameter;
         }
@@ -39,7 +33,6 @@ namespace CalneDex
             public List<CamPolyline> Entities = new List<CamPolyline>();
             public DxfPlanarityCheckReport? Planarity;
             public List<string> Notes = new List<string>();
-            public List<CamVector2> MicroSegments = new List<CamVector2>();
         }
 
         private static double ReadPositive(TextBox box, double fallback)
@@ -69,9 +62,6 @@ namespace CalneDex
                 AutoFitTolerance = ReadPositive(TxtAutoFitTol, 0.001),
                 AutoConnect = ChkAutoConnectImport.IsChecked == true,
                 AutoConnectTolerance = ReadPositive(TxtAutoConnectTol, 0.01),
-                AlertMicro = ChkAlertMicro.IsChecked == true,
-                MicroTolerance = ReadPositive(TxtAlertMicroTol, 0.02),
-                MicroCountLimit = int.TryParse(TxtAlertMicroCount.Text, out int limit) && limit > 0 ? limit : 3,
                 ZCheckTolerance = _dxfZCheckTolerance > 0 ? _dxfZCheckTolerance : 1e-6,
                 MaxHoleDiameter = GetCurrentMaxHoleDiameter()
             };
@@ -118,12 +108,6 @@ namespace CalneDex
                     + $"（最大 |Z| = {result.Planarity.MaxAbsZ:F4}，容差 {result.Planarity.Tolerance:G3}），已按 XY 投影导入。{sample}",
                     "Z 向检查", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
-            if (options.AlertMicro && result.MicroSegments.Count >= options.MicroCountLimit)
-            {
-                MessageBox.Show(
-                    $"图纸中有 {result.MicroSegments.Count} 处短于 {options.MicroTolerance:F3} mm 的微小线段，已在图中标出，可能影响加工质量。",
-                    "微小线段提醒", MessageBoxButton.OK, MessageBoxImage.Warning);
-            }
         }
 
         /// <summary>The import pipeline; runs off the UI thread and touches no control.</summary>
@@ -147,14 +131,12 @@ namespace CalneDex
             {
                 progress.Report(("清理与预处理", 45));
                 int before = entities.Count;
-                entities = CadCleanHelper.CleanDegenerateImportGeometryForImport(entities, out var firstClean, options.AutoFitTolerance);
-                entities = CadCleanHelper.ExecuteOverkill(entities, 0.001);
-                // Overkill leaves single segments; TrimOverhangs drops the short dangling ones and
-                // joins the rest back into chains, and a last clean removes the doubled closing vertices.
-                entities = CadCleanHelper.TrimOverhangs(entities);
-                entities = CadCleanHelper.CleanDegenerateImportGeometryForImport(entities, out var lastClean, options.AutoFitTolerance);
-                result.Notes.Add($"清理：{before} → {entities.Count} 个图元（退化顶点 {firstClean.RemovedVertices + lastClean.RemovedVertices}，倒刺 {firstClean.RemovedBarbs + lastClean.RemovedBarbs}）。");
+                // The import passes work entity by entity and keep each drawn entity with its CAD
+                // properties (duplicates, covered fragments, barbs); ExecuteOverkill and
+                // TrimOverhangs would cut every entity into single segments and lose them.
+                entities = CadCleanHelper.CleanDegenerateImportGeometryForImport(entities, out var cleanup, options.AutoFitTolerance);
 
+                // Leads first: the fragment passes below leave a lead and what it touches alone.
                 var leads = CadCleanHelper.ExtractPreDrawnLeads(entities);
                 if (leads.Count > 0)
                 {
@@ -162,6 +144,9 @@ namespace CalneDex
                     int tagged = CadCleanHelper.MapPreDrawnLeadsToContours(contours, leads);
                     result.Notes.Add($"识别预画引线 {leads.Count} 条，对应轮廓 {tagged} 个。");
                 }
+                int fragments = CadCleanHelper.RemoveShortDanglingImportSegments(entities, options.AutoConnectTolerance)
+                    + CadCleanHelper.RemoveCoveredOpenRetraceFragments(entities);
+                result.Notes.Add($"清理：{before} → {entities.Count} 个图元（退化顶点 {cleanup.RemovedVertices}，倒刺 {cleanup.RemovedBarbs}，悬挂碎线 {fragments}）。");
             }
 
             if (options.AutoConnect && entities.Count > 1)
@@ -198,20 +183,6 @@ namespace CalneDex
                 if (fitted > 0) result.Notes.Add($"自动拟合：{fitted} 个图元（容差 {options.AutoFitTolerance:F4} mm）。");
             }
 
-            if (options.AlertMicro)
-            {
-                foreach (var pl in entities)
-                {
-                    if (pl.IsAuxiliaryGraphic) continue;
-                    for (int i = 0; i < SegmentCount(pl); i++)
-                    {
-                        CamVector2 a = pl.GetPointAt(i), b = pl.GetPointAt(i + 1);
-                        if (GeometryHelper.GetSegmentLength(a, b, pl.GetBulgeAt(i)) < options.MicroTolerance)
-                            result.MicroSegments.Add(GeometryHelper.GetPointAtGlobalParam(pl, i + 0.5));
-                    }
-                }
-            }
-
             progress.Report(("整理加工顺序", 90));
             // Inner contours first, then nearest neighbour: the order the parts are cut in.
             var tree = ContainmentTree.Build(entities, options.MaxHoleDiameter);
@@ -244,9 +215,6 @@ namespace CalneDex
             ActiveDocument.SyncEntityIds(_loadedEntities);
             ActiveDocument.MarkAllOperationsDirty();
 
-            _microSegmentMarkerPoints.Clear();
-            _microSegmentMarkerPoints.AddRange(result.MicroSegments);
-
             WriteLog($"\n[导入] {Path.GetFileName(path)}：{result.Entities.Count} 个图元。");
             foreach (var note in result.Notes) WriteLog("\n[导入] " + note);
 
@@ -260,14 +228,12 @@ namespace CalneDex
 
         /// <summary>
         /// Gap markers (settings: show gap markers + tolerance): a cross on every open end that
-        /// meets no other end within the tolerance; and the micro-segment marks of the import.
+        /// meets no other end within the tolerance.
         /// </summary>
         private void RefreshAutoGapMarkers()
         {
             _gapMarkerVisual ??= new LinesVisual3D { Color = Colors.Red, Thickness = 2 };
-            _microMarkerVisual ??= new LinesVisual3D { Color = Colors.Magenta, Thickness = 2 };
             if (!modelContainer.Children.Contains(_gapMarkerVisual)) modelContainer.Children.Add(_gapMarkerVisual);
-            if (!modelContainer.Children.Contains(_microMarkerVisual)) modelContainer.Children.Add(_microMarkerVisual);
 
             double size = Math.Max(GetViewportUnitsPerPixel() * 6.0, 0.05);
             var gapPoints = new List<CamVector2>();
@@ -292,12 +258,6 @@ namespace CalneDex
             var gapCrosses = new Point3DCollection();
             foreach (var p in gapPoints) AppendSceneCross(gapCrosses, p, size);
             _gapMarkerVisual.Points = gapCrosses;
-            var microCrosses = new Point3DCollection();
-            if (ChkAlertMicro.IsChecked == true)
-            {
-                foreach (var p in _microSegmentMarkerPoints) AppendSceneCross(microCrosses, p, size);
-            }
-            _microMarkerVisual.Points = microCrosses;
         }
 
         /// <summary>

@@ -55,7 +55,8 @@ namespace CalneDex
         {
             var result = GearGenerator.CreateInvoluteGear(ReadGearConfig());
             _gearPreviewProfile = result.GearProfile;
-            if (!string.IsNullOrEmpty(result.Message)) WriteLog($"\n[齿轮] {result.Message}");
+            // "OK" is the generator's success message; only invalid input or the circle fallback is told.
+            if (!string.IsNullOrEmpty(result.Message) && result.Message != "OK") WriteLog($"\n[齿轮] {result.Message}");
 
             _gearPreviewVisual ??= new LinesVisual3D { Color = Colors.Orange, Thickness = 1.5 };
             if (!modelContainer.Children.Contains(_gearPreviewVisual))

@@ -27,6 +27,7 @@ namespace CalneDex
         private CamPolyline? _activeSingleEntity;
         private bool _isWaitingForStartPoint;
         private bool _isSelectingDirection;
+        // Only cleared (first-commit cancel paths): the manual start point is used on its click.
         private CamVector2? _pendingManualStartPt;
         private CamVector2? _pendingExplicitHolePt;
         private CamPolyline? _pendingExplicitHoleEntity;
@@ -37,8 +38,9 @@ namespace CalneDex
         private bool _last4AxisNoCoreGenerationRouted;
         private CamPart? _pending4AxisNoCoreDefinitionPart;
         private CamPart? _pendingUKeyDefinitionPart;
-        private bool _debugHoleSelect;
-        private bool _debugNoCore;
+        // Developer trace switches (RuntimeDebugLog); no control sets them, the debug page has none.
+        private bool _debugHoleSelect = false;
+        private bool _debugNoCore = false;
 
         // ---- tool modes ----
         private bool _isJoinEndpointPickMode;
@@ -491,7 +493,8 @@ namespace CalneDex
     
         // ====================== generation pick states ======================
 
-        private const string HelpDocTask4Axis = @"Docs\30_UserManual\Task_4Axis.md";
+        // Named like the other help documents (HelpDocParamsDir): ID_title, after the wizard's title.
+        private const string HelpDocTask4Axis = @"Docs\30_UserManual\TASK-4AXIS_4轴异形向导.md";
 
         /// <summary>Leaves start-point and direction picking and drops every pending pick value.</summary>
         private void ExitGenerationInteractionState(bool writeLog)
