@@ -386,15 +386,17 @@ namespace CalneDex
         // ====================== delete ======================
 
         /// <summary>
-        /// Del: removes the toolpaths of the selected entities; when none of them has one, removes
-        /// the entities themselves.
+        /// Del: removes the toolpaths of the selected entities and keeps the entities (the guide:
+        /// Del deletes paths, Shift+Del the entities).
         /// </summary>
         private void PerformDelete()
         {
             var withParts = _selectedEntities.Where(pl => pl != null && _entityPartMap.ContainsKey(pl)).Distinct().ToList();
             if (withParts.Count == 0)
             {
-                PerformDeleteEntities();
+                WriteLog(_selectedEntities.Count == 0
+                    ? "\n[删除] 请先选择要删除轨迹的图元。"
+                    : "\n[删除] 所选图元没有轨迹；Shift+Del 删除图元本身。");
                 return;
             }
 

@@ -134,6 +134,7 @@ namespace CalneDex
 
             PushUndoState();
             ReplaceLoadedEntity(pl, pieces);
+            foreach (var piece in pieces) MarkEntityOperationDirty(piece);
             if (!keepExisting) _selectedEntities.Clear();
             _selectedEntities.Add(picked);
             RememberOpenEndpointIntent(new[] { picked }, clickWorldPoint);
