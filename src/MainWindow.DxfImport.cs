@@ -153,25 +153,7 @@ namespace CalneDex
             {
                 progress.Report(("自动连接开口线段", 60));
                 int healed = CadCleanHelper.HealUnambiguousOpenEndpointGaps(entities, options.AutoConnectTolerance);
-                var open = entities.Where(pl => !pl.IsClosed && !pl.IsAuxiliaryGraphic && pl.NumberOfVertices >= 2).ToList();
-                var used = new HashSet<CamPolyline>();
-                int joinedMembers = 0, chains = 0;
-                foreach (var seed in open)
-                {
-                    if (used.Contains(seed)) continue;
-                    // Each touching chain is merged from a free end, as the join tool does, so a
-                    // chain met in the middle still becomes one entity; it takes its first member's place.
-                    var chain = CadSelectionHelper.GetConnectedOpenPolylines(seed, open, 1e-6);
-                    foreach (var pl in chain) used.Add(pl);
-                    if (chain.Count < 2) continue;
-                    var merged = GeometryHelper.MergePolylines(OrderChainFromFreeEnd(chain, 1e-6), 1e-6);
-                    if (merged.Count >= chain.Count) continue;
-                    int at = entities.IndexOf(seed);
-                    entities.RemoveAll(pl => chain.Contains(pl));
-                    entities.InsertRange(Math.Min(at, entities.Count), merged);
-                    joinedMembers += chain.Count;
-                    chains += merged.Count;
-                }
+                var (joinedMembers, chains) = MergeTouchingOpenChains(entities, 1e-6);
                 if (healed > 0 || joinedMembers > 0)
                     result.Notes.Add($"自动连接：修补缺口 {healed} 处，{joinedMembers} 段开口线合并为 {chains} 条。");
             }

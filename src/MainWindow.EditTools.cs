@@ -535,6 +535,34 @@ namespace CalneDex
             return merged;
         }
 
+        /// <summary>
+        /// Merges, in place, every chain of open entities whose ends touch within tol into one
+        /// entity each, from a free end (MergePolylines only grows a chain at its end); the merged
+        /// chain takes its first member's place. Returns the members joined and the chains made.
+        /// </summary>
+        private static (int Members, int Chains) MergeTouchingOpenChains(List<CamPolyline> entities, double tol)
+        {
+            var open = entities.Where(pl => pl != null && !pl.IsClosed && !pl.IsAuxiliaryGraphic && pl.NumberOfVertices >= 2).ToList();
+            var used = new HashSet<CamPolyline>();
+            int members = 0, chains = 0;
+            foreach (var seed in open)
+            {
+                if (used.Contains(seed)) continue;
+                var chain = CadSelectionHelper.GetConnectedOpenPolylines(seed, open, tol);
+                foreach (var pl in chain) used.Add(pl);
+                if (chain.Count < 2) continue;
+                var merged = GeometryHelper.MergePolylines(OrderChainFromFreeEnd(chain, tol), tol);
+                if (merged.Count >= chain.Count) continue;
+                // The seed comes first in the list of all its chain, so its index stays valid.
+                int at = entities.IndexOf(seed);
+                entities.RemoveAll(pl => chain.Contains(pl));
+                entities.InsertRange(Math.Min(at, entities.Count), merged);
+                members += chain.Count;
+                chains += merged.Count;
+            }
+            return (members, chains);
+        }
+
         /// <summary>Puts a member with a free end first, that end at its start (a closed ring keeps its order).</summary>
         private static List<CamPolyline> OrderChainFromFreeEnd(List<CamPolyline> chain, double tol)
         {
@@ -683,7 +711,8 @@ namespace CalneDex
                 return;
             }
             // Overkill leaves single segments; they are chained again where their ends meet.
-            var rejoined = GeometryHelper.MergePolylines(cleaned, 0.001);
+            var rejoined = new List<CamPolyline>(cleaned);
+            MergeTouchingOpenChains(rejoined, 0.001);
 
             PushUndoState();
             int index = scope.Select(pl => _loadedEntities.IndexOf(pl)).Where(i => i >= 0).DefaultIfEmpty(_loadedEntities.Count).Min();
