@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Windows.Controls;
 using System.Xml.Serialization;
 
@@ -93,7 +92,9 @@ public partial class MainWindow
         SetConfigText(TxtTaperComp, cfg.TaperCompValue);
         SetConfigCheck(UseTaperCompCheckBox, cfg.Use4Axis);
         SetConfigCheck(ChkVariableTaper, cfg.VariableTaperEnabled);
-        _pendingTaperZones = ParseVariableTaperZones(cfg.VariableTaperZones);
+        _pendingTaperZones = TryParseTaperZoneText(cfg.VariableTaperZones ?? string.Empty, int.MaxValue, out var taperZones, out _) && taperZones != null
+            ? taperZones.Select(z => new VariableTaperZone { FromZ = z.From, ToZ = z.To, Angle = z.Angle }).ToList()
+            : new List<VariableTaperZone>();
 
         SetConfigText(TxtLeadLen, cfg.LeadLen);
         SetConfigText(TxtExitLen, cfg.ExitLen);
@@ -112,7 +113,8 @@ public partial class MainWindow
         SetConfigCheck(ChkTabHandlingPause, cfg.TabHandlingPauseEnabled);
         SetConfigCheck(ChkDieTakeSlugPauseEnable, cfg.DieTakeSlugPauseEnabled);
         SetConfigIndex(CmbSkimCount, cfg.SkimCountIndex);
-        _requestedAngleTemplateFileName = string.IsNullOrWhiteSpace(cfg.AngleTemplateFileName) ? "default_corner.json" : cfg.AngleTemplateFileName;
+        // "" is the saved <无角策略> choice; an older file without the element keeps UserConfig's default template.
+        _requestedAngleTemplateFileName = cfg.AngleTemplateFileName ?? string.Empty;
 
         SetConfigIndex(CmbMachiningType, cfg.MachiningTypeIndex);
         SetConfigIndex(CmbDefaultType, cfg.DefaultTypeIndex);
@@ -245,28 +247,5 @@ public partial class MainWindow
             .FirstOrDefault(item => string.Equals(item.Content?.ToString(), content, StringComparison.Ordinal));
         if (match != null) combo.SelectedItem = match;
         else if (combo.SelectedIndex < 0) combo.SelectedIndex = 0;
-    }
-
-    private static readonly Regex VariableTaperZonePattern = new Regex(
-        @"(-?\d+(?:\.\d+)?(?:E[-+]?\d+)?)-(-?\d+(?:\.\d+)?(?:E[-+]?\d+)?):(-?\d+(?:\.\d+)?(?:E[-+]?\d+)?)",
-        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-
-    /// <summary>
-    /// 还原 SaveUserConfig 写出的 "FromZ-ToZ:Angle, ..."（不变区域格式）。
-    /// </summary>
-    private static List<VariableTaperZone> ParseVariableTaperZones(string? text)
-    {
-        var zones = new List<VariableTaperZone>();
-        if (string.IsNullOrWhiteSpace(text)) return zones;
-        foreach (Match m in VariableTaperZonePattern.Matches(text))
-        {
-            zones.Add(new VariableTaperZone
-            {
-                FromZ = double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture),
-                ToZ = double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture),
-                Angle = double.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture)
-            });
-        }
-        return zones;
     }
 }

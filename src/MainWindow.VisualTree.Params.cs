@@ -307,9 +307,7 @@ public partial class MainWindow : Window
             UiRow(UiWidth(UiText(ChkAlertMicro, "生成前微短线拦截"), 170), UiLabelFixed(new TextBlock { Text = "长度" }, 40), UiWidth(TxtAlertMicroTol, 70),
                 UiLabelFixed(new TextBlock { Text = " 条数" }, 40), UiWidth(TxtAlertMicroCount, 50)));
 
-        // The coordinate systems come from the active document (bound in code); the work
-        // offsets are the fixed G54-G59 codes.
-        UiCombo(CmbCoordWorkOffset, "G54", "G55", "G56", "G57", "G58", "G59");
+        // The coordinate systems and the G54-G59 work offsets are filled by BindCoordinateSystemUi.
         TxtCoordStartToolPoint.Text = "起刀点: 未设置";
         TxtCoordStartToolPoint.VerticalAlignment = VerticalAlignment.Center;
         var coord = UiGroup("坐标系 / G54-G59", BtnHelpParamCoord,
@@ -335,7 +333,7 @@ public partial class MainWindow : Window
             UiField("路径方式", CmbNoCorePattern, 120),
             UiField("起刀方式", CmbNoCoreStart, 120),
             UiField("缝合方式", CmbNoCoreStitch, 120),
-            UiText(ChkNoCoreAllowMultiHole, "允许多个穿丝孔"));
+            UiText(ChkNoCoreAllowMultiHole, "允许多孔"));
 
         PanelNestLayoutParams.Children.Add(UiStack(
             UiField("板材宽(mm)", TxtNestSheetW),

@@ -1,7 +1,7 @@
 namespace CalneDex
 {
     /// <summary>
-    /// 变锥度 Z 区段：从 FromZ 到 ToZ 使用锥度 Angle（度）。UserConfig.VariableTaperZones 按 "FromZ-ToZ:Angle" 逐段保存。
+    /// 变锥度区段：变锥源轮廓的第 FromZ 到第 ToZ 条边使用锥度 Angle（度）。UserConfig.VariableTaperZones 按 "FromZ-ToZ:Angle" 逐段保存。
     /// </summary>
     public class VariableTaperZone
     {
