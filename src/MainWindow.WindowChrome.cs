@@ -88,7 +88,7 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// 固定时左边栏占住自己的宽度；未固定时收到左侧只露一条边（负右边距让出视口空间），悬停时浮在视口上展开。
+    /// 固定时左边栏占住自己那一列的宽度；未固定时收到左侧只露一条边（负右边距把该列让给视口），悬停时浮在视口上展开。
     /// </summary>
     private void UpdateLeftToolbarSlide()
     {
