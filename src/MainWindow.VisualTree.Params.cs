@@ -118,7 +118,9 @@ public partial class MainWindow : Window
             UiRow(UiText(ChkSelfIntersectionTrim, "大补偿自交修剪"), UiText(BtnHelpSelfIntersectTrim, "?")),
             UiText(ChkShowSimSweep, "仿真时显示扫掠面"));
 
-        return UiStack(work, BorderSkimPlanPanel, lead, tabs, stops, taper, strategy);
+        // The console guide describes lead-in/out, tabs and M00 stops as one section.
+        var leadAndTabs = UiGroup("进退刀与留料", null, lead, tabs, stops);
+        return UiStack(work, BorderSkimPlanPanel, leadAndTabs, taper, strategy);
     }
 
     private UIElement BuildStrategyGrid()
@@ -310,7 +312,7 @@ public partial class MainWindow : Window
         // The coordinate systems and the G54-G59 work offsets are filled by BindCoordinateSystemUi.
         TxtCoordStartToolPoint.Text = "起刀点: 未设置";
         TxtCoordStartToolPoint.VerticalAlignment = VerticalAlignment.Center;
-        var coord = UiGroup("坐标系 / G54-G59", BtnHelpParamCoord,
+        var coord = UiGroup("坐标系/G54-G59", BtnHelpParamCoord,
             UiRow(UiLabelFixed(new TextBlock { Text = "坐标系" }), UiWidth(CmbCoordSystem, 130),
                 UiText(BtnCoordAdd, "新建"), UiText(BtnCoordRename, "重命名"), UiText(BtnCoordDelete, "删除")),
             UiField("工件坐标", CmbCoordWorkOffset),
