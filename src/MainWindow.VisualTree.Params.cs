@@ -118,7 +118,9 @@ public partial class MainWindow : Window
             UiRow(UiText(ChkSelfIntersectionTrim, "大补偿自交修剪"), UiText(BtnHelpSelfIntersectTrim, "?")),
             UiText(ChkShowSimSweep, "仿真时显示扫掠面"));
 
-        return UiStack(work, BorderSkimPlanPanel, lead, tabs, stops, taper, strategy);
+        // The console guide describes lead-in/out, tabs and M00 stops as one section.
+        var leadAndTabs = UiGroup("进退刀与留料", null, lead, tabs, stops);
+        return UiStack(work, BorderSkimPlanPanel, leadAndTabs, taper, strategy);
     }
 
     private UIElement BuildStrategyGrid()
@@ -307,12 +309,10 @@ public partial class MainWindow : Window
             UiRow(UiWidth(UiText(ChkAlertMicro, "生成前微短线拦截"), 170), UiLabelFixed(new TextBlock { Text = "长度" }, 40), UiWidth(TxtAlertMicroTol, 70),
                 UiLabelFixed(new TextBlock { Text = " 条数" }, 40), UiWidth(TxtAlertMicroCount, 50)));
 
-        // The coordinate systems come from the active document (bound in code); the work
-        // offsets are the fixed G54-G59 codes.
-        UiCombo(CmbCoordWorkOffset, "G54", "G55", "G56", "G57", "G58", "G59");
+        // The coordinate systems and the G54-G59 work offsets are filled by BindCoordinateSystemUi.
         TxtCoordStartToolPoint.Text = "起刀点: 未设置";
         TxtCoordStartToolPoint.VerticalAlignment = VerticalAlignment.Center;
-        var coord = UiGroup("坐标系 / G54-G59", BtnHelpParamCoord,
+        var coord = UiGroup("坐标系/G54-G59", BtnHelpParamCoord,
             UiRow(UiLabelFixed(new TextBlock { Text = "坐标系" }), UiWidth(CmbCoordSystem, 130),
                 UiText(BtnCoordAdd, "新建"), UiText(BtnCoordRename, "重命名"), UiText(BtnCoordDelete, "删除")),
             UiField("工件坐标", CmbCoordWorkOffset),
@@ -335,7 +335,7 @@ public partial class MainWindow : Window
             UiField("路径方式", CmbNoCorePattern, 120),
             UiField("起刀方式", CmbNoCoreStart, 120),
             UiField("缝合方式", CmbNoCoreStitch, 120),
-            UiText(ChkNoCoreAllowMultiHole, "允许多个穿丝孔"));
+            UiText(ChkNoCoreAllowMultiHole, "允许多孔"));
 
         PanelNestLayoutParams.Children.Add(UiStack(
             UiField("板材宽(mm)", TxtNestSheetW),
