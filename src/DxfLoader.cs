@@ -15,12 +15,13 @@ public static class DxfLoader
     /// 解析 DXF 文件，读取所需实体
     /// </summary>
     /// <param name="filePath">磁盘 DXF 文件路径</param>
+    /// <param name="odaFileConverterPath">设置中保存的 ODAFileConverter 路径，旧版 DXF 转换时优先使用</param>
     /// <returns></returns>
-    public static List<CamPolyline> Load(string filePath)
+    public static List<CamPolyline> Load(string filePath, string? odaFileConverterPath = null)
     {
         // Legacy files are imported from the converted temporary copy; any compatibility failure
         // is raised as a plain Exception carrying the resolver's message.
-        var compat = DxfCompatibilityResolver.ResolveForImport(filePath);
+        var compat = DxfCompatibilityResolver.ResolveForImport(filePath, odaFileConverterPath);
         if (!compat.Success)
             throw new Exception(compat.Message);
         return LoadResolved(compat.ImportPath);

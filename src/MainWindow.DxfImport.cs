@@ -26,6 +26,7 @@ namespace CalneDex
             public double AutoConnectTolerance;
             public double ZCheckTolerance;
             public double MaxHoleDiameter;
+            public string OdaFileConverterPath = string.Empty;
         }
 
         private sealed class DxfImportResult
@@ -63,7 +64,8 @@ namespace CalneDex
                 AutoConnect = ChkAutoConnectImport.IsChecked == true,
                 AutoConnectTolerance = ReadPositive(TxtAutoConnectTol, 0.01),
                 ZCheckTolerance = _dxfZCheckTolerance > 0 ? _dxfZCheckTolerance : 1e-6,
-                MaxHoleDiameter = GetCurrentMaxHoleDiameter()
+                MaxHoleDiameter = GetCurrentMaxHoleDiameter(),
+                OdaFileConverterPath = _odaFileConverterPath
             };
 
             var progress = new Progress<(string Stage, double Percent)>(p =>
@@ -115,7 +117,7 @@ namespace CalneDex
         {
             var result = new DxfImportResult();
             progress.Report(("读取图纸", 5));
-            List<CamPolyline> entities = DxfLoader.Load(path);
+            List<CamPolyline> entities = DxfLoader.Load(path, options.OdaFileConverterPath);
 
             progress.Report(("检查 Z 向平面度", 30));
             try
