@@ -182,7 +182,13 @@ public partial class MainWindow
             results.Add(path);
             _simHeightMap[path] = ResolveSimulationPartHeight(part);
             if (part.TopPaths != null && step.PassIndex < part.TopPaths.Count && part.TopPaths[step.PassIndex] != null)
-                _simTopMap[path] = part.TopPaths[step.PassIndex];
+            {
+                CamPolyline top = part.TopPaths[step.PassIndex];
+                _simTopMap[path] = top;
+                // The same user sync-line map the NC output follows, so the simulated top matches it.
+                if (NcGenerator.TryBuildExplicit4AxisRuntimeSyncMaps(part, path, top, out var bottomToTop, out _))
+                    _simBottomToTopSyncMap[path] = bottomToTop;
+            }
         }
 
         _lastResults = results;
@@ -237,7 +243,12 @@ public partial class MainWindow
             _simRotaryCutPathRefByPath[path] = new RotarySimCutPathRef(sourceIndex, step.PassIndex, step.PartIndex);
             _simHeightMap[path] = ResolveSimulationPartHeight(source);
             if (source.TopPaths != null && step.PassIndex < source.TopPaths.Count && source.TopPaths[step.PassIndex] != null)
-                _simTopMap[path] = GeometryHelper.ClonePolyline(source.TopPaths[step.PassIndex]);
+            {
+                CamPolyline top = source.TopPaths[step.PassIndex];
+                _simTopMap[path] = GeometryHelper.ClonePolyline(top);
+                if (NcGenerator.TryBuildExplicit4AxisRuntimeSyncMaps(source, source.Paths[step.PassIndex], top, out var bottomToTop, out _))
+                    _simBottomToTopSyncMap[path] = bottomToTop;
+            }
         }
 
         return true;

@@ -815,7 +815,7 @@ namespace CalneDex
                 && CamVector2.DistanceSquared(path.GetPointAt(0), path.GetPointAt(path.NumberOfVertices - 1)) <= 1e-8f;
         }
 
-        private static bool TryBuildExplicit4AxisRuntimeSyncMaps(
+        internal static bool TryBuildExplicit4AxisRuntimeSyncMaps(
             CamPart part,
             CamPolyline bottomPath,
             CamPolyline topPath,
