@@ -15,6 +15,8 @@ namespace CalneDex
         // The NC file written last in this session; the NC viewer opens it.
         private string _lastSavedNcPath = string.Empty;
 
+        // PostConfigIO names no file; the post settings sit with the other runtime files in the
+        // program's Config folder (TechRuntimeFiles). Without the file PostConfigIO gives defaults.
         private static string PostConfigPath => Path.Combine(AppContext.BaseDirectory, "Config", PostConfigFileName);
 
         private void BtnSaveNc_Click(object sender, RoutedEventArgs e)
@@ -53,6 +55,14 @@ namespace CalneDex
                 else
                 {
                     ApplyRotaryPosesBeforeNcExport(parts);
+                    // The program is written in the active work coordinate system: its offset and
+                    // start tool point on the config, the parts moved into its coordinates.
+                    ApplyActiveCoordinateSystemToJobConfig(config);
+                    var coordinateSystem = ActiveDocument?.ActiveCoordinateSystem;
+                    if (HasCoordinateSystemTransform(coordinateSystem))
+                    {
+                        parts = BuildNcOutputParts(parts, coordinateSystem!);
+                    }
                     PostConfig postConfig = PostConfigIO.LoadJson(PostConfigPath);
                     postConfig.RotaryIndexing = BuildRotaryIndexingConfigFromUi();
                     postConfig.SubroutineMode = (CmbSubroutineMode?.SelectedIndex ?? 0) > 0 ? SubroutineMode.GeometryReuse : SubroutineMode.None;
@@ -61,33 +71,35 @@ namespace CalneDex
                         ? NcGenerator.GenerateIsoGCode(parts, jobConfig, postConfig, angleConfig)
                         : NcGenerator.GenerateIsoGCode(parts, jobConfig, postConfig);
 
-                    // Rough/finish order with split output writes the rough passes to <name>_A and
-                    // the finish passes to <name>_B.
+                    // "粗精分两个文件": the rough passes and the finish passes go to two programs,
+                    // A and B (UserConfig: "按 A.NC/B.NC 分别输出"), each with its own job sheet.
                     if (IsRoughFinishSortingMode(config.NcSortingMode) && config.RoughFinishNcOutputMode == RoughFinishNcOutputMode.SplitRoughAndFinishFiles)
                     {
-                        var roughConfig = config.Clone();
-                        roughConfig.NcPassOutputScope = NcPassOutputScope.RoughOnly;
-                        var finishConfig = config.Clone();
-                        finishConfig.NcPassOutputScope = NcPassOutputScope.FinishOnly;
-                        string rough = Generate(roughConfig);
-                        string finish = Generate(finishConfig);
                         string dir = Path.GetDirectoryName(dlg.FileName) ?? string.Empty;
                         string name = Path.GetFileNameWithoutExtension(dlg.FileName);
                         string ext = Path.GetExtension(dlg.FileName);
-                        foreach (var (suffix, text) in new[] { ("_A", rough), ("_B", finish) })
+                        var outputs = new List<(string Path, string Text, JobConfig Config)>();
+                        foreach (var (suffix, scope) in new[] { ("_A", NcPassOutputScope.RoughOnly), ("_B", NcPassOutputScope.FinishOnly) })
                         {
-                            if (text.TrimStart().StartsWith("; 错误", StringComparison.Ordinal))
+                            var scopedConfig = config.Clone();
+                            scopedConfig.NcPassOutputScope = scope;
+                            string text = Generate(scopedConfig);
+                            if (string.IsNullOrWhiteSpace(text) || text.TrimStart().StartsWith("; 错误", StringComparison.Ordinal))
                             {
-                                MessageBox.Show(text.Trim(), "保存 NC", MessageBoxButton.OK, MessageBoxImage.Warning);
+                                MessageBox.Show(string.IsNullOrWhiteSpace(text) ? "NC 生成结果为空。" : text.Trim(), "保存 NC", MessageBoxButton.OK, MessageBoxImage.Warning);
                                 return;
                             }
-                            File.WriteAllText(Path.Combine(dir, name + suffix + ext), text, System.Text.Encoding.UTF8);
+                            outputs.Add((Path.Combine(dir, name + suffix + ext), text, scopedConfig));
                         }
-                        nc = rough;
-                        dlg.FileName = Path.Combine(dir, name + "_A" + ext);
-                        WriteLog($"\n[NC] 粗割/精割已分别保存: {name}_A{ext}, {name}_B{ext}");
-                        _lastSavedNcPath = dlg.FileName;
-                        WriteSideOutputs(dlg.FileName, parts, config);
+
+                        foreach (var output in outputs)
+                        {
+                            File.WriteAllText(output.Path, output.Text, System.Text.Encoding.UTF8);
+                            JobSheetGenerator.GenerateJobSheet(output.Path, _currentDxfPath, parts, output.Config);
+                        }
+                        _lastSavedNcPath = outputs[0].Path;
+                        WriteLog($"\n[NC] 粗割/精割已分别保存: {Path.GetFileName(outputs[0].Path)}, {Path.GetFileName(outputs[1].Path)}");
+                        WriteHoleList(outputs[0].Path, parts, config);
                         return;
                     }
 
@@ -107,7 +119,8 @@ namespace CalneDex
 
                 if (!wrapMode)
                 {
-                    WriteSideOutputs(dlg.FileName, parts, config);
+                    JobSheetGenerator.GenerateJobSheet(dlg.FileName, _currentDxfPath, parts, config);
+                    WriteHoleList(dlg.FileName, parts, config);
                 }
             }
             catch (Exception ex)
@@ -117,12 +130,11 @@ namespace CalneDex
         }
 
         /// <summary>
-        /// The job sheet beside the NC file, and the threading-hole list when the settings ask
-        /// for it (format 0 = CSV, 1 = text, 2 = both).
+        /// The threading-hole list beside the NC file when the settings ask for it (format 0 =
+        /// CSV, 1 = text, 2 = both).
         /// </summary>
-        private void WriteSideOutputs(string ncPath, List<CamPart> parts, JobConfig config)
+        private void WriteHoleList(string ncPath, List<CamPart> parts, JobConfig config)
         {
-            JobSheetGenerator.GenerateJobSheet(ncPath, _currentDxfPath, parts, config);
             if (!_exportHoleList)
             {
                 return;
