@@ -480,6 +480,13 @@ namespace CalneDex
                 Debug4AxisExit($"[TopPairing] section verts={section.NumberOfVertices} ref={referenceSection.NumberOfVertices}");
             }
 
+            if (!bypassCornerStrategies)
+            {
+                // The wire runs on the offset side of the travel direction.
+                bool wireLeft = ((Math.Abs(signed) > 1e-9 ? signed : SignedPassOffset(source, config, 1.0)) > 0) ^ runReverse;
+                AddCornerDwellEvents(pass, config, passIndex, wireLeft, ResolveSelectedCornerTemplate());
+            }
+
             _passOffsetContours.AddOrUpdate(pass, contour);
             startParam = contour.GetParameterAtPoint(cStart);
             endParam = contour.GetParameterAtPoint(cEnd);
@@ -530,6 +537,63 @@ namespace CalneDex
                     Param = i,
                     InsertedPointCount = 0,
                     WasSkipped = true
+                });
+            }
+        }
+
+        /// <summary>
+        /// The dwell strategy is the one corner strategy the path itself carries: a corner whose
+        /// template selection (by corner angle and pass) is TrueDwell gets a CornerDwell event
+        /// that the NC writes as G04. The other strategies reach the controller through the corner
+        /// control block of the NC (AngleStrategyPostBridge).
+        /// </summary>
+        private static void AddCornerDwellEvents(CamPolyline pass, JobConfig config, int passIndex, bool wireLeft, AngleStrategyConfig? template)
+        {
+            if (template == null || config.ExtCornerType == CornerStrategy.None || pass.ContourStartIndex < 0)
+            {
+                return;
+            }
+
+            int first = pass.ContourStartIndex + 1;
+            int last = pass.ContourEndIndex - 1;
+            for (int i = first; i <= last; i++)
+            {
+                CamVector2 prev = pass.GetPointAt(i - 1);
+                CamVector2 cur = pass.GetPointAt(i);
+                CamVector2 next = pass.GetPointAt(i + 1);
+                CamVector2 d0 = cur - prev;
+                CamVector2 d1 = next - cur;
+                double l0 = d0.Length(), l1 = d1.Length();
+                // Arc joints are not corners; only a sharp turn between straight pieces is.
+                if (l0 < 1e-9 || l1 < 1e-9 || Math.Abs(pass.GetBulgeAt(i - 1)) > 1e-9 || Math.Abs(pass.GetBulgeAt(i)) > 1e-9)
+                {
+                    continue;
+                }
+
+                double cross = (d0.X * d1.Y) - (d0.Y * d1.X);
+                double turn = Math.Abs(Math.Atan2(cross, CamVector2.Dot(d0, d1))) * 180.0 / Math.PI;
+                // An outer corner of the part turns the wire away from its own side.
+                bool isOuter = wireLeft ? cross < 0 : cross > 0;
+                if (turn < 1.0 || !isOuter)
+                {
+                    continue;
+                }
+
+                // The template measures the corner itself: 0 = sharp, 180 = straight.
+                AngleStrategySelection sel = AngleStrategyEvaluator.Select(180.0 - turn, template, passIndex);
+                if (!sel.OuterEnabled || sel.OuterStrategy != CornerStrategy.TrueDwell || sel.OuterParam <= 1e-9)
+                {
+                    continue;
+                }
+
+                pass.Events.Add(new MachineEvent
+                {
+                    Position = cur,
+                    Code = "G04X" + sel.OuterParam.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture),
+                    Description = "角部驻留",
+                    VertexIndex = i,
+                    Reason = MachineEventReason.CornerDwell,
+                    Anchor = WithVertexHint(PathAnchor.None, i)
                 });
             }
         }
