@@ -327,12 +327,14 @@ namespace CalneDex
             double toDist;
             if (contour.IsClosed)
             {
-                // The tab sits just before the stay start; main passes leave it, residual passes
-                // cut only it.
-                // A punch keeps its tab through all main passes; a die keeps it only on the first
-                // cut, whose remainder is cut after the slug pause.
-                bool leavesTab = config.Type == PartType.Punch || (passIndex == 0 && !isResidual);
-                double stay = leavesTab
+                // The tab is the last stretch the first cut reaches before returning to the stay
+                // start (before it along the contour, or after it when the first cut runs
+                // reversed), so it stays in one place whichever way a later pass runs. Main passes
+                // leave it, residual passes cut only it. A punch keeps its tab through all main
+                // passes; a die keeps it only on the first cut, whose remainder is cut after the
+                // slug pause.
+                bool hasTab = isResidual || config.Type == PartType.Punch || passIndex == 0;
+                double stay = hasTab
                     ? GetEffectiveStayLen(source, config, sourceStartParam ?? 0.0) * (length / Math.Max(1e-9, source.Length))
                     : 0.0;
                 double stayStart = sDist;
@@ -342,15 +344,16 @@ namespace CalneDex
                     stayStart = contour.GetDistAtParam(stayParam);
                 }
 
+                double tabStart = needReverse ? stayStart : stayStart - stay;
                 if (stay > 1e-6 && isResidual)
                 {
-                    fromDist = stayStart - stay;
-                    toDist = stayStart;
+                    fromDist = tabStart;
+                    toDist = tabStart + stay;
                 }
                 else if (stay > 1e-6)
                 {
-                    fromDist = stayStart;
-                    toDist = stayStart + length - stay;
+                    fromDist = tabStart + stay;
+                    toDist = tabStart + length;
                 }
                 else
                 {
