@@ -523,13 +523,13 @@ namespace CalneDex
             if (_selectedEntities == null || !_selectedEntities.Any(s => s != null && !s.IsClosed))
             {
                 BtnLineCutTop.IsChecked = false;
-                WriteLog("\n[断线] 请先选择要沿线切割的开口线段。");
+                WriteLog("\n[线切割] 请先选择要沿线切割的开口线段。");
                 return;
             }
 
             _isLineCutMode = true;
             Cursor = Cursors.Cross;
-            WriteLog("\n[断线] 请点击起割点，按 Esc 取消。");
+            WriteLog("\n[线切割] 请点击起割点，按 Esc 取消。");
         }
 
         /// <summary>
@@ -551,14 +551,14 @@ namespace CalneDex
                 .FirstOrDefault();
             if (startEntity == null)
             {
-                WriteLog("\n[断线] 没有选中的开口线段。");
+                WriteLog("\n[线切割] 没有选中的开口线段。");
                 ExitLineCutMode(false);
                 return;
             }
 
             if (!LineCutRoutePlanner.TryBuild(sources, start, startEntity, true, out LineCutRoutePlan plan, out string error))
             {
-                WriteLog("\n[断线] " + error);
+                WriteLog("\n[线切割] " + error);
                 return;
             }
 
@@ -575,7 +575,7 @@ namespace CalneDex
             CamPart part = _toolpathAdapter.Generate(request);
             if (part == null)
             {
-                WriteLog("\n[断线] 路线轨迹生成失败。");
+                WriteLog("\n[线切割] 路线轨迹生成失败。");
                 return;
             }
 
@@ -583,7 +583,7 @@ namespace CalneDex
             RegisterGeneratedPart(plan.Path, null, part);
             ExitLineCutMode(false);
             DrawResults();
-            WriteLog($"\n[断线] 已生成连续路线，长度 {plan.Path.Length:F3}，重复走线 {plan.DuplicatedLength:F3}。");
+            WriteLog($"\n[线切割] 已生成连续路线，长度 {plan.Path.Length:F3}，重复走线 {plan.DuplicatedLength:F3}。");
         }
 
         /// <summary>
