@@ -267,6 +267,12 @@ namespace CalneDex
                 return null;
             }
             contour.IsClosed = baseContour.IsClosed;
+            // "大补偿时的自交修剪": a large offset may cross itself; the loops are cut off unless
+            // the pass must keep its vertices paired with the other layer.
+            if (config.EnableSelfIntersectionTrim && contour.IsClosed && !keepVertexPairing)
+            {
+                contour = TrimSelfIntersections(contour, passIndex, isTopPath ? "top" : "bot") ?? contour;
+            }
 
             if (cornerMeta != null && !bypassCornerStrategies)
             {
