@@ -26,10 +26,14 @@ namespace CalneDex
         // Developer toggle: the top layer uses the bottom parameters (start/end driven by the bottom).
         private bool _compareTopUseBottomParams;
         // Per-pass top offsets that replace the pass offsets of a four-axis no-core U-key top.
+        // An optional override: null (the pass offsets) unless a flow sets it; none does yet, the
+        // four-axis no-core mode builds its parts without GenerateSinglePart.
         private List<double> _fourAxisNoCoreUKeyTopOffsetOverrides;
         // The entity the taper zones of the next generated part were drawn on.
         private CamPolyline _pendingTaperSourceEntity;
         // Partial no-core configs quick generate promoted for entities without a stored one.
+        // An optional override: null (the stored operation configs) unless a flow fills it; no
+        // code writes such configs under another name.
         private Dictionary<CamPolyline, PartialNoCoreConfig> _quickGeneratePromotedPartialNoCoreConfigMap;
         private readonly Dictionary<CamPart, List<RefLine>> _refLineMap = new Dictionary<CamPart, List<RefLine>>();
         // Interior start points of no-core contours, per contour and kerf.
