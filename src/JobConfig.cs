@@ -34,6 +34,7 @@ namespace CalneDex
         public double ExitLen { get; set; } = 2.0;
         public double ActualExitLen { get; set; }
         public double StayLen { get; set; } = 15.0;
+        public StayLengthMode StayLengthMode { get; set; } = StayLengthMode.AbsoluteMm;
         public bool UseFinishCut { get; set; } = true;
         public bool CutoffEnabled { get; set; }
         public bool EnableTabProtection { get; set; } = true;

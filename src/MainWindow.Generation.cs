@@ -320,6 +320,7 @@ namespace CalneDex
                 Use4Axis = UseTaperCompCheckBox?.IsChecked == true,
                 ExitLen = Num(TxtExitLen, 2.0),
                 StayLen = Num(TxtStayLen, 0.0),
+                StayLengthMode = CmbStayLengthMode.SelectedIndex == 1 ? StayLengthMode.EndSegmentPercent : StayLengthMode.AbsoluteMm,
                 UseFinishCut = ChkUseFinish?.IsChecked == true,
                 CutoffEnabled = ChkCutoffEnable?.IsChecked == true,
                 EnableTabProtection = ChkTabEnable?.IsChecked == true,

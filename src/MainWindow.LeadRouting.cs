@@ -101,7 +101,8 @@ namespace CalneDex
         }
 
         /// <summary>
-        /// The tab (stay) left uncut on a protected closed contour: StayLen, at most half the
+        /// The tab (stay) left uncut on a protected closed contour: StayLen (mm, or percent of the
+        /// contour in EndSegmentPercent mode), at most half the
         /// contour from the stay start, and 0 when tab protection does not apply.
         /// </summary>
         private static double GetEffectiveStayLen(CamPolyline ent, JobConfig config, double stayStartParam)
@@ -112,7 +113,9 @@ namespace CalneDex
             }
 
             double length = ent.Length;
-            return length <= 1e-9 ? 0.0 : Math.Min(config.StayLen, length * 0.5);
+            // EndSegmentPercent: the stay is StayLen percent of the contour length.
+            double stay = config.StayLengthMode == StayLengthMode.EndSegmentPercent ? length * config.StayLen / 100.0 : config.StayLen;
+            return length <= 1e-9 ? 0.0 : Math.Min(stay, length * 0.5);
         }
 
         /// <summary>
