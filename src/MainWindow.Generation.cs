@@ -780,9 +780,27 @@ namespace CalneDex
                 WriteLog("\n[无芯] 所选起点离边界不足一个割缝，已改用自动起点。");
             }
 
-            CamPolyline route = BuildPocketClearingRoute(contour, start, config, out CamVector2 routeEnd);
+            // One hole first; where more holes are allowed, a single-hole route that fails below a
+            // split restarts the pocket with the split children cut from holes of their own.
+            var splitRestart = config.NoCoreAllowMultiThreadingHoles ? new NoCoreSplitRestartState() : null;
+            _noCoreSplitRestart = splitRestart;
+            CamPolyline route;
+            CamVector2 routeEnd;
+            try
+            {
+                route = BuildPocketClearingRoute(contour, start, config, out routeEnd);
+            }
+            finally
+            {
+                _noCoreSplitRestart = null;
+            }
+            if (route != null && splitRestart?.SingleHoleRouteFailed == true)
+            {
+                route = BuildNoCoreMultiHolePocketRoute(contour, start, config, threadingPaths, out routeEnd);
+            }
             if (route == null || route.NumberOfVertices == 0)
             {
+                threadingPaths.Clear();
                 return null;
             }
 

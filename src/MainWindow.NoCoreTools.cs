@@ -35,15 +35,13 @@ namespace CalneDex
         }
 
         /// <summary>
-        /// While armed by the pass builder, a split node asks for the multi-hole (independent
-        /// pocket) pass instead of routing between its children; the request is kept here.
+        /// Armed by BuildNoCorePass while more threading holes are allowed: a failed single-hole
+        /// route marks it, and the split above the failure stops there (TryRestartWithSplitPass)
+        /// so that the builder rebuilds the pocket with the split children as independent pockets.
         /// </summary>
         private sealed class NoCoreSplitRestartState
         {
-            public bool Enabled;
-            public bool Requested;
-            public CamPolyline? PassPrefix;
-            public CamVector2 EntryPoint;
+            public bool SingleHoleRouteFailed;
         }
 
         // Keyed by the polyline object; the caches live for one generation run (see
@@ -547,7 +545,16 @@ namespace CalneDex
             }
 
             double step = Math.Max(DefaultGapMarkerTolerance, Math.Min(Math.Abs(stepOver), Math.Abs(kerf) > 1e-9 ? Math.Abs(kerf) : Math.Abs(stepOver)));
-            return TryAppendInteriorGridRoute(pass, boundary, ref currentPt, entry, step);
+            if (TryAppendInteriorGridRoute(pass, boundary, ref currentPt, entry, step))
+            {
+                return true;
+            }
+
+            if (_noCoreSplitRestart != null)
+            {
+                _noCoreSplitRestart.SingleHoleRouteFailed = true;
+            }
+            return false;
         }
 
         /// <summary>
@@ -561,22 +568,75 @@ namespace CalneDex
         }
 
         /// <summary>
-        /// When the pass builder has armed the multi-hole restart, a split node stops here and
-        /// records the pass up to the split and its entry point; the builder then cuts the
-        /// children as independent pockets.
+        /// Once a single-hole route has failed under the armed restart, every split stops at its
+        /// entry: the pass is then thrown away and rebuilt by BuildNoCorePass from the same split
+        /// state with independent pockets, so no partial child output is kept.
         /// </summary>
         private bool TryRestartWithSplitPass(CamPolyline passPrefix, CamVector2 splitEntryPoint, out CamVector2 restartPoint)
         {
             restartPoint = splitEntryPoint;
-            if (_noCoreSplitRestart == null || !_noCoreSplitRestart.Enabled || _noCoreSplitRestart.Requested)
+            return _noCoreSplitRestart?.SingleHoleRouteFailed == true;
+        }
+
+        /// <summary>
+        /// The multi-hole pocket: the tree is stitched with each split child as an independent
+        /// range; every range is cut as a pass of its own from its entry (a threading hole of its
+        /// own), and the rest stays in the returned route. Null when the pocket cannot be routed.
+        /// </summary>
+        private CamPolyline BuildNoCoreMultiHolePocketRoute(CamPolyline boundary, CamVector2 start, JobConfig config, List<CamPolyline> threadingPaths, out CamVector2 end)
+        {
+            end = start;
+            bool isCircle = GeometryHelper.TryGetCircleCenterAndRadius(boundary, out CamVector2 center, out _);
+            bool ccw = GeometryHelper.IsCounterClockwise(boundary);
+            var route = new CamPolyline();
+            route.AddVertex(start.X, start.Y);
+            CamVector2 current = start;
+            CamVector2 centroid = GeometryHelper.GetCentroid(boundary);
+            var ranges = new List<(int Start, int End)>();
+            foreach (OffsetNode root in ComputeNoCoreTree(boundary, config.NoCoreFinishAllowance, config.NoCoreStepOver, isCircle, center, ccw))
             {
-                return false;
+                if (!StitchOffsetTree_InsideOut(root, ref current, route, config, centroid, isCircle, null, ranges))
+                {
+                    return null;
+                }
+            }
+            end = current;
+            if (ranges.Count == 0)
+            {
+                return route;
             }
 
-            _noCoreSplitRestart.Requested = true;
-            _noCoreSplitRestart.PassPrefix = passPrefix;
-            _noCoreSplitRestart.EntryPoint = splitEntryPoint;
-            return true;
+            var rest = new CamPolyline();
+            int next = 0;
+            foreach (var (from, to) in ranges.OrderBy(r => r.Start))
+            {
+                if (to - from < 1)
+                {
+                    continue;
+                }
+
+                var pocket = new CamPolyline();
+                for (int i = from; i <= to; i++)
+                {
+                    CamVector2 p = route.GetPointAt(i);
+                    pocket.AddVertex(p.X, p.Y, i < to ? route.GetBulgeAt(i) : 0.0);
+                }
+                threadingPaths.Add(pocket);
+                AppendRouteVertices(rest, route, next, from - 1);
+                next = to + 1;
+            }
+            AppendRouteVertices(rest, route, next, route.NumberOfVertices - 1);
+            return rest;
+        }
+
+        // Copies route[from..to]; the move into a removed range becomes straight.
+        private static void AppendRouteVertices(CamPolyline target, CamPolyline route, int from, int to)
+        {
+            for (int i = from; i <= to; i++)
+            {
+                CamVector2 p = route.GetPointAt(i);
+                target.AddVertex(p.X, p.Y, i < to ? route.GetBulgeAt(i) : 0.0);
+            }
         }
     }
 }
