@@ -141,11 +141,14 @@ namespace CalneDex
             for (int levelIndex = levels.Count - 1; levelIndex >= 0; levelIndex--)
             {
                 var level = levels[levelIndex];
+                // The ring one level out (the source contour outside the first level) gives the
+                // entry line a hit when the level's own ring has collapsed.
+                CamPolyline outerBottom = levelIndex > 0 ? levels[levelIndex - 1].Pairs[0].Bottom : bottom;
                 for (int pairIndex = 0; pairIndex < level.Pairs.Count; pairIndex++)
                 {
                     var (bottomRing, topRing) = level.Pairs[pairIndex];
-                    if (!TryOpen4AxisNoCoreRing(bottomRing, referenceLines[0], bottomThread, out CamPolyline bottomPath, out CamVector2 bottomEntry) ||
-                        !TryOpen4AxisNoCoreRing(topRing, referenceLines[1], topThread, out CamPolyline topPath, out CamVector2 topEntry))
+                    if (!TryOpen4AxisNoCoreRingPair(bottomRing, topRing, outerBottom, referenceLines, bottomThread, definitionPart.UserSyncLines,
+                            out CamPolyline bottomPath, out CamVector2 bottomEntry, out CamPolyline topPath, out CamVector2 topEntry))
                     {
                         continue;
                     }
@@ -328,37 +331,73 @@ namespace CalneDex
         }
 
         /// <summary>
-        /// Opens a closed ring into one lap that starts and ends where the entry line from the
-        /// threading point crosses it, or at its point nearest the threading point.
+        /// Opens a bottom/top ring pair into one lap each: the bottom starts where its entry line
+        /// crosses it (paired with the outer ring, snapped to the ring seam when it lies there);
+        /// the top starts at the bottom start mapped through the sync links (else the same vertex
+        /// slot, else the segment ratio). An open (collapsed) ring is kept as it is.
         /// </summary>
-        private bool TryOpen4AxisNoCoreRing(CamPolyline ring, RefLine entryLine, CamVector2 threadPoint, out CamPolyline path, out CamVector2 entry)
+        private bool TryOpen4AxisNoCoreRingPair(
+            CamPolyline bottomRing,
+            CamPolyline topRing,
+            CamPolyline outerBottom,
+            IReadOnlyList<RefLine> referenceLines,
+            CamVector2 bottomThread,
+            IReadOnlyList<SyncLink> syncLinks,
+            out CamPolyline bottomPath,
+            out CamVector2 bottomEntry,
+            out CamPolyline topPath,
+            out CamVector2 topEntry)
         {
-            path = null!;
-            entry = CamVector2.Zero;
-            if (ring == null || ring.NumberOfVertices < 2)
+            bottomPath = null!;
+            topPath = null!;
+            bottomEntry = CamVector2.Zero;
+            topEntry = CamVector2.Zero;
+            if (bottomRing == null || topRing == null || bottomRing.NumberOfVertices < 2 || topRing.NumberOfVertices < 2)
             {
                 return false;
             }
 
+            double bottomStart = 0.0;
+            if (bottomRing.IsClosed)
+            {
+                RefLine entryLine = Find4AxisNoCoreReferenceLine(referenceLines, "L_in_bottom");
+                if (!TryResolve4AxisNoCoreStage3PairedEntryLoop(bottomRing, outerBottom, referenceLines, "L_in_bottom", bottomThread, null,
+                        out bottomStart, out _, out bottomEntry, out _, out _) &&
+                    !TryResolve4AxisNoCoreHandoffLoop(bottomRing, entryLine, null, bottomThread, out bottomStart, out _, out bottomEntry))
+                {
+                    bottomEntry = GeometryHelper.GetClosestPointToPolyline(bottomRing, bottomThread, out bottomStart);
+                }
+                Snap4AxisNoCoreStage3StartToTemplateSeam(bottomRing, entryLine, ref bottomStart, ref bottomEntry);
+            }
+
+            double topStart = 0.0;
+            if (topRing.IsClosed && !TryResolve4AxisNoCoreStage3SyncedTopEntryLoop(bottomRing, topRing, syncLinks, bottomRing.IsClosed && topRing.IsClosed,
+                    bottomStart, bottomRing.NumberOfVertices == topRing.NumberOfVertices, out topStart, out topEntry, out _))
+            {
+                return false;
+            }
+
+            bottomPath = Open4AxisNoCoreRing(bottomRing, bottomStart, bottomEntry);
+            topPath = Open4AxisNoCoreRing(topRing, topStart, topEntry);
+            bottomEntry = bottomPath.GetPointAt(0);
+            topEntry = topPath.GetPointAt(0);
+            return bottomPath.NumberOfVertices >= 2 && topPath.NumberOfVertices >= 2;
+        }
+
+        private static CamPolyline Open4AxisNoCoreRing(CamPolyline ring, double startParam, CamVector2 startPoint)
+        {
             if (!ring.IsClosed)
             {
-                path = GeometryHelper.ClonePolyline(ring);
-                path.SuppressPause = true;
-                path.ContourStartIndex = 0;
-                path.ContourEndIndex = path.NumberOfVertices - 1;
-                entry = path.GetPointAt(0);
-                return true;
+                var open = GeometryHelper.ClonePolyline(ring);
+                open.SuppressPause = true;
+                open.ContourStartIndex = 0;
+                open.ContourEndIndex = open.NumberOfVertices - 1;
+                return open;
             }
 
-            if (!TryResolve4AxisNoCoreHandoffLoop(ring, entryLine, null, threadPoint, out double startParam, out double endParam, out entry))
-            {
-                entry = GeometryHelper.GetClosestPointToPolyline(ring, threadPoint, out startParam);
-                endParam = startParam + ring.NumberOfVertices;
-            }
-
-            path = Build4AxisNoCoreStage3OpenBaselinePath(ring, startParam, endParam, entry, entry);
+            var path = Build4AxisNoCoreStage3OpenBaselinePath(ring, startParam, startParam + ring.NumberOfVertices, startPoint, startPoint);
             path.ContourDirIsCCW = ring.Area >= 0;
-            return path.NumberOfVertices >= 2;
+            return path;
         }
 
         private static FourAxisNoCoreStage3ExportSegmentMetadata Build4AxisNoCoreStage3ExportMetadata(int index, FourAxisNoCoreStage3Segment segment)
