@@ -28,6 +28,11 @@ namespace CalneDex
                 if (TxtAwtPauseCode != null) TxtAwtPauseCode.Text = awt ? AwtWireCutCode : string.Empty;
                 if (TxtAwtRethreadCode != null) TxtAwtRethreadCode.Text = awt ? AwtWireThreadCode : string.Empty;
             }
+            else if (ReferenceEquals(sender, CmbCompensationMode))
+            {
+                // Controller compensation cannot drive the software-offset top layer of 4-axis parts.
+                Enforce4AxisCompatibilityWithControllerMode();
+            }
             else if (ReferenceEquals(sender, ChkReturnToThreadingHole) && IsLoaded)
             {
                 RefreshGeneratedReturnToThreadingHoleBeforeCut();
