@@ -615,12 +615,12 @@ namespace CalneDex
                     continue;
                 }
 
-                var pocket = new CamPolyline();
-                for (int i = from; i <= to; i++)
-                {
-                    CamVector2 p = route.GetPointAt(i);
-                    pocket.AddVertex(p.X, p.Y, i < to ? route.GetBulgeAt(i) : 0.0);
-                }
+                // Marked like the zone routes of partial coreless cutting: an open route that is
+                // all pocket body.
+                var pocket = new CamPolyline { IsClosed = false, HasLocalNoCoreBody = true };
+                AppendRouteVertices(pocket, route, from, to);
+                pocket.ContourStartIndex = 0;
+                pocket.ContourEndIndex = pocket.NumberOfVertices - 1;
                 threadingPaths.Add(pocket);
                 AppendRouteVertices(rest, route, next, from - 1);
                 next = to + 1;
