@@ -322,12 +322,19 @@ namespace CalneDex
         /// </summary>
         private CamPolyline Build4AxisNoCoreCompanion(CamPolyline lastLoop, double step, CamPolyline reference)
         {
-            if (TryBuild4AxisCollapsedOffsetPathWithReference(lastLoop, step, reference, out CamPolyline companion))
+            if (!TryBuild4AxisCollapsedOffsetPathWithReference(lastLoop, step, reference, out CamPolyline companion))
             {
-                return companion;
+                return Build4AxisCollapsedPointPathWithReference(Resolve4AxisNoCoreCollapsedInteriorAnchor(lastLoop, step), reference);
             }
 
-            return Build4AxisCollapsedPointPathWithReference(Resolve4AxisNoCoreCollapsedInteriorAnchor(lastLoop, step), reference);
+            // A line found at a smaller collapse distance may reach nearer the last loop than one
+            // step: its tips (or the heads next to its collapsed runs) are cut back to the step.
+            if (TryTrimCollapsedPathByOffsetDistance(lastLoop, companion, step, out CamPolyline? trimmed) ||
+                TryTrimCollapsedLineheadsByOffsetDistance(lastLoop, companion, step, out trimmed))
+            {
+                return trimmed!;
+            }
+            return companion;
         }
 
         /// <summary>
