@@ -386,6 +386,16 @@ namespace CalneDex
 
             bottomPath = Open4AxisNoCoreRing(bottomRing, bottomStart, bottomEntry);
             topPath = Open4AxisNoCoreRing(topRing, topStart, topEntry);
+            // A side collapsed to a point stays there for as many vertices as the other side's lap,
+            // so the pair is synchronised vertex by vertex.
+            if (Is4AxisNoCoreCollapsedPointPath(bottomPath) && !Is4AxisNoCoreCollapsedPointPath(topPath))
+            {
+                bottomPath = Build4AxisNoCoreStage3CollapsedBaselineSlot(bottomPath.GetPointAt(0), Resolve4AxisNoCoreCollapsedPhaseVertexCount(bottomPath, topPath));
+            }
+            else if (Is4AxisNoCoreCollapsedPointPath(topPath) && !Is4AxisNoCoreCollapsedPointPath(bottomPath))
+            {
+                topPath = Build4AxisNoCoreStage3CollapsedBaselineSlot(topPath.GetPointAt(0), Resolve4AxisNoCoreCollapsedPhaseVertexCount(topPath, bottomPath));
+            }
             bottomEntry = bottomPath.GetPointAt(0);
             topEntry = topPath.GetPointAt(0);
             return bottomPath.NumberOfVertices >= 2 && topPath.NumberOfVertices >= 2;
