@@ -784,7 +784,7 @@ namespace CalneDex
             // split restarts the pocket with the split children cut from holes of their own.
             var splitRestart = config.NoCoreAllowMultiThreadingHoles ? new NoCoreSplitRestartState() : null;
             _noCoreSplitRestart = splitRestart;
-            CamPolyline route;
+            CamPolyline? route;
             CamVector2 routeEnd;
             try
             {

@@ -583,7 +583,7 @@ namespace CalneDex
         /// range; every range is cut as a pass of its own from its entry (a threading hole of its
         /// own), and the rest stays in the returned route. Null when the pocket cannot be routed.
         /// </summary>
-        private CamPolyline BuildNoCoreMultiHolePocketRoute(CamPolyline boundary, CamVector2 start, JobConfig config, List<CamPolyline> threadingPaths, out CamVector2 end)
+        private CamPolyline? BuildNoCoreMultiHolePocketRoute(CamPolyline boundary, CamVector2 start, JobConfig config, List<CamPolyline> threadingPaths, out CamVector2 end)
         {
             end = start;
             bool isCircle = GeometryHelper.TryGetCircleCenterAndRadius(boundary, out CamVector2 center, out _);
