@@ -368,8 +368,12 @@ namespace CalneDex
             if (bottomRing.IsClosed)
             {
                 RefLine entryLine = Find4AxisNoCoreReferenceLine(referenceLines, "L_in_bottom");
-                if (!TryResolve4AxisNoCoreStage3PairedEntryLoop(bottomRing, outerBottom, referenceLines, "L_in_bottom", bottomThread, null,
-                        out bottomStart, out _, out bottomEntry, out _, out _) &&
+                // The line through the entry lead may also cross the ring behind the threading
+                // point; only an entry on the lead itself is taken from the paired resolution.
+                bool paired = TryResolve4AxisNoCoreStage3PairedEntryLoop(bottomRing, outerBottom, referenceLines, "L_in_bottom", bottomThread, null,
+                                  out bottomStart, out _, out bottomEntry, out _, out _) &&
+                              IsPointOn4AxisNoCoreReferenceLeadPrefix(bottomEntry, entryLine);
+                if (!paired &&
                     !TryResolve4AxisNoCoreHandoffLoop(bottomRing, entryLine, null, bottomThread, out bottomStart, out _, out bottomEntry))
                 {
                     bottomEntry = GeometryHelper.GetClosestPointToPolyline(bottomRing, bottomThread, out bottomStart);
