@@ -69,8 +69,9 @@ namespace CalneDex
         /// <summary>
         /// Builds the 4-axis no-core part of the definition pair: both contours are offset inward
         /// level by level (finish allowance first, then one step-over per level); the levels are
-        /// cut inside-out, each bottom/top ring opened where the entry line from the threading
-        /// point crosses it, joined by the stage-3 threading lead and connectors. A side that has
+        /// cut inside-out, each bottom ring opened where the entry line from the threading point
+        /// crosses it and its top ring at the synchronised point, joined by the stage-3 threading
+        /// lead and connectors. A side that has
         /// collapsed while the other still has a ring follows it as a collapsed companion path.
         /// </summary>
         private bool TryGenerate4AxisNoCorePart(
