@@ -109,7 +109,6 @@ public partial class MainWindow
         RebuildSimulationData();
         ApplyNestModeUi();
         DrawResults();
-        RefreshNestSheetOverlay();
         Update3DPreview();
         SaveLastSession();
     }

@@ -25,7 +25,6 @@ public partial class MainWindow : Window
     private static readonly Color SceneTopToolpathColor = Colors.Magenta;
     private static readonly Color SceneJumpPathColor = Colors.Khaki;
     private static readonly Color SceneThreadingHoleMarkerColor = Colors.Red;
-    private static readonly Color SceneNestSheetColor = Colors.SlateGray;
 
     /// <summary>
     /// The visuals DrawResults put into modelContainer; the next DrawResults removes exactly
@@ -53,7 +52,7 @@ public partial class MainWindow : Window
     /// Redraws the scene of the active document: the drawing (one pickable visual per entity in
     /// _visualMap), the toolpaths of the generated parts (as the rotary preview or simulation
     /// shows them), the jump paths, the 4-axis no-core preview, the threading-hole markers and
-    /// the nest sheet; then the screen overlays follow.
+    /// the nest sheet (RefreshNestSheetOverlay); then the screen overlays follow.
     /// </summary>
     private void DrawResults()
     {
@@ -68,6 +67,7 @@ public partial class MainWindow : Window
         IReadOnlyList<CamPart> displayParts = ResolveSimulationRotaryDisplayParts()
             ?? ResolveRotaryPreviewPartsForDisplay(_generatedParts);
         var cutPoints = new Point3DCollection();
+        var rotaryTopPoints = new Point3DCollection();
         var markerPoints = new Point3DCollection();
         bool showThreadingHoles = ChkShowThreadingHoleMarkers?.IsChecked == true;
         double markerArm = GetViewportUnitsPerPixel() > 0 ? GetViewportUnitsPerPixel() * 6.0 : 0.5;
@@ -79,19 +79,30 @@ public partial class MainWindow : Window
             if (part.SerialConnectorFromPrevious != null)
                 AppendSceneShape(cutPoints, part.SerialConnectorFromPrevious);
 
+            // The upper contours of a posed part are drawn here in their rotary pose; unposed ones
+            // are drawn by Update3DPreview.
+            foreach (var top in part.TopPaths ?? new List<CamPolyline>())
+            {
+                if (_rotaryPreview3DPolylines.TryGetValue(top, out var topShape))
+                    foreach (var point in topShape)
+                        rotaryTopPoints.Add(point);
+            }
+
             // A rotary preview shows moved copies of the source contours; each copy is pickable
             // and stands for its entity (ResolveDisplaySelectionTarget).
-            if (part.SourceBottom != null)
+            foreach (var source in new[] { part.SourceBottom, part.SourceTop })
             {
-                var target = ResolveDisplaySelectionTarget(part.SourceBottom);
-                if (!ReferenceEquals(target, part.SourceBottom))
-                    AddSceneEntityVisual(part.SourceBottom, target);
+                if (source == null) continue;
+                var target = ResolveDisplaySelectionTarget(source);
+                if (!ReferenceEquals(target, source))
+                    AddSceneEntityVisual(source, target);
             }
 
             if (showThreadingHoles && part.Paths.Count > 0 && part.Paths[0].NumberOfVertices > 0)
                 AppendSceneCross(markerPoints, part.ThreadingHolePoint ?? part.Paths[0].GetPointAt(0), markerArm);
         }
         AddSceneLines(cutPoints, SceneToolpathColor, 1.2);
+        AddSceneLines(rotaryTopPoints, SceneTopToolpathColor, 1.2);
         AddSceneLines(markerPoints, SceneThreadingHoleMarkerColor, 1.5);
 
         // Jumps: the wire moves from where one part's last pass ends to where the next part's
@@ -127,22 +138,7 @@ public partial class MainWindow : Window
             AddSceneLines(topPoints, SceneTopToolpathColor, 1.2);
         }
 
-        if (ActiveDocument.Runtime.NestingPreviewActive && ChkNestShowSheet?.IsChecked == true)
-        {
-            // The sheet spans (0,0) to (width,height), as the nesting result places it.
-            var defaults = new NestingConfig();
-            double width = double.TryParse(TxtNestSheetW?.Text, out double w) && w > 0 ? w : defaults.SheetWidth;
-            double height = double.TryParse(TxtNestSheetH?.Text, out double h) && h > 0 ? h : defaults.SheetHeight;
-            var sheet = new CamPolyline { IsClosed = true };
-            sheet.AddVertex(0, 0);
-            sheet.AddVertex(width, 0);
-            sheet.AddVertex(width, height);
-            sheet.AddVertex(0, height);
-            var sheetPoints = new Point3DCollection();
-            AppendSceneSegments(sheetPoints, sheet, 0.0);
-            AddSceneLines(sheetPoints, SceneNestSheetColor, 1.0);
-        }
-
+        RefreshNestSheetOverlay();
         QueueViewportOverlayRefresh();
     }
 
