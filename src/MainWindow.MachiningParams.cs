@@ -8,7 +8,11 @@ namespace CalneDex
     public partial class MainWindow
     {
         // 当前参与预览的全部零件（无生成结果时为载入轮廓包成的一个零件）
-        private List<CamPart> _allParts = new List<CamPart>();
+        private List<CamPart> _allParts
+        {
+            get { return ActiveDocument.Runtime.AllParts; }
+            set { ActiveDocument.Runtime.AllParts = value ?? new List<CamPart>(); }
+        }
         // UpdateTabCutoffUi 设置勾选框时会再次触发自身，置位期间的嵌套调用直接返回
         private bool _isApplyingTabUi;
         // 进入楔形断料前用户对“精修”勾选的选择；离开楔形时恢复一次后清空

@@ -33,8 +33,7 @@ public partial class MainWindow : Window
     {
         public string Name { get; set; } = "";
         public string DxfPath { get; set; } = "";
-        public CamVector2 Origin { get; set; }
-        public CamVector2? StartToolPoint { get; set; }
+        public CamCoordinateSystem CoordinateSystem { get; set; } = new CamCoordinateSystem();
         public CamVector2 WcsToMcsOffset { get; set; }
         public List<SessionPolyline> Entities { get; set; } = new List<SessionPolyline>();
         public List<SessionPart> Parts { get; set; } = new List<SessionPart>();
@@ -44,45 +43,28 @@ public partial class MainWindow : Window
         public Dictionary<int, SessionOperation> Operations { get; set; } = new Dictionary<int, SessionOperation>();
     }
 
+    /// <summary>
+    /// A polyline: its vertices, colour, skim marks and events, and its remaining plain values by
+    /// property name.
+    /// </summary>
     private sealed class SessionPolyline
     {
-        public bool IsClosed { get; set; }
-        public bool IsAuxiliaryGraphic { get; set; }
-        /// <summary>x, y, bulge per vertex.</summary>
+        /// <summary>x, y, bulge per vertex, then the join trim (prev x, y, next x, y) if it has one.</summary>
         public List<double[]> Vertices { get; set; } = new List<double[]>();
         public uint? CadColorArgb { get; set; }
-        public string? CadLinetype { get; set; }
-        public double[]? CadLinetypePattern { get; set; }
-        public int ContourStartIndex { get; set; } = -1;
-        public int ContourEndIndex { get; set; } = -1;
-        public bool? ContourDirIsCCW { get; set; }
-        public bool? OpenCompIsLeft { get; set; }
-        public bool OpenPauseAtEnd { get; set; }
-        public int OpenPauseIndex { get; set; } = -1;
-        public PathAnchor OpenPauseAnchor { get; set; }
-        public int OpenLogicalIndex { get; set; } = -1;
-        public bool OpenUseLeadCondition { get; set; }
-        public bool SuppressPause { get; set; }
-        public bool HasLocalNoCoreBody { get; set; }
-        public bool HasPreDrawnLead { get; set; }
-        public CamVector2? ExplicitThreadingHole { get; set; }
-        public CamVector2? ExplicitCutInPoint { get; set; }
-        public CamVector2? ControllerEntryOuterPoint { get; set; }
-        public CamVector2? ControllerExitOuterPoint { get; set; }
-        public bool PreserveThreadGuideLeadInForNc { get; set; }
         public List<int> LocalSkimSegmentIndices { get; set; } = new List<int>();
         public List<MachineEvent> Events { get; set; } = new List<MachineEvent>();
+        public Dictionary<string, JsonElement> Values { get; set; } = new Dictionary<string, JsonElement>();
     }
 
     /// <summary>
     /// A generated part: its toolpaths, its source entities by index (-1: none or not in the
-    /// drawing) and its remaining plain values by property name.
+    /// drawing) and its remaining plain values (the config among them) by property name.
     /// </summary>
     private sealed class SessionPart
     {
         public List<SessionPolyline> Paths { get; set; } = new List<SessionPolyline>();
         public List<SessionPolyline>? TopPaths { get; set; }
-        public JobConfig Config { get; set; } = new JobConfig();
         public int SourceBottom { get; set; } = -1;
         public int SourceTop { get; set; } = -1;
         public int TaperSourceEntity { get; set; } = -1;
@@ -101,12 +83,30 @@ public partial class MainWindow : Window
 
     // Part properties written through Values: everything except the geometry, which SessionPart
     // carries itself, and the group and partial no-core data, which point at live geometry.
-    private static readonly PropertyInfo[] SessionPartValueProperties = typeof(CamPart)
+    private static readonly PropertyInfo[] SessionPartValueProperties = GetSessionValueProperties(typeof(CamPart),
+        typeof(CamPolyline), typeof(List<CamPolyline>), typeof(PartGroup), typeof(PartialNoCoreConfig));
+
+    // Polyline properties written through Values: all but the colour, which SessionPolyline keeps
+    // as ARGB, and the fit baseline, which only serves undoing a fit within the session.
+    private static readonly PropertyInfo[] SessionPolylineValueProperties = GetSessionValueProperties(typeof(CamPolyline),
+        typeof(Color?), typeof(FitBaselineState));
+
+    private static PropertyInfo[] GetSessionValueProperties(Type type, params Type[] skippedTypes) => type
         .GetProperties(BindingFlags.Public | BindingFlags.Instance)
-        .Where(p => p.CanRead && p.CanWrite && p.Name != nameof(CamPart.Config)
-            && p.PropertyType != typeof(CamPolyline) && p.PropertyType != typeof(List<CamPolyline>)
-            && p.PropertyType != typeof(PartGroup) && p.PropertyType != typeof(PartialNoCoreConfig))
+        .Where(p => p.CanRead && p.CanWrite && !skippedTypes.Contains(p.PropertyType))
         .ToArray();
+
+    private static Dictionary<string, JsonElement> CaptureSessionValues(object source, PropertyInfo[] properties) =>
+        properties.ToDictionary(p => p.Name, p => JsonSerializer.SerializeToElement(p.GetValue(source), p.PropertyType, SessionJsonOptions));
+
+    private static void ApplySessionValues(object target, PropertyInfo[] properties, Dictionary<string, JsonElement>? values)
+    {
+        foreach (var property in properties)
+        {
+            if (values != null && values.TryGetValue(property.Name, out JsonElement value))
+                property.SetValue(target, value.Deserialize(property.PropertyType, SessionJsonOptions));
+        }
+    }
 
     private static string GetLastSessionPath(string userConfigPath) =>
         Path.Combine(Path.GetDirectoryName(Path.GetFullPath(userConfigPath)) ?? AppContext.BaseDirectory, LastSessionFileName);
@@ -185,8 +185,7 @@ public partial class MainWindow : Window
         {
             Name = document.Name,
             DxfPath = document.Runtime.CurrentDxfPath,
-            Origin = document.ActiveCoordinateSystem.Origin,
-            StartToolPoint = document.ActiveCoordinateSystem.StartToolPoint,
+            CoordinateSystem = document.ActiveCoordinateSystem,
             WcsToMcsOffset = document.WcsToMcsOffset,
             Entities = document.Entities.Select(ToSessionPolyline).ToList()
         };
@@ -198,14 +197,12 @@ public partial class MainWindow : Window
             {
                 Paths = part.Paths.Select(ToSessionPolyline).ToList(),
                 TopPaths = part.TopPaths?.Select(ToSessionPolyline).ToList(),
-                Config = part.Config,
                 SourceBottom = IndexOf(part.SourceBottom),
                 SourceTop = IndexOf(part.SourceTop),
                 TaperSourceEntity = IndexOf(part.TaperSourceEntity),
-                SerialConnectorFromPrevious = part.SerialConnectorFromPrevious == null ? null : ToSessionPolyline(part.SerialConnectorFromPrevious)
+                SerialConnectorFromPrevious = part.SerialConnectorFromPrevious == null ? null : ToSessionPolyline(part.SerialConnectorFromPrevious),
+                Values = CaptureSessionValues(part, SessionPartValueProperties)
             };
-            foreach (var property in SessionPartValueProperties)
-                saved.Values[property.Name] = JsonSerializer.SerializeToElement(property.GetValue(part), property.PropertyType, SessionJsonOptions);
             result.Parts.Add(saved);
         }
         foreach (var kv in document.Runtime.EntityPartMap)
@@ -235,21 +232,19 @@ public partial class MainWindow : Window
     {
         var document = new CamDocument(saved.Name);
         document.Runtime.CurrentDxfPath = saved.DxfPath ?? "";
-        document.ActiveCoordinateSystem.Origin = saved.Origin;
-        document.ActiveCoordinateSystem.StartToolPoint = saved.StartToolPoint;
+        document.ActiveCoordinateSystem = saved.CoordinateSystem ?? new CamCoordinateSystem();
         document.WcsToMcsOffset = saved.WcsToMcsOffset;
         document.Entities.AddRange(saved.Entities.Select(FromSessionPolyline));
         CamPolyline? At(int index) => index >= 0 && index < document.Entities.Count ? document.Entities[index] : null;
 
         foreach (var savedPart in saved.Parts)
         {
-            var part = new CamPart(savedPart.Paths.Select(FromSessionPolyline).ToList(), savedPart.Config ?? new JobConfig(),
+            // The saved config, taper and height overwrite what the constructor takes from the
+            // default config.
+            var part = new CamPart(savedPart.Paths.Select(FromSessionPolyline).ToList(), new JobConfig(),
                 savedPart.TopPaths?.Select(FromSessionPolyline).ToList()!);
-            foreach (var property in SessionPartValueProperties)
-            {
-                if (savedPart.Values.TryGetValue(property.Name, out JsonElement value))
-                    property.SetValue(part, value.Deserialize(property.PropertyType, SessionJsonOptions));
-            }
+            ApplySessionValues(part, SessionPartValueProperties, savedPart.Values);
+            part.Config ??= new JobConfig();
             part.SourceBottom = At(savedPart.SourceBottom)!;
             part.SourceTop = At(savedPart.SourceTop)!;
             part.TaperSourceEntity = At(savedPart.TaperSourceEntity)!;
@@ -281,35 +276,17 @@ public partial class MainWindow : Window
     {
         var saved = new SessionPolyline
         {
-            IsClosed = source.IsClosed,
-            IsAuxiliaryGraphic = source.IsAuxiliaryGraphic,
             CadColorArgb = source.CadColor is Color c ? ((uint)c.A << 24) | ((uint)c.R << 16) | ((uint)c.G << 8) | c.B : null,
-            CadLinetype = source.CadLinetype,
-            CadLinetypePattern = source.CadLinetypePattern,
-            ContourStartIndex = source.ContourStartIndex,
-            ContourEndIndex = source.ContourEndIndex,
-            ContourDirIsCCW = source.ContourDirIsCCW,
-            OpenCompIsLeft = source.OpenCompIsLeft,
-            OpenPauseAtEnd = source.OpenPauseAtEnd,
-            OpenPauseIndex = source.OpenPauseIndex,
-            OpenPauseAnchor = source.OpenPauseAnchor,
-            OpenLogicalIndex = source.OpenLogicalIndex,
-            OpenUseLeadCondition = source.OpenUseLeadCondition,
-            SuppressPause = source.SuppressPause,
-            HasLocalNoCoreBody = source.HasLocalNoCoreBody,
-            HasPreDrawnLead = source.HasPreDrawnLead,
-            ExplicitThreadingHole = source.ExplicitThreadingHole,
-            ExplicitCutInPoint = source.ExplicitCutInPoint,
-            ControllerEntryOuterPoint = source.ControllerEntryOuterPoint,
-            ControllerExitOuterPoint = source.ControllerExitOuterPoint,
-            PreserveThreadGuideLeadInForNc = source.PreserveThreadGuideLeadInForNc,
             LocalSkimSegmentIndices = source.LocalSkimSegmentIndices.ToList(),
-            Events = source.Events.ToList()
+            Events = source.Events.ToList(),
+            Values = CaptureSessionValues(source, SessionPolylineValueProperties)
         };
         for (int i = 0; i < source.NumberOfVertices; i++)
         {
             var point = source.GetPointAt(i);
-            saved.Vertices.Add(new[] { (double)point.X, point.Y, source.GetBulgeAt(i) });
+            saved.Vertices.Add(source.TryGetJoinPairAt(i, out var prev, out var next)
+                ? new[] { point.X, point.Y, source.GetBulgeAt(i), prev.X, prev.Y, next.X, next.Y }
+                : new[] { point.X, point.Y, source.GetBulgeAt(i) });
         }
         return saved;
     }
@@ -318,33 +295,18 @@ public partial class MainWindow : Window
     {
         var polyline = new CamPolyline
         {
-            IsClosed = saved.IsClosed,
-            IsAuxiliaryGraphic = saved.IsAuxiliaryGraphic,
             CadColor = saved.CadColorArgb is uint argb
                 ? Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb)
-                : null,
-            CadLinetype = saved.CadLinetype,
-            CadLinetypePattern = saved.CadLinetypePattern,
-            ContourStartIndex = saved.ContourStartIndex,
-            ContourEndIndex = saved.ContourEndIndex,
-            ContourDirIsCCW = saved.ContourDirIsCCW,
-            OpenCompIsLeft = saved.OpenCompIsLeft,
-            OpenPauseAtEnd = saved.OpenPauseAtEnd,
-            OpenPauseIndex = saved.OpenPauseIndex,
-            OpenPauseAnchor = saved.OpenPauseAnchor,
-            OpenLogicalIndex = saved.OpenLogicalIndex,
-            OpenUseLeadCondition = saved.OpenUseLeadCondition,
-            SuppressPause = saved.SuppressPause,
-            HasLocalNoCoreBody = saved.HasLocalNoCoreBody,
-            HasPreDrawnLead = saved.HasPreDrawnLead,
-            ExplicitThreadingHole = saved.ExplicitThreadingHole,
-            ExplicitCutInPoint = saved.ExplicitCutInPoint,
-            ControllerEntryOuterPoint = saved.ControllerEntryOuterPoint,
-            ControllerExitOuterPoint = saved.ControllerExitOuterPoint,
-            PreserveThreadGuideLeadInForNc = saved.PreserveThreadGuideLeadInForNc
+                : null
         };
-        foreach (var vertex in saved.Vertices)
+        ApplySessionValues(polyline, SessionPolylineValueProperties, saved.Values);
+        for (int i = 0; i < saved.Vertices.Count; i++)
+        {
+            double[] vertex = saved.Vertices[i];
             polyline.AddVertex(vertex[0], vertex[1], vertex.Length > 2 ? vertex[2] : 0.0);
+            if (vertex.Length >= 7)
+                polyline.SetJoinPairAt(i, new CamVector2(vertex[3], vertex[4]), new CamVector2(vertex[5], vertex[6]));
+        }
         foreach (int index in saved.LocalSkimSegmentIndices ?? new List<int>())
             polyline.LocalSkimSegmentIndices.Add(index);
         polyline.Events.AddRange(saved.Events ?? new List<MachineEvent>());
