@@ -58,34 +58,29 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// In manual serial-punch mode Ctrl+Z takes the last part off the serial-cut chain (the one
-    /// with the highest order); a chain left with one part is dissolved. Returns false when not in
-    /// that mode or when no part is chained, so the document undo runs instead.
+    /// In manual serial-punch mode Ctrl+Z takes the last part off the chain being built (the one
+    /// with the highest order in the current cluster), so the next click chains from the part
+    /// before it. Returns false when not in that mode or when that chain is empty, so the
+    /// document undo runs instead.
     /// </summary>
     private bool TryUndoManualSerialPunchStep()
     {
-        if (!_isManualSerialPunchMode) return false;
+        if (!_isManualSerialPunchMode || !_serialPunchClusterId.HasValue) return false;
 
-        var last = _generatedParts
-            .Where(p => p != null && p.SerialCutClusterId.HasValue && p.SerialCutOrder >= 0)
-            .OrderByDescending(p => p.SerialCutOrder)
-            .FirstOrDefault();
-        if (last == null) return false;
+        var chain = _generatedParts
+            .Where(p => p != null && p.SerialCutClusterId == _serialPunchClusterId)
+            .OrderBy(p => p.SerialCutOrder)
+            .ToList();
+        if (chain.Count == 0) return false;
 
-        var cluster = last.SerialCutClusterId;
+        var last = chain[^1];
         last.SerialCutClusterId = null;
         last.SerialCutOrder = -1;
         last.SerialConnectorFromPrevious = null!;
-        var rest = _generatedParts.Where(p => p != null && p.SerialCutClusterId == cluster).ToList();
-        if (rest.Count == 1)
-        {
-            rest[0].SerialCutClusterId = null;
-            rest[0].SerialCutOrder = -1;
-            rest[0].SerialConnectorFromPrevious = null!;
-        }
+        _serialPunchLastPart = chain.Count > 1 ? chain[^2] : null!;
 
         DrawResults();
-        WriteLog("\n[连割] 已撤销上一步手动连割点选。");
+        WriteLog("\n[少穿丝连割] 已撤销上一步串接。");
         return true;
     }
 }
