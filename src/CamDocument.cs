@@ -59,8 +59,6 @@ public sealed class CamDocument : INotifyPropertyChanged
 
     public List<CamDocumentSnapshot> RedoHistory { get; } = new List<CamDocumentSnapshot>();
 
-    public IEnumerable<CamOperation> Operations => _operations.Values;
-
     public Guid EnsureEntityId(CamPolyline entity)
     {
         if (!_entityIds.TryGetValue(entity, out Guid id))

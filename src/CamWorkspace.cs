@@ -21,15 +21,11 @@ public sealed class CamWorkspace
     /// <summary>
     /// Adds an empty document named "文档 N" with the first N no open document uses.
     /// </summary>
-    public CamDocument AddDocument(string? name = null)
+    public CamDocument AddDocument()
     {
-        if (string.IsNullOrWhiteSpace(name))
-        {
-            int n = 1;
-            while (Documents.Any(d => d.Name == $"文档 {n}")) n++;
-            name = $"文档 {n}";
-        }
-        var document = new CamDocument(name);
+        int n = 1;
+        while (Documents.Any(d => d.Name == $"文档 {n}")) n++;
+        var document = new CamDocument($"文档 {n}");
         Documents.Add(document);
         return document;
     }
