@@ -21,39 +21,31 @@ public partial class MainWindow : Window
         document.RedoHistory.Clear();
     }
 
-    private void PerformUndo()
+    private void PerformUndo() => StepUndoHistory(undo: true);
+
+    private void PerformRedo() => StepUndoHistory(undo: false);
+
+    /// <summary>
+    /// Undo restores the newest snapshot of the undo history, redo that of the redo history; the
+    /// state it replaces goes onto the other history, so the step can be reversed.
+    /// </summary>
+    private void StepUndoHistory(bool undo)
     {
         var document = ActiveDocument;
-        if (document.UndoHistory.Count == 0)
+        var from = undo ? document.UndoHistory : document.RedoHistory;
+        var to = undo ? document.RedoHistory : document.UndoHistory;
+        if (from.Count == 0)
         {
-            WriteLog("\n[撤销] 没有可撤销的操作。");
+            WriteLog(undo ? "\n[撤销] 没有可撤销的操作。" : "\n[重做] 没有可重做的操作。");
             return;
         }
 
-        var snapshot = document.UndoHistory[^1];
-        document.UndoHistory.RemoveAt(document.UndoHistory.Count - 1);
-        document.RedoHistory.Add(document.CaptureSnapshot());
+        var snapshot = from[^1];
+        from.RemoveAt(from.Count - 1);
+        to.Add(document.CaptureSnapshot());
         document.RestoreSnapshot(snapshot);
         RefreshActiveDocumentView();
-        WriteLog("\n[撤销] 已撤销上一步操作。");
-        SaveLastSession();
-    }
-
-    private void PerformRedo()
-    {
-        var document = ActiveDocument;
-        if (document.RedoHistory.Count == 0)
-        {
-            WriteLog("\n[重做] 没有可重做的操作。");
-            return;
-        }
-
-        var snapshot = document.RedoHistory[^1];
-        document.RedoHistory.RemoveAt(document.RedoHistory.Count - 1);
-        document.UndoHistory.Add(document.CaptureSnapshot());
-        document.RestoreSnapshot(snapshot);
-        RefreshActiveDocumentView();
-        WriteLog("\n[重做] 已恢复上一步撤销的操作。");
+        WriteLog(undo ? "\n[撤销] 已撤销上一步操作。" : "\n[重做] 已恢复上一步撤销的操作。");
         SaveLastSession();
     }
 
