@@ -51,8 +51,9 @@ public partial class MainWindow : Window
     /// <summary>
     /// Redraws the scene of the active document: the drawing (one pickable visual per entity in
     /// _visualMap), the toolpaths of the generated parts (as the rotary preview or simulation
-    /// shows them), the jump paths, the 4-axis no-core preview, the threading-hole and gap markers
-    /// and the nest sheet (RefreshNestSheetOverlay); then the screen overlays follow.
+    /// shows them), the jump paths, the 4-axis no-core preview, the threading-hole markers and
+    /// the nest sheet (RefreshNestSheetOverlay); then the gap and event markers and the screen
+    /// overlays follow (QueueViewportOverlayRefresh).
     /// </summary>
     private void DrawResults()
     {
@@ -138,8 +139,6 @@ public partial class MainWindow : Window
             AddSceneLines(topPoints, SceneTopToolpathColor, 1.2);
         }
 
-        // Gap markers follow the drawing as it is now (edits, undo, another document).
-        RefreshAutoGapMarkers();
         RefreshNestSheetOverlay();
         QueueViewportOverlayRefresh();
     }
