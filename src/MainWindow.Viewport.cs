@@ -25,6 +25,10 @@ public partial class MainWindow : Window
     private static readonly Color SceneTopToolpathColor = Colors.Magenta;
     private static readonly Color SceneJumpPathColor = Colors.Khaki;
     private static readonly Color SceneThreadingHoleMarkerColor = Colors.Red;
+    private static readonly Color SceneLocalSkimColor = Colors.Gold;
+    private static readonly Color ScenePartialNoCoreZoneColor = Colors.Gray;
+    private static readonly Color ScenePartialNoCorePickedColor = Colors.Orange;
+    private static readonly Color ScenePartialNoCoreEdgeColor = Colors.Cyan;
 
     /// <summary>
     /// The visuals DrawResults put into modelContainer; the next DrawResults removes exactly
@@ -50,7 +54,8 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Redraws the scene of the active document: the drawing (one pickable visual per entity in
-    /// _visualMap), the toolpaths of the generated parts (as the rotary preview or simulation
+    /// _visualMap) with its local skim marks, the partial no-core zones while they are picked, the
+    /// toolpaths of the generated parts (as the rotary preview or simulation
     /// shows them), the jump paths, the 4-axis no-core preview, the threading-hole markers and
     /// the nest sheet (RefreshNestSheetOverlay); then the gap and event markers and the screen
     /// overlays follow (QueueViewportOverlayRefresh).
@@ -64,6 +69,35 @@ public partial class MainWindow : Window
 
         foreach (var entity in _loadedEntities)
             AddSceneEntityVisual(entity, entity);
+
+        // Segments marked for local skim (1修2) stand out on the drawing.
+        var skimPoints = new Point3DCollection();
+        foreach (var entity in _loadedEntities)
+        {
+            int segmentCount = entity.IsClosed ? entity.NumberOfVertices : entity.NumberOfVertices - 1;
+            foreach (int segment in entity.LocalSkimSegmentIndices.Where(i => i >= 0 && i < segmentCount))
+                AppendSceneSegment(skimPoints, entity, segment, 0.0);
+        }
+        AddSceneLines(skimPoints, SceneLocalSkimColor, 3.0);
+
+        // Partial no-core pick mode: the candidate zones, the picked ones highlighted, and the
+        // virtual edges that close them.
+        if (_isPartialNoCoreMode)
+        {
+            var zonePoints = new Point3DCollection();
+            var pickedPoints = new Point3DCollection();
+            var edgePoints = new Point3DCollection();
+            for (int i = 0; i < _partialNoCoreZones.Count; i++)
+            {
+                if (_partialNoCoreZones[i].Boundary is CamPolyline boundary)
+                    AppendSceneSegments(_partialNoCoreSelected.Contains(i) ? pickedPoints : zonePoints, boundary, 0.0);
+            }
+            foreach (var edge in _partialNoCoreVirtualEdges)
+                AppendSceneSegments(edgePoints, edge, 0.0);
+            AddSceneLines(zonePoints, ScenePartialNoCoreZoneColor, 1.0);
+            AddSceneLines(pickedPoints, ScenePartialNoCorePickedColor, 2.5);
+            AddSceneLines(edgePoints, ScenePartialNoCoreEdgeColor, 1.5);
+        }
 
         IReadOnlyList<CamPart> displayParts = ResolveSimulationRotaryDisplayParts()
             ?? ResolveRotaryPreviewPartsForDisplay(_generatedParts);
@@ -302,22 +336,28 @@ public partial class MainWindow : Window
 
         int segments = polyline.IsClosed ? count : count - 1;
         for (int i = 0; i < segments; i++)
+            AppendSceneSegment(points, polyline, i, z);
+    }
+
+    /// <summary>
+    /// Segment i (from vertex i to i + 1) as pairs of end points at height z, an arc as chords.
+    /// </summary>
+    private static void AppendSceneSegment(Point3DCollection points, CamPolyline polyline, int i, double z)
+    {
+        var start = polyline.GetPointAt(i);
+        var end = polyline.GetPointAt(i + 1);
+        double bulge = polyline.GetBulgeAt(i);
+        int steps = Math.Abs(bulge) < GeometryHelper.Epsilon
+            ? 1
+            : GetDisplayArcStepCount(GeometryHelper.GetArcParams(start, end, bulge).SweepAngle);
+        var previous = new Point3D(start.X, start.Y, z);
+        for (int step = 1; step <= steps; step++)
         {
-            var start = polyline.GetPointAt(i);
-            var end = polyline.GetPointAt(i + 1);
-            double bulge = polyline.GetBulgeAt(i);
-            int steps = Math.Abs(bulge) < GeometryHelper.Epsilon
-                ? 1
-                : GetDisplayArcStepCount(GeometryHelper.GetArcParams(start, end, bulge).SweepAngle);
-            var previous = new Point3D(start.X, start.Y, z);
-            for (int step = 1; step <= steps; step++)
-            {
-                var q = step == steps ? end : GeometryHelper.GetPointAtGlobalParam(polyline, i + step / (double)steps);
-                var current = new Point3D(q.X, q.Y, z);
-                points.Add(previous);
-                points.Add(current);
-                previous = current;
-            }
+            var q = step == steps ? end : GeometryHelper.GetPointAtGlobalParam(polyline, i + step / (double)steps);
+            var current = new Point3D(q.X, q.Y, z);
+            points.Add(previous);
+            points.Add(current);
+            previous = current;
         }
     }
 }
