@@ -29,6 +29,8 @@ public partial class MainWindow : Window
     private static readonly Color ScenePartialNoCoreZoneColor = Colors.Gray;
     private static readonly Color ScenePartialNoCorePickedColor = Colors.Orange;
     private static readonly Color ScenePartialNoCoreEdgeColor = Colors.Cyan;
+    private static readonly Color SceneSyncLineColor = Colors.LightSkyBlue;
+    private static readonly Color SceneSelectedSyncLineColor = Colors.Yellow;
 
     /// <summary>
     /// The visuals DrawResults put into modelContainer; the next DrawResults removes exactly
@@ -54,8 +56,8 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Redraws the scene of the active document: the drawing (one pickable visual per entity in
-    /// _visualMap) with its local skim marks, the partial no-core zones while they are picked, the
-    /// toolpaths of the generated parts (as the rotary preview or simulation
+    /// _visualMap) with its local skim marks, the partial no-core zones and the sync lines while
+    /// they are edited, the toolpaths of the generated parts (as the rotary preview or simulation
     /// shows them), the jump paths, the 4-axis no-core preview, the threading-hole markers and
     /// the nest sheet (RefreshNestSheetOverlay); then the gap and event markers and the screen
     /// overlays follow (QueueViewportOverlayRefresh).
@@ -99,13 +101,34 @@ public partial class MainWindow : Window
             AddSceneLines(edgePoints, ScenePartialNoCoreEdgeColor, 1.5);
         }
 
+        double markerArm = GetViewportUnitsPerPixel() > 0 ? GetViewportUnitsPerPixel() * 6.0 : 0.5;
+
+        // Sync-line editing: the links of the part being edited, the selected one highlighted,
+        // and the bottom point that waits for its top point.
+        if (_isSyncLineEditMode && _syncLineEditPart is CamPart syncPart && syncPart.SourceBottom != null && syncPart.SourceTop != null)
+        {
+            var linkPoints = new Point3DCollection();
+            var selectedLinkPoints = new Point3DCollection();
+            foreach (var link in syncPart.UserSyncLines)
+            {
+                var bottom = ResolveSyncLinkPoint(syncPart.SourceBottom, link.BottomPoint, link.BottomRatio);
+                var top = ResolveSyncLinkPoint(syncPart.SourceTop, link.TopPoint, link.TopRatio);
+                var target = link.IsSelected ? selectedLinkPoints : linkPoints;
+                target.Add(new Point3D(bottom.X, bottom.Y, 0.0));
+                target.Add(new Point3D(top.X, top.Y, 0.0));
+            }
+            if (_pendingSyncBottomAnchor is CamVector2 anchor)
+                AppendSceneCross(selectedLinkPoints, anchor, markerArm);
+            AddSceneLines(linkPoints, SceneSyncLineColor, 1.5);
+            AddSceneLines(selectedLinkPoints, SceneSelectedSyncLineColor, 2.5);
+        }
+
         IReadOnlyList<CamPart> displayParts = ResolveSimulationRotaryDisplayParts()
             ?? ResolveRotaryPreviewPartsForDisplay(_generatedParts);
         var cutPoints = new Point3DCollection();
         var rotaryTopPoints = new Point3DCollection();
         var markerPoints = new Point3DCollection();
         bool showThreadingHoles = ChkShowThreadingHoleMarkers?.IsChecked == true;
-        double markerArm = GetViewportUnitsPerPixel() > 0 ? GetViewportUnitsPerPixel() * 6.0 : 0.5;
         foreach (var part in displayParts)
         {
             if (part == null) continue;
