@@ -149,7 +149,7 @@ public sealed class CamDocument : INotifyPropertyChanged
 
         int IndexOf(CamPolyline? entity) => entity != null && indexOf.TryGetValue(entity, out int i) ? i : -1;
         foreach (var part in Runtime.GeneratedParts)
-            snapshot.Parts.Add((part, IndexOf(part.SourceBottom), IndexOf(part.SourceTop)));
+            snapshot.Parts.Add((part, IndexOf(part.SourceBottom), IndexOf(part.SourceTop), IndexOf(part.TaperSourceEntity)));
         foreach (var kv in Runtime.EntityPartMap)
         {
             int entityIndex = IndexOf(kv.Key);
@@ -186,10 +186,11 @@ public sealed class CamDocument : INotifyPropertyChanged
             _operations[kv.Key] = kv.Value;
 
         Runtime.GeneratedParts.Clear();
-        foreach (var (part, bottom, top) in snapshot.Parts)
+        foreach (var (part, bottom, top, taperSource) in snapshot.Parts)
         {
             if (bottom >= 0) part.SourceBottom = At(bottom)!;
             if (top >= 0) part.SourceTop = At(top)!;
+            if (taperSource >= 0) part.TaperSourceEntity = At(taperSource)!;
             Runtime.GeneratedParts.Add(part);
         }
         Runtime.EntityPartMap.Clear();
@@ -213,8 +214,9 @@ public sealed class CamDocument : INotifyPropertyChanged
 }
 
 /// <summary>
-/// One undo step of a document: cloned entities with their ids and operations, the generated
-/// parts with the indices of their source entities, the entity-part map and the selection.
+/// One undo step of a document, also the form the last session is saved in: cloned entities with
+/// their ids and operations, the generated parts with the indices of their source entities (-1:
+/// none or not in the drawing), the entity-part map and the selection.
 /// </summary>
 public sealed class CamDocumentSnapshot
 {
@@ -224,7 +226,7 @@ public sealed class CamDocumentSnapshot
 
     public Dictionary<Guid, CamOperation> Operations { get; } = new Dictionary<Guid, CamOperation>();
 
-    public List<(CamPart Part, int SourceBottomIndex, int SourceTopIndex)> Parts { get; } = new List<(CamPart, int, int)>();
+    public List<(CamPart Part, int SourceBottomIndex, int SourceTopIndex, int TaperSourceIndex)> Parts { get; } = new List<(CamPart, int, int, int)>();
 
     public List<(int EntityIndex, CamPart Part)> EntityPartMap { get; } = new List<(int, CamPart)>();
 

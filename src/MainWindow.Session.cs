@@ -36,11 +36,13 @@ public partial class MainWindow : Window
         public CamCoordinateSystem CoordinateSystem { get; set; } = new CamCoordinateSystem();
         public CamVector2 WcsToMcsOffset { get; set; }
         public List<SessionPolyline> Entities { get; set; } = new List<SessionPolyline>();
+        /// <summary>Id of each entity, by entity index.</summary>
+        public List<Guid?> EntityIds { get; set; } = new List<Guid?>();
         public List<SessionPart> Parts { get; set; } = new List<SessionPart>();
         /// <summary>Entity index → part index.</summary>
         public Dictionary<int, int> EntityParts { get; set; } = new Dictionary<int, int>();
-        /// <summary>Entity index → the contour's own settings.</summary>
-        public Dictionary<int, SessionOperation> Operations { get; set; } = new Dictionary<int, SessionOperation>();
+        /// <summary>Entity id → the contour's own settings.</summary>
+        public Dictionary<Guid, SessionOperation> Operations { get; set; } = new Dictionary<Guid, SessionOperation>();
     }
 
     /// <summary>
@@ -174,69 +176,54 @@ public partial class MainWindow : Window
         WriteLog($"\n[会话] 已恢复上次会话：{documents.Count} 个文档，{entityCount} 个图元。");
     }
 
+    // A document is saved as its undo snapshot, which already ties parts, the entity-part map and
+    // the operations to the entities by index and id.
     private static SessionDocument ToSessionDocument(CamDocument document)
     {
-        var indexOf = new Dictionary<CamPolyline, int>(ReferenceEqualityComparer.Instance);
-        for (int i = 0; i < document.Entities.Count; i++)
-            indexOf[document.Entities[i]] = i;
-        int IndexOf(CamPolyline? entity) => entity != null && indexOf.TryGetValue(entity, out int i) ? i : -1;
-
-        var result = new SessionDocument
+        var snapshot = document.CaptureSnapshot();
+        var parts = snapshot.Parts.Select(p => p.Part).ToList();
+        return new SessionDocument
         {
             Name = document.Name,
             DxfPath = document.Runtime.CurrentDxfPath,
             CoordinateSystem = document.ActiveCoordinateSystem,
             WcsToMcsOffset = document.WcsToMcsOffset,
-            Entities = document.Entities.Select(ToSessionPolyline).ToList()
+            Entities = snapshot.Entities.Select(ToSessionPolyline).ToList(),
+            EntityIds = snapshot.EntityIds,
+            Parts = snapshot.Parts.Select(p => new SessionPart
+            {
+                Paths = p.Part.Paths.Select(ToSessionPolyline).ToList(),
+                TopPaths = p.Part.TopPaths?.Select(ToSessionPolyline).ToList(),
+                SourceBottom = p.SourceBottomIndex,
+                SourceTop = p.SourceTopIndex,
+                TaperSourceEntity = p.TaperSourceIndex,
+                SerialConnectorFromPrevious = p.Part.SerialConnectorFromPrevious == null ? null : ToSessionPolyline(p.Part.SerialConnectorFromPrevious),
+                Values = CaptureSessionValues(p.Part, SessionPartValueProperties)
+            }).ToList(),
+            EntityParts = snapshot.EntityPartMap.Where(e => parts.Contains(e.Part)).ToDictionary(e => e.EntityIndex, e => parts.IndexOf(e.Part)),
+            Operations = snapshot.Operations.ToDictionary(kv => kv.Key, kv => new SessionOperation
+            {
+                Parameters = kv.Value.Parameters,
+                RotaryPoseMode = kv.Value.RotaryPoseMode,
+                RotaryPose = kv.Value.RotaryPose,
+                RotaryIndexingPattern = kv.Value.RotaryIndexingPattern,
+                CustomStops = kv.Value.CustomStops.ToList()
+            })
         };
-
-        var parts = document.Runtime.GeneratedParts;
-        foreach (var part in parts)
-        {
-            var saved = new SessionPart
-            {
-                Paths = part.Paths.Select(ToSessionPolyline).ToList(),
-                TopPaths = part.TopPaths?.Select(ToSessionPolyline).ToList(),
-                SourceBottom = IndexOf(part.SourceBottom),
-                SourceTop = IndexOf(part.SourceTop),
-                TaperSourceEntity = IndexOf(part.TaperSourceEntity),
-                SerialConnectorFromPrevious = part.SerialConnectorFromPrevious == null ? null : ToSessionPolyline(part.SerialConnectorFromPrevious),
-                Values = CaptureSessionValues(part, SessionPartValueProperties)
-            };
-            result.Parts.Add(saved);
-        }
-        foreach (var kv in document.Runtime.EntityPartMap)
-        {
-            int entityIndex = IndexOf(kv.Key), partIndex = parts.IndexOf(kv.Value);
-            if (entityIndex >= 0 && partIndex >= 0)
-                result.EntityParts[entityIndex] = partIndex;
-        }
-        for (int i = 0; i < document.Entities.Count; i++)
-        {
-            if (document.TryGetEntityId(document.Entities[i], out Guid id) && document.TryGetOperation(id, out CamOperation operation))
-            {
-                result.Operations[i] = new SessionOperation
-                {
-                    Parameters = operation.Parameters,
-                    RotaryPoseMode = operation.RotaryPoseMode,
-                    RotaryPose = operation.RotaryPose,
-                    RotaryIndexingPattern = operation.RotaryIndexingPattern,
-                    CustomStops = operation.CustomStops.ToList()
-                };
-            }
-        }
-        return result;
     }
 
     private static CamDocument FromSessionDocument(SessionDocument saved)
     {
-        var document = new CamDocument(saved.Name);
+        var document = new CamDocument(saved.Name)
+        {
+            ActiveCoordinateSystem = saved.CoordinateSystem ?? new CamCoordinateSystem(),
+            WcsToMcsOffset = saved.WcsToMcsOffset
+        };
         document.Runtime.CurrentDxfPath = saved.DxfPath ?? "";
-        document.ActiveCoordinateSystem = saved.CoordinateSystem ?? new CamCoordinateSystem();
-        document.WcsToMcsOffset = saved.WcsToMcsOffset;
-        document.Entities.AddRange(saved.Entities.Select(FromSessionPolyline));
-        CamPolyline? At(int index) => index >= 0 && index < document.Entities.Count ? document.Entities[index] : null;
 
+        var snapshot = new CamDocumentSnapshot();
+        snapshot.Entities.AddRange(saved.Entities.Select(FromSessionPolyline));
+        snapshot.EntityIds.AddRange(snapshot.Entities.Select((_, i) => saved.EntityIds != null && i < saved.EntityIds.Count ? saved.EntityIds[i] : null));
         foreach (var savedPart in saved.Parts)
         {
             // The saved config, taper and height overwrite what the constructor takes from the
@@ -245,29 +232,30 @@ public partial class MainWindow : Window
                 savedPart.TopPaths?.Select(FromSessionPolyline).ToList()!);
             ApplySessionValues(part, SessionPartValueProperties, savedPart.Values);
             part.Config ??= new JobConfig();
-            part.SourceBottom = At(savedPart.SourceBottom)!;
-            part.SourceTop = At(savedPart.SourceTop)!;
-            part.TaperSourceEntity = At(savedPart.TaperSourceEntity)!;
             part.SerialConnectorFromPrevious = savedPart.SerialConnectorFromPrevious == null ? null! : FromSessionPolyline(savedPart.SerialConnectorFromPrevious);
-            document.Runtime.GeneratedParts.Add(part);
+            snapshot.Parts.Add((part, savedPart.SourceBottom, savedPart.SourceTop, savedPart.TaperSourceEntity));
         }
         foreach (var kv in saved.EntityParts)
         {
-            if (At(kv.Key) is CamPolyline entity && kv.Value >= 0 && kv.Value < document.Runtime.GeneratedParts.Count)
-                document.Runtime.EntityPartMap[entity] = document.Runtime.GeneratedParts[kv.Value];
+            if (kv.Key >= 0 && kv.Key < snapshot.Entities.Count && kv.Value >= 0 && kv.Value < snapshot.Parts.Count)
+                snapshot.EntityPartMap.Add((kv.Key, snapshot.Parts[kv.Value].Part));
         }
         foreach (var kv in saved.Operations)
         {
-            if (At(kv.Key) is not CamPolyline entity) continue;
-            Guid id = document.EnsureEntityId(entity);
-            var operation = document.GetOrCreateOperation(id, () => new CamOperation { TargetEntityId = id });
-            operation.Parameters = kv.Value.Parameters ?? new JobConfig();
-            operation.RotaryPoseMode = kv.Value.RotaryPoseMode;
-            operation.RotaryPose = kv.Value.RotaryPose!;
-            operation.RotaryIndexingPattern = kv.Value.RotaryIndexingPattern!;
+            var operation = new CamOperation
+            {
+                TargetEntityId = kv.Key,
+                Parameters = kv.Value.Parameters ?? new JobConfig(),
+                RotaryPoseMode = kv.Value.RotaryPoseMode,
+                RotaryPose = kv.Value.RotaryPose!,
+                RotaryIndexingPattern = kv.Value.RotaryIndexingPattern!
+            };
             foreach (var stop in kv.Value.CustomStops ?? new List<CustomStopPoint>())
                 operation.CustomStops.Add(stop);
+            snapshot.Operations[kv.Key] = operation;
         }
+        document.RestoreSnapshot(snapshot);
+        // Entities saved without an id get one.
         document.SyncEntityIds(document.Entities);
         return document;
     }
