@@ -21,71 +21,58 @@ public partial class MainWindow : Window
         document.RedoHistory.Clear();
     }
 
-    private void PerformUndo()
+    private void PerformUndo() => StepUndoHistory(undo: true);
+
+    private void PerformRedo() => StepUndoHistory(undo: false);
+
+    /// <summary>
+    /// Undo restores the newest snapshot of the undo history, redo that of the redo history; the
+    /// state it replaces goes onto the other history, so the step can be reversed.
+    /// </summary>
+    private void StepUndoHistory(bool undo)
     {
         var document = ActiveDocument;
-        if (document.UndoHistory.Count == 0)
+        var from = undo ? document.UndoHistory : document.RedoHistory;
+        var to = undo ? document.RedoHistory : document.UndoHistory;
+        if (from.Count == 0)
         {
-            WriteLog("\n[撤销] 没有可撤销的操作。");
+            WriteLog(undo ? "\n[撤销] 没有可撤销的操作。" : "\n[重做] 没有可重做的操作。");
             return;
         }
 
-        var snapshot = document.UndoHistory[^1];
-        document.UndoHistory.RemoveAt(document.UndoHistory.Count - 1);
-        document.RedoHistory.Add(document.CaptureSnapshot());
+        var snapshot = from[^1];
+        from.RemoveAt(from.Count - 1);
+        to.Add(document.CaptureSnapshot());
         document.RestoreSnapshot(snapshot);
         RefreshActiveDocumentView();
-        WriteLog("\n[撤销] 已撤销上一步操作。");
-        SaveLastSession();
-    }
-
-    private void PerformRedo()
-    {
-        var document = ActiveDocument;
-        if (document.RedoHistory.Count == 0)
-        {
-            WriteLog("\n[重做] 没有可重做的操作。");
-            return;
-        }
-
-        var snapshot = document.RedoHistory[^1];
-        document.RedoHistory.RemoveAt(document.RedoHistory.Count - 1);
-        document.UndoHistory.Add(document.CaptureSnapshot());
-        document.RestoreSnapshot(snapshot);
-        RefreshActiveDocumentView();
-        WriteLog("\n[重做] 已恢复上一步撤销的操作。");
+        WriteLog(undo ? "\n[撤销] 已撤销上一步操作。" : "\n[重做] 已恢复上一步撤销的操作。");
         SaveLastSession();
     }
 
     /// <summary>
-    /// In manual serial-punch mode Ctrl+Z takes the last part off the serial-cut chain (the one
-    /// with the highest order); a chain left with one part is dissolved. Returns false when not in
-    /// that mode or when no part is chained, so the document undo runs instead.
+    /// In manual serial-punch mode Ctrl+Z takes the last part off the chain being built (the one
+    /// with the highest order in the current cluster), so the next click chains from the part
+    /// before it. Returns false when not in that mode or when that chain is empty, so the
+    /// document undo runs instead.
     /// </summary>
     private bool TryUndoManualSerialPunchStep()
     {
-        if (!_isManualSerialPunchMode) return false;
+        if (!_isManualSerialPunchMode || !_serialPunchClusterId.HasValue) return false;
 
-        var last = _generatedParts
-            .Where(p => p != null && p.SerialCutClusterId.HasValue && p.SerialCutOrder >= 0)
-            .OrderByDescending(p => p.SerialCutOrder)
-            .FirstOrDefault();
-        if (last == null) return false;
+        var chain = _generatedParts
+            .Where(p => p != null && p.SerialCutClusterId == _serialPunchClusterId)
+            .OrderBy(p => p.SerialCutOrder)
+            .ToList();
+        if (chain.Count == 0) return false;
 
-        var cluster = last.SerialCutClusterId;
+        var last = chain[^1];
         last.SerialCutClusterId = null;
         last.SerialCutOrder = -1;
         last.SerialConnectorFromPrevious = null!;
-        var rest = _generatedParts.Where(p => p != null && p.SerialCutClusterId == cluster).ToList();
-        if (rest.Count == 1)
-        {
-            rest[0].SerialCutClusterId = null;
-            rest[0].SerialCutOrder = -1;
-            rest[0].SerialConnectorFromPrevious = null!;
-        }
+        _serialPunchLastPart = chain.Count > 1 ? chain[^2] : null!;
 
         DrawResults();
-        WriteLog("\n[连割] 已撤销上一步手动连割点选。");
+        WriteLog("\n[少穿丝连割] 已撤销上一步串接。");
         return true;
     }
 }

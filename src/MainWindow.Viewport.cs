@@ -25,7 +25,12 @@ public partial class MainWindow : Window
     private static readonly Color SceneTopToolpathColor = Colors.Magenta;
     private static readonly Color SceneJumpPathColor = Colors.Khaki;
     private static readonly Color SceneThreadingHoleMarkerColor = Colors.Red;
-    private static readonly Color SceneNestSheetColor = Colors.SlateGray;
+    private static readonly Color SceneLocalSkimColor = Colors.Gold;
+    private static readonly Color ScenePartialNoCoreZoneColor = Colors.Gray;
+    private static readonly Color ScenePartialNoCorePickedColor = Colors.Orange;
+    private static readonly Color ScenePartialNoCoreEdgeColor = Colors.Cyan;
+    private static readonly Color SceneSyncLineColor = Colors.LightSkyBlue;
+    private static readonly Color SceneSelectedSyncLineColor = Colors.Yellow;
 
     /// <summary>
     /// The visuals DrawResults put into modelContainer; the next DrawResults removes exactly
@@ -51,9 +56,11 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Redraws the scene of the active document: the drawing (one pickable visual per entity in
-    /// _visualMap), the toolpaths of the generated parts (as the rotary preview or simulation
+    /// _visualMap) with its local skim marks, the partial no-core zones and the sync lines while
+    /// they are edited, the toolpaths of the generated parts (as the rotary preview or simulation
     /// shows them), the jump paths, the 4-axis no-core preview, the threading-hole markers and
-    /// the nest sheet; then the screen overlays follow.
+    /// the nest sheet (RefreshNestSheetOverlay); then the gap and event markers and the screen
+    /// overlays follow (QueueViewportOverlayRefresh).
     /// </summary>
     private void DrawResults()
     {
@@ -65,12 +72,63 @@ public partial class MainWindow : Window
         foreach (var entity in _loadedEntities)
             AddSceneEntityVisual(entity, entity);
 
+        // Segments marked for local skim (1修2) stand out on the drawing.
+        var skimPoints = new Point3DCollection();
+        foreach (var entity in _loadedEntities)
+        {
+            int segmentCount = entity.IsClosed ? entity.NumberOfVertices : entity.NumberOfVertices - 1;
+            foreach (int segment in entity.LocalSkimSegmentIndices.Where(i => i >= 0 && i < segmentCount))
+                AppendSceneSegment(skimPoints, entity, segment, 0.0);
+        }
+        AddSceneLines(skimPoints, SceneLocalSkimColor, 3.0);
+
+        // Partial no-core pick mode: the candidate zones, the picked ones highlighted, and the
+        // virtual edges that close them.
+        if (_isPartialNoCoreMode)
+        {
+            var zonePoints = new Point3DCollection();
+            var pickedPoints = new Point3DCollection();
+            var edgePoints = new Point3DCollection();
+            for (int i = 0; i < _partialNoCoreZones.Count; i++)
+            {
+                if (_partialNoCoreZones[i].Boundary is CamPolyline boundary)
+                    AppendSceneSegments(_partialNoCoreSelected.Contains(i) ? pickedPoints : zonePoints, boundary, 0.0);
+            }
+            foreach (var edge in _partialNoCoreVirtualEdges)
+                AppendSceneSegments(edgePoints, edge, 0.0);
+            AddSceneLines(zonePoints, ScenePartialNoCoreZoneColor, 1.0);
+            AddSceneLines(pickedPoints, ScenePartialNoCorePickedColor, 2.5);
+            AddSceneLines(edgePoints, ScenePartialNoCoreEdgeColor, 1.5);
+        }
+
+        double markerArm = GetViewportUnitsPerPixel() > 0 ? GetViewportUnitsPerPixel() * 6.0 : 0.5;
+
+        // Sync-line editing: the links of the part being edited, the selected one highlighted,
+        // and the bottom point that waits for its top point.
+        if (_isSyncLineEditMode && _syncLineEditPart is CamPart syncPart && syncPart.SourceBottom != null && syncPart.SourceTop != null)
+        {
+            var linkPoints = new Point3DCollection();
+            var selectedLinkPoints = new Point3DCollection();
+            foreach (var link in syncPart.UserSyncLines)
+            {
+                var bottom = ResolveSyncLinkPoint(syncPart.SourceBottom, link.BottomPoint, link.BottomRatio);
+                var top = ResolveSyncLinkPoint(syncPart.SourceTop, link.TopPoint, link.TopRatio);
+                var target = link.IsSelected ? selectedLinkPoints : linkPoints;
+                target.Add(new Point3D(bottom.X, bottom.Y, 0.0));
+                target.Add(new Point3D(top.X, top.Y, 0.0));
+            }
+            if (_pendingSyncBottomAnchor is CamVector2 anchor)
+                AppendSceneCross(selectedLinkPoints, anchor, markerArm);
+            AddSceneLines(linkPoints, SceneSyncLineColor, 1.5);
+            AddSceneLines(selectedLinkPoints, SceneSelectedSyncLineColor, 2.5);
+        }
+
         IReadOnlyList<CamPart> displayParts = ResolveSimulationRotaryDisplayParts()
             ?? ResolveRotaryPreviewPartsForDisplay(_generatedParts);
         var cutPoints = new Point3DCollection();
+        var rotaryTopPoints = new Point3DCollection();
         var markerPoints = new Point3DCollection();
         bool showThreadingHoles = ChkShowThreadingHoleMarkers?.IsChecked == true;
-        double markerArm = GetViewportUnitsPerPixel() > 0 ? GetViewportUnitsPerPixel() * 6.0 : 0.5;
         foreach (var part in displayParts)
         {
             if (part == null) continue;
@@ -79,19 +137,30 @@ public partial class MainWindow : Window
             if (part.SerialConnectorFromPrevious != null)
                 AppendSceneShape(cutPoints, part.SerialConnectorFromPrevious);
 
+            // The upper contours of a posed part are drawn here in their rotary pose; unposed ones
+            // are drawn by Update3DPreview.
+            foreach (var top in part.TopPaths ?? new List<CamPolyline>())
+            {
+                if (_rotaryPreview3DPolylines.TryGetValue(top, out var topShape))
+                    foreach (var point in topShape)
+                        rotaryTopPoints.Add(point);
+            }
+
             // A rotary preview shows moved copies of the source contours; each copy is pickable
             // and stands for its entity (ResolveDisplaySelectionTarget).
-            if (part.SourceBottom != null)
+            foreach (var source in new[] { part.SourceBottom, part.SourceTop })
             {
-                var target = ResolveDisplaySelectionTarget(part.SourceBottom);
-                if (!ReferenceEquals(target, part.SourceBottom))
-                    AddSceneEntityVisual(part.SourceBottom, target);
+                if (source == null) continue;
+                var target = ResolveDisplaySelectionTarget(source);
+                if (!ReferenceEquals(target, source))
+                    AddSceneEntityVisual(source, target);
             }
 
             if (showThreadingHoles && part.Paths.Count > 0 && part.Paths[0].NumberOfVertices > 0)
                 AppendSceneCross(markerPoints, part.ThreadingHolePoint ?? part.Paths[0].GetPointAt(0), markerArm);
         }
         AddSceneLines(cutPoints, SceneToolpathColor, 1.2);
+        AddSceneLines(rotaryTopPoints, SceneTopToolpathColor, 1.2);
         AddSceneLines(markerPoints, SceneThreadingHoleMarkerColor, 1.5);
 
         // Jumps: the wire moves from where one part's last pass ends to where the next part's
@@ -127,22 +196,7 @@ public partial class MainWindow : Window
             AddSceneLines(topPoints, SceneTopToolpathColor, 1.2);
         }
 
-        if (ActiveDocument.Runtime.NestingPreviewActive && ChkNestShowSheet?.IsChecked == true)
-        {
-            // The sheet spans (0,0) to (width,height), as the nesting result places it.
-            var defaults = new NestingConfig();
-            double width = double.TryParse(TxtNestSheetW?.Text, out double w) && w > 0 ? w : defaults.SheetWidth;
-            double height = double.TryParse(TxtNestSheetH?.Text, out double h) && h > 0 ? h : defaults.SheetHeight;
-            var sheet = new CamPolyline { IsClosed = true };
-            sheet.AddVertex(0, 0);
-            sheet.AddVertex(width, 0);
-            sheet.AddVertex(width, height);
-            sheet.AddVertex(0, height);
-            var sheetPoints = new Point3DCollection();
-            AppendSceneSegments(sheetPoints, sheet, 0.0);
-            AddSceneLines(sheetPoints, SceneNestSheetColor, 1.0);
-        }
-
+        RefreshNestSheetOverlay();
         QueueViewportOverlayRefresh();
     }
 
@@ -305,22 +359,28 @@ public partial class MainWindow : Window
 
         int segments = polyline.IsClosed ? count : count - 1;
         for (int i = 0; i < segments; i++)
+            AppendSceneSegment(points, polyline, i, z);
+    }
+
+    /// <summary>
+    /// Segment i (from vertex i to i + 1) as pairs of end points at height z, an arc as chords.
+    /// </summary>
+    private static void AppendSceneSegment(Point3DCollection points, CamPolyline polyline, int i, double z)
+    {
+        var start = polyline.GetPointAt(i);
+        var end = polyline.GetPointAt(i + 1);
+        double bulge = polyline.GetBulgeAt(i);
+        int steps = Math.Abs(bulge) < GeometryHelper.Epsilon
+            ? 1
+            : GetDisplayArcStepCount(GeometryHelper.GetArcParams(start, end, bulge).SweepAngle);
+        var previous = new Point3D(start.X, start.Y, z);
+        for (int step = 1; step <= steps; step++)
         {
-            var start = polyline.GetPointAt(i);
-            var end = polyline.GetPointAt(i + 1);
-            double bulge = polyline.GetBulgeAt(i);
-            int steps = Math.Abs(bulge) < GeometryHelper.Epsilon
-                ? 1
-                : GetDisplayArcStepCount(GeometryHelper.GetArcParams(start, end, bulge).SweepAngle);
-            var previous = new Point3D(start.X, start.Y, z);
-            for (int step = 1; step <= steps; step++)
-            {
-                var q = step == steps ? end : GeometryHelper.GetPointAtGlobalParam(polyline, i + step / (double)steps);
-                var current = new Point3D(q.X, q.Y, z);
-                points.Add(previous);
-                points.Add(current);
-                previous = current;
-            }
+            var q = step == steps ? end : GeometryHelper.GetPointAtGlobalParam(polyline, i + step / (double)steps);
+            var current = new Point3D(q.X, q.Y, z);
+            points.Add(previous);
+            points.Add(current);
+            previous = current;
         }
     }
 }
