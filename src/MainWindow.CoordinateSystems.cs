@@ -133,37 +133,11 @@ public partial class MainWindow
     {
         var active = ActiveDocument.ActiveCoordinateSystem;
         if (active == null) return;
-        string? name = PromptCoordinateSystemName(active.Name);
+        string? name = PromptName("重命名坐标系", "坐标系名称：", active.Name);
         if (string.IsNullOrWhiteSpace(name)) return;
         active.Name = name.Trim();
         UpdateCoordinateUiFromActive();
         SaveLastSession();
-    }
-
-    private string? PromptCoordinateSystemName(string current)
-    {
-        var box = new TextBox { Text = current, Margin = new Thickness(0, 0, 0, 8), MinWidth = 220 };
-        var ok = new Button { Content = "确定", IsDefault = true, MinWidth = 70, Margin = new Thickness(0, 0, 8, 0) };
-        var cancel = new Button { Content = "取消", IsCancel = true, MinWidth = 70 };
-        var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-        buttons.Children.Add(ok);
-        buttons.Children.Add(cancel);
-        var panel = new StackPanel { Margin = new Thickness(12) };
-        panel.Children.Add(new TextBlock { Text = "坐标系名称：", Margin = new Thickness(0, 0, 0, 4) });
-        panel.Children.Add(box);
-        panel.Children.Add(buttons);
-        var dialog = new Window
-        {
-            Title = "重命名坐标系",
-            Content = panel,
-            Owner = this,
-            SizeToContent = SizeToContent.WidthAndHeight,
-            ResizeMode = ResizeMode.NoResize,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner
-        };
-        ok.Click += (_, _) => dialog.DialogResult = true;
-        dialog.Loaded += (_, _) => { box.Focus(); box.SelectAll(); };
-        return dialog.ShowDialog() == true ? box.Text : null;
     }
 
     private void BtnCoordDelete_Click(object sender, RoutedEventArgs e)
