@@ -302,6 +302,24 @@ namespace CalneDex
             // to an implicit top offset from it, not to a user-drawn top.
             bool sourceParamApplies = sourceStartParam.HasValue && (!isTopPath || offsetBase != null);
 
+            // The source start on an offset contour. A start on a corner enters where the corner's
+            // bisector (cornerNormal, toward the lead side) meets the contour: around an offset
+            // corner the nearest point is ambiguous. A source paired with another layer
+            // (isUserSource) keeps the nearest point, by which that layer is matched.
+            double SourceStartOn(CamPolyline c)
+            {
+                CamVector2 sourceStart = GeometryHelper.GetPointAtGlobalParam(source, sourceStartParam.Value);
+                GeometryHelper.GetClosestPointToPolyline(c, sourceStart, out double nearParam);
+                bool atCorner = Math.Abs(sourceStartParam.Value - Math.Round(sourceStartParam.Value)) <= 1e-3;
+                if (!cornerNormal.HasValue || !atCorner || isUserSource ||
+                    !TryGetIntersectionHitNearRay(c, sourceStart, cornerNormal.Value, nearParam, out ContourIntersectionHit cornerHit))
+                {
+                    return nearParam;
+                }
+                int count = c.NumberOfVertices;
+                return c.IsClosed ? ((cornerHit.Param % count) + count) % count : cornerHit.Param;
+            }
+
             // Start on the contour: the forced parameter, else where the lead line meets the
             // contour, else the point nearest the forced start, the source start or the target.
             double sParam;
@@ -321,15 +339,35 @@ namespace CalneDex
             }
             else if (sourceParamApplies && passIndex == 0 && !isResidual)
             {
-                CamVector2 sourceStart = GeometryHelper.GetPointAtGlobalParam(source, sourceStartParam.Value);
-                GeometryHelper.GetClosestPointToPolyline(contour, sourceStart, out sParam);
+                sParam = SourceStartOn(contour);
             }
             else
             {
                 GeometryHelper.GetClosestPointToPolyline(contour, entryOverride ?? targetStart, out sParam);
             }
 
-            bool runReverse = reverseOverride ?? reverse;
+            // The call sites give the implicit top's direction along the contour turned to have
+            // the wire on its left (reverse flipped by the side sign, or by the winding at a nil
+            // offset); this contour keeps the source's orientation, so it is turned back.
+            bool runReverse = reverseOverride.HasValue
+                ? reverseOverride.Value ^ (Math.Abs(offset) < ExitLenConstraintTolerance
+                    ? GeometryHelper.IsCounterClockwise(source)
+                    : SignedPassOffset(source, config, offset) < 0)
+                : reverse;
+            // The second vertex of the pass driving this one (when it is not that pass's contour
+            // start) shows which way the start is left: a closed contour runs toward it, unless
+            // it lies about halfway round, where it tells no side.
+            if (secondPointHint.HasValue && contour.IsClosed &&
+                (!forcedContourStart.HasValue || CamVector2.DistanceSquared(secondPointHint.Value, forcedContourStart.Value) > 1e-10f))
+            {
+                GeometryHelper.GetClosestPointToPolyline(contour, secondPointHint.Value, out double hintParam);
+                double ahead = contour.GetDistAtParam(hintParam) - contour.GetDistAtParam(sParam);
+                ahead = ((ahead % length) + length) % length;
+                if (ahead > 1e-3 && (ahead < length * 0.4 || ahead > length * 0.6) && ahead < length - 1e-3)
+                {
+                    runReverse = ahead > length * 0.5;
+                }
+            }
             double sDist = contour.GetDistAtParam(sParam);
             double cutLength = length;
             double fromDist;
@@ -343,17 +381,45 @@ namespace CalneDex
                 // passes; a die keeps it only on the first cut, whose remainder is cut after the
                 // slug pause.
                 bool hasTab = isResidual || config.Type == PartType.Punch || passIndex == 0;
-                double stay = hasTab
-                    ? GetEffectiveStayLen(source, config, sourceStartParam ?? 0.0) * (length / Math.Max(1e-9, source.Length))
-                    : 0.0;
-                double stayStart = sDist;
-                if (sourceParamApplies)
-                {
-                    GeometryHelper.GetClosestPointToPolyline(contour, GeometryHelper.GetPointAtGlobalParam(source, sourceStartParam.Value), out double stayParam);
-                    stayStart = contour.GetDistAtParam(stayParam);
-                }
-
+                double sourceStay = hasTab ? GetEffectiveStayLen(source, config, sourceStartParam ?? 0.0) : 0.0;
+                double stay = sourceStay * (length / Math.Max(1e-9, source.Length));
+                double stayStart = sourceParamApplies ? contour.GetDistAtParam(SourceStartOn(contour)) : sDist;
                 double tabStart = needReverse ? stayStart : stayStart - stay;
+
+                // At another offset than the first pass (firstOffset), the tab ends are those of
+                // the first pass's tab taken over by nearest point, so later and residual passes
+                // leave and cut the very bridge the first cut left.
+                double firstSigned = signed - SignedPassOffset(source, config, offset) + SignedPassOffset(source, config, firstOffset);
+                CamPolyline first = stay > 1e-6 && Math.Abs(firstSigned - signed) > 1e-9
+                    ? (Math.Abs(firstSigned) < 1e-9 ? GeometryHelper.ClonePolyline(baseContour) : GeometryHelper.OffsetPolylineRaw(baseContour, firstSigned))
+                    : null;
+                if (first != null && first.NumberOfVertices >= 2 && first.Length > 1e-9)
+                {
+                    first.IsClosed = true;
+                    double firstLength = first.Length;
+                    double firstStay = sourceStay * (firstLength / Math.Max(1e-9, source.Length));
+                    double firstStart;
+                    if (sourceParamApplies)
+                    {
+                        firstStart = first.GetDistAtParam(SourceStartOn(first));
+                    }
+                    else
+                    {
+                        GeometryHelper.GetClosestPointToPolyline(first, GeometryHelper.GetPointAtGlobalParam(contour, sParam), out double firstStartParam);
+                        firstStart = first.GetDistAtParam(firstStartParam);
+                    }
+                    double firstTabStart = needReverse ? firstStart : firstStart - firstStay;
+                    double FirstParamAt(double d) => first.GetParamAtDist(((d % firstLength) + firstLength) % firstLength);
+                    GeometryHelper.GetClosestPointToPolyline(contour, GeometryHelper.GetPointAtGlobalParam(first, FirstParamAt(firstTabStart)), out double tabFromParam);
+                    GeometryHelper.GetClosestPointToPolyline(contour, GeometryHelper.GetPointAtGlobalParam(first, FirstParamAt(firstTabStart + firstStay)), out double tabToParam);
+                    double alignedStart = contour.GetDistAtParam(tabFromParam);
+                    double alignedStay = ((contour.GetDistAtParam(tabToParam) - alignedStart) % length + length) % length;
+                    if (alignedStay > 1e-6 && alignedStay <= length * 0.5 + 1e-6)
+                    {
+                        tabStart = alignedStart;
+                        stay = alignedStay;
+                    }
+                }
                 if (stay > 1e-6 && isResidual)
                 {
                     fromDist = tabStart;
