@@ -303,16 +303,20 @@ namespace CalneDex
             bool sourceParamApplies = sourceStartParam.HasValue && (!isTopPath || offsetBase != null);
 
             // The source start on an offset contour. A start on a corner enters where the corner's
-            // bisector (cornerNormal, toward the lead side) meets the contour: around an offset
-            // corner the nearest point is ambiguous. A source paired with another layer
-            // (isUserSource) keeps the nearest point, by which that layer is matched.
+            // bisector (cornerNormal) crosses the contour next to it: around an offset corner the
+            // nearest point is ambiguous. The bottom of a user-drawn pair (isUserSource, offset
+            // from itself) keeps the nearest point, by which its top is matched.
             double SourceStartOn(CamPolyline c)
             {
                 CamVector2 sourceStart = GeometryHelper.GetPointAtGlobalParam(source, sourceStartParam.Value);
                 GeometryHelper.GetClosestPointToPolyline(c, sourceStart, out double nearParam);
-                bool atCorner = Math.Abs(sourceStartParam.Value - Math.Round(sourceStartParam.Value)) <= 1e-3;
-                if (!cornerNormal.HasValue || !atCorner || isUserSource ||
-                    !TryGetIntersectionHitNearRay(c, sourceStart, cornerNormal.Value, nearParam, out ContourIntersectionHit cornerHit))
+                // The bisector was taken at the picked point; it applies only when the source start
+                // is that same corner (a cut-in point may lie on another one).
+                bool atCorner = !(isUserSource && offsetBase == null) && cornerNormal.HasValue &&
+                                TryGetCornerBisectorLine(source, sourceStart, config.Type, out CamVector2 startNormal, out _) &&
+                                CamVector2.Dot(startNormal, cornerNormal.Value) > 0.99f;
+                if (!atCorner ||
+                    !TryGetIntersectionHitNearLine(c, sourceStart, sourceStart + cornerNormal.Value, nearParam, out ContourIntersectionHit cornerHit))
                 {
                     return nearParam;
                 }
@@ -354,20 +358,6 @@ namespace CalneDex
                     ? GeometryHelper.IsCounterClockwise(source)
                     : SignedPassOffset(source, config, offset) < 0)
                 : reverse;
-            // The second vertex of the pass driving this one (when it is not that pass's contour
-            // start) shows which way the start is left: a closed contour runs toward it, unless
-            // it lies about halfway round, where it tells no side.
-            if (secondPointHint.HasValue && contour.IsClosed &&
-                (!forcedContourStart.HasValue || CamVector2.DistanceSquared(secondPointHint.Value, forcedContourStart.Value) > 1e-10f))
-            {
-                GeometryHelper.GetClosestPointToPolyline(contour, secondPointHint.Value, out double hintParam);
-                double ahead = contour.GetDistAtParam(hintParam) - contour.GetDistAtParam(sParam);
-                ahead = ((ahead % length) + length) % length;
-                if (ahead > 1e-3 && (ahead < length * 0.4 || ahead > length * 0.6) && ahead < length - 1e-3)
-                {
-                    runReverse = ahead > length * 0.5;
-                }
-            }
             double sDist = contour.GetDistAtParam(sParam);
             double cutLength = length;
             double fromDist;
@@ -386,9 +376,9 @@ namespace CalneDex
                 double stayStart = sourceParamApplies ? contour.GetDistAtParam(SourceStartOn(contour)) : sDist;
                 double tabStart = needReverse ? stayStart : stayStart - stay;
 
-                // At another offset than the first pass (firstOffset), the tab ends are those of
-                // the first pass's tab taken over by nearest point, so later and residual passes
-                // leave and cut the very bridge the first cut left.
+                // At another offset than the first pass (firstOffset), the far end of the tab is
+                // that of the first pass's tab taken over by nearest point, so later and residual
+                // passes leave and cut the very bridge the first cut left.
                 double firstSigned = signed - SignedPassOffset(source, config, offset) + SignedPassOffset(source, config, firstOffset);
                 CamPolyline first = stay > 1e-6 && Math.Abs(firstSigned - signed) > 1e-9
                     ? (Math.Abs(firstSigned) < 1e-9 ? GeometryHelper.ClonePolyline(baseContour) : GeometryHelper.OffsetPolylineRaw(baseContour, firstSigned))
@@ -398,26 +388,25 @@ namespace CalneDex
                     first.IsClosed = true;
                     double firstLength = first.Length;
                     double firstStay = sourceStay * (firstLength / Math.Max(1e-9, source.Length));
-                    double firstStart;
+                    double firstStartParam;
                     if (sourceParamApplies)
                     {
-                        firstStart = first.GetDistAtParam(SourceStartOn(first));
+                        firstStartParam = SourceStartOn(first);
                     }
                     else
                     {
-                        GeometryHelper.GetClosestPointToPolyline(first, GeometryHelper.GetPointAtGlobalParam(contour, sParam), out double firstStartParam);
-                        firstStart = first.GetDistAtParam(firstStartParam);
+                        GeometryHelper.GetClosestPointToPolyline(first, GeometryHelper.GetPointAtGlobalParam(contour, sParam), out firstStartParam);
                     }
-                    double firstTabStart = needReverse ? firstStart : firstStart - firstStay;
-                    double FirstParamAt(double d) => first.GetParamAtDist(((d % firstLength) + firstLength) % firstLength);
-                    GeometryHelper.GetClosestPointToPolyline(contour, GeometryHelper.GetPointAtGlobalParam(first, FirstParamAt(firstTabStart)), out double tabFromParam);
-                    GeometryHelper.GetClosestPointToPolyline(contour, GeometryHelper.GetPointAtGlobalParam(first, FirstParamAt(firstTabStart + firstStay)), out double tabToParam);
-                    double alignedStart = contour.GetDistAtParam(tabFromParam);
-                    double alignedStay = ((contour.GetDistAtParam(tabToParam) - alignedStart) % length + length) % length;
+                    double firstFar = first.GetDistAtParam(firstStartParam) + (needReverse ? firstStay : -firstStay);
+                    firstFar = ((firstFar % firstLength) + firstLength) % firstLength;
+                    GeometryHelper.GetClosestPointToPolyline(contour, GeometryHelper.GetPointAtGlobalParam(first, first.GetParamAtDist(firstFar)), out double farParam);
+                    double farDist = contour.GetDistAtParam(farParam);
+                    double alignedStay = needReverse ? farDist - stayStart : stayStart - farDist;
+                    alignedStay = ((alignedStay % length) + length) % length;
                     if (alignedStay > 1e-6 && alignedStay <= length * 0.5 + 1e-6)
                     {
-                        tabStart = alignedStart;
                         stay = alignedStay;
+                        tabStart = needReverse ? stayStart : stayStart - stay;
                     }
                 }
                 if (stay > 1e-6 && isResidual)
