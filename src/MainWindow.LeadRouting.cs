@@ -184,8 +184,9 @@ namespace CalneDex
 
         /// <summary>
         /// Builds one pass: the source offset to the pass side, cut from the start nearest the
-        /// target (or the forced start) in the pass direction, with the tab left out of main passes
-        /// and cut by residual passes, a lead-in from the entry and a lead-out along the exit line.
+        /// target (or the forced start, or on the bisector of a corner start) in the pass direction,
+        /// with the first pass's tab left out of main passes and cut by residual passes, a lead-in
+        /// from the entry and a lead-out along the exit line.
         /// Returns null and requests a safety abort when the offset collapses.
         /// </summary>
         private CamPolyline ProcessUnifiedPass(
