@@ -184,8 +184,9 @@ namespace CalneDex
 
         /// <summary>
         /// Builds one pass: the source offset to the pass side, cut from the start nearest the
-        /// target (or the forced start) in the pass direction, with the tab left out of main passes
-        /// and cut by residual passes, a lead-in from the entry and a lead-out along the exit line.
+        /// target (or the forced start, or on the bisector of a corner start) in the pass direction,
+        /// with the first pass's tab left out of main passes and cut by residual passes, a lead-in
+        /// from the entry and a lead-out along the exit line.
         /// Returns null and requests a safety abort when the offset collapses.
         /// </summary>
         private CamPolyline ProcessUnifiedPass(
@@ -302,6 +303,28 @@ namespace CalneDex
             // to an implicit top offset from it, not to a user-drawn top.
             bool sourceParamApplies = sourceStartParam.HasValue && (!isTopPath || offsetBase != null);
 
+            // The source start on an offset contour. A start on a corner enters where the corner's
+            // bisector (cornerNormal) crosses the contour next to it: around an offset corner the
+            // nearest point is ambiguous. The bottom of a user-drawn pair (isUserSource, offset
+            // from itself) keeps the nearest point, by which its top is matched.
+            double SourceStartOn(CamPolyline c)
+            {
+                CamVector2 sourceStart = GeometryHelper.GetPointAtGlobalParam(source, sourceStartParam.Value);
+                GeometryHelper.GetClosestPointToPolyline(c, sourceStart, out double nearParam);
+                // The bisector was taken at the picked point; it applies only when the source start
+                // is that same corner (a cut-in point may lie on another one).
+                bool atCorner = !(isUserSource && offsetBase == null) && cornerNormal.HasValue &&
+                                TryGetCornerBisectorLine(source, sourceStart, config.Type, out CamVector2 startNormal, out _) &&
+                                CamVector2.Dot(startNormal, cornerNormal.Value) > 0.99f;
+                if (!atCorner ||
+                    !TryGetIntersectionHitNearLine(c, sourceStart, sourceStart + cornerNormal.Value, nearParam, out ContourIntersectionHit cornerHit))
+                {
+                    return nearParam;
+                }
+                int count = c.NumberOfVertices;
+                return c.IsClosed ? ((cornerHit.Param % count) + count) % count : cornerHit.Param;
+            }
+
             // Start on the contour: the forced parameter, else where the lead line meets the
             // contour, else the point nearest the forced start, the source start or the target.
             double sParam;
@@ -321,15 +344,21 @@ namespace CalneDex
             }
             else if (sourceParamApplies && passIndex == 0 && !isResidual)
             {
-                CamVector2 sourceStart = GeometryHelper.GetPointAtGlobalParam(source, sourceStartParam.Value);
-                GeometryHelper.GetClosestPointToPolyline(contour, sourceStart, out sParam);
+                sParam = SourceStartOn(contour);
             }
             else
             {
                 GeometryHelper.GetClosestPointToPolyline(contour, entryOverride ?? targetStart, out sParam);
             }
 
-            bool runReverse = reverseOverride ?? reverse;
+            // The call sites give the implicit top's direction along the contour turned to have
+            // the wire on its left (reverse flipped by the side sign, or by the winding at a nil
+            // offset); this contour keeps the source's orientation, so it is turned back.
+            bool runReverse = reverseOverride.HasValue
+                ? reverseOverride.Value ^ (Math.Abs(offset) < ExitLenConstraintTolerance
+                    ? GeometryHelper.IsCounterClockwise(source)
+                    : SignedPassOffset(source, config, offset) < 0)
+                : reverse;
             double sDist = contour.GetDistAtParam(sParam);
             double cutLength = length;
             double fromDist;
@@ -343,17 +372,44 @@ namespace CalneDex
                 // passes; a die keeps it only on the first cut, whose remainder is cut after the
                 // slug pause.
                 bool hasTab = isResidual || config.Type == PartType.Punch || passIndex == 0;
-                double stay = hasTab
-                    ? GetEffectiveStayLen(source, config, sourceStartParam ?? 0.0) * (length / Math.Max(1e-9, source.Length))
-                    : 0.0;
-                double stayStart = sDist;
-                if (sourceParamApplies)
-                {
-                    GeometryHelper.GetClosestPointToPolyline(contour, GeometryHelper.GetPointAtGlobalParam(source, sourceStartParam.Value), out double stayParam);
-                    stayStart = contour.GetDistAtParam(stayParam);
-                }
-
+                double sourceStay = hasTab ? GetEffectiveStayLen(source, config, sourceStartParam ?? 0.0) : 0.0;
+                double stay = sourceStay * (length / Math.Max(1e-9, source.Length));
+                double stayStart = sourceParamApplies ? contour.GetDistAtParam(SourceStartOn(contour)) : sDist;
                 double tabStart = needReverse ? stayStart : stayStart - stay;
+
+                // At another offset than the first pass (firstOffset), the far end of the tab is
+                // that of the first pass's tab taken over by nearest point, so later and residual
+                // passes leave and cut the very bridge the first cut left.
+                double firstSigned = signed - SignedPassOffset(source, config, offset) + SignedPassOffset(source, config, firstOffset);
+                CamPolyline first = stay > 1e-6 && Math.Abs(firstSigned - signed) > 1e-9
+                    ? (Math.Abs(firstSigned) < 1e-9 ? GeometryHelper.ClonePolyline(baseContour) : GeometryHelper.OffsetPolylineRaw(baseContour, firstSigned))
+                    : null;
+                if (first != null && first.NumberOfVertices >= 2 && first.Length > 1e-9)
+                {
+                    first.IsClosed = true;
+                    double firstLength = first.Length;
+                    double firstStay = sourceStay * (firstLength / Math.Max(1e-9, source.Length));
+                    double firstStartParam;
+                    if (sourceParamApplies)
+                    {
+                        firstStartParam = SourceStartOn(first);
+                    }
+                    else
+                    {
+                        GeometryHelper.GetClosestPointToPolyline(first, GeometryHelper.GetPointAtGlobalParam(contour, sParam), out firstStartParam);
+                    }
+                    double firstFar = first.GetDistAtParam(firstStartParam) + (needReverse ? firstStay : -firstStay);
+                    firstFar = ((firstFar % firstLength) + firstLength) % firstLength;
+                    GeometryHelper.GetClosestPointToPolyline(contour, GeometryHelper.GetPointAtGlobalParam(first, first.GetParamAtDist(firstFar)), out double farParam);
+                    double farDist = contour.GetDistAtParam(farParam);
+                    double alignedStay = needReverse ? farDist - stayStart : stayStart - farDist;
+                    alignedStay = ((alignedStay % length) + length) % length;
+                    if (alignedStay > 1e-6 && alignedStay <= length * 0.5 + 1e-6)
+                    {
+                        stay = alignedStay;
+                        tabStart = needReverse ? stayStart : stayStart - stay;
+                    }
+                }
                 if (stay > 1e-6 && isResidual)
                 {
                     fromDist = tabStart;
