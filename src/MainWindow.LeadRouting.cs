@@ -762,7 +762,9 @@ namespace CalneDex
 
         /// <summary>
         /// Residual passes alternate between the lead line and the exit line: a pass enters along
-        /// one and the previous pass left along the other.
+        /// one and the previous pass left along the other. The previous line runs from where the
+        /// previous pass ended (its free end, where this pass starts and its own exit heads) back
+        /// to the contour.
         /// </summary>
         private static void ResolveResidualPassLines(
             int residualIndex,
@@ -788,15 +790,15 @@ namespace CalneDex
             {
                 targetStart = leadInner;
                 targetEnd = leadOuter;
-                prevStart = exitInner;
-                prevEnd = exitOuter;
+                prevStart = exitOuter;
+                prevEnd = exitInner;
             }
             else
             {
                 targetStart = exitOuter;
                 targetEnd = exitInner;
-                prevStart = leadOuter;
-                prevEnd = leadInner;
+                prevStart = leadInner;
+                prevEnd = leadOuter;
             }
         }
 
