@@ -52,6 +52,16 @@ namespace CalneDex
             if (_isJoinEndpointPickMode) ExitJoinEndpointMode(false, false);
             if (_isDeletePickMode) ExitDeletePickMode(false);
             if (_currentState == CamInteractionState.Measuring) BtnMeasure_Click(this, new RoutedEventArgs());
+            // Modes whose viewport clicks are taken before the draw and edit tools' own.
+            if (_isLineCutMode) ExitLineCutMode(false);
+            if (IsSerialPunchWorkModeEnabled()) ExitSerialPunchWorkMode(false);
+            if (_isPartialNoCoreMode) ExitPartialNoCoreMode(false);
+            if (_isLocalSkimMode) ExitLocalSkimMode(false);
+            if (_currentState == CamInteractionState.WaitingForCustomLeadCutIn || _currentState == CamInteractionState.WaitingForCustomLeadThread)
+                ExitCustomLeadMode(false);
+            else if (_currentState == CamInteractionState.WaitingForStartPoint || _currentState == CamInteractionState.WaitingForDirection
+                || _isWaitingForStartPoint || _isSelectingDirection)
+                ExitGenerationInteractionState(false);
         }
 
         /// <summary>Opens the edit popup as the typed-input panel of a draw or pick tool.</summary>
@@ -72,9 +82,13 @@ namespace CalneDex
 
         private CamVector2? PickDrawPoint(Point mousePos)
         {
-            if (_lastSnapResult.IsValid) return _lastSnapResult.Position;
             var wp = GetMouseWorldPosition(mousePos);
-            return wp.HasValue ? new CamVector2((float)wp.Value.X, (float)wp.Value.Y) : null;
+            if (!wp.HasValue) return null;
+            var raw = new CamVector2((float)wp.Value.X, (float)wp.Value.Y);
+            // The hover keeps the snap current in line and circle mode only; the point tool has
+            // no hover, so its snap is found here rather than taken stale from another mode.
+            if (_isDrawPointMode) UpdateSnapHoverOnly(raw, allowVertex: true);
+            return _lastSnapResult.IsValid ? _lastSnapResult.Position : raw;
         }
 
         private void AddDrawnEntity(CamPolyline entity, string what)

@@ -467,7 +467,6 @@ namespace CalneDex
                 moved.Clear();
                 foreach (var (p, b) in kept) moved.AddVertex(p.X, p.Y, b);
                 moved.IsClosed = true;
-                DropGeneratedPartOf(moved);
                 MarkEntityOperationDirty(moved);
             }
             else

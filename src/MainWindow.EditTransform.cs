@@ -379,7 +379,7 @@ namespace CalneDex
             _selectedEntities.Clear();
             _selectedEntities.AddRange(pasted);
             WriteLog($"\n[粘贴] 已{(mirror ? "镜像" : "")}粘贴 {pasted.Count} 个图元。");
-            DrawResults();
+            OnSelectionChanged();
             SaveLastSession();
         }
 
@@ -402,10 +402,7 @@ namespace CalneDex
 
             PushUndoState();
             foreach (var pl in withParts)
-            {
-                DropGeneratedPartOf(pl);
                 MarkEntityOperationDirty(pl);
-            }
             WriteLog($"\n[删除] 已删除 {withParts.Count} 个图元的轨迹（Shift+Del 删除图元本身）。");
             DrawResults();
             SaveLastSession();
@@ -428,9 +425,11 @@ namespace CalneDex
                 _loadedEntities.Remove(pl);
             }
             _selectedEntities.Clear();
+            _autoSelectedThreadingHoles.Clear();
             ActiveDocument.SyncEntityIds(_loadedEntities);
             WriteLog($"\n[删除] 已删除 {targets.Count} 个图元。");
-            DrawResults();
+            // The panels that follow the selection (custom stops...) must not keep a deleted entity.
+            OnSelectionChanged();
             SaveLastSession();
         }
 
@@ -441,6 +440,7 @@ namespace CalneDex
                 ExitDeletePickMode(true);
                 return;
             }
+            LeaveDrawModes();
             _isDeletePickMode = true;
             BtnDeleteModeTop.IsChecked = true;
             if (_selectedEntities.Count > 0) PerformDeleteEntities();

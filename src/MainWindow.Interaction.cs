@@ -228,7 +228,12 @@ namespace CalneDex
                 if (wasDragging)
                     PerformBoxSelection(_startSelectPos, mousePos, false);
                 else
+                {
                     PerformClickSelection(mousePos, false, isAlt);
+                    // A click deletes what it hit, not the threading hole selected along with it.
+                    foreach (var hole in _autoSelectedThreadingHoles.Values)
+                        _selectedEntities.Remove(hole);
+                }
                 if (_selectedEntities.Count > 0)
                     PerformDeleteEntities();
                 Cursor = GetDeleteModeCursor();
@@ -883,8 +888,13 @@ namespace CalneDex
             SaveLastSession();
         }
 
+        /// <summary>
+        /// The entity's geometry changed: its toolpath no longer matches it, so the part goes (as
+        /// the arc fit drops the part of a refitted contour) and the operation is marked dirty.
+        /// </summary>
         private void MarkEntityOperationDirty(CamPolyline entity)
         {
+            DropGeneratedPartOf(entity);
             Guid id = ActiveDocument.EnsureEntityId(entity);
             ActiveDocument.GetOrCreateOperation(id, () => new CamOperation { TargetEntityId = id }).MarkDirty();
         }

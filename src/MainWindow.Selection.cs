@@ -177,8 +177,11 @@ namespace CalneDex
         {
             if (!_entityPartMap.TryGetValue(entity, out CamPart? part)) return;
             _generatedParts.Remove(part);
+            _allParts.Remove(part);
             foreach (var mapped in _entityPartMap.Where(kv => ReferenceEquals(kv.Value, part)).Select(kv => kv.Key).ToList())
                 _entityPartMap.Remove(mapped);
+            // DrawResults does not redraw the 3D wires and upper contours; they go with the part.
+            Update3DPreview();
         }
 
         /// <summary>Notes, per open entity, the end nearest the click: the open cut starts there.</summary>
