@@ -31,7 +31,8 @@ namespace CalneDex
                 WriteLog("\n[编辑] 请先选择图元。");
                 return;
             }
-            if (_currentEditAction != EditAction.None) CloseEditMode();
+            // A draw or pick tool would take the drag's clicks and share the edit popup.
+            LeaveDrawModes();
 
             _currentEditAction = action;
             bool isScale = action == EditAction.Scale;
@@ -130,7 +131,14 @@ namespace CalneDex
         private void ApplyEditAction()
         {
             EditAction action = _currentEditAction;
-            if (action == EditAction.None || action == EditAction.AddGear) return;
+            if (action == EditAction.AddGear)
+            {
+                // The window's Enter comes here before the gear popup sees it: the parameters are
+                // confirmed and the next viewport click places the gear (GearPopup_KeyDown).
+                GearPopup.IsOpen = false;
+                return;
+            }
+            if (action == EditAction.None) return;
             List<CamPolyline> targets = _selectedEntities.Where(pl => pl != null && pl.NumberOfVertices > 0).Distinct().ToList();
             if (targets.Count == 0)
             {
