@@ -176,6 +176,10 @@ namespace CalneDex
             AddDrawnCircle(_drawCircleCenter.Value, CamVector2.Distance(_drawCircleCenter.Value, p.Value));
         }
 
+        // The window follows the mouse over the popup too; a value being typed is not overwritten
+        // by the hover on the way to the apply button.
+        private bool IsTypingDrawInput() => TxtParam1.IsKeyboardFocusWithin || TxtParam2.IsKeyboardFocusWithin;
+
         private void UpdateDrawLinePreview(CamVector2 point)
         {
             if (!_drawLineStartPoint.HasValue) return;
@@ -183,6 +187,7 @@ namespace CalneDex
             CamVector2 end = _lastSnapResult.IsValid ? _lastSnapResult.Position : point;
             _drawLinePreviewPoint = end;
             SetPreviewLine(new[] { _drawLineStartPoint.Value, end });
+            if (IsTypingDrawInput()) return;
             CamVector2 d = end - _drawLineStartPoint.Value;
             TxtParam1.Text = d.Length().ToString("F3");
             TxtParam2.Text = (Math.Atan2(d.Y, d.X) * 180.0 / Math.PI).ToString("F2");
@@ -195,7 +200,7 @@ namespace CalneDex
             CamVector2 rim = _lastSnapResult.IsValid ? _lastSnapResult.Position : point;
             CamVector2 c = _drawCircleCenter.Value;
             double r = CamVector2.Distance(c, rim);
-            TxtParam1.Text = r.ToString("F3");
+            if (!IsTypingDrawInput()) TxtParam1.Text = r.ToString("F3");
             // The preview ring as a 48-sided polygon.
             var ring = new CamVector2[49];
             for (int k = 0; k <= 48; k++)
