@@ -156,8 +156,12 @@ namespace CalneDex
                         double dx = ParseEditValue(TxtParam1.Text, 0), dy = ParseEditValue(TxtParam2.Text, 0);
                         if (Math.Abs(dx) < 1e-12 && Math.Abs(dy) < 1e-12) { CloseEditMode(); return; }
                         PushUndoState();
+                        var delta = new CamVector2(dx, dy);
                         foreach (var pl in targets)
-                            GeometryHelper.TranslatePolyline(pl, new CamVector2(dx, dy));
+                        {
+                            GeometryHelper.TranslatePolyline(pl, delta);
+                            MapEntityPoints(pl, p => p + delta, includeSyncVertices: false);
+                        }
                         summary = $"移动 ({dx:F3}, {dy:F3})";
                         break;
                     }
@@ -172,6 +176,7 @@ namespace CalneDex
                             // Rotation keeps arc angles, so the bulges stay as they are.
                             for (int i = 0; i < pl.NumberOfVertices; i++)
                                 pl.SetPointAt(i, center + GeometryHelper.RotateDir(pl.GetPointAt(i) - center, rad));
+                            MapEntityPoints(pl, p => center + GeometryHelper.RotateDir(p - center, rad), includeSyncVertices: true);
                         }
                         summary = $"旋转 {deg:F3}°";
                         break;
@@ -205,7 +210,10 @@ namespace CalneDex
                             }
                             PushUndoState();
                             foreach (var pl in targets)
+                            {
                                 transformed.Add((pl, GeometryHelper.ScalePolylineByFactor(pl, center, factor)));
+                                MapEntityPoints(pl, p => center + (p - center) * factor, includeSyncVertices: true);
+                            }
                             summary = $"缩放 ×{factor:F4}";
                         }
                         foreach (var (target, result) in transformed)
@@ -254,11 +262,27 @@ namespace CalneDex
         /// </summary>
         private static void MirrorPolylineInPlace(CamPolyline pl, CamVector2 center, bool flipX)
         {
+            CamVector2 Mirror(CamVector2 p) => flipX ? new CamVector2(2 * center.X - p.X, p.Y) : new CamVector2(p.X, 2 * center.Y - p.Y);
             for (int i = 0; i < pl.NumberOfVertices; i++)
             {
-                var p = pl.GetPointAt(i);
-                pl.SetPointAt(i, flipX ? new CamVector2(2 * center.X - p.X, p.Y) : new CamVector2(p.X, 2 * center.Y - p.Y));
+                pl.SetPointAt(i, Mirror(pl.GetPointAt(i)));
                 pl.SetBulgeAt(i, -pl.GetBulgeAt(i));
+            }
+            MapEntityPoints(pl, Mirror, includeSyncVertices: true);
+        }
+
+        /// <summary>
+        /// The points the entity keeps beside its vertices (a custom lead's cut-in and threading
+        /// point, and the sync vertices, which TranslatePolyline already moves) follow the edit.
+        /// </summary>
+        private static void MapEntityPoints(CamPolyline pl, Func<CamVector2, CamVector2> map, bool includeSyncVertices)
+        {
+            if (pl.ExplicitCutInPoint is CamVector2 cutIn) pl.ExplicitCutInPoint = map(cutIn);
+            if (pl.ExplicitThreadingHole is CamVector2 hole) pl.ExplicitThreadingHole = map(hole);
+            if (includeSyncVertices && pl.SyncOriginalVertexPoints != null)
+            {
+                for (int i = 0; i < pl.SyncOriginalVertexPoints.Count; i++)
+                    pl.SyncOriginalVertexPoints[i] = map(pl.SyncOriginalVertexPoints[i]);
             }
         }
 
@@ -379,7 +403,11 @@ namespace CalneDex
                 foreach (var pl in pasted) MirrorPolylineInPlace(pl, center, flipX: true);
             }
             CamVector2 offset = _lastMouseWorld - center;
-            foreach (var pl in pasted) GeometryHelper.TranslatePolyline(pl, offset);
+            foreach (var pl in pasted)
+            {
+                GeometryHelper.TranslatePolyline(pl, offset);
+                MapEntityPoints(pl, p => p + offset, includeSyncVertices: false);
+            }
 
             PushUndoState();
             _loadedEntities.AddRange(pasted);
