@@ -43,10 +43,28 @@ public partial class MainWindow : Window
         var snapshot = from[^1];
         from.RemoveAt(from.Count - 1);
         to.Add(document.CaptureSnapshot());
+        DropEntityPicks();
         document.RestoreSnapshot(snapshot);
         RefreshActiveDocumentView();
         WriteLog(undo ? "\n[撤销] 已撤销上一步操作。" : "\n[重做] 已恢复上一步撤销的操作。");
         SaveLastSession();
+    }
+
+    /// <summary>
+    /// A restore puts copies in place of the entities, so picks in progress that hold an entity
+    /// (start point and direction, custom lead, measuring, break and join picks) start over.
+    /// </summary>
+    private void DropEntityPicks()
+    {
+        if (_currentState == CamInteractionState.WaitingForCustomLeadCutIn || _currentState == CamInteractionState.WaitingForCustomLeadThread)
+            ExitCustomLeadMode(false);
+        if (_isWaitingForStartPoint || _isSelectingDirection
+            || _currentState == CamInteractionState.WaitingForStartPoint || _currentState == CamInteractionState.WaitingForDirection)
+            ExitGenerationInteractionState(false);
+        if (_currentState == CamInteractionState.Measuring) ResetMeasureState();
+        _breakSplitCandidates.Clear();
+        _breakSplitHoverEntity = null;
+        _joinFirstEndpoint = null;
     }
 
     /// <summary>
