@@ -310,7 +310,12 @@ namespace CalneDex
 
         private void BtnCancelEdit_Click(object sender, RoutedEventArgs e)
         {
+            // "取消 (Esc)": the button leaves the tool whose input the popup shows, as Esc does.
             if (_currentEditAction != EditAction.None) CloseEditMode();
+            else if (_isDrawPointMode) ExitDrawPointMode(true);
+            else if (_isDrawLineMode) ExitDrawLineMode(true);
+            else if (_isDrawCircleMode) ExitDrawCircleMode(true);
+            else if (_isFilletChamferPickMode) ExitFilletChamferMode(true);
             else EditPopup.IsOpen = false;
         }
 
