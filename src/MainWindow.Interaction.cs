@@ -484,10 +484,16 @@ namespace CalneDex
                 minY = Math.Min(minY, p.Y); maxY = Math.Max(maxY, p.Y);
                 if (i < segCount && Math.Abs(pl.GetBulgeAt(i)) > 1e-9)
                 {
-                    // Arcs bulge past their end points: sample the segment.
-                    for (int k = 1; k < 8; k++)
+                    // Arcs bulge past their end points: the quadrant points their sweep passes
+                    // are the extremes (the bounding box tool draws this rectangle).
+                    var arc = GeometryHelper.GetArcParams(p, pl.GetPointAt(i + 1), pl.GetBulgeAt(i));
+                    foreach (var q in new[]
                     {
-                        var q = GeometryHelper.GetPointAtGlobalParam(pl, i + k / 8.0);
+                        new CamVector2(arc.Center.X + arc.Radius, arc.Center.Y), new CamVector2(arc.Center.X - arc.Radius, arc.Center.Y),
+                        new CamVector2(arc.Center.X, arc.Center.Y + arc.Radius), new CamVector2(arc.Center.X, arc.Center.Y - arc.Radius)
+                    })
+                    {
+                        if (!GeometryHelper.IsPointOnArcSweepRule3(arc.Center, p, arc.SweepAngle, q)) continue;
                         minX = Math.Min(minX, q.X); maxX = Math.Max(maxX, q.X);
                         minY = Math.Min(minY, q.Y); maxY = Math.Max(maxY, q.Y);
                     }
