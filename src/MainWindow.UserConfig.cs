@@ -86,11 +86,15 @@ public partial class MainWindow
         SetConfigCheck(ChkAutoCheckUpdates, cfg.AutoCheckForUpdates);
         _updateFeedUrl = cfg.UpdateFeedUrl?.Trim() ?? string.Empty;
 
-        SetConfigCheck(ChkTaper, cfg.IsTaperEnabled);
-        SetConfigText(TxtTaper, cfg.TaperAngle);
+        // The taper box's handler refuses fixed taper with an angle template on two axes, so the
+        // template name and the 4-axis box are in place before it runs.
+        // "" is the saved <无角策略> choice; an older file without the element keeps UserConfig's default template.
+        _requestedAngleTemplateFileName = cfg.AngleTemplateFileName ?? string.Empty;
         SetConfigCheck(ChkTaperComp, cfg.UseTaperComp);
         SetConfigText(TxtTaperComp, cfg.TaperCompValue);
         SetConfigCheck(UseTaperCompCheckBox, cfg.Use4Axis);
+        SetConfigCheck(ChkTaper, cfg.IsTaperEnabled);
+        SetConfigText(TxtTaper, cfg.TaperAngle);
         SetConfigCheck(ChkVariableTaper, cfg.VariableTaperEnabled);
         _pendingTaperZones = TryParseTaperZoneText(cfg.VariableTaperZones ?? string.Empty, int.MaxValue, out var taperZones, out _) && taperZones != null
             ? taperZones.Select(z => new VariableTaperZone { FromZ = z.From, ToZ = z.To, Angle = z.Angle }).ToList()
@@ -113,8 +117,6 @@ public partial class MainWindow
         SetConfigCheck(ChkTabHandlingPause, cfg.TabHandlingPauseEnabled);
         SetConfigCheck(ChkDieTakeSlugPauseEnable, cfg.DieTakeSlugPauseEnabled);
         SetConfigIndex(CmbSkimCount, cfg.SkimCountIndex);
-        // "" is the saved <无角策略> choice; an older file without the element keeps UserConfig's default template.
-        _requestedAngleTemplateFileName = cfg.AngleTemplateFileName ?? string.Empty;
 
         SetConfigIndex(CmbMachiningType, cfg.MachiningTypeIndex);
         SetConfigIndex(CmbDefaultType, cfg.DefaultTypeIndex);
