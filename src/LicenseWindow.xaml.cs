@@ -30,6 +30,31 @@ namespace CalneDex
             InitializeComponent();
             TxtMachineId.Text = LicenseUtils.GetMachineId();
             TxtRequestCode.Text = LicenseUtils.GetLicenseRequestCode();
+            ShowSavedLicenseStatus();
+        }
+
+        /// <summary>
+        /// “查看许可证”显示已保存注册码的状态：有效期，或失效原因（启动时弹出本窗口的原因）。
+        /// </summary>
+        private void ShowSavedLicenseStatus()
+        {
+            string savedKey = LicenseUtils.LoadSavedLicenseKey();
+            if (string.IsNullOrWhiteSpace(savedKey))
+            {
+                TxtStatus.Text = "尚未激活";
+                return;
+            }
+
+            try
+            {
+                var (valid, expireDate, statusText) = LicenseUtils.ValidateLicense(savedKey);
+                TxtStatus.Text = valid ? $"当前授权有效，有效期至 {expireDate:yyyy-MM-dd}" : "当前授权: " + statusText;
+            }
+            // As at start-up, a check that throws counts as not valid.
+            catch (Exception)
+            {
+                TxtStatus.Text = "当前授权: 注册码无效";
+            }
         }
 
         private void BtnActivate_Click(object sender, RoutedEventArgs e)
