@@ -95,10 +95,11 @@ public partial class MainWindow
         SetConfigCheck(UseTaperCompCheckBox, cfg.Use4Axis);
         SetConfigCheck(ChkTaper, cfg.IsTaperEnabled);
         SetConfigText(TxtTaper, cfg.TaperAngle);
-        SetConfigCheck(ChkVariableTaper, cfg.VariableTaperEnabled);
+        // The zones come before the variable-taper box: its handler shows their count.
         _pendingTaperZones = TryParseTaperZoneText(cfg.VariableTaperZones ?? string.Empty, int.MaxValue, out var taperZones, out _) && taperZones != null
             ? taperZones.Select(z => new VariableTaperZone { FromZ = z.From, ToZ = z.To, Angle = z.Angle }).ToList()
             : new List<VariableTaperZone>();
+        SetConfigCheck(ChkVariableTaper, cfg.VariableTaperEnabled);
 
         SetConfigText(TxtLeadLen, cfg.LeadLen);
         SetConfigText(TxtExitLen, cfg.ExitLen);
