@@ -300,6 +300,7 @@ namespace CalneDex
             var type = GetNoHoleDefaultPartType();
             var rows = (type == PartType.Die && _uiPassListDie != null && _uiPassListDie.Count > 0 ? _uiPassListDie : _uiPassListPunch)?
                 .OrderBy(r => r.PassIndex).ToList() ?? new List<PassUiModel>();
+            var passTables = PassUiModel.ToJobConfigTables(rows);
             int skimCount = Math.Max(0, CmbSkimCount?.SelectedIndex ?? 0);
             bool taper = ChkTaper?.IsChecked == true;
             var config = new JobConfig
@@ -311,8 +312,8 @@ namespace CalneDex
                 WireDia = Num(TxtWireDia, 0.18),
                 Type = type,
                 SkimCount = skimCount,
-                Offsets = rows.Select(r => r.Offset).ToList(),
-                PassDetails = rows.Select(r => r.Params?.Clone() ?? new ConditionParams()).ToList(),
+                Offsets = passTables.Offsets,
+                PassDetails = passTables.PassDetails,
                 CompensationMode = (CmbCompensationMode?.SelectedIndex ?? 0) == 1 ? PathCompensationMode.ControllerH : PathCompensationMode.SoftwareOffset,
                 Taper = taper ? Num(TxtTaper, 0.0) : 0.0,
                 UseTaperComp = ChkTaperComp?.IsChecked == true,

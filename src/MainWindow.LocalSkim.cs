@@ -44,8 +44,7 @@ namespace CalneDex
             if (TryGetLocalSkimRuntimeRows(config, out List<PassUiModel> punchRows, out List<PassUiModel> dieRows))
             {
                 var rows = config.Type == PartType.Die ? dieRows : punchRows;
-                localConfig.Offsets = rows.Select(r => r.Offset).ToList();
-                localConfig.PassDetails = rows.Select(r => r.Params?.Clone() ?? new ConditionParams()).ToList();
+                (localConfig.Offsets, localConfig.PassDetails) = PassUiModel.ToJobConfigTables(rows);
             }
 
             if (localConfig.Offsets == null || localConfig.Offsets.Count < 4)

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 
 namespace CalneDex
 {
@@ -52,5 +54,20 @@ namespace CalneDex
 
         public event PropertyChangedEventHandler? PropertyChanged;
         protected void OnPropertyChanged(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+
+        /// <summary>
+        /// 刀次表 → JobConfig：Offsets 按切割刀次（主割起，引线行 0 没有偏移）；PassDetails 按刀序号占位
+        /// （0 为引线条件，表中没有引线行时（BQ）沿用第一刀条件），与生成和 NC 条件表的读法一致。
+        /// </summary>
+        internal static (List<double> Offsets, List<ConditionParams> PassDetails) ToJobConfigTables(IEnumerable<PassUiModel> rows)
+        {
+            var ordered = rows.OrderBy(r => r.PassIndex).ToList();
+            var offsets = ordered.Where(r => r.PassIndex >= 1).Select(r => r.Offset).ToList();
+            int slots = ordered.Count == 0 ? 0 : ordered[^1].PassIndex + 1;
+            var details = Enumerable.Range(0, slots)
+                .Select(i => (ordered.FirstOrDefault(r => r.PassIndex == i) ?? (i == 0 ? ordered[0] : null))?.Params?.Clone() ?? new ConditionParams())
+                .ToList();
+            return (offsets, details);
+        }
     }
 }

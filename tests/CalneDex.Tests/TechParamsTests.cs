@@ -48,4 +48,21 @@ public class TechParamsTests
         Assert.True(line.HasModalU);
         Assert.False(line.HasModalV);
     }
+
+    [Fact]
+    public void PassTableGivesOffsetsFromTheMainCutAndConditionsByPassIndex()
+    {
+        PassUiModel Row(int index, double offset, string code) =>
+            new() { PassIndex = index, Offset = offset, Params = new ConditionParams { ConditionCode = code } };
+
+        // HB: the lead-in row (pass 0) has no offset; the generator's pass 0 is the main cut.
+        var hb = PassUiModel.ToJobConfigTables(new[] { Row(2, 0.10, "C2"), Row(0, 0, "C0"), Row(1, 0.13, "C1") });
+        Assert.Equal(new[] { 0.13, 0.10 }, hb.Offsets);
+        Assert.Equal(new[] { "C0", "C1", "C2" }, hb.PassDetails.Select(p => p.ConditionCode));
+
+        // BQ has no lead-in row: the main cut stays in slot 1 and the lead-in takes its condition.
+        var bq = PassUiModel.ToJobConfigTables(new[] { Row(1, 0.15, "B1"), Row(2, 0.05, "B2") });
+        Assert.Equal(new[] { 0.15, 0.05 }, bq.Offsets);
+        Assert.Equal(new[] { "B1", "B1", "B2" }, bq.PassDetails.Select(p => p.ConditionCode));
+    }
 }
