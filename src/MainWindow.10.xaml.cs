@@ -762,6 +762,7 @@ namespace CalneDex
             if (e.ChangedButton == MouseButton.Left && e.ClickCount == 2)
             {
                 AutoFitView();
+                _suppressMouseUp = true;
                 e.Handled = true;
             }
         }
