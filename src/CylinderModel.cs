@@ -67,14 +67,16 @@ public sealed class CylinderModel
                     if (loop == 0) programEnd.Add(block);
                     continue;
                 }
-                if (!nx.HasValue && !ny.HasValue)
+                // A full circle may carry only I/J; it still has to be cut as chords.
+                bool arc = !setPosition && motion is 2 or 3 && (i.HasValue || j.HasValue);
+                if (!nx.HasValue && !ny.HasValue && !arc)
                 {
                     result.Add(block);
                     continue;
                 }
 
                 double ex = nx ?? x, ey = ny ?? y;
-                if (!setPosition && motion is 2 or 3 && (i.HasValue || j.HasValue))
+                if (arc)
                 {
                     double cx = x + (i ?? 0), cy = y + (j ?? 0);
                     double r = Math.Sqrt((x - cx) * (x - cx) + (y - cy) * (y - cy));
