@@ -27,6 +27,8 @@ namespace CalneDex
 
             if (UseTaperCompCheckBox?.IsChecked != true)
             {
+                // The toggle button checked itself on the click; the mode was refused.
+                Btn4AxisNoCoreTop.IsChecked = false;
                 WriteLog("\n[4轴无芯] 请先勾选“启用 4轴异形”。");
                 return;
             }
@@ -48,6 +50,7 @@ namespace CalneDex
                 var closed = picked.Where(entity => entity.IsClosed && entity.NumberOfVertices >= 2).ToList();
                 if (closed.Count != 2)
                 {
+                    Btn4AxisNoCoreTop.IsChecked = false;
                     WriteLog("\n[4轴无芯] 请先选中底面/顶面两个闭合轮廓（先底面后顶面），或先用 U 键配对。");
                     return;
                 }

@@ -784,6 +784,9 @@ namespace CalneDex
             UKeyActionPopup.IsOpen = false;
             if (_isSyncLineEditMode && ReferenceEquals(_syncLineEditPart, _pendingUKeyDefinitionPart))
                 ExitSyncLineEditMode(false);
+            // The cancelled pair no longer stands for its contours in generation.
+            foreach (var entity in _entityPartMap.Where(kv => ReferenceEquals(kv.Value, _pendingUKeyDefinitionPart)).Select(kv => kv.Key).ToList())
+                _entityPartMap.Remove(entity);
             _pendingUKeyDefinitionPart = null;
             WriteLog("\n[U-Key] 已取消。");
             DrawResults();

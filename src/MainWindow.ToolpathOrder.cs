@@ -39,8 +39,8 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// The sort choices, one button each between the popup's title and the fixed-order buttons;
-    /// keys 1..n choose them too.
+    /// The sort choices, one button each above the panel's "固定顺序" heading (the popup's title
+    /// sits outside the panel); keys 1..n choose them too.
     /// </summary>
     private void EnsureSortOptionButtons()
     {
@@ -56,7 +56,7 @@ public partial class MainWindow
             var option = _sortOptions[i].Option;
             var button = new Button { Content = _sortOptions[i].Label, HorizontalContentAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 0, 0, 4) };
             button.Click += (_, _) => option.Action();
-            SortPopupPanel.Children.Insert(i + 1, button);
+            SortPopupPanel.Children.Insert(i, button);
         }
     }
 
