@@ -251,6 +251,20 @@ namespace CalneDex
         }
 
         /// <summary>
+        /// The peel preview belongs to the 4-axis no-core part generated with it; once no generated
+        /// part holds its passes (deleted, undone, regenerated) it is dropped, so neither the view
+        /// nor the simulation shows it any longer.
+        /// </summary>
+        private void DropStale4AxisNoCorePeelPreview()
+        {
+            var stage3 = _last4AxisNoCorePeelPreview?.Stage3Preview;
+            if (stage3 != null && !_generatedParts.Any(part => part != null && part.IsFourAxisNoCore && stage3.BottomPaths.Any(part.Paths.Contains)))
+            {
+                _last4AxisNoCorePeelPreview = null;
+            }
+        }
+
+        /// <summary>
         /// The entry line of one side: the given boundary segment when both ends are set, else the
         /// ray from the threading point to the nearest point of the source contour.
         /// </summary>

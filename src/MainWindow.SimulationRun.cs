@@ -131,6 +131,7 @@ public partial class MainWindow
         _simStage3SimulationPaths.Clear();
         var results = new List<CamPolyline>();
 
+        DropStale4AxisNoCorePeelPreview();
         var stage3 = _last4AxisNoCorePeelPreview?.Stage3Preview;
         bool stage3Only = stage3 != null && (_generatedParts.Count == 0 || _generatedParts.All(part =>
             part.IsFourAxisNoCore && part.IsExplicit4Axis &&

@@ -183,6 +183,7 @@ public partial class MainWindow : Window
         }
         AddSceneLines(jumpPoints, SceneJumpPathColor, 0.8);
 
+        DropStale4AxisNoCorePeelPreview();
         var stage3 = _last4AxisNoCorePeelPreview?.Stage3Preview;
         if (stage3 != null)
         {
