@@ -102,6 +102,14 @@ namespace CalneDex
             }
 
             RegisterGeneratedPart(ent, existing, part);
+            // A generated U-key pair is no longer pending: its top contour stands for the generated
+            // part too, and sync-line edits and 4-axis no-core take that part, which generation reads.
+            if (existing != null && part.SourceTop != null &&
+                _entityPartMap.TryGetValue(part.SourceTop, out CamPart topOwner) && ReferenceEquals(topOwner, existing))
+            {
+                _entityPartMap[part.SourceTop] = part;
+            }
+            if (existing != null && ReferenceEquals(existing, _pendingUKeyDefinitionPart)) _pendingUKeyDefinitionPart = null;
             operation.SetResult(part, config, startPt, isHole, !ent.IsClosed, openReverse, request.UseExplicitHoleLeadRouting, request.HasAutoResolvedHoleStart);
             // The contour's custom stops outlive regeneration: the new part gets their pauses again.
             if (operation.CustomStops.Count > 0) ApplyCustomStopsToPart(part, operation.CustomStops);
