@@ -58,6 +58,9 @@ namespace CalneDex
             }
 
             if (_isSyncLineEditMode) ExitSyncLineEditMode(false);
+            // The mode takes over from the U-key wizard: its threading-point pick replaces the
+            // wizard's "生成轨迹".
+            UKeyActionPopup.IsOpen = false;
             _pending4AxisNoCoreDefinitionPart = part;
             _is4AxisNoCoreMode = true;
             _activeSingleEntity = part.SourceBottom;
