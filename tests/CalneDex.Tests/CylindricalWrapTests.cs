@@ -113,4 +113,16 @@ public class CylindricalWrapTests
         Assert.Equal("G01X10W105.0000F3.0000;", replaced[39]);
         Assert.Equal(new[] { "M02;" }, replaced.Skip(76));
     }
+
+    [Fact]
+    public void FullCircleGivenOnlyByCentreIsCutAsChords()
+    {
+        // Circumference 360 mm: 1 degree per mm of Y. A full G02 circle of radius 5 around (5, 0).
+        var nc = new CylinderModel().GetSyncNc(new List<string> { "G92X0Y0;", "G02I5J0;" }, 360 / Math.PI, 0, 0, 0, 1);
+
+        Assert.Equal(1 + 72, nc.Count);
+        Assert.All(nc.Skip(1), block => Assert.StartsWith("G01X", block));
+        Assert.Equal("G01X10.0000W0.0000;", nc[1 + 35]);
+        Assert.Equal("G01X0.0000W0.0000;", nc[^1]);
+    }
 }
