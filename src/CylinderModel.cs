@@ -16,6 +16,7 @@ public sealed class CylinderModel
     private static readonly Regex Word = new(@"([A-Za-z])\s*([-+]?(?:\d+\.?\d*|\.\d+))");
     private static readonly Regex YWord = new(@"[Yy]\s*[-+]?(?:\d+\.?\d*|\.\d+)");
     private static readonly Regex SetPositionWord = new(@"[Gg]0*92(?!\d)");
+    private static readonly Regex FeedWord = new(@"[Ff]\s*[-+]?(?:\d+\.?\d*|\.\d+)");
     private static readonly CultureInfo NcCulture = CultureInfo.InvariantCulture;
 
     public List<string> GetSyncNc(List<string> nc, double cylinderDiameter, double fixedSpeed, double startDeg, double pitchDeg, int loopCount)
@@ -101,7 +102,9 @@ public sealed class CylinderModel
                     if (setPosition && loop > 0) converted = SetPositionWord.Replace(converted, "G00", 1);
                     if (!setPosition && motion != 0 && feed.Length > 0)
                     {
-                        converted = converted.EndsWith(';') ? converted[..^1] + feed + ";" : converted + feed;
+                        // The fixed speed takes the place of the block's own feed; a block has one F.
+                        if (FeedWord.IsMatch(converted)) converted = FeedWord.Replace(converted, feed, 1);
+                        else converted = converted.EndsWith(';') ? converted[..^1] + feed + ";" : converted + feed;
                     }
                     result.Add(converted);
                 }
