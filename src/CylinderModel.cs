@@ -16,6 +16,7 @@ public sealed class CylinderModel
     private static readonly Regex Word = new(@"([A-Za-z])\s*([-+]?(?:\d+\.?\d*|\.\d+))");
     private static readonly Regex YWord = new(@"[Yy]\s*[-+]?(?:\d+\.?\d*|\.\d+)");
     private static readonly Regex SetPositionWord = new(@"[Gg]0*92(?!\d)");
+    private static readonly Regex FeedWord = new(@"[Ff]\s*[-+]?(?:\d+\.?\d*|\.\d+)");
     private static readonly CultureInfo NcCulture = CultureInfo.InvariantCulture;
 
     public List<string> GetSyncNc(List<string> nc, double cylinderDiameter, double fixedSpeed, double startDeg, double pitchDeg, int loopCount)
@@ -67,14 +68,16 @@ public sealed class CylinderModel
                     if (loop == 0) programEnd.Add(block);
                     continue;
                 }
-                if (!nx.HasValue && !ny.HasValue)
+                // A full circle may carry only I/J; it still has to be cut as chords.
+                bool arc = !setPosition && motion is 2 or 3 && (i.HasValue || j.HasValue);
+                if (!nx.HasValue && !ny.HasValue && !arc)
                 {
                     result.Add(block);
                     continue;
                 }
 
                 double ex = nx ?? x, ey = ny ?? y;
-                if (!setPosition && motion is 2 or 3 && (i.HasValue || j.HasValue))
+                if (arc)
                 {
                     double cx = x + (i ?? 0), cy = y + (j ?? 0);
                     double r = Math.Sqrt((x - cx) * (x - cx) + (y - cy) * (y - cy));
@@ -99,7 +102,9 @@ public sealed class CylinderModel
                     if (setPosition && loop > 0) converted = SetPositionWord.Replace(converted, "G00", 1);
                     if (!setPosition && motion != 0 && feed.Length > 0)
                     {
-                        converted = converted.EndsWith(';') ? converted[..^1] + feed + ";" : converted + feed;
+                        // The fixed speed takes the place of the block's own feed; a block has one F.
+                        if (FeedWord.IsMatch(converted)) converted = FeedWord.Replace(converted, feed, 1);
+                        else converted = converted.EndsWith(';') ? converted[..^1] + feed + ";" : converted + feed;
                     }
                     result.Add(converted);
                 }

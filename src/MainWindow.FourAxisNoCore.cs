@@ -27,6 +27,8 @@ namespace CalneDex
 
             if (UseTaperCompCheckBox?.IsChecked != true)
             {
+                // The toggle button checked itself on the click; the mode was refused.
+                Btn4AxisNoCoreTop.IsChecked = false;
                 WriteLog("\n[4轴无芯] 请先勾选“启用 4轴异形”。");
                 return;
             }
@@ -48,6 +50,7 @@ namespace CalneDex
                 var closed = picked.Where(entity => entity.IsClosed && entity.NumberOfVertices >= 2).ToList();
                 if (closed.Count != 2)
                 {
+                    Btn4AxisNoCoreTop.IsChecked = false;
                     WriteLog("\n[4轴无芯] 请先选中底面/顶面两个闭合轮廓（先底面后顶面），或先用 U 键配对。");
                     return;
                 }
@@ -55,6 +58,9 @@ namespace CalneDex
             }
 
             if (_isSyncLineEditMode) ExitSyncLineEditMode(false);
+            // The mode takes over from the U-key wizard: its threading-point pick replaces the
+            // wizard's "生成轨迹".
+            UKeyActionPopup.IsOpen = false;
             _pending4AxisNoCoreDefinitionPart = part;
             _is4AxisNoCoreMode = true;
             _activeSingleEntity = part.SourceBottom;
@@ -245,6 +251,20 @@ namespace CalneDex
             DrawResults();
             WriteLog($"\n[4轴无芯] ✓ 已生成：剥离环 {stage3.CombinedContourSegmentCount} 圈，岛 {stage3.Stage2IslandSegmentCount} 个，共 {stage3.Segments.Count} 段。");
             return true;
+        }
+
+        /// <summary>
+        /// The peel preview belongs to the 4-axis no-core part generated with it; once no generated
+        /// part holds its passes (deleted, undone, regenerated) it is dropped, so neither the view
+        /// nor the simulation shows it any longer.
+        /// </summary>
+        private void DropStale4AxisNoCorePeelPreview()
+        {
+            var stage3 = _last4AxisNoCorePeelPreview?.Stage3Preview;
+            if (stage3 != null && !_generatedParts.Any(part => part != null && part.IsFourAxisNoCore && stage3.BottomPaths.Any(part.Paths.Contains)))
+            {
+                _last4AxisNoCorePeelPreview = null;
+            }
         }
 
         /// <summary>
