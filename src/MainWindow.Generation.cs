@@ -311,7 +311,8 @@ namespace CalneDex
                 WireDia = Num(TxtWireDia, 0.18),
                 Type = type,
                 SkimCount = skimCount,
-                Offsets = rows.Select(r => r.Offset).ToList(),
+                // Row 0 is the lead-in (引线); the offsets are the cutting passes only, main first.
+                Offsets = rows.Where(r => r.PassIndex > 0).Select(r => r.Offset).ToList(),
                 PassDetails = rows.Select(r => r.Params?.Clone() ?? new ConditionParams()).ToList(),
                 CompensationMode = (CmbCompensationMode?.SelectedIndex ?? 0) == 1 ? PathCompensationMode.ControllerH : PathCompensationMode.SoftwareOffset,
                 Taper = taper ? Num(TxtTaper, 0.0) : 0.0,

@@ -44,7 +44,7 @@ namespace CalneDex
             if (TryGetLocalSkimRuntimeRows(config, out List<PassUiModel> punchRows, out List<PassUiModel> dieRows))
             {
                 var rows = config.Type == PartType.Die ? dieRows : punchRows;
-                localConfig.Offsets = rows.Select(r => r.Offset).ToList();
+                localConfig.Offsets = rows.Where(r => r.PassIndex > 0).Select(r => r.Offset).ToList();
                 localConfig.PassDetails = rows.Select(r => r.Params?.Clone() ?? new ConditionParams()).ToList();
             }
 
