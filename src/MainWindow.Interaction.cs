@@ -634,6 +634,7 @@ namespace CalneDex
                 connector.AddVertex(startPoint.X, startPoint.Y);
                 part.SerialConnectorFromPrevious = connector;
                 part.SerialCutOrder = previous.SerialCutOrder + 1;
+                PlaceSerialPartAfter(part, previous);
             }
             _serialPunchLastPart = part;
             WriteLog($"\n[少穿丝连割] 已串接第 {part.SerialCutOrder + 1} 件。");

@@ -504,11 +504,22 @@ namespace CalneDex
                 connector.AddVertex(to.X, to.Y);
                 part.SerialConnectorFromPrevious = connector;
                 part.SerialCutOrder = _serialPunchLastPart.SerialCutOrder + 1;
+                PlaceSerialPartAfter(part, _serialPunchLastPart);
             }
             _serialPunchLastPart = part;
             DrawResults();
             WriteLog($"\n[少穿丝连割] 已串接第 {part.SerialCutOrder + 1} 件。");
             return true;
+        }
+
+        /// <summary>
+        /// The NC cuts the parts in list order and bridges only neighbours of one cluster, so a
+        /// chained part is moved to follow the part it is chained to.
+        /// </summary>
+        private void PlaceSerialPartAfter(CamPart part, CamPart previous)
+        {
+            if (_generatedParts.IndexOf(previous) < 0 || !_generatedParts.Remove(part)) return;
+            _generatedParts.Insert(_generatedParts.IndexOf(previous) + 1, part);
         }
 
         /// <summary>
