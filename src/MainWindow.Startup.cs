@@ -106,6 +106,9 @@ public partial class MainWindow
             var hb = new HBTechProvider();
             hb.LoadLibrary(TechRuntimeFiles.HbDatabasePath);
             _currentProvider = hb;
+            // The BQ match left its own rows (punch only); the HB match fills rows by pass index,
+            // so both tables get the startup rows back.
+            if (!_isLocalSkimPassTableActive) InitializeDefaultPassRows(3);
         }
 
         ApplyFactorySearchItems();
