@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -71,6 +72,52 @@ namespace CalneDex
                 ActiveDocument.MarkAllOperationsDirty();
             }
             SaveUserConfig();
+        }
+
+        /// <summary>
+        /// 引线干涉检查: the lead-in of the main pass (threading point to the contour) must not
+        /// cross another closed contour. The threading-hole circle the lead starts in does not count.
+        /// </summary>
+        private bool TryFindLeadInterference(CamPolyline ent, CamPart part, out string reason)
+        {
+            reason = string.Empty;
+            CamPolyline main = part?.Paths?.FirstOrDefault();
+            if (ChkLeadInterferenceCheck?.IsChecked == false || main == null || main.ContourStartIndex <= 0)
+                return false;
+
+            CamVector2 threadPoint = main.GetPointAt(0);
+            int leadEnd = Math.Min(main.ContourStartIndex, main.NumberOfVertices - 1);
+            foreach (CamPolyline other in _loadedEntities)
+            {
+                if (other == null || ReferenceEquals(other, ent) || ReferenceEquals(other, part.SourceBottom) || ReferenceEquals(other, part.SourceTop)
+                    || !other.IsClosed || other.IsAuxiliaryGraphic
+                    || (IsThreadingHoleCircle(other) && GeometryHelper.IsPointInsidePolyline(other, threadPoint)))
+                    continue;
+
+                int n = other.NumberOfVertices;
+                for (int i = 0; i < leadEnd; i++)
+                {
+                    CamVector2 a = main.GetPointAt(i), b = main.GetPointAt(i + 1);
+                    CamVector2 ab = b - a;
+                    double len2 = CamVector2.Dot(ab, ab);
+                    if (len2 < 1e-12) continue;
+                    for (int k = 0; k < n; k++)
+                    {
+                        // The hits lie on the other contour's segment; only those strictly inside
+                        // the lead piece count, so touching at the lead's ends is no crossing.
+                        foreach (CamVector2 hit in GeometryHelper.GetSegmentLineIntersectionsRule34(other.GetPointAt(k), other.GetPointAt((k + 1) % n), other.GetBulgeAt(k), a, b))
+                        {
+                            double t = CamVector2.Dot(hit - a, ab) / len2;
+                            if (t > 1e-6 && t < 1 - 1e-6)
+                            {
+                                reason = $"引线与其他轮廓干涉（交点 {hit.X:F3}, {hit.Y:F3}），已中止生成。请调整起割点，或在安全设置中关闭引线干涉检查。";
+                                return true;
+                            }
+                        }
+                    }
+                }
+            }
+            return false;
         }
 
         /// <summary>

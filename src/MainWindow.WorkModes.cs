@@ -90,6 +90,11 @@ namespace CalneDex
             }
 
             part.SourceBottom ??= ent;
+            if (TryFindLeadInterference(ent, part, out string interference))
+            {
+                NotifySafetyAbort(interference);
+                return false;
+            }
             if (offContour && !part.ThreadingHolePoint.HasValue)
             {
                 part.ThreadingHolePoint = startPt;
