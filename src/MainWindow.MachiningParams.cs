@@ -121,6 +121,46 @@ namespace CalneDex
         }
 
         /// <summary>
+        /// 防跌落: the pass that cuts the tab (AntiDropPassIndex) pauses 防跌落距离 before the end of
+        /// its contour cut, so the part can be secured before it comes loose.
+        /// </summary>
+        private void ApplyAntiDropPause(CamPart part)
+        {
+            if (part?.Config?.AntiDropEnabled != true || !part.AntiDropPassIndex.HasValue) return;
+            int passIndex = part.AntiDropPassIndex.Value;
+            if (passIndex < 0 || passIndex >= part.Paths.Count || part.Paths[passIndex] == null) return;
+            CamPolyline pass = part.Paths[passIndex];
+            // A die's pre-cut pause already holds the slug on this pass.
+            if (pass.NumberOfVertices < 2 || pass.Events.Any(ev => ev.Reason == MachineEventReason.AntiDrop)) return;
+
+            double distance = double.TryParse(TxtAntiDropDist?.Text, out double d) && d > 0 ? d : 1.0;
+            int endIndex = pass.ContourEndIndex >= 0 ? Math.Min(pass.ContourEndIndex, pass.NumberOfVertices - 1) : pass.NumberOfVertices - 1;
+            double contourStart = pass.GetDistanceAtParameter(Math.Max(0, pass.ContourStartIndex));
+            double param = pass.GetParameterAtDistance(Math.Max(contourStart, pass.GetDistanceAtParameter(endIndex) - distance));
+
+            // Pauses are emitted at vertices, so the pause point gets a vertex of its own (on the
+            // top path too, which is paired vertex by vertex).
+            if (Math.Abs(param - Math.Round(param)) > 1e-6)
+            {
+                CamPolyline? top = part.TopPaths != null && passIndex < part.TopPaths.Count ? part.TopPaths[passIndex] : null;
+                var split = new List<double> { param };
+                if (top != null && top != pass && top.NumberOfVertices == pass.NumberOfVertices)
+                    SplitPathAtParamsInPlace(top, split);
+                SplitPathAtParamsInPlace(pass, split);
+            }
+
+            int vertex = Math.Min((int)Math.Ceiling(param - 1e-6), pass.NumberOfVertices - 1);
+            pass.Events.Add(new MachineEvent
+            {
+                Position = pass.GetPointAt(vertex),
+                Code = "M00",
+                Description = "防跌落暂停",
+                VertexIndex = vertex,
+                Reason = MachineEventReason.AntiDrop
+            });
+        }
+
+        /// <summary>
         /// Only the display changes: the markers are drawn with the results.
         /// </summary>
         private void OnThreadingHoleMarkerOptionChanged(object sender, RoutedEventArgs e)

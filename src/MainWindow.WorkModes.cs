@@ -110,6 +110,7 @@ namespace CalneDex
             operation.SetResult(part, config, startPt, isHole, !ent.IsClosed, openReverse, request.UseExplicitHoleLeadRouting, request.HasAutoResolvedHoleStart);
             // The contour's custom stops outlive regeneration: the new part gets their pauses again.
             if (operation.CustomStops.Count > 0) ApplyCustomStopsToPart(part, operation.CustomStops);
+            ApplyAntiDropPause(part);
             RefreshGeneratedRoughFinishTransitionPauseEvents();
             DrawResults();
             WriteLog($"\n[生成] 已生成 {part.Paths.Count} 刀 ({(config.Type == PartType.Die ? "凹模" : "凸模")})。");
