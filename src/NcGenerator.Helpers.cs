@@ -139,6 +139,11 @@ namespace CalneDex
                 double value = controllerH ? config.Offsets[k] : 0.0;
                 table.AppendLine($"H{ResolvePassHCode(isBq, baseH, k):D3} = {FormatNcCoord(value)};");
             }
+            // The taper commands read the compensation from this register (G51 A H999 / H998).
+            if (config.UseTaperComp)
+            {
+                table.AppendLine($"{GetTaperCompAngleToken(config)} = {FormatNcCoord(config.TaperCompValue)};");
+            }
 
             string text = table.ToString();
             if (string.Equals(text, lastSignature, StringComparison.Ordinal))
