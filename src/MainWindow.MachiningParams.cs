@@ -76,7 +76,8 @@ namespace CalneDex
 
         /// <summary>
         /// 引线干涉检查: the lead-in of the main pass (threading point to the contour) must not
-        /// cross another closed contour. The threading-hole circle the lead starts in does not count.
+        /// cross another closed contour. A contour around the threading point (the threading hole the
+        /// lead starts in) does not count.
         /// </summary>
         private bool TryFindLeadInterference(CamPolyline ent, CamPart part, out string reason)
         {
@@ -91,7 +92,7 @@ namespace CalneDex
             {
                 if (other == null || ReferenceEquals(other, ent) || ReferenceEquals(other, part.SourceBottom) || ReferenceEquals(other, part.SourceTop)
                     || !other.IsClosed || other.IsAuxiliaryGraphic
-                    || (IsThreadingHoleCircle(other) && GeometryHelper.IsPointInsidePolyline(other, threadPoint)))
+                    || GeometryHelper.IsPointInsidePolyline(other, threadPoint))
                     continue;
 
                 int n = other.NumberOfVertices;
