@@ -723,6 +723,7 @@ namespace CalneDex
                     var config = baseConfig.Clone();
                     config.EnableNoCore = true;
                     config.Type = PartType.Die;
+                    ApplyPassRowsForType(config);
 
                     CamVector2 start;
                     var manual = manualStarts.Where(p => GeometryHelper.IsPointInsidePolyline(target, p)).ToList();

@@ -39,6 +39,8 @@ namespace CalneDex
             {
                 // A start inside the contour cuts a die (the hole), outside a punch.
                 config.Type = offContour ? (isHole ? PartType.Die : PartType.Punch) : GetNoHoleDefaultPartType();
+                // The passes follow the part type found here, not the no-hole default.
+                ApplyPassRowsForType(config);
             }
 
             Guid entityId = ActiveDocument.EnsureEntityId(ent);
