@@ -280,12 +280,13 @@ namespace CalneDex
 
         /// <summary>
         /// Offsets and conditions from the pass table of the config's part type (the die table
-        /// only where it is filled, as in HB). Row 0 is the lead-in (引线): its conditions lead
+        /// only where a match or an edit filled it, as in HB). Row 0 is the lead-in (引线): its conditions lead
         /// PassDetails, while the offsets are the cutting passes only, main first.
         /// </summary>
         private void ApplyPassRowsForType(JobConfig config)
         {
-            var rows = (config.Type == PartType.Die && _uiPassListDie != null && _uiPassListDie.Count > 0 ? _uiPassListDie : _uiPassListPunch)?
+            bool dieFilled = _uiPassListDie != null && _uiPassListDie.Any(r => r.Params?.ConditionCode != null || Math.Abs(r.Offset) > 1e-9);
+            var rows = (config.Type == PartType.Die && dieFilled ? _uiPassListDie : _uiPassListPunch)?
                 .OrderBy(r => r.PassIndex).ToList() ?? new List<PassUiModel>();
             config.Offsets = rows.Where(r => r.PassIndex > 0).Select(r => r.Offset).ToList();
             config.PassDetails = rows.Select(r => r.Params?.Clone() ?? new ConditionParams()).ToList();
