@@ -283,10 +283,13 @@ namespace CalneDex
         /// only where a match or an edit filled it, as in HB). Row 0 is the lead-in (引线): its conditions lead
         /// PassDetails, while the offsets are the cutting passes only, main first.
         /// </summary>
-        private void ApplyPassRowsForType(JobConfig config)
+        private void ApplyPassRowsForType(JobConfig config, bool allPasses = false)
         {
             bool dieFilled = _uiPassListDie != null && _uiPassListDie.Any(r => r.Params?.ConditionCode != null || Math.Abs(r.Offset) > 1e-9);
+            // The passes are the main cut and SkimCount skims (the whole table for local skim),
+            // as the generator and the NC H table count them.
             var rows = (config.Type == PartType.Die && dieFilled ? _uiPassListDie : _uiPassListPunch)?
+                .Where(r => allPasses || r.PassIndex <= config.SkimCount + 1)
                 .OrderBy(r => r.PassIndex).ToList() ?? new List<PassUiModel>();
             config.Offsets = rows.Where(r => r.PassIndex > 0).Select(r => r.Offset).ToList();
             config.PassDetails = rows.Select(r => r.Params?.Clone() ?? new ConditionParams()).ToList();

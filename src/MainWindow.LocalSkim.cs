@@ -34,7 +34,7 @@ namespace CalneDex
 
         /// <summary>
         /// The local skim job settings: the local skim pass table (main cut and three skims) when
-        /// it was edited for these settings, else the current pass offsets; every pass is cut as
+        /// it was edited for these settings, else the current pass table; every pass is cut as
         /// part of one local part.
         /// </summary>
         private bool TryPrepareLocalSkimConfig(JobConfig config, out JobConfig localConfig, out string reason)
@@ -46,6 +46,10 @@ namespace CalneDex
                 var rows = config.Type == PartType.Die ? dieRows : punchRows;
                 localConfig.Offsets = rows.Where(r => r.PassIndex > 0).Select(r => r.Offset).ToList();
                 localConfig.PassDetails = rows.Select(r => r.Params?.Clone() ?? new ConditionParams()).ToList();
+            }
+            else
+            {
+                ApplyPassRowsForType(localConfig, allPasses: true);
             }
 
             if (localConfig.Offsets == null || localConfig.Offsets.Count < 4)
