@@ -95,6 +95,7 @@ namespace CalneDex
             if (TryFindLeadInterference(ent, part, out string interference))
             {
                 NotifySafetyAbort(interference);
+                _safetyAbortRequested = true;
                 return false;
             }
             if (offContour && !part.ThreadingHolePoint.HasValue)
