@@ -279,6 +279,22 @@ namespace CalneDex
         }
 
         /// <summary>
+        /// Offsets and conditions from the pass table of the config's part type (the die table
+        /// only where a match or an edit filled it, as in HB). Row 0 is the lead-in (引线): its conditions lead
+        /// PassDetails, while the offsets are the cutting passes only, main first.
+        /// </summary>
+        private void ApplyPassRowsForType(JobConfig config, bool allPasses = false)
+        {
+            bool dieFilled = _uiPassListDie != null && _uiPassListDie.Any(r => r.Params?.ConditionCode != null || Math.Abs(r.Offset) > 1e-9);
+            // The passes are the main cut and SkimCount skims (the whole table for local skim),
+            // as the generator and the NC H table count them.
+            var rows = (config.Type == PartType.Die && dieFilled ? _uiPassListDie : _uiPassListPunch)?
+                .Where(r => allPasses || r.PassIndex <= config.SkimCount + 1)
+                .OrderBy(r => r.PassIndex).ToList() ?? new List<PassUiModel>();
+            (config.Offsets, config.PassDetails) = PassUiModel.ToJobConfigTables(rows);
+        }
+
+        /// <summary>
         /// The job settings as the parameter panel shows them now.
         /// </summary>
         private JobConfig GetJobConfigFromUI()
@@ -298,9 +314,6 @@ namespace CalneDex
             // Without a start point the part type is the no-hole default; the generation flow
             // sets it from where the start lies.
             var type = GetNoHoleDefaultPartType();
-            var rows = (type == PartType.Die && _uiPassListDie != null && _uiPassListDie.Count > 0 ? _uiPassListDie : _uiPassListPunch)?
-                .OrderBy(r => r.PassIndex).ToList() ?? new List<PassUiModel>();
-            var passTables = PassUiModel.ToJobConfigTables(rows);
             int skimCount = Math.Max(0, CmbSkimCount?.SelectedIndex ?? 0);
             bool taper = ChkTaper?.IsChecked == true;
             var config = new JobConfig
@@ -312,8 +325,6 @@ namespace CalneDex
                 WireDia = Num(TxtWireDia, 0.18),
                 Type = type,
                 SkimCount = skimCount,
-                Offsets = passTables.Offsets,
-                PassDetails = passTables.PassDetails,
                 CompensationMode = (CmbCompensationMode?.SelectedIndex ?? 0) == 1 ? PathCompensationMode.ControllerH : PathCompensationMode.SoftwareOffset,
                 Taper = taper ? Num(TxtTaper, 0.0) : 0.0,
                 UseTaperComp = ChkTaperComp?.IsChecked == true,
@@ -361,6 +372,8 @@ namespace CalneDex
                 WorkOffset = ActiveDocument?.ActiveCoordinateSystem?.WorkOffset ?? string.Empty,
                 StartToolPoint = ActiveDocument?.ActiveCoordinateSystem?.StartToolPoint
             };
+
+            ApplyPassRowsForType(config);
 
             // Variable taper: one zone per edge of the taper source, the angle of the zone whose
             // edge range holds it (the fixed taper elsewhere).

@@ -39,6 +39,8 @@ namespace CalneDex
             {
                 // A start inside the contour cuts a die (the hole), outside a punch.
                 config.Type = offContour ? (isHole ? PartType.Die : PartType.Punch) : GetNoHoleDefaultPartType();
+                // The passes follow the part type found here, not the no-hole default.
+                ApplyPassRowsForType(config);
             }
 
             Guid entityId = ActiveDocument.EnsureEntityId(ent);
@@ -90,6 +92,12 @@ namespace CalneDex
             }
 
             part.SourceBottom ??= ent;
+            if (TryFindLeadInterference(ent, part, out string interference))
+            {
+                NotifySafetyAbort(interference);
+                _safetyAbortRequested = true;
+                return false;
+            }
             if (offContour && !part.ThreadingHolePoint.HasValue)
             {
                 part.ThreadingHolePoint = startPt;
@@ -113,6 +121,7 @@ namespace CalneDex
             operation.SetResult(part, config, startPt, isHole, !ent.IsClosed, openReverse, request.UseExplicitHoleLeadRouting, request.HasAutoResolvedHoleStart);
             // The contour's custom stops outlive regeneration: the new part gets their pauses again.
             if (operation.CustomStops.Count > 0) ApplyCustomStopsToPart(part, operation.CustomStops);
+            ApplyAntiDropPause(part);
             RefreshGeneratedRoughFinishTransitionPauseEvents();
             DrawResults();
             WriteLog($"\n[生成] 已生成 {part.Paths.Count} 刀 ({(config.Type == PartType.Die ? "凹模" : "凸模")})。");
@@ -512,11 +521,22 @@ namespace CalneDex
                 connector.AddVertex(to.X, to.Y);
                 part.SerialConnectorFromPrevious = connector;
                 part.SerialCutOrder = _serialPunchLastPart.SerialCutOrder + 1;
+                PlaceSerialPartAfter(part, _serialPunchLastPart);
             }
             _serialPunchLastPart = part;
             DrawResults();
             WriteLog($"\n[少穿丝连割] 已串接第 {part.SerialCutOrder + 1} 件。");
             return true;
+        }
+
+        /// <summary>
+        /// The NC cuts the parts in list order and bridges only neighbours of one cluster, so a
+        /// chained part is moved to follow the part it is chained to.
+        /// </summary>
+        private void PlaceSerialPartAfter(CamPart part, CamPart previous)
+        {
+            if (_generatedParts.IndexOf(previous) < 0 || !_generatedParts.Remove(part)) return;
+            _generatedParts.Insert(_generatedParts.IndexOf(previous) + 1, part);
         }
 
         /// <summary>
