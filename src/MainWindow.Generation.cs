@@ -279,6 +279,19 @@ namespace CalneDex
         }
 
         /// <summary>
+        /// Offsets and conditions from the pass table of the config's part type (the die table
+        /// when it has rows, else the punch table). Called again once a start point has decided
+        /// the type, so a die cut from a hole gets the die passes.
+        /// </summary>
+        private void ApplyPassRowsForPartType(JobConfig config)
+        {
+            var rows = (config.Type == PartType.Die && _uiPassListDie != null && _uiPassListDie.Count > 0 ? _uiPassListDie : _uiPassListPunch)?
+                .OrderBy(r => r.PassIndex).ToList() ?? new List<PassUiModel>();
+            config.Offsets = rows.Select(r => r.Offset).ToList();
+            config.PassDetails = rows.Select(r => r.Params?.Clone() ?? new ConditionParams()).ToList();
+        }
+
+        /// <summary>
         /// The job settings as the parameter panel shows them now.
         /// </summary>
         private JobConfig GetJobConfigFromUI()
@@ -298,8 +311,6 @@ namespace CalneDex
             // Without a start point the part type is the no-hole default; the generation flow
             // sets it from where the start lies.
             var type = GetNoHoleDefaultPartType();
-            var rows = (type == PartType.Die && _uiPassListDie != null && _uiPassListDie.Count > 0 ? _uiPassListDie : _uiPassListPunch)?
-                .OrderBy(r => r.PassIndex).ToList() ?? new List<PassUiModel>();
             int skimCount = Math.Max(0, CmbSkimCount?.SelectedIndex ?? 0);
             bool taper = ChkTaper?.IsChecked == true;
             var config = new JobConfig
@@ -311,8 +322,6 @@ namespace CalneDex
                 WireDia = Num(TxtWireDia, 0.18),
                 Type = type,
                 SkimCount = skimCount,
-                Offsets = rows.Select(r => r.Offset).ToList(),
-                PassDetails = rows.Select(r => r.Params?.Clone() ?? new ConditionParams()).ToList(),
                 CompensationMode = (CmbCompensationMode?.SelectedIndex ?? 0) == 1 ? PathCompensationMode.ControllerH : PathCompensationMode.SoftwareOffset,
                 Taper = taper ? Num(TxtTaper, 0.0) : 0.0,
                 UseTaperComp = ChkTaperComp?.IsChecked == true,
@@ -360,6 +369,8 @@ namespace CalneDex
                 WorkOffset = ActiveDocument?.ActiveCoordinateSystem?.WorkOffset ?? string.Empty,
                 StartToolPoint = ActiveDocument?.ActiveCoordinateSystem?.StartToolPoint
             };
+
+            ApplyPassRowsForPartType(config);
 
             // Variable taper: one zone per edge of the taper source, the angle of the zone whose
             // edge range holds it (the fixed taper elsewhere).

@@ -350,15 +350,37 @@ namespace CalneDex
                 return false;
             }
 
+            int defaultDir = CmbDefaultDirection?.SelectedIndex ?? 2;
+            if (defaultDir == 2 && !_pendingOpenExplicitHolePt.HasValue && targets.Count == 1 && targets[0].IsClosed)
+            {
+                // "每次询问": the click is the start point; the arrows ask the direction and
+                // CommitDirectionSelection generates from the pending start.
+                CamVector2 pickedStart = GeometryHelper.GetClosestPointToPolyline(targets[0], clickWorldPoint, out _);
+                _pendingOpenManualStartPt = pickedStart;
+                ShowDirectionSelector(targets[0], pickedStart);
+                return false;
+            }
+
+            PushUndoState();
+            CamPolyline? pendingHole = _pendingOpenExplicitHolePt.HasValue ? _pendingExplicitHoleEntity : null;
             int generated = 0;
             foreach (var target in targets)
             {
+                if (target.IsClosed && defaultDir != 2 && (defaultDir == 0) != GeometryHelper.IsCounterClockwise(target))
+                {
+                    target.Reverse();
+                    ReverseExplicit4AxisTopForBottomDirectionChange(target);
+                }
                 CamVector2 start = _pendingOpenExplicitHolePt
                     ?? (_openEndpointIntent.TryGetValue(target, out var endpoint) ? endpoint
                         : GeometryHelper.GetClosestPointToPolyline(target, clickWorldPoint, out _));
                 if (SingleEntityGenFlow(target, start, isLeftClick: true, skipStartPointPick: false))
+                {
                     generated++;
+                    if (pendingHole != null) RecordThreadingBinding(target, start, pendingHole, true);
+                }
             }
+            _pendingExplicitHoleEntity = null;
             _pendingOpenExplicitHolePt = null;
             _pendingOpenManualStartPt = null;
 

@@ -39,6 +39,7 @@ namespace CalneDex
             {
                 // A start inside the contour cuts a die (the hole), outside a punch.
                 config.Type = offContour ? (isHole ? PartType.Die : PartType.Punch) : GetNoHoleDefaultPartType();
+                ApplyPassRowsForPartType(config);
             }
 
             Guid entityId = ActiveDocument.EnsureEntityId(ent);
@@ -135,6 +136,8 @@ namespace CalneDex
         {
             CamPolyline ent = _activeSingleEntity;
             HideDirectionSelector();
+            // The release of the arrow click selects nothing.
+            _suppressMouseUp = true;
             if (ent == null)
             {
                 _currentState = CamInteractionState.Idle;
@@ -209,6 +212,11 @@ namespace CalneDex
 
             var runtime = ActiveDocument.Runtime;
             Guid entityId = ActiveDocument.EnsureEntityId(ent);
+            // A small circle started on or in itself is the cut contour, not its threading hole.
+            if (ReferenceEquals(hole, ent))
+            {
+                hole = null;
+            }
             if (hole == null)
             {
                 if (isManualStart)
