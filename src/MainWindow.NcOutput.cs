@@ -159,7 +159,7 @@ namespace CalneDex
             string viewer = ExternalToolPathResolver.ResolveNcViewer(_ncViewerPath);
             if (string.IsNullOrWhiteSpace(viewer))
             {
-                MessageBox.Show("未找到 NC 查看器 (NcViewer.exe)，请在设置中指定其路径。", "NC 查看器", MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show("未找到 NC 查看器 (NcViewer.exe)。请把它放在程序目录下，或在 AppUserConfig.xml 的 NcViewerPath（或环境变量 NC_VIEWER）中指定其路径。", "NC 查看器", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
