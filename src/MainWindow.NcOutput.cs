@@ -84,9 +84,10 @@ namespace CalneDex
                             var scopedConfig = config.Clone();
                             scopedConfig.NcPassOutputScope = scope;
                             string text = Generate(scopedConfig);
-                            if (string.IsNullOrWhiteSpace(text) || text.TrimStart().StartsWith("; 错误", StringComparison.Ordinal))
+                            string? scopedError = FindNcGenerationError(text);
+                            if (scopedError != null)
                             {
-                                MessageBox.Show(string.IsNullOrWhiteSpace(text) ? "NC 生成结果为空。" : text.Trim(), "保存 NC", MessageBoxButton.OK, MessageBoxImage.Warning);
+                                MessageBox.Show(scopedError, "保存 NC", MessageBoxButton.OK, MessageBoxImage.Warning);
                                 return;
                             }
                             outputs.Add((Path.Combine(dir, name + suffix + ext), text, scopedConfig));
@@ -106,10 +107,10 @@ namespace CalneDex
                     nc = Generate(config);
                 }
 
-                // The generator reports refusals as one comment line that starts with "; 错误".
-                if (string.IsNullOrWhiteSpace(nc) || nc.TrimStart().StartsWith("; 错误", StringComparison.Ordinal))
+                string? error = FindNcGenerationError(nc);
+                if (error != null)
                 {
-                    MessageBox.Show(string.IsNullOrWhiteSpace(nc) ? "NC 生成结果为空。" : nc.Trim(), "保存 NC", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    MessageBox.Show(error, "保存 NC", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
 
@@ -127,6 +128,28 @@ namespace CalneDex
             {
                 MessageBox.Show("保存 NC 失败：" + ex.Message, "保存 NC", MessageBoxButton.OK, MessageBoxImage.Error);
             }
+        }
+
+        /// <summary>
+        /// The generator reports a refusal as a comment line "; 错误…"; the POST header, the corner
+        /// block or line numbers may stand before it, so the line is looked for anywhere. Null when
+        /// the text is a program.
+        /// </summary>
+        private static string? FindNcGenerationError(string nc)
+        {
+            if (string.IsNullOrWhiteSpace(nc))
+            {
+                return "NC 生成结果为空。";
+            }
+
+            int at = nc.IndexOf("; 错误", StringComparison.Ordinal);
+            if (at < 0)
+            {
+                return null;
+            }
+
+            int end = nc.IndexOf('\n', at);
+            return (end < 0 ? nc.Substring(at) : nc.Substring(at, end - at)).Trim();
         }
 
         /// <summary>
