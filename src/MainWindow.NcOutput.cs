@@ -96,11 +96,11 @@ namespace CalneDex
                         foreach (var output in outputs)
                         {
                             File.WriteAllText(output.Path, output.Text, System.Text.Encoding.UTF8);
-                            JobSheetGenerator.GenerateJobSheet(output.Path, _currentDxfPath, parts, output.Config);
+                            JobSheetGenerator.GenerateJobSheet(output.Path, _currentDxfPath, parts, WithJobNoCore(output.Config, parts));
                         }
                         _lastSavedNcPath = outputs[0].Path;
                         WriteLog($"\n[NC] 粗割/精割已分别保存: {Path.GetFileName(outputs[0].Path)}, {Path.GetFileName(outputs[1].Path)}");
-                        WriteHoleList(outputs[0].Path, parts, config);
+                        WriteHoleList(outputs[0].Path, parts, WithJobNoCore(config, parts));
                         return;
                     }
 
@@ -120,8 +120,9 @@ namespace CalneDex
 
                 if (!wrapMode)
                 {
-                    JobSheetGenerator.GenerateJobSheet(dlg.FileName, _currentDxfPath, parts, config);
-                    WriteHoleList(dlg.FileName, parts, config);
+                    JobConfig sheetConfig = WithJobNoCore(config, parts);
+                    JobSheetGenerator.GenerateJobSheet(dlg.FileName, _currentDxfPath, parts, sheetConfig);
+                    WriteHoleList(dlg.FileName, parts, sheetConfig);
                 }
             }
             catch (Exception ex)
@@ -150,6 +151,19 @@ namespace CalneDex
 
             int end = nc.IndexOf('\n', at);
             return (end < 0 ? nc.Substring(at) : nc.Substring(at, end - at)).Trim();
+        }
+
+        /// <summary>
+        /// The job sheet and hole list add the extra threading holes of coreless parts when the
+        /// job-wide config says coreless; the panel has no such switch (coreless is per part), so
+        /// a copy says it when every part is coreless (in a mixed job the rule would also list the
+        /// first-path starts of ordinary parts). The NC itself keeps the panel's config.
+        /// </summary>
+        private static JobConfig WithJobNoCore(JobConfig config, List<CamPart> parts)
+        {
+            JobConfig copy = config.Clone();
+            copy.EnableNoCore = parts.Count > 0 && parts.All(NcGenerator.IsNoCorePart);
+            return copy;
         }
 
         /// <summary>
