@@ -84,9 +84,10 @@ namespace CalneDex
                             var scopedConfig = config.Clone();
                             scopedConfig.NcPassOutputScope = scope;
                             string text = Generate(scopedConfig);
-                            if (string.IsNullOrWhiteSpace(text) || text.TrimStart().StartsWith("; 错误", StringComparison.Ordinal))
+                            string? scopedError = FindNcGenerationError(text);
+                            if (scopedError != null)
                             {
-                                MessageBox.Show(string.IsNullOrWhiteSpace(text) ? "NC 生成结果为空。" : text.Trim(), "保存 NC", MessageBoxButton.OK, MessageBoxImage.Warning);
+                                MessageBox.Show(scopedError, "保存 NC", MessageBoxButton.OK, MessageBoxImage.Warning);
                                 return;
                             }
                             outputs.Add((Path.Combine(dir, name + suffix + ext), text, scopedConfig));
@@ -95,21 +96,21 @@ namespace CalneDex
                         foreach (var output in outputs)
                         {
                             File.WriteAllText(output.Path, output.Text, System.Text.Encoding.UTF8);
-                            JobSheetGenerator.GenerateJobSheet(output.Path, _currentDxfPath, parts, output.Config);
+                            JobSheetGenerator.GenerateJobSheet(output.Path, _currentDxfPath, parts, WithJobNoCore(output.Config, parts));
                         }
                         _lastSavedNcPath = outputs[0].Path;
                         WriteLog($"\n[NC] 粗割/精割已分别保存: {Path.GetFileName(outputs[0].Path)}, {Path.GetFileName(outputs[1].Path)}");
-                        WriteHoleList(outputs[0].Path, parts, config);
+                        WriteHoleList(outputs[0].Path, parts, WithJobNoCore(config, parts));
                         return;
                     }
 
                     nc = Generate(config);
                 }
 
-                // The generator reports refusals as one comment line that starts with "; 错误".
-                if (string.IsNullOrWhiteSpace(nc) || nc.TrimStart().StartsWith("; 错误", StringComparison.Ordinal))
+                string? error = FindNcGenerationError(nc);
+                if (error != null)
                 {
-                    MessageBox.Show(string.IsNullOrWhiteSpace(nc) ? "NC 生成结果为空。" : nc.Trim(), "保存 NC", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    MessageBox.Show(error, "保存 NC", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
 
@@ -119,14 +120,50 @@ namespace CalneDex
 
                 if (!wrapMode)
                 {
-                    JobSheetGenerator.GenerateJobSheet(dlg.FileName, _currentDxfPath, parts, config);
-                    WriteHoleList(dlg.FileName, parts, config);
+                    JobConfig sheetConfig = WithJobNoCore(config, parts);
+                    JobSheetGenerator.GenerateJobSheet(dlg.FileName, _currentDxfPath, parts, sheetConfig);
+                    WriteHoleList(dlg.FileName, parts, sheetConfig);
                 }
             }
             catch (Exception ex)
             {
                 MessageBox.Show("保存 NC 失败：" + ex.Message, "保存 NC", MessageBoxButton.OK, MessageBoxImage.Error);
             }
+        }
+
+        /// <summary>
+        /// The generator reports a refusal as a comment line "; 错误…"; the POST header, the corner
+        /// block or line numbers may stand before it, so the line is looked for anywhere. Null when
+        /// the text is a program.
+        /// </summary>
+        private static string? FindNcGenerationError(string nc)
+        {
+            if (string.IsNullOrWhiteSpace(nc))
+            {
+                return "NC 生成结果为空。";
+            }
+
+            int at = nc.IndexOf("; 错误", StringComparison.Ordinal);
+            if (at < 0)
+            {
+                return null;
+            }
+
+            int end = nc.IndexOf('\n', at);
+            return (end < 0 ? nc.Substring(at) : nc.Substring(at, end - at)).Trim();
+        }
+
+        /// <summary>
+        /// The job sheet and hole list add the extra threading holes of coreless parts when the
+        /// job-wide config says coreless; the panel has no such switch (coreless is per part), so
+        /// a copy says it when every part is coreless (in a mixed job the rule would also list the
+        /// first-path starts of ordinary parts). The NC itself keeps the panel's config.
+        /// </summary>
+        private static JobConfig WithJobNoCore(JobConfig config, List<CamPart> parts)
+        {
+            JobConfig copy = config.Clone();
+            copy.EnableNoCore = parts.Count > 0 && parts.All(NcGenerator.IsNoCorePart);
+            return copy;
         }
 
         /// <summary>
@@ -159,7 +196,7 @@ namespace CalneDex
             string viewer = ExternalToolPathResolver.ResolveNcViewer(_ncViewerPath);
             if (string.IsNullOrWhiteSpace(viewer))
             {
-                MessageBox.Show("未找到 NC 查看器 (NcViewer.exe)，请在设置中指定其路径。", "NC 查看器", MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show("未找到 NC 查看器 (NcViewer.exe)。请把它放在程序目录下，或在 AppUserConfig.xml 的 NcViewerPath（或环境变量 NC_VIEWER）中指定其路径。", "NC 查看器", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 

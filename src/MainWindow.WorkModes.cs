@@ -152,6 +152,8 @@ namespace CalneDex
         {
             CamPolyline ent = _activeSingleEntity;
             HideDirectionSelector();
+            // The release of the arrow click selects nothing.
+            _suppressMouseUp = true;
             if (ent == null)
             {
                 _currentState = CamInteractionState.Idle;
@@ -226,6 +228,11 @@ namespace CalneDex
 
             var runtime = ActiveDocument.Runtime;
             Guid entityId = ActiveDocument.EnsureEntityId(ent);
+            // A small circle started on or in itself is the cut contour, not its threading hole.
+            if (ReferenceEquals(hole, ent))
+            {
+                hole = null;
+            }
             if (hole == null)
             {
                 if (isManualStart)
