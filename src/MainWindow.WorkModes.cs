@@ -124,6 +124,8 @@ namespace CalneDex
             ApplyAntiDropPause(part);
             RefreshGeneratedRoughFinishTransitionPauseEvents();
             DrawResults();
+            // Every way into generation (click, direction arrows, keys G and D) ends here.
+            SaveLastSession();
             WriteLog($"\n[生成] 已生成 {part.Paths.Count} 刀 ({(config.Type == PartType.Die ? "凹模" : "凸模")})。");
             return true;
         }
