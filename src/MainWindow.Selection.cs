@@ -208,18 +208,22 @@ namespace CalneDex
             return TxtMaxHoleDia != null && double.TryParse(TxtMaxHoleDia.Text, out double d) && d > 0 ? d : 5.0;
         }
 
-        /// <summary>A loaded circle no larger than maxDiameter that contains the point or is centred within its radius of it.</summary>
+        /// <summary>
+        /// A loaded circle no larger than maxDiameter that contains the point or is centred within
+        /// the threading-hole search radius (穿丝孔搜索半径) of it.
+        /// </summary>
         private CamPolyline? FindHoleEntityNearPoint(CamVector2 point, double maxDiameter)
         {
             CamPolyline? best = null;
             double bestDist = double.MaxValue;
+            double searchRadius = TxtHoleSearchRadius != null && double.TryParse(TxtHoleSearchRadius.Text, out double r) && r > 0 ? r : 8.0;
             foreach (var pl in _loadedEntities)
             {
                 if (pl == null || !pl.IsClosed) continue;
                 if (!GeometryHelper.TryGetCircleCenterAndRadius(pl, out CamVector2 center, out double radius)) continue;
                 if (radius * 2.0 > maxDiameter + 1e-6) continue;
                 double d = CamVector2.Distance(center, point);
-                if (d <= Math.Max(radius, GetClickCaptureRadius()) && d < bestDist)
+                if (d <= Math.Max(radius, searchRadius) && d < bestDist)
                 {
                     bestDist = d;
                     best = pl;
