@@ -444,7 +444,7 @@ public partial class MainWindow : Window
 
     private UIElement BuildSystemPage()
     {
-        UiCombo(CmbFactory, "HB（汉霸慢走丝）", "BQ（霸器中走丝）");
+        UiCombo(CmbFactory, "HB（慢走丝）", "BQ（中走丝）");
         LblManualPauseCode.Text = "手动暂停代码";
         LblAwtResumeCode.Text = "AWT 恢复代码";
         BtnEditRules.ToolTip = "BQ 规则编辑：材料、厚度与工艺条件的检索规则";
