@@ -224,8 +224,9 @@ namespace CalneDex
         private void HookAutoPreviewHandlers()
         {
             // This walks the visual tree as it exists when the constructor runs. Controls added
-            // later are not hooked.
-            HookAutoPreviewHandlers(this);
+            // later are not hooked. The walk starts at the content: the control's own template,
+            // which would lead to it, is applied only at the first layout.
+            if (Content is DependencyObject content) HookAutoPreviewHandlers(content);
         }
 
         private void HookAutoPreviewHandlers(DependencyObject root)

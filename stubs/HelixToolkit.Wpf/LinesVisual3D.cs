@@ -11,9 +11,29 @@ public class LinesVisual3D : ModelVisual3D
     private double _thickness = 1;
     private Point3DCollection _points = new();
 
+    public LinesVisual3D()
+    {
+        _points.Changed += OnPointsChanged;
+    }
+
     public Color Color { get => _color; set { _color = value; Rebuild(); } }
     public double Thickness { get => _thickness; set { _thickness = value; Rebuild(); } }
-    public Point3DCollection Points { get => _points; set { _points = value ?? new Point3DCollection(); Rebuild(); } }
+
+    // The real Points is a dependency property, so adding to or clearing the collection in place
+    // redraws the lines too.
+    public Point3DCollection Points
+    {
+        get => _points;
+        set
+        {
+            if (!_points.IsFrozen) _points.Changed -= OnPointsChanged;
+            _points = value ?? new Point3DCollection();
+            if (!_points.IsFrozen) _points.Changed += OnPointsChanged;
+            Rebuild();
+        }
+    }
+
+    private void OnPointsChanged(object? sender, EventArgs e) => Rebuild();
 
     private void Rebuild()
     {
