@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
+using System.Windows.Threading;
 
 namespace HelixToolkit.Wpf;
 
@@ -23,6 +24,9 @@ public class HelixViewport3D : ContentControl
         host.SetBinding(Border.BackgroundProperty, new Binding(nameof(Background)) { Source = this });
         Content = host;
         Background = Brushes.Transparent;
+        // Line thickness is in pixels, so the lines follow a new view size or camera scale.
+        Viewport.SizeChanged += (_, _) => QueueLinesRefresh();
+        WatchCamera(null, Viewport.Camera);
     }
 
     public Viewport3D Viewport { get; }
@@ -32,10 +36,42 @@ public class HelixViewport3D : ContentControl
         get => (ProjectionCamera)Viewport.Camera;
         set
         {
+            WatchCamera(Viewport.Camera, value);
             Viewport.Camera = value;
             CameraChanged?.Invoke(this, new RoutedEventArgs());
+            QueueLinesRefresh();
         }
     }
 
     public event RoutedEventHandler? CameraChanged;
+
+    private bool _linesRefreshQueued;
+
+    // A zoom changes the camera in place (Width, Position).
+    private void WatchCamera(Camera? oldCamera, Camera? newCamera)
+    {
+        if (oldCamera is { IsFrozen: false }) oldCamera.Changed -= OnCameraChanged;
+        if (newCamera is { IsFrozen: false }) newCamera.Changed += OnCameraChanged;
+    }
+
+    private void OnCameraChanged(object? sender, EventArgs e) => QueueLinesRefresh();
+
+    // One redraw for all the camera and size changes of one step.
+    private void QueueLinesRefresh()
+    {
+        if (_linesRefreshQueued) return;
+        _linesRefreshQueued = true;
+        Dispatcher.BeginInvoke(new Action(() =>
+        {
+            _linesRefreshQueued = false;
+            RefreshLines(Viewport);
+        }), DispatcherPriority.Render);
+    }
+
+    private static void RefreshLines(DependencyObject node)
+    {
+        if (node is LinesVisual3D lines) lines.Refresh();
+        for (int i = 0; i < VisualTreeHelper.GetChildrenCount(node); i++)
+            RefreshLines(VisualTreeHelper.GetChild(node, i));
+    }
 }

@@ -1,5 +1,7 @@
 // Stand-in for HelixToolkit.Wpf's line visual, written from CalneDex's calls: each pair of points
-// is drawn as a flat ribbon in its XY plane, Thickness wide in hundredths of a world unit.
+// is drawn as a flat ribbon in its XY plane, Thickness wide in screen pixels as in the real control
+// (under an orthographic camera; elsewhere in hundredths of a world unit).
+using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 
@@ -35,10 +37,30 @@ public class LinesVisual3D : ModelVisual3D
 
     private void OnPointsChanged(object? sender, EventArgs e) => Rebuild();
 
+    // HelixViewport3D redraws the lines when the camera scale or the view size changes.
+    internal void Refresh() => Rebuild();
+
+    protected override void OnVisualParentChanged(DependencyObject oldParent)
+    {
+        base.OnVisualParentChanged(oldParent);
+        Rebuild();
+    }
+
+    // World units per screen pixel: the camera width over the view width.
+    private double GetPixelSize()
+    {
+        DependencyObject? node = VisualTreeHelper.GetParent(this);
+        while (node is Visual3D)
+            node = VisualTreeHelper.GetParent(node);
+        return node is Viewport3DVisual { Camera: OrthographicCamera camera } view && view.Viewport.Width > 0
+            ? camera.Width / view.Viewport.Width
+            : 0.01;
+    }
+
     private void Rebuild()
     {
         var mesh = new MeshGeometry3D();
-        double half = _thickness * 0.005;
+        double half = _thickness * GetPixelSize() / 2;
         for (int i = 0; i + 1 < _points.Count; i += 2)
         {
             Point3D a = _points[i], b = _points[i + 1];
