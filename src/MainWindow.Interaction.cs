@@ -629,27 +629,7 @@ namespace CalneDex
             if (!IsSerialPunchWorkModeEnabled() || !_serialPunchClusterId.HasValue) return false;
             if (!_entityPartMap.TryGetValue(entity, out CamPart? part) || part == null || part.Paths.Count == 0) return false;
 
-            part.SerialCutClusterId = _serialPunchClusterId;
-            CamPart? previous = _serialPunchLastPart;
-            if (previous == null || ReferenceEquals(previous, part) || previous.Paths.Count == 0)
-            {
-                part.SerialCutOrder = 0;
-                part.SerialConnectorFromPrevious = null!;
-            }
-            else
-            {
-                CamPolyline lastPass = previous.Paths[previous.Paths.Count - 1];
-                CamVector2 from = lastPass.GetPointAt(lastPass.NumberOfVertices - 1);
-                var connector = new CamPolyline { IsClosed = false };
-                connector.AddVertex(from.X, from.Y);
-                connector.AddVertex(startPoint.X, startPoint.Y);
-                part.SerialConnectorFromPrevious = connector;
-                part.SerialCutOrder = previous.SerialCutOrder + 1;
-                PlaceSerialPartAfter(part, previous);
-            }
-            _serialPunchLastPart = part;
-            WriteLog($"\n[少穿丝连割] 已串接第 {part.SerialCutOrder + 1} 件。");
-            DrawResults();
+            ChainSerialPunchPart(part, startPoint);
             return true;
         }
 

@@ -514,28 +514,37 @@ namespace CalneDex
             }
 
             PushUndoState();
+            ChainSerialPunchPart(part, part.ThreadingHolePoint ?? part.Paths[0].GetPointAt(0));
+            return true;
+        }
+
+        /// <summary>
+        /// Adds the part to the current serial cluster: a straight connector from the end of the
+        /// last chained part's last pass to startPoint, and the next serial order.
+        /// </summary>
+        private void ChainSerialPunchPart(CamPart part, CamVector2 startPoint)
+        {
             part.SerialCutClusterId = _serialPunchClusterId;
-            if (_serialPunchLastPart == null)
+            CamPart? previous = _serialPunchLastPart;
+            if (previous == null || ReferenceEquals(previous, part) || previous.Paths.Count == 0)
             {
                 part.SerialCutOrder = 0;
-                part.SerialConnectorFromPrevious = null;
+                part.SerialConnectorFromPrevious = null!;
             }
             else
             {
-                CamPolyline lastPass = _serialPunchLastPart.Paths[_serialPunchLastPart.Paths.Count - 1];
+                CamPolyline lastPass = previous.Paths[previous.Paths.Count - 1];
                 CamVector2 from = lastPass.GetPointAt(lastPass.NumberOfVertices - 1);
-                CamVector2 to = part.ThreadingHolePoint ?? part.Paths[0].GetPointAt(0);
                 var connector = new CamPolyline { IsClosed = false };
                 connector.AddVertex(from.X, from.Y);
-                connector.AddVertex(to.X, to.Y);
+                connector.AddVertex(startPoint.X, startPoint.Y);
                 part.SerialConnectorFromPrevious = connector;
-                part.SerialCutOrder = _serialPunchLastPart.SerialCutOrder + 1;
-                PlaceSerialPartAfter(part, _serialPunchLastPart);
+                part.SerialCutOrder = previous.SerialCutOrder + 1;
+                PlaceSerialPartAfter(part, previous);
             }
             _serialPunchLastPart = part;
-            DrawResults();
             WriteLog($"\n[少穿丝连割] 已串接第 {part.SerialCutOrder + 1} 件。");
-            return true;
+            DrawResults();
         }
 
         /// <summary>
