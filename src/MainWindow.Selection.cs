@@ -381,7 +381,7 @@ namespace CalneDex
                 CamVector2 start = _pendingOpenExplicitHolePt
                     ?? (_openEndpointIntent.TryGetValue(target, out var endpoint) ? endpoint
                         : GeometryHelper.GetClosestPointToPolyline(target, clickWorldPoint, out _));
-                if (SingleEntityGenFlow(target, start, isLeftClick: true, skipStartPointPick: false))
+                if (SingleEntityGenFlow(target, start, isLeftClick: true, skipStartPointPick: false, saveSession: false))
                 {
                     generated++;
                     if (pendingHole != null) RecordThreadingBinding(target, start, pendingHole, true);

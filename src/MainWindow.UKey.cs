@@ -336,13 +336,14 @@ namespace CalneDex
                 CamVector2 start = part.UKeySlantThreading && part.UKeyBottomThreadPointB.HasValue
                     ? part.UKeyBottomThreadPointB.Value
                     : templateStart + shift;
-                if (SingleEntityGenFlow(pair.Bottom, start, isLeftClick: true, skipStartPointPick: true))
+                if (SingleEntityGenFlow(pair.Bottom, start, isLeftClick: true, skipStartPointPick: true, saveSession: false))
                 {
                     generated++;
                 }
             }
 
             DrawResults();
+            if (generated > 0) SaveLastSession();
             WriteLog($"\n[4轴批量] ✓ 已按模板生成 {generated}/{pairs.Count} 组。" +
                      (unpaired.Count > 0 ? $" 未配对轮廓 {unpaired.Count} 个。" : string.Empty));
         }

@@ -18,7 +18,7 @@ namespace CalneDex
         /// A start off the contour is the threading point; with a manual click it routes the lead
         /// from that hole, otherwise it counts as an automatically found hole.
         /// </summary>
-        private bool SingleEntityGenFlow(CamPolyline ent, CamVector2 startPt, bool isLeftClick, bool skipStartPointPick)
+        private bool SingleEntityGenFlow(CamPolyline ent, CamVector2 startPt, bool isLeftClick, bool skipStartPointPick, bool saveSession = true)
         {
             if (ent == null || ent.NumberOfVertices < 2)
             {
@@ -124,8 +124,9 @@ namespace CalneDex
             ApplyAntiDropPause(part);
             RefreshGeneratedRoughFinishTransitionPauseEvents();
             DrawResults();
-            // Every way into generation (click, direction arrows, keys G and D) ends here.
-            SaveLastSession();
+            // Every way into generation (click, direction arrows, keys G and D) ends here; batches
+            // save once when they are done.
+            if (saveSession) SaveLastSession();
             WriteLog($"\n[生成] 已生成 {part.Paths.Count} 刀 ({(config.Type == PartType.Die ? "凹模" : "凸模")})。");
             return true;
         }
@@ -320,7 +321,7 @@ namespace CalneDex
                     start = ResolveDefaultStartPoint(ent, uiConfig);
                 }
 
-                if (SingleEntityGenFlow(ent, start, isLeftClick: false, skipStartPointPick: false))
+                if (SingleEntityGenFlow(ent, start, isLeftClick: false, skipStartPointPick: false, saveSession: false))
                 {
                     RecordThreadingBinding(ent, start, hole, false);
                     generated++;
@@ -331,6 +332,7 @@ namespace CalneDex
                 }
             }
 
+            if (generated > 0) SaveLastSession();
             WriteLog($"\n[快速生成] 完成 {generated}/{targets.Count} 个图元。");
         }
 
