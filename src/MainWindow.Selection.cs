@@ -350,7 +350,9 @@ namespace CalneDex
         /// </summary>
         private bool RunGenerationCore(CamVector2 clickWorldPoint)
         {
-            var targets = _selectedEntities.Where(pl => pl != null && !pl.IsAuxiliaryGraphic && !IsAlreadyGeneratedEntity(pl)).Distinct().ToList();
+            // A selected threading hole (auto-selected with its contour, or boxed) is not cut as a part.
+            double maxHole = GetCurrentMaxHoleDiameter();
+            var targets = _selectedEntities.Where(pl => pl != null && !pl.IsAuxiliaryGraphic && !IsAlreadyGeneratedEntity(pl) && !IsThreadingHoleEntity(pl, maxHole)).Distinct().ToList();
             if (targets.Count == 0)
             {
                 WriteLog("\n[生成] 所选图元均已生成轨迹。");

@@ -271,7 +271,9 @@ namespace CalneDex
         /// </summary>
         private void ExecuteQuickGenerate()
         {
-            var targets = _selectedEntities?.Where(e => e != null && e.NumberOfVertices >= 2).ToList() ?? new List<CamPolyline>();
+            // A selected threading hole (auto-selected with its contour, or boxed) is not cut as a part.
+            double maxHole = GetCurrentMaxHoleDiameter();
+            var targets = _selectedEntities?.Where(e => e != null && e.NumberOfVertices >= 2 && !IsThreadingHoleEntity(e, maxHole)).ToList() ?? new List<CamPolyline>();
             if (targets.Count == 0)
             {
                 WriteLog("\n[快速生成] 请先选中要生成轨迹的图元。");
@@ -292,7 +294,6 @@ namespace CalneDex
 
             PushUndoState();
             int defaultDir = CmbDefaultDirection?.SelectedIndex ?? 2;
-            double maxHole = GetCurrentMaxHoleDiameter();
             JobConfig uiConfig = GetJobConfigFromUI();
             int generated = 0;
             foreach (CamPolyline ent in targets)
