@@ -129,12 +129,16 @@ namespace CalneDex
         public double GetDistanceAtParameter(double param) => this.GetDistAtParam(param);
 
         /// <summary>
-        /// Reverses the vertex order in place (see GeometryHelper.ReversePolyline).
+        /// Reverses the vertex order in place (see GeometryHelper.ReversePolyline). Segment k
+        /// becomes segment count - 2 - k (a closed polyline's closing segment stays last), and
+        /// the local-skim marks move with their segments.
         /// </summary>
         public void Reverse()
         {
             var reversed = GeometryHelper.ReversePolyline(this);
+            var marks = new List<int>(LocalSkimSegmentIndices);
             Clear();
+            LocalSkimSegmentIndices.Clear();
             for (int i = 0; i < reversed.NumberOfVertices; i++)
             {
                 var p = reversed.GetPointAt(i);
@@ -143,6 +147,10 @@ namespace CalneDex
                 {
                     SetJoinPairAt(i, prev, next);
                 }
+            }
+            foreach (int k in marks)
+            {
+                LocalSkimSegmentIndices.Add(Wrap(NumberOfVertices - 2 - k));
             }
         }
 

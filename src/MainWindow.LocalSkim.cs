@@ -96,12 +96,8 @@ namespace CalneDex
             explicitTopSource = GeometryHelper.ClonePolyline(sourceTop);
             if (request.IsOpen && request.OpenReverse)
             {
-                int segments = source.NumberOfVertices - 1;
-                var reversedMarks = source.LocalSkimSegmentIndices.Select(i => segments - 1 - i).ToList();
                 source.Reverse();
                 explicitTopSource.Reverse();
-                source.LocalSkimSegmentIndices.Clear();
-                source.LocalSkimSegmentIndices.UnionWith(reversedMarks);
             }
 
             if (source.NumberOfVertices != explicitTopSource.NumberOfVertices && (basePart.UserSyncLines == null || basePart.UserSyncLines.Count < 2))
