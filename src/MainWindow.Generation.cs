@@ -622,15 +622,14 @@ namespace CalneDex
                     for (int j = i + 2; j < n && !found; j++)
                     {
                         if ((j + 1) % n == i || Math.Abs(pts[j].Bulge) > 1e-9) continue;
-                        CamVector2? hit = GeometryHelper.GetIntersection(pts[i].Point, pts[(i + 1) % n].Point, pts[j].Point, pts[(j + 1) % n].Point);
-                        if (!hit.HasValue) continue;
+                        if (!TrySegmentIntersection(pts[i].Point, pts[(i + 1) % n].Point, pts[j].Point, pts[(j + 1) % n].Point, out CamVector2 hit, out _, out _)) continue;
                         // The loop i+1..j is cut out; when it is the bigger part the rest is.
                         var inner = pts.Skip(i + 1).Take(j - i).Select(v => v.Point).ToList();
                         var outer = pts.Take(i + 1).Select(v => v.Point).Concat(pts.Skip(j + 1).Select(v => v.Point)).ToList();
                         var keep = new List<(CamVector2 Point, double Bulge)>();
-                        if (Math.Abs(PolygonArea(inner, hit.Value)) > Math.Abs(PolygonArea(outer, hit.Value)))
+                        if (Math.Abs(PolygonArea(inner, hit)) > Math.Abs(PolygonArea(outer, hit)))
                         {
-                            keep.Add((hit.Value, 0.0));
+                            keep.Add((hit, 0.0));
                             keep.AddRange(pts.Skip(i + 1).Take(j - i));
                             keep[keep.Count - 1] = (keep[keep.Count - 1].Point, 0.0);
                         }
@@ -638,7 +637,7 @@ namespace CalneDex
                         {
                             keep.AddRange(pts.Take(i + 1));
                             keep[keep.Count - 1] = (keep[keep.Count - 1].Point, 0.0);
-                            keep.Add((hit.Value, 0.0));
+                            keep.Add((hit, 0.0));
                             keep.AddRange(pts.Skip(j + 1));
                         }
                         pts = keep;
