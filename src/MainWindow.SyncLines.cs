@@ -243,6 +243,8 @@ namespace CalneDex
         {
             Guid bottomId = ActiveDocument.EnsureEntityId(part.SourceBottom);
             ActiveDocument.GetOrCreateOperation(bottomId, () => new CamOperation { TargetEntityId = bottomId }).MarkDirty();
+            // Generation reads the stored pair record first, so the edited links replace it.
+            EnsureSyncConstraintSeedForPart(part, true);
         }
 
         /// <summary>
