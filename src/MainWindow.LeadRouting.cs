@@ -617,7 +617,9 @@ namespace CalneDex
         /// </summary>
         private static void AddCornerDwellEvents(CamPolyline pass, JobConfig config, int passIndex, bool wireLeft, AngleStrategyConfig? template)
         {
-            if (template == null || config.ExtCornerType == CornerStrategy.None || pass.ContourStartIndex < 0)
+            // The pass's outer-corner box gates it (ExtCornerType is also None when the template's
+            // default is, as the editor saves it); the zones then decide per corner.
+            if (template == null || !config.PassExtEnabled.ElementAtOrDefault(passIndex) || pass.ContourStartIndex < 0)
             {
                 return;
             }
