@@ -249,6 +249,7 @@ namespace CalneDex
             _allParts = new List<CamPart>(_generatedParts);
             RebuildSimulationData();
             DrawResults();
+            SaveLastSession();
             WriteLog($"\n[4轴无芯] ✓ 已生成：剥离环 {stage3.CombinedContourSegmentCount} 圈，岛 {stage3.Stage2IslandSegmentCount} 个，共 {stage3.Segments.Count} 段。");
             return true;
         }

@@ -769,6 +769,7 @@ namespace CalneDex
                 _allParts = new List<CamPart>(_generatedParts);
                 RebuildSimulationData();
                 DrawResults();
+                SaveLastSession();
                 WriteLog($"\n[2D无芯] ✓ 已生成 {okCount} 个无芯轨迹。");
             }
         }

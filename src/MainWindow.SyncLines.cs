@@ -153,6 +153,7 @@ namespace CalneDex
             SelectSyncLink(part, newLink);
             MarkSyncLinePartDirty(part);
             DrawResults();
+            SaveLastSession();
             WriteLog($"\n[同步线] ✓ 已添加第 {part.UserSyncLines.Count} 条同步线。");
         }
 
@@ -183,6 +184,7 @@ namespace CalneDex
             _syncLineDragLink = null;
             MarkSyncLinePartDirty(part);
             DrawResults();
+            SaveLastSession();
             WriteLog($"\n[同步线] 已撤销一步（现有 {part.UserSyncLines.Count} 条）。");
             return true;
         }

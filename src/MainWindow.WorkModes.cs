@@ -547,6 +547,7 @@ namespace CalneDex
             _serialPunchLastPart = part;
             WriteLog($"\n[少穿丝连割] 已串接第 {part.SerialCutOrder + 1} 件。");
             DrawResults();
+            SaveLastSession();
         }
 
         /// <summary>
@@ -633,6 +634,7 @@ namespace CalneDex
             RegisterGeneratedPart(plan.Path, null, part);
             ExitLineCutMode(false);
             DrawResults();
+            SaveLastSession();
             WriteLog($"\n[线切割] 已生成连续路线，长度 {plan.Path.Length:F3}，重复走线 {plan.DuplicatedLength:F3}。");
         }
 
