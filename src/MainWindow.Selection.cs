@@ -76,7 +76,8 @@ namespace CalneDex
                 Point s2 = WorldToScreen(new CamVector2(bounds.Right, bounds.Bottom));
                 if (double.IsNaN(s1.X) || double.IsNaN(s2.X)) continue;
                 var screenBounds = new Rect(s1, s2);
-                bool hit = crossing ? box.IntersectsWith(screenBounds) : box.Contains(screenBounds);
+                bool hit = box.Contains(screenBounds)
+                    || crossing && Enumerable.Range(0, GetEditableSegmentCount(pl)).Any(i => LocalSkimSourceSegmentIntersectsRect(pl, i, box));
                 if (!hit) continue;
                 _selectedEntities.Add(pl);
                 added++;
