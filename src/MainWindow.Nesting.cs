@@ -99,6 +99,8 @@ public partial class MainWindow
         _generatedParts.AddRange(parts);
         _entityPartMap.Clear();
         foreach (var (entity, part) in entityMap) _entityPartMap[entity] = part;
+        // The placed outlines of the replaced parts are no longer drawn.
+        _selectedEntities.RemoveAll(pl => !_loadedEntities.Contains(pl));
         _allParts = new List<CamPart>(_generatedParts);
         // A fixed cutting order names the parts that were replaced.
         ActiveDocument.Runtime.FixedLayoutOrder.Clear();

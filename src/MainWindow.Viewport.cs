@@ -147,12 +147,13 @@ public partial class MainWindow : Window
             }
 
             // A rotary preview shows moved copies of the source contours; each copy is pickable
-            // and stands for its entity (ResolveDisplaySelectionTarget).
+            // and stands for its entity (ResolveDisplaySelectionTarget). A nesting preview's
+            // placed outlines are drawn pickable too: each stands for its placed part.
             foreach (var source in new[] { part.SourceBottom, part.SourceTop })
             {
                 if (source == null) continue;
                 var target = ResolveDisplaySelectionTarget(source);
-                if (!ReferenceEquals(target, source))
+                if (!ReferenceEquals(target, source) || ActiveDocument.Runtime.NestingPreviewActive && !_loadedEntities.Contains(source))
                     AddSceneEntityVisual(source, target);
             }
 
