@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
 
@@ -7,7 +8,7 @@ namespace CalneDex;
 
 /// <summary>
 /// One open drawing (a document tab): its entities, its working state (Runtime), its per-contour
-/// operations keyed by entity id, its coordinate system and its own undo history.
+/// operations keyed by entity id, its coordinate systems and its own undo history.
 /// </summary>
 public sealed class CamDocument : INotifyPropertyChanged
 {
@@ -44,6 +45,11 @@ public sealed class CamDocument : INotifyPropertyChanged
     /// The drawing: every loaded or drawn entity, in drawing order.
     /// </summary>
     public List<CamPolyline> Entities { get; } = new List<CamPolyline>();
+
+    /// <summary>
+    /// Each document keeps its own list of systems; the active one is among them.
+    /// </summary>
+    public ObservableCollection<CamCoordinateSystem> CoordinateSystems { get; } = new ObservableCollection<CamCoordinateSystem>();
 
     public CamCoordinateSystem ActiveCoordinateSystem { get; set; } = new CamCoordinateSystem();
 

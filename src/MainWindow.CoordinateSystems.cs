@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -18,14 +17,12 @@ public partial class MainWindow
 
     private static readonly string[] CoordWorkOffsetCodes = { "G54", "G55", "G56", "G57", "G58", "G59" };
 
-    // Each open document keeps its own list of systems; the active one is the document's.
-    private readonly ConditionalWeakTable<object, ObservableCollection<CamCoordinateSystem>> _coordinateSystemsByDocument = new();
     private bool _isBindingCoordinateUi;
 
     private ObservableCollection<CamCoordinateSystem> GetDocumentCoordinateSystems()
     {
         var document = ActiveDocument;
-        var systems = _coordinateSystemsByDocument.GetValue(document, _ => new ObservableCollection<CamCoordinateSystem>());
+        var systems = document.CoordinateSystems;
         if (document.ActiveCoordinateSystem != null && !systems.Contains(document.ActiveCoordinateSystem))
             systems.Insert(0, document.ActiveCoordinateSystem);
         if (systems.Count == 0) systems.Add(new CamCoordinateSystem());

@@ -33,7 +33,10 @@ public partial class MainWindow : Window
     {
         public string Name { get; set; } = "";
         public string DxfPath { get; set; } = "";
+        /// <summary>The active system; older sessions keep only this one.</summary>
         public CamCoordinateSystem CoordinateSystem { get; set; } = new CamCoordinateSystem();
+        public List<CamCoordinateSystem> CoordinateSystems { get; set; } = new List<CamCoordinateSystem>();
+        public int ActiveCoordinateSystemIndex { get; set; }
         public CamVector2 WcsToMcsOffset { get; set; }
         public List<SessionPolyline> Entities { get; set; } = new List<SessionPolyline>();
         /// <summary>Id of each entity, by entity index.</summary>
@@ -187,6 +190,8 @@ public partial class MainWindow : Window
             Name = document.Name,
             DxfPath = document.Runtime.CurrentDxfPath,
             CoordinateSystem = document.ActiveCoordinateSystem,
+            CoordinateSystems = document.CoordinateSystems.ToList(),
+            ActiveCoordinateSystemIndex = document.CoordinateSystems.IndexOf(document.ActiveCoordinateSystem),
             WcsToMcsOffset = document.WcsToMcsOffset,
             Entities = snapshot.Entities.Select(ToSessionPolyline).ToList(),
             EntityIds = snapshot.EntityIds,
@@ -216,9 +221,11 @@ public partial class MainWindow : Window
     {
         var document = new CamDocument(saved.Name)
         {
-            ActiveCoordinateSystem = saved.CoordinateSystem ?? new CamCoordinateSystem(),
+            ActiveCoordinateSystem = saved.CoordinateSystems?.ElementAtOrDefault(saved.ActiveCoordinateSystemIndex) ?? saved.CoordinateSystem ?? new CamCoordinateSystem(),
             WcsToMcsOffset = saved.WcsToMcsOffset
         };
+        foreach (var system in saved.CoordinateSystems ?? new List<CamCoordinateSystem>())
+            document.CoordinateSystems.Add(system);
         document.Runtime.CurrentDxfPath = saved.DxfPath ?? "";
 
         var snapshot = new CamDocumentSnapshot();
