@@ -65,9 +65,9 @@ namespace CalneDex
                 return;
             }
 
+            LeaveDrawModes();
             if (_currentState != CamInteractionState.Normal)
                 ExitGenerationInteractionState(false);
-            LeaveDrawModes();
             EnsureMeasurementVisualsAttached();
             ResetMeasureState();
             _currentState = CamInteractionState.Measuring;
