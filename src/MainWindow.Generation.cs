@@ -477,7 +477,7 @@ namespace CalneDex
         /// </summary>
         private void EnsureSyncConstraintSeedForPart(CamPart part, bool overwrite)
         {
-            if (part?.SourceBottom == null || part.SourceTop == null || part.UserSyncLines == null || part.UserSyncLines.Count == 0)
+            if (part?.SourceBottom == null || part.SourceTop == null || part.UserSyncLines == null || !overwrite && part.UserSyncLines.Count == 0)
             {
                 return;
             }
