@@ -150,6 +150,8 @@ namespace CalneDex
             double.TryParse(TxtHeight.Text, out double h);
             double.TryParse(TxtWireDia.Text, out double wire);
             int sk = CmbSkimCount.SelectedIndex;
+            // The match fills only existing rows, so the tables first follow the chosen skim count.
+            InitializeDefaultPassRows(sk);
 
             TechEntry punchEntry = FindBestTechEntry(material, g, h, wire, sk, false);
             TechEntry dieEntry = FindBestTechEntry(material, g, h, wire, sk, true);

@@ -16,9 +16,9 @@ public partial class MainWindow
     // Clipper 整数坐标的缩放（1 mm = 1000 单位）；也用作求交合理性检查的最小距离和排样板宽缺省值。
     private const double _safetyClipperScale = 1000.0;
 
-    // AWT 自动穿丝机床的剪丝 / 穿丝 M 代码；界面框只显示、不可编辑。
-    private string AwtWireCutCode => "M50";
-    private string AwtWireThreadCode => "M60";
+    // AWT 自动穿丝机床的剪丝 / 穿丝 M 代码，即 NC 实际输出的代码；界面框只显示、不可编辑。
+    private string AwtWireCutCode => NcGenerator.FixedAwtPauseCode;
+    private string AwtWireThreadCode => NcGenerator.FixedAwtRethreadCode;
 
     // 刀次表（凸模 / 凹模）；构造函数创建后绑定到 IcParamsPunch / IcParamsDie。
     private ObservableCollection<PassUiModel> _uiPassListPunch = null!;

@@ -157,7 +157,7 @@ namespace CalneDex
 
         #region 角策略模板
         /// <summary>
-        /// Lists Config\*.json (the BQ rules file excluded) after the <无角策略> entry and selects the
+        /// Lists Config\*.json (BQ rules and post config excluded) after the <无角策略> entry and selects the
         /// given file name, or <无角策略> when it is not there. The selection handler does not run
         /// while the list is filled.
         /// </summary>
@@ -176,7 +176,8 @@ namespace CalneDex
                     foreach (string file in Directory.GetFiles(AngleTemplateDirectory, "*.json").OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
                     {
                         string name = Path.GetFileName(file);
-                        if (string.Equals(name, rulesFile, StringComparison.OrdinalIgnoreCase)) continue;
+                        if (string.Equals(name, rulesFile, StringComparison.OrdinalIgnoreCase)
+                            || string.Equals(name, PostConfigFileName, StringComparison.OrdinalIgnoreCase)) continue;
                         CmbAngleTemplate.Items.Add(new ComboBoxItem { Content = Path.GetFileNameWithoutExtension(file), Tag = name });
                         if (string.Equals(name, selectFileName, StringComparison.OrdinalIgnoreCase))
                             selectIndex = CmbAngleTemplate.Items.Count - 1;

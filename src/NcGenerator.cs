@@ -13,9 +13,9 @@ namespace CalneDex
         /// </summary>
         private const string DefaultManualPauseCode = "M00";
 
-        private const string FixedAwtPauseCode = "M21";
+        internal const string FixedAwtPauseCode = "M21";
 
-        private const string FixedAwtRethreadCode = "M20";
+        internal const string FixedAwtRethreadCode = "M20";
 
         private const string FixedWireStartCodes = "T84 T86";
 

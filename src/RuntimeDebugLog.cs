@@ -10,6 +10,7 @@ namespace CalneDex
     public static class RuntimeDebugLog
     {
         private static readonly object _sync = new object();
+        private static bool _resetDone;
 
         public static string LogPath => Path.Combine(AppContext.BaseDirectory, "debug_logs", "runtime-debug.log");
 
@@ -17,6 +18,8 @@ namespace CalneDex
         {
             lock (_sync)
             {
+                if (_resetDone) return;
+                _resetDone = true;
                 try
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(LogPath));
