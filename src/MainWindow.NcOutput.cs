@@ -46,6 +46,7 @@ namespace CalneDex
             {
                 if (wrapMode)
                 {
+                    ConfigureCylindricalWrapPanel(false);
                     if (!CylindricalWrapPanel.TryGenerateNc(out nc))
                     {
                         MessageBox.Show("圆柱展开 NC 生成失败，请检查展开参数与预览。", "保存 NC", MessageBoxButton.OK, MessageBoxImage.Warning);

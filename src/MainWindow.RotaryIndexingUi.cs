@@ -86,12 +86,14 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// The wrap panel's own inputs are saved to the user config as they change.
+    /// The wrap panel's own inputs are saved to the user config as they change; its status
+    /// messages (summary, warnings, errors) go to the log.
     /// </summary>
     private void EnsureCylindricalWrapPanelHooked()
     {
         if (_cylindricalWrapPanelHooked || CylindricalWrapPanel == null) return;
         _cylindricalWrapPanelHooked = true;
+        CylindricalWrapPanel.StatusMessageChanged += (message, isError) => WriteLog((isError ? "\n[错误] " : "\n") + message);
         CylindricalWrapPanel.UserSettingsChanged += () =>
         {
             if (IsLoaded && !_isApplyingUserConfig && !_isInitializingUi) SaveUserConfig();
