@@ -120,40 +120,10 @@ namespace CalneDex
             // 焦点切换到文本框/密码框/下拉框时恢复系统 IME，切换到其他控件时关闭
             GotKeyboardFocus += (s, e) =>
             {
-                // IME is switched off on every focus change first; the branch below then
+                // IME is switched off on every focus change first; ApplyImeForFocus then
                 // re-associates the saved context only for text-entry controls.
                 System.Windows.Input.InputMethod.Current.ImeState = System.Windows.Input.InputMethodState.Off;
-
-                try
-                {
-                    // The handle is zero until the window has a native HWND, so focus events that
-                    // arrive before that are ignored.
-                    nint hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-                    if (hwnd != nint.Zero)
-                    {
-                        if (e.NewFocus is System.Windows.Controls.TextBox || e.NewFocus is System.Windows.Controls.PasswordBox || e.NewFocus is System.Windows.Controls.ComboBox)
-                        {
-                            // 开启系统 IME（恢复默认关联）
-                            if (_originalImc != nint.Zero)
-                            {
-                                ImmAssociateContext(hwnd, _originalImc);
-                            }
-                        }
-                        else
-                        {
-                            // 关闭系统 IME（关联空输入上下文，并记住原上下文）
-                            nint oldImc = ImmAssociateContext(hwnd, nint.Zero);
-                            // Only the first non-zero context is kept, so later detaches, which
-                            // return zero, cannot overwrite the original context that is restored
-                            // for text boxes.
-                            if (oldImc != nint.Zero && _originalImc == nint.Zero)
-                            {
-                                _originalImc = oldImc;
-                            }
-                        }
-                    }
-                }
-                catch { }
+                ApplyImeForFocus(e.NewFocus);
             };
         }
 

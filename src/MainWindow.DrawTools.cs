@@ -217,8 +217,8 @@ namespace CalneDex
         /// </summary>
         private bool TryHandleDrawExactInput()
         {
-            double v1 = ParseEditValue(TxtParam1.Text, double.NaN);
-            double v2 = ParseEditValue(TxtParam2.Text, double.NaN);
+            double v1 = TryParseDoubleFlexible(TxtParam1.Text, out double p1) ? p1 : double.NaN;
+            double v2 = TryParseDoubleFlexible(TxtParam2.Text, out double p2) ? p2 : double.NaN;
             if (_isDrawPointMode)
             {
                 if (double.IsNaN(v1) || double.IsNaN(v2)) { WriteLog("\n[绘图] 请输入有效的 X/Y。"); return true; }

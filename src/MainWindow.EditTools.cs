@@ -288,7 +288,7 @@ namespace CalneDex
         {
             var click = MouseWorld(mousePos);
             if (!click.HasValue) return;
-            double value = ParseEditValue(TxtParam1.Text, double.NaN);
+            double value = TryParseDoubleFlexible(TxtParam1.Text, out double typed) ? typed : double.NaN;
             string tool = _filletChamferIsChamfer ? "倒斜角" : "倒圆角";
             if (double.IsNaN(value) || value <= 0)
             {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -115,15 +114,6 @@ namespace CalneDex
             DrawResults();
         }
 
-        private static double ParseEditValue(string text, double fallback)
-        {
-            string t = (text ?? "").Trim();
-            return double.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture, out double v)
-                || double.TryParse(t, NumberStyles.Float, CultureInfo.CurrentCulture, out v)
-                ? v
-                : fallback;
-        }
-
         /// <summary>
         /// Applies the popup values (typed, or written there by a viewport drag) to the selected
         /// entities in place, so their ids and parts stay attached.
@@ -153,7 +143,7 @@ namespace CalneDex
             {
                 case EditAction.Move:
                     {
-                        double dx = ParseEditValue(TxtParam1.Text, 0), dy = ParseEditValue(TxtParam2.Text, 0);
+                        double dx = TryParseDoubleFlexible(TxtParam1.Text, out double x) ? x : 0, dy = TryParseDoubleFlexible(TxtParam2.Text, out double y) ? y : 0;
                         if (Math.Abs(dx) < 1e-12 && Math.Abs(dy) < 1e-12) { CloseEditMode(); return; }
                         PushUndoState();
                         var delta = new CamVector2(dx, dy);
@@ -167,7 +157,7 @@ namespace CalneDex
                     }
                 case EditAction.Rotate:
                     {
-                        double deg = ParseEditValue(TxtParam1.Text, 0);
+                        double deg = TryParseDoubleFlexible(TxtParam1.Text, out double d) ? d : 0;
                         if (Math.Abs(deg) < 1e-12) { CloseEditMode(); return; }
                         PushUndoState();
                         double rad = deg * Math.PI / 180.0;
@@ -185,7 +175,7 @@ namespace CalneDex
                     {
                         if (CurrentScaleEditMode() == ScaleEditMode.Offset)
                         {
-                            double offset = ParseEditValue(TxtParam1.Text, 0);
+                            double offset = TryParseDoubleFlexible(TxtParam1.Text, out double o) ? o : 0;
                             if (Math.Abs(offset) < 1e-12) { CloseEditMode(); return; }
                             foreach (var pl in targets)
                             {
@@ -201,7 +191,7 @@ namespace CalneDex
                         }
                         else
                         {
-                            double factor = ParseEditValue(TxtParam1.Text, 1);
+                            double factor = TryParseDoubleFlexible(TxtParam1.Text, out double f) ? f : 1;
                             if (factor <= 0 || Math.Abs(factor - 1.0) < 1e-12)
                             {
                                 if (factor <= 0) WriteLog("\n[缩放] 比例必须大于 0。");

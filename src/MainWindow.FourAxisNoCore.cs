@@ -220,7 +220,7 @@ namespace CalneDex
                 FourAxisNoCoreCenterSource = "Stage3Preview",
                 UKeySyncMode = definitionPart.UKeySyncMode,
                 UKeySmartFillEnabled = definitionPart.UKeySmartFillEnabled,
-                UserSyncLines = definitionPart.UserSyncLines.Select(CloneSyncLink).ToList()
+                UserSyncLines = CloneSyncLinks(definitionPart.UserSyncLines)
             };
             for (int i = 0; i < stage3.Segments.Count; i++)
             {

@@ -37,14 +37,14 @@ namespace CalneDex
         private GearGeneratorConfig ReadGearConfig()
         {
             int teeth = int.TryParse(TxtGearTeeth.Text, out int t) ? t : 20;
-            double module = ParseEditValue(TxtGearModule.Text, 2.0);
-            double addendumCoef = ParseEditValue(TxtGearAddendum.Text, 1.0);
-            double clearanceCoef = ParseEditValue(TxtGearDedendum.Text, 0.25);
+            double module = TryParseDoubleFlexible(TxtGearModule.Text, out double m) ? m : 2.0;
+            double addendumCoef = TryParseDoubleFlexible(TxtGearAddendum.Text, out double a) ? a : 1.0;
+            double clearanceCoef = TryParseDoubleFlexible(TxtGearDedendum.Text, out double c) ? c : 0.25;
             return new GearGeneratorConfig
             {
                 Teeth = teeth,
                 Module = module,
-                PressureAngleDeg = ParseEditValue(TxtGearPressure.Text, 20.0),
+                PressureAngleDeg = TryParseDoubleFlexible(TxtGearPressure.Text, out double p) ? p : 20.0,
                 Addendum = addendumCoef * module,
                 Dedendum = (addendumCoef + clearanceCoef) * module,
                 InvoluteSamples = int.TryParse(TxtGearSamples.Text, out int s) ? s : 8

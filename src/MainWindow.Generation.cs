@@ -208,20 +208,8 @@ namespace CalneDex
         /// </summary>
         private double GetWorldToleranceByPixel(double pixels)
         {
-            double viewWidthPx = viewPort?.ActualWidth ?? 0.0;
-            if (viewPort?.Camera is System.Windows.Media.Media3D.OrthographicCamera ortho && viewWidthPx > 1.0)
-            {
-                return pixels * ortho.Width / viewWidthPx;
-            }
-
-            if (viewPort?.Camera is System.Windows.Media.Media3D.PerspectiveCamera persp && viewWidthPx > 1.0)
-            {
-                double distance = (persp.Position - new System.Windows.Media.Media3D.Point3D()).Length;
-                double width = 2.0 * distance * Math.Tan(persp.FieldOfView * Math.PI / 360.0);
-                return pixels * width / viewWidthPx;
-            }
-
-            return pixels * 0.05;
+            double upp = GetViewportUnitsPerPixel();
+            return pixels * (upp > 0 ? upp : 0.05);
         }
 
         private static bool IsPointOnPolyline(CamPolyline polyline, CamVector2 point, double tolerance)

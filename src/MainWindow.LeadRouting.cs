@@ -1334,16 +1334,7 @@ namespace CalneDex
         /// </summary>
         private static CamVector2? TryIntersectLines(CamVector2 a1, CamVector2 a2, CamVector2 b1, CamVector2 b2)
         {
-            CamVector2 d1 = a2 - a1;
-            CamVector2 d2 = b2 - b1;
-            double denom = d1.X * (double)d2.Y - d1.Y * (double)d2.X;
-            if (Math.Abs(denom) < 1e-12)
-            {
-                return null;
-            }
-
-            double t = ((b1.X - a1.X) * (double)d2.Y - (b1.Y - a1.Y) * (double)d2.X) / denom;
-            return a1 + d1 * (float)t;
+            return GeometryHelper.TryIntersectRayRay(a1, a2 - a1, b1, b2 - b1, out CamVector2 hit) ? hit : null;
         }
     }
 }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Numerics;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 using System.Windows.Media.Media3D;
 
 namespace CalneDex;
@@ -364,7 +363,7 @@ public partial class MainWindow
 
     /// <summary>
     /// The wrap panel's current preview as a simulation: its toolpaths (profile) or grooves with
-    /// the moves between them (pattern), unrolled onto the outer diameter, and the cylinder body.
+    /// the moves between them (pattern), unrolled onto the outer diameter.
     /// </summary>
     private bool TryBuildCylindricalSimulationSession(out string message)
     {
@@ -439,37 +438,9 @@ public partial class MainWindow
         _simHeightMap = results.ToDictionary(path => path, _ => session.WireHeight);
         _simStepRanges = null;
         _lastResults = results;
-        double minX = results.SelectMany(p => Enumerable.Range(0, p.NumberOfVertices).Select(i => (double)p.GetPointAt(i).X)).DefaultIfEmpty(0).Min();
-        double maxX = results.SelectMany(p => Enumerable.Range(0, p.NumberOfVertices).Select(i => (double)p.GetPointAt(i).X)).DefaultIfEmpty(0).Max();
-        session.Body = BuildCylindricalSimulationBody(session.Radius, minX - 2.0, maxX + 2.0);
         session.CurrentRotationDeg = session.StartRotationDeg;
-        if (modelContainer != null) modelContainer.Children.Add(session.Body);
         ApplyCylindricalProfileSimulationTransform();
         message = $"已准备 {results.Count} 段柱面缠绕模拟（外径 {session.OuterDiameter:F3}），按 F5 连续或 F10 单步模拟。";
         return true;
-    }
-
-    private static ModelVisual3D BuildCylindricalSimulationBody(double radius, double minX, double maxX)
-    {
-        const int sides = 48;
-        var mesh = new MeshGeometry3D();
-        for (int i = 0; i <= sides; i++)
-        {
-            double angle = 2 * Math.PI * i / sides;
-            double y = radius * Math.Sin(angle), z = radius * Math.Cos(angle);
-            mesh.Positions.Add(new Point3D(minX, y, z));
-            mesh.Positions.Add(new Point3D(maxX, y, z));
-            if (i == 0) continue;
-            int b = (i - 1) * 2;
-            mesh.TriangleIndices.Add(b);
-            mesh.TriangleIndices.Add(b + 2);
-            mesh.TriangleIndices.Add(b + 1);
-            mesh.TriangleIndices.Add(b + 1);
-            mesh.TriangleIndices.Add(b + 2);
-            mesh.TriangleIndices.Add(b + 3);
-        }
-
-        var material = new DiffuseMaterial(new SolidColorBrush(Color.FromArgb(60, 180, 180, 190)));
-        return new ModelVisual3D { Content = new GeometryModel3D(mesh, material) { BackMaterial = material } };
     }
 }

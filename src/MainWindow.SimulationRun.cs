@@ -110,7 +110,6 @@ public partial class MainWindow
         public readonly HashSet<CamPolyline> Paths = new();
         public readonly HashSet<CamPolyline> PhysicalSideTransitions = new();
         public readonly Dictionary<CamPolyline, CylindricalWrapGroove> GroovesByPath = new();
-        public ModelVisual3D? Body;
 
         public double Radius => OuterDiameter / 2.0;
     }
@@ -782,9 +781,6 @@ public partial class MainWindow
     private void UpdateSimulationRotaryAxisVisuals()
     {
         if (modelContainer == null) return;
-        // The cylinder of a wrap simulation is the turning workpiece; a scene redraw drops it.
-        var cylinder = _simCylindricalProfile ?? _simCylindricalWrapPattern;
-        if (cylinder?.Body != null && !modelContainer.Children.Contains(cylinder.Body)) modelContainer.Children.Add(cylinder.Body);
         bool show = IsRotaryIndexingSimulationDisplayActive() && _simRotaryConfig != null;
         if (!show)
         {
@@ -907,8 +903,8 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Turns the cylinder body and the cut lines of the active cylindrical session to its current
-    /// rotation; with no cylindrical session the cut lines are shown untransformed.
+    /// Turns the cut lines of the active cylindrical session to its current rotation; with no
+    /// cylindrical session the cut lines are shown untransformed.
     /// </summary>
     private void ApplyCylindricalProfileSimulationTransform()
     {
@@ -918,7 +914,6 @@ public partial class MainWindow
             : new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), cylinder.CurrentRotationDeg));
         _simCutLine.Transform = transform;
         _simCutActiveLine.Transform = transform;
-        if (cylinder?.Body != null) cylinder.Body.Transform = transform;
     }
 
     private void ResetCylindricalProfileSimulationPose()
@@ -937,12 +932,6 @@ public partial class MainWindow
 
     private void ClearCylindricalSimulationSessions()
     {
-        foreach (var cylinder in new[] { _simCylindricalProfile, _simCylindricalWrapPattern })
-        {
-            if (cylinder?.Body != null && modelContainer != null && modelContainer.Children.Contains(cylinder.Body))
-                modelContainer.Children.Remove(cylinder.Body);
-        }
-
         _simCylindricalProfile = null;
         _simCylindricalWrapPattern = null;
         ApplyCylindricalProfileSimulationTransform();

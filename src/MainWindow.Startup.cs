@@ -70,20 +70,42 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// 窗口重新激活时，焦点不在文本输入控件上则断开 IME（与焦点切换时的处理相同），避免快捷键被输入法截获。
+    /// 窗口重新激活时按当前焦点处理 IME（与焦点切换时相同），避免快捷键被输入法截获。
     /// </summary>
-    private void MainWindow_Activated(object? sender, EventArgs e)
+    private void MainWindow_Activated(object? sender, EventArgs e) => ApplyImeForFocus(Keyboard.FocusedElement);
+
+    /// <summary>
+    /// 焦点在文本框/密码框/下拉框上时恢复系统 IME，在其他控件上时关闭。
+    /// </summary>
+    private void ApplyImeForFocus(object? focus)
     {
-        var focused = Keyboard.FocusedElement;
-        if (focused is TextBox || focused is PasswordBox || focused is ComboBox) return;
         try
         {
+            // The handle is zero until the window has a native HWND, so focus events that
+            // arrive before that are ignored.
             nint hwnd = new WindowInteropHelper(this).Handle;
-            if (hwnd == nint.Zero) return;
-            nint oldImc = ImmAssociateContext(hwnd, nint.Zero);
-            if (oldImc != nint.Zero && _originalImc == nint.Zero)
+            if (hwnd != nint.Zero)
             {
-                _originalImc = oldImc;
+                if (focus is TextBox || focus is PasswordBox || focus is ComboBox)
+                {
+                    // 开启系统 IME（恢复默认关联）
+                    if (_originalImc != nint.Zero)
+                    {
+                        ImmAssociateContext(hwnd, _originalImc);
+                    }
+                }
+                else
+                {
+                    // 关闭系统 IME（关联空输入上下文，并记住原上下文）
+                    nint oldImc = ImmAssociateContext(hwnd, nint.Zero);
+                    // Only the first non-zero context is kept, so later detaches, which
+                    // return zero, cannot overwrite the original context that is restored
+                    // for text boxes.
+                    if (oldImc != nint.Zero && _originalImc == nint.Zero)
+                    {
+                        _originalImc = oldImc;
+                    }
+                }
             }
         }
         catch { }

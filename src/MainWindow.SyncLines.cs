@@ -189,17 +189,8 @@ namespace CalneDex
 
         private void PushSyncLineUndoStep(CamPart part)
         {
-            _syncLineEditUndoStack.Push((part, part.UserSyncLines.Select(CloneSyncLink).ToList()));
+            _syncLineEditUndoStack.Push((part, CloneSyncLinks(part.UserSyncLines)));
         }
-
-        private static SyncLink CloneSyncLink(SyncLink link) => new SyncLink
-        {
-            BottomRatio = link.BottomRatio,
-            TopRatio = link.TopRatio,
-            BottomPoint = link.BottomPoint,
-            TopPoint = link.TopPoint,
-            IsSelected = link.IsSelected
-        };
 
         /// <summary>
         /// A link pinned at two contour points; each ratio is the arc-length fraction of its point
