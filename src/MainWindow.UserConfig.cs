@@ -100,6 +100,8 @@ public partial class MainWindow
             ? taperZones.Select(z => new VariableTaperZone { FromZ = z.From, ToZ = z.To, Angle = z.Angle }).ToList()
             : new List<VariableTaperZone>();
         SetConfigCheck(ChkVariableTaper, cfg.VariableTaperEnabled);
+        // The 4-axis box is set in code, so its click handler does not disable the taper boxes.
+        UpdateTaperCornerMutualExclusion();
 
         SetConfigText(TxtLeadLen, cfg.LeadLen);
         SetConfigText(TxtExitLen, cfg.ExitLen);
