@@ -924,6 +924,7 @@ namespace CalneDex
 					if (CamVector2.DistanceSquared(points[i - 1], points[i + 1]) > localToleranceSq)
 						continue;
 
+					bulges[i - 1] = bulges[i + 1];
 					points.RemoveAt(i + 1);
 					bulges.RemoveAt(i + 1);
 					points.RemoveAt(i);
