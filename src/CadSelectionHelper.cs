@@ -89,7 +89,7 @@ namespace CalneDex
                 return true;
             var a = pl.GetPointAt(0);
             var b = pl.GetPointAt(1);
-            return CamVector2.DistanceSquared(a, b) <= 1e-10;
+            return CamVector2.DistanceSquared(a, b) > 1e-10;
         }
 
         /// <summary>
