@@ -218,7 +218,10 @@ internal static class DxfCompatibilityResolver
                 return false;
             }
 
-            // On timeout the process is killed and the output streams are never read.
+            var stderrTask = proc.StandardError.ReadToEndAsync();
+            var stdoutTask = proc.StandardOutput.ReadToEndAsync();
+
+            // On timeout the process is killed and its output is dropped.
             if (!proc.WaitForExit(ProcessTimeoutMs))
             {
                 try
@@ -234,10 +237,10 @@ internal static class DxfCompatibilityResolver
                 return false;
             }
 
-            // Both streams are read only after exit; stderr is preferred for the diagnostic,
+            // Both streams are drained while the process runs; stderr is preferred for the diagnostic,
             // falling back to stdout when stderr is blank.
-            var stderr = proc.StandardError.ReadToEnd();
-            var stdout = proc.StandardOutput.ReadToEnd();
+            var stderr = stderrTask.Result;
+            var stdout = stdoutTask.Result;
             if (proc.ExitCode != 0)
             {
                 var combined = string.IsNullOrWhiteSpace(stderr) ? stdout : stderr;

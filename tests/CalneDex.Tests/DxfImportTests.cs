@@ -45,6 +45,22 @@ public class DxfImportTests
     }
 
     [Fact]
+    public void LegacyFileIsConvertedByAConverterThatWritesMuchOutput()
+    {
+        // The converter prints more than a pipe holds on both streams, then writes its DXF; a
+        // reader that waits for the exit first would leave it blocked until the timeout.
+        string converter = Path.Combine(Directory.CreateTempSubdirectory("cdx-oda").FullName, "ODAFileConverter.exe");
+        File.WriteAllText(converter, "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' x\nhead -c 200000 /dev/zero | tr '\\0' x >&2\ncp \"$1\"/* \"$2\"/\n");
+        File.SetUnixFileMode(converter, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        var result = DxfCompatibilityResolver.ResolveForImport(WriteDxf("AC1009", Line), converter, () => null);
+        Assert.True(result.Success, result.Message);
+        Assert.True(result.Converted);
+        Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30));
+    }
+
+    [Fact]
     public void ParseGuardLoadsTheDrawingAndReportsOldVersionsByMessage()
     {
         var doc = DxfParseGuard.LoadWithTimeout(WriteDxf("AC1015", Line, Circle));
