@@ -196,7 +196,7 @@ internal static class DxfAsciiLiteParser
             {
                 // 与 DxfLoader 一致：左右两点、bulge 取法向符号
                 double sign = e.Get(230, 1.0) < 0 ? -1 : 1;
-                double cx = e.Get(10), cy = e.Get(20), r = e.Get(40);
+                double cx = sign * e.Get(10), cy = e.Get(20), r = e.Get(40);
                 pl.IsClosed = true;
                 pl.AddVertex(cx - r, cy, sign);
                 pl.AddVertex(cx + r, cy, sign);
@@ -205,7 +205,7 @@ internal static class DxfAsciiLiteParser
             case "ARC":
             {
                 double sign = e.Get(230, 1.0) < 0 ? -1 : 1;
-                double cx = e.Get(10), cy = e.Get(20), r = e.Get(40);
+                double cx = sign * e.Get(10), cy = e.Get(20), r = e.Get(40);
                 double sa = e.Get(50) * Math.PI / 180.0, ea = e.Get(51) * Math.PI / 180.0;
                 double sweep = ea - sa;
                 if (sweep < 0) sweep += Math.PI * 2;
@@ -216,6 +216,7 @@ internal static class DxfAsciiLiteParser
             case "LWPOLYLINE":
             {
                 pl.IsClosed = ((int)e.Get(70) & 1) != 0;
+                double sign = e.Get(230, 1.0) < 0 ? -1 : 1;
                 // Each vertex starts at its 10 group; a 42 group after it is that vertex's bulge.
                 double? x = null, y = null;
                 double bulge = 0.0;
@@ -224,13 +225,13 @@ internal static class DxfAsciiLiteParser
                     double v = double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? d : 0.0;
                     if (code == 10)
                     {
-                        if (x.HasValue) pl.AddVertex(x.Value, y ?? 0.0, bulge);
+                        if (x.HasValue) pl.AddVertex(sign * x.Value, y ?? 0.0, sign * bulge);
                         x = v; y = null; bulge = 0.0;
                     }
                     else if (code == 20) y = v;
                     else if (code == 42) bulge = v;
                 }
-                if (x.HasValue) pl.AddVertex(x.Value, y ?? 0.0, bulge);
+                if (x.HasValue) pl.AddVertex(sign * x.Value, y ?? 0.0, sign * bulge);
                 return pl;
             }
             case "POLYLINE":
@@ -238,8 +239,9 @@ internal static class DxfAsciiLiteParser
                 int flags = (int)e.Get(70);
                 pl.IsClosed = (flags & 1) != 0;
                 bool is3D = (flags & 8) != 0;
+                double sign = !is3D && e.Get(230, 1.0) < 0 ? -1 : 1;
                 foreach (var v in e.Vertices)
-                    pl.AddVertex(v.Get(10), v.Get(20), is3D ? 0.0 : v.Get(42));
+                    pl.AddVertex(sign * v.Get(10), v.Get(20), is3D ? 0.0 : sign * v.Get(42));
                 return pl;
             }
         }

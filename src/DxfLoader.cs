@@ -163,9 +163,10 @@ public static class DxfLoader
         pl.IsClosed = source.IsClosed;
         pl.CadColor = ExtractWpfColor(source);
 
+        double planeSign = GetPlanarNormalSign(source.Normal.Z);
         foreach (var vertex in source.Vertexes)
         {
-            pl.AddVertex(vertex.Position.X, vertex.Position.Y, vertex.Bulge);
+            pl.AddVertex(planeSign * vertex.Position.X, vertex.Position.Y, planeSign * vertex.Bulge);
         }
 
         ExtractLinetype(source, pl);

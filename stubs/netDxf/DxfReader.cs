@@ -103,8 +103,8 @@ internal sealed class DxfReader
             EntityObject e = r.Type switch
             {
                 "LINE" => new Line { StartPoint = r.Point(10), EndPoint = r.Point(11), Normal = r.Normal },
-                "CIRCLE" => new Circle { Center = r.Point(10), Radius = r.Num(40), Normal = r.Normal },
-                "ARC" => new Arc { Center = r.Point(10), Radius = r.Num(40), StartAngle = r.Num(50), EndAngle = r.Num(51), Normal = r.Normal },
+                "CIRCLE" => new Circle { Center = r.Point(10).ToWorld(r.Normal), Radius = r.Num(40), Normal = r.Normal },
+                "ARC" => new Arc { Center = r.Point(10).ToWorld(r.Normal), Radius = r.Num(40), StartAngle = r.Num(50), EndAngle = r.Num(51), Normal = r.Normal },
                 "ELLIPSE" => new Ellipse
                 {
                     Center = r.Point(10), MajorAxis = r.Point(11), Ratio = r.Num(40, 1),

@@ -53,7 +53,7 @@ internal sealed class DxfWriter
 
     private void CirclePart(Vector3 center, double radius, Vector3 normal)
     {
-        Point(10, center);
+        Point(10, center.ToOcs(normal));
         Pair(40, radius);
         Point(210, normal);
     }

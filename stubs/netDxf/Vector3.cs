@@ -37,9 +37,21 @@ public readonly struct Vector3
     /// </summary>
     internal Vector3 ToOcs(Vector3 normal)
     {
+        var (ax, ay, n) = OcsAxes(normal);
+        return new Vector3(Dot(ax), Dot(ay), Dot(n));
+    }
+
+    /// <summary>Object coordinates of the given extrusion normal back to world coordinates.</summary>
+    internal Vector3 ToWorld(Vector3 normal)
+    {
+        var (ax, ay, n) = OcsAxes(normal);
+        return ax.Scale(X).Add(ay.Scale(Y)).Add(n.Scale(Z));
+    }
+
+    private static (Vector3 Ax, Vector3 Ay, Vector3 N) OcsAxes(Vector3 normal)
+    {
         var n = normal.Normalized();
         var ax = (Math.Abs(n.X) < 1.0 / 64 && Math.Abs(n.Y) < 1.0 / 64 ? new Vector3(0, 1, 0) : UnitZ).Cross(n).Normalized();
-        var ay = n.Cross(ax).Normalized();
-        return new Vector3(Dot(ax), Dot(ay), Dot(n));
+        return (ax, n.Cross(ax).Normalized(), n);
     }
 }

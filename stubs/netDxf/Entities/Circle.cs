@@ -1,7 +1,10 @@
 // Stand-in for the netDxf library, written from its callers and the DXF format.
 namespace netDxf.Entities;
 
-/// <summary>CIRCLE: centre (10/20/30, object coordinates of Normal) and radius (40).</summary>
+/// <summary>
+/// CIRCLE: centre in world coordinates (10/20/30 hold it in object coordinates of Normal) and
+/// radius (40).
+/// </summary>
 public sealed class Circle : EntityObject
 {
     public Vector3 Center { get; internal set; }
