@@ -207,14 +207,13 @@ public sealed class CamDocument : INotifyPropertyChanged
         MarkAllOperationsDirty();
     }
 
-    // ClonePolyline copies the geometry and cut settings; the helper mark, the events and the fit
+    // ClonePolyline copies the geometry, cut settings and events; the helper mark and the fit
     // baseline are carried over here too.
     private static CamPolyline CloneEntity(CamPolyline source)
     {
         var clone = GeometryHelper.ClonePolyline(source);
         clone.IsAuxiliaryGraphic = source.IsAuxiliaryGraphic;
         clone.FitBaseline = source.FitBaseline;
-        clone.Events.AddRange(source.Events);
         return clone;
     }
 }

@@ -114,6 +114,18 @@ namespace CalneDex
                 clone.AddVertex(source.GetPointAt(i).X, source.GetPointAt(i).Y, source.GetBulgeAt(i));
             }
             foreach (int idx in source.LocalSkimSegmentIndices) clone.LocalSkimSegmentIndices.Add(idx);
+            foreach (var ev in source.Events)
+            {
+                clone.Events.Add(new MachineEvent
+                {
+                    Position = ev.Position,
+                    Code = ev.Code,
+                    Description = ev.Description,
+                    VertexIndex = ev.VertexIndex,
+                    Reason = ev.Reason,
+                    Anchor = ev.Anchor
+                });
+            }
             // Join pairs are copied index by index, because they are not carried over by
             // AddVertex.
             for (int pairIndex = 0; pairIndex < source.JoinPairCount; pairIndex++)

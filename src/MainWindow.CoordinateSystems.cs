@@ -359,18 +359,7 @@ public partial class MainWindow
         clone.ControllerEntryOuterPoint = clone.ControllerEntryOuterPoint is CamVector2 entry ? transform(entry) : null;
         clone.ControllerExitOuterPoint = clone.ControllerExitOuterPoint is CamVector2 exit ? transform(exit) : null;
         clone.SyncOriginalVertexPoints = clone.SyncOriginalVertexPoints?.Select(transform).ToList();
-        foreach (var machineEvent in source.Events)
-        {
-            clone.Events.Add(new MachineEvent
-            {
-                Position = transform(machineEvent.Position),
-                Code = machineEvent.Code,
-                Description = machineEvent.Description,
-                VertexIndex = machineEvent.VertexIndex,
-                Reason = machineEvent.Reason,
-                Anchor = machineEvent.Anchor
-            });
-        }
+        foreach (var machineEvent in clone.Events) machineEvent.Position = transform(machineEvent.Position);
 
         return clone;
     }

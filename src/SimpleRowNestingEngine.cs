@@ -686,6 +686,11 @@ namespace CalneDex
                     var rotated = ApplyRotation(local, bounds.Width, bounds.Height, rotationDeg);
                     pl.SetPointAt(i, rotated + offset);
                 }
+
+                foreach (var ev in pl.Events)
+                {
+                    ev.Position = ApplyRotation(ev.Position - new CamVector2((float)bounds.MinX, (float)bounds.MinY), bounds.Width, bounds.Height, rotationDeg) + offset;
+                }
             }
         }
 
