@@ -343,13 +343,15 @@ namespace CalneDex
                 bool prevUsedPastDeg = false;
                 // If the previous segment is degenerate, the search walks backwards to the nearest
                 // non-degenerate segment. That segment's offset geometry then drives the corner.
-                // The search is limited to n - 1 steps, so if every segment is degenerate, the
-                // index it ends on is still degenerate.
+                // The search is limited to n - 1 steps, and on an open path it stops at the first
+                // segment, so if every segment it reaches is degenerate, the index it ends on is
+                // still degenerate.
                 if (prevIdx != -1 && isDegenArc[prevIdx])
                 {
                     int valid = prevIdx;
                     for (int searchCount = 0; searchCount < n - 1; ++searchCount)
                     {
+                        if (isOpen && valid == 0) break;
                         valid = (valid - 1 + n) % n;
                         if (!isDegenArc[valid]) break;
                     }
@@ -404,6 +406,7 @@ namespace CalneDex
                     int valid = currIdx;
                     for (int searchCount = 0; searchCount < n - 1; ++searchCount)
                     {
+                        if (isOpen && valid == n - 2) break;
                         valid = (valid + 1) % n;
                         if (!isDegenArc[valid]) break;
                     }
