@@ -874,7 +874,7 @@ public static partial class GeometryHelper
             if (segIndex < 0) segIndex = 0;
             // Open paths clamp to the first or last segment, so a param past the end reports the
             // end tangent.
-            if (segIndex >= (count - 1)) segIndex = count - 2;
+            if (segIndex >= (count - 1)) { segIndex = count - 2; localT = 1; }
             if (localT < 0) localT = 0;
             if (localT > 1) localT = 1;
         }
