@@ -462,7 +462,7 @@ namespace CalneDex
                 e.Handled = true;
                 return;
             }
-            if (key == Key.P && Keyboard.Modifiers == ModifierKeys.Shift)
+            if (key == Key.P && Keyboard.Modifiers == ModifierKeys.Shift && !(e.OriginalSource is System.Windows.Controls.TextBox))
             {
                 // Shift+P：无穿丝点（部分上切）快捷生成
                 this.BtnPartialNoCore_Click(sender, new RoutedEventArgs());
