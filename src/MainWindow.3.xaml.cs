@@ -1892,7 +1892,7 @@ namespace CalneDex
                     bool closedRefRouting = ent.IsClosed &&
                                             (config.OpenLeadMode == OpenLeadMode.NormalExtension ||
                                              config.OpenLeadMode == OpenLeadMode.CustomDraw);
-                    double? residualNextOff = rk >= lastResidualPass ? (double?)null : config.Offsets[rk + 1];
+                    double? residualNextOff = rk >= lastResidualPass || rk + 1 >= config.Offsets.Count ? (double?)null : config.Offsets[rk + 1];
                     bool? residualNextReverse = null;
                     if (!isLastResidualPass && rk < lastResidualPass)
                     {
