@@ -681,6 +681,7 @@ public partial class MainWindow : Window
         BtnHelpParamNoCore.Click += BtnHelpParamNoCore_Click;
         TxtNoCoreStepOver.LostFocus += OnMachiningParamChanged;
         TxtNoCoreFinish.LostFocus += OnMachiningParamChanged;
+        TxtNoCoreKerf.LostFocus += OnMachiningParamChanged;
         TxtNoCoreAutoLW.LostFocus += OnMachiningParamChanged;
         CmbNoCoreStart.SelectionChanged += OnMachiningParamChanged;
         CmbNoCoreStitch.SelectionChanged += OnMachiningParamChanged;
