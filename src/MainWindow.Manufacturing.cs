@@ -54,7 +54,7 @@ namespace CalneDex
                 }
             }
 
-            for (int i = 1; i < roughPassCount; i++)
+            for (int i = 1; i < Math.Min(roughPassCount, part.Paths.Count); i++)
             {
                 changed |= TryReuseRoughEntryForFirstFinishPass(
                     part.Paths[0],
