@@ -145,6 +145,7 @@ public partial class MainWindow
         }
 
         int prefixCount = rebuilt.NumberOfVertices;
+        int[] sourceToRebuilt = new int[source.NumberOfVertices];
         for (int i = contourSkippedCount; i < source.NumberOfVertices; i++)
         {
             CamVector2 point = source.GetPointAt(i);
@@ -154,6 +155,7 @@ public partial class MainWindow
                 CamVector2.DistanceSquared(rebuilt.GetPointAt(rebuilt.NumberOfVertices - 1), point) <= 1.0e-8f)
             {
                 int previousIndex = rebuilt.NumberOfVertices - 1;
+                sourceToRebuilt[i] = previousIndex;
                 // The last vertex of an open path has no outgoing segment, so its bulge is not
                 // carried over.
                 if (i < source.NumberOfVertices - 1 || source.IsClosed)
@@ -170,6 +172,7 @@ public partial class MainWindow
 
             rebuilt.AddVertex(point.X, point.Y, source.GetBulgeAt(i));
             int vertexIndex = rebuilt.NumberOfVertices - 1;
+            sourceToRebuilt[i] = vertexIndex;
             if (source.TryGetJoinPairAt(i, out CamVector2 oldJoinStart, out CamVector2 oldJoinEnd))
             {
                 rebuilt.SetJoinPairAt(vertexIndex, oldJoinStart, oldJoinEnd);
@@ -182,30 +185,42 @@ public partial class MainWindow
             }
         }
 
-        rebuilt.ContourStartIndex = MapUKeyDieCenterReferenceLeadIndex(
+        rebuilt.ContourStartIndex = LookupUKeyDieCenterReferenceLeadIndex(
+            source.ContourStartIndex,
+            contourSkippedCount,
+            sourceToRebuilt,
+            MapUKeyDieCenterReferenceLeadIndex(
             source.ContourStartIndex,
             source,
             contourSkippedCount,
             prefixCount,
             rebuilt.NumberOfVertices,
             threadPoint,
-            centerPoint);
-        rebuilt.ContourEndIndex = MapUKeyDieCenterReferenceLeadIndex(
+            centerPoint));
+        rebuilt.ContourEndIndex = LookupUKeyDieCenterReferenceLeadIndex(
+            source.ContourEndIndex,
+            contourSkippedCount,
+            sourceToRebuilt,
+            MapUKeyDieCenterReferenceLeadIndex(
             source.ContourEndIndex,
             source,
             contourSkippedCount,
             prefixCount,
             rebuilt.NumberOfVertices,
             threadPoint,
-            centerPoint);
-        rebuilt.OpenPauseIndex = MapUKeyDieCenterReferenceLeadIndex(
+            centerPoint));
+        rebuilt.OpenPauseIndex = LookupUKeyDieCenterReferenceLeadIndex(
+            source.OpenPauseIndex,
+            contourSkippedCount,
+            sourceToRebuilt,
+            MapUKeyDieCenterReferenceLeadIndex(
             source.OpenPauseIndex,
             source,
             contourSkippedCount,
             prefixCount,
             rebuilt.NumberOfVertices,
             threadPoint,
-            centerPoint);
+            centerPoint));
         rebuilt.ControllerEntryOuterPoint = threadPoint;
 
         // Skim segments inside the dropped lead-in are discarded. The others shift like vertices.
@@ -214,20 +229,28 @@ public partial class MainWindow
         {
             if (segmentIndex >= contourSkippedCount)
             {
-                rebuilt.LocalSkimSegmentIndices.Add(prefixCount + segmentIndex - contourSkippedCount);
+                rebuilt.LocalSkimSegmentIndices.Add(LookupUKeyDieCenterReferenceLeadIndex(
+                    segmentIndex,
+                    contourSkippedCount,
+                    sourceToRebuilt,
+                    prefixCount + segmentIndex - contourSkippedCount));
             }
         }
 
         foreach (MachineEvent machineEvent in source.Events)
         {
-            int mappedIndex = MapUKeyDieCenterReferenceLeadIndex(
+            int mappedIndex = LookupUKeyDieCenterReferenceLeadIndex(
+                machineEvent.VertexIndex,
+                contourSkippedCount,
+                sourceToRebuilt,
+                MapUKeyDieCenterReferenceLeadIndex(
                 machineEvent.VertexIndex,
                 source,
                 contourSkippedCount,
                 prefixCount,
                 rebuilt.NumberOfVertices,
                 threadPoint,
-                centerPoint);
+                centerPoint));
             if (mappedIndex >= rebuilt.NumberOfVertices)
             {
                 continue;
@@ -247,6 +270,17 @@ public partial class MainWindow
         }
 
         return rebuilt;
+    }
+
+    private static int LookupUKeyDieCenterReferenceLeadIndex(
+        int sourceIndex,
+        int skippedCount,
+        int[] sourceToRebuilt,
+        int fallbackIndex)
+    {
+        return sourceIndex >= skippedCount && sourceIndex < sourceToRebuilt.Length
+            ? sourceToRebuilt[sourceIndex]
+            : fallbackIndex;
     }
 
     private static void AddUKeyDieCenterReferenceLeadVertex(CamPolyline path, CamVector2 point)
