@@ -29,7 +29,7 @@ namespace CalneDex
             if (postConfig?.SubroutineMode == SubroutineMode.GeometryReuse
                 && !parts.Any(IsFourAxisNoCoreStage3Part))
             {
-                return GenerateWithSubroutines(parts, globalConfig, postConfig);
+                return PostProcessor.Apply(GenerateWithSubroutines(parts, globalConfig, postConfig), postConfig);
             }
             string raw = GenerateIsoGCode(parts, globalConfig, CamVector2.Zero);
             if (postConfig == null)
@@ -79,7 +79,17 @@ namespace CalneDex
             if (postConfig?.SubroutineMode == SubroutineMode.GeometryReuse
                 && !parts.Any(IsFourAxisNoCoreStage3Part))
             {
-                return GenerateWithSubroutines(parts, globalConfig, postConfig);
+                string rawSub = GenerateWithSubroutines(parts, globalConfig, postConfig);
+                if (angleConfig != null)
+                {
+                    var subPostSelect = AngleStrategyEvaluator.SelectDefault(angleConfig);
+                    var subCornerLines = AngleStrategyPostBridge.EmitCornerControl(subPostSelect, postConfig);
+                    if (subCornerLines.Count > 0)
+                    {
+                        rawSub = string.Join(Environment.NewLine, subCornerLines) + Environment.NewLine + rawSub;
+                    }
+                }
+                return PostProcessor.Apply(rawSub, postConfig);
             }
             string raw = GenerateIsoGCode(parts, globalConfig, CamVector2.Zero);
             // Flat output with neither config is returned untouched. With only angleConfig, no
@@ -207,6 +217,17 @@ namespace CalneDex
             // 按 SourceTemplate 引用 + Type 分签名计数
             var countBySignature = new Dictionary<string, int>();
             var groupsBySignature = new Dictionary<string, List<List<CamPart>>>();
+            var sourceKeys = new List<object>();
+            int GetSourceKeyIndex(object key)
+            {
+                int idx = sourceKeys.FindIndex(k => ReferenceEquals(k, key));
+                if (idx < 0)
+                {
+                    sourceKeys.Add(key);
+                    idx = sourceKeys.Count - 1;
+                }
+                return idx;
+            }
             foreach (var group in partGroups)
             {
                 string sig = GetGroupSignature(group);
@@ -223,11 +244,11 @@ namespace CalneDex
             }
             string GetGroupSignature(List<CamPart> group)
             {
-                // The signature joins the hash codes of each part's SourceTemplate, or
+                // The signature joins an identity index for each part's SourceTemplate, or
                 // SourceBottom when there is no template, with Die parts sorted first. Two groups
-                // share a signature only when those hashes match in that order. A part with
-                // neither source contributes 0.
-                string gx = string.Join(",", group.OrderBy(gp => gp.Config?.Type == PartType.Die ? 0 : 1).Select(gy => (gy.SourceTemplate ?? gy.SourceBottom)?.GetHashCode() ?? 0).ToList());
+                // share a signature only when those references match in that order. A part with
+                // neither source is keyed by itself, so it matches no other part.
+                string gx = string.Join(",", group.OrderBy(gp => gp.Config?.Type == PartType.Die ? 0 : 1).Select(gy => GetSourceKeyIndex((object)(gy.SourceTemplate ?? gy.SourceBottom) ?? gy)).ToList());
                 return gx;
             }
 
@@ -235,12 +256,12 @@ namespace CalneDex
             {
                 if (kv.Value >= 2) reusableSignatures.Add(kv.Key);
             }
-            // When no signature occurs twice, the output is plain flat generation plus POST, the
-            // same as the non-reuse path.
+            // When no signature occurs twice, the output is plain flat generation, the same as
+            // the non-reuse path. The callers apply POST.
             if (reusableSignatures.Count == 0)
             {
                 string raw = GenerateIsoGCode(parts, globalConfig, CamVector2.Zero);
-                return PostProcessor.Apply(raw, postConfig);
+                return raw;
             }
 
             // 为每个可复用签名分配 Pxxxx 号（首次出现的组作为模板）
