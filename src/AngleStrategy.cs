@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -254,9 +255,7 @@ public static class AngleStrategyPostBridge {
             // or to nothing when EmitAsCommentIfUnknown is off.
             if (postCfg.CornerControl.ExtStrategyCodes.TryGetValue(sel.OuterStrategy,
                     out string? outerCode) && !string.IsNullOrWhiteSpace(outerCode)) {
-                // string.Format without a format provider uses the current culture, so a format
-                // like "{0:F3}" on 0.25 can give "0,250" on a comma-decimal system.
-                string exParam = string.Format(postCfg.CornerControl.ExtParamFormat, sel.OuterParam);
+                string exParam = string.Format(CultureInfo.InvariantCulture, postCfg.CornerControl.ExtParamFormat, sel.OuterParam);
                 lines.Add($"{postCfg.CornerControl.CommandPrefix} EXT {outerCode} {exParam};");
             } else if (postCfg.CornerControl.EmitAsCommentIfUnknown) {
                 // Comment form shows the enum name and the parameter to three decimals, in the
@@ -269,7 +268,7 @@ public static class AngleStrategyPostBridge {
         if (sel.InnerEnabled) {
             if (postCfg.CornerControl.IntStrategyCodes.TryGetValue(sel.InnerStrategy,
                     out string? innerCode) && !string.IsNullOrWhiteSpace(innerCode)) {
-                string inParam = string.Format(postCfg.CornerControl.IntParamFormat, sel.InnerParam);
+                string inParam = string.Format(CultureInfo.InvariantCulture, postCfg.CornerControl.IntParamFormat, sel.InnerParam);
                 lines.Add($"{postCfg.CornerControl.CommandPrefix} INT {innerCode} {inParam};");
             } else if (postCfg.CornerControl.EmitAsCommentIfUnknown) {
                 lines.Add($"{postCfg.CommentPrefix}INT {sel.InnerStrategy} Q={sel.InnerParam:F3}{postCfg.CommentSuffix}");

@@ -26,7 +26,7 @@ namespace CalneDex
             double firstLocalX = firstThreadPoint.X - globalOrigin.X;
             double firstLocalY = firstThreadPoint.Y - globalOrigin.Y;
             sb.AppendLine($"(起刀点：X{startLocalX:F4} Y{startLocalY:F4} -> 首个穿丝点：X{firstLocalX:F4} Y{firstLocalY:F4});");
-            sb.AppendLine($"{workOffsetToken}G90G92X{startLocalX:F4}Y{startLocalY:F4}{rotaryAxisWords};");
+            sb.AppendLine($"{workOffsetToken}G90G92X{FormatNcCoord(startLocalX)}Y{FormatNcCoord(startLocalY)}{rotaryAxisWords};");
             // When the start point and the threading point coincide within 1e-8 squared distance
             // (about 1e-4 apart), only the G92 is written and no zero-length rapid follows.
             if (CamVector2.DistanceSquared(startToolPoint, firstThreadPoint) <= 1e-8)
@@ -34,7 +34,7 @@ namespace CalneDex
                 return;
             }
 
-            sb.AppendLine($"M05G00X{firstLocalX:F4}Y{firstLocalY:F4};");
+            sb.AppendLine($"M05G00X{FormatNcCoord(firstLocalX)}Y{FormatNcCoord(firstLocalY)};");
         }
 
         private static string FormatRotaryAxisWordsForG92(RotaryIndexingOutputContext rotaryContext, int partIndex)
@@ -56,11 +56,11 @@ namespace CalneDex
             if (rotaryContext != null && RotaryIndexing.TryResolveIndexingAxisWords(rotaryContext, currentPartIndex, previousPartIndex, out var activeAxisWords, out var startOccurred))
             {
                 sb.AppendLine(startOccurred ? "(ROTARY INDEX START);" : "(ROTARY INDEX CHANGE);");
-                sb.AppendLine($"M05G00X{x:F4}Y{y:F4}{activeAxisWords};");
+                sb.AppendLine($"M05G00X{FormatNcCoord(x)}Y{FormatNcCoord(y)}{activeAxisWords};");
                 return;
             }
 
-            sb.AppendLine($"M05G00X{x:F4}Y{y:F4};");
+            sb.AppendLine($"M05G00X{FormatNcCoord(x)}Y{FormatNcCoord(y)};");
         }
 
         private static void EmitFourAxisPostCutVerticalize(StringBuilder sb, CamVector2 startBottom, CamVector2 startTop, CamVector2 bottom, CamVector2 top, CamVector2 origin, bool endFourAxisMode, bool compensationAlreadyCanceled = false, bool skipVerticalizeMove = false)
@@ -78,7 +78,7 @@ namespace CalneDex
                 // Compensation is cancelled only once, so G40H000 is left out when the caller has
                 // already cancelled it.
                 string cancel = compensationAlreadyCanceled ? "M05G00" : "G40H000M05G00";
-                sb.AppendLine($"{cancel}X{localX:F4}Y{localY:F4}:G00X{localX:F4}Y{localY:F4};");
+                sb.AppendLine($"{cancel}X{FormatNcCoord(localX)}Y{FormatNcCoord(localY)}:G00X{FormatNcCoord(localX)}Y{FormatNcCoord(localY)};");
             }
 
             if (endFourAxisMode)

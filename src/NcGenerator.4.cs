@@ -1318,7 +1318,7 @@ namespace CalneDex
                         if (!tailExitAlreadyReached)
                         {
                             cancelCompOnLastPassForClosed = false;
-                            string tailExitMove = $"G01X{tailExitX:F4}Y{tailExitY:F4}";
+                            string tailExitMove = $"G01X{FormatNcCoord(tailExitX)}Y{FormatNcCoord(tailExitY)}";
                             int cancelSegmentIndex = Math.Max(1, Math.Min(i + 1, segCount));
                             // Cancel target priority: first a remembered two-stage continuation
                             // point, then the tail exit itself when the segment moves, and
@@ -1333,7 +1333,7 @@ namespace CalneDex
                                 twoStageContinuationPointByPart[pi] = tailCancelTarget;
                             double tailCancelX = tailCancelTarget.X - globalOrigin.X;
                             double tailCancelY = tailCancelTarget.Y - globalOrigin.Y;
-                            string tailCancelMove = $"G01X{tailCancelX:F4}Y{tailCancelY:F4}";
+                            string tailCancelMove = $"G01X{FormatNcCoord(tailCancelX)}Y{FormatNcCoord(tailCancelY)}";
                             if (continuesIntoResidual)
                             {
                                 if (hasValidaFourAxisTopLayer)
@@ -1345,7 +1345,7 @@ namespace CalneDex
                                         if (i < residualPairedTopCount)
                                         {
                                             CamVector2 topExit = topPath.GetPointAt(i + 1);
-                                            topExitMove = $"G01X{topExit.X - globalOrigin.X:F4}Y{topExit.Y - globalOrigin.Y:F4}";
+                                            topExitMove = $"G01X{FormatNcCoord(topExit.X - globalOrigin.X)}Y{FormatNcCoord(topExit.Y - globalOrigin.Y)}";
                                         }
                                     }
                                     // The four-axis exit writes the bottom and top moves on one
@@ -1392,7 +1392,7 @@ namespace CalneDex
                                                 : BuildPostCutCancelCompTarget(topPath, topCancelSegmentIndex, topExit, postCutCancelCompLength, p_cfg, usesNoCoreBody);
                                         double topCancelX = topCancelTarget.X - globalOrigin.X;
                                         double topCancelY = topCancelTarget.Y - globalOrigin.Y;
-                                        topCancelMove = $"G01X{topCancelX:F4}Y{topCancelY:F4}";
+                                        topCancelMove = $"G01X{FormatNcCoord(topCancelX)}Y{FormatNcCoord(topCancelY)}";
                                     }
                                 }
                                 sb.AppendLine($"G40H000{tailCancelMove}:{topCancelMove};");
@@ -1463,7 +1463,7 @@ namespace CalneDex
                         }
                         else
                         {
-                            string closeToken = $"X{closeX:F4}Y{closeY:F4}";
+                            string closeToken = $"X{FormatNcCoord(closeX)}Y{FormatNcCoord(closeY)}";
                             // In two-axis mode, "already reached" is decided by whether the
                             // formatted segment text already contains the close coordinates at
                             // four decimals. This is a textual match, so it depends on the segment
@@ -1599,7 +1599,7 @@ namespace CalneDex
                     CamVector2 lastPoint = path0.GetPointAt(path0.NumberOfVertices - 1);
                     double lastX = lastPoint.X - globalOrigin.X;
                     double lastY = lastPoint.Y - globalOrigin.Y;
-                    string lastToken = $"X{lastX:F4}Y{lastY:F4}";
+                    string lastToken = $"X{FormatNcCoord(lastX)}Y{FormatNcCoord(lastY)}";
                     bool lastPointInOutput = GetSegmentGCode(path0, segCount - 1, globalOrigin, false).Contains(lastToken);
 
                     if (!lastPointInOutput)

@@ -343,7 +343,7 @@ namespace CalneDex
                 if (!firstPart)
                 {
                     AppendCutWireOrManualPause(sb, pc);
-                    sb.AppendLine($"M05G00X{baseMachX:F4}Y{baseMachY:F4};");
+                    sb.AppendLine($"M05G00X{FormatNcCoord(baseMachX)}Y{FormatNcCoord(baseMachY)};");
                     AppendRethreadOrManualPause(sb, pc);
                 }
                 pCounter++;
@@ -378,12 +378,12 @@ namespace CalneDex
                     {
                         double delta4Bx = partOrg.X - lastMachinePos.X;
                         double delta4By = partOrg.Y - lastMachinePos.Y;
-                        sb.AppendLine($"{orgDelta}G92X{baseMachX:F4}Y{baseMachY:F4}U{delta4Bx:F4}V{delta4By:F4};");
+                        sb.AppendLine($"{orgDelta}G92X{FormatNcCoord(baseMachX)}Y{FormatNcCoord(baseMachY)}U{FormatNcCoord(delta4Bx)}V{FormatNcCoord(delta4By)};");
                         sb.AppendLine("G61;");
                     }
                     else
                     {
-                        sb.AppendLine($"{orgDelta}G92X{baseMachX:F4}Y{baseMachY:F4};");
+                        sb.AppendLine($"{orgDelta}G92X{FormatNcCoord(baseMachX)}Y{FormatNcCoord(baseMachY)};");
                     }
 
                     string call = callFormat == SubroutineCallFormat.MitsubishiGosub

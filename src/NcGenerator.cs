@@ -183,7 +183,7 @@ namespace CalneDex
             // no taper.
             if (primaryAngleAbs > 0.0005)
             {
-                sb.AppendLine($"{taperG}A{primaryAngleAbs:F4};");
+                sb.AppendLine($"{taperG}A{FormatNcCoord(primaryAngleAbs)};");
             }
 
             if (useTaperComp)
@@ -513,7 +513,7 @@ namespace CalneDex
                 }
             }
 
-            if (isLastPass && path.NumberOfVertices - 1 > path.ContourEndIndex)
+            if (isLastPass && path.ContourEndIndex >= 0 && path.NumberOfVertices - 1 > path.ContourEndIndex)
             {
                 bottom = path.GetPointAt(path.NumberOfVertices - 1);
                 top = topPath != null && topPath.NumberOfVertices > path.ContourEndIndex + 1
@@ -1092,7 +1092,7 @@ namespace CalneDex
                 var prev = connector.GetPointAt(k - 1);
                 var curr = connector.GetPointAt(k);
                 totalCuttingFeedLength += CamVector2.Distance(prev, curr);
-                sb.AppendLine($"G01X{curr.X - globalOrigin.X:F4}Y{curr.Y - globalOrigin.Y:F4};");
+                sb.AppendLine($"G01X{FormatNcCoord(curr.X - globalOrigin.X)}Y{FormatNcCoord(curr.Y - globalOrigin.Y)};");
             }
         }
 
@@ -1207,7 +1207,7 @@ namespace CalneDex
             var topY = topThread.Y - origin.Y;
             // A single line holds both rapid moves: lower guide X/Y, then upper guide X/Y after
             // the colon, both relative to the origin.
-            sb.AppendLine($"M05G00X{bottomX:F4}Y{bottomY:F4}:G00X{topX:F4}Y{topY:F4};");
+            sb.AppendLine($"M05G00X{FormatNcCoord(bottomX)}Y{FormatNcCoord(bottomY)}:G00X{FormatNcCoord(topX)}Y{FormatNcCoord(topY)};");
         }
     }
 }
