@@ -13,7 +13,7 @@ namespace CalneDex
         /// Inverted infinite bounds act as an identity for Union; Width and Height of Empty are
         /// negative infinity.
         /// </summary>
-        public static Rect2D Empty => new Rect2D(double.PositiveInfinity, double.PositiveInfinity, double.NegativeInfinity, double.NegativeInfinity);
+        public static Rect2D Empty => new Rect2D { MinX = double.PositiveInfinity, MinY = double.PositiveInfinity, MaxX = double.NegativeInfinity, MaxY = double.NegativeInfinity };
 
         public Rect2D(double x1, double y1, double x2, double y2)
         {
