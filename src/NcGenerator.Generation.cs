@@ -25,7 +25,7 @@ namespace CalneDex
                 }
                 return PostProcessor.Apply(rawRotary, postConfig);
             }
-            // §128 子程序复用 POST 层。含四轴无芯第三阶段零件时回退到平铺生成再 Apply POST。
+            // 子程序复用 POST 层。含四轴无芯第三阶段零件时回退到平铺生成再 Apply POST。
             if (postConfig?.SubroutineMode == SubroutineMode.GeometryReuse
                 && !parts.Any(IsFourAxisNoCoreStage3Part))
             {
@@ -40,7 +40,7 @@ namespace CalneDex
         }
 
         /// <summary>
-        /// §143 角度策略 POST 路径重载。
+        /// 角度策略 POST 路径重载。
         /// 与无 angleConfig 版本等价，但在 raw 前注入角度策略生成的拐角控制 POST 块。
         /// 当 postConfig 和 angleConfig 都为 null 时直接返回平铺生成结果。
         /// </summary>
@@ -75,7 +75,7 @@ namespace CalneDex
                 }
                 return PostProcessor.Apply(rawRotary, postConfig);
             }
-            // §128 子程序复用 POST 层 - 与无 angleConfig 版本语义平行。
+            // 子程序复用 POST 层 - 与无 angleConfig 版本语义平行。
             if (postConfig?.SubroutineMode == SubroutineMode.GeometryReuse
                 && !parts.Any(IsFourAxisNoCoreStage3Part))
             {
@@ -199,7 +199,7 @@ namespace CalneDex
         }
 
         /// <summary>
-        /// §128 子程序复用模式生成器。
+        /// 子程序复用模式生成器。
         /// 把同签名（SourceTemplate 引用 + PartType）的多个零件组合并为一个子程序，每次调用前
         /// 发 `G92`，再 `M98 Pxxxx L1` 或 MITSUBISHI `GOSUB L{N}`。
         /// 当全部组都单独签名（复用组=0）时**直接回退**平铺生成，避免无意义替换。

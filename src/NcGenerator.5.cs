@@ -1,6 +1,0 @@
-namespace CalneDex
-{
-    public partial class NcGenerator
-    {
-    }
-}
