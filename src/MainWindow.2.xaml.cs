@@ -986,7 +986,8 @@ namespace CalneDex
             }
 
             // In pass-first grouping, when the die pre-cut check holds for pass 1, passes above 1
-            // move down one group so that pass 1 counts with rough cutting.
+            // move down one group, so the pre-cut remainder (pass 1) and the pass after it form
+            // one group, as in NcGenerator's pass-first groups.
             if (mode == NcSortingMode.PassFirstGrouping &&
                 step.PartIndex >= 0 &&
                 step.PartIndex < parts.Count &&
