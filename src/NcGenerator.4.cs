@@ -423,7 +423,7 @@ namespace CalneDex
                         }
                         if (!usePinnedSlantFourAxisPolicy)
                         {
-                            if (autoWiringMode) sb.AppendLine("M20;");
+                            if (autoWiringMode) sb.AppendLine(NormalizeNcCode(FixedAwtRethreadCode));
                             else
                             {
                                 sb.AppendLine(NormalizeNcCode(ResolveManualPauseCode(p_cfg)));

@@ -248,8 +248,7 @@ namespace CalneDex
                 // SourceBottom when there is no template, with Die parts sorted first. Two groups
                 // share a signature only when those references match in that order. A part with
                 // neither source is keyed by itself, so it matches no other part.
-                string gx = string.Join(",", group.OrderBy(gp => gp.Config?.Type == PartType.Die ? 0 : 1).Select(gy => GetSourceKeyIndex((object)(gy.SourceTemplate ?? gy.SourceBottom) ?? gy)).ToList());
-                return gx;
+                return string.Join(",", group.OrderBy(part => part.Config?.Type == PartType.Die ? 0 : 1).Select(part => GetSourceKeyIndex((object)(part.SourceTemplate ?? part.SourceBottom) ?? part)));
             }
 
             foreach (var kv in countBySignature)
@@ -260,8 +259,7 @@ namespace CalneDex
             // the non-reuse path. The callers apply POST.
             if (reusableSignatures.Count == 0)
             {
-                string raw = GenerateIsoGCode(parts, globalConfig, CamVector2.Zero);
-                return raw;
+                return GenerateIsoGCode(parts, globalConfig, CamVector2.Zero);
             }
 
             // 为每个可复用签名分配 Pxxxx 号（首次出现的组作为模板）
@@ -284,13 +282,13 @@ namespace CalneDex
 
             var sb = new StringBuilder();
             // The header reports material, thickness and wire settings from the first part only.
-            JobConfig aier = parts[0].Config ?? globalConfig;
-            bool isBQ = IsBqFactory(globalConfig.Factory) || IsBqFactory(aier.Factory);
+            JobConfig headerConfig = parts[0].Config ?? globalConfig;
+            bool isBQ = IsBqFactory(globalConfig.Factory) || IsBqFactory(headerConfig.Factory);
             ResolveNcPartConfigs(parts, globalConfig, isBQ);
             // The header config is read again after ResolveNcPartConfigs, so the header reflects
             // the resolved per-part settings.
-            aier = (parts[0].Config ?? globalConfig);
-            string cleanMat = (aier.Material ?? "自定义").Replace("(", "[").Replace(")", "]");
+            headerConfig = parts[0].Config ?? globalConfig;
+            string cleanMat = (headerConfig.Material ?? "自定义").Replace("(", "[").Replace(")", "]");
 
             int reusableGroupCount = 0;
             foreach (var group in partGroups)
@@ -302,12 +300,12 @@ namespace CalneDex
 
             if (isBQ)
             {
-                sb.AppendLine($"(材料: {cleanMat}   厚度: {aier.Height:F2}   工作方式: {aier.GuideState}   线径: {aier.WireDia:F2} );");
+                sb.AppendLine($"(材料: {cleanMat}   厚度: {headerConfig.Height:F2}   工作方式: {headerConfig.GuideState}   线径: {headerConfig.WireDia:F2} );");
                 sb.AppendLine($"(生成时间: {DateTime.Now:yyyy/M/d H:mm:ss}   零件总数: {parts.Count} );");
             }
             else
             {
-                sb.AppendLine($"(加工材料: {cleanMat}   机头: {aier.GuideState}   线径: {aier.WireDia:F2} );");
+                sb.AppendLine($"(加工材料: {cleanMat}   机头: {headerConfig.GuideState}   线径: {headerConfig.WireDia:F2} );");
                 sb.AppendLine($"(生成时间: {DateTime.Now:yyyy/M/d H:mm:ss}   零件总数: {parts.Count} );");
                 sb.AppendLine("(模式：ISO G 代码生成器)");
             }
@@ -331,7 +329,7 @@ namespace CalneDex
             {
                 if (group.Count == 0) continue;
                 CamPart first = group[0];
-                JobConfig pc = first.Config ?? globalConfig;
+                JobConfig groupConfig = first.Config ?? globalConfig;
                 CamVector2 fStart = first.ThreadingHolePoint ?? first.Paths[0].GetPointAt(0);
                 // Group offsets are taken relative to lastMachinePos, which this loop leaves at
                 // zero.
@@ -342,18 +340,18 @@ namespace CalneDex
                 // group instead rethreads after its header and N number.
                 if (!firstPart)
                 {
-                    AppendCutWireOrManualPause(sb, pc);
+                    AppendCutWireOrManualPause(sb, groupConfig);
                     sb.AppendLine($"M05G00X{FormatNcCoord(baseMachX)}Y{FormatNcCoord(baseMachY)};");
-                    AppendRethreadOrManualPause(sb, pc);
+                    AppendRethreadOrManualPause(sb, groupConfig);
                 }
                 pCounter++;
-                string groupTypeStr = group.Count > 1 ? $"GROUP {group.Count}件 [内孔+外框]" : (pc.Type == PartType.Die ? "DIE" : "PUNCH");
+                string groupTypeStr = group.Count > 1 ? $"GROUP {group.Count}件 [内孔+外框]" : (groupConfig.Type == PartType.Die ? "DIE" : "PUNCH");
                 sb.AppendLine($"\n( P{pCounter:D3} Type={groupTypeStr} --------- );");
                 sb.AppendLine($"N{pCounter:D4};");
 
                 if (firstPart)
                 {
-                    AppendRethreadOrManualPause(sb, pc);
+                    AppendRethreadOrManualPause(sb, groupConfig);
                 }
 
                 firstPart = false;
@@ -366,24 +364,24 @@ namespace CalneDex
                     CamVector2 partOrg = fStart;
                     // For four-axis parts the U/V offset comes from the start of the top contour,
                     // while X/Y still uses the bottom thread point.
-                    if ((first.IsExplicit4Axis || pc.Use4Axis) && first.TopPaths != null && first.TopPaths.Count > 0 && first.TopPaths[0].NumberOfVertices > 0)
+                    if ((first.IsExplicit4Axis || groupConfig.Use4Axis) && first.TopPaths != null && first.TopPaths.Count > 0 && first.TopPaths[0].NumberOfVertices > 0)
                     {
                         partOrg = first.TopPaths[0].GetPointAt(0);
                     }
                     // The G92 line sets the coordinate origin for each call, so one subroutine
                     // body can serve every placement of the same geometry.
-                    string orgDelta = "T84 T86 " + workOffsetG5x + "G90";
+                    string g92Prefix = FixedWireStartCodes + " " + workOffsetG5x + "G90";
 
-                    if (first.IsExplicit4Axis || pc.Use4Axis)
+                    if (first.IsExplicit4Axis || groupConfig.Use4Axis)
                     {
-                        double delta4Bx = partOrg.X - lastMachinePos.X;
-                        double delta4By = partOrg.Y - lastMachinePos.Y;
-                        sb.AppendLine($"{orgDelta}G92X{FormatNcCoord(baseMachX)}Y{FormatNcCoord(baseMachY)}U{FormatNcCoord(delta4Bx)}V{FormatNcCoord(delta4By)};");
+                        double topOffsetU = partOrg.X - lastMachinePos.X;
+                        double topOffsetV = partOrg.Y - lastMachinePos.Y;
+                        sb.AppendLine($"{g92Prefix}G92X{FormatNcCoord(baseMachX)}Y{FormatNcCoord(baseMachY)}U{FormatNcCoord(topOffsetU)}V{FormatNcCoord(topOffsetV)};");
                         sb.AppendLine("G61;");
                     }
                     else
                     {
-                        sb.AppendLine($"{orgDelta}G92X{FormatNcCoord(baseMachX)}Y{FormatNcCoord(baseMachY)};");
+                        sb.AppendLine($"{g92Prefix}G92X{FormatNcCoord(baseMachX)}Y{FormatNcCoord(baseMachY)};");
                     }
 
                     string call = callFormat == SubroutineCallFormat.MitsubishiGosub
@@ -402,13 +400,12 @@ namespace CalneDex
                         ref lastEmittedHSignature);
                     // Flat groups are generated relative to lastMachinePos. Subroutine bodies are
                     // generated relative to the template's own start point instead.
-                    string id = GenerateGroupBody(group, globalConfig, isBQ, lastMachinePos);
-                    sb.Append(id);
+                    sb.Append(GenerateGroupBody(group, globalConfig, isBQ, lastMachinePos));
                 }
             }
 
             AppendCutWireOrManualPause(sb, globalConfig);
-            sb.AppendLine("T85 T87 M02;");
+            sb.AppendLine(FixedWireStopCodes + " M02;");
 
             // --- 附加子程序定义（主程序 M02 后） ---
             if (orderedSigs.Count > 0)
@@ -582,7 +579,7 @@ namespace CalneDex
                     continue;
                 }
                 if (trimmed == "M02;" ||
-                    trimmed == "T85 T87 M02;" ||
+                    trimmed == FixedWireStopCodes + " M02;" ||
                     trimmed == NormalizeNcCode(FixedAwtPauseCode) ||
                     trimmed == NormalizeNcCode(FixedWireStopCodes) ||
                     trimmed.StartsWith("( Total Length") ||
@@ -852,8 +849,8 @@ namespace CalneDex
                 // 点对点键位同步不走映射路径。
                 return false;
             }
-            if (!MainWindow.TryGetContourRange(bottomPath, out int bottomStart, out int bottomCount)
-                || !MainWindow.TryGetContourRange(topPath, out int topStart, out int topCount))
+            if (!MainWindow.TryGetContourRange(bottomPath, out int bottomStart, out int bottomEnd)
+                || !MainWindow.TryGetContourRange(topPath, out int topStart, out int topEnd))
             {
                 return false;
             }
@@ -861,7 +858,7 @@ namespace CalneDex
             // closed.
             bool bothClosed = (part.SourceBottom?.IsClosed ?? false) && (part.SourceTop?.IsClosed ?? false)
                 || (bottomPath.IsClosed && topPath.IsClosed);
-            bool builtBottomMap = MainWindow.TryBuildRuntimeSyncMapContext(bottomPath, topPath, part.UserSyncLines, bothClosed, bottomStart, bottomCount, topStart, topCount, out MainWindow.RuntimeSyncMapContext bottomMap);
+            bool builtBottomMap = MainWindow.TryBuildRuntimeSyncMapContext(bottomPath, topPath, part.UserSyncLines, bothClosed, bottomStart, bottomEnd, topStart, topEnd, out MainWindow.RuntimeSyncMapContext bottomMap);
             if (builtBottomMap)
             {
                 botToTop = bottomMap;
@@ -876,7 +873,7 @@ namespace CalneDex
                 TopPoint = link.BottomPoint,
                 IsSelected = link.IsSelected
             }).ToList();
-            if (MainWindow.TryBuildRuntimeSyncMapContext(topPath, bottomPath, reversedLinks, bothClosed, topStart, topCount, bottomStart, bottomCount, out MainWindow.RuntimeSyncMapContext topMap))
+            if (MainWindow.TryBuildRuntimeSyncMapContext(topPath, bottomPath, reversedLinks, bothClosed, topStart, topEnd, bottomStart, bottomEnd, out MainWindow.RuntimeSyncMapContext topMap))
             {
                 topToBot = topMap;
             }
