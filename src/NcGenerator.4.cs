@@ -24,20 +24,20 @@ namespace CalneDex
             // All parts must share the vendor mode chosen from the global or first config,
             // otherwise an error line is returned. Parts that are null, have no config or have no
             // paths are ignored in this check.
-            bool useBqSplitOutput = IsBqFactory(globalConfig.Factory) || IsBqFactory(firstPartConfig.Factory);
+            bool isBq = IsBqFactory(globalConfig.Factory) || IsBqFactory(firstPartConfig.Factory);
             foreach (var part in parts)
             {
                 if (part == null || part.Config == null || part.Paths == null || part.Paths.Count == 0) continue;
-                if (IsBqFactory(part.Config.Factory) != useBqSplitOutput)
+                if (IsBqFactory(part.Config.Factory) != isBq)
                     return "; 错误：同一份 NC 不支持混合使用 HB/BQ 零件。";
             }
-            ResolveNcPartConfigs(parts, globalConfig, useBqSplitOutput);
+            ResolveNcPartConfigs(parts, globalConfig, isBq);
             firstPartConfig = parts.Count > 0 ? parts[0].Config : globalConfig;
 
             // Parentheses are replaced because the header is written inside an NC comment, and a
             // ")" in the material name would close that comment early.
             string mat = (firstPartConfig.Material ?? "自定义").Replace("(", "[").Replace(")", "]");
-            if (useBqSplitOutput)
+            if (isBq)
             {
                 sb.AppendLine($"(材料: {mat}   厚度: {firstPartConfig.Height:F2}   工作方式: {firstPartConfig.GuideState}   线径: {firstPartConfig.WireDia:F2} );");
                 sb.AppendLine($"(生成时间: {DateTime.Now:yyyy/M/d H:mm:ss}   零件总数: {parts.Count} );");
@@ -48,7 +48,7 @@ namespace CalneDex
                 sb.AppendLine($"(生成时间: {DateTime.Now:yyyy/M/d H:mm:ss}   零件总数: {parts.Count} );");
                 sb.AppendLine("(模式：ISO G 代码生成器)");
             }
-            sb.AppendLine($"(厂家: {(useBqSplitOutput ? "BQ" : "HB")} )");
+            sb.AppendLine($"(厂家: {(isBq ? "BQ" : "HB")} )");
             sb.AppendLine($"(补偿: {(globalConfig.CompensationMode == PathCompensationMode.ControllerH ? "Controller H / 机床补偿" : "Software Offset / 软件补偿")} )");
             if (globalConfig.NcSortingMode == NcSortingMode.InterlacedThermal) sb.AppendLine($"(排序: 间隔跳跃 K={globalConfig.InterlaceSkipFactor} )");
             else if (globalConfig.NcSortingMode == NcSortingMode.PassFirstGrouping) sb.AppendLine("(排序: 粗精分离 - 按刀精修 )");
@@ -144,44 +144,43 @@ namespace CalneDex
             for (int step = 0; step < traversalPlan.Count; step++)
             {
                 var (pi, passIdx) = traversalPlan[step];
-                CamPart partGroup = parts[pi];
-                var paths = partGroup.Paths;
-                var p_cfg = partGroup.Config;
+                CamPart part = parts[pi];
+                var paths = part.Paths;
+                var p_cfg = part.Config;
 
                 // Parts with no paths are skipped. Other steps assume passIdx is valid for the
                 // part's path list.
                 if (paths.Count == 0) continue;
-                var path0 = paths[passIdx];
+                var passPath = paths[passIdx];
                 bool isDiePart = p_cfg.Type == PartType.Die;
-                bool isDieRemainingMainPass = IsDiePreCutRemainingMainPass(partGroup, passIdx);
+                bool isDieRemainingMainPass = IsDiePreCutRemainingMainPass(part, passIdx);
                 // Dies use a condition type offset of 5 and an H code offset of 10, so their
                 // entries do not overlap with those of punches.
-                int pType = isDiePart ? 5 : 0;
-                int passHOffset = isDiePart ? 10 : 0;
-                bool fourAxisNoCoreStage3Part = IsFourAxisNoCoreStage3Part(partGroup);
+                int baseConditionCode = isDiePart ? 5 : 0;
+                int baseHCode = isDiePart ? 10 : 0;
+                bool fourAxisNoCoreStage3Part = IsFourAxisNoCoreStage3Part(part);
 
-                bool hasValidaFourAxisTopLayer = partGroup.IsExplicit4Axis || p_cfg.Use4Axis;
-                bool isFourAxisCutForStepState = hasValidaFourAxisTopLayer;
+                bool isFourAxisPart = part.IsExplicit4Axis || p_cfg.Use4Axis;
 
                 // Taper zones and taper commands apply only to two-axis cuts. In four-axis mode
                 // the tilt comes from the top path.
-                bool hasTaperZones = partGroup.TaperZones != null && partGroup.TaperZones.Count > 0 && !isFourAxisCutForStepState;
-                bool emitTaperCommands = (Math.Abs(partGroup.TaperAngle) > 0.001 || partGroup.UseTaperComp || hasTaperZones) && !isFourAxisCutForStepState;
+                bool hasTaperZones = part.TaperZones != null && part.TaperZones.Count > 0 && !isFourAxisPart;
+                bool emitTaperCommands = (Math.Abs(part.TaperAngle) > 0.001 || part.UseTaperComp || hasTaperZones) && !isFourAxisPart;
                 double[]? cumulativeLength = null;
                 int taperZoneIndex = -1;
                 // The guard counter is the logical pass group under pass-first sorting (always 0
                 // for no-core parts), and passIdx otherwise.
-                int sortedVisitCounterForGuard = passFirstSorting ? (IsNoCorePart(partGroup) ? 0 : GetPassFirstLogicalGroupIndex(partGroup, passIdx)) : passIdx;
+                int sortedVisitCounterForGuard = passFirstSorting ? (IsNoCorePart(part) ? 0 : GetPassFirstLogicalGroupIndex(part, passIdx)) : passIdx;
                 // The cumulative length is filled in only when taper zones exist. Index 0 is 0 and
                 // each entry adds the arc-aware length of the segment before it.
                 if (hasTaperZones)
                 {
-                    int pointCount = path0.NumberOfVertices;
+                    int pointCount = passPath.NumberOfVertices;
                     cumulativeLength = new double[pointCount];
                     cumulativeLength[0] = 0.0;
                     for (int i = 1; i < pointCount; i++)
                     {
-                        double segLength = GeometryHelper.GetSegmentLength(path0.GetPointAt(i - 1), path0.GetPointAt(i), path0.GetBulgeAt(i - 1));
+                        double segLength = GeometryHelper.GetSegmentLength(passPath.GetPointAt(i - 1), passPath.GetPointAt(i), passPath.GetBulgeAt(i - 1));
                         cumulativeLength[i] = cumulativeLength[i - 1] + segLength;
                     }
                 }
@@ -189,9 +188,9 @@ namespace CalneDex
                 // True on the first step after the rough/finish boundary. At that point the guide
                 // switch replaces the normal wire cut pause.
                 bool isGroupGuideSwitch = step > 0 && (step - 1) == roughFinishBoundaryPreviousStep;
-                bool isResidualForFourAxisGuard = IsResidualPass(partGroup, passIdx) && !isDieRemainingMainPass;
+                bool isResidualForFourAxisGuard = IsResidualPass(part, passIdx) && !isDieRemainingMainPass;
                 bool isPassFirstResidualGuard = passFirstSorting
-                    && !IsNoCorePart(partGroup)
+                    && !IsNoCorePart(part)
                     && isResidualForFourAxisGuard;
                 // Under pass-first sorting, a banner is written each time the logical pass group
                 // changes. Writing a banner also clears the remembered condition and H tables, so
@@ -231,7 +230,7 @@ namespace CalneDex
                 {
                     // In two-stage sorting, the banner changes only when passes move from the
                     // first stage to the second.
-                    int stageVisitCounter = IsTwoStageFirstStagePass(partGroup, passIdx) ? 0 : 1;
+                    int stageVisitCounter = IsTwoStageFirstStagePass(part, passIdx) ? 0 : 1;
                     if (stageVisitCounter != lastEmittedPassIdx)
                     {
                         string stageName = stageVisitCounter == 0 ? "第一阶段 - 主体" : "第二阶段 - 残料/凹模修割";
@@ -262,12 +261,12 @@ namespace CalneDex
                 bool useSerialCutTransition = isNewPartTransition && !firstClosedCoordinateBlock
                     && rotaryTransitionKind != RotaryIndexingTransitionKind.KeepSlantWireIndex
                     && rotaryTransitionKind != RotaryIndexingTransitionKind.KeepVerticalWireIndex
-                    && CanUseSerialCutTransition(globalConfig, previousExecutedPart, partGroup, passIdx);
+                    && CanUseSerialCutTransition(globalConfig, previousExecutedPart, part, passIdx);
 
                 CamVector2 firstPathStartPoint = paths[0].GetPointAt(0);
                 // Parts with a shared thread point are threaded there. Otherwise they are threaded
                 // at the start of the first path.
-                CamVector2 currentPartThreadPoint = TryGetPartThreadPoint(partGroup, out CamVector2 sharedThreadPoint) ? sharedThreadPoint : firstPathStartPoint;
+                CamVector2 currentPartThreadPoint = TryGetPartThreadPoint(part, out CamVector2 sharedThreadPoint) ? sharedThreadPoint : firstPathStartPoint;
                 double threadStartXInGroup = currentPartThreadPoint.X - globalOrigin.X;
                 double threadStartYInGroup = currentPartThreadPoint.Y - globalOrigin.Y;
                 string groupRotaryWords = FormatRotaryAxisWordsForG92(rotaryContext, pi);
@@ -279,17 +278,17 @@ namespace CalneDex
 
                 if (isNewPartTransition)
                 {
-                    if (partGroup.Group != null)
+                    if (part.Group != null)
                     {
-                        if (partGroup.Group.Id != lastGroupId)
+                        if (part.Group.Id != lastGroupId)
                         {
                             sb.AppendLine();
                             // The group banner shows the first 8 characters of the group id and
                             // the inner cavity count. It is printed once per consecutive run of
                             // the same group.
-                            sb.AppendLine($"( === 零件组 {partGroup.Group.Id.ToString().Substring(0, 8)} " +
-                                $"外框+{partGroup.Group.InnerCavities.Count}内孔 === )");
-                            lastGroupId = partGroup.Group.Id;
+                            sb.AppendLine($"( === 零件组 {part.Group.Id.ToString().Substring(0, 8)} " +
+                                $"外框+{part.Group.InnerCavities.Count}内孔 === )");
+                            lastGroupId = part.Group.Id;
                         }
                     }
                     else if (lastGroupId != null)
@@ -297,8 +296,8 @@ namespace CalneDex
                         lastGroupId = null;
                     }
 
-                    AppendConditionTableForPartIfChanged(sb, p_cfg, useBqSplitOutput, pi + 1, ref emittedConditionTable);
-                    AppendHTableForPartIfChanged(sb, p_cfg, useBqSplitOutput, pi + 1, ref emittedHCompensationTable);
+                    AppendConditionTableForPartIfChanged(sb, p_cfg, isBq, pi + 1, ref emittedConditionTable);
+                    AppendHTableForPartIfChanged(sb, p_cfg, isBq, pi + 1, ref emittedHCompensationTable);
 
                     // The very first block has no previous cut to close, so the transition
                     // handling below starts with the second part.
@@ -307,7 +306,7 @@ namespace CalneDex
                         // A serial connector bridges the previous part to this one without a wire
                         // cut. Pending post-cut state is flushed first, and the four-axis position
                         // is cleared because the connector leaves it unknown.
-                        if (useSerialCutTransition && partGroup.SerialConnectorFromPrevious != null)
+                        if (useSerialCutTransition && part.SerialConnectorFromPrevious != null)
                         {
                             EmitDeferredPostCutBeforeTransition(sb, globalConfig);
                             EmitFourAxisTransitionFeedRestore(sb, globalConfig);
@@ -315,10 +314,10 @@ namespace CalneDex
                             currentFourAxisTopPosition = null;
                             EmitSerialConnector(
                                 sb,
-                                partGroup.SerialConnectorFromPrevious,
+                                part.SerialConnectorFromPrevious,
                                 globalOrigin,
                                 previousExecutedPart?.SerialCutOrder ?? -1,
-                                partGroup.SerialCutOrder,
+                                part.SerialCutOrder,
                                 ref totalCuttingLen);
                         }
                         else if (useFourAxisTransitionMode)
@@ -362,7 +361,7 @@ namespace CalneDex
                             // After a move into a four-axis part, the wire is known to be vertical
                             // at the new thread point. That point is recorded so no extra rapid is
                             // written before threading.
-                            if (!isFourAxisCutForStepState)
+                            if (!isFourAxisPart)
                             {
                                 AppendRethreadOrManualPause(sb, p_cfg);
                                 currentFourAxisBottomPosition = null;
@@ -383,17 +382,17 @@ namespace CalneDex
                         RotaryIndexing.AppendIndexingMoveIfNeeded(sb, rotaryContext, pi, lastEmittedPartIdx);
                     }
 
-                    string passMark = (passFirstSorting || twoStageSorting) && !IsNoCorePart(partGroup) ? $" Pass{sortedVisitCounterForGuard}" : "";
+                    string passMark = (passFirstSorting || twoStageSorting) && !IsNoCorePart(part) ? $" Pass{sortedVisitCounterForGuard}" : "";
                     sb.AppendLine($"\n( P{(pi + 1).ToString("D3")} Type={(isDiePart ? "DIE" : "PUNCH")}{passMark} --------- );");
                     sb.AppendLine($"N{(pi + 1).ToString("D4")};");
 
                     bool autoWiringMode = p_cfg.SupportsAutoThreading;
                     string avoidCollisionMove = string.IsNullOrWhiteSpace(startWireCodes) ? workOffset + "G90" : startWireCodes + " " + workOffset + "G90";
 
-                    if (isFourAxisCutForStepState)
+                    if (isFourAxisPart)
                     {
-                        CamPolyline? topUpdatePath = partGroup.TopPaths != null && partGroup.TopPaths.Count > 0 ? partGroup.TopPaths[0] : null;
-                        ResolveFourAxisThreadPoints(partGroup, paths[0], topUpdatePath, out CamVector2 bottomThreadPoint, out CamVector2 topThreadPoint);
+                        CamPolyline? topUpdatePath = part.TopPaths != null && part.TopPaths.Count > 0 ? part.TopPaths[0] : null;
+                        ResolveFourAxisThreadPoints(part, paths[0], topUpdatePath, out CamVector2 bottomThreadPoint, out CamVector2 topThreadPoint);
                         threadStartXInGroup = bottomThreadPoint.X - globalOrigin.X;
                         threadStartYInGroup = bottomThreadPoint.Y - globalOrigin.Y;
                         bool usePinnedSlantFourAxisPolicy = rotaryTransitionKind == RotaryIndexingTransitionKind.KeepSlantWireIndex;
@@ -445,7 +444,7 @@ namespace CalneDex
 
                     // Only the first two-axis part is threaded here. Later parts are threaded
                     // during their transition above.
-                    if (!isFourAxisCutForStepState && firstClosedCoordinateBlock)
+                    if (!isFourAxisPart && firstClosedCoordinateBlock)
                     {
                         AppendRethreadOrManualPause(sb, p_cfg);
                     }
@@ -474,18 +473,18 @@ namespace CalneDex
 
                     bool requiresStage3;
                     int currentStage3LogicalIndex;
-                    requiresStage3 = TryResolveFourAxisNoCoreStage3MainPassLogicalIndex(partGroup, passIdx, p_cfg, out currentStage3LogicalIndex);
+                    requiresStage3 = TryResolveFourAxisNoCoreStage3MainPassLogicalIndex(part, passIdx, p_cfg, out currentStage3LogicalIndex);
                     bool requiresLeadInAtExit;
                     int leadInTargetMainPass;
                     int leadInTargetLogicalIndex;
-                    requiresLeadInAtExit = TryResolveFourAxisNoCoreStage3LeadInTargetMainPass(partGroup, passIdx, p_cfg, out leadInTargetMainPass, out leadInTargetLogicalIndex);
+                    requiresLeadInAtExit = TryResolveFourAxisNoCoreStage3LeadInTargetMainPass(part, passIdx, p_cfg, out leadInTargetMainPass, out leadInTargetLogicalIndex);
 
                     bool leadInWasPreparedOnLocalEntry;
                     int entryLeadInTargetMainPass;
                     int entryLeadInTargetLogicalIndex;
                     leadInWasPreparedOnLocalEntry = passIdx > 0
                         && TryResolveFourAxisNoCoreStage3LeadInTargetMainPass(
-                            partGroup,
+                            part,
                             passIdx - 1,
                             p_cfg,
                             out entryLeadInTargetMainPass,
@@ -504,23 +503,23 @@ namespace CalneDex
                     bool requestAtEndReturnViaThreadHole;
                     requestAtEndReturnViaThreadHole = isFinalPassForCompensationOff
                         && (p_cfg.ReturnToThreadingHoleBeforeCut || globalConfig.ReturnToThreadingHoleBeforeCut)
-                        && path0.ContourEndIndex >= 0
-                        && path0.NumberOfVertices - 1 > path0.ContourEndIndex;
-                    bool returnViaToleranceOverride = p_cfg.ReturnToThreadingHoleBeforeCut || globalConfig.ReturnToThreadingHoleBeforeCut;
-                    pendingEndThreadHoleIndex = requestAtEndReturnViaThreadHole ? path0.ContourEndIndex : -1;
+                        && passPath.ContourEndIndex >= 0
+                        && passPath.NumberOfVertices - 1 > passPath.ContourEndIndex;
+                    bool returnsToThreadingHole = p_cfg.ReturnToThreadingHoleBeforeCut || globalConfig.ReturnToThreadingHoleBeforeCut;
+                    pendingEndThreadHoleIndex = requestAtEndReturnViaThreadHole ? passPath.ContourEndIndex : -1;
 
                     // The pass-0 condition and its H000 double-lock compensation are written once
                     // per part. The compensation side comes from the path whose logical main index
                     // is 0, if there is one.
                     if (!noCorePass0Emitted.Contains(pi) && !requiresStage3 && !requiresLeadInAtExit)
                     {
-                        string pass0Condition = ResolvePassConditionCode(p_cfg, useBqSplitOutput, pType, 0, false, false);
+                        string pass0Condition = ResolvePassConditionCode(p_cfg, isBq, baseConditionCode, 0, false, false);
                         if (!string.IsNullOrWhiteSpace(pass0Condition)) sb.AppendLine($"{pass0Condition};");
                         noCorePass0Emitted.Add(pi);
-                        CamPolyline compSourcePass0 = path0;
+                        CamPolyline compSourcePass0 = passPath;
                         for (int compSourceIdx = 0; compSourceIdx < paths.Count; compSourceIdx++)
                         {
-                            if (!TryResolveFourAxisNoCoreStage3MainPassLogicalIndex(partGroup, compSourceIdx, p_cfg, out int sourceLogicalIndex)) continue;
+                            if (!TryResolveFourAxisNoCoreStage3MainPassLogicalIndex(part, compSourceIdx, p_cfg, out int sourceLogicalIndex)) continue;
                             if (sourceLogicalIndex == 0)
                             {
                                 compSourcePass0 = paths[compSourceIdx];
@@ -535,19 +534,19 @@ namespace CalneDex
                     // lead-in at the previous pass's exit already did so.
                     if (requiresStage3 && !leadInWasPreparedOnLocalEntry && !hasPendingStage3Entry)
                     {
-                        string stage3Condition = ResolvePassConditionCode(p_cfg, useBqSplitOutput, pType, currentStage3LogicalIndex, false, false);
+                        string stage3Condition = ResolvePassConditionCode(p_cfg, isBq, baseConditionCode, currentStage3LogicalIndex, false, false);
                         if (!string.IsNullOrWhiteSpace(stage3Condition)) sb.AppendLine($"{stage3Condition};");
                         noCorePass0Emitted.Add(pi);
-                        int stage3HToDLogicalIndex = ResolvePassHCode(useBqSplitOutput, passHOffset, currentStage3LogicalIndex);
-                        string currentStage3Comp = ResolveFourAxisNoCoreStage3CompCommand(p_cfg, path0);
-                        stage3DoubleLockComp = $"{currentStage3Comp}H{stage3HToDLogicalIndex:D3}";
+                        int stage3HCode = ResolvePassHCode(isBq, baseHCode, currentStage3LogicalIndex);
+                        string currentStage3Comp = ResolveFourAxisNoCoreStage3CompCommand(p_cfg, passPath);
+                        stage3DoubleLockComp = $"{currentStage3Comp}H{stage3HCode:D3}";
                     }
                     else if (requiresLeadInAtExit)
                     {
-                        string entryCondition = ResolvePassConditionCode(p_cfg, useBqSplitOutput, pType, leadInTargetLogicalIndex, false, false);
+                        string entryCondition = ResolvePassConditionCode(p_cfg, isBq, baseConditionCode, leadInTargetLogicalIndex, false, false);
                         if (!string.IsNullOrWhiteSpace(entryCondition)) sb.AppendLine($"{entryCondition};");
                         noCorePass0Emitted.Add(pi);
-                        int leadInHCode = ResolvePassHCode(useBqSplitOutput, passHOffset, leadInTargetLogicalIndex);
+                        int leadInHCode = ResolvePassHCode(isBq, baseHCode, leadInTargetLogicalIndex);
                         string leadInCompCommand = ResolveFourAxisNoCoreStage3CompCommand(p_cfg, paths[leadInTargetMainPass]);
                         stage3DoubleLockComp = leadInCompCommand + "H000";
                         stage3ExitNominalComp = $"{leadInCompCommand}H{leadInHCode:D3}";
@@ -555,7 +554,7 @@ namespace CalneDex
 
                     if (!TryEmitFourAxisNoCoreStage3Segment(
                             sb,
-                            partGroup,
+                            part,
                             p_cfg,
                             pi,
                             passIdx,
@@ -584,9 +583,9 @@ namespace CalneDex
                         pendingFourAxisTop = fourAxisNoCoreTopCutEnd;
                         // Without return-to-thread-hole, both wire ends park at the nominal bottom
                         // thread point, which leaves the wire vertical for the cut.
-                        if (!returnViaToleranceOverride)
+                        if (!returnsToThreadingHole)
                         {
-                            ResolveFourAxisThreadPoints(partGroup, path0, null, out CamVector2 nominalBottomEnd, out _);
+                            ResolveFourAxisThreadPoints(part, passPath, null, out CamVector2 nominalBottomEnd, out _);
                             pendingFourAxisBottom = nominalBottomEnd;
                             pendingFourAxisTop = nominalBottomEnd;
                         }
@@ -613,19 +612,19 @@ namespace CalneDex
                 // to false.
                 bool cancelCompOnLastPassForClosed = lastPartCanceledCompForClosed.ContainsKey(pi) && lastPartCanceledCompForClosed[pi];
                 CamPolyline? topPath = null;
-                if (hasValidaFourAxisTopLayer && partGroup.TopPaths != null && passIdx < partGroup.TopPaths.Count)
+                if (isFourAxisPart && part.TopPaths != null && passIdx < part.TopPaths.Count)
                 {
-                    topPath = partGroup.TopPaths[passIdx];
+                    topPath = part.TopPaths[passIdx];
                 }
                 bool isLocalFinalPassForTransition = step == traversalPlan.Count - 1
                     || RequiresCutWireTransition(parts, globalConfig, traversalPlan[step], traversalPlan[step + 1]);
 
                 bool isTwoStageResidualExecution = twoStageSorting
                     && globalConfig.NcPassOutputScope == NcPassOutputScope.RoughOnly
-                    && !hasValidaFourAxisTopLayer
+                    && !isFourAxisPart
                     && emitTaperCommands
                     && p_cfg.Type == PartType.Die
-                    && IsTwoStageFirstStagePass(partGroup, passIdx);
+                    && IsTwoStageFirstStagePass(part, passIdx);
                 bool recordResidualContinuation = isTwoStageResidualExecution && sortedVisitCounterForGuard == 0;
                 CamVector2 residualContinuationPoint = CamVector2.Zero;
                 // The continuation point recorded by the rough pass is reused only on a later
@@ -640,7 +639,7 @@ namespace CalneDex
                 bool residualFinalUsesControllerExit = twoStageSorting && p_cfg.Type == PartType.Die
                     && sortedVisitCounterForGuard == maxSkimLayers - 1
                     && isLocalFinalPassForTransition
-                    && path0.ControllerExitOuterPoint.HasValue;
+                    && passPath.ControllerExitOuterPoint.HasValue;
 
                 // A pass is final for the part either because a wire cut follows it, or because it
                 // is the last pass of this part in the plan, falling back to the last path when
@@ -657,25 +656,25 @@ namespace CalneDex
                 int logicalIndexInMain = sortedVisitCounterForGuard < maxSkimLayers ? sortedVisitCounterForGuard : sortedVisitCounterForGuard - maxSkimLayers;
                 // An open split path carries its own logical index, and that index overrides the
                 // counted one.
-                if (!path0.IsClosed && path0.OpenLogicalIndex >= 0) logicalIndexInMain = path0.OpenLogicalIndex;
-                int passHCode = ResolvePassHCode(useBqSplitOutput, passHOffset, logicalIndexInMain);
-                bool openSplitRemainingUsesLeadCondition = !path0.IsClosed && path0.OpenUseLeadCondition;
+                if (!passPath.IsClosed && passPath.OpenLogicalIndex >= 0) logicalIndexInMain = passPath.OpenLogicalIndex;
+                int passHCode = ResolvePassHCode(isBq, baseHCode, logicalIndexInMain);
+                bool openSplitRemainingUsesLeadCondition = !passPath.IsClosed && passPath.OpenUseLeadCondition;
                 string passCondLine = ResolvePassConditionCode(
                     p_cfg,
-                    useBqSplitOutput,
-                    pType,
+                    isBq,
+                    baseConditionCode,
                     logicalIndexInMain,
                     isDieRemainingMainPass,
                     openSplitRemainingUsesLeadCondition);
 
                 bool isPunchPart = p_cfg.Type == PartType.Punch;
-                bool? openCompIsLeft = path0.IsClosed ? null : path0.OpenCompIsLeft;
+                bool? openCompIsLeft = passPath.IsClosed ? null : passPath.OpenCompIsLeft;
                 bool contourIsCCW = false;
                 if (!openCompIsLeft.HasValue)
                 {
                     if (isDiePart)
                     {
-                        contourIsCCW = path0.ContourDirIsCCW.GetValueOrDefault(originalCCW);
+                        contourIsCCW = passPath.ContourDirIsCCW.GetValueOrDefault(originalCCW);
                     }
                     else if (sortedVisitCounterForGuard < maxSkimLayers)
                     {
@@ -684,11 +683,11 @@ namespace CalneDex
                         bool alternatingCCW = sortedVisitCounterForGuard % 2 == 0 ? originalCCW : !originalCCW;
                         contourIsCCW = !IsRoughFinishSorting(globalConfig.NcSortingMode) || sortedVisitCounterForGuard <= 0
                             ? alternatingCCW
-                            : path0.ContourDirIsCCW.GetValueOrDefault(alternatingCCW);
+                            : passPath.ContourDirIsCCW.GetValueOrDefault(alternatingCCW);
                     }
                     else
                     {
-                        contourIsCCW = path0.ContourDirIsCCW.GetValueOrDefault(originalCCW);
+                        contourIsCCW = passPath.ContourDirIsCCW.GetValueOrDefault(originalCCW);
                     }
                 }
                 // An explicit open-path side wins. Otherwise punches and dies take opposite sides
@@ -703,13 +702,13 @@ namespace CalneDex
                 // One-way open skimming always cuts from the same end. The wire is cut, moved
                 // rapidly back to the start (with a paired UV move for four-axis), and rethreaded
                 // before each skim pass after the first.
-                if (!path0.IsClosed && p_cfg.OpenSkimMode == OpenSkimMode.OneWay && sortedVisitCounterForGuard > 0)
+                if (!passPath.IsClosed && p_cfg.OpenSkimMode == OpenSkimMode.OneWay && sortedVisitCounterForGuard > 0)
                 {
-                    CamVector2 oneWayStart = path0.GetPointAt(0);
+                    CamVector2 oneWayStart = passPath.GetPointAt(0);
                     double oneWayStartX = oneWayStart.X - globalOrigin.X;
                     double oneWayStartY = oneWayStart.Y - globalOrigin.Y;
                     AppendCutWireOrManualPause(sb, p_cfg);
-                    if (hasValidaFourAxisTopLayer)
+                    if (isFourAxisPart)
                     {
                         CamVector2 oneWayTopStart = oneWayStart;
                         if (topPath != null && topPath.NumberOfVertices > 0)
@@ -728,44 +727,44 @@ namespace CalneDex
 
                 // A closed final pass with vertices after ContourEndIndex ends with a move to the
                 // last vertex rather than back to vertex 0, so the loop stops one vertex earlier.
-                bool hasContourStartMove = path0.IsClosed && isPartFinalPass &&
-                    path0.ContourEndIndex >= 0 && path0.NumberOfVertices - 1 > path0.ContourEndIndex;
-                bool canUseContourExitAsStart = TryResolvePostContourCutTailSegment(path0, out int tailExitStartSegmentIndex);
+                bool hasContourTailEnd = passPath.IsClosed && isPartFinalPass &&
+                    passPath.ContourEndIndex >= 0 && passPath.NumberOfVertices - 1 > passPath.ContourEndIndex;
+                bool canUseContourExitAsStart = TryResolvePostContourCutTailSegment(passPath, out int tailExitStartSegmentIndex);
                 // The tail exit path is used only on the part's final pass, and only when the tail
                 // does not already end at the thread point.
-                bool hasTailExitMove = isPartFinalPass && canUseContourExitAsStart && !PostContourTailEndsAtThreadPoint(partGroup, path0, topPath);
+                bool hasTailExitMove = isPartFinalPass && canUseContourExitAsStart && !PostContourTailEndsAtThreadPoint(part, passPath, topPath);
                 int tailExitStartPointIndex = hasTailExitMove ? tailExitStartSegmentIndex + 1 : -1;
                 // Segment count priority: the tail exit start, then the contour-start-move form,
                 // then the default NC segment count. The exit segment itself is handled inside the
                 // loop.
                 int segCount = hasTailExitMove
                     ? tailExitStartPointIndex
-                    : hasContourStartMove
-                        ? path0.NumberOfVertices - 1
-                        : GetNcSegmentCount(path0);
-                bool usesNoCoreBody = IsNoCorePart(partGroup) || path0.HasLocalNoCoreBody;
+                    : hasContourTailEnd
+                        ? passPath.NumberOfVertices - 1
+                        : GetNcSegmentCount(passPath);
+                bool usesNoCoreBody = IsNoCorePart(part) || passPath.HasLocalNoCoreBody;
                 MainWindow.RuntimeSyncMapContext? explicitBotToTopSyncMap = null;
                 MainWindow.RuntimeSyncMapContext? explicitTopToBotSyncMap = null;
                 bool hasExplicitPreviewSyncMap = false;
-                if (hasValidaFourAxisTopLayer)
+                if (isFourAxisPart)
                 {
                     if (topPath == null)
                         return $"; 错误：零件 {pi + 1} 的第 {passIdx + 1} 刀缺少四轴上层轨迹。";
                     // The top layer must pair segment for segment with the bottom after the same
                     // tail trimming. The only exception is an explicit sync map, which can realign
                     // unequal counts.
-                    int pairedTopNcSegmentCount = GetPairedTopNcSegmentCount(path0, topPath);
+                    int pairedTopNcSegmentCount = GetPairedTopNcSegmentCount(passPath, topPath);
                     if (hasTailExitMove)
                     {
                         pairedTopNcSegmentCount = Math.Min(pairedTopNcSegmentCount, tailExitStartPointIndex);
                     }
-                    else if (hasContourStartMove)
+                    else if (hasContourTailEnd)
                     {
                         pairedTopNcSegmentCount = Math.Min(pairedTopNcSegmentCount, topPath.NumberOfVertices - 1);
                     }
                     hasExplicitPreviewSyncMap = TryBuildExplicit4AxisRuntimeSyncMaps(
-                        partGroup,
-                        path0,
+                        part,
+                        passPath,
                         topPath,
                         out explicitBotToTopSyncMap,
                         out explicitTopToBotSyncMap);
@@ -780,9 +779,9 @@ namespace CalneDex
                 bool hasExitBreak = false;
                 // For an open path, the explicit contour end becomes the exit break, but only if
                 // it falls inside the emitted segment range.
-                if (!path0.IsClosed && segCount > 0)
+                if (!passPath.IsClosed && segCount > 0)
                 {
-                    int explicitSourceEndBreakPoint = path0.ContourEndIndex;
+                    int explicitSourceEndBreakPoint = passPath.ContourEndIndex;
                     if (explicitSourceEndBreakPoint >= 0 && explicitSourceEndBreakPoint < segCount)
                     {
                         exitBreakIndex = explicitSourceEndBreakPoint;
@@ -799,56 +798,56 @@ namespace CalneDex
                 CamVector2? topExitThreadTarget = null;
                 // An open software-offset two-axis pass without an exit break cancels toward the
                 // part's thread point when one exists.
-                if (p_cfg.CompensationMode != PathCompensationMode.ControllerH && !hasValidaFourAxisTopLayer
-                    && !path0.IsClosed && !hasExitBreak && segCount > 0
-                    && TryGetPartThreadPoint(partGroup, out CamVector2 openExitThreadPoint))
+                if (p_cfg.CompensationMode != PathCompensationMode.ControllerH && !isFourAxisPart
+                    && !passPath.IsClosed && !hasExitBreak && segCount > 0
+                    && TryGetPartThreadPoint(part, out CamVector2 openExitThreadPoint))
                 {
                     bottomExitThreadTarget = openExitThreadPoint;
                     topExitThreadTarget = openExitThreadPoint;
                 }
                 // Single rough/finish pause mode suppresses all per-segment pauses and keeps only
                 // the one pause at the rough/finish boundary.
-                int openPauseBreakPoint = !useSingleRoughFinishPause && !path0.IsClosed ? path0.OpenPauseIndex : -1;
+                int openPauseBreakPoint = !useSingleRoughFinishPause && !passPath.IsClosed ? passPath.OpenPauseIndex : -1;
 
-                HashSet<int> customPauseBreakPoints = useSingleRoughFinishPause ? new HashSet<int>() : GetCustomPauseIndices(path0);
-                HashSet<int> antiDropBreakPoints = useSingleRoughFinishPause ? new HashSet<int>() : GetPauseEventIndices(path0, MachineEventReason.AntiDrop);
-                HashSet<int> cleanupBreakPoints = useSingleRoughFinishPause ? new HashSet<int>() : GetPauseEventIndices(path0, MachineEventReason.PassTransition);
-                HashSet<int> tabBreakPoints = useSingleRoughFinishPause ? new HashSet<int>() : GetPauseEventIndices(path0, MachineEventReason.TabHandlingPause);
+                HashSet<int> customPauseBreakPoints = useSingleRoughFinishPause ? new HashSet<int>() : GetCustomPauseIndices(passPath);
+                HashSet<int> antiDropBreakPoints = useSingleRoughFinishPause ? new HashSet<int>() : GetPauseEventIndices(passPath, MachineEventReason.AntiDrop);
+                HashSet<int> cleanupBreakPoints = useSingleRoughFinishPause ? new HashSet<int>() : GetPauseEventIndices(passPath, MachineEventReason.PassTransition);
+                HashSet<int> tabBreakPoints = useSingleRoughFinishPause ? new HashSet<int>() : GetPauseEventIndices(passPath, MachineEventReason.TabHandlingPause);
                 // The main pass of a die whose pass 1 is a pre-cut remainder pauses at its end.
                 // This is not applied at the rough/finish boundary, which has its own pause.
-                bool isDieMainEndPause = passIdx == 0 && IsDiePreCutRemainingMainPass(partGroup, 1) && step != roughFinishBoundaryPreviousStep;
+                bool isDieMainEndPause = passIdx == 0 && IsDiePreCutRemainingMainPass(part, 1) && step != roughFinishBoundaryPreviousStep;
                 bool isDieCutSlugPause = isDiePart && !p_cfg.DieTakeSlugPauseEnabled
-                    && path0.Events.Any(e => e.Reason == MachineEventReason.AntiDrop
+                    && passPath.Events.Any(e => e.Reason == MachineEventReason.AntiDrop
                         && e.Anchor.Domain == PathAnchorDomain.PassEnd
                         && IsDieMainEndPauseEvent(e));
                 // The legacy anti-drop marker at the pass end is used only when neither of the die
                 // end pauses already covers that point.
                 bool hasLegacyEndMarker = !useSingleRoughFinishPause && !isDieMainEndPause && !isDieCutSlugPause
-                    && HasPauseEventAtPassEnd(path0, MachineEventReason.AntiDrop, segCount);
+                    && HasPauseEventAtPassEnd(passPath, MachineEventReason.AntiDrop, segCount);
                 bool isRoughFinishTransitionPause = useSingleRoughFinishPause
                     ? step == roughFinishBoundaryPreviousStep
-                    : HasPauseEventAtPassEnd(path0, MachineEventReason.PassTransition, segCount);
+                    : HasPauseEventAtPassEnd(passPath, MachineEventReason.PassTransition, segCount);
                 bool isTabMarkerPause = !useSingleRoughFinishPause
-                    && HasPauseEventAtPassEnd(path0, MachineEventReason.TabHandlingPause, segCount);
-                Dictionary<int, string> cornerDwellEvents = GetCornerDwellEvents(path0);
-                string t79Code = "G51";
-                double taperAngleAbsoluteDeg = Math.Abs(partGroup.TaperAngle);
+                    && HasPauseEventAtPassEnd(passPath, MachineEventReason.TabHandlingPause, segCount);
+                Dictionary<int, string> cornerDwellEvents = GetCornerDwellEvents(passPath);
+                string taperGCode = "G51";
+                double taperAngleAbsoluteDeg = Math.Abs(part.TaperAngle);
                 if (emitTaperCommands)
                 {
                     // The taper direction word depends on the sign of the angle and the
                     // compensation side, and it is inverted for dies. For example, a positive
                     // angle with G41 gives G52 on a punch and G51 on a die.
-                    t79Code = partGroup.TaperAngle >= 0 ? (compLine == "G41" ? "G52" : "G51") : (compLine == "G41" ? "G51" : "G52");
-                    if (isDiePart) t79Code = t79Code == "G51" ? "G52" : "G51";
+                    taperGCode = part.TaperAngle >= 0 ? (compLine == "G41" ? "G52" : "G51") : (compLine == "G41" ? "G51" : "G52");
+                    if (isDiePart) taperGCode = taperGCode == "G51" ? "G52" : "G51";
                 }
 
-                bool hasLeadInSegment = path0.IsClosed || path0.ContourStartIndex > 0;
+                bool hasLeadInSegment = passPath.IsClosed || passPath.ContourStartIndex > 0;
                 bool isCrossSkimJump = false;
                 if (!hasLeadInSegment &&
-                    !path0.IsClosed &&
+                    !passPath.IsClosed &&
                     sortedVisitCounterForGuard > 0 &&
                     p_cfg.OpenSkimMode != OpenSkimMode.OneWay &&
-                    path0.NumberOfVertices > 0)
+                    passPath.NumberOfVertices > 0)
                 {
                     // This is reached only when sortedVisitCounterForGuard is above 0. Under
                     // passFirst sorting that counter is a logical group index rather than passIdx,
@@ -858,7 +857,7 @@ namespace CalneDex
                     if (prevPath != null && prevPath.NumberOfVertices > 0)
                     {
                         CamVector2 prevEnd = prevPath.GetPointAt(prevPath.NumberOfVertices - 1);
-                        CamVector2 curStart = path0.GetPointAt(0);
+                        CamVector2 curStart = passPath.GetPointAt(0);
                         isCrossSkimJump = CamVector2.DistanceSquared(prevEnd, curStart) > 1e-8;
                     }
                 }
@@ -867,10 +866,10 @@ namespace CalneDex
                 // already cleared kerf. The bridge limit is the no-core kerf, with a floor of 0.05
                 // mm, plus 1e-6. For example, a kerf of 0.03 gives a limit of 0.05, so a 0.08 mm
                 // jump returns an error line.
-                if (isCrossSkimJump && p_cfg.EnableNoCore && !isFourAxisCutForStepState)
+                if (isCrossSkimJump && p_cfg.EnableNoCore && !isFourAxisPart)
                 {
                     CamVector2 previousEnd = paths[passIdx - 1].GetPointAt(paths[passIdx - 1].NumberOfVertices - 1);
-                    CamVector2 currentStart = path0.GetPointAt(0);
+                    CamVector2 currentStart = passPath.GetPointAt(0);
                     double transitionLength = CamVector2.Distance(previousEnd, currentStart);
                     double maxClearedBridge = Math.Max(0.05, p_cfg.NoCoreKerf);
                     if (transitionLength > maxClearedBridge + 1e-6)
@@ -882,25 +881,25 @@ namespace CalneDex
 
                 CamVector2? twoStageResidualLeadInTarget = null;
                 bool twoStageResidualLeadInRapid = false;
-                if (!hasLeadInSegment && !isFourAxisCutForStepState
+                if (!hasLeadInSegment && !isFourAxisPart
                     && p_cfg.CompensationMode != PathCompensationMode.ControllerH
                     && twoStageSorting
                     && sortedVisitCounterForGuard >= maxSkimLayers && sortedVisitCounterForGuard > 0
-                    && path0.NumberOfVertices >= 2
-                    && TryGetTwoStageResidualLeadInTarget(paths[passIdx - 1], path0, out CamVector2 residualLeadInTarget, out bool residualLeadInRapid))
+                    && passPath.NumberOfVertices >= 2
+                    && TryGetTwoStageResidualLeadInTarget(paths[passIdx - 1], passPath, out CamVector2 residualLeadInTarget, out bool residualLeadInRapid))
                 {
                     twoStageResidualLeadInTarget = residualLeadInTarget;
                     twoStageResidualLeadInRapid = residualLeadInRapid;
-                    if (Math.Abs(path0.GetBulgeAt(0)) > 1e-6)
+                    if (Math.Abs(passPath.GetBulgeAt(0)) > 1e-6)
                         twoStageResidualLeadInRapid = false;
                 }
 
-                bool openCutStartsFromRemoteSeam = !useSingleRoughFinishPause && !path0.IsClosed && path0.OpenPauseAtEnd;
-                int logicalContourStart = path0.ContourStartIndex;
+                bool openCutStartsFromRemoteSeam = !useSingleRoughFinishPause && !passPath.IsClosed && passPath.OpenPauseAtEnd;
+                int logicalContourStart = passPath.ContourStartIndex;
                 // A logical start counts only from index 2 upward. Index 0 is the thread point and
                 // index 1 the first lead record.
-                bool hasLogicalContourStart = logicalContourStart >= 2 && logicalContourStart < path0.NumberOfVertices;
-                bool proactiveTwoStageThreadEntry = path0.PreserveThreadGuideLeadInForNc;
+                bool hasLogicalContourStart = logicalContourStart >= 2 && logicalContourStart < passPath.NumberOfVertices;
+                bool proactiveTwoStageThreadEntry = passPath.PreserveThreadGuideLeadInForNc;
                 // Detects a rough/finish pass that starts on the thread point but whose second
                 // record continues from an earlier pass's exit point. In that case the
                 // thread-guide lead-in is kept as cut, and the wire is not walked to the logical
@@ -909,11 +908,11 @@ namespace CalneDex
                     && IsRoughFinishSorting(globalConfig.NcSortingMode)
                     && sortedVisitCounterForGuard > 0
                     && hasLogicalContourStart
-                    && TryGetPartThreadPoint(partGroup, out CamVector2 logicalThreadPoint)
-                    && CamVector2.DistanceSquared(path0.GetPointAt(0), logicalThreadPoint) <= 1e-8f)
+                    && TryGetPartThreadPoint(part, out CamVector2 logicalThreadPoint)
+                    && CamVector2.DistanceSquared(passPath.GetPointAt(0), logicalThreadPoint) <= 1e-8f)
                 {
-                    CamVector2 successorRecord = path0.GetPointAt(1);
-                    CamVector2 displacedLogicalEntry = path0.GetPointAt(logicalContourStart);
+                    CamVector2 successorRecord = passPath.GetPointAt(1);
+                    CamVector2 displacedLogicalEntry = passPath.GetPointAt(logicalContourStart);
                     if (CamVector2.DistanceSquared(successorRecord, logicalThreadPoint) > 1e-8f
                         && CamVector2.DistanceSquared(successorRecord, displacedLogicalEntry) > 1e-8f)
                     {
@@ -937,7 +936,7 @@ namespace CalneDex
                 }
                 // The walk to the logical start applies only to closed-compensation two-axis main
                 // passes that have a real lead-in and at least two segments.
-                bool walkToLogicalContourStart = !hasValidaFourAxisTopLayer
+                bool walkToLogicalContourStart = !isFourAxisPart
                     && !isResidualForFourAxisGuard
                     && !proactiveTwoStageThreadEntry
                     && !openCompIsLeft.HasValue
@@ -947,16 +946,16 @@ namespace CalneDex
                 // An open ControllerH exit needs either an explicit controller exit point or tail
                 // vertices after ContourEndIndex. Without one of these, the normal open-end cancel
                 // is used.
-                bool hasControllerHOpenExit = p_cfg.CompensationMode == PathCompensationMode.ControllerH && !path0.IsClosed && hasExitBreak
-                    && (path0.ControllerExitOuterPoint.HasValue
-                        || (path0.ContourEndIndex >= 0 && path0.NumberOfVertices - 1 > path0.ContourEndIndex));
+                bool hasControllerHOpenExit = p_cfg.CompensationMode == PathCompensationMode.ControllerH && !passPath.IsClosed && hasExitBreak
+                    && (passPath.ControllerExitOuterPoint.HasValue
+                        || (passPath.ContourEndIndex >= 0 && passPath.NumberOfVertices - 1 > passPath.ContourEndIndex));
                 // Fallback exit position: the end of the post-contour tail segment, or the last
                 // vertex when no tail segment can be resolved.
                 CamVector2 controllerHOpenOutputEnd = !hasControllerHOpenExit
                     ? CamVector2.Zero
-                    : path0.ControllerExitOuterPoint ?? path0.GetPointAt(TryResolvePostContourCutTailSegment(path0, out int controllerExitTailSegment)
+                    : passPath.ControllerExitOuterPoint ?? passPath.GetPointAt(TryResolvePostContourCutTailSegment(passPath, out int controllerExitTailSegment)
                         ? controllerExitTailSegment + 1
-                        : path0.NumberOfVertices - 1);
+                        : passPath.NumberOfVertices - 1);
 
                 int[]? segmentTaperZones = null;
                 // Maps each segment to a taper zone. It uses the nearest edge of the closed taper
@@ -965,16 +964,16 @@ namespace CalneDex
                 // start get -1.
                 if (hasTaperZones && cumulativeLength != null && cumulativeLength.Length > 2)
                 {
-                    int taperStartIndex = Math.Max(0, Math.Min(path0.ContourStartIndex, cumulativeLength.Length - 1));
-                    CamPolyline? taperSource = partGroup.TaperSourceEntity ?? partGroup.SourceBottom;
+                    int taperStartIndex = Math.Max(0, Math.Min(passPath.ContourStartIndex, cumulativeLength.Length - 1));
+                    CamPolyline? taperSource = part.TaperSourceEntity ?? part.SourceBottom;
                     if (taperSource != null && taperSource.IsClosed)
                     {
                         int sourceVertexCount = taperSource.NumberOfVertices;
-                        int pathVertexCount = path0.NumberOfVertices;
+                        int pathVertexCount = passPath.NumberOfVertices;
                         // A closed path has one more segment than an open path with the same
                         // vertex count, because the wrap from the last vertex back to vertex 0 is
                         // a segment too.
-                        int pathSegmentCount = path0.IsClosed ? pathVertexCount : pathVertexCount - 1;
+                        int pathSegmentCount = passPath.IsClosed ? pathVertexCount : pathVertexCount - 1;
                         segmentTaperZones = new int[pathSegmentCount];
                         for (int seg = 0; seg < pathSegmentCount; seg++)
                         {
@@ -983,8 +982,8 @@ namespace CalneDex
                                 segmentTaperZones[seg] = -1;
                                 continue;
                             }
-                            CamVector2 segStart = path0.GetPointAt(seg);
-                            CamVector2 segEnd = path0.GetPointAt((seg + 1) % pathVertexCount);
+                            CamVector2 segStart = passPath.GetPointAt(seg);
+                            CamVector2 segEnd = passPath.GetPointAt((seg + 1) % pathVertexCount);
                             CamVector2 segMid = new CamVector2((segStart.X + segEnd.X) * 0.5, (segStart.Y + segEnd.Y) * 0.5);
                             double bestDistSq = double.MaxValue;
                             int bestEdge = 0;
@@ -1011,7 +1010,7 @@ namespace CalneDex
                                     bestEdge = edge;
                                 }
                             }
-                            segmentTaperZones[seg] = Math.Min(bestEdge, partGroup.TaperZones.Count - 1);
+                            segmentTaperZones[seg] = Math.Min(bestEdge, part.TaperZones.Count - 1);
                         }
                     }
                 }
@@ -1019,13 +1018,13 @@ namespace CalneDex
                 for (int i = 0; i < segCount; i++)
                 {
                     bool segmentOption = false;
-                    string segmentGCode = GetSegmentGCode(path0, i, globalOrigin, segmentOption);
+                    string segmentGCode = GetSegmentGCode(passPath, i, globalOrigin, segmentOption);
                     string topSegmentGCode = segmentGCode;
-                    bool topSegmentMatched = !hasValidaFourAxisTopLayer;
+                    bool topSegmentMatched = !isFourAxisPart;
 
-                    if (hasValidaFourAxisTopLayer && topPath != null)
+                    if (isFourAxisPart && topPath != null)
                     {
-                        int segmentPairedTopCount = GetPairedTopNcSegmentCount(path0, topPath);
+                        int segmentPairedTopCount = GetPairedTopNcSegmentCount(passPath, topPath);
                         if (i < segmentPairedTopCount)
                         {
                             topSegmentGCode = GetSegmentGCode(topPath, i, globalOrigin, segmentOption);
@@ -1053,20 +1052,20 @@ namespace CalneDex
                             // An arc as the first residual segment cannot be preceded by a
                             // straight lead move, so compensation is turned on directly on the arc
                             // unless a rapid entry was requested.
-                            if (Math.Abs(path0.GetBulgeAt(0)) > 1e-6 && !twoStageResidualLeadInRapid)
+                            if (Math.Abs(passPath.GetBulgeAt(0)) > 1e-6 && !twoStageResidualLeadInRapid)
                             {
                                 sb.AppendLine($"{compLine}H{passHCode:D3};");
                                 if (emitTaperCommands)
                                 {
-                                    if (hasTaperZones && segmentTaperZones != null && partGroup.TaperZones != null && partGroup.TaperZones.Count > 0)
+                                    if (hasTaperZones && segmentTaperZones != null && part.TaperZones != null && part.TaperZones.Count > 0)
                                     {
-                                        int firstZone = NormalizeTaperZoneIndex(segmentTaperZones[0], partGroup.TaperZones.Count);
-                                        AppendTaperAngleCommands(sb, t79Code, Math.Abs(partGroup.TaperZones[firstZone].TaperAngleDeg), partGroup.UseTaperComp, p_cfg);
+                                        int firstZone = NormalizeTaperZoneIndex(segmentTaperZones[0], part.TaperZones.Count);
+                                        AppendTaperAngleCommands(sb, taperGCode, Math.Abs(part.TaperZones[firstZone].TaperAngleDeg), part.UseTaperComp, p_cfg);
                                         taperZoneIndex = firstZone;
                                     }
                                     else
                                     {
-                                        AppendTaperAngleCommands(sb, t79Code, taperAngleAbsoluteDeg, partGroup.UseTaperComp, p_cfg);
+                                        AppendTaperAngleCommands(sb, taperGCode, taperAngleAbsoluteDeg, part.UseTaperComp, p_cfg);
                                     }
                                 }
                                 sb.AppendLine(segmentGCode + ";");
@@ -1082,14 +1081,14 @@ namespace CalneDex
                                 if (emitTaperCommands)
                                 {
                                     sb.AppendLine($"{compLine}H000;");
-                                    if (hasTaperZones && segmentTaperZones != null && partGroup.TaperZones != null && partGroup.TaperZones.Count > 0)
+                                    if (hasTaperZones && segmentTaperZones != null && part.TaperZones != null && part.TaperZones.Count > 0)
                                     {
-                                        int leadZone = NormalizeTaperZoneIndex(segmentTaperZones[0], partGroup.TaperZones.Count);
-                                        AppendTaperAngleCommands(sb, t79Code, Math.Abs(partGroup.TaperZones[leadZone].TaperAngleDeg), partGroup.UseTaperComp, p_cfg);
+                                        int leadZone = NormalizeTaperZoneIndex(segmentTaperZones[0], part.TaperZones.Count);
+                                        AppendTaperAngleCommands(sb, taperGCode, Math.Abs(part.TaperZones[leadZone].TaperAngleDeg), part.UseTaperComp, p_cfg);
                                     }
                                     else
                                     {
-                                        AppendTaperAngleCommands(sb, t79Code, taperAngleAbsoluteDeg, partGroup.UseTaperComp, p_cfg);
+                                        AppendTaperAngleCommands(sb, taperGCode, taperAngleAbsoluteDeg, part.UseTaperComp, p_cfg);
                                     }
                                     sb.AppendLine($"G01X{leadX.ToString(NcCoordFormat)}Y{leadY.ToString(NcCoordFormat)};");
                                 }
@@ -1102,7 +1101,7 @@ namespace CalneDex
                                 if (!twoStageResidualLeadInRapid)
                                 {
                                     sb.AppendLine($"{compLine}H{passHCode:D3};");
-                                    if (emitTaperCommands) sb.AppendLine($"{t79Code}A0.0000;");
+                                    if (emitTaperCommands) sb.AppendLine($"{taperGCode}A0.0000;");
                                     sb.AppendLine(segmentGCode + ";");
                                 }
                             }
@@ -1114,11 +1113,11 @@ namespace CalneDex
                             // compensation is re-enabled with the pass H code.
                             if (isCrossSkimJump)
                             {
-                                CamVector2 skimStart = path0.GetPointAt(0);
+                                CamVector2 skimStart = passPath.GetPointAt(0);
                                 double skimStartX = skimStart.X - globalOrigin.X;
                                 double skimStartY = skimStart.Y - globalOrigin.Y;
                                 cancelCompOnLastPassForClosed = false;
-                                if (hasValidaFourAxisTopLayer)
+                                if (isFourAxisPart)
                                 {
                                     CamVector2 skimTopStart = skimStart;
                                     if (topPath != null && topPath.NumberOfVertices > 0)
@@ -1127,25 +1126,25 @@ namespace CalneDex
                                     double skimTopY = skimTopStart.Y - globalOrigin.Y;
                                     sb.AppendLine($"{compLine}H000G01X{skimStartX.ToString(NcCoordFormat)}Y{skimStartY.ToString(NcCoordFormat)}:G01X{skimTopX.ToString(NcCoordFormat)}Y{skimTopY.ToString(NcCoordFormat)};");
                                     sb.AppendLine($"{compLine}H{passHCode:D3};");
-                                    if (!TryEmitFourAxisSegment(sb, path0, topPath, pi, passIdx, segCount, explicitBotToTopSyncMap, explicitTopToBotSyncMap, hasExplicitPreviewSyncMap,
+                                    if (!TryEmitFourAxisSegment(sb, passPath, topPath, pi, passIdx, segCount, explicitBotToTopSyncMap, explicitTopToBotSyncMap, hasExplicitPreviewSyncMap,
                                             string.Empty, i, segmentOption, segmentGCode, topSegmentGCode, topSegmentMatched, out string skimFourAxisRejectReason))
                                         return skimFourAxisRejectReason;
                                 }
                                 else if (emitTaperCommands)
                                 {
                                     sb.AppendLine($"{compLine}H000;");
-                                    sb.AppendLine($"{t79Code}A0.0000;");
+                                    sb.AppendLine($"{taperGCode}A0.0000;");
                                     sb.AppendLine($"G01X{skimStartX.ToString(NcCoordFormat)}Y{skimStartY.ToString(NcCoordFormat)};");
                                     sb.AppendLine($"{compLine}H{passHCode:D3};");
-                                    if (hasTaperZones && segmentTaperZones != null && partGroup.TaperZones != null && partGroup.TaperZones.Count > 0)
+                                    if (hasTaperZones && segmentTaperZones != null && part.TaperZones != null && part.TaperZones.Count > 0)
                                     {
-                                        int skimZone = NormalizeTaperZoneIndex(segmentTaperZones[0], partGroup.TaperZones.Count);
-                                        AppendTaperAngleCommands(sb, t79Code, Math.Abs(partGroup.TaperZones[skimZone].TaperAngleDeg), partGroup.UseTaperComp, p_cfg);
+                                        int skimZone = NormalizeTaperZoneIndex(segmentTaperZones[0], part.TaperZones.Count);
+                                        AppendTaperAngleCommands(sb, taperGCode, Math.Abs(part.TaperZones[skimZone].TaperAngleDeg), part.UseTaperComp, p_cfg);
                                         taperZoneIndex = skimZone;
                                     }
                                     else
                                     {
-                                        AppendTaperAngleCommands(sb, t79Code, taperAngleAbsoluteDeg, partGroup.UseTaperComp, p_cfg);
+                                        AppendTaperAngleCommands(sb, taperGCode, taperAngleAbsoluteDeg, part.UseTaperComp, p_cfg);
                                     }
                                     sb.AppendLine(segmentGCode + ";");
                                 }
@@ -1159,24 +1158,24 @@ namespace CalneDex
                             else
                             {
                                 string fullRapidInitCode = $"{compLine}H{passHCode:D3}";
-                                if (hasValidaFourAxisTopLayer)
+                                if (isFourAxisPart)
                                 {
-                                    if (!TryEmitFourAxisSegment(sb, path0, topPath, pi, passIdx, segCount, explicitBotToTopSyncMap, explicitTopToBotSyncMap, hasExplicitPreviewSyncMap,
+                                    if (!TryEmitFourAxisSegment(sb, passPath, topPath, pi, passIdx, segCount, explicitBotToTopSyncMap, explicitTopToBotSyncMap, hasExplicitPreviewSyncMap,
                                             fullRapidInitCode, i, segmentOption, segmentGCode, topSegmentGCode, topSegmentMatched, out string initFourAxisRejectReason))
                                         return initFourAxisRejectReason;
                                 }
                                 else if (emitTaperCommands)
                                 {
                                     sb.AppendLine($"{compLine}H{passHCode:D3};");
-                                    if (hasTaperZones && segmentTaperZones != null && partGroup.TaperZones != null && partGroup.TaperZones.Count > 0)
+                                    if (hasTaperZones && segmentTaperZones != null && part.TaperZones != null && part.TaperZones.Count > 0)
                                     {
-                                        int initZone = NormalizeTaperZoneIndex(segmentTaperZones[0], partGroup.TaperZones.Count);
-                                        AppendTaperAngleCommands(sb, t79Code, Math.Abs(partGroup.TaperZones[initZone].TaperAngleDeg), partGroup.UseTaperComp, p_cfg);
+                                        int initZone = NormalizeTaperZoneIndex(segmentTaperZones[0], part.TaperZones.Count);
+                                        AppendTaperAngleCommands(sb, taperGCode, Math.Abs(part.TaperZones[initZone].TaperAngleDeg), part.UseTaperComp, p_cfg);
                                         taperZoneIndex = initZone;
                                     }
                                     else
                                     {
-                                        AppendTaperAngleCommands(sb, t79Code, taperAngleAbsoluteDeg, partGroup.UseTaperComp, p_cfg);
+                                        AppendTaperAngleCommands(sb, taperGCode, taperAngleAbsoluteDeg, part.UseTaperComp, p_cfg);
                                     }
                                     sb.AppendLine(segmentGCode + ";");
                                 }
@@ -1195,8 +1194,8 @@ namespace CalneDex
                             {
                                 cancelCompOnLastPassForClosed = false;
                                 sb.AppendLine($"{compLine}H000;");
-                                if (emitTaperCommands) sb.AppendLine($"{t79Code}A0.0000;");
-                                CamVector2 logicalEntry = path0.GetPointAt(logicalContourStart);
+                                if (emitTaperCommands) sb.AppendLine($"{taperGCode}A0.0000;");
+                                CamVector2 logicalEntry = passPath.GetPointAt(logicalContourStart);
                                 double logicalEntryX = logicalEntry.X - globalOrigin.X;
                                 double logicalEntryY = logicalEntry.Y - globalOrigin.Y;
                                 sb.AppendLine($"G01X{logicalEntryX.ToString(NcCoordFormat)}Y{logicalEntryY.ToString(NcCoordFormat)};");
@@ -1205,16 +1204,16 @@ namespace CalneDex
                             {
                                 string leadInCancelCode = compLine + "H000";
                                 cancelCompOnLastPassForClosed = false;
-                                if (hasValidaFourAxisTopLayer)
+                                if (isFourAxisPart)
                                 {
-                                    if (!TryEmitFourAxisSegment(sb, path0, topPath, pi, passIdx, segCount, explicitBotToTopSyncMap, explicitTopToBotSyncMap, hasExplicitPreviewSyncMap,
+                                    if (!TryEmitFourAxisSegment(sb, passPath, topPath, pi, passIdx, segCount, explicitBotToTopSyncMap, explicitTopToBotSyncMap, hasExplicitPreviewSyncMap,
                                             leadInCancelCode, i, segmentOption, segmentGCode, topSegmentGCode, topSegmentMatched, out string threadFourAxisRejectReason))
                                         return threadFourAxisRejectReason;
                                 }
                                 else if (emitTaperCommands)
                                 {
                                     sb.AppendLine($"{compLine}H000;");
-                                    sb.AppendLine($"{t79Code}A0.0000;");
+                                    sb.AppendLine($"{taperGCode}A0.0000;");
                                     sb.AppendLine(segmentGCode + ";");
                                 }
                                 else
@@ -1229,7 +1228,7 @@ namespace CalneDex
                     // Index of the segment where compensation is switched on. It is clamped to the
                     // range 1..segCount-1, so segment 0 always stays the uncompensated lead-in,
                     // even when ContourStartIndex is 0 or beyond the end.
-                    int contourEntrySegment = hasLeadInSegment ? Math.Max(1, Math.Min(path0.ContourStartIndex, segCount - 1)) : 1;
+                    int contourEntrySegment = hasLeadInSegment ? Math.Max(1, Math.Min(passPath.ContourStartIndex, segCount - 1)) : 1;
                     string fourAxisCompPrefix = string.Empty;
                     // Compensation is switched on at the contour entry only when there was a
                     // lead-in, or when a rapid two-stage residual lead-in skipped turning it on at
@@ -1239,7 +1238,7 @@ namespace CalneDex
                         // In four-axis output without taper, the compensation word is folded into
                         // the first contour block as a prefix instead of being written on its own
                         // line.
-                        if (hasValidaFourAxisTopLayer && !emitTaperCommands)
+                        if (isFourAxisPart && !emitTaperCommands)
                             fourAxisCompPrefix = $"{compLine}H{passHCode:D3}";
                         else
                             sb.AppendLine($"{compLine}H{passHCode:D3};");
@@ -1252,24 +1251,24 @@ namespace CalneDex
                                 // contour entry such a segment is forced to zone 0, so a real
                                 // angle is always written.
                                 if (entryZone < 0) entryZone = 0;
-                                double entryZoneAngle = partGroup.TaperZones[entryZone].TaperAngleDeg;
-                                AppendTaperAngleCommands(sb, t79Code, Math.Abs(entryZoneAngle), partGroup.UseTaperComp, p_cfg);
+                                double entryZoneAngle = part.TaperZones[entryZone].TaperAngleDeg;
+                                AppendTaperAngleCommands(sb, taperGCode, Math.Abs(entryZoneAngle), part.UseTaperComp, p_cfg);
                                 taperZoneIndex = entryZone;
                             }
                             else
                             {
-                                AppendTaperAngleCommands(sb, t79Code, taperAngleAbsoluteDeg, partGroup.UseTaperComp, p_cfg);
+                                AppendTaperAngleCommands(sb, taperGCode, taperAngleAbsoluteDeg, part.UseTaperComp, p_cfg);
                             }
                         }
                     }
 
-                    bool isExitBreakSegment = !path0.IsClosed && exitBreakIndex >= 0 && i == exitBreakIndex;
+                    bool isExitBreakSegment = !passPath.IsClosed && exitBreakIndex >= 0 && i == exitBreakIndex;
                     if (!isExitBreakSegment && hasTailExitMove && i == tailExitStartSegmentIndex)
                         isExitBreakSegment = true;
                     bool isOpenEnd = hasExitBreak && i == exitBreakIndex;
                     EmitSegmentPauseEvents(
                         sb,
-                        path0,
+                        passPath,
                         i,
                         openPauseBreakPoint,
                         customPauseBreakPoints,
@@ -1285,7 +1284,7 @@ namespace CalneDex
                     if (isExitBreakSegment)
                     {
                         bool dieExitStopsHere = dieExitNeedsExplicitEnd && hasExitBreak;
-                        CamVector2 tailExit = hasControllerHOpenExit ? controllerHOpenOutputEnd : path0.GetPointAt(i + 1);
+                        CamVector2 tailExit = hasControllerHOpenExit ? controllerHOpenOutputEnd : passPath.GetPointAt(i + 1);
                         double tailExitX = tailExit.X - globalOrigin.X;
                         double tailExitY = tailExit.Y - globalOrigin.Y;
                         // The wire may carry straight into the residual pass without cancel and
@@ -1297,20 +1296,20 @@ namespace CalneDex
                             && !isResidualForFourAxisGuard
                             && step + 1 < traversalPlan.Count
                             && traversalPlan[step + 1].PartIndex == pi
-                            && IsResidualPass(partGroup, traversalPlan[step + 1].PassIndex)
+                            && IsResidualPass(part, traversalPlan[step + 1].PassIndex)
                             && paths[traversalPlan[step + 1].PassIndex].NumberOfVertices > 0
                             && CamVector2.DistanceSquared(tailExit, paths[traversalPlan[step + 1].PassIndex].GetPointAt(0)) <= 1e-8f;
                         // Only non-final passes may skip the exit move. On the final pass the tail
                         // exit is always written, so the part ends with compensation cancelled.
                         bool tailExitAlreadyReached = p_cfg.CompensationMode != PathCompensationMode.ControllerH
                             && !isPartFinalPass
-                            && CamVector2.DistanceSquared(path0.GetPointAt(i), tailExit) <= 1e-8f;
+                            && CamVector2.DistanceSquared(passPath.GetPointAt(i), tailExit) <= 1e-8f;
                         // For four-axis output both the XY and the UV side must be degenerate
                         // before the exit counts as reached. For example, a zero-length bottom
                         // segment with a 0.2 mm top segment still emits the exit.
-                        if (tailExitAlreadyReached && hasValidaFourAxisTopLayer && topPath != null)
+                        if (tailExitAlreadyReached && isFourAxisPart && topPath != null)
                         {
-                            int exitPairedTopCount = GetPairedTopNcSegmentCount(path0, topPath);
+                            int exitPairedTopCount = GetPairedTopNcSegmentCount(passPath, topPath);
                             if (i < exitPairedTopCount)
                                 tailExitAlreadyReached = CamVector2.DistanceSquared(topPath.GetPointAt(i), topPath.GetPointAt(i + 1)) <= 1e-8f;
                         }
@@ -1326,9 +1325,9 @@ namespace CalneDex
                             // configured post-cut length.
                             CamVector2 tailCancelTarget = useResidualContinuation
                                 ? residualContinuationPoint
-                                : CamVector2.DistanceSquared(path0.GetPointAt(i), tailExit) > 1e-8f
+                                : CamVector2.DistanceSquared(passPath.GetPointAt(i), tailExit) > 1e-8f
                                     ? tailExit
-                                    : BuildPostCutCancelCompTarget(path0, cancelSegmentIndex, tailExit, postCutCancelCompLength, p_cfg, usesNoCoreBody);
+                                    : BuildPostCutCancelCompTarget(passPath, cancelSegmentIndex, tailExit, postCutCancelCompLength, p_cfg, usesNoCoreBody);
                             if (recordResidualContinuation)
                                 twoStageContinuationPointByPart[pi] = tailCancelTarget;
                             double tailCancelX = tailCancelTarget.X - globalOrigin.X;
@@ -1336,12 +1335,12 @@ namespace CalneDex
                             string tailCancelMove = $"G01X{FormatNcCoord(tailCancelX)}Y{FormatNcCoord(tailCancelY)}";
                             if (continuesIntoResidual)
                             {
-                                if (hasValidaFourAxisTopLayer)
+                                if (isFourAxisPart)
                                 {
                                     string topExitMove = tailExitMove;
                                     if (topPath != null)
                                     {
-                                        int residualPairedTopCount = GetPairedTopNcSegmentCount(path0, topPath);
+                                        int residualPairedTopCount = GetPairedTopNcSegmentCount(passPath, topPath);
                                         if (i < residualPairedTopCount)
                                         {
                                             CamVector2 topExit = topPath.GetPointAt(i + 1);
@@ -1360,7 +1359,7 @@ namespace CalneDex
                                     // The taper angle is kept active only when the wire stays on
                                     // this part. On a local final pass the angle word is left off
                                     // here.
-                                    string residualCancelWords = isLocalFinalPassForTransition ? compLine + "H000" : compLine + "H000" + t79Code + "A0.0";
+                                    string residualCancelWords = isLocalFinalPassForTransition ? compLine + "H000" : compLine + "H000" + taperGCode + "A0.0";
                                     sb.AppendLine(residualCancelWords + tailExitMove + ";");
                                 }
                                 else
@@ -1368,24 +1367,24 @@ namespace CalneDex
                                     sb.AppendLine($"{compLine}H000{tailExitMove};");
                                 }
                             }
-                            else if (hasValidaFourAxisTopLayer)
+                            else if (isFourAxisPart)
                             {
                                 string topCancelMove = tailCancelMove;
                                 if (topPath != null)
                                 {
-                                    int cancelPairedTopCount = GetPairedTopNcSegmentCount(path0, topPath);
+                                    int cancelPairedTopCount = GetPairedTopNcSegmentCount(passPath, topPath);
                                     if (i < cancelPairedTopCount)
                                     {
                                         CamVector2 topExit = topPath.GetPointAt(i + 1);
                                         int topCancelSegmentIndex = Math.Max(1, Math.Min(i + 1, cancelPairedTopCount));
-                                        CamVector2 bottomSegmentStart = path0.GetPointAt(i);
+                                        CamVector2 bottomSegmentStart = passPath.GetPointAt(i);
                                         CamVector2 topSegmentStart = topPath.GetPointAt(i);
                                         CamVector2 bottomCancelOffset = tailCancelTarget - bottomSegmentStart;
                                         // With U-key slant threading, the top cancel target keeps
                                         // the same XY offset from the segment start as the bottom
                                         // target. This preserves the wire tilt through the cancel
                                         // move.
-                                        CamVector2 topCancelTarget = partGroup.UKeySlantThreading
+                                        CamVector2 topCancelTarget = part.UKeySlantThreading
                                             ? topSegmentStart + bottomCancelOffset
                                             : CamVector2.DistanceSquared(topPath.GetPointAt(i), topExit) > 1e-8f
                                                 ? topExit
@@ -1426,9 +1425,8 @@ namespace CalneDex
                     if (walkToLogicalContourStart && i == 1)
                         continue;
 
-                    bool hasContourTailEnd = hasContourStartMove;
-                    bool hasExitTarget = path0.ControllerExitOuterPoint.HasValue || hasContourTailEnd;
-                    bool continueWithoutReturn = hasValidaFourAxisTopLayer && twoStageSorting && sortedVisitCounterForGuard > 0
+                    bool hasExitTarget = passPath.ControllerExitOuterPoint.HasValue || hasContourTailEnd;
+                    bool continueWithoutReturn = isFourAxisPart && twoStageSorting && sortedVisitCounterForGuard > 0
                         && isLocalFinalPassForTransition
                         && !isFinalPassForTransition
                         && !p_cfg.ReturnToThreadingHoleBeforeCut && !globalConfig.ReturnToThreadingHoleBeforeCut;
@@ -1437,26 +1435,26 @@ namespace CalneDex
                     // back to the close target, or to a point the cancel-target builder derives
                     // from it. It is deferred to a later pass only when the segment already ends
                     // on the close target and this is not the part's final pass.
-                    if (path0.IsClosed && i == segCount - 1)
+                    if (passPath.IsClosed && i == segCount - 1)
                     {
                         CamVector2 closeTarget;
-                        if (p_cfg.CompensationMode == PathCompensationMode.ControllerH && path0.ControllerExitOuterPoint.HasValue)
-                            closeTarget = path0.ControllerExitOuterPoint.Value;
+                        if (p_cfg.CompensationMode == PathCompensationMode.ControllerH && passPath.ControllerExitOuterPoint.HasValue)
+                            closeTarget = passPath.ControllerExitOuterPoint.Value;
                         else
-                            closeTarget = hasContourTailEnd ? path0.GetPointAt(path0.NumberOfVertices - 1) : path0.GetPointAt(0);
+                            closeTarget = hasContourTailEnd ? passPath.GetPointAt(passPath.NumberOfVertices - 1) : passPath.GetPointAt(0);
                         double closeX = closeTarget.X - globalOrigin.X;
                         double closeY = closeTarget.Y - globalOrigin.Y;
                         bool closeAlreadyReached;
-                        if (hasValidaFourAxisTopLayer)
+                        if (isFourAxisPart)
                         {
                             // In ControllerH mode the close is never treated as already reached.
                             // This keeps an explicit cancel move in the output even when the
                             // geometry ends on the target.
                             closeAlreadyReached = p_cfg.CompensationMode != PathCompensationMode.ControllerH
-                                && CamVector2.DistanceSquared(path0.GetPointAt(i), closeTarget) <= 1e-8f;
+                                && CamVector2.DistanceSquared(passPath.GetPointAt(i), closeTarget) <= 1e-8f;
                             if (closeAlreadyReached && topPath != null)
                             {
-                                int closePairedTopCount = GetPairedTopNcSegmentCount(path0, topPath);
+                                int closePairedTopCount = GetPairedTopNcSegmentCount(passPath, topPath);
                                 closeAlreadyReached = i < closePairedTopCount
                                     && CamVector2.DistanceSquared(topPath.GetPointAt(i), topPath.GetPointAt(0)) <= 1e-8f;
                             }
@@ -1478,12 +1476,12 @@ namespace CalneDex
                                 ? residualContinuationPoint
                                 : hasContourTailEnd
                                     ? closeTarget
-                                    : BuildPostCutCancelCompTarget(path0, segCount, closeTarget, postCutCancelCompLength, p_cfg, usesNoCoreBody);
+                                    : BuildPostCutCancelCompTarget(passPath, segCount, closeTarget, postCutCancelCompLength, p_cfg, usesNoCoreBody);
                             if (recordResidualContinuation)
                                 twoStageContinuationPointByPart[pi] = closeCancelTarget;
                             double closeCancelX = closeCancelTarget.X - globalOrigin.X;
                             double closeCancelY = closeCancelTarget.Y - globalOrigin.Y;
-                            if (hasValidaFourAxisTopLayer)
+                            if (isFourAxisPart)
                             {
                                 if (useDualExitMove)
                                 {
@@ -1503,7 +1501,7 @@ namespace CalneDex
                                 }
                                 else
                                 {
-                                    if (!TryEmitFourAxisSegment(sb, path0, topPath, pi, passIdx, segCount, explicitBotToTopSyncMap, explicitTopToBotSyncMap, hasExplicitPreviewSyncMap,
+                                    if (!TryEmitFourAxisSegment(sb, passPath, topPath, pi, passIdx, segCount, explicitBotToTopSyncMap, explicitTopToBotSyncMap, hasExplicitPreviewSyncMap,
                                             "G40H000", i, segmentOption, segmentGCode, topSegmentGCode, topSegmentMatched, out string closeFourAxisRejectReason))
                                         return closeFourAxisRejectReason;
                                     compensationCanceledAtExit = true;
@@ -1524,12 +1522,12 @@ namespace CalneDex
                             cancelCompOnLastPassForClosed = false;
                             CamVector2 finalCancelTarget = useResidualContinuation
                                 ? residualContinuationPoint
-                                : BuildPostCutCancelCompTarget(path0, segCount, closeTarget, postCutCancelCompLength, p_cfg, usesNoCoreBody);
+                                : BuildPostCutCancelCompTarget(passPath, segCount, closeTarget, postCutCancelCompLength, p_cfg, usesNoCoreBody);
                             if (recordResidualContinuation)
                                 twoStageContinuationPointByPart[pi] = finalCancelTarget;
                             double finalCancelX = finalCancelTarget.X - globalOrigin.X;
                             double finalCancelY = finalCancelTarget.Y - globalOrigin.Y;
-                            if (hasValidaFourAxisTopLayer)
+                            if (isFourAxisPart)
                             {
                                 CamVector2 topFinalCancelTarget = finalCancelTarget;
                                 if (topPath != null && topPath.NumberOfVertices >= segCount)
@@ -1560,7 +1558,7 @@ namespace CalneDex
                             cancelCompOnLastPassForClosed = true;
                         }
                     }
-                    else if (hasTaperZones && segmentTaperZones != null && !hasValidaFourAxisTopLayer && i < segmentTaperZones.Length)
+                    else if (hasTaperZones && segmentTaperZones != null && !isFourAxisPart && i < segmentTaperZones.Length)
                     {
                         // Negative zones before the taper start are treated as zone 0. A new angle
                         // command is written only when the zone changes from the last one emitted.
@@ -1568,24 +1566,24 @@ namespace CalneDex
                         if (currentZoneIndex < 0) currentZoneIndex = 0;
                         if (currentZoneIndex != taperZoneIndex)
                         {
-                            double zoneAngle = partGroup.TaperZones[currentZoneIndex].TaperAngleDeg;
-                            AppendTaperAngleCommands(sb, t79Code, Math.Abs(zoneAngle), partGroup.UseTaperComp, p_cfg);
+                            double zoneAngle = part.TaperZones[currentZoneIndex].TaperAngleDeg;
+                            AppendTaperAngleCommands(sb, taperGCode, Math.Abs(zoneAngle), part.UseTaperComp, p_cfg);
                             taperZoneIndex = currentZoneIndex;
                         }
                         // Zero-length moves after formatting are dropped, so the controller never
                         // receives a block that does not move.
-                        if (!IsFormattedNcMoveToSamePoint(segmentGCode, path0.GetPointAt(i), globalOrigin))
+                        if (!IsFormattedNcMoveToSamePoint(segmentGCode, passPath.GetPointAt(i), globalOrigin))
                             sb.AppendLine(segmentGCode + ";");
                     }
-                    else if (hasValidaFourAxisTopLayer)
+                    else if (isFourAxisPart)
                     {
-                        if (!TryEmitFourAxisSegment(sb, path0, topPath, pi, passIdx, segCount, explicitBotToTopSyncMap, explicitTopToBotSyncMap, hasExplicitPreviewSyncMap,
+                        if (!TryEmitFourAxisSegment(sb, passPath, topPath, pi, passIdx, segCount, explicitBotToTopSyncMap, explicitTopToBotSyncMap, hasExplicitPreviewSyncMap,
                                 fourAxisCompPrefix, i, segmentOption, segmentGCode, topSegmentGCode, topSegmentMatched, out string fourAxisContinuationRejectReason))
                         {
                             return fourAxisContinuationRejectReason;
                         }
                     }
-                    else if (!IsFormattedNcMoveToSamePoint(segmentGCode, path0.GetPointAt(i), globalOrigin))
+                    else if (!IsFormattedNcMoveToSamePoint(segmentGCode, passPath.GetPointAt(i), globalOrigin))
                     {
                         sb.AppendLine(segmentGCode + ";");
                     }
@@ -1594,27 +1592,27 @@ namespace CalneDex
                 // An open path with no exit break ends with an explicit cancel move, unless the
                 // last segment already lands on the final vertex. That check compares formatted F4
                 // text.
-                if (!path0.IsClosed && !hasExitBreak && segCount > 0)
+                if (!passPath.IsClosed && !hasExitBreak && segCount > 0)
                 {
-                    CamVector2 lastPoint = path0.GetPointAt(path0.NumberOfVertices - 1);
+                    CamVector2 lastPoint = passPath.GetPointAt(passPath.NumberOfVertices - 1);
                     double lastX = lastPoint.X - globalOrigin.X;
                     double lastY = lastPoint.Y - globalOrigin.Y;
                     string lastToken = $"X{FormatNcCoord(lastX)}Y{FormatNcCoord(lastY)}";
-                    bool lastPointInOutput = GetSegmentGCode(path0, segCount - 1, globalOrigin, false).Contains(lastToken);
+                    bool lastPointInOutput = GetSegmentGCode(passPath, segCount - 1, globalOrigin, false).Contains(lastToken);
 
                     if (!lastPointInOutput)
                     {
                         cancelCompOnLastPassForClosed = false;
                         CamVector2 openCancelTarget = residualFinalUsesControllerExit
-                            ? path0.ControllerExitOuterPoint!.Value
+                            ? passPath.ControllerExitOuterPoint!.Value
                             : useResidualContinuation
                                 ? residualContinuationPoint
-                                : BuildPostCutCancelCompTarget(path0, segCount, lastPoint, postCutCancelCompLength, p_cfg, bottomExitThreadTarget, usesNoCoreBody);
+                                : BuildPostCutCancelCompTarget(passPath, segCount, lastPoint, postCutCancelCompLength, p_cfg, bottomExitThreadTarget, usesNoCoreBody);
                         if (recordResidualContinuation)
                             twoStageContinuationPointByPart[pi] = openCancelTarget;
                         double openCancelX = openCancelTarget.X - globalOrigin.X;
                         double openCancelY = openCancelTarget.Y - globalOrigin.Y;
-                        if (hasValidaFourAxisTopLayer)
+                        if (isFourAxisPart)
                         {
                             CamVector2 topOpenCancelTarget = openCancelTarget;
                             if (topPath != null && topPath.NumberOfVertices > 0)
@@ -1623,7 +1621,7 @@ namespace CalneDex
                                 // With U-key slant threading the top target keeps the bottom's
                                 // offset from the path end. Otherwise the top layer derives its
                                 // own cancel target.
-                                topOpenCancelTarget = partGroup.UKeySlantThreading
+                                topOpenCancelTarget = part.UKeySlantThreading
                                     ? topLastPoint + (openCancelTarget - lastPoint)
                                     : BuildPostCutCancelCompTarget(topPath, topPath.NumberOfVertices - 1, topLastPoint, postCutCancelCompLength, p_cfg, topExitThreadTarget, usesNoCoreBody);
                             }
@@ -1646,21 +1644,21 @@ namespace CalneDex
                     {
                         cancelCompOnLastPassForClosed = false;
                         CamVector2 openFinalTarget = residualFinalUsesControllerExit
-                            ? path0.ControllerExitOuterPoint!.Value
+                            ? passPath.ControllerExitOuterPoint!.Value
                             : useResidualContinuation
                                 ? residualContinuationPoint
-                                : BuildPostCutCancelCompTarget(path0, segCount, lastPoint, postCutCancelCompLength, p_cfg, bottomExitThreadTarget, usesNoCoreBody);
+                                : BuildPostCutCancelCompTarget(passPath, segCount, lastPoint, postCutCancelCompLength, p_cfg, bottomExitThreadTarget, usesNoCoreBody);
                         if (recordResidualContinuation)
                             twoStageContinuationPointByPart[pi] = openFinalTarget;
                         double openFinalX = openFinalTarget.X - globalOrigin.X;
                         double openFinalY = openFinalTarget.Y - globalOrigin.Y;
-                        if (hasValidaFourAxisTopLayer)
+                        if (isFourAxisPart)
                         {
                             CamVector2 topOpenFinalTarget = openFinalTarget;
                             if (topPath != null && topPath.NumberOfVertices > 0)
                             {
                                 CamVector2 topLastPoint = topPath.GetPointAt(topPath.NumberOfVertices - 1);
-                                topOpenFinalTarget = partGroup.UKeySlantThreading
+                                topOpenFinalTarget = part.UKeySlantThreading
                                     ? topLastPoint + (openFinalTarget - lastPoint)
                                     : BuildPostCutCancelCompTarget(topPath, topPath.NumberOfVertices - 1, topLastPoint, postCutCancelCompLength, p_cfg, topExitThreadTarget, usesNoCoreBody);
                             }
@@ -1687,16 +1685,16 @@ namespace CalneDex
 
                 // The path length includes lead and tail moves. The total is printed in the
                 // closing comment.
-                totalCuttingLen += path0.Length;
+                totalCuttingLen += passPath.Length;
 
-                if (hasValidaFourAxisTopLayer)
+                if (isFourAxisPart)
                 {
                     // The four-axis end state is stored for later, not emitted now. The wire is
                     // verticalised and cut at the next transition or at program end.
                     bool returnBeforeCut = TryResolveFourAxisReturnBeforeCut(
                         globalConfig,
-                        partGroup,
-                        path0,
+                        part,
+                        passPath,
                         topPath,
                         p_cfg,
                         isFinalPassForCompensationOff,
@@ -1706,7 +1704,7 @@ namespace CalneDex
                         out CamVector2 returnViaTop,
                         out bool returnViaBeforeCut);
                     ResolvePostCutOutputEndPosition(
-                        path0,
+                        passPath,
                         topPath,
                         p_cfg,
                         segCount,
@@ -1720,9 +1718,9 @@ namespace CalneDex
                         usesNoCoreBody,
                         out pendingFourAxisBottom,
                         out pendingFourAxisTop);
-                    if (partGroup.UKeySlantThreading && topPath != null && topPath.NumberOfVertices > 0)
+                    if (part.UKeySlantThreading && topPath != null && topPath.NumberOfVertices > 0)
                     {
-                        CamVector2 bottomPathEnd = path0.GetPointAt(path0.NumberOfVertices - 1);
+                        CamVector2 bottomPathEnd = passPath.GetPointAt(passPath.NumberOfVertices - 1);
                         CamVector2 topPathEnd = topPath.GetPointAt(topPath.NumberOfVertices - 1);
                         // U-key slant threading keeps the top end offset by the same amount as the
                         // bottom end, so the wire angle does not change during the retract.
@@ -1740,7 +1738,7 @@ namespace CalneDex
                     }
                     else
                     {
-                        pendingFourAxisStartBottom = path0.GetPointAt(path0.NumberOfVertices - 1);
+                        pendingFourAxisStartBottom = passPath.GetPointAt(passPath.NumberOfVertices - 1);
                         pendingFourAxisStartTop = topPath != null && topPath.NumberOfVertices > 0
                             ? topPath.GetPointAt(topPath.NumberOfVertices - 1)
                             : pendingFourAxisStartBottom;
@@ -1766,7 +1764,7 @@ namespace CalneDex
 
                 EmitPassEndPauseEvents(
                     sb,
-                    path0,
+                    passPath,
                     openCutStartsFromRemoteSeam,
                     hasLegacyEndMarker,
                     isTabMarkerPause,
