@@ -160,8 +160,8 @@ public static class CylindricalWrapNcGenerator
         var endCode = NormalizeInlineCodes(post.ProgramEndCodes, "T85 T87");
         var pauseCode = NormalizeInlineCodes(post.ManualPauseCode, "M00");
         // Without automatic threading, both wire operations fall back to the manual pause code.
-        var pierceWireCode = post.SupportsAutoThreading ? "M21;" : pauseCode + ";";
-        var cutWireCode = post.SupportsAutoThreading ? "M20;" : pauseCode + ";";
+        var cutWireCode = post.SupportsAutoThreading ? "M21;" : pauseCode + ";";
+        var threadWireCode = post.SupportsAutoThreading ? "M20;" : pauseCode + ";";
         var workOffset = NormalizeInlineCodes(post.WorkOffset, "G54");
         var cutStartCode = NormalizeOptionalCode(post.CutStartCode);
         // Starts at zero and is only read from the second groove on, after it has been set to the
@@ -200,7 +200,7 @@ public static class CylindricalWrapNcGenerator
                 if (needsChainLiftBeforePart)
                 {
                     sb.AppendLine(EnsureSemicolon(endCode));
-                    sb.AppendLine(pierceWireCode);
+                    sb.AppendLine(cutWireCode);
                 }
                 if (physicalSideTransition)
                 {
@@ -212,7 +212,7 @@ public static class CylindricalWrapNcGenerator
                 }
                 if (needsChainLiftBeforePart)
                 {
-                    sb.AppendLine(cutWireCode);
+                    sb.AppendLine(threadWireCode);
                 }
             }
             sb.AppendLine($"N{i + 1:D4};");
@@ -405,8 +405,8 @@ public static class CylindricalWrapNcGenerator
         // happen, followed by the move to the new linear start.
         var sideLinear = CylindricalWrapPlanner.ResolveSideSwitchLinearPosition(job);
         var yTarget = CylindricalWrapPlanner.ResolveSideSwitchYTarget(job, from, to);
-        var cutRadial = CylindricalWrapPlanner.ResolveMachineRadialCoordinate(job, from, from.SafeRadial);
-        sb.AppendLine($"M05G00{linearAxis}{Format(sideLinear)}{radialAxis}{Format(cutRadial)};");
+        var safeRadial = CylindricalWrapPlanner.ResolveMachineRadialCoordinate(job, from, from.SafeRadial);
+        sb.AppendLine($"M05G00{linearAxis}{Format(sideLinear)}{radialAxis}{Format(safeRadial)};");
         sb.AppendLine($"G00{radialAxis}{Format(yTarget)};");
         sb.AppendLine($"G00{parentWord}{rotaryAxis}{Format(targetTheta)};");
         sb.AppendLine($"G00{linearAxis}{Format(targetLinear)};");

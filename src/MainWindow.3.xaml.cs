@@ -186,7 +186,7 @@ namespace CalneDex
                     double limitU = config.Height * Math.Tan(config.Taper * Math.PI / 180.0);
                     double signedU = (config.OpenDefaultSide == OpenOffsetSide.Left ? 1.0 : -1.0) * limitU;
                     rawTop = NcGenerator.OffsetPolylineSharp(
-                        ent, signedU, closeGaps: false, clearTaperZone: true);
+                        ent, signedU, closeGaps: false, clearSourceMarks: true);
                 }
                 else
                 {

@@ -1381,7 +1381,7 @@ namespace CalneDex
             double signed = baseIsLeft ? Math.Abs(offset) : -Math.Abs(offset);
             CamPolyline result = Math.Abs(signed) < 1e-9
                 ? GeometryHelper.ClonePolyline(baseSegment)
-                : NcGenerator.OffsetPolylineSharp(baseSegment, signed, closeGaps: false, clearTaperZone: true);
+                : NcGenerator.OffsetPolylineSharp(baseSegment, signed, closeGaps: false, clearSourceMarks: true);
             if (result != null)
             {
                 result.IsClosed = false;
@@ -1633,7 +1633,7 @@ namespace CalneDex
                 tops = new List<CamPolyline>();
                 foreach (var pass in passes)
                 {
-                    CamPolyline top = NcGenerator.OffsetPolylineSharp(pass, shift, closeGaps: false, clearTaperZone: true);
+                    CamPolyline top = NcGenerator.OffsetPolylineSharp(pass, shift, closeGaps: false, clearSourceMarks: true);
                     if (top == null || top.NumberOfVertices != pass.NumberOfVertices)
                     {
                         tops = null;
@@ -1642,7 +1642,7 @@ namespace CalneDex
                     CopyPassMarks(pass, top);
                     tops.Add(top);
                 }
-                sourceTop = NcGenerator.OffsetPolylineSharp(baseSegment, shift, closeGaps: false, clearTaperZone: true);
+                sourceTop = NcGenerator.OffsetPolylineSharp(baseSegment, shift, closeGaps: false, clearSourceMarks: true);
             }
 
             var part = new CamPart(passes, config, tops)

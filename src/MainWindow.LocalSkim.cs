@@ -335,7 +335,7 @@ namespace CalneDex
             double signed = ComputeNonUKeyTopPassSignedOffset(config, source, config.Offsets[logicalIndex]);
             CamPolyline top = source.IsClosed
                 ? GeometryHelper.OffsetPolylineRaw(source, signed)
-                : NcGenerator.OffsetPolylineSharp(source, signed, closeGaps: false, clearTaperZone: true);
+                : NcGenerator.OffsetPolylineSharp(source, signed, closeGaps: false, clearSourceMarks: true);
             if (top == null || top.NumberOfVertices < 2)
             {
                 reason = "锥度顶层偏移退化";

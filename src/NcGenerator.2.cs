@@ -78,12 +78,12 @@ namespace CalneDex
 
             int combinedCount = part.FourAxisNoCoreStage3ExportSegments.Count(IsFourAxisNoCoreStage3CombinedCuttingSegment);
             // An explicit offset list sets the pass count. Otherwise it is skims plus one.
-            int cfgSkims = config.Offsets != null && config.Offsets.Count > 0
+            int configuredPassCount = config.Offsets != null && config.Offsets.Count > 0
                 ? config.Offsets.Count
                 : config.SkimCount + 1;
             // The pass count is never below 1, and never more than the combined segments actually
             // present.
-            int mainPassCount = Math.Max(1, Math.Min(combinedCount, cfgSkims));
+            int mainPassCount = Math.Max(1, Math.Min(combinedCount, configuredPassCount));
             // The main passes are the last combined-cutting segments. Example: 5 combined segments
             // with 3 configured passes makes the 3rd through 5th the main passes, with logical
             // indices 0, 1 and 2.
@@ -689,12 +689,12 @@ namespace CalneDex
             // on each part's config.
             ResolveNcPartConfigs(parts, globalConfig, anyBq);
 
-            bool isRoughFinishSorting = globalConfig.NcSortingMode == NcSortingMode.PassFirstGrouping;
+            bool isPassFirstSorting = globalConfig.NcSortingMode == NcSortingMode.PassFirstGrouping;
             bool isTwoStageBySort = globalConfig.NcSortingMode == NcSortingMode.TwoStageByPart;
 
             // Passes are grouped by pass: pass 0 of every part, then pass 1 of every part, and so
             // on. Residual passes come after all main groups.
-            if (isRoughFinishSorting)
+            if (isPassFirstSorting)
             {
                 int maxPasses = 0;
                 foreach (var part in parts)
@@ -878,11 +878,11 @@ namespace CalneDex
             if (previousPass == null || currentPass == null || previousPass.NumberOfVertices < 2 || currentPass.NumberOfVertices < 2)
                 return false;
 
-            CamVector2 passHead = previousPass.GetPointAt(previousPass.NumberOfVertices - 1);
+            CamVector2 previousEnd = previousPass.GetPointAt(previousPass.NumberOfVertices - 1);
             CamVector2 currentStart = currentPass.GetPointAt(0);
             // A lead target exists only when the current pass starts exactly where the previous
             // pass ended.
-            if (CamVector2.DistanceSquared(passHead, currentStart) > 1e-8f)
+            if (CamVector2.DistanceSquared(previousEnd, currentStart) > 1e-8f)
                 return false;
 
             CamVector2 inboundDir = CamVector2.Zero;
@@ -890,7 +890,7 @@ namespace CalneDex
             // earlier vertex, so duplicate end points are skipped.
             for (int i = previousPass.NumberOfVertices - 2; i >= 0; i--)
             {
-                inboundDir = passHead - previousPass.GetPointAt(i);
+                inboundDir = previousEnd - previousPass.GetPointAt(i);
                 if (inboundDir.LengthSquared() > 1e-10f)
                     break;
             }

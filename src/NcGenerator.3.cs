@@ -67,11 +67,11 @@ namespace CalneDex
         {
             // The verticalize rapid is needed only when the wire ended away from its start or the
             // guides are not aligned. A wire that is already vertical at its start point skips it.
-            bool openSeamOnlyMove =
+            bool needsVerticalizeMove =
                 CamVector2.DistanceSquared(startBottom, bottom) > 1e-8f ||
                 CamVector2.DistanceSquared(startTop, top) > 1e-8f ||
                 CamVector2.DistanceSquared(bottom, top) > 1e-8f;
-            if (openSeamOnlyMove && !skipVerticalizeMove)
+            if (needsVerticalizeMove && !skipVerticalizeMove)
             {
                 double localX = bottom.X - origin.X;
                 double localY = bottom.Y - origin.Y;

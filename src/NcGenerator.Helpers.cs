@@ -357,10 +357,10 @@ namespace CalneDex
         /// <summary>
         /// Offset with sharp corners: segments are moved along their left normal (positive
         /// offset) and corners meet at their intersection. closeGaps lets a corner that does not
-        /// meet be closed by a bridge arc; clearTaperZone drops the marks (events, local skim
+        /// meet be closed by a bridge arc; clearSourceMarks drops the marks (events, local skim
         /// segments) the source carried, because they do not sit on the offset path.
         /// </summary>
-        internal static CamPolyline OffsetPolylineSharp(CamPolyline source, double offset, bool closeGaps = true, bool clearTaperZone = false)
+        internal static CamPolyline OffsetPolylineSharp(CamPolyline source, double offset, bool closeGaps = true, bool clearSourceMarks = false)
         {
             if (source == null)
             {
@@ -368,7 +368,7 @@ namespace CalneDex
             }
 
             CamPolyline result = GeometryHelper.OffsetPolylineRaw(source, offset, allowBridgeJoin: closeGaps, preferBridgeJoin: false);
-            if (clearTaperZone && result != null)
+            if (clearSourceMarks && result != null)
             {
                 result.Events.Clear();
                 result.LocalSkimSegmentIndices.Clear();

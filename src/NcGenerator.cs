@@ -286,27 +286,27 @@ namespace CalneDex
         {
             var segCountForOutput = GetNcSegmentCount(path);
             var contourTailSegmentIndex = -1;
-            var hasContourTailsegment = false;
+            var hasContourTailSegment = false;
             if (!path.IsClosed && segCountForOutput > 0)
             {
                 var contourEndIndex = path.ContourEndIndex;
                 if (contourEndIndex >= 0 && contourEndIndex < segCountForOutput)
                 {
                     contourTailSegmentIndex = contourEndIndex;
-                    hasContourTailsegment = true;
+                    hasContourTailSegment = true;
                 }
             }
 
-            var hasSeaTailExitLine =
+            var hasControllerHTailExitLine =
                 config.CompensationMode == PathCompensationMode.ControllerH &&
                 !path.IsClosed &&
-                hasContourTailsegment;
+                hasContourTailSegment;
             // The controller exit point is used when one is recorded. Otherwise the last vertex is
             // used when the path runs past the contour end, and otherwise the vertex at
             // ContourEndIndex clamped into the vertex range.
             var targetExitInMotion = path.ControllerExitOuterPoint;
             var useControllerFixedExitPoint =
-                hasSeaTailExitLine &&
+                hasControllerHTailExitLine &&
                 (targetExitInMotion.HasValue ||
                  (path.ContourEndIndex >= 0 && path.NumberOfVertices - 1 > path.ContourEndIndex));
             var controllerExitTarget = targetExitInMotion ??
@@ -319,7 +319,7 @@ namespace CalneDex
                 topPath: topPath,
                 config: config,
                 segCount: segCountForOutput,
-                hasExitLine: hasContourTailsegment,
+                hasExitLine: hasContourTailSegment,
                 exitStartSeg: contourTailSegmentIndex,
                 useControllerFixedExitPoint: useControllerFixedExitPoint,
                 controllerExitTarget: controllerExitTarget,
@@ -359,7 +359,7 @@ namespace CalneDex
 
             // This full overload needs the routing facts too, so it locally rebuilds them before delegating.
             var segCountForOutput = segCount;
-            var hasContourTailsegment = false;
+            var hasContourTailSegment = false;
             var contourTailSegmentIndex = -1;
             if (!path.IsClosed && segCountForOutput > 0)
             {
@@ -367,7 +367,7 @@ namespace CalneDex
                 if (contourEndIndex >= 0 && contourEndIndex < segCountForOutput)
                 {
                     contourTailSegmentIndex = contourEndIndex;
-                    hasContourTailsegment = true;
+                    hasContourTailSegment = true;
                 }
             }
 
@@ -378,16 +378,16 @@ namespace CalneDex
                 postContourTailSegmentIndex < segCountForOutput)
             {
                 contourTailSegmentIndex = postContourTailSegmentIndex;
-                hasContourTailsegment = true;
+                hasContourTailSegment = true;
             }
 
-            var hasSeaTailExitLine =
+            var hasControllerHTailExitLine =
                 config.CompensationMode == PathCompensationMode.ControllerH &&
                 !path.IsClosed &&
-                hasContourTailsegment;
+                hasContourTailSegment;
             var targetExitInMotion = path.ControllerExitOuterPoint;
             var useControllerFixedExitPoint =
-                hasSeaTailExitLine &&
+                hasControllerHTailExitLine &&
                 (targetExitInMotion.HasValue ||
                  (path.ContourEndIndex >= 0 && path.NumberOfVertices - 1 > path.ContourEndIndex));
             var controllerExitTarget = targetExitInMotion ??
@@ -400,7 +400,7 @@ namespace CalneDex
                 topPath,
                 config,
                 segCountForOutput,
-                hasContourTailsegment,
+                hasContourTailSegment,
                 contourTailSegmentIndex,
                 useControllerFixedExitPoint,
                 controllerExitTarget,
@@ -997,38 +997,38 @@ namespace CalneDex
         internal static bool RequiresCutWireTransition(
             IReadOnlyList<CamPart> parts,
             JobConfig globalConfig,
-            (int Item1, int Item2) current,
-            (int Item1, int Item2) next)
+            (int PartIndex, int PassIndex) current,
+            (int PartIndex, int PassIndex) next)
         {
-            if (current.Item1 != next.Item1)
+            if (current.PartIndex != next.PartIndex)
                 return true;
 
-            if (IsNoCorePart(parts[current.Item1]))
+            if (IsNoCorePart(parts[current.PartIndex]))
             {
                 return false;
             }
 
             if (globalConfig.NcSortingMode == NcSortingMode.TwoStageByPart)
             {
-                var part = parts[current.Item1];
-                var currentFirstStage = IsTwoStageFirstStagePass(part, current.Item2);
-                var nextFirstStage = IsTwoStageFirstStagePass(part, next.Item2);
+                var part = parts[current.PartIndex];
+                var currentFirstStage = IsTwoStageFirstStagePass(part, current.PassIndex);
+                var nextFirstStage = IsTwoStageFirstStagePass(part, next.PassIndex);
                 return currentFirstStage != nextFirstStage;
             }
 
             if (globalConfig.NcSortingMode == NcSortingMode.PassFirstGrouping)
             {
-                if (current.Item2 == next.Item2)
+                if (current.PassIndex == next.PassIndex)
                     return false;
 
-                if (IsDiePreCutRemainingMainPass(parts[current.Item1], current.Item2) &&
-                    next.Item2 == current.Item2 + 1)
+                if (IsDiePreCutRemainingMainPass(parts[current.PartIndex], current.PassIndex) &&
+                    next.PassIndex == current.PassIndex + 1)
                 {
                     return false;
                 }
 
-                return !IsResidualPass(parts[current.Item1], current.Item2) ||
-                       !IsResidualPass(parts[next.Item1], next.Item2);
+                return !IsResidualPass(parts[current.PartIndex], current.PassIndex) ||
+                       !IsResidualPass(parts[next.PartIndex], next.PassIndex);
             }
 
             return false;
@@ -1042,8 +1042,8 @@ namespace CalneDex
         internal static bool CanKeepFourAxisModeBetweenSlantDieCuts(
             IReadOnlyList<CamPart> parts,
             JobConfig globalConfig,
-            (int Item1, int Item2) current,
-            (int Item1, int Item2) next)
+            (int PartIndex, int PassIndex) current,
+            (int PartIndex, int PassIndex) next)
         {
             bool IsEligible(CamPart part, int passIdx)
             {
@@ -1063,14 +1063,14 @@ namespace CalneDex
                        part.TopPaths[passIdx].NumberOfVertices > 0;
             }
 
-            if (current.Item1 == next.Item1 ||
+            if (current.PartIndex == next.PartIndex ||
                 !RequiresCutWireTransition(parts, globalConfig, current, next))
             {
                 return false;
             }
 
-            return IsEligible(parts[current.Item1], current.Item2) &&
-                   IsEligible(parts[next.Item1], next.Item2);
+            return IsEligible(parts[current.PartIndex], current.PassIndex) &&
+                   IsEligible(parts[next.PartIndex], next.PassIndex);
         }
 
         /// <summary>
