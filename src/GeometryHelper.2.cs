@@ -938,7 +938,7 @@ namespace CalneDex
             {
                 var p1 = target.GetPointAt(i);
                 var p2 = target.GetPointAt(i + 1);
-                var segmentHits = GetSegmentLineIntersectionsRule34(p1, p2, target.GetBulgeAt(i), rayStart, rayEnd, includeExtensions: false);
+                var segmentHits = GetSegmentLineIntersections(p1, p2, target.GetBulgeAt(i), rayStart, rayEnd, includeExtensions: false);
                 foreach (var hit in segmentHits)
                 {
                     double side = CamVector2.Dot(hit - referencePoint, normal);

@@ -618,7 +618,7 @@ public static partial class GeometryHelper
         if (System.Math.Abs(totalSweep) >= System.Math.PI * 2.0 - nearEndpointTolerance)
             return false;
 
-        var fit = S2_FitGroup(samplePath, PrimType.Arc, tolerance);
+        var fit = FitGroup(samplePath, PrimType.Arc, tolerance);
         if (fit == null || fit.R <= 1e-9) return false;
 
         double arcTolerance = System.Math.Max(tolerance * 1.5, Epsilon);
@@ -935,7 +935,7 @@ public static partial class GeometryHelper
         var norm12 = new CamVector2(-d12.Y, d12.X);
         var norm23 = new CamVector2(-d23.Y, d23.X);
 
-        if (!TryIntersectInfiniteLinesRule34(mid12, norm12, mid23, norm23, out center))
+        if (!TryIntersectInfiniteLines(mid12, norm12, mid23, norm23, out center))
             return false;
 
         radius = CamVector2.Distance(center, p1);
@@ -978,16 +978,16 @@ public static partial class GeometryHelper
         if (pts.Count < 2) return new();
         if (pts.Count == 2) return new List<(CamVector2 Pt, double Bulge)> { (pts[0], 0), (pts[1], 0) };
 
-        var rawGroups = S1_ClassifyCurvature(pts, tol);
+        var rawGroups = ClassifyCurvature(pts, tol);
         var fittedPrims = new List<FittedPrim>();
 
         foreach (var group in rawGroups)
         {
-            var fit = S2_FitGroup(group.Item2, group.Item1, tol);
+            var fit = FitGroup(group.Item2, group.Item1, tol);
             if (fit != null) fittedPrims.Add(fit);
         }
 
-        S3_StitchIntersections(fittedPrims);
+        StitchIntersections(fittedPrims);
 
         var result = new List<(CamVector2 Pt, double Bulge)>();
         if (fittedPrims.Count == 0) return result;

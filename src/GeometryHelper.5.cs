@@ -7,9 +7,9 @@ namespace CalneDex
     public static partial class GeometryHelper
     {
         /// <summary>
-        /// S1: 曲率预处理，将散点分类为直线或圆弧段
+        /// 曲率预处理，将散点分类为直线或圆弧段
         /// </summary>
-        private static List<(PrimType Type, List<CamVector2> Pts)> S1_ClassifyCurvature(List<CamVector2> pts, double tol)
+        private static List<(PrimType Type, List<CamVector2> Pts)> ClassifyCurvature(List<CamVector2> pts, double tol)
         {
             List<(PrimType Type, List<CamVector2> Pts)> result = new List<(PrimType Type, List<CamVector2> Pts)>();
             int N = pts.Count;
@@ -67,7 +67,7 @@ namespace CalneDex
 
                     var group = new List<CamVector2>();
                     for (int k = i; k <= j; k++) group.Add(pts[k]);
-                    var prim = S2_FitGroup(group, PrimType.Arc, tol);
+                    var prim = FitGroup(group, PrimType.Arc, tol);
                     if (prim == null) break;
 
                     bool arcValid = true;
@@ -143,7 +143,7 @@ namespace CalneDex
 
             if (result.Count < 2) return result;
 
-            // 在交给 S2 拟合之前，先合并彼此共线的相邻线段；
+            // 在交给 FitGroup 拟合之前，先合并彼此共线的相邻线段；
             // 折角处的点到拟合直线的距离超出 tol，不会被合并。
             var smoothed = new List<(PrimType Type, List<CamVector2> Pts)>();
             for (int idx = 0; idx < result.Count; idx++)
@@ -164,14 +164,14 @@ namespace CalneDex
                         startIdx = 1;
                     for (int j = startIdx; j < nextPts.Count; j++) testPts.Add(nextPts[j]);
 
-                    var fitted = S2_FitGroup(testPts, PrimType.Line, tol);
+                    var fitted = FitGroup(testPts, PrimType.Line, tol);
                     bool valid = fitted != null;
                     if (valid)
                     {
                         foreach (var p in testPts)
                         {
                             var ap = p - fitted.LStart;
-                            // LDir is a unit vector from S2, so this cross product is the
+                            // LDir is a unit vector from FitGroup, so this cross product is the
                             // perpendicular distance of p from the fitted line.
                             if (Math.Abs(ap.X * fitted.LDir.Y - ap.Y * fitted.LDir.X) > tol) { valid = false; break; }
                         }
@@ -227,9 +227,9 @@ namespace CalneDex
         }
 
         /// <summary>
-        /// S2: 最小二乘几何基元对应拟合
+        /// 最小二乘几何基元对应拟合
         /// </summary>
-        private static FittedPrim S2_FitGroup(List<CamVector2> pts, PrimType type, double tol)
+        private static FittedPrim FitGroup(List<CamVector2> pts, PrimType type, double tol)
         {
             if (type == PrimType.Line)
             {
@@ -372,9 +372,9 @@ namespace CalneDex
         }
 
         /// <summary>
-        /// S3: 缝合与交集指派
+        /// 缝合与交集指派
         /// </summary>
-        private static void S3_StitchIntersections(List<FittedPrim> prims)
+        private static void StitchIntersections(List<FittedPrim> prims)
         {
             if (prims.Count == 0) return;
 
@@ -399,7 +399,7 @@ namespace CalneDex
 
                 if (curr.Type == PrimType.Line && next.Type == PrimType.Line)
                 {
-                    if (TryIntersectInfiniteLinesRule34(curr.LStart, curr.LDir, next.LStart, next.LDir, out CamVector2 res2))
+                    if (TryIntersectInfiniteLines(curr.LStart, curr.LDir, next.LStart, next.LDir, out CamVector2 res2))
                     {
                         intersected = true;
                         I = res2;

@@ -28,7 +28,7 @@ namespace CalneDex
 
             bool forceTangentOnFail = false;
 
-            if (TryGetCircleCircleIntersectionsRule4(inCenter, inRadius, outCenter, outRadius, 0.0, out var i1, out var i2))
+            if (TryGetCircleCircleIntersections(inCenter, inRadius, outCenter, outRadius, 0.0, out var i1, out var i2))
             {
                 double bestDist = double.PositiveInfinity;
                 bool hit = false;
@@ -73,7 +73,7 @@ namespace CalneDex
             if (nearGate)
             {
                 bool s2Hit = false;
-                if (TryGetCircleCircleIntersectionsRule4(inCenter, inRadius, outCenter, outRadius, 1e-6, out var p1, out var p2))
+                if (TryGetCircleCircleIntersections(inCenter, inRadius, outCenter, outRadius, 1e-6, out var p1, out var p2))
                 {
                     double bestDist = double.PositiveInfinity;
                     s2Hit |= TryAcceptCandidate(p1, true, false, false, ref best, ref bestDist);

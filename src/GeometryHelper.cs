@@ -344,7 +344,7 @@ public static partial class GeometryHelper
     }
     #endregion
 
-    #region V2.0 Topological Intersections
+    #region Topological Intersections
 
     /// <summary>
     /// lineDir must be unit length, since the quadratic assumes a = 1. With two hits, returns the
@@ -450,7 +450,7 @@ public static partial class GeometryHelper
     /// coincide when tangent. A slightly negative discriminant within discriminantTol counts as
     /// tangency.
     /// </summary>
-    public static bool TryGetLineCircleIntersectionsRule3(
+    public static bool TryGetLineCircleIntersections(
         CamVector2 lineA, CamVector2 lineB,
         CamVector2 center, double radius,
         out CamVector2 ip1, out CamVector2 ip2,
@@ -483,7 +483,7 @@ public static partial class GeometryHelper
         return true;
     }
 
-    public static bool TryGetCircleCircleIntersectionsRule4(
+    public static bool TryGetCircleCircleIntersections(
         CamVector2 c1, double r1,
         CamVector2 c2, double r2,
         double gapTol,
@@ -502,7 +502,8 @@ public static partial class GeometryHelper
         double rSum = r1 + r2;
         double rDiff = Math.Abs(r1 - r2);
 
-        // Rule 4 allows endpoint blend by snapping to tangency within tolerance.
+        // Circles that miss each other by at most gapTol, apart or one inside the other, are
+        // snapped to tangency so arc ends can blend.
         if (d > rSum)
         {
             if (d - rSum <= gapTol)
@@ -543,7 +544,7 @@ public static partial class GeometryHelper
     /// Checks only the angle of pt, not its distance to the center. The tolerance is added in
     /// radians, and the start point always counts as on the arc.
     /// </summary>
-    public static bool IsPointOnArcSweepRule3(
+    public static bool IsPointOnArcSweep(
         CamVector2 center, CamVector2 start, double sweep,
         CamVector2 pt, double tol = 1e-6)
     {
@@ -570,7 +571,7 @@ public static partial class GeometryHelper
         return NormalizePositive(aStart - aPt) <= ((-sweep) + tol);
     }
 
-    public static List<CamVector2> GetSegmentLineIntersectionsRule34(
+    public static List<CamVector2> GetSegmentLineIntersections(
         CamVector2 p1, CamVector2 p2, double bulge,
         CamVector2 lineA, CamVector2 lineB,
         bool includeExtensions = false,
@@ -590,7 +591,7 @@ public static partial class GeometryHelper
         if (lineDir.LengthSquared() < 1e-12) return results;
         lineDir = CamVector2.Normalize(lineDir);
 
-        // Equivalent to stitchIntersection() Rule(3/4) line-vs-line path.
+        // The line is stretched 100000 units past both ends, so it acts as an infinite line.
         CamVector2 ext1 = lineA - (lineDir * 100000.0);
         CamVector2 ext2 = lineB + (lineDir * 100000.0);
 
@@ -604,20 +605,20 @@ public static partial class GeometryHelper
             if (includeExtensions && results.Count == 0)
             {
                 CamVector2 d = p2 - p1;
-                if (TryIntersectInfiniteLinesRule34(p1, d, lineA, lineDir, out var ipInf))
+                if (TryIntersectInfiniteLines(p1, d, lineA, lineDir, out var ipInf))
                     AddUnique(ipInf);
             }
             return results;
         }
 
         var arc = GetArcParams(p1, p2, bulge);
-        if (!TryGetLineCircleIntersectionsRule3(
+        if (!TryGetLineCircleIntersections(
                 lineA, lineB, arc.Center, arc.Radius,
                 out var q1, out var q2, discriminantTol: 1e-9))
             return results;
 
-        bool q1InArc = IsPointOnArcSweepRule3(arc.Center, p1, arc.SweepAngle, q1, segTol);
-        bool q2InArc = IsPointOnArcSweepRule3(arc.Center, p1, arc.SweepAngle, q2, segTol);
+        bool q1InArc = IsPointOnArcSweep(arc.Center, p1, arc.SweepAngle, q1, segTol);
+        bool q2InArc = IsPointOnArcSweep(arc.Center, p1, arc.SweepAngle, q2, segTol);
 
         if (q1InArc) AddUnique(q1);
         if (q2InArc) AddUnique(q2);
@@ -632,7 +633,7 @@ public static partial class GeometryHelper
         return results;
     }
 
-    private static bool TryIntersectInfiniteLinesRule34(
+    private static bool TryIntersectInfiniteLines(
         CamVector2 p1, CamVector2 d1,
         CamVector2 p2, CamVector2 d2,
         out CamVector2 hit)
@@ -652,7 +653,7 @@ public static partial class GeometryHelper
 
     #endregion
 
-    #region V3.0 Master Intersection Router
+    #region Master Intersection Router
 
     private static CamVector2 GetClosestOnSegment(CamVector2 p, CamVector2 a, CamVector2 b, out double t)
     {
@@ -699,7 +700,7 @@ public static partial class GeometryHelper
     }
     #endregion
 
-    #region Kinematics: ANALYTICAL FIXES FOR SEMICIRCLE DRIFT
+    #region Kinematics
 
     /// <summary>
     /// Calculates the global fractional parameter (e.g., 1.5 = middle of the 2nd segment) exactly distance-units away.

@@ -137,7 +137,7 @@ namespace CalneDex
             if (aLine || bLine)
             {
                 var (arc1, arc2, bulge, l1, l2) = aLine ? (b1, b2, bb, a1, a2) : (a1, a2, ba, b1, b2);
-                foreach (var q in GeometryHelper.GetSegmentLineIntersectionsRule34(arc1, arc2, bulge, l1, l2))
+                foreach (var q in GeometryHelper.GetSegmentLineIntersections(arc1, arc2, bulge, l1, l2))
                 {
                     if (GeometryHelper.GetDistanceToSegment(q, l1, l2) <= tol) result.Add(q);
                 }
@@ -145,12 +145,12 @@ namespace CalneDex
             }
             var arcA = GeometryHelper.GetArcParams(a1, a2, ba);
             var arcB = GeometryHelper.GetArcParams(b1, b2, bb);
-            if (!GeometryHelper.TryGetCircleCircleIntersectionsRule4(arcA.Center, arcA.Radius, arcB.Center, arcB.Radius, tol, out var ip1, out var ip2))
+            if (!GeometryHelper.TryGetCircleCircleIntersections(arcA.Center, arcA.Radius, arcB.Center, arcB.Radius, tol, out var ip1, out var ip2))
                 return result;
             foreach (var q in new[] { ip1, ip2 })
             {
-                if (GeometryHelper.IsPointOnArcSweepRule3(arcA.Center, a1, arcA.SweepAngle, q, tol)
-                    && GeometryHelper.IsPointOnArcSweepRule3(arcB.Center, b1, arcB.SweepAngle, q, tol)
+                if (GeometryHelper.IsPointOnArcSweep(arcA.Center, a1, arcA.SweepAngle, q, tol)
+                    && GeometryHelper.IsPointOnArcSweep(arcB.Center, b1, arcB.SweepAngle, q, tol)
                     && !result.Any(r => CamVector2.DistanceSquared(r, q) < tol * tol))
                     result.Add(q);
             }
@@ -228,7 +228,7 @@ namespace CalneDex
                     double bulge = other.GetBulgeAt(j);
                     IEnumerable<CamVector2> found = Math.Abs(bulge) < 1e-9
                         ? (GeometryHelper.GetIntersection(q1, q2, endPt, far) is CamVector2 p ? new[] { p } : Array.Empty<CamVector2>())
-                        : GeometryHelper.GetSegmentLineIntersectionsRule34(q1, q2, bulge, endPt, far);
+                        : GeometryHelper.GetSegmentLineIntersections(q1, q2, bulge, endPt, far);
                     foreach (var q in found)
                     {
                         double ahead = CamVector2.Dot(q - endPt, dir);

@@ -493,7 +493,7 @@ namespace CalneDex
                         new CamVector2(arc.Center.X, arc.Center.Y + arc.Radius), new CamVector2(arc.Center.X, arc.Center.Y - arc.Radius)
                     })
                     {
-                        if (!GeometryHelper.IsPointOnArcSweepRule3(arc.Center, p, arc.SweepAngle, q)) continue;
+                        if (!GeometryHelper.IsPointOnArcSweep(arc.Center, p, arc.SweepAngle, q)) continue;
                         minX = Math.Min(minX, q.X); maxX = Math.Max(maxX, q.X);
                         minY = Math.Min(minY, q.Y); maxY = Math.Max(maxY, q.Y);
                     }

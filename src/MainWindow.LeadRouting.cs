@@ -1206,7 +1206,7 @@ namespace CalneDex
                 CamVector2 p1 = contour.GetPointAt(i);
                 CamVector2 p2 = contour.GetPointAt((i + 1) % n);
                 double bulge = contour.GetBulgeAt(i);
-                foreach (CamVector2 pt in GeometryHelper.GetSegmentLineIntersectionsRule34(p1, p2, bulge, a, b))
+                foreach (CamVector2 pt in GeometryHelper.GetSegmentLineIntersections(p1, p2, bulge, a, b))
                 {
                     double t = GeometryHelper.GetParamOnSegment(p1, p2, bulge, pt);
                     hits.Add(new ContourIntersectionHit(i + Math.Max(0.0, Math.Min(1.0, t)), pt));

@@ -106,7 +106,7 @@ namespace CalneDex
                     {
                         // The hits lie on the other contour's segment; only those strictly inside
                         // the lead piece count, so touching at the lead's ends is no crossing.
-                        foreach (CamVector2 hit in GeometryHelper.GetSegmentLineIntersectionsRule34(other.GetPointAt(k), other.GetPointAt((k + 1) % n), other.GetBulgeAt(k), a, b))
+                        foreach (CamVector2 hit in GeometryHelper.GetSegmentLineIntersections(other.GetPointAt(k), other.GetPointAt((k + 1) % n), other.GetBulgeAt(k), a, b))
                         {
                             double t = CamVector2.Dot(hit - a, ab) / len2;
                             if (t > 1e-6 && t < 1 - 1e-6)

@@ -573,7 +573,7 @@ namespace CalneDex
             for (int i = 0; i < segmentCount; i++)
             {
                 int nextIndex = (i + 1) % path.NumberOfVertices;
-                IReadOnlyList<CamVector2> hits = GeometryHelper.GetSegmentLineIntersectionsRule34(
+                IReadOnlyList<CamVector2> hits = GeometryHelper.GetSegmentLineIntersections(
                     path.GetPointAt(i),
                     path.GetPointAt(nextIndex),
                     path.GetBulgeAt(i),
