@@ -593,7 +593,7 @@ namespace CalneDex
                 };
                 var connections = new[] { 0, 0 };
                 var shortConnections = new[] { 0, 0 };
-                bool overlapsWithoutBridgeSemantics = false;
+                bool touchesProtectedEntity = false;
 
                 foreach (var other in entities)
                 {
@@ -602,7 +602,7 @@ namespace CalneDex
 
                     // Touching a closed contour, a lead or a tagged entity cancels any action on
                     // the candidate, so geometry attached to cut features is never changed here.
-                    bool hasBridgeSemantics = other.IsClosed || other.HasPreDrawnLead ||
+                    bool isProtectedEntity = other.IsClosed || other.HasPreDrawnLead ||
                                              other.ExplicitThreadingHole.HasValue || other.ExplicitCutInPoint.HasValue;
                     var otherStart = other.GetPointAt(0);
                     var otherEnd = other.GetPointAt(other.NumberOfVertices - 1);
@@ -613,9 +613,9 @@ namespace CalneDex
                         if (CamVector2.DistanceSquared(endpoint, closest) > tolSq)
                             continue;
 
-                        if (hasBridgeSemantics)
+                        if (isProtectedEntity)
                         {
-                            overlapsWithoutBridgeSemantics = true;
+                            touchesProtectedEntity = true;
                             break;
                         }
 
@@ -630,7 +630,7 @@ namespace CalneDex
                             shortConnections[endpointIndex] += touches;
                     }
 
-                    if (overlapsWithoutBridgeSemantics)
+                    if (touchesProtectedEntity)
                         break;
                 }
 
@@ -638,7 +638,7 @@ namespace CalneDex
                 // an other end that touches nothing.
                 bool firstLeaf = shortConnections[0] >= 2 && connections[1] == 0;
                 bool secondLeaf = shortConnections[1] >= 2 && connections[0] == 0;
-                if (!overlapsWithoutBridgeSemantics && (firstLeaf || secondLeaf))
+                if (!touchesProtectedEntity && (firstLeaf || secondLeaf))
                 {
                     removals.Add(candidate);
                     continue;
@@ -649,7 +649,7 @@ namespace CalneDex
                 // candidate.
                 int ambiguousEnd = connections[0] == 0 && shortConnections[1] == 1 ? 0 :
                                    connections[1] == 0 && shortConnections[0] == 1 ? 1 : -1;
-                if (!overlapsWithoutBridgeSemantics && ambiguousEnd >= 0 && candidate.NumberOfVertices == 2)
+                if (!touchesProtectedEntity && ambiguousEnd >= 0 && candidate.NumberOfVertices == 2)
                 {
                     var attachment = candidateEndpoints[ambiguousEnd];
                     CamVector2? nearestReplacement = null;

@@ -34,8 +34,8 @@ public static class DxfExporter
             {
                 continue;
             }
-            var caduPoly = new Polyline2D();
-            caduPoly.IsClosed = pl.IsClosed;
+            var dxfPolyline = new Polyline2D();
+            dxfPolyline.IsClosed = pl.IsClosed;
             int numVerts = pl.NumberOfVertices;
             for (int i = 0; i < numVerts; i++)
             {
@@ -43,9 +43,9 @@ public static class DxfExporter
                 // The bulge stored on each vertex describes the arc to the next vertex, so it is
                 // copied with the vertex.
                 double b = pl.GetBulgeAt(i);
-                caduPoly.Vertexes.Add(new Polyline2DVertex(p.X, p.Y, b));
+                dxfPolyline.Vertexes.Add(new Polyline2DVertex(p.X, p.Y, b));
             }
-            doc.Entities.Add(caduPoly);
+            doc.Entities.Add(dxfPolyline);
         }
 
         doc.Save(filePath);

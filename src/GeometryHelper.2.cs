@@ -718,17 +718,17 @@ namespace CalneDex
 
             foreach (var ev in source.Events)
             {
-                int newCode = ev.VertexIndex;
-                if (newCode >= 0 && oldToNew.TryGetValue(newCode, out int mapped))
-                    newCode = mapped;
+                int newVertexIndex = ev.VertexIndex;
+                if (newVertexIndex >= 0 && oldToNew.TryGetValue(newVertexIndex, out int mapped))
+                    newVertexIndex = mapped;
                 result.Events.Add(new MachineEvent
                 {
-                    Position = newCode >= 0 && newCode < result.NumberOfVertices
-                        ? result.GetPointAt(newCode)
+                    Position = newVertexIndex >= 0 && newVertexIndex < result.NumberOfVertices
+                        ? result.GetPointAt(newVertexIndex)
                         : ev.Position,
                     Code = ev.Code,
                     Description = ev.Description,
-                    VertexIndex = newCode,
+                    VertexIndex = newVertexIndex,
                     Reason = ev.Reason,
                     Anchor = ev.Anchor
                 });
@@ -777,22 +777,22 @@ namespace CalneDex
             CamPolyline target,
             out double startDistance)
         {
-            var ccw = ClonePolyline(target);
-            double ccwDistance = FindBestTargetStartDistance(reference, ccw, out startDistance);
+            var forward = ClonePolyline(target);
+            double forwardScore = FindBestTargetStartDistance(reference, forward, out startDistance);
 
-            var cw = ClonePolyline(target);
-            cw.Reverse();
-            double cwDistance = FindBestTargetStartDistance(reference, cw, out double cwStart);
+            var reversed = ClonePolyline(target);
+            reversed.Reverse();
+            double reversedScore = FindBestTargetStartDistance(reference, reversed, out double reversedStart);
 
             // The reversed target is chosen only when it is better by more than 1e-6, so ties keep
             // the given direction.
-            if (cwDistance + 1e-6 < ccwDistance)
+            if (reversedScore + 1e-6 < forwardScore)
             {
-                startDistance = cwStart;
-                return cw;
+                startDistance = reversedStart;
+                return reversed;
             }
 
-            return ccw;
+            return forward;
         }
 
         private static double FindBestTargetStartDistance(

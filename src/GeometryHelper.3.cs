@@ -482,7 +482,7 @@ namespace CalneDex
                         maxTrimLimit = offsetTrimLimit;
                         
                         CamVector2 ipCandidate;
-                        bool useIPCandidate = true;
+                        bool needsFallbackJoin = true;
                         if (TryIntersectRayRay(prevOffsetCenter, prevDir, nextOffsetCenter, nextDir, out ipCandidate))
                         {
                             // The intersection of two offset lines is accepted only within 20
@@ -511,14 +511,14 @@ namespace CalneDex
                             {
                                 newVertices[i] = ipCandidate;
                                 SetJoinPair(i, ipCandidate, ipCandidate, ref state);
-                                useIPCandidate = false;
+                                needsFallbackJoin = false;
                             }
                         }
 
                         // Parallel lines, or an intersection that is too far away, fall back to
                         // the two offset line ends. A bridge arc between those ends is recorded
                         // when bridges are allowed or preferred.
-                        if (useIPCandidate)
+                        if (needsFallbackJoin)
                         {
                             var prevTrimTangent = GetSegmentTangentForJoin(prevIdx, true, ref state);
                             var currTrimTangent = GetSegmentTangentForJoin(currIdx, false, ref state);
@@ -857,7 +857,7 @@ namespace CalneDex
                     {
                         var ap = GetArcParams(source.GetPointAt(i), source.GetPointAt(next), b);
                         double side = b > 0.0 ? -1.0 : 1.0;
-                        double actualOffsetDist = Math.Max(0.0, ap.Radius + side * offsetDist);
+                        double targetRadius = Math.Max(0.0, ap.Radius + side * offsetDist);
                         
                         var oldP1 = p;
                         var oldP2 = pNext;
@@ -883,13 +883,13 @@ namespace CalneDex
                             measuredFinalR = finalAp.Radius;
                         }
 
-                        double r1GeoErr = Math.Abs(startToCenter - actualOffsetDist);
-                        double r2GeoErr = Math.Abs(endToCenter - actualOffsetDist);
+                        double r1GeoErr = Math.Abs(startToCenter - targetRadius);
+                        double r2GeoErr = Math.Abs(endToCenter - targetRadius);
                         
                         if (sharedEnd > 0.005 || r1GeoErr > 0.005 || r2GeoErr > 0.005 || finalCenterMove > 0.005)
                         {
                             LogOffsetDiagnostic($"[ArcOffsetCheck] stage=final seg={i} bulge0={b:F6} bulge1={adjusted:F6} center0={FormatPoint(ap.Center)} " +
-                                $"targetR={actualOffsetDist:F6} startBefore={FormatPoint(oldP1)} endBefore={FormatPoint(oldP2)} " +
+                                $"targetR={targetRadius:F6} startBefore={FormatPoint(oldP1)} endBefore={FormatPoint(oldP2)} " +
                                 $"startAfter={FormatPoint(p)} endAfterLocal={FormatPoint(pNext)} endActual={FormatPoint(finalPNext)} " +
                                 $"sharedEndMismatch={sharedEnd:F6} rStartToSrc={startToCenter:F6} rEndToSrc={endToCenter:F6} " +
                                 $"rStartErr={r1GeoErr:F6} rEndErr={r2GeoErr:F6} rebuiltR={measuredFinalR:F6} centerDrift={finalCenterMove:F6}");

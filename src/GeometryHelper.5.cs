@@ -206,12 +206,12 @@ namespace CalneDex
             for (int i = start + 1; i < end; i++)
             {
                 CamVector2 v = pts[i] - pts[start];
-                double signedArea = (baseDir.X * v.Y - baseDir.Y * v.X) / baseLength;
-                if (Math.Abs(signedArea) <= offsetThreshold)
+                double signedOffset = (baseDir.X * v.Y - baseDir.Y * v.X) / baseLength;
+                if (Math.Abs(signedOffset) <= offsetThreshold)
                     continue;
 
                 accepted++;
-                if (signedArea > 0)
+                if (signedOffset > 0)
                     positive++;
                 else
                     negative++;

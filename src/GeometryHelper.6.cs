@@ -710,11 +710,11 @@ namespace CalneDex
                         {
                             okA = true;
                         }
-                        bool had = false;
+                        bool promotedA = false;
                         if (okA)
                         {
-                            had = TryPromoteCandidate(pCurr, a, ext2, ref best, ref nearDist);
-                            trimmedOk |= had;
+                            promotedA = TryPromoteCandidate(pCurr, a, ext2, ref best, ref nearDist);
+                            trimmedOk |= promotedA;
                         }
                         bool okB = CandidateDirectionAllowed(pCurr, vInLocal, vOutLocal, allowBackwardLocal, b);
                         CamVector2 dvB = b - pCurr;
@@ -723,11 +723,11 @@ namespace CalneDex
                         {
                             okB = true;
                         }
-                        bool hbd = false;
+                        bool promotedB = false;
                         if (okB)
                         {
-                            hbd = TryPromoteCandidate(pCurr, b, ext2, ref best, ref nearDist);
-                            trimmedOk |= hbd;
+                            promotedB = TryPromoteCandidate(pCurr, b, ext2, ref best, ref nearDist);
+                            trimmedOk |= promotedB;
                         }
                         if (trimmedOk)
                         {

@@ -26,7 +26,7 @@ namespace CalneDex
             pairInLocal = new CamVector2(0, 0);
             pairOutLocal = new CamVector2(0, 0);
 
-            bool forceTangentOnFail = false;
+            bool skipTangentBridge = false;
 
             if (TryGetCircleCircleIntersections(inCenter, inRadius, outCenter, outRadius, 0.0, out var i1, out var i2))
             {
@@ -96,12 +96,12 @@ namespace CalneDex
                 // If a near-tangent corner fails step 2, step 3 is skipped and the corner goes
                 // straight to the round join, since a tangent-line intersection would be
                 // ill-conditioned.
-                forceTangentOnFail = true;
+                skipTangentBridge = true;
             }
 
             // The tangent bridge of step 3 is only tried when neither bridge flag is set. With
             // either flag set, the corner falls to the round join.
-            if (!forceTangentOnFail && !allowBridgeJoinLocal && !preferBridgeJoinLocal)
+            if (!skipTangentBridge && !allowBridgeJoinLocal && !preferBridgeJoinLocal)
             {
                 var vTangentUse = vInLocal;
                 // A zero local direction is replaced by the arc's own tangent at the joint end.
