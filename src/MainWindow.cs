@@ -18,8 +18,6 @@ using WireEdmAlgo;
 using Point = System.Windows.Point;
 using Vector3D = System.Windows.Media.Media3D.Vector3D;
 using MessageBox = System.Windows.MessageBox;
-using DxfEntityAttributes = netDxf.Entities.EntityObject;
-using DxfText = netDxf.Entities.Text;
 using Microsoft.VisualBasic.FileIO;
 using Path = System.IO.Path;
 
@@ -47,7 +45,7 @@ public partial class MainWindow
         // This is true only when both paths already thread exactly at their centre references. Its
         // negation is passed below, so either both paths get a centre step or neither does. The
         // bottom and top lead-ins therefore keep the same vertex count.
-        bool keepCoincidentCenterStep =
+        bool bothThreadAtCenterReference =
             CamVector2.DistanceSquared(threadPoint.Value, part.UKeyBottomCenterReference.Value) <= 1.0e-8f &&
             CamVector2.DistanceSquared(top, part.UKeyTopCenterReference.Value) <= 1.0e-8f;
         // Only the first bottom and top paths are rebuilt. Later paths keep their vertex order.
@@ -55,12 +53,12 @@ public partial class MainWindow
             part.Paths[0],
             threadPoint.Value,
             part.UKeyBottomCenterReference.Value,
-            !keepCoincidentCenterStep);
+            !bothThreadAtCenterReference);
         part.TopPaths[0] = RebuildUKeyDieCenterReferenceLeadPath(
             part.TopPaths[0],
             top,
             part.UKeyTopCenterReference.Value,
-            !keepCoincidentCenterStep);
+            !bothThreadAtCenterReference);
         // This is written after both rebuilds so the part reports the thread point that was
         // actually used, which may be UKeyBottomThreadPointB.
         part.ThreadingHolePoint = threadPoint.Value;
