@@ -526,7 +526,7 @@ namespace CalneDex
             var normal = GetOffsetScaleDisplayNormal(reference, referenceIndex, referenceCcw);
             // When the normal has vanished there is no tangent direction, so the score uses plain
             // distance plus the path term.
-            if (normal.LengthSquared() <= 1.0000000133514319E-10)
+            if (normal.LengthSquared() <= 1e-10f)
             {
                 return CamVector2.DistanceSquared(targetPoint, referencePoint) + pathDistance * pathDistance * 0.25;
             }
@@ -915,7 +915,7 @@ namespace CalneDex
             out CamVector2 hitPoint)
         {
             hitPoint = expectedPoint;
-            if (normal.LengthSquared() < 1.0000000133514319E-10) return false;
+            if (normal.LengthSquared() < 1e-10f) return false;
             normal = CamVector2.Normalize(normal);
 
             // The ray reaches searchRadius on both sides of the reference point, so hits inside
@@ -1041,8 +1041,8 @@ namespace CalneDex
             if (source.IsClosed || vertexIndex < count - 1) tangent += GetTangentAtParam(source, vertexIndex + 0.0001);
             // Opposite tangents (a spike) cancel out. The code then falls back to the tangent at
             // the vertex itself, and then to +X, so it never returns a zero vector.
-            if (tangent.LengthSquared() < 1.0000000133514319E-10) tangent = GetTangentAtParam(source, vertexIndex);
-            if (tangent.LengthSquared() < 1.0000000133514319E-10) tangent = new CamVector2(1, 0);
+            if (tangent.LengthSquared() < 1e-10f) tangent = GetTangentAtParam(source, vertexIndex);
+            if (tangent.LengthSquared() < 1e-10f) tangent = new CamVector2(1, 0);
             else tangent = CamVector2.Normalize(tangent);
 
             var left = new CamVector2(-tangent.Y, tangent.X);

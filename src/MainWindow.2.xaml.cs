@@ -460,7 +460,7 @@ namespace CalneDex
 
             // Drop trailing lead points that coincide with the pass start, since a zero-length
             // segment there would duplicate the first contour vertex. This can empty the prefix.
-            while (prefix.Count > 0 && CamVector2.DistanceSquared(prefix[prefix.Count - 1], passStart) <= 1.000000013351432E-10)
+            while (prefix.Count > 0 && CamVector2.DistanceSquared(prefix[prefix.Count - 1], passStart) <= 1e-10f)
             {
                 prefix.RemoveAt(prefix.Count - 1);
             }
@@ -527,7 +527,7 @@ namespace CalneDex
             }
 
             var passStart = pass.GetPointAt(0);
-            if (CamVector2.DistanceSquared(connectorStart, passStart) <= 1.000000013351432E-10)
+            if (CamVector2.DistanceSquared(connectorStart, passStart) <= 1e-10f)
             {
                 return pass;
             }
@@ -561,7 +561,7 @@ namespace CalneDex
             var passEndIndex = pass.ContourEndIndex >= 0 && pass.ContourEndIndex < pass.NumberOfVertices
                 ? pass.ContourEndIndex
                 : pass.NumberOfVertices - 1;
-            if (CamVector2.DistanceSquared(pass.GetPointAt(passEndIndex), exitOuter) <= 1.000000013351432E-10)
+            if (CamVector2.DistanceSquared(pass.GetPointAt(passEndIndex), exitOuter) <= 1e-10f)
             {
                 pass.ControllerExitOuterPoint = exitOuter;
                 return pass;
@@ -570,7 +570,7 @@ namespace CalneDex
             if (pass.NumberOfVertices - 1 > passEndIndex)
             {
                 var tailIndex = pass.NumberOfVertices - 1;
-                if (CamVector2.DistanceSquared(pass.GetPointAt(tailIndex), exitOuter) > 1.000000013351432E-10)
+                if (CamVector2.DistanceSquared(pass.GetPointAt(tailIndex), exitOuter) > 1e-10f)
                 {
                     pass.SetPointAt(tailIndex, exitOuter);
                     pass.SetBulgeAt(tailIndex, 0.0);
@@ -676,7 +676,7 @@ namespace CalneDex
             contourEnd = path.GetPointAt(contourEndIndex);
             exitOuter = path.ControllerExitOuterPoint ?? path.GetPointAt(path.NumberOfVertices - 1);
             // Only reports an exit line when its two ends are measurably apart.
-            return CamVector2.DistanceSquared(contourEnd, exitOuter) > 9.99999993922529E-09;
+            return CamVector2.DistanceSquared(contourEnd, exitOuter) > 1e-8f;
         }
         private static void AppendLocalSkimPassVertices(CamPolyline target, CamPolyline pass)
         {
@@ -694,7 +694,7 @@ namespace CalneDex
         private static void AddDistinctLocalSkimLeadPoint(List<CamVector2> points, CamVector2 point)
         {
             if (points.Count == 0 ||
-                CamVector2.DistanceSquared(points[points.Count - 1], point) > 1.000000013351432E-10)
+                CamVector2.DistanceSquared(points[points.Count - 1], point) > 1e-10f)
             {
                 points.Add(point);
             }
@@ -903,7 +903,7 @@ namespace CalneDex
                                        preFinishPath.NumberOfVertices > 1 &&
                                        CamVector2.DistanceSquared(
                                            preFinishPath.GetPointAt(0),
-                                           preFinishPath.GetPointAt(preFinishPath.NumberOfVertices - 1)) > 9.99999993922529E-09
+                                           preFinishPath.GetPointAt(preFinishPath.NumberOfVertices - 1)) > 1e-8f
                     ? 0
                     : preFinishPath.NumberOfVertices - 1;
                 preFinishPath.Events.Add(new MachineEvent
@@ -1010,7 +1010,7 @@ namespace CalneDex
                                    path.NumberOfVertices > 1 &&
                                    CamVector2.DistanceSquared(
                                        path.GetPointAt(0),
-                                       path.GetPointAt(path.NumberOfVertices - 1)) > 9.99999993922529E-09
+                                       path.GetPointAt(path.NumberOfVertices - 1)) > 1e-8f
                 ? 0
                 : path.NumberOfVertices - 1;
             // Any existing M00 at the pass end or at this vertex already stops the machine, so no
@@ -1055,21 +1055,21 @@ namespace CalneDex
             traversalConfig.NcPassOutputScope = NcPassOutputScope.All;
             var plan = NcGenerator.BuildTraversalPlan(parts, traversalConfig);
             // Later plan steps overwrite earlier ones, so the dictionary holds the last step index
-            // of each part, despite its name.
-            var firstStepByPart = new Dictionary<int, int>();
+            // of each part.
+            var lastStepByPart = new Dictionary<int, int>();
             for (var index = 0; index < plan.Count; index++)
             {
-                firstStepByPart[plan[index].PartIndex] = index;
+                lastStepByPart[plan[index].PartIndex] = index;
             }
 
             for (var index = 0; index < plan.Count; index++)
             {
-                var isFirstStepForPart = firstStepByPart.TryGetValue(plan[index].PartIndex, out var firstIndex) && index == firstIndex;
+                var isLastStepForPart = lastStepByPart.TryGetValue(plan[index].PartIndex, out var lastIndex) && index == lastIndex;
                 // The final plan step always counts as a cut transition. The index + 1 access is
                 // only reached when a later step exists.
                 var isCutTransition = index == plan.Count - 1 ||
                                       NcGenerator.RequiresCutWireTransition(parts, traversalConfig, plan[index], plan[index + 1]);
-                if (!isCutTransition || !isFirstStepForPart)
+                if (!isCutTransition || !isLastStepForPart)
                 {
                     continue;
                 }
