@@ -871,7 +871,7 @@ namespace CalneDex
 
                 // Alt 拾取时开口段获得小幅距离优惠；闭合轮廓(如圆孔)不参与此偏置，
                 // 避免圆孔抢走附近开口段的选择。
-                double screenTopTiePx = isAlt ? Math.Min(captureRadius * 0.25, 0.5) : 0.0;
+                double altOpenCurveBonus = isAlt ? Math.Min(captureRadius * 0.25, 0.5) : 0.0;
 
                 // Before the nearest-curve search, a plain click may first be consumed by the
                 // clicked-hole logic with no curve attached.
@@ -887,7 +887,7 @@ namespace CalneDex
                     double d = CamVector2.Distance(worldPt, closest);
                     // With Alt held, open curves get a bonus of up to 0.5 units in score. The
                     // capture test still uses the true distance d.
-                    double score = d - (isAlt && !CadSelectionHelper.IsEffectivelyClosed(pl) ? screenTopTiePx : 0.0);
+                    double score = d - (isAlt && !CadSelectionHelper.IsEffectivelyClosed(pl) ? altOpenCurveBonus : 0.0);
                     if (d < captureRadius && score < bestScore)
                     {
                         bestScore = score;

@@ -243,7 +243,7 @@ namespace CalneDex
             bool enabled = ChkTaper.IsChecked == true;
             // Enabling taper is refused while the wedge corner strategy is active, and the
             // rejection returns before any taper control or config change.
-            if (enabled && IsWedgeCornerStrategySelected())
+            if (enabled && IsScrapProcessStrategySelected())
             {
                 RejectCheckBoxSelection(ChkTaper, "启用上下异形",
                     "当前角策略为「线切割废工序」",
@@ -328,7 +328,7 @@ namespace CalneDex
                 if (ChkTabEnable != null)
                     ChkTabEnable.IsEnabled = !isRotaryModule;
 
-                bool isWedge = IsWedgeCornerStrategySelected();
+                bool isWedge = IsScrapProcessStrategySelected();
 
                 bool effectiveTabOn = tabSectionChecked && !isRotaryModule;
                 bool openModuleActive = effectiveTabOn && !isWedge;
@@ -445,7 +445,7 @@ namespace CalneDex
 
             // Lead mode index 3 auto-starts custom lead editing on the first selected closed
             // contour that is not already mapped to a part, but only from the idle state.
-            if (GetOpenLeadModeModeIndexFromUi() == 3 && _currentState == CamInteractionState.Idle)
+            if (GetOpenLeadModeIndexFromUi() == 3 && _currentState == CamInteractionState.Idle)
             {
                 var c = _selectedEntities != null && _selectedEntities.Count > 0
                     ? _selectedEntities.FirstOrDefault(ent => ent != null && ent.IsClosed && !_entityPartMap.ContainsKey(ent))

@@ -131,7 +131,7 @@ namespace CalneDex
             }
         }
 
-        private static int ConvertOpenLeadModeModeIndexToUiIndex(int modeIndex)
+        private static int ConvertOpenLeadModeIndexToUiIndex(int modeIndex)
         {
             modeIndex = NormalizeOpenLeadModeIndex(modeIndex);
             switch (modeIndex)
@@ -148,7 +148,7 @@ namespace CalneDex
         /// A pinned custom lead mode overrides the list and always yields mode 3. With no list
         /// control present, the default 1 is returned.
         /// </summary>
-        private int GetOpenLeadModeModeIndexFromUi()
+        private int GetOpenLeadModeIndexFromUi()
         {
             if (IsCustomLeadModePinned())
             {
@@ -179,7 +179,7 @@ namespace CalneDex
             if (BtnDrawCustomLeadTop != null) BtnDrawCustomLeadTop.IsChecked = false;
             if (CmbOpenLeadMode == null) return;
 
-            int uiIndex = ConvertOpenLeadModeModeIndexToUiIndex(NormalizeOpenLeadModeIndex(modeIndex));
+            int uiIndex = ConvertOpenLeadModeIndexToUiIndex(NormalizeOpenLeadModeIndex(modeIndex));
             if (CmbOpenLeadMode.SelectedIndex != uiIndex)
             {
                 CmbOpenLeadMode.SelectedIndex = uiIndex;

@@ -89,8 +89,8 @@ namespace CalneDex
 
             // The initial exit-length limit is kept separately. Tangent-extension reciprocating
             // skims restore it after config is replaced by the exit-length resolution below.
-            double exitLenthInit = ResolveActualExitLengthLimit(config);
-            double actualExitLenLimit = exitLenthInit;
+            double initialExitLenLimit = ResolveActualExitLengthLimit(config);
+            double actualExitLenLimit = initialExitLenLimit;
 
             // Per-part session state is reset here so an abort or cache left over from a previous
             // part cannot leak into this one.
@@ -98,7 +98,7 @@ namespace CalneDex
             ResetTopologyRiskSession();
             ResetNoCorePerformanceCaches();
             List<CamPolyline> partPath = new List<CamPolyline>();
-            List<CamPolyline> isolatedPath = new List<CamPolyline>();
+            List<CamPolyline> topPaths = new List<CamPolyline>();
             int? antiDropPassIndex = null;
             bool hasUserProvidedTop = rawTop != null;
             CamPart pairedPart = null;
@@ -352,7 +352,7 @@ namespace CalneDex
             int rawSkimPassesForResidualMerge = config.Offsets?.Count ?? 0;
             // The number of main passes is SkimCount+1, clamped to the offsets list length when
             // one exists.
-            int skimPassCountForResidualMerge = rawSkimPassesForResidualMerge > 0
+            int mainPassCountForResidualMerge = rawSkimPassesForResidualMerge > 0
                 ? Math.Min(Math.Max(1, config.SkimCount + 1), rawSkimPassesForResidualMerge)
                 : Math.Max(1, config.SkimCount + 1);
             int residualPassCountForResidualMerge = 0;
@@ -373,7 +373,7 @@ namespace CalneDex
             // qualifies.
             bool willUseInlineCutoffResidual = ent.IsClosed && inlineResidualMergeRequested && config.Type == PartType.Punch && config.EnableTabProtection &&
                 effectiveStayLen > 0.001 &&
-                (skimPassCountForResidualMerge + residualPassCountForResidualMerge) % 2 == 1;
+                (mainPassCountForResidualMerge + residualPassCountForResidualMerge) % 2 == 1;
             // A custom pre-drawn lead whose threading hole is the start point (within 0.001) keeps
             // the exit offset, so the start point is not used as the entry anchor.
             bool forceExitOffsetForCustomPreDrawnLead = requiresTaperSafeExitLen &&
@@ -432,7 +432,7 @@ namespace CalneDex
             // A custom-drawn lead sets the lead direction from the cut-in point toward the
             // threading hole. A near-zero vector keeps the previous direction.
             if (config.OpenLeadMode == OpenLeadMode.CustomDraw &&
-                ShouldUsePreDrawnLeadForCurrentRun(ent, GetOpenLeadModeModeIndexFromUi()))
+                ShouldUsePreDrawnLeadForCurrentRun(ent, GetOpenLeadModeIndexFromUi()))
             {
                 var customApproach = ent.ExplicitThreadingHole.GetValueOrDefault() - ent.ExplicitCutInPoint.GetValueOrDefault();
                 if (customApproach.LengthSquared() > 1e-8)
@@ -447,7 +447,7 @@ namespace CalneDex
             // Otherwise the nearest point to startPt is used, snapped to a corner intersection
             // when one is found.
             if (config.OpenLeadMode == OpenLeadMode.CustomDraw &&
-                ShouldUsePreDrawnLeadForCurrentRun(ent, GetOpenLeadModeModeIndexFromUi()))
+                ShouldUsePreDrawnLeadForCurrentRun(ent, GetOpenLeadModeIndexFromUi()))
             {
                 CamVector2 explicitStartPt = ent.ExplicitCutInPoint.GetValueOrDefault();
                 GeometryHelper.GetClosestPointToPolyline(ent, explicitStartPt, out rawStartParam);
@@ -954,7 +954,7 @@ namespace CalneDex
                 CamPolyline passPath = null;
                 List<CornerStrategyMeta> bottomCornerMeta = is4Axis && rawTop != null ? new List<CornerStrategyMeta>() : null;
                 double passStartParam = 0;
-                double pass_end_param = 0;
+                double passEndParam = 0;
                 CamVector2 bottomContourEnd = CamVector2.Zero;
                 CamVector2 bottomPassEnd = CamVector2.Zero;
                 CamVector2? holeLeadTarget = null;
@@ -999,8 +999,8 @@ namespace CalneDex
                 if (!ent.IsClosed && config.OpenLeadMode == OpenLeadMode.TangentExtension && config.OpenSkimMode == OpenSkimMode.Reciprocating && pass > 0)
                 {
                     config2 = config.Clone();
-                    config2.ExitLen = exitLenthInit;
-                    config2.ActualExitLen = exitLenthInit;
+                    config2.ExitLen = initialExitLenLimit;
+                    config2.ActualExitLen = initialExitLenLimit;
                 }
 
                 bool keepBottomLeadOut = ent.IsClosed && needExtendRefLines && pass > 0 && !isExitPass &&
@@ -1051,7 +1051,7 @@ namespace CalneDex
                 }
 
                 if (partialNoCorePhase1Context != null && pass == 0 && !fullNc2DNoCore && effectiveDoLeadOut &&
-                    !TryAppendPartialNoCoreLegacyPhase1Paths(ent, partialNoCorePhase1Context, config, curOff, reverse, is4Axis, rawTop, partPath, isolatedPath))
+                    !TryAppendPartialNoCoreLegacyPhase1Paths(ent, partialNoCorePhase1Context, config, curOff, reverse, is4Axis, rawTop, partPath, topPaths))
                 {
                     return null;
                 }
@@ -1065,7 +1065,7 @@ namespace CalneDex
 
                     passPath = ProcessUnifiedPass(ent, targetStart, curOff, pass, config2, prevPassEnd, reverse, leadLineStart, leadLineEnd,
                         hasUserProvidedTop, false, holeEntryPoint,
-                        out passStartParam, out bottomContourEnd, out pass_end_param, out _, out bottomPassEnd, out _, out _,
+                        out passStartParam, out bottomContourEnd, out passEndParam, out _, out bottomPassEnd, out _, out _,
                         null, null, nextCurOff, exitLineStart, exitLineEnd, exitLineArc, masterLeadDir, cornerLineNormal, cornerLineUp,
                         startParam, needReverse, bottomExitArcCenter, bottomExitArcEnd, firstOffsetVal,
                         null, null, null, null, keepBottomLeadOut, null, true, false, false, null, null,
@@ -1328,7 +1328,7 @@ namespace CalneDex
                     // parameter.
                     bool preserveClosedLoop = hasUserProvidedTop && treatTaperAsExplicit4Axis && ent.IsClosed &&
                                               config.Type == PartType.Punch && passPath != null &&
-                                              pass_end_param >= passStartParam + Math.Max(1.0, ent.NumberOfVertices - 1.0);
+                                              passEndParam >= passStartParam + Math.Max(1.0, ent.NumberOfVertices - 1.0);
                     bool forceTopEnd = useBottomDriven || preserveClosedLoop;
                     bool? topReverseOverride = null;
                     if (isImplicitTop)
@@ -1359,7 +1359,7 @@ namespace CalneDex
                     if (_debug4AxisExit && forceTopEnd)
                     {
                         int botPassVerts = passPath?.NumberOfVertices ?? -1;
-                        Debug4AxisExit($"[TopPassForcedEnd] pass={pass} botEndParam={pass_end_param:F4} " +
+                        Debug4AxisExit($"[TopPassForcedEnd] pass={pass} botEndParam={passEndParam:F4} " +
                                        $"botPassVerts={botPassVerts} " +
                                        $"useBottomDriven={useBottomDriven} preserveClosedLoop={preserveClosedLoop} " +
                                        $"lockTopRef={lockTopRef} skipExitTrim={!lockTopRef}");
@@ -1384,7 +1384,7 @@ namespace CalneDex
                             startParam, needReverse, topExitArcCenter, topExitArcEnd, firstOffsetVal,
                             null, null, null, null,
                             forceTopEnd && !lockTopRef,
-                            forceTopEnd ? pass_end_param : (double?)null,
+                            forceTopEnd ? passEndParam : (double?)null,
                             !forceTopEnd, false, false,
                             forceTopEnd ? bottomContourEnd : (CamVector2?)null,
                             forceTopEnd ? bottomContourStartPoint : null,
@@ -1764,7 +1764,7 @@ namespace CalneDex
 
                     if (is4Axis && topPath != null)
                     {
-                        isolatedPath.Add(topPath);
+                        topPaths.Add(topPath);
                         prevTopPassEnd = topPath.GetPointAt(topPath.NumberOfVertices - 1);
                         CamVector2 topFirstPoint = CamVector2.Zero;
                         CamVector2 topSecondPoint = CamVector2.Zero;
@@ -2246,7 +2246,7 @@ namespace CalneDex
                                 DebugResidualExit($"[ResidualTop] endSeg {FormatVec(topSegStart)} -> {FormatVec(topSegEnd)} len={CamVector2.Distance(topSegStart, topSegEnd):F3}");
                             }
 
-                            isolatedPath.Add(residualTopPath);
+                            topPaths.Add(residualTopPath);
                             prevTopPassEnd = residualTopPath.GetPointAt(residualTopPath.NumberOfVertices - 1);
                             if (residualTopPath.NumberOfVertices >= 2)
                             {
@@ -2322,7 +2322,7 @@ namespace CalneDex
 
             // Pairs are synchronised only when every bottom path has a top path, so index i
             // matches on both lists.
-            if (is4Axis && partPath.Count == isolatedPath.Count)
+            if (is4Axis && partPath.Count == topPaths.Count)
             {
                 bool keepUserTopExit = treatTaperAsExplicit4Axis &&
                                        (openSlantThreadingExtension ||
@@ -2334,7 +2334,7 @@ namespace CalneDex
                 for (int pathIndex = 0; pathIndex < partPath.Count; pathIndex++)
                 {
                     CamPolyline bottomPath = partPath[pathIndex];
-                    CamPolyline pairedTopPath = isolatedPath[pathIndex];
+                    CamPolyline pairedTopPath = topPaths[pathIndex];
                     if (bottomPath == null || pairedTopPath == null)
                     {
                         continue;
@@ -2396,7 +2396,7 @@ namespace CalneDex
                 }
             }
 
-            CamPart resultPart = new CamPart(partPath, config, is4Axis ? isolatedPath : null);
+            CamPart resultPart = new CamPart(partPath, config, is4Axis ? topPaths : null);
             if (isHole)
             {
                 resultPart.ThreadingHolePoint = startPt;
@@ -2473,7 +2473,7 @@ namespace CalneDex
             }
             if (is4Axis && !hasUserProvidedTop)
             {
-                TryPadSourceBottomForBridgeAlignment(resultPart);
+                TryPadSourceTopForBridgeAlignment(resultPart);
             }
 
             if (hasUserProvidedTop && resultPart.SourceBottom != null && resultPart.SourceTop != null)

@@ -142,12 +142,12 @@ namespace CalneDex
                 double baseStartParam = GeometryHelper.GetParamAtDist(baseForBoundary, baseStartDist);
                 double baseEndParam = GeometryHelper.GetParamAtDist(baseForBoundary, baseEndDist);
                 // The segment is taken at the end parameter, not the start, and clamped to the
-                // last real segment. forceArcCut is true only when that segment's bulge is about
-                // zero, meaning it is straight.
-                int startSeg = (int)Math.Floor(baseEndParam);
-                if (startSeg < 0) startSeg = 0;
-                if (startSeg >= baseForBoundary.NumberOfVertices - 1) startSeg = baseForBoundary.NumberOfVertices - 2;
-                bool forceArcCut = (startSeg >= 0 && Math.Abs(baseForBoundary.GetBulgeAt(startSeg)) < 1e-6);
+                // last real segment. endSegmentIsStraight is true only when that segment's bulge is
+                // about zero.
+                int endSeg = (int)Math.Floor(baseEndParam);
+                if (endSeg < 0) endSeg = 0;
+                if (endSeg >= baseForBoundary.NumberOfVertices - 1) endSeg = baseForBoundary.NumberOfVertices - 2;
+                bool endSegmentIsStraight = (endSeg >= 0 && Math.Abs(baseForBoundary.GetBulgeAt(endSeg)) < 1e-6);
                 var baseStartPt = GeometryHelper.GetPointAtGlobalParam(baseForBoundary, baseStartParam);
                 var baseEndPt = GeometryHelper.GetPointAtGlobalParam(baseForBoundary, baseEndParam);
                 var tStart = GeometryHelper.GetTangentAtParam(baseForBoundary, baseStartParam);
@@ -225,7 +225,7 @@ namespace CalneDex
                 // offset tangent is intersected with the base normal line. Otherwise the end is
                 // re-snapped to where the normal line meets the contour.
                 bool useTaperExtend = fullLength;
-                if (useTaperExtend && forceArcCut)
+                if (useTaperExtend && endSegmentIsStraight)
                 {
                     var pickTan = GeometryHelper.GetTangentAtParam(compPoly, endParamFixed);
                     if (pickTan.LengthSquared() < 1e-8) pickTan = tEnd;
@@ -244,7 +244,7 @@ namespace CalneDex
                     else
                         forceEnd = baseEndPt + nEnd * offMag;
                 }
-                else if (useTaperExtend && !forceArcCut)
+                else if (useTaperExtend && !endSegmentIsStraight)
                 {
                     var pickTan = tEnd;
                     if (pickTan.LengthSquared() < 1e-8) pickTan = tStart;
@@ -309,7 +309,7 @@ namespace CalneDex
                     // On the first full-length pass with a straight end segment, the pause point
                     // comes from the end tangent crossing the pause normal line, and it is kept
                     // only when it is near the end.
-                    if (k == 0 && useTaperExtend && forceArcCut)
+                    if (k == 0 && useTaperExtend && endSegmentIsStraight)
                     {
                         var pauseDir = tEnd;
                         if (pauseDir.LengthSquared() < 1e-8) pauseDir = tStart;
@@ -338,7 +338,7 @@ namespace CalneDex
                 // Later passes pass the start tangent on for lead-in continuity.
                 CamVector2? prevTan = k != 0 ? tStart : null;
                 CamVector2? leadMatchTangent = null;
-                if (forceArcCut)
+                if (endSegmentIsStraight)
                 {
                     if (k > 0)
                         leadMatchTangent = tEnd;
@@ -424,7 +424,7 @@ namespace CalneDex
                     // retracing it back, so the wire returns to the stop side.
                     if (isUnfinishedStop && hasStop && isReciprocating && isRev && isLastPass)
                     {
-                        var back = ReverseSegment(passData);
+                        var back = CopyContourSpan(passData);
                         if (back != null && back.NumberOfVertices >= 2)
                         {
                             back.Reverse();
@@ -486,10 +486,10 @@ namespace CalneDex
                         var baseForBoundaryRes = isRev ? GeometryHelper.ReversePolyline(baseSegment) : baseSegment;
                         double baseStartParamRes = GeometryHelper.GetParamAtDist(baseForBoundaryRes, baseStartDist);
                         double baseEndParamRes = GeometryHelper.GetParamAtDist(baseForBoundaryRes, baseEndDist);
-                        int startSegRes = (int)Math.Floor(baseEndParamRes);
-                        if (startSegRes < 0) startSegRes = 0;
-                        if (startSegRes >= baseForBoundaryRes.NumberOfVertices - 1) startSegRes = baseForBoundaryRes.NumberOfVertices - 2;
-                        bool forceArcCutRes = (startSegRes >= 0 && Math.Abs(baseForBoundaryRes.GetBulgeAt(startSegRes)) < 1e-6);
+                        int endSegRes = (int)Math.Floor(baseEndParamRes);
+                        if (endSegRes < 0) endSegRes = 0;
+                        if (endSegRes >= baseForBoundaryRes.NumberOfVertices - 1) endSegRes = baseForBoundaryRes.NumberOfVertices - 2;
+                        bool endSegmentIsStraightRes = (endSegRes >= 0 && Math.Abs(baseForBoundaryRes.GetBulgeAt(endSegRes)) < 1e-6);
                         var baseStartPtRes = GeometryHelper.GetPointAtGlobalParam(baseForBoundaryRes, baseStartParamRes);
                         var baseEndPtRes = GeometryHelper.GetPointAtGlobalParam(baseForBoundaryRes, baseEndParamRes);
                         var tStartRes = GeometryHelper.GetTangentAtParam(baseForBoundaryRes, baseStartParamRes);
@@ -595,7 +595,7 @@ namespace CalneDex
                         // the overlap with the main cut.
                         bool isOverlapPass = (rk == 0);
 
-                        if (isOverlapPass && forceArcCutRes)
+                        if (isOverlapPass && endSegmentIsStraightRes)
                         {
                             var pickTanRes = GeometryHelper.GetTangentAtParam(compPolyRes, endParamRes);
                             if (pickTanRes.LengthSquared() < 1e-8) pickTanRes = tEndRes;
@@ -611,7 +611,7 @@ namespace CalneDex
                             else
                                 forceEnd = baseEndPtRes + nEndRes * offMagF;
                         }
-                        else if (isOverlapPass && !forceArcCutRes)
+                        else if (isOverlapPass && !endSegmentIsStraightRes)
                         {
                             var pickTanRes = tEndRes;
                             if (pickTanRes.LengthSquared() < 1e-8) pickTanRes = tStartRes;
@@ -638,7 +638,7 @@ namespace CalneDex
 
                         CamVector2? prevTan = rk != 0 ? tStartRes : (CamVector2?)null;
                         CamVector2? leadMatchTangent = null;
-                        if (forceArcCutRes) leadMatchTangent = tEndRes;
+                        if (endSegmentIsStraightRes) leadMatchTangent = tEndRes;
 
                         CamVector2? leadInOverride = null;
                         // effMode is fixed to NormalExtension here, so the override depends only
@@ -741,7 +741,7 @@ namespace CalneDex
 
                             if (isCutoffZigZag)
                             {
-                                var back = ReverseSegment(passRes);
+                                var back = CopyContourSpan(passRes);
                                 if (back != null && back.NumberOfVertices >= 2)
                                 {
                                     back.Reverse();

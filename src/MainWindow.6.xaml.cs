@@ -97,7 +97,7 @@ namespace CalneDex
                     HoleSearchRadius = double.TryParse(TxtHoleSearchRadius?.Text, out double hsr) ? hsr : 8.0,
                     DefaultDirectionIndex = CmbDefaultDirection?.SelectedIndex ?? 0,
                     OpenSideIndex = CmbOpenSide?.SelectedIndex ?? 0,
-                    OpenLeadModeIndex = GetOpenLeadModeModeIndexFromUi(),
+                    OpenLeadModeIndex = GetOpenLeadModeIndexFromUi(),
                     OpenReciprocating = ChkOpenRecip?.IsChecked == true,
                     ReturnToThreadingHoleBeforeCut = ChkReturnToThreadingHole?.IsChecked == true,
                     OpenEndPause = ChkOpenEndPause?.IsChecked == true,

@@ -64,7 +64,7 @@ namespace CalneDex
         }
         private void StartSimStepSession()
         {
-            _simStepActive = true; _simStepPathIndex = 0; _simStepSegIndex = 0; _simStepSubIndex = 0;
+            _simStepActive = true; _simStepPathIndex = 0; _simStepRangeIndex = 0; _simStepSubIndex = 0;
             InitializeSimulationRotaryDisplayPart();
             ResetCylindricalProfileSimulationPose();
             ResetCylindricalWrapPatternSimulationPose();

@@ -331,7 +331,7 @@ namespace CalneDex
                 DieTakeSlugPauseEnabled = ChkDieTakeSlugPauseEnable?.IsChecked != false,
                 ReturnToThreadingHoleBeforeCut = ChkReturnToThreadingHole?.IsChecked == true,
                 EnableSelfIntersectionTrim = ChkSelfIntersectionTrim?.IsChecked == true,
-                OpenLeadMode = (OpenLeadMode)GetOpenLeadModeModeIndexFromUi(),
+                OpenLeadMode = (OpenLeadMode)GetOpenLeadModeIndexFromUi(),
                 OpenSkimMode = ChkOpenRecip?.IsChecked == false ? OpenSkimMode.OneWay : OpenSkimMode.Reciprocating,
                 OpenDefaultSide = (CmbOpenSide?.SelectedIndex ?? 0) == 1 ? OpenOffsetSide.Right : OpenOffsetSide.Left,
                 OpenStopMode = ChkOpenEndPause?.IsChecked == true ? OpenStopMode.EndPause : OpenStopMode.None,
@@ -840,7 +840,7 @@ namespace CalneDex
             bool is4Axis,
             CamPolyline rawTop,
             List<CamPolyline> partPath,
-            List<CamPolyline> isolatedPath)
+            List<CamPolyline> topPaths)
         {
             foreach (DestructionZone zone in context.Config.Zones.Where(z => z?.Boundary != null && z.Boundary.NumberOfVertices >= 3))
             {
@@ -861,7 +861,7 @@ namespace CalneDex
                 partPath.Add(route);
                 if (is4Axis && rawTop != null)
                 {
-                    isolatedPath.Add(GeometryHelper.ClonePolyline(route));
+                    topPaths.Add(GeometryHelper.ClonePolyline(route));
                 }
             }
             return true;
@@ -1123,7 +1123,7 @@ namespace CalneDex
         /// Gives the implicit top source vertices where the first top pass enters and leaves the
         /// contour, so the bridge ends line up with the bottom's.
         /// </summary>
-        private static bool TryPadSourceBottomForBridgeAlignment(CamPart part)
+        private static bool TryPadSourceTopForBridgeAlignment(CamPart part)
         {
             CamPolyline top = part?.SourceTop;
             CamPolyline topPass = part?.TopPaths != null && part.TopPaths.Count > 0 ? part.TopPaths[0] : null;

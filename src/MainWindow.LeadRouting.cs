@@ -1563,7 +1563,7 @@ namespace CalneDex
         /// The contour span of a pass (no lead-in, no lead-out) as a new polyline in the same
         /// direction; the caller reverses it to retrace the pass.
         /// </summary>
-        private static CamPolyline ReverseSegment(CamPolyline pass)
+        private static CamPolyline CopyContourSpan(CamPolyline pass)
         {
             if (pass == null || pass.NumberOfVertices < 2)
             {

@@ -102,7 +102,7 @@ namespace CalneDex
                     preferRoughEntryBaseline: true,
                     preferRoughExitBaseline: true,
                     forceUseContourEnd: null,
-                    out bool reversedFirstFinishIfRoughSingleRoude);
+                    out bool firstFinishReversed);
 
                 if (part.TopPaths != null && part.TopPaths.Count == part.Paths.Count)
                 {
@@ -113,7 +113,7 @@ namespace CalneDex
                         preserveEntryBaseline: true,
                         preferRoughEntryBaseline: true,
                         preferRoughExitBaseline: true,
-                        forceUseContourEnd: reversedFirstFinishIfRoughSingleRoude,
+                        forceUseContourEnd: firstFinishReversed,
                         out _);
                 }
 
@@ -732,13 +732,13 @@ namespace CalneDex
             Application.Current.Dispatcher.Invoke(() =>
             {
                 alertEnabled = ChkAlertMicro.IsChecked ?? false;
-                if (double.TryParse(TxtAlertMicroTol.Text, out double tmpTol))
+                if (double.TryParse(TxtAlertMicroTol.Text, out double parsedThreshold))
                 {
-                    threshold = tmpTol;
+                    threshold = parsedThreshold;
                 }
-                if (int.TryParse(TxtAlertMicroCount.Text, out int tmpCount))
+                if (int.TryParse(TxtAlertMicroCount.Text, out int parsedCountLimit))
                 {
-                    countLimit = tmpCount;
+                    countLimit = parsedCountLimit;
                 }
             });
 

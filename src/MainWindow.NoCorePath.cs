@@ -542,7 +542,7 @@ namespace CalneDex
                         var radius = CamVector2.Distance(originalCircleCenter, normalized.GetPointAt(0));
                         if (radius > 1e-6)
                         {
-                            normalized = BuildQuarterCircle(
+                            normalized = BuildCircleFromQuarterArcs(
                                 originalCircleCenter,
                                 radius,
                                 originalCircleCcw,
@@ -640,7 +640,7 @@ namespace CalneDex
                     while (nextDist > targetMin + 1e-6)
                     {
                         var nextPt = center + dir * (float)nextDist;
-                        var nextCircle = BuildQuarterCircle(center, nextDist, ccw, nextPt);
+                        var nextCircle = BuildCircleFromQuarterArcs(center, nextDist, ccw, nextPt);
 
                         var centerNode = new OffsetNode { Contour = nextCircle };
                         lastNode.Children.Add(centerNode);
@@ -654,7 +654,7 @@ namespace CalneDex
                     if (currentDist > targetMin + 1e-6)
                     {
                         var centerPt = center + dir * (float)targetMin;
-                        var centerCircle = BuildQuarterCircle(center, targetMin, ccw, centerPt);
+                        var centerCircle = BuildCircleFromQuarterArcs(center, targetMin, ccw, centerPt);
                         var centerNode = new OffsetNode { Contour = centerCircle };
                         lastNode.Children.Add(centerNode);
                     }

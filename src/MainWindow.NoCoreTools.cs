@@ -391,7 +391,7 @@ namespace CalneDex
         /// A full circle as four quarter arcs starting at the point of the circle in the
         /// direction of startPt from the centre.
         /// </summary>
-        private static CamPolyline BuildQuarterCircle(CamVector2 center, double radius, bool ccw, CamVector2 startPt)
+        private static CamPolyline BuildCircleFromQuarterArcs(CamVector2 center, double radius, bool ccw, CamVector2 startPt)
         {
             var dir = startPt - center;
             double angle = dir.LengthSquared() > 1e-18 ? Math.Atan2(dir.Y, dir.X) : 0.0;

@@ -45,7 +45,7 @@ public partial class MainWindow
                 DirectionAtZero = ReadRotaryVector3(TxtRotaryTiltToSpinX, TxtRotaryTiltToSpinY, TxtRotaryTiltToSpinZ, Vector3.UnitX)
             },
             AllowAutoUnwindWhenWireCut = false,
-            UnwindLimitMarginDeg = SnapRadiusPx,
+            UnwindLimitMarginDeg = RotaryUnwindLimitMarginDeg,
             Axis2ParentOffset = ReadRotaryVector3(TxtRotaryMountX, TxtRotaryMountY, TxtRotaryMountZ, Vector3.Zero),
             LowerGuidePlaneZ = ReadRotaryDouble(TxtRotaryLowerGuideZ, 0.0),
             UpperGuidePlaneZ = ReadRotaryDouble(TxtRotaryUpperGuideZ, ReadRotaryDouble(TxtHeight, 40.0)),
@@ -156,7 +156,7 @@ public partial class MainWindow
                 PointAtZero = new Vector3((float)config.RotarySpinPointX, (float)config.RotarySpinPointY, (float)config.RotarySpinPointZ),
                 DirectionAtZero = new Vector3((float)config.RotaryTiltToSpinX, (float)config.RotaryTiltToSpinY, (float)config.RotaryTiltToSpinZ)
             },
-            UnwindLimitMarginDeg = SnapRadiusPx,
+            UnwindLimitMarginDeg = RotaryUnwindLimitMarginDeg,
             AllowAutoUnwindWhenWireCut = false,
             Axis2ParentOffset = new Vector3((float)config.RotaryMountOffsetX, (float)config.RotaryMountOffsetY, (float)config.RotaryMountOffsetZ),
             LowerGuidePlaneZ = config.RotaryLowerGuidePlaneZ,

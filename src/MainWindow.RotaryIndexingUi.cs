@@ -20,7 +20,7 @@ public partial class MainWindow
 
     // The unwind limit margin (degrees) the rotary configs are built with; it equals the
     // RotaryIndexingConfig default.
-    private const double SnapRadiusPx = 10.0;
+    private const double RotaryUnwindLimitMarginDeg = 10.0;
 
     // 3-D shape of each rotary preview polyline: line-segment point pairs (outline and, for plain
     // parts, the workpiece cage), keyed by the displayed polyline.

@@ -32,7 +32,7 @@ public partial class MainWindow
 
     private bool _simStepActive;
     private int _simStepPathIndex;
-    private int _simStepSegIndex;
+    private int _simStepRangeIndex;
     private int _simStepSubIndex;
     private bool _simContinuousRunning;
     private Task? _simContinuousTask;
@@ -319,21 +319,21 @@ public partial class MainWindow
         {
             CamPolyline path = _lastResults[_simStepPathIndex];
             List<SimulationStepRange> ranges = GetSimulationStepRanges(path);
-            if (ranges.Count == 0 || _simStepSegIndex >= ranges.Count)
+            if (ranges.Count == 0 || _simStepRangeIndex >= ranges.Count)
             {
                 CompleteSimulationPath(path);
                 continue;
             }
 
-            if (_simStepSegIndex == 0 && _simStepSubIndex == 0)
+            if (_simStepRangeIndex == 0 && _simStepSubIndex == 0)
             {
                 await BeginSimulationPathAsync(path, token, inheritSpeed);
             }
 
-            await RunSimulationRangeAsync(path, ranges[_simStepSegIndex], token, inheritSpeed);
-            _simStepSegIndex++;
+            await RunSimulationRangeAsync(path, ranges[_simStepRangeIndex], token, inheritSpeed);
+            _simStepRangeIndex++;
             _simStepSubIndex = 0;
-            if (_simStepSegIndex >= ranges.Count) CompleteSimulationPath(path);
+            if (_simStepRangeIndex >= ranges.Count) CompleteSimulationPath(path);
             if (_simStepPathIndex >= _lastResults.Count) return SimulationAdvanceResult.Finished;
             return inheritSpeed ? SimulationAdvanceResult.NoPath : SimulationAdvanceResult.Busy;
         }
@@ -513,7 +513,7 @@ public partial class MainWindow
 
         if (_simSweepActiveVisual != null) _simSweepActiveVisual.Content = null;
         _simStepPathIndex++;
-        _simStepSegIndex = 0;
+        _simStepRangeIndex = 0;
         _simStepSubIndex = 0;
         BringWireLineToFront();
     }
@@ -615,7 +615,7 @@ public partial class MainWindow
     {
         _simStepActive = false;
         _simStepPathIndex = 0;
-        _simStepSegIndex = 0;
+        _simStepRangeIndex = 0;
         _simStepSubIndex = 0;
         _simRotaryDisplayOverrideParts = null;
         _simRotarySynchronizedTransitionPath = null;

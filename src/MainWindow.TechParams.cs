@@ -331,7 +331,7 @@ namespace CalneDex
         /// The wire-cut scrap strategy is the template whose name says 废工序, the name the
         /// rejection messages use.
         /// </summary>
-        private bool IsWedgeCornerStrategySelected()
+        private bool IsScrapProcessStrategySelected()
         {
             EnsureAngleTemplateList();
             string shown = (CmbAngleTemplate?.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? string.Empty;

@@ -385,7 +385,7 @@ namespace CalneDex
             }
             if (ChkTaper != null)
             {
-                ChkTaper.IsEnabled = !IsWedgeCornerStrategySelected() || ChkTaper.IsChecked == true;
+                ChkTaper.IsEnabled = !IsScrapProcessStrategySelected() || ChkTaper.IsChecked == true;
             }
         }
     }
