@@ -14,9 +14,9 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using HelixToolkit.Wpf;
 using Microsoft.Win32;
-using netDxf;  // DXF/DWG support
+using netDxf;  // DXF read/write
 using System.Diagnostics.CodeAnalysis;
-using Clipper2Lib;     // 偏移库 (Disk Inflate)
+using Clipper2Lib;     // 偏移库 (Clipper2 InflatePaths)
 using System.Windows.Threading;
 using WireEdmAlgo;
 
@@ -212,7 +212,7 @@ namespace CalneDex
             }
 
 
-            // ====================== U-Key 斜边B/斜边T 拾点(2026-07-30) ======================
+            // ====================== U-Key 斜边B/斜边T 拾点 ======================
             if (_currentState == CamInteractionState.WaitingForUKeySlantB || _currentState == CamInteractionState.WaitingForUKeySlantT)
             {
                 if (e.ChangedButton == MouseButton.Left)
@@ -242,7 +242,7 @@ namespace CalneDex
                 return;
             }
 
-            // ====================== 无芯工件(2026-07-30) ======================
+            // ====================== 无芯工件 ======================
             if (_isPartialNoCoreMode && e.ChangedButton == MouseButton.Left)
             {
                 _suppressMouseUp = true;
@@ -250,7 +250,7 @@ namespace CalneDex
                 e.Handled = true;
                 return;
             }
-            // ====================== 同步线编辑拖拽 (方案B, 2026-07-30) ======================
+            // ====================== 同步线编辑拖拽 ======================
             if (_isSyncLineEditMode && e.ChangedButton == MouseButton.Left)
             {
                 _suppressMouseUp = true;

@@ -300,8 +300,8 @@ namespace CalneDex
             double finish)
         {
             var levels = new List<(double Offset, List<(CamPolyline Bottom, CamPolyline Top)> Pairs)>();
-            var bottomInput = BuildCcOffsetInput(bottom);
-            var topInput = BuildCcOffsetInput(top);
+            var bottomInput = BuildClipperOffsetInput(bottom);
+            var topInput = BuildClipperOffsetInput(top);
             double bottomSign = bottom.Area >= 0 ? 1.0 : -1.0;
             double topSign = top.Area >= 0 ? 1.0 : -1.0;
             double firstOffset = finish <= 1e-9 ? step : finish;
@@ -310,9 +310,9 @@ namespace CalneDex
             for (int k = 0; k < FourAxisNoCoreMaxOffsetLevels; k++)
             {
                 double offset = firstOffset + k * step;
-                var bottomLoops = ComputeCcOffsetLoopsFromInput(bottomInput, bottomSign * offset)
+                var bottomLoops = ComputeClipperOffsetLoopsFromInput(bottomInput, bottomSign * offset)
                     .Where(loop => HasUsableCollapsedOffsetResidual(loop, step)).OrderByDescending(loop => Math.Abs(loop.Area)).ToList();
-                var topLoops = ComputeCcOffsetLoopsFromInput(topInput, topSign * offset)
+                var topLoops = ComputeClipperOffsetLoopsFromInput(topInput, topSign * offset)
                     .Where(loop => HasUsableCollapsedOffsetResidual(loop, step)).OrderByDescending(loop => Math.Abs(loop.Area)).ToList();
                 if (bottomLoops.Count == 0 && topLoops.Count == 0)
                 {
@@ -646,12 +646,12 @@ namespace CalneDex
         /// </summary>
         private CamPolyline Build4AxisNoCoreProgressiveCollapsedCompanionPath(CamPolyline source, double sourceTolerance, double collapseTolerance, CamPolyline? referenceContour)
         {
-            var input = BuildCcOffsetInput(source);
+            var input = BuildClipperOffsetInput(source);
             double sign = source.Area >= 0 ? 1.0 : -1.0;
             double distance = collapseTolerance;
             for (int attempt = 0; attempt < 8 && distance > 1e-6; attempt++, distance *= 0.5)
             {
-                var loop = ComputeCcOffsetLoopsFromInput(input, sign * distance)
+                var loop = ComputeClipperOffsetLoopsFromInput(input, sign * distance)
                     .OrderByDescending(l => Math.Abs(l.Area))
                     .FirstOrDefault();
                 if (loop == null)

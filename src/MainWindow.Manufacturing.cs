@@ -127,7 +127,7 @@ namespace CalneDex
             }
 
             // 当粗割存在多刀、而这里只覆盖首刀精割时，仍要让第 2..N 刀精割
-            // 续接前一刀精割的收尾，避免266-3这类 rough3 / finish3 多刀工件
+            // 续接前一刀精割的收尾，避免 rough3 / finish3 这类多刀工件
             // 在精割阶段把入刀点重新扯回 simple offset 起点。
             for (int i = roughPassCount + 1; i < part.Paths.Count; i++)
             {
@@ -407,7 +407,7 @@ namespace CalneDex
             CamVector2? baselineFromRough = null;
             bool useExitPlusClosing = false;
             // Order of preference is rough exit point, then rough entry point, then the finish
-            // pass's own lead-in point. The final block at 391 retries the rough points if all of
+            // pass's own lead-in point. The final block below retries the rough points if all of
             // these gave null.
             if (preserveEntryBaseline && preferRoughExitBaseline)
             {
@@ -865,7 +865,7 @@ namespace CalneDex
                 return false;
             }
 
-            // 单危险区诊断需要与 file73 的出刀方向一致。
+            // 单危险区诊断需要与实际的出刀方向一致。
             // 先取危险区轮廓意上的合法起点，再用原始图元判断该起点属于外轮廓还是孔。
             CamPolyline zone = partialCfg.Zones.First(z => z.Boundary != null && z.Boundary.NumberOfVertices >= 3).Boundary;
             CamVector2 start = GetCachedNoCoreAutoStartPoint(zone);

@@ -513,8 +513,8 @@ namespace CalneDex
                 estimatedRings = 1;
             }
 
-            var ccInput = BuildCcOffsetInput(contour);
-            if (ccInput.Count < 2)
+            var clipperInput = BuildClipperOffsetInput(contour);
+            if (clipperInput.Count < 2)
             {
                 return rootNodes;
             }
@@ -527,7 +527,7 @@ namespace CalneDex
             for (int pass = 0; pass < estimatedRings; pass++)
             {
                 var offset = initialOffset + pass * finalStepOver;
-                var loops = ComputeCcOffsetLoopsFromInput(ccInput, orientationSign * offset);
+                var loops = ComputeClipperOffsetLoopsFromInput(clipperInput, orientationSign * offset);
                 if (loops.Count == 0)
                 {
                     break;

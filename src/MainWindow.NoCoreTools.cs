@@ -317,7 +317,7 @@ namespace CalneDex
         /// Clipper input of the contour: its vertices with each arc split into chords of at most
         /// 5 degrees, in integer-free double coordinates.
         /// </summary>
-        private static PathD BuildCcOffsetInput(CamPolyline contour)
+        private static PathD BuildClipperOffsetInput(CamPolyline contour)
         {
             var path = new PathD();
             int n = contour.NumberOfVertices;
@@ -344,7 +344,7 @@ namespace CalneDex
         /// Offsets the input by the signed distance; a distance with the sign of the input's
         /// winding shrinks it. Each resulting loop keeps the input's winding.
         /// </summary>
-        private static List<CamPolyline> ComputeCcOffsetLoopsFromInput(PathD input, double signedOffset)
+        private static List<CamPolyline> ComputeClipperOffsetLoopsFromInput(PathD input, double signedOffset)
         {
             var result = new List<CamPolyline>();
             double inputArea = Clipper.Area(input);

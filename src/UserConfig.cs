@@ -21,7 +21,7 @@ namespace CalneDex
         public double Height { get; set; } = 40.0;
         public double WireDia { get; set; } = 0.18;
 
-        // Task 2 & 3: Spark & Contact
+        // Spark & Contact
         public double LeadLen { get; set; } = 8.0;
         public double ExitLen { get; set; } = 2.0;
         public bool ExitLenUsesMainOffsetDefault { get; set; } = false;
@@ -48,14 +48,14 @@ namespace CalneDex
         public bool SupportsAutoThreading { get; set; } = false;
         public bool RotaryAxisPageEnabled { get; set; } = false;
 
-        // Task 4: Exterior Corners
+        // Exterior Corners
         public int ExtCornerIndex { get; set; } = 1;
         public int IntCornerIndex { get; set; } = 0;
 
         // Templates
         public string AngleTemplateFileName { get; set; } = "default_corner.json";
 
-        // Task 5: Holes
+        // Holes
         public double MaxHoleDiameter { get; set; } = 5.0;
         public double HoleSearchRadius { get; set; } = 8.0;
         public int SkimCountIndex { get; set; } = 0;
@@ -88,7 +88,7 @@ namespace CalneDex
         public double MicroSegmentThreshold { get; set; } = 0.02;
         public int MicroSegmentCountLimit { get; set; } = 3;
 
-        // Task 6: U-Key
+        // U-Key
         public int MachiningTypeIndex { get; set; } = 0;
         public int DefaultTypeIndex { get; set; } = 0;
         public int DefaultDirectionIndex { get; set; } = 0;
@@ -112,11 +112,11 @@ namespace CalneDex
         public bool UKeyDieCenterReference { get; set; } = false;
 
 
-        // Task 7: Custom Stops
+        // Custom Stops
         public int CustomStopModeIndex { get; set; } = 0;
         public double CustomStopValue { get; set; } = 0.0;
 
-        // Task 8: NoCore (Holes)
+        // NoCore (Holes)
         public bool Ext1Enabled { get; set; } = false;
         public bool Ext2Enabled { get; set; } = false;
         public bool Ext3Enabled { get; set; } = false;
@@ -164,7 +164,7 @@ namespace CalneDex
         public double LastNoCoreStepOver { get; set; } = 0.2;
         public double LastNoCoreFinish { get; set; } = 0.0;
 
-        // Task 9: Nesting
+        // Nesting
         public double NestSheetW { get; set; } = 1000;
         public double NestSheetH { get; set; } = 500;
         public double NestMargin { get; set; } = 5;
@@ -180,23 +180,23 @@ namespace CalneDex
         /// </summary>
         public int InterlaceSkipFactor { get; set; } = 2;  // 条材复制-行间跳跃方式: 0=顺序, 1=交错, 2=高级交错(VWF条材)
 
-        // Task 10: Custom Output
+        // Custom Output
         public int NcSortingModeIndex { get; set; } = 0;
         public int RoughFinishNcOutputModeIndex { get; set; } = 0;
         public int HoleListFormatIndex { get; set; } = 0;
         public bool ExportHoleList { get; set; } = true;
 
-        // Task 11: Subroutine output (主程序 + L9000系列子程序嵌套)
+        // Subroutine output (主程序 + L9000系列子程序嵌套)
         // 0: 平铺输出（用户说的"先铺孔，再铺刀路，全铺到一个文件"（或 FileSplit=Separate 时按 A.NC/B.NC 分别输出）)
         // 1: 开孔孔 + 精加工刀路集中调用，粗加工刀路集中调用，其余平铺
         public int SubroutineModeIndex { get; set; } = 0;
 
-        // Task 12: Wire Compensation Mode
+        // Wire Compensation Mode
         // 0: 系统叠加（应用层套刀补偿 G41/G42 + 偏移量，预览/NC输出/3D可视化/避让/防撞撤刀均为等效刀路）
         // 1: EDM回应（输出 G40 空补偿直行 + 编程点翻转；机床内置模型按自身间隙响应并提示）
         public int CompensationModeIndex { get; set; } = 0;
 
-        // Task 14: 五轴分度夹具 / 定制放电机旋转轴 (RotaryIndexing)
+        // 五轴分度夹具 / 定制放电机旋转轴 (RotaryIndexing)
         public bool RotaryIndexingEnabled { get; set; } = false;
         public int RotaryTopologyIndex { get; set; } = 0;
         /// <summary>
@@ -250,7 +250,7 @@ namespace CalneDex
         /// </summary>
         public int RotaryArrayCount { get; set; } = 4;
 
-        // Task 15: 圆柱工件展开绕丝 (Cylindrical-surface Wrap CAM, CutNC-style C-channel)
+        // 圆柱工件展开绕丝 (Cylindrical-surface Wrap CAM, CutNC-style C-channel)
         // 每个 RotaryIndex 通道在 UI 上的“输入旋转轴指定方式（分度时）”三个选项：
         // 0=直径和长度（推荐）；1=旋转进给系数；2=最大螺距误差
         public int CylindricalWrapModeIndex { get; set; } = 0;
@@ -303,12 +303,12 @@ namespace CalneDex
         public double CylindricalWrapAxialEndMargin { get; set; } = 0.0;
         public bool CylindricalWrapReverseCutAlternateLines { get; set; } = false;
 
-        // Task 16: 变锥度绕丝 (Variable Taper) — per-row segmented taper across Z
+        // 变锥度绕丝 (Variable Taper) — per-row segmented taper across Z
         public bool VariableTaperEnabled { get; set; } = false;
         /// <summary>JSON string of List&lt;VariableTaperZone&gt;. Empty = use current taper settings for the entire job.</summary>
         public string VariableTaperZones { get; set; } = string.Empty;
 
-        // Task 17: 齿轮工具 (Gear Math Generator) — involute gear polyline pack
+        // 齿轮工具 (Gear Math Generator) — involute gear polyline pack
         public double GearCenterX { get; set; } = 0.0;
         public double GearCenterY { get; set; } = 0.0;
         public int GearTeeth { get; set; } = 20;
