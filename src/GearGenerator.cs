@@ -227,7 +227,7 @@ public static class GearGenerator
         double y = rb * (Math.Sin(t) - t * Math.Cos(t));
         // Coordinates are narrowed to float, so precision is limited to about 7 significant
         // digits.
-        return new CamVector2((float)x, (float)y);
+        return new CamVector2(x, y);
     }
 
     private static double InvoluteTAtRadius(double rb, double r)
@@ -251,7 +251,7 @@ public static class GearGenerator
         for (int i = 0; i < pts.Count; i++)
         {
             var p = pts[i];
-            outp.Add(new CamVector2(p.X, (float)(-p.Y)));
+            outp.Add(new CamVector2(p.X, -p.Y));
         }
         return outp;
     }
@@ -261,14 +261,14 @@ public static class GearGenerator
         double ca = Math.Cos(angle), sa = Math.Sin(angle);
         double x = p.X * ca - p.Y * sa;
         double y = p.X * sa + p.Y * ca;
-        return new CamVector2((float)x, (float)y);
+        return new CamVector2(x, y);
     }
 
     private static CamVector2 Polar(double r, double a)
     {
         double x = r * Math.Cos(a);
         double y = r * Math.Sin(a);
-        return new CamVector2((float)x, (float)y);
+        return new CamVector2(x, y);
     }
 
     // 追加圆弧点到点列表（不含起点）

@@ -280,7 +280,7 @@ namespace CalneDex
                     {
                         isDegenArc[i] = true;
                         double midAng = ap.StartAngle + ap.SweepAngle * 0.5;
-                        var midDir = new CamVector2((float)Math.Cos(midAng), (float)Math.Sin(midAng));
+                        var midDir = new CamVector2(Math.Cos(midAng), Math.Sin(midAng));
                         // The candidate radius may be negative. The point then falls on the
                         // opposite side of the center, which is where the inverted arc would sit.
                         degenArcCenters[i] = ap.Center + midDir * (float)candidateR;

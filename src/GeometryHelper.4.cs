@@ -606,8 +606,8 @@ public static partial class GeometryHelper
             {
                 double t = sampleIndex / (double)(middleSamples + 1);
                 var angle = arcParams.StartAngle + arcParams.SweepAngle * t;
-                samplePath.Add(arcParams.Center + new CamVector2((float)(arcParams.Radius * System.Math.Cos(angle)),
-                                                                 (float)(arcParams.Radius * System.Math.Sin(angle))));
+                samplePath.Add(arcParams.Center + new CamVector2(arcParams.Radius * System.Math.Cos(angle),
+                                                                 arcParams.Radius * System.Math.Sin(angle)));
             }
         }
         samplePath.Add(end);

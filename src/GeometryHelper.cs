@@ -51,7 +51,7 @@ public static partial class GeometryHelper
                 {
                     double t = (double)s / segments;
                     double ang = arc.StartAngle + arc.SweepAngle * t;
-                    var ptArc = arc.Center + new CamVector2((float)(arc.Radius * Math.Cos(ang)), (float)(arc.Radius * Math.Sin(ang)));
+                    var ptArc = arc.Center + new CamVector2(arc.Radius * Math.Cos(ang), arc.Radius * Math.Sin(ang));
                     verts.Add(ptArc);
                 }
             }
@@ -673,7 +673,7 @@ public static partial class GeometryHelper
         var vec = p - arc.Center;
         // A point at the center is equally far from the whole arc; the midpoint of the sweep is
         // returned.
-        if (vec.LengthSquared() < 1e-12) { t = 0.5; return arc.Center + new CamVector2((float)(arc.Radius * Math.Cos(arc.StartAngle + arc.SweepAngle * 0.5)), (float)(arc.Radius * Math.Sin(arc.StartAngle + arc.SweepAngle * 0.5))); }
+        if (vec.LengthSquared() < 1e-12) { t = 0.5; return arc.Center + new CamVector2(arc.Radius * Math.Cos(arc.StartAngle + arc.SweepAngle * 0.5), arc.Radius * Math.Sin(arc.StartAngle + arc.SweepAngle * 0.5)); }
 
         var norm = CamVector2.Normalize(vec);
         var closest = arc.Center + (norm * (float)arc.Radius);

@@ -68,7 +68,7 @@ namespace CalneDex
                 if (wp.HasValue)
                 {
                     CamCoordinateSystem? activeCs = ActiveDocument.ActiveCoordinateSystem;
-                    CamVector2 picked = new CamVector2((float)wp.Value.X, (float)wp.Value.Y);
+                    CamVector2 picked = new CamVector2(wp.Value.X, wp.Value.Y);
                     // Vertex snapping is applied after the raw plane hit, so an origin or tool
                     // point placed near a loaded vertex lands exactly on it.
                     if (TrySnapPointToLoadedVertex(picked, out var vertexSnap, false))
@@ -309,7 +309,7 @@ namespace CalneDex
                 if (!mPos.HasValue) { e.Handled = true; return; }
                 // A valid snap takes priority over the raw plane point, so measurements start from
                 // the exact snapped vertex or midpoint.
-                CamVector2 clickPt = _lastSnapResult.IsValid ? _lastSnapResult.Position : new CamVector2((float)mPos.Value.X, (float)mPos.Value.Y);
+                CamVector2 clickPt = _lastSnapResult.IsValid ? _lastSnapResult.Position : new CamVector2(mPos.Value.X, mPos.Value.Y);
                 bool hasEndpointHover = TryFindMeasurementEndpoint(clickPt, out JoinEndpointPick endpointHit);
                 // An endpoint hit only wins on the first click, or when the first point was itself
                 // an endpoint. Otherwise the hovered curve is used, which keeps
@@ -502,7 +502,7 @@ namespace CalneDex
                     // 立即提交当前方向，不再等待鼠标移动
                     CamVector2? holeCtx = null;
                     var hitWp = GetMouseWorldPosition(mousePos);
-                    if (hitWp.HasValue) holeCtx = new CamVector2((float)hitWp.Value.X, (float)hitWp.Value.Y);
+                    if (hitWp.HasValue) holeCtx = new CamVector2(hitWp.Value.X, hitWp.Value.Y);
                     CommitDirectionSelection(isCCW, clickedAny, preferNone, holeCtx);
                     e.Handled = true;
                     return;
@@ -518,7 +518,7 @@ namespace CalneDex
                 if (mPos.HasValue)
                 {
                     // mPos 是光标实际位置，作为判断无引刀/回扣是否为孔的依据，不被端点吸附污染。
-                    CamVector2 pt = new CamVector2((float)mPos.Value.X, (float)mPos.Value.Y);
+                    CamVector2 pt = new CamVector2(mPos.Value.X, mPos.Value.Y);
                     CamVector2 finalStartPt = pt;
                     var selEnt = _activeSingleEntity!; // 刚在上方校验保证非空
                     double maxH = 5.0;
@@ -745,7 +745,7 @@ namespace CalneDex
                     Point3D? mPos = GetMouseWorldPosition(mousePos);
                     if (mPos.HasValue)
                     {
-                        CamVector2 v = new CamVector2((float)mPos.Value.X, (float)mPos.Value.Y) - _interactiveCenter;
+                        CamVector2 v = new CamVector2(mPos.Value.X, mPos.Value.Y) - _interactiveCenter;
                         // The start angle is in degrees from Atan2. For example, v=(0,1) gives 90.
                         // The start distance is used as the base for the scale ratio.
                         _startAngle = Math.Atan2(v.Y, v.X) * 180.0 / Math.PI;
@@ -858,7 +858,7 @@ namespace CalneDex
             // Direction.Z equal to 0, gives an infinite t.
             double tAt0 = -mouseRay.Origin.Z / mouseRay.Direction.Z;
             var worldPtAt0 = mouseRay.Origin + mouseRay.Direction * tAt0;
-            var worldPt = new CamVector2((float)worldPtAt0.X, (float)worldPtAt0.Y);
+            var worldPt = new CamVector2(worldPtAt0.X, worldPtAt0.Y);
 
             if (_visualMap.Count > 0)
             {

@@ -33,7 +33,7 @@ public partial class MainWindow : Window
     var worldPos = GetMouseWorldPosition(mousePos);
     if (worldPos != null)
     {
-        _lastMouseWorld = new CamVector2((float)worldPos.Value.X, (float)worldPos.Value.Y);
+        _lastMouseWorld = new CamVector2(worldPos.Value.X, worldPos.Value.Y);
         UpdateMouseCoordReadout(_lastMouseWorld);
     }
 
@@ -42,7 +42,7 @@ public partial class MainWindow : Window
     {
         if (worldPos != null)
         {
-            var hoverPoint = new CamVector2((float)worldPos.Value.X, (float)worldPos.Value.Y);
+            var hoverPoint = new CamVector2(worldPos.Value.X, worldPos.Value.Y);
             UpdateSnapHoverOnly(hoverPoint, allowVertex: false);
         }
         return;
@@ -76,7 +76,7 @@ public partial class MainWindow : Window
         else if (worldPos != null)
         {
             UpdateJoinEndpointHover(
-                new CamVector2((float)worldPos.Value.X, (float)worldPos.Value.Y));
+                new CamVector2(worldPos.Value.X, worldPos.Value.Y));
         }
         return;
     }
@@ -87,7 +87,7 @@ public partial class MainWindow : Window
         if (worldPos != null)
         {
             UpdateSyncLineEditMouseMove(
-                new CamVector2((float)worldPos.Value.X, (float)worldPos.Value.Y));
+                new CamVector2(worldPos.Value.X, worldPos.Value.Y));
         }
         return;
     }
@@ -96,7 +96,7 @@ public partial class MainWindow : Window
     {
         if (worldPos != null)
         {
-            var hoverPoint = new CamVector2((float)worldPos.Value.X, (float)worldPos.Value.Y);
+            var hoverPoint = new CamVector2(worldPos.Value.X, worldPos.Value.Y);
             UpdateSnapHoverOnly(hoverPoint, allowVertex: false);
             UpdateGearPreviewTransform(hoverPoint);
         }
@@ -108,7 +108,7 @@ public partial class MainWindow : Window
         if (worldPos != null)
         {
             UpdateBreakSplitHover(
-                new CamVector2((float)worldPos.Value.X, (float)worldPos.Value.Y));
+                new CamVector2(worldPos.Value.X, worldPos.Value.Y));
         }
         return;
     }
@@ -125,7 +125,7 @@ public partial class MainWindow : Window
 
         if (worldPos != null && !leftDraggingInManualMode)
         {
-            var hoverPoint = new CamVector2((float)worldPos.Value.X, (float)worldPos.Value.Y);
+            var hoverPoint = new CamVector2(worldPos.Value.X, worldPos.Value.Y);
             UpdateManualSerialPunchPreview(hoverPoint);
         }
 
@@ -144,7 +144,7 @@ public partial class MainWindow : Window
     {
         if (worldPos != null)
         {
-            var currentPoint = new CamVector2((float)worldPos.Value.X, (float)worldPos.Value.Y);
+            var currentPoint = new CamVector2(worldPos.Value.X, worldPos.Value.Y);
             if (_drawLineStartPoint.HasValue)
             {
                 UpdateDrawLinePreview(currentPoint);
@@ -161,7 +161,7 @@ public partial class MainWindow : Window
     {
         if (worldPos != null)
         {
-            var currentPoint = new CamVector2((float)worldPos.Value.X, (float)worldPos.Value.Y);
+            var currentPoint = new CamVector2(worldPos.Value.X, worldPos.Value.Y);
             if (_drawCircleCenter.HasValue)
             {
                 UpdateDrawCirclePreview(currentPoint);
@@ -180,7 +180,7 @@ public partial class MainWindow : Window
     {
         if (worldPos != null)
         {
-            var currentPoint = new CamVector2((float)worldPos.Value.X, (float)worldPos.Value.Y);
+            var currentPoint = new CamVector2(worldPos.Value.X, worldPos.Value.Y);
             UpdateSnapHoverOnly(currentPoint, allowVertex: true);
             // Fall back to the raw mouse point when no snap is valid, so the lead preview always
             // follows the cursor.
@@ -195,7 +195,7 @@ public partial class MainWindow : Window
     {
         if (worldPos != null)
         {
-            var currentPoint = new CamVector2((float)worldPos.Value.X, (float)worldPos.Value.Y);
+            var currentPoint = new CamVector2(worldPos.Value.X, worldPos.Value.Y);
             UpdateSnapHoverOnly(currentPoint, allowVertex: true);
         }
         return;
@@ -206,7 +206,7 @@ public partial class MainWindow : Window
         // WaitingForStartPoint: 显示拾取点候选（VirtualSnap 预览）
         if (worldPos != null)
         {
-            var hoverPoint = new CamVector2((float)worldPos.Value.X, (float)worldPos.Value.Y);
+            var hoverPoint = new CamVector2(worldPos.Value.X, worldPos.Value.Y);
             UpdateSnapHoverOnly(hoverPoint, allowVertex: true);
         }
         return;
@@ -218,7 +218,7 @@ public partial class MainWindow : Window
         && HasSelectedOpenGenerationTarget() && worldPos != null)
     {
         UpdateSnapHoverOnly(
-            new CamVector2((float)worldPos.Value.X, (float)worldPos.Value.Y),
+            new CamVector2(worldPos.Value.X, worldPos.Value.Y),
             allowVertex: true);
     }
 
@@ -261,7 +261,7 @@ public partial class MainWindow : Window
         var currentWorld = GetMouseWorldPosition(currentPos);
         if (currentWorld != null)
         {
-            var mouseCurrentPoint = new CamVector2((float)currentWorld.Value.X, (float)currentWorld.Value.Y);
+            var mouseCurrentPoint = new CamVector2(currentWorld.Value.X, currentWorld.Value.Y);
             Transform3D deltaTransform = Transform3D.Identity;
 
             if (_currentEditAction == EditAction.Move)
@@ -430,7 +430,7 @@ public partial class MainWindow : Window
         var mouseWorld = GetMouseWorldPosition(mousePos);
         if (mouseWorld != null)
         {
-            var currentMousePt = new CamVector2((float)mouseWorld.Value.X, (float)mouseWorld.Value.Y);
+            var currentMousePt = new CamVector2(mouseWorld.Value.X, mouseWorld.Value.Y);
             UpdateSnapHoverOnly(currentMousePt, allowVertex: false);
             var snappedPt = currentMousePt;
             JoinEndpointPick? endpointPick = null;

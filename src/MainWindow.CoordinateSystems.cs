@@ -193,7 +193,7 @@ public partial class MainWindow
             return;
         }
 
-        active.Origin = new CamVector2((float)x, (float)y);
+        active.Origin = new CamVector2(x, y);
         active.RotationDeg = rotation;
         ActiveDocument.WcsToMcsOffset = active.Origin;
         OnActiveCoordinateSystemChanged();
@@ -234,8 +234,8 @@ public partial class MainWindow
         double angle = system.RotationDeg * Math.PI / 180.0;
         double cos = Math.Cos(angle), sin = Math.Sin(angle);
         return new CamVector2(
-            (float)(system.Origin.X + (point.X * cos) - (point.Y * sin)),
-            (float)(system.Origin.Y + (point.X * sin) + (point.Y * cos)));
+            system.Origin.X + (point.X * cos) - (point.Y * sin),
+            system.Origin.Y + (point.X * sin) + (point.Y * cos));
     }
 
     private static CamVector2 WorldToCoord(CamVector2 point, CamCoordinateSystem system)
@@ -243,7 +243,7 @@ public partial class MainWindow
         double angle = system.RotationDeg * Math.PI / 180.0;
         double cos = Math.Cos(angle), sin = Math.Sin(angle);
         double dx = point.X - system.Origin.X, dy = point.Y - system.Origin.Y;
-        return new CamVector2((float)((dx * cos) + (dy * sin)), (float)((-dx * sin) + (dy * cos)));
+        return new CamVector2((dx * cos) + (dy * sin), (-dx * sin) + (dy * cos));
     }
 
     /// <summary>

@@ -84,7 +84,7 @@ namespace CalneDex
         {
             var wp = GetMouseWorldPosition(mousePos);
             if (!wp.HasValue) return null;
-            var raw = new CamVector2((float)wp.Value.X, (float)wp.Value.Y);
+            var raw = new CamVector2(wp.Value.X, wp.Value.Y);
             // The hover keeps the snap current in line and circle mode only; the point tool has
             // no hover, so its snap is found here rather than taken stale from another mode.
             if (_isDrawPointMode) UpdateSnapHoverOnly(raw, allowVertex: true);

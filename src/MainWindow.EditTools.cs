@@ -54,7 +54,7 @@ namespace CalneDex
         private CamVector2? MouseWorld(Point mousePos)
         {
             var wp = GetMouseWorldPosition(mousePos);
-            return wp.HasValue ? new CamVector2((float)wp.Value.X, (float)wp.Value.Y) : null;
+            return wp.HasValue ? new CamVector2(wp.Value.X, wp.Value.Y) : null;
         }
 
         private static int SegmentCount(CamPolyline pl) => pl.IsClosed ? pl.NumberOfVertices : pl.NumberOfVertices - 1;

@@ -634,7 +634,7 @@ namespace CalneDex
                 return false;
             }
 
-            point = new CamVector2((float)(a1.X + rx * ta), (float)(a1.Y + ry * ta));
+            point = new CamVector2(a1.X + rx * ta, a1.Y + ry * ta);
             return true;
         }
 
@@ -714,7 +714,7 @@ namespace CalneDex
                 x += p.X;
                 y += p.Y;
             }
-            return new CamVector2((float)(x / path.NumberOfVertices), (float)(y / path.NumberOfVertices));
+            return new CamVector2(x / path.NumberOfVertices, y / path.NumberOfVertices);
         }
 
         /// <summary>
@@ -733,7 +733,7 @@ namespace CalneDex
             }
 
             double angle = 0.5 * Math.Atan2(2.0 * sxy, sxx - syy);
-            var axis = new CamVector2((float)Math.Cos(angle), (float)Math.Sin(angle));
+            var axis = new CamVector2(Math.Cos(angle), Math.Sin(angle));
             var normal = new CamVector2(-axis.Y, axis.X);
             Resolve4AxisNoCoreProjectionRange(path, center, axis, out double minAlong, out double maxAlong);
             Resolve4AxisNoCoreProjectionRange(path, center, normal, out double minAcross, out double maxAcross);

@@ -116,7 +116,7 @@ namespace CalneDex
                 WriteLog("\n[齿轮] 齿轮参数无效，未生成齿轮。");
                 return;
             }
-            CamVector2 center = _lastSnapResult.IsValid ? _lastSnapResult.Position : new CamVector2((float)wp.Value.X, (float)wp.Value.Y);
+            CamVector2 center = _lastSnapResult.IsValid ? _lastSnapResult.Position : new CamVector2(wp.Value.X, wp.Value.Y);
             var gear = GeometryHelper.ClonePolyline(_gearPreviewProfile);
             GeometryHelper.TranslatePolyline(gear, center);
             CloseEditMode();

@@ -691,7 +691,7 @@ namespace CalneDex
         {
             var wp = GetMouseWorldPosition(mousePos);
             if (!wp.HasValue || _activeSingleEntity == null) return;
-            CamVector2 raw = new CamVector2((float)wp.Value.X, (float)wp.Value.Y);
+            CamVector2 raw = new CamVector2(wp.Value.X, wp.Value.Y);
             CamVector2 picked = _lastSnapResult.IsValid ? _lastSnapResult.Position : raw;
             // The cut-in point always lies on the contour; the threading-point click
             // (HandleCustomLeadThreadClick) reads it from the entity.

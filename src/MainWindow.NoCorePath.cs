@@ -223,8 +223,8 @@ namespace CalneDex
 
             var startAngle = Math.Atan2(startPt.Y - center.Y, startPt.X - center.X);
             var startArcPt = center + new CamVector2(
-                (float)(startRadius * Math.Cos(startAngle)),
-                (float)(startRadius * Math.Sin(startAngle)));
+                startRadius * Math.Cos(startAngle),
+                startRadius * Math.Sin(startAngle));
 
             var pass = new CamPolyline
             {
@@ -265,8 +265,8 @@ namespace CalneDex
 
                 var nextAngle = startAngle + nextTheta;
                 var nextPoint = center + new CamVector2(
-                    (float)(nextRadius * Math.Cos(nextAngle)),
-                    (float)(nextRadius * Math.Sin(nextAngle)));
+                    nextRadius * Math.Cos(nextAngle),
+                    nextRadius * Math.Sin(nextAngle));
 
                 pass.SetBulgeAt(pass.NumberOfVertices - 1, 0);
                 pass.AddVertex(nextPoint.X, nextPoint.Y, 0);
@@ -1050,7 +1050,7 @@ namespace CalneDex
 
         private PolyCell MakePolyCell(double x, double y, double half, CamPolyline contour)
         {
-            var center = new CamVector2((float)x, (float)y);
+            var center = new CamVector2(x, y);
             var dist = PointToPolylineSignedDistance(contour, center);
             return new PolyCell
             {

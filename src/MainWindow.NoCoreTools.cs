@@ -31,7 +31,7 @@ namespace CalneDex
             public readonly Dictionary<((int, int), (int, int)), CamVector2[]> RawRouteCache = new();
 
             public CamVector2 CellCenter(int x, int y) =>
-                new CamVector2((float)(OriginX + (x + 0.5) * Step), (float)(OriginY + (y + 0.5) * Step));
+                new CamVector2(OriginX + (x + 0.5) * Step, OriginY + (y + 0.5) * Step);
         }
 
         /// <summary>
@@ -1017,7 +1017,7 @@ namespace CalneDex
                 return;
             }
 
-            var pt = new CamVector2((float)world.Value.X, (float)world.Value.Y);
+            var pt = new CamVector2(world.Value.X, world.Value.Y);
             int hitIndex = -1;
             for (int i = 0; i < _partialNoCoreZones.Count; i++)
             {

@@ -200,7 +200,7 @@ public partial class MainWindow
             return;
         }
 
-        var worldPos = new CamVector2((float)worldPosNullable.Value.X, (float)worldPosNullable.Value.Y);
+        var worldPos = new CamVector2(worldPosNullable.Value.X, worldPosNullable.Value.Y);
         if (!TryResolveLocalSkimSegmentHit(worldPos, out var hit))
         {
             WriteLog("\n[局部精修] 未命中可标记线段。");

@@ -71,7 +71,7 @@ namespace CalneDex
                 return;
             }
 
-            var pt = new CamVector2((float)world.Value.X, (float)world.Value.Y);
+            var pt = new CamVector2(world.Value.X, world.Value.Y);
             double tol = GetClickCaptureRadius();
             double tolSq = tol * tol;
 

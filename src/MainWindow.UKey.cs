@@ -220,7 +220,7 @@ namespace CalneDex
                 return;
             }
 
-            var pt = new CamVector2((float)world.Value.X, (float)world.Value.Y);
+            var pt = new CamVector2(world.Value.X, world.Value.Y);
             if (_currentState == CamInteractionState.WaitingForUKeySlantB)
             {
                 part.UKeyBottomThreadPointB = GeometryHelper.GetClosestPointToPolyline(part.SourceBottom, pt, out _);

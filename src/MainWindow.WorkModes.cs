@@ -420,7 +420,7 @@ namespace CalneDex
                 return;
             }
 
-            CamVector2 threadPoint = _lastSnapResult.IsValid ? _lastSnapResult.Position : new CamVector2((float)world.Value.X, (float)world.Value.Y);
+            CamVector2 threadPoint = _lastSnapResult.IsValid ? _lastSnapResult.Position : new CamVector2(world.Value.X, world.Value.Y);
             if (!ent.ExplicitCutInPoint.HasValue)
             {
                 WriteLog("\n[自定义引线] 请先点击进刀点。");
@@ -497,7 +497,7 @@ namespace CalneDex
                 return false;
             }
 
-            var pick = new CamVector2((float)world.Value.X, (float)world.Value.Y);
+            var pick = new CamVector2(world.Value.X, world.Value.Y);
             double tolerance = GetWorldToleranceByPixel(8.0);
             CamPart part = _generatedParts
                 .Where(p => p?.SourceBottom != null && p.Config?.Type == PartType.Punch && p.Paths.Count > 0)
@@ -596,7 +596,7 @@ namespace CalneDex
                 return;
             }
 
-            var start = _lastSnapResult.IsValid ? _lastSnapResult.Position : new CamVector2((float)world.Value.X, (float)world.Value.Y);
+            var start = _lastSnapResult.IsValid ? _lastSnapResult.Position : new CamVector2(world.Value.X, world.Value.Y);
             var sources = _selectedEntities.Where(s => s != null && !s.IsClosed).ToList();
             CamPolyline startEntity = sources
                 .OrderBy(s => CamVector2.DistanceSquared(GeometryHelper.GetClosestPointToPolyline(s, start, out _), start))

@@ -612,7 +612,7 @@ namespace CalneDex
             // Rotated points are dropped to XY at float precision. The Z shift from a tilted axis
             // is discarded.
             var transformed = transform.Apply(new Vector3((float)point.X, (float)point.Y, (float)planeZ));
-            return new CamVector2((float)transformed.X, (float)transformed.Y);
+            return new CamVector2(transformed.X, transformed.Y);
         }
 
         private static RotaryPose ResolvePose(CamPart part)

@@ -376,7 +376,7 @@ namespace CalneDex
                 y = config.SheetHeight - config.Margin - height - localY;
             }
 
-            return new CamVector2((float)x, (float)y);
+            return new CamVector2(x, y);
         }
 
         private static List<PartInstance> ExpandItems(IList<NestingItem> items)
@@ -501,8 +501,8 @@ namespace CalneDex
             var bounds = Rect2D.Empty;
             bool has = false;
 
-            var p1 = new CamVector2((float)(center.X + radius * Math.Cos(startAngle)), (float)(center.Y + radius * Math.Sin(startAngle)));
-            var p2 = new CamVector2((float)(center.X + radius * Math.Cos(startAngle + sweepAngle)), (float)(center.Y + radius * Math.Sin(startAngle + sweepAngle)));
+            var p1 = new CamVector2(center.X + radius * Math.Cos(startAngle), center.Y + radius * Math.Sin(startAngle));
+            var p2 = new CamVector2(center.X + radius * Math.Cos(startAngle + sweepAngle), center.Y + radius * Math.Sin(startAngle + sweepAngle));
             bounds = Rect2D.Union(bounds, new Rect2D(p1.X, p1.Y, p2.X, p2.Y));
             has = true;
 
@@ -516,7 +516,7 @@ namespace CalneDex
                     continue;
                 }
 
-                var p = new CamVector2((float)(center.X + radius * Math.Cos(angle)), (float)(center.Y + radius * Math.Sin(angle)));
+                var p = new CamVector2(center.X + radius * Math.Cos(angle), center.Y + radius * Math.Sin(angle));
                 bounds = Rect2D.Union(bounds, new Rect2D(p.X, p.Y, p.X, p.Y));
             }
 
@@ -666,7 +666,7 @@ namespace CalneDex
             {
                 // Shifts the point so the bounds corner is at zero, turns it inside the box, then
                 // adds the placement offset.
-                return ApplyRotation(p - new CamVector2((float)partBounds.MinX, (float)partBounds.MinY), partBounds.Width, partBounds.Height, rotationDeg) + offset;
+                return ApplyRotation(p - new CamVector2(partBounds.MinX, partBounds.MinY), partBounds.Width, partBounds.Height, rotationDeg) + offset;
             }
         }
 
@@ -682,14 +682,14 @@ namespace CalneDex
                 for (int i = 0; i < pl.NumberOfVertices; i++)
                 {
                     var p = pl.GetPointAt(i);
-                    var local = p - new CamVector2((float)bounds.MinX, (float)bounds.MinY);
+                    var local = p - new CamVector2(bounds.MinX, bounds.MinY);
                     var rotated = ApplyRotation(local, bounds.Width, bounds.Height, rotationDeg);
                     pl.SetPointAt(i, rotated + offset);
                 }
 
                 foreach (var ev in pl.Events)
                 {
-                    ev.Position = ApplyRotation(ev.Position - new CamVector2((float)bounds.MinX, (float)bounds.MinY), bounds.Width, bounds.Height, rotationDeg) + offset;
+                    ev.Position = ApplyRotation(ev.Position - new CamVector2(bounds.MinX, bounds.MinY), bounds.Width, bounds.Height, rotationDeg) + offset;
                 }
             }
         }
@@ -709,17 +709,17 @@ namespace CalneDex
 
             if (Math.Abs(norm - 90.0) < 1e-6)
             {
-                return new CamVector2(local.Y, (float)(width - local.X));
+                return new CamVector2(local.Y, width - local.X);
             }
 
             if (Math.Abs(norm - 180.0) < 1e-6)
             {
-                return new CamVector2((float)(width - local.X), (float)(height - local.Y));
+                return new CamVector2(width - local.X, height - local.Y);
             }
 
             if (Math.Abs(norm - 270.0) < 1e-6)
             {
-                return new CamVector2((float)(height - local.Y), local.X);
+                return new CamVector2(height - local.Y, local.X);
             }
 
             double rad = norm * Math.PI / 180.0;
@@ -727,7 +727,7 @@ namespace CalneDex
             double sin = Math.Sin(rad);
             double x = local.X * cos - local.Y * sin;
             double y = local.X * sin + local.Y * cos;
-            return new CamVector2((float)x, (float)y);
+            return new CamVector2(x, y);
         }
     }
 }
