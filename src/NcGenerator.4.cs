@@ -400,7 +400,7 @@ namespace CalneDex
                         // transition keeps the coordinate system from the previous cut.
                         if (!usePinnedSlantFourAxisPolicy && !useFourAxisTransitionMode)
                         {
-                            sb.AppendLine($"{workOffset}G90G92X{threadStartXInGroup.ToString(NcCoordFormat)}Y{threadStartYInGroup.ToString(NcCoordFormat)}U0.V0.{groupRotaryWords};");
+                            sb.AppendLine($"{workOffset}G90G92X{FormatNcCoord(threadStartXInGroup)}Y{FormatNcCoord(threadStartYInGroup)}U0.V0.{groupRotaryWords};");
                             sb.AppendLine("G61;");
                         }
                         // The four-axis rapid to the thread points is skipped when both wire ends
@@ -436,7 +436,7 @@ namespace CalneDex
                         // here would shift the indexed coordinates.
                         if (rotaryTransitionKind != RotaryIndexingTransitionKind.KeepVerticalWireIndex)
                         {
-                            sb.AppendLine($"{avoidCollisionMove}G92X{threadStartXInGroup.ToString(NcCoordFormat)}Y{threadStartYInGroup.ToString(NcCoordFormat)}{groupRotaryWords};");
+                            sb.AppendLine($"{avoidCollisionMove}G92X{FormatNcCoord(threadStartXInGroup)}Y{FormatNcCoord(threadStartYInGroup)}{groupRotaryWords};");
                         }
                         currentFourAxisBottomPosition = null;
                         currentFourAxisTopPosition = null;
@@ -715,11 +715,11 @@ namespace CalneDex
                             oneWayTopStart = topPath.GetPointAt(0);
                         double oneWayTopX = oneWayTopStart.X - globalOrigin.X;
                         double oneWayTopY = oneWayTopStart.Y - globalOrigin.Y;
-                        sb.AppendLine($"M05G00X{oneWayStartX.ToString(NcCoordFormat)}Y{oneWayStartY.ToString(NcCoordFormat)}:G00X{oneWayTopX.ToString(NcCoordFormat)}Y{oneWayTopY.ToString(NcCoordFormat)};");
+                        sb.AppendLine($"M05G00X{FormatNcCoord(oneWayStartX)}Y{FormatNcCoord(oneWayStartY)}:G00X{FormatNcCoord(oneWayTopX)}Y{FormatNcCoord(oneWayTopY)};");
                     }
                     else
                     {
-                        sb.AppendLine($"M05G00X{oneWayStartX.ToString(NcCoordFormat)}Y{oneWayStartY.ToString(NcCoordFormat)};");
+                        sb.AppendLine($"M05G00X{FormatNcCoord(oneWayStartX)}Y{FormatNcCoord(oneWayStartY)};");
                     }
                     AppendRethreadOrManualPause(sb, p_cfg);
                 }
@@ -1090,11 +1090,11 @@ namespace CalneDex
                                     {
                                         AppendTaperAngleCommands(sb, taperGCode, taperAngleAbsoluteDeg, part.UseTaperComp, p_cfg);
                                     }
-                                    sb.AppendLine($"G01X{leadX.ToString(NcCoordFormat)}Y{leadY.ToString(NcCoordFormat)};");
+                                    sb.AppendLine($"G01X{FormatNcCoord(leadX)}Y{FormatNcCoord(leadY)};");
                                 }
                                 else
                                 {
-                                    sb.AppendLine($"{compLine}H000G01X{leadX.ToString(NcCoordFormat)}Y{leadY.ToString(NcCoordFormat)};");
+                                    sb.AppendLine($"{compLine}H000G01X{FormatNcCoord(leadX)}Y{FormatNcCoord(leadY)};");
                                 }
                                 // In rapid mode the compensated first segment is not written here.
                                 // Compensation comes on later, at the contour entry segment.
@@ -1124,7 +1124,7 @@ namespace CalneDex
                                         skimTopStart = topPath.GetPointAt(0);
                                     double skimTopX = skimTopStart.X - globalOrigin.X;
                                     double skimTopY = skimTopStart.Y - globalOrigin.Y;
-                                    sb.AppendLine($"{compLine}H000G01X{skimStartX.ToString(NcCoordFormat)}Y{skimStartY.ToString(NcCoordFormat)}:G01X{skimTopX.ToString(NcCoordFormat)}Y{skimTopY.ToString(NcCoordFormat)};");
+                                    sb.AppendLine($"{compLine}H000G01X{FormatNcCoord(skimStartX)}Y{FormatNcCoord(skimStartY)}:G01X{FormatNcCoord(skimTopX)}Y{FormatNcCoord(skimTopY)};");
                                     sb.AppendLine($"{compLine}H{passHCode:D3};");
                                     if (!TryEmitFourAxisSegment(sb, passPath, topPath, pi, passIdx, segCount, explicitBotToTopSyncMap, explicitTopToBotSyncMap, hasExplicitPreviewSyncMap,
                                             string.Empty, i, segmentOption, segmentGCode, topSegmentGCode, topSegmentMatched, out string skimFourAxisRejectReason))
@@ -1134,7 +1134,7 @@ namespace CalneDex
                                 {
                                     sb.AppendLine($"{compLine}H000;");
                                     sb.AppendLine($"{taperGCode}A0.0000;");
-                                    sb.AppendLine($"G01X{skimStartX.ToString(NcCoordFormat)}Y{skimStartY.ToString(NcCoordFormat)};");
+                                    sb.AppendLine($"G01X{FormatNcCoord(skimStartX)}Y{FormatNcCoord(skimStartY)};");
                                     sb.AppendLine($"{compLine}H{passHCode:D3};");
                                     if (hasTaperZones && segmentTaperZones != null && part.TaperZones != null && part.TaperZones.Count > 0)
                                     {
@@ -1150,7 +1150,7 @@ namespace CalneDex
                                 }
                                 else
                                 {
-                                    sb.AppendLine($"{compLine}H000G01X{skimStartX.ToString(NcCoordFormat)}Y{skimStartY.ToString(NcCoordFormat)};");
+                                    sb.AppendLine($"{compLine}H000G01X{FormatNcCoord(skimStartX)}Y{FormatNcCoord(skimStartY)};");
                                     sb.AppendLine($"{compLine}H{passHCode:D3};");
                                     sb.AppendLine(segmentGCode + ";");
                                 }
@@ -1198,7 +1198,7 @@ namespace CalneDex
                                 CamVector2 logicalEntry = passPath.GetPointAt(logicalContourStart);
                                 double logicalEntryX = logicalEntry.X - globalOrigin.X;
                                 double logicalEntryY = logicalEntry.Y - globalOrigin.Y;
-                                sb.AppendLine($"G01X{logicalEntryX.ToString(NcCoordFormat)}Y{logicalEntryY.ToString(NcCoordFormat)};");
+                                sb.AppendLine($"G01X{FormatNcCoord(logicalEntryX)}Y{FormatNcCoord(logicalEntryY)};");
                             }
                             else
                             {
@@ -1495,7 +1495,7 @@ namespace CalneDex
                                     }
                                     double topCloseX = topCloseCancelTarget.X - globalOrigin.X;
                                     double topCloseY = topCloseCancelTarget.Y - globalOrigin.Y;
-                                    sb.AppendLine($"G40H000G01X{closeCancelX.ToString(NcCoordFormat)}Y{closeCancelY.ToString(NcCoordFormat)}:G01X{topCloseX.ToString(NcCoordFormat)}Y{topCloseY.ToString(NcCoordFormat)};");
+                                    sb.AppendLine($"G40H000G01X{FormatNcCoord(closeCancelX)}Y{FormatNcCoord(closeCancelY)}:G01X{FormatNcCoord(topCloseX)}Y{FormatNcCoord(topCloseY)};");
                                     compensationCanceledAtExit = true;
                                     exitEndsOnCancelTarget = true;
                                 }
@@ -1510,11 +1510,11 @@ namespace CalneDex
                             else if (emitTaperCommands)
                             {
                                 string taperCancelWords = "G40H000G50A0.0";
-                                sb.AppendLine($"{taperCancelWords}G01X{closeCancelX.ToString(NcCoordFormat)}Y{closeCancelY.ToString(NcCoordFormat)};");
+                                sb.AppendLine($"{taperCancelWords}G01X{FormatNcCoord(closeCancelX)}Y{FormatNcCoord(closeCancelY)};");
                             }
                             else
                             {
-                                sb.AppendLine($"G40H000G01X{closeCancelX.ToString(NcCoordFormat)}Y{closeCancelY.ToString(NcCoordFormat)};");
+                                sb.AppendLine($"G40H000G01X{FormatNcCoord(closeCancelX)}Y{FormatNcCoord(closeCancelY)};");
                             }
                         }
                         else if (isPartFinalPass)
@@ -1537,17 +1537,17 @@ namespace CalneDex
                                 }
                                 double topFinalX = topFinalCancelTarget.X - globalOrigin.X;
                                 double topFinalY = topFinalCancelTarget.Y - globalOrigin.Y;
-                                sb.AppendLine($"G40H000G01X{finalCancelX.ToString(NcCoordFormat)}Y{finalCancelY.ToString(NcCoordFormat)}:G01X{topFinalX.ToString(NcCoordFormat)}Y{topFinalY.ToString(NcCoordFormat)};");
+                                sb.AppendLine($"G40H000G01X{FormatNcCoord(finalCancelX)}Y{FormatNcCoord(finalCancelY)}:G01X{FormatNcCoord(topFinalX)}Y{FormatNcCoord(topFinalY)};");
                                 compensationCanceledAtExit = true;
                             }
                             else if (emitTaperCommands)
                             {
                                 string taperCancelWords = "G40H000G50A0.0";
-                                sb.AppendLine($"{taperCancelWords}G01X{finalCancelX.ToString(NcCoordFormat)}Y{finalCancelY.ToString(NcCoordFormat)};");
+                                sb.AppendLine($"{taperCancelWords}G01X{FormatNcCoord(finalCancelX)}Y{FormatNcCoord(finalCancelY)};");
                             }
                             else
                             {
-                                sb.AppendLine($"G40H000G01X{finalCancelX.ToString(NcCoordFormat)}Y{finalCancelY.ToString(NcCoordFormat)};");
+                                sb.AppendLine($"G40H000G01X{FormatNcCoord(finalCancelX)}Y{FormatNcCoord(finalCancelY)};");
                             }
                         }
                         else
@@ -1627,17 +1627,17 @@ namespace CalneDex
                             }
                             double topOpenX = topOpenCancelTarget.X - globalOrigin.X;
                             double topOpenY = topOpenCancelTarget.Y - globalOrigin.Y;
-                            sb.AppendLine($"G40H000G01X{openCancelX.ToString(NcCoordFormat)}Y{openCancelY.ToString(NcCoordFormat)}:G01X{topOpenX.ToString(NcCoordFormat)}Y{topOpenY.ToString(NcCoordFormat)};");
+                            sb.AppendLine($"G40H000G01X{FormatNcCoord(openCancelX)}Y{FormatNcCoord(openCancelY)}:G01X{FormatNcCoord(topOpenX)}Y{FormatNcCoord(topOpenY)};");
                             compensationCanceledAtExit = true;
                         }
                         else if (emitTaperCommands)
                         {
                             string taperCancelWords = "G40H000G50A0.0";
-                            sb.AppendLine($"{taperCancelWords}G01X{openCancelX.ToString(NcCoordFormat)}Y{openCancelY.ToString(NcCoordFormat)};");
+                            sb.AppendLine($"{taperCancelWords}G01X{FormatNcCoord(openCancelX)}Y{FormatNcCoord(openCancelY)};");
                         }
                         else
                         {
-                            sb.AppendLine($"G40H000G01X{openCancelX.ToString(NcCoordFormat)}Y{openCancelY.ToString(NcCoordFormat)};");
+                            sb.AppendLine($"G40H000G01X{FormatNcCoord(openCancelX)}Y{FormatNcCoord(openCancelY)};");
                         }
                     }
                     else if (isPartFinalPass)
@@ -1664,17 +1664,17 @@ namespace CalneDex
                             }
                             double topOpenFinalX = topOpenFinalTarget.X - globalOrigin.X;
                             double topOpenFinalY = topOpenFinalTarget.Y - globalOrigin.Y;
-                            sb.AppendLine($"G40H000G01X{openFinalX.ToString(NcCoordFormat)}Y{openFinalY.ToString(NcCoordFormat)}:G01X{topOpenFinalX.ToString(NcCoordFormat)}Y{topOpenFinalY.ToString(NcCoordFormat)};");
+                            sb.AppendLine($"G40H000G01X{FormatNcCoord(openFinalX)}Y{FormatNcCoord(openFinalY)}:G01X{FormatNcCoord(topOpenFinalX)}Y{FormatNcCoord(topOpenFinalY)};");
                             compensationCanceledAtExit = true;
                         }
                         else if (emitTaperCommands)
                         {
                             string taperCancelWords = "G40H000G50A0.0";
-                            sb.AppendLine($"{taperCancelWords}G01X{openFinalX.ToString(NcCoordFormat)}Y{openFinalY.ToString(NcCoordFormat)};");
+                            sb.AppendLine($"{taperCancelWords}G01X{FormatNcCoord(openFinalX)}Y{FormatNcCoord(openFinalY)};");
                         }
                         else
                         {
-                            sb.AppendLine($"G40H000G01X{openFinalX.ToString(NcCoordFormat)}Y{openFinalY.ToString(NcCoordFormat)};");
+                            sb.AppendLine($"G40H000G01X{FormatNcCoord(openFinalX)}Y{FormatNcCoord(openFinalY)};");
                         }
                     }
                     else
@@ -1802,7 +1802,7 @@ namespace CalneDex
             else
                 sb.AppendLine(finalStop + " M02;");
 
-            sb.AppendLine($"(切削进给总长度 = {totalCuttingLen.ToString(NcCoordFormat)});");
+            sb.AppendLine($"(切削进给总长度 = {FormatNcCoord(totalCuttingLen)});");
             return sb.ToString();
         }
     }
