@@ -440,9 +440,7 @@ public static partial class GeometryHelper
         CamVector2 it1 = p2 + normPerp;
         CamVector2 it2 = p2 - normPerp;
 
-        var exactIntersection = CamVector2.DistanceSquared(it1, nearPt) < CamVector2.DistanceSquared(it2, nearPt) ? it1 : it2;
-
-        return exactIntersection;
+        return CamVector2.DistanceSquared(it1, nearPt) < CamVector2.DistanceSquared(it2, nearPt) ? it1 : it2;
     }
 
     /// <summary>

@@ -167,8 +167,7 @@ namespace CalneDex
             string upperCode = code.Trim().ToUpper();
             if (_database.ContainsKey(upperCode))
             {
-                var cond = _database[upperCode].Clone();
-                return cond;
+                return _database[upperCode].Clone();
             }
             return new ConditionParams();
         }

@@ -569,8 +569,7 @@ public partial class MainWindow : Window
                         // 更新圆心提示点位置
                         try
                         {
-                            var center3D = new System.Windows.Media.Media3D.Point3D(arc.Center.X, arc.Center.Y, 0);
-                            _currentArcCenterWorld = center3D;
+                            _currentArcCenterWorld = new System.Windows.Media.Media3D.Point3D(arc.Center.X, arc.Center.Y, 0);
                             UpdateArcCenterDotPosition();
 
                         }

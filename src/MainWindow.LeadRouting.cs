@@ -1238,8 +1238,7 @@ namespace CalneDex
             }
 
             int n = contour.NumberOfVertices;
-            double lifted = param + Math.Round((seed - param) / n) * n;
-            return lifted;
+            return param + Math.Round((seed - param) / n) * n;
         }
 
         private static bool TryPickHit(CamPolyline contour, IEnumerable<ContourIntersectionHit> hits, double seed, out ContourIntersectionHit hit)

@@ -501,8 +501,7 @@ public partial class MainWindow
         bottomPoint3D -= vec * extend;
         topPoint3D += vec * extend;
 
-        var pts = new Point3DCollection { bottomPoint3D, topPoint3D };
-        _wireLine.Points = pts;
+        _wireLine.Points = new Point3DCollection { bottomPoint3D, topPoint3D };
         BringWireLineToFront();
     }
 
@@ -593,9 +592,7 @@ public partial class MainWindow
         if (topPath == null || topPath.NumberOfVertices == 0)
             return false;
 
-        int bCount = GetSimulationSegmentCount(bottomPath);
-        int tCount = GetSimulationSegmentCount(topPath);
-        return bCount == tCount;
+        return GetSimulationSegmentCount(bottomPath) == GetSimulationSegmentCount(topPath);
     }
 
     /// <summary>

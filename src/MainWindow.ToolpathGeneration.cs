@@ -468,7 +468,6 @@ public partial class MainWindow
         {
             // The residual is generated against residualSkimGroups, the structure from before tab
             // protection split it.
-            double logicalTabProtectionS = tabProtectionS ?? 0.0;
             if (!TryAppendLocalSkimResidualFromLocalConfig(
                     request,
                     basePart,
@@ -476,7 +475,7 @@ public partial class MainWindow
                     explicitTopSource,
                     localConfig,
                     residualSkimGroups,
-                    logicalTabProtectionS,
+                    tabProtectionS ?? 0.0,
                     tabProtectionS0,
                     previousEnd,
                     previousTopEnd,

@@ -526,8 +526,7 @@ namespace CalneDex
                                 break;
                             }
                         }
-                        string pass0CurrentComp = ResolveFourAxisNoCoreStage3CompCommand(p_cfg, compSourcePass0) + "H000";
-                        stage3DoubleLockComp = pass0CurrentComp;
+                        stage3DoubleLockComp = ResolveFourAxisNoCoreStage3CompCommand(p_cfg, compSourcePass0) + "H000";
                     }
 
                     // A stage-3 main pass sets up its own condition and compensation, unless a
@@ -1400,8 +1399,7 @@ namespace CalneDex
                             }
                             else if (emitTaperCommands)
                             {
-                                string taperCancelWords = "G40H000G50A0.0";
-                                sb.AppendLine(taperCancelWords + tailCancelMove + ";");
+                                sb.AppendLine("G40H000G50A0.0" + tailCancelMove + ";");
                             }
                             else
                             {
@@ -1509,8 +1507,7 @@ namespace CalneDex
                             }
                             else if (emitTaperCommands)
                             {
-                                string taperCancelWords = "G40H000G50A0.0";
-                                sb.AppendLine($"{taperCancelWords}G01X{FormatNcCoord(closeCancelX)}Y{FormatNcCoord(closeCancelY)};");
+                                sb.AppendLine($"G40H000G50A0.0G01X{FormatNcCoord(closeCancelX)}Y{FormatNcCoord(closeCancelY)};");
                             }
                             else
                             {
@@ -1542,8 +1539,7 @@ namespace CalneDex
                             }
                             else if (emitTaperCommands)
                             {
-                                string taperCancelWords = "G40H000G50A0.0";
-                                sb.AppendLine($"{taperCancelWords}G01X{FormatNcCoord(finalCancelX)}Y{FormatNcCoord(finalCancelY)};");
+                                sb.AppendLine($"G40H000G50A0.0G01X{FormatNcCoord(finalCancelX)}Y{FormatNcCoord(finalCancelY)};");
                             }
                             else
                             {
@@ -1632,8 +1628,7 @@ namespace CalneDex
                         }
                         else if (emitTaperCommands)
                         {
-                            string taperCancelWords = "G40H000G50A0.0";
-                            sb.AppendLine($"{taperCancelWords}G01X{FormatNcCoord(openCancelX)}Y{FormatNcCoord(openCancelY)};");
+                            sb.AppendLine($"G40H000G50A0.0G01X{FormatNcCoord(openCancelX)}Y{FormatNcCoord(openCancelY)};");
                         }
                         else
                         {
@@ -1669,8 +1664,7 @@ namespace CalneDex
                         }
                         else if (emitTaperCommands)
                         {
-                            string taperCancelWords = "G40H000G50A0.0";
-                            sb.AppendLine($"{taperCancelWords}G01X{FormatNcCoord(openFinalX)}Y{FormatNcCoord(openFinalY)};");
+                            sb.AppendLine($"G40H000G50A0.0G01X{FormatNcCoord(openFinalX)}Y{FormatNcCoord(openFinalY)};");
                         }
                         else
                         {
