@@ -1,78 +1,111 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
 
-namespace CalneDex
+namespace CalneDex;
+
+/// <summary>
+/// 后处理器 - 将通用 G 代码转换为特定机床格式
+/// </summary>
+public static class PostProcessor
 {
     /// <summary>
-    /// 角部控制（P/Q）指令映射配置。
+    /// Output order is header, mapped body, footer, then numbering over all of them, so header and
+    /// footer lines are numbered too.
     /// </summary>
-    public sealed class PostCornerControlMapping
+    public static string Apply(string rawGCode, PostConfig cfg)
     {
-        /// <summary>
-        /// Maps corner and relief strategies to controller code text; EmitAsCommentIfUnknown
-        /// controls how strategies with no entry are output.
-        /// </summary>
-        public Dictionary<CornerStrategy, string> ExtStrategyCodes { get; set; } = new Dictionary<CornerStrategy, string>();
-        public Dictionary<ReliefStrategy, string> IntStrategyCodes { get; set; } = new Dictionary<ReliefStrategy, string>();
+        // A null config or blank input passes through unchanged, without header or footer.
+        if (cfg == null) return rawGCode; // 保护
+        if (string.IsNullOrWhiteSpace(rawGCode)) return rawGCode;
 
-        public string ExtParamFormat { get; set; } = "P{0:F3}";
-        public string IntParamFormat { get; set; } = "Q{0:F3}";
+        var lines = new List<string>();
+        
+        // 添加头部
+        if (cfg.HeaderLines != null && cfg.HeaderLines.Count > 0) {
+            lines.AddRange(cfg.HeaderLines);
+        }
 
-        public string CommandPrefix { get; set; } = "CC";
-        public bool EmitAsCommentIfUnknown { get; set; } = true;
+        // 处理每一行
+        var inputLines = rawGCode.Replace("\r\n", "\n").Split('\n');
+        foreach (var line in inputLines)
+        {
+            var processed = line;
+            
+            // 应用命令映射
+            if (cfg.CommandMap != null && cfg.CommandMap.Count > 0) {
+                processed = MapLineCommands(processed, cfg.CommandMap);
+            }
+            
+            lines.Add(processed);
+        }
+        
+        // 添加尾部
+        if (cfg.FooterLines != null && cfg.FooterLines.Count > 0) {
+            lines.AddRange(cfg.FooterLines);
+        }
+        
+        // 添加行号
+        if (cfg.EnableLineNumbers) {
+            lines = AddLineNumbers(lines, cfg);
+        }
+
+        return string.Join(Environment.NewLine, lines);
+    }
+    
+    /// <summary>
+    /// 为每一行添加行号
+    /// </summary>
+    private static List<string> AddLineNumbers(List<string> lines, PostConfig cfg)
+    {
+        var result = new List<string>(lines.Count);
+        int lineNum = cfg.LineNumberStart;
+        
+        foreach (var line in lines) {
+            // Blank lines keep their place but take no number and do not advance the counter.
+            if (string.IsNullOrWhiteSpace(line)) {
+                result.Add(line);
+                continue;
+            }
+            
+            // 格式化行号: N10, N20 ...
+            string lineNumStr = string.Format(cfg.LineNumberFormat, lineNum);
+            // Leading indentation is dropped so the number always sits at the start of the line.
+            result.Add(lineNumStr + " " + line.TrimStart());
+            
+            lineNum += cfg.LineNumberStep;
+        }
+        
+        return result;
     }
 
-    /// <summary>
-    /// 后处理器配置：将内部指令类型映射到
-    /// 控制器实际支持的 G 代码与参数格式。
-    /// </summary>
-    public sealed class PostConfig
+    private static string MapLineCommands(string line, Dictionary<string, string> map)
     {
-        /// <summary>配置名称（如 "FANUC_0i-TD" / "Mitsubishi_M800" / "Siemens_840D"）。</summary>
-        public string Name { get; set; } = "DefaultISO";
-
-        /// <summary>程序头部固定输出指令（如 "N{0}G21"）。</summary>
-        public List<string> HeaderLines { get; set; } = new List<string>();
-
-        /// <summary>程序尾部固定输出指令（如 "M30"）。</summary>
-        public List<string> FooterLines { get; set; } = new List<string>();
-
-        /// <summary>内部指令类型 -> 控制器 G 代码/M 代码 的映射。
-        /// 例如 {"GoTo": "G90 G00", "LinePath": "G90 G01", "ArcPathCW": "G90 G02"}。</summary>
-        public Dictionary<string, string> CommandMap { get; set; } = new Dictionary<string, string>();
-
-        /// <summary>自动行号起始值。</summary>
-        public int LineNumberStart { get; set; } = 10;
-
-        /// <summary>行号递增步长。</summary>
-        public int LineNumberStep { get; set; } = 10;
-
-        /// <summary>行号前缀格式（如 "N{0:D4}"）。</summary>
-        public string LineNumberFormat { get; set; } = "N{0:D4}";
-
-        /// <summary>注释前后缀，以 ISO 标准的 "(" 和 ")" 为例。</summary>
-        public string CommentPrefix { get; set; } = "(";
-        /// <summary>
-        /// Wraps comment text; both parts must match the controller's comment syntax, or comment
-        /// lines may be read as motion.
-        /// </summary>
-        public string CommentSuffix { get; set; } = ")";
-
-        /// <summary>是否允许输出行号。</summary>
-        public bool EnableLineNumbers { get; set; } = false;
-
-        /// <summary>角部控制（P/Q）映射配置。</summary>
-        public PostCornerControlMapping CornerControl { get; set; } = new PostCornerControlMapping();
-
-        /// <summary>子程序起始编号。</summary>
-        public int SubroutineStartNumber { get; set; } = 100;
-
-        /// <summary>子程序输出模式。</summary>
-        public SubroutineMode SubroutineMode { get; set; }
-
-        /// <summary>子程序调用格式。</summary>
-        public SubroutineCallFormat SubroutineCallFormat { get; set; }
-
-        /// <summary>4 轴分度配置。</summary>
-        public RotaryIndexingConfig RotaryIndexing { get; set; } = new RotaryIndexingConfig();
+        // Splitting on single spaces keeps runs of spaces as empty tokens, so the original spacing
+        // survives the join.
+        if (string.IsNullOrWhiteSpace(line)) return line;
+        
+        // 简单逐词替换：基于空格分隔
+        var parts = line.Split(' ');
+        for (int i = 0; i < parts.Length; i++) {
+            var token = parts[i];
+            if (string.IsNullOrWhiteSpace(token)) continue;
+            
+            // 以分号结尾的注释保留分号，但让映射作用于前面内容
+            var suffix = "";
+            // Only one trailing semicolon is peeled off; "G01;" is looked up as "G01" and the
+            // semicolon restored after mapping.
+            if (token.EndsWith(";")) {
+                suffix = ";";
+                token = token.Substring(0, token.Length - 1);
+            }
+            // Lookup is exact and case-sensitive on whole tokens, so a key never matches part of a
+            // word.
+            if (map.TryGetValue(token, out var mapped)) token = mapped;
+            
+            parts[i] = token + suffix;
+        }
+        return string.Join(" ", parts);
     }
 }
