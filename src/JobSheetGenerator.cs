@@ -73,13 +73,13 @@ namespace CalneDex
                             continue;
                         }
 
-                        var topo = path.GetPointAt(0);
+                        var pathStart = path.GetPointAt(0);
                         string holeKind = !hasExplicitStart ? "Fallback" : "Virtual";
                         string remark = !hasExplicitStart
                             ? "编程参考孔，上机前确认预钻孔"
                             : "无芯独立区域追加穿丝孔，上机前确认预钻孔";
 
-                        AddStart(topo, holeKind, needPreDrill: true, remark);
+                        AddStart(pathStart, holeKind, needPreDrill: true, remark);
                         // After the first fallback start, hasExplicitStart turns true, so later
                         // paths follow the no-core rule instead of each adding a fallback.
                         if (!hasExplicitStart)

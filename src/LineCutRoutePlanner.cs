@@ -145,20 +145,20 @@ namespace CalneDex
 
             if (source.IsClosed)
             {
-                var closedCopy = CreateLineCutSourceClone(source);
-                closedCopy.AddVertex(openedStart.X, openedStart.Y, 0);
+                var openedRing = CreateLineCutSourceClone(source);
+                openedRing.AddVertex(openedStart.X, openedStart.Y, 0);
                 // A closed ring is opened at the start point by extracting one full lap,
                 // startParam to startParam + N, as a single open piece.
-                GeometryHelper.ExtractPartialPolyline(closedCopy, source, startParam, startParam + source.NumberOfVertices);
-                closedCopy.ContourStartIndex = 0;
-                closedCopy.ContourEndIndex = Math.Max(0, closedCopy.NumberOfVertices - 1);
+                GeometryHelper.ExtractPartialPolyline(openedRing, source, startParam, startParam + source.NumberOfVertices);
+                openedRing.ContourStartIndex = 0;
+                openedRing.ContourEndIndex = Math.Max(0, openedRing.NumberOfVertices - 1);
                 // Pieces shorter than 1% of the tolerance (or 1e-9) are dropped as degenerate.
-                if (closedCopy.NumberOfVertices < 2 || closedCopy.Length <= Math.Max(1e-9, tolerance * 0.01))
+                if (openedRing.NumberOfVertices < 2 || openedRing.Length <= Math.Max(1e-9, tolerance * 0.01))
                 {
                     return false;
                 }
 
-                splitSources.Add(closedCopy);
+                splitSources.Add(openedRing);
                 return true;
             }
 

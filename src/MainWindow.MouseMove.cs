@@ -292,11 +292,11 @@ public partial class MainWindow : Window
                 // Order matters. The group translates the center to the origin, rotates about Z,
                 // then translates back, so the shape rotates about _interactiveCenter rather than
                 // about the world origin.
-                Transform3DGroup GET = new Transform3DGroup();
-                GET.Children.Add(new TranslateTransform3D(-_interactiveCenter.X, -_interactiveCenter.Y, 0));
-                GET.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 0, 1), deltaAngle)));
-                GET.Children.Add(new TranslateTransform3D(_interactiveCenter.X, _interactiveCenter.Y, 0));
-                deltaTransform = GET;
+                Transform3DGroup rotateAboutCenter = new Transform3DGroup();
+                rotateAboutCenter.Children.Add(new TranslateTransform3D(-_interactiveCenter.X, -_interactiveCenter.Y, 0));
+                rotateAboutCenter.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 0, 1), deltaAngle)));
+                rotateAboutCenter.Children.Add(new TranslateTransform3D(_interactiveCenter.X, _interactiveCenter.Y, 0));
+                deltaTransform = rotateAboutCenter;
             }
             else if (_currentEditAction == EditAction.Scale)
             {
@@ -315,12 +315,12 @@ public partial class MainWindow : Window
                     double scaleFactor = (Math.Abs(_startDist) > 0.001) ? (currentDist / _startDist) : 1.0;
                     TxtParam1.Text = scaleFactor.ToString("F2");
 
-                    Transform3DGroup GET = new Transform3DGroup();
-                    GET.Children.Add(new TranslateTransform3D(-_interactiveCenter.X, -_interactiveCenter.Y, 0));
+                    Transform3DGroup scaleAboutCenter = new Transform3DGroup();
+                    scaleAboutCenter.Children.Add(new TranslateTransform3D(-_interactiveCenter.X, -_interactiveCenter.Y, 0));
                     // Z scale stays 1.0 so the preview remains in the drawing plane.
-                    GET.Children.Add(new ScaleTransform3D(scaleFactor, scaleFactor, 1.0));
-                    GET.Children.Add(new TranslateTransform3D(_interactiveCenter.X, _interactiveCenter.Y, 0));
-                    deltaTransform = GET;
+                    scaleAboutCenter.Children.Add(new ScaleTransform3D(scaleFactor, scaleFactor, 1.0));
+                    scaleAboutCenter.Children.Add(new TranslateTransform3D(_interactiveCenter.X, _interactiveCenter.Y, 0));
+                    deltaTransform = scaleAboutCenter;
                 }
             }
             else if (_currentEditAction == EditAction.Mirror)
@@ -343,11 +343,11 @@ public partial class MainWindow : Window
                 if (axis == "X") sx = -1.0;
                 else if (axis == "Y") sy = -1.0;
 
-                Transform3DGroup GET = new Transform3DGroup();
-                GET.Children.Add(new TranslateTransform3D(-_interactiveCenter.X, -_interactiveCenter.Y, 0));
-                GET.Children.Add(new ScaleTransform3D(sx, sy, 1.0));
-                GET.Children.Add(new TranslateTransform3D(_interactiveCenter.X, _interactiveCenter.Y, 0));
-                deltaTransform = GET;
+                Transform3DGroup mirrorAboutCenter = new Transform3DGroup();
+                mirrorAboutCenter.Children.Add(new TranslateTransform3D(-_interactiveCenter.X, -_interactiveCenter.Y, 0));
+                mirrorAboutCenter.Children.Add(new ScaleTransform3D(sx, sy, 1.0));
+                mirrorAboutCenter.Children.Add(new TranslateTransform3D(_interactiveCenter.X, _interactiveCenter.Y, 0));
+                deltaTransform = mirrorAboutCenter;
             }
 
             foreach (var viz in _previewVisuals)

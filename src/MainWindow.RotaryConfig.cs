@@ -267,8 +267,8 @@ public partial class MainWindow
 
             // EnsureEntityId may assign an id on first use. ActiveDocument must be non-null
             // whenever any part reaches this line.
-            Guid sourceIndex = ActiveDocument!.EnsureEntityId(part.SourceBottom);
-            if (ActiveDocument.TryGetOperation(sourceIndex, out var operation) && operation != null)
+            Guid sourceEntityId = ActiveDocument!.EnsureEntityId(part.SourceBottom);
+            if (ActiveDocument.TryGetOperation(sourceEntityId, out var operation) && operation != null)
             {
                 part.RotaryPoseMode = operation.RotaryPoseMode;
                 // The pose and pattern are cloned so later edits to the part do not alias the

@@ -995,12 +995,12 @@ namespace CalneDex
 
                 // Reciprocating tangent-extension skims after pass 0 use a clone with the initial
                 // exit length. This keeps the resolved limit from shortening their lead-out.
-                var config2 = config;
+                var exitLenRestoredConfig = config;
                 if (!ent.IsClosed && config.OpenLeadMode == OpenLeadMode.TangentExtension && config.OpenSkimMode == OpenSkimMode.Reciprocating && pass > 0)
                 {
-                    config2 = config.Clone();
-                    config2.ExitLen = initialExitLenLimit;
-                    config2.ActualExitLen = initialExitLenLimit;
+                    exitLenRestoredConfig = config.Clone();
+                    exitLenRestoredConfig.ExitLen = initialExitLenLimit;
+                    exitLenRestoredConfig.ActualExitLen = initialExitLenLimit;
                 }
 
                 bool keepBottomLeadOut = ent.IsClosed && needExtendRefLines && pass > 0 && !isExitPass &&
@@ -1063,7 +1063,7 @@ namespace CalneDex
                         holeLeadTarget = leadBotInner;
                     }
 
-                    passPath = ProcessUnifiedPass(ent, targetStart, curOff, pass, config2, prevPassEnd, reverse, leadLineStart, leadLineEnd,
+                    passPath = ProcessUnifiedPass(ent, targetStart, curOff, pass, exitLenRestoredConfig, prevPassEnd, reverse, leadLineStart, leadLineEnd,
                         hasUserProvidedTop, false, holeEntryPoint,
                         out passStartParam, out bottomContourEnd, out passEndParam, out _, out bottomPassEnd, out _, out _,
                         null, null, nextCurOff, exitLineStart, exitLineEnd, exitLineArc, masterLeadDir, cornerLineNormal, cornerLineUp,
@@ -1374,7 +1374,7 @@ namespace CalneDex
                     }
                     else
                     {
-                        topPath = ProcessUnifiedPass(topSource, topTargetStart, topOffset, pass, config2, prevTopPassEnd, reverse, topLeadLineStart, topLeadLineEnd,
+                        topPath = ProcessUnifiedPass(topSource, topTargetStart, topOffset, pass, exitLenRestoredConfig, prevTopPassEnd, reverse, topLeadLineStart, topLeadLineEnd,
                             topUsesUserFlag, false, isImplicitTop ? holeEntryPoint : topHoleEntryPoint,
                             out _, out topContourEnd, out _, out _, out topPassEnd, out _, out _,
                             useBottomDriven ? passStartParam : (double?)null,

@@ -90,10 +90,10 @@ namespace CalneDex
 
             // Measured against the area inside the margins, e.g. a 1000 x 500 sheet with margin 5
             // gives 990 x 490 = 485100.
-            double sheetArea = usableWidth * usableHeight;
-            if (sheetArea > 1e-9)
+            double usableArea = usableWidth * usableHeight;
+            if (usableArea > 1e-9)
             {
-                result.UtilizationRatio = usedArea / sheetArea;
+                result.UtilizationRatio = usedArea / usableArea;
             }
 
             result.Message = result.UnplacedParts.Count == 0 ? "OK" : $"未放置零件：{result.UnplacedParts.Count} 个";

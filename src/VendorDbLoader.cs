@@ -160,9 +160,9 @@ namespace CalneDex
             string[] materials = { "钢", "硬质合金", "铜", "铝", "石墨", "PCD" };
             props.MaterialName = matIndex >= 0 && matIndex < materials.Length ? materials[matIndex] : "钢";
             props.GuideState = WireGuideState.Closed; // Default
-            int dia = prefix.Length > 3 ? prefix[3] - '0' : 0;
+            int diaIndex = prefix.Length > 3 ? prefix[3] - '0' : 0;
             double[] diameters = { 0.18, 0.12, 0.2, 0.25, 0.3 };
-            props.WireDia = dia >= 0 && dia < diameters.Length ? diameters[dia] : 0.18;
+            props.WireDia = diaIndex >= 0 && diaIndex < diameters.Length ? diameters[diaIndex] : 0.18;
             
             // Characters five and six give a thickness code; unknown codes fall back to 40, and a
             // non-numeric pair leaves height at zero.

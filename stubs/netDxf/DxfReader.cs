@@ -17,7 +17,7 @@ internal sealed class DxfReader
 {
     private readonly Dictionary<string, Layer> layers = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, Linetype> linetypes = new(StringComparer.OrdinalIgnoreCase);
-    private Encoding names;
+    private Encoding nameEncoding;
 
     private sealed class Record
     {
@@ -139,17 +139,17 @@ internal sealed class DxfReader
 
         // From AutoCAD 2007 on, strings are UTF-8; before, they use the drawing's ANSI code page.
         if (number >= (int)DxfVersion.AutoCad2007)
-            names = Encoding.UTF8;
+            nameEncoding = Encoding.UTF8;
         else if (codePage != null && codePage.StartsWith("ANSI_", StringComparison.OrdinalIgnoreCase)
                  && int.TryParse(codePage[5..], out int cp))
         {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-            try { names = Encoding.GetEncoding(cp); } catch (ArgumentException) { } catch (NotSupportedException) { }
+            try { nameEncoding = Encoding.GetEncoding(cp); } catch (ArgumentException) { } catch (NotSupportedException) { }
         }
         return Enum.IsDefined((DxfVersion)number) ? (DxfVersion)number : DxfVersion.Unknown;
     }
 
-    private string Name(string raw) => raw == null || names == null ? raw : names.GetString(Encoding.Latin1.GetBytes(raw));
+    private string Name(string raw) => raw == null || nameEncoding == null ? raw : nameEncoding.GetString(Encoding.Latin1.GetBytes(raw));
 
     private Linetype GetLinetype(string name)
     {
