@@ -186,6 +186,8 @@ internal static class DxfAsciiLiteParser
     private static CamPolyline? ToCamPolyline(LiteEntity e)
     {
         var pl = new CamPolyline();
+        // Planar entities hold object coordinates; a -Z normal mirrors X and flips bulges.
+        double sign = DxfLoader.GetPlanarNormalSign(e.Get(230, 1.0));
         switch (e.Type)
         {
             case "LINE":
@@ -195,7 +197,6 @@ internal static class DxfAsciiLiteParser
             case "CIRCLE":
             {
                 // 与 DxfLoader 一致：左右两点、bulge 取法向符号
-                double sign = e.Get(230, 1.0) < 0 ? -1 : 1;
                 double cx = sign * e.Get(10), cy = e.Get(20), r = e.Get(40);
                 pl.IsClosed = true;
                 pl.AddVertex(cx - r, cy, sign);
@@ -204,7 +205,6 @@ internal static class DxfAsciiLiteParser
             }
             case "ARC":
             {
-                double sign = e.Get(230, 1.0) < 0 ? -1 : 1;
                 double cx = sign * e.Get(10), cy = e.Get(20), r = e.Get(40);
                 double sa = e.Get(50) * Math.PI / 180.0, ea = e.Get(51) * Math.PI / 180.0;
                 double sweep = ea - sa;
@@ -216,7 +216,6 @@ internal static class DxfAsciiLiteParser
             case "LWPOLYLINE":
             {
                 pl.IsClosed = ((int)e.Get(70) & 1) != 0;
-                double sign = e.Get(230, 1.0) < 0 ? -1 : 1;
                 // Each vertex starts at its 10 group; a 42 group after it is that vertex's bulge.
                 double? x = null, y = null;
                 double bulge = 0.0;
@@ -239,9 +238,9 @@ internal static class DxfAsciiLiteParser
                 int flags = (int)e.Get(70);
                 pl.IsClosed = (flags & 1) != 0;
                 bool is3D = (flags & 8) != 0;
-                double sign = !is3D && e.Get(230, 1.0) < 0 ? -1 : 1;
+                // 3D polyline vertices are world points and are not mirrored.
                 foreach (var v in e.Vertices)
-                    pl.AddVertex(sign * v.Get(10), v.Get(20), is3D ? 0.0 : sign * v.Get(42));
+                    pl.AddVertex(is3D ? v.Get(10) : sign * v.Get(10), v.Get(20), is3D ? 0.0 : sign * v.Get(42));
                 return pl;
             }
         }

@@ -155,7 +155,7 @@ public static class DxfLoader
     /// <summary>
     /// A zero normal Z is treated as positive, so only a strictly negative Z flips the orientation.
     /// </summary>
-    private static double GetPlanarNormalSign(double normalZ) => normalZ < 0 ? -1 : 1;
+    internal static double GetPlanarNormalSign(double normalZ) => normalZ < 0 ? -1 : 1;
 
     private static CamPolyline ConvertPolyline2D(Polyline2D source)
     {
