@@ -217,17 +217,8 @@ namespace CalneDex
             // 按 SourceTemplate 引用 + Type 分签名计数
             var countBySignature = new Dictionary<string, int>();
             var groupsBySignature = new Dictionary<string, List<List<CamPart>>>();
-            var sourceKeys = new List<object>();
-            int GetSourceKeyIndex(object key)
-            {
-                int idx = sourceKeys.FindIndex(k => ReferenceEquals(k, key));
-                if (idx < 0)
-                {
-                    sourceKeys.Add(key);
-                    idx = sourceKeys.Count - 1;
-                }
-                return idx;
-            }
+            var sourceKeys = new Dictionary<object, int>(ReferenceEqualityComparer.Instance);
+            int GetSourceKeyIndex(object key) => sourceKeys.TryGetValue(key, out int idx) ? idx : sourceKeys[key] = sourceKeys.Count;
             foreach (var group in partGroups)
             {
                 string sig = GetGroupSignature(group);
