@@ -21,7 +21,7 @@ public static class CylindricalWrapNcGenerator
         error = string.Empty;
         if (!CylindricalWrapPlanner.TryBuildPlan(job, out var plan, out error)) return false;
         if (!ValidatePost(job, post, out error)) return false;
-        if (!ValidateRotaryLimits(job, plan, out error)) return false;
+        if (!ValidateRotaryLimits(job, post, plan, out error)) return false;
         nc = BuildNc(job, post, plan);
         return true;
     }
@@ -92,17 +92,21 @@ public static class CylindricalWrapNcGenerator
 
     /// <summary>
     /// Limits are checked only when both ends of a range are configured; a single bound is ignored.
-    /// Only each groove's start and end angles are tested, not the angles between them.
+    /// Only each groove's start and end angles are tested, as the program writes them, not the
+    /// angles between them.
     /// </summary>
-    private static bool ValidateRotaryLimits(CylindricalWrapJob job, CylindricalWrapPlan plan, out string error)
+    private static bool ValidateRotaryLimits(CylindricalWrapJob job, ContinuousRotaryPostConfig post, CylindricalWrapPlan plan, out string error)
     {
         error = string.Empty;
         if (job.RotaryMinDeg.HasValue && job.RotaryMaxDeg.HasValue)
         {
-            foreach (var groove in plan.Grooves)
+            var previousMachineTheta = 0.0;
+            var startThetaShift = ResolveNcStartThetaShift(job, plan);
+            for (var i = 0; i < plan.Grooves.Count; i++)
             {
-                var t0 = CylindricalWrapPlanner.ResolveNcMachineTheta(job, groove, groove.ThetaStartRawDeg);
-                var t1 = CylindricalWrapPlanner.ResolveNcMachineTheta(job, groove, groove.ThetaEndRawDeg);
+                var t0 = ResolveNcMachineStartTheta(job, plan, i, previousMachineTheta, startThetaShift, !IsBqFactory(post.Factory));
+                var t1 = t0 + CylindricalWrapPlanner.ResolveMachineCutThetaDelta(job, plan.Grooves[i]);
+                previousMachineTheta = t1;
                 if (!IsWithinRotaryLimit(t0, job.RotaryMinDeg.Value, job.RotaryMaxDeg.Value) ||
                     !IsWithinRotaryLimit(t1, job.RotaryMinDeg.Value, job.RotaryMaxDeg.Value))
                 {
@@ -183,13 +187,7 @@ public static class CylindricalWrapNcGenerator
             var needsChainLiftBeforePart = i > 0 && pierceNewParent;
             var physicalSideTransition = previousCutGroove != null && CylindricalWrapPlanner.RequiresPhysicalSideTransition(job, previousCutGroove, cutGroove);
             var parent = pierceNewParent ? parentAxis + Format(cutGroove.ParentRotaryStartRawDeg) : string.Empty;
-            var outputStartTheta = ResolveNcOutputStartTheta(job, plan, cutGroove) + startThetaShift;
-            // In continuous mode the rotary accumulates: the next start adds a normalized step to
-            // the previous cut end instead of using the absolute start angle, so values may leave
-            // 0–360.
-            var theta = i > 0 && job.AnglePlanMode == CylindricalAnglePlanMode.Cumulative
-                ? previousMachineTheta + RotaryIndexing.NormalizeDeltaDeg(outputStartTheta - previousMachineTheta)
-                : outputStartTheta;
+            var theta = ResolveNcMachineStartTheta(job, plan, i, previousMachineTheta, startThetaShift, false);
             var cutTheta = theta + CylindricalWrapPlanner.ResolveMachineCutThetaDelta(job, groove);
             var safeRadial = CylindricalWrapPlanner.ResolveMachineRadialCoordinate(job, cutGroove, cutGroove.SafeRadial);
             var cutRadial = CylindricalWrapPlanner.ResolveMachineRadialCoordinate(job, cutGroove, cutGroove.CutRadial);
@@ -264,10 +262,7 @@ public static class CylindricalWrapNcGenerator
             var pierceNewParent = hasParent && (i == 0 || Math.Abs(plan.Grooves[i - 1].ParentRotaryEndRawDeg - cutGroove.ParentRotaryStartRawDeg) > 1e-9);
             var physicalSideTransition = previousCutGroove != null && CylindricalWrapPlanner.RequiresPhysicalSideTransition(job, previousCutGroove, cutGroove);
             var parent = pierceNewParent ? parentAxis + Format(cutGroove.ParentRotaryStartRawDeg) : string.Empty;
-            var outputStartTheta = ResolveNcOutputStartTheta(job, plan, cutGroove) + startThetaShift;
-            var theta = i > 0 && job.AnglePlanMode == CylindricalAnglePlanMode.Cumulative
-                ? previousMachineTheta + RotaryIndexing.NormalizeDeltaDeg(outputStartTheta - previousMachineTheta)
-                : NormalizeForRapid(job, outputStartTheta);
+            var theta = ResolveNcMachineStartTheta(job, plan, i, previousMachineTheta, startThetaShift, true);
             var cutTheta = theta + CylindricalWrapPlanner.ResolveMachineCutThetaDelta(job, groove);
             var safeRadial = CylindricalWrapPlanner.ResolveMachineRadialCoordinate(job, cutGroove, cutGroove.SafeRadial);
             var cutRadial = CylindricalWrapPlanner.ResolveMachineRadialCoordinate(job, cutGroove, cutGroove.CutRadial);
@@ -291,6 +286,21 @@ public static class CylindricalWrapNcGenerator
         if (!string.IsNullOrWhiteSpace(post.ExitModeCode)) sb.AppendLine(EnsureSemicolon(post.ExitModeCode));
         sb.AppendLine("(圆柱展开结束);");
         return sb.ToString();
+    }
+
+    /// <summary>
+    /// The start angle a groove is written with. In continuous mode the rotary accumulates: the
+    /// next start adds a normalized step to the previous cut end instead of using the absolute
+    /// start angle, so values may leave 0–360.
+    /// </summary>
+    private static double ResolveNcMachineStartTheta(CylindricalWrapJob job, CylindricalWrapPlan plan, int index, double previousMachineTheta, double startThetaShift, bool wrapFirst)
+    {
+        var outputStartTheta = ResolveNcOutputStartTheta(job, plan, CylindricalWrapPlanner.ResolveCutGroove(job, plan.Grooves[index])) + startThetaShift;
+        if (index > 0 && job.AnglePlanMode == CylindricalAnglePlanMode.Cumulative)
+        {
+            return previousMachineTheta + RotaryIndexing.NormalizeDeltaDeg(outputStartTheta - previousMachineTheta);
+        }
+        return wrapFirst ? NormalizeForRapid(job, outputStartTheta) : outputStartTheta;
     }
 
     private static double ResolveNcOutputStartTheta(CylindricalWrapJob job, CylindricalWrapPlan plan, CylindricalWrapGroove groove)

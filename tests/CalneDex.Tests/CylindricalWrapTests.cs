@@ -61,11 +61,14 @@ public class CylindricalWrapTests
         Assert.False(CylindricalWrapNcGenerator.TryGenerate(job, post, out _, out error));
         Assert.Contains("与任务轴 W 不一致", error);
 
-        // Limits are checked on the planned angles: line 3 starts at 270°.
+        // Limits are checked on the written angles, which accumulate from 0 to -342°.
         job.RotaryMinDeg = -180;
         job.RotaryMaxDeg = 180;
         Assert.False(CylindricalWrapNcGenerator.TryGenerate(job, Post(), out _, out error));
-        Assert.StartsWith("旋转角度 198.0000->270.0000 超出配置的轴限位", error);
+        Assert.StartsWith("旋转角度 -252.0000->-180.0000 超出配置的轴限位", error);
+        job.RotaryMinDeg = -360;
+        job.RotaryMaxDeg = 0;
+        Assert.True(CylindricalWrapNcGenerator.TryGenerate(job, Post(), out _, out error), error);
     }
 
     [Fact]
