@@ -322,8 +322,8 @@ namespace CalneDex
                 CamPart first = group[0];
                 JobConfig groupConfig = first.Config ?? globalConfig;
                 CamVector2 fStart = first.ThreadingHolePoint ?? first.Paths[0].GetPointAt(0);
-                // Group offsets are taken relative to lastMachinePos, which this loop leaves at
-                // zero.
+                // Group offsets are taken relative to lastMachinePos, the origin of the current
+                // frame: zero until a subroutine call moves it to its placement's start.
                 double baseMachX = fStart.X - lastMachinePos.X;
                 double baseMachY = fStart.Y - lastMachinePos.Y;
 
@@ -359,20 +359,22 @@ namespace CalneDex
                     {
                         partOrg = first.TopPaths[0].GetPointAt(0);
                     }
-                    // The G92 line sets the coordinate origin for each call, so one subroutine
-                    // body can serve every placement of the same geometry.
+                    // The G92 line sets the coordinate origin at each call's start, where the
+                    // template-relative body begins, so one subroutine body can serve every
+                    // placement of the same geometry.
+                    lastMachinePos = fStart;
                     string g92Prefix = FixedWireStartCodes + " " + workOffsetG5x + "G90";
 
                     if (first.IsExplicit4Axis || groupConfig.Use4Axis)
                     {
                         double topOffsetU = partOrg.X - lastMachinePos.X;
                         double topOffsetV = partOrg.Y - lastMachinePos.Y;
-                        sb.AppendLine($"{g92Prefix}G92X{FormatNcCoord(baseMachX)}Y{FormatNcCoord(baseMachY)}U{FormatNcCoord(topOffsetU)}V{FormatNcCoord(topOffsetV)};");
+                        sb.AppendLine($"{g92Prefix}G92X0.0000Y0.0000U{FormatNcCoord(topOffsetU)}V{FormatNcCoord(topOffsetV)};");
                         sb.AppendLine("G61;");
                     }
                     else
                     {
-                        sb.AppendLine($"{g92Prefix}G92X{FormatNcCoord(baseMachX)}Y{FormatNcCoord(baseMachY)};");
+                        sb.AppendLine($"{g92Prefix}G92X0.0000Y0.0000;");
                     }
 
                     string call = callFormat == SubroutineCallFormat.MitsubishiGosub
